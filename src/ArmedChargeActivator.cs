@@ -1,0 +1,16 @@
+using UnityEngine;
+
+public class ArmedChargeActivator : Activatable
+{
+	[SerializeField] ArmedCharge ac;
+    public override bool Activate(playercontrol activator)
+    {
+        activator.cmds.CallCmdActivateNetworkPart(gameObject);
+        return true;
+    }
+
+    public override void ForceActivate(commands activator)
+    {
+        ac.Disarm();
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public static class GameModesData {
+	public enum GameModes {
+		sand,
+		expedition,
+		battlefield,
+	}
+}

@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class JointEjector : Activatable
+{
+    [SerializeField]
+    Animation a;
+
+    public override bool Activate(playercontrol activator)
+    {
+        activator.cmds.CallCmdEjectJoints(sm.gameObject);
+        a.Play();
+        return base.Activate(activator);
+    }
+}

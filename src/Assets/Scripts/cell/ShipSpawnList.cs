@@ -1,0 +1,7 @@
+using UnityEngine;
+
+
+public class ShipSpawnList : MonoBehaviour
+{
+    public CellData.ShipSpawn[] spawns;
+}

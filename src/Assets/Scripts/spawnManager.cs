@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class spawnManager : MonoBehaviour
+{
+    public GameObject[] spawnPoints;
+
+    public GameObject playerSpawn;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class DMMapData : MapData
+{
+	public Vector2[] captureBeacons;
+}

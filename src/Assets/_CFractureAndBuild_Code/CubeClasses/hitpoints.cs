@@ -1,0 +1,8 @@
+using System;
+using UnityEngine;
+
+public class hitpoints : MonoBehaviour
+{
+    [NonSerialized]
+    public int backupCt = -1;
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public class clearUndoHistory : MonoBehaviour
+{
+    public GameObject menus;
+    public GameObject cam;
+    void clearHistory()
+    {
+    }
+}

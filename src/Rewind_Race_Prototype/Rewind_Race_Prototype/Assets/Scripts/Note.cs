@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class Note : MonoBehaviour
+{
+    [TextArea]
+    public string note = string.Empty;
+}

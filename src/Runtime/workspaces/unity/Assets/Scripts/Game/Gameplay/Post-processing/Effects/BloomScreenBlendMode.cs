@@ -1,0 +1,6 @@
+namespace UnityStandardAssets.ImageEffects {
+    public enum BloomScreenBlendMode {
+        Screen = 0,
+        Add = 1,
+    }
+}

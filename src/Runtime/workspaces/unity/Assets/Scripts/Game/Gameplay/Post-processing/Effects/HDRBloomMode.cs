@@ -1,0 +1,7 @@
+namespace UnityStandardAssets.ImageEffects {
+    public enum HDRBloomMode {
+        Auto,
+        On,
+        Off,
+    }
+}

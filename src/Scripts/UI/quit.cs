@@ -1,0 +1,10 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public class quit : MonoBehaviour
+{
+    public void close()
+    {
+        Application.Quit();
+    }
+}

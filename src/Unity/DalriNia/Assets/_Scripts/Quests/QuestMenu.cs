@@ -1,0 +1,7 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+public class QuestMenu : MonoBehaviour
+{
+    public Text objectiveText;
+}

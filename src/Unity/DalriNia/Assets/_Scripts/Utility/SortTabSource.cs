@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class SortTabSource : MonoBehaviour
+{
+    public string sortString;
+    public GameObject activeIndicator;
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class TestScript : MonoBehaviour
+{
+    ~TestScript()
+    {
+        Debug.Log("cleaned up test");
+    }
+}

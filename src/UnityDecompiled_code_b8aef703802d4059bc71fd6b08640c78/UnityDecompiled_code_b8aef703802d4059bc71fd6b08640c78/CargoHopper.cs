@@ -1,0 +1,49 @@
+using UnityEngine;
+
+public class CargoHopper : MonoBehaviour
+{
+	[SerializeField]
+	private CargoTube cargoTube;
+
+	[SerializeField]
+	private Transform dumpLocation;
+
+	[SerializeField]
+	private shipPart sp;
+
+	private shipManager sm;
+
+	private void Awake()
+	{
+		sp.initialize += Init;
+	}
+
+	private void Init()
+	{
+		sm = sp.sm;
+	}
+
+	private void OnTriggerEnter(Collider c)
+	{
+		if (sm.HasAuthority())
+		{
+			CargoParcel component = c.GetComponent<CargoParcel>();
+			if ((bool)component)
+			{
+				AddParcelToPads(component);
+			}
+		}
+	}
+
+	private void AddParcelToPads(CargoParcel p)
+	{
+		foreach (CargoPad networkEndPoint in cargoTube.GetNetworkEndPoints())
+		{
+			if (networkEndPoint.CanAcceptMoreCargo())
+			{
+				playercontrol.localPC.cmds.CallCmdAddCargoToPad(sm.gameObject, networkEndPoint.sp.partNum, p.id);
+				break;
+			}
+		}
+	}
+}

@@ -1,0 +1,7 @@
+public interface CargoReceiver
+{
+	public bool AttemptGive(int pid)
+	{
+		return false;
+	}
+}

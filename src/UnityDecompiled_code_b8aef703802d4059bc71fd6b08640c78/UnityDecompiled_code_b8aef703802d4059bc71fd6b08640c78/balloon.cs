@@ -1,0 +1,103 @@
+using UnityEngine;
+
+public class balloon : MonoBehaviour
+{
+	public static readonly float balloonDragMultiplier = 364000f;
+
+	public shipPart partData;
+
+	private shipManager sm;
+
+	[SerializeField]
+	private float dragCoefficient;
+
+	public float buoyancy;
+
+	public bool submersible;
+
+	public int lift;
+
+	[SerializeField]
+	public Vector3 centerOfLift;
+
+	public float GetDragCoefficient()
+	{
+		return dragCoefficient / balloonDragMultiplier;
+	}
+
+	private void Awake()
+	{
+		partData.initialize += initProps;
+		partData.SubscribeDisableRebuild(disableSpecial, ReinstateSelf);
+		if (lift > 0)
+		{
+			partData.SubscribeDamageEvent(RecalcLift);
+		}
+		if (submersible)
+		{
+			partData.SubscribeDamageEvent(RecalcSubmersibleBuoyancy);
+		}
+	}
+
+	public void initProps()
+	{
+		sm = partData.sm;
+		sm.sProps.liftParts.Add(this);
+		sm.totalLift += lift;
+		sm.BalCt++;
+		sm.sProps.startBuoyancy += buoyancy;
+		if (lift > 0)
+		{
+			sm.CoL += (base.transform.localPosition + base.transform.localRotation * centerOfLift - sm.CoL) * lift / sm.totalLift;
+		}
+		if (submersible)
+		{
+			sm.submersibleBuoyancy += buoyancy / 10f;
+		}
+		sm.rb.drag += lift * GetDragCoefficient();
+	}
+
+	public void disableSpecial()
+	{
+		sm.sProps.liftParts.Remove(this);
+		sm.BalCt--;
+	}
+
+	public void ReinstateSelf()
+	{
+		sm.sProps.liftParts.Add(this);
+		sm.BalCt++;
+	}
+
+	public void RecalcLift(int damage)
+	{
+		float effectiveness = partData.effectiveness;
+		float num = Mathf.Clamp01(2f * (float)(partData.hp + damage) / (float)partData.props.maxHp);
+		sm.totalLift -= (int)((float)lift * num);
+		if (sm.totalLift > 0)
+		{
+			sm.CoL -= (base.transform.localPosition + base.transform.localRotation * centerOfLift - sm.CoL) * (float)lift * num / sm.totalLift;
+		}
+		else
+		{
+			sm.CoL = Vector3.zero;
+		}
+		sm.totalLift += (int)((float)lift * effectiveness);
+		if (sm.totalLift > 0)
+		{
+			sm.CoL += (base.transform.localPosition + base.transform.localRotation * centerOfLift - sm.CoL) * (float)lift * effectiveness / sm.totalLift;
+		}
+		else
+		{
+			sm.CoL = Vector3.zero;
+		}
+		sm.CheckIfDisabled();
+	}
+
+	public void RecalcSubmersibleBuoyancy(int damage)
+	{
+		float effectiveness = partData.effectiveness;
+		float num = Mathf.Clamp01(2f * (float)(partData.hp + damage) / (float)partData.props.maxHp);
+		sm.submersibleBuoyancy -= buoyancy / 10f * (num - effectiveness);
+	}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class DoNotTargetShip : MonoBehaviour
+{
+	private void Awake()
+	{
+		base.transform.root.GetComponent<shipManager>().doNotAutoTarget = true;
+	}
+}

@@ -1,0 +1,48 @@
+using UnityEngine;
+
+public class DropParcelWhenDamaged : MonoBehaviour
+{
+	[SerializeField]
+	private CargoParcel.CargoItem resource;
+
+	[SerializeField]
+	private int threshold = 100;
+
+	[SerializeField]
+	private float randomRange = 1f;
+
+	[SerializeField]
+	private shipPart sp;
+
+	[SerializeField]
+	private Transform dropPoint;
+
+	private int lastDroppedHP;
+
+	private syncPos sync;
+
+	private void Start()
+	{
+		sp.SubscribeDamageEvent(CheckForDrop);
+		lastDroppedHP = sp.props.maxHp;
+		sync = sp.sm.GetComponent<syncPos>();
+	}
+
+	private void CheckForDrop(int d)
+	{
+		if (lastDroppedHP - sp.hp < threshold)
+		{
+			return;
+		}
+		lastDroppedHP = sp.hp;
+		if (sp.sm.isServer)
+		{
+			Vector3 vector = sync.netRotation * sp.sm.transform.InverseTransformPoint(dropPoint.position + Random.insideUnitSphere * randomRange) + sync.netPosition;
+			int num = CargoParcel.SpawnParcel(resource, vector);
+			if (num > -1)
+			{
+				commands.cmds.CallRpcRequestParcel(num, vector, (int)resource);
+			}
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class saveByName : MonoBehaviour
+{
+    void Start()
+    {
+    }
+    void Update()
+    {
+    }
+}

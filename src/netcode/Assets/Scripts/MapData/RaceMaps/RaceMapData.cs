@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class RaceMapData : MapData {
+    public Vector3[] checkpoints;
+    
+}
