@@ -5,7 +5,7 @@ public class ArmedChargeActivator : Activatable
 	[SerializeField] ArmedCharge ac;
     public override bool Activate(playercontrol activator)
     {
-        activator.cmds.CallCmdActivateNetworkPart(gameObject);
+        activator.cmds.CmdActivateNetworkPart(gameObject);
         return true;
     }
 

@@ -344,7 +344,7 @@ public class CellData : MonoBehaviour
                 {
                     GMData.GMDataScript.SetInstallationLocation(newInstallationCell.location.x,
                         newInstallationCell.location.y);
-                    commands.cmds.CallRpcSyncInstallationLocation(newInstallationCell.location.x,
+                    commands.cmds.RpcSyncInstallationLocation(newInstallationCell.location.x,
                         newInstallationCell.location.y);
                 }
             }
@@ -369,7 +369,7 @@ public class CellData : MonoBehaviour
         if (hasEscortArtifact & GMData.GMDataScript.CanSpawnEscortArtifact() & Random.Range(0f, 1f) > 0.5f)
         {
             GMData.GMDataScript.escortArtifact.SnapToPosition(transform.position);
-            commands.cmds.CallRpcSetEscortPosition(transform.position);
+            commands.cmds.RpcSetEscortPosition(transform.position);
         }
 
         if (GMData.GMDataScript.CanSpawnSynthesizer() & Random.Range(0f, 1f) > 0.5f)
@@ -541,7 +541,7 @@ public class CellData : MonoBehaviour
         {
             seed = Random.Range(Int32.MinValue, Int32.MaxValue);
         RollResources(seed);
-            commands.cmds.CallRpcRollCellResources((ushort) location.x, (ushort) location.y, seed);
+            commands.cmds.RpcRollCellResources((ushort) location.x, (ushort) location.y, seed);
         }
     }
 
@@ -626,7 +626,7 @@ public class CellData : MonoBehaviour
             newHunterShip.GetComponent<shipManager>().GiveBounty(bounty);
             if (ai)
             {
-                newHunterShip.GetComponent<shipManager>().CallRpcCallToCell(location.x, location.y);
+                newHunterShip.GetComponent<shipManager>().RpcCallToCell(location.x, location.y);
             }
 
             return newHunterShip;
@@ -755,7 +755,7 @@ public class CellData : MonoBehaviour
                         });
                     }
 
-                    commands.cmds.CallRpcSyncCellDefense(sm.gameObject, location.x, location.y);
+                    commands.cmds.RpcSyncCellDefense(sm.gameObject, location.x, location.y);
                     defenders++;
                     sm.shipDestroyedCallback += DefenderDestroyed;
                     return true;
@@ -791,7 +791,7 @@ public class CellData : MonoBehaviour
         if (GMData.GMDataScript.teamData[forTeam].GetFlagShip())
         {
             shipController.ApplyPaletteSwap(GMData.GMDataScript.teamData[forTeam].GetFlagShip().colorSwapsApplied);
-            shipController.CallRpcSyncColorPalette(shipController.colorSwapsApplied);
+            shipController.RpcSyncColorPalette(shipController.colorSwapsApplied);
         }
 
         return shipController;
@@ -886,7 +886,7 @@ public class CellData : MonoBehaviour
             var newHunterShip = AirshipGenerator.AsyncFileToShip(ssFile, spawnPos, Quaternion.LookRotation(-spawnDir),
                 commands.cmds, 7, t, true);
             var newShip = newHunterShip.GetComponent<shipManager>();
-            newShip.CallRpcCallToCell(location.x, location.y);
+            newShip.RpcCallToCell(location.x, location.y);
             if (giveBounty)
             {
                 newShip.GiveBounty(bounty);
@@ -944,7 +944,7 @@ public class CellData : MonoBehaviour
         if (!cellSynced && playercontrol.localPC)
         {
             cellSynced = true;
-            playercontrol.localPC.cmds.CallCmdRequestCellSync(location.x, location.y);
+            playercontrol.localPC.cmds.CmdRequestCellSync(location.x, location.y);
         }
     }
 

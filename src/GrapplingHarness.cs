@@ -97,7 +97,7 @@ public class GrapplingHarness : toolBase
               (!pc.activeTool || pc.activeTool.canUseEquipment))
         {
             am.a.SetTrigger(PrimaryAnimHash);
-            pc.GetComponent<commands>().CallCmdFireGrappling();
+            pc.GetComponent<commands>().CmdFireGrappling();
         }
         else if(reeling)
         {
@@ -154,7 +154,7 @@ public class GrapplingHarness : toolBase
 
         UI_HUDManager.HUDCanvas.SetActiveSlot(-1, equipedToSlot);
 
-        pc.GetComponent<commands>().CallCmdLaunchHookGrappling(pPosition, pVelocity);
+        pc.GetComponent<commands>().CmdLaunchHookGrappling(pPosition, pVelocity);
 
         MoveProjectile();
     }
@@ -232,7 +232,7 @@ public class GrapplingHarness : toolBase
                     if (pc.isLocalPlayer)
                 {
                     CrosshairManager.crosshair.PlayerHitMarker(0);
-                        pc.cmds.CallCmdSendPlayerDamage(damage, hit);
+                        pc.cmds.CmdSendPlayerDamage(damage, hit);
                         hitHP.hp -= damage;
                         killed = hitHP.hp <= 0;
                     }
@@ -253,7 +253,7 @@ public class GrapplingHarness : toolBase
 
                 if (pc.isLocalPlayer)
                 {
-                    pc.GetComponent<commands>().CallCmdGrapplingHit();
+                    pc.GetComponent<commands>().CmdGrapplingHit();
                 }
 
                 attached = true;

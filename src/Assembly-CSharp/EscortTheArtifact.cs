@@ -107,7 +107,7 @@ public class EscortTheArtifact : MonoBehaviour
 					this.targetPosition.y = this.height;
 				}
 				this.movingFromPosition = base.transform.localPosition;
-				commands.cmds.CallRpcSetEscortTargetPosition(this.targetPosition);
+				commands.cmds.RpcSetEscortTargetPosition(this.targetPosition);
 				CellManager.cellManager.GetCellOfPosition(base.transform.localPosition);
 				this.TryFinishingEscort();
 			}
@@ -139,7 +139,7 @@ public class EscortTheArtifact : MonoBehaviour
 		{
 			damageManager.DestroyShip(sm, false);
 			this.TryFinishingEscort();
-			commands.cmds.CallRpcUpdateEscortProgress(this.massTransmuted / this.maxTransmutedMass);
+			commands.cmds.RpcUpdateEscortProgress(this.massTransmuted / this.maxTransmutedMass);
 		}
 	}
 
@@ -157,7 +157,7 @@ public class EscortTheArtifact : MonoBehaviour
 		if (this.massTransmuted > this.maxTransmutedMass && this.heaviestShip)
 		{
 			this.DeliverArtifact();
-			commands.cmds.CallRpcDeliverEscort();
+			commands.cmds.RpcDeliverEscort();
 		}
 	}
 
@@ -211,7 +211,7 @@ public class EscortTheArtifact : MonoBehaviour
 		if (commands.cmds.isServer && this.heaviestShip)
 		{
 			GMData.GMDataScript.GiveResourceRewardToTeam(this.heaviestShip.team, this.reward, 9);
-			commands.cmds.CallRpcDeliverEscort();
+			commands.cmds.RpcDeliverEscort();
 			if (GMData.GMDataScript.CompletePotentialBonusActivity(1))
 			{
 				GMData.GameTeamData gameTeamData = GMData.GMDataScript.teamData[this.heaviestShip.team];

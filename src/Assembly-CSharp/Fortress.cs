@@ -1,4 +1,4 @@
-using Contracts;
+using static Contracts;
 using System;
 using TMPro;
 using UnityEngine;
@@ -552,7 +552,7 @@ public class Fortress : MonoBehaviour
         else
         {
             playercontrol.localPC.cmds.lastFortress = this;
-            playercontrol.localPC.cmds.CallCmdRequestShipRepairs(homeShip.gameObject);
+            playercontrol.localPC.cmds.CmdRequestShipRepairs(homeShip.gameObject);
         }
     }
 
@@ -570,7 +570,7 @@ public class Fortress : MonoBehaviour
         else
         {
             playercontrol.localPC.cmds.lastFortress = this;
-            playercontrol.localPC.cmds.CallCmdRequestToolRefill(homeShip.gameObject);
+            playercontrol.localPC.cmds.CmdRequestToolRefill(homeShip.gameObject);
         }
     }
 
@@ -588,14 +588,14 @@ public class Fortress : MonoBehaviour
         else
         {
             playercontrol.localPC.cmds.lastFortress = this;
-            playercontrol.localPC.cmds.CallCmdRequestScrapRefill(homeShip.gameObject);
+            playercontrol.localPC.cmds.CmdRequestScrapRefill(homeShip.gameObject);
         }
     }
 
     private void ExtractShipsCargo(GameObject ship, float efficiency)
     {
         playercontrol.localPC.cmds.lastFortress = this;
-        playercontrol.localPC.cmds.CallCmdRequestCargoExtraction(ship, efficiency);
+        playercontrol.localPC.cmds.CmdRequestCargoExtraction(ship, efficiency);
     }
 
     public void TakeContract(ContractWorldDisplay cwd)
@@ -654,8 +654,8 @@ public class Fortress : MonoBehaviour
                         GameObject homeship = null;
                         if (playercontrol.localPC.homeShip)
                             homeship = playercontrol.localPC.homeShip.gameObject;
-                        playercontrol.localPC.cmds.CallCmdRequestContract(cwd.contractData, homeship);
-                        QuestManager.qm.AdvanceQuestObjective(2, 0);
+                        playercontrol.localPC.cmds.CmdRequestContract(cwd.contractData, homeship);
+                        QuestManager.qm.AdvanceQuestObjective(2, 0, 1);
                         break;
                     case Contract.ContractType.hunt:
                         if (playercontrol.localPC.hpModule.isCaptain & !QuestManager.qm.IsChallengeComplete(QuestManager.Challenge.acceptHunt))
@@ -663,8 +663,8 @@ public class Fortress : MonoBehaviour
                         GameObject homeship1 = null;
                         if (playercontrol.localPC.homeShip)
                             homeship1 = playercontrol.localPC.homeShip.gameObject;
-                        playercontrol.localPC.cmds.CallCmdRequestContract(cwd.contractData, homeship1);
-                        QuestManager.qm.AdvanceQuestObjective(4, 0);
+                        playercontrol.localPC.cmds.CmdRequestContract(cwd.contractData, homeship1);
+                        QuestManager.qm.AdvanceQuestObjective(4, 0, 1);
                         break;
                     case Contract.ContractType.harvest:
                         if (playercontrol.localPC.hpModule.isCaptain & !QuestManager.qm.IsChallengeComplete(QuestManager.Challenge.acceptHarvest))
@@ -672,8 +672,8 @@ public class Fortress : MonoBehaviour
                         GameObject homeship2 = null;
                         if (playercontrol.localPC.homeShip)
                             homeship2 = playercontrol.localPC.homeShip.gameObject;
-                        QuestManager.qm.AdvanceQuestObjective(3, 0);
-                        playercontrol.localPC.cmds.CallCmdRequestContract(cwd.contractData, homeship2);
+                        QuestManager.qm.AdvanceQuestObjective(3, 0, 1);
+                        playercontrol.localPC.cmds.CmdRequestContract(cwd.contractData, homeship2);
                         break;
                     case Contract.ContractType.smuggling:
                         SmugglingContractData smugglingContractData = new SmugglingContractData();
@@ -698,8 +698,8 @@ public class Fortress : MonoBehaviour
                         GameObject homeship3 = null;
                         if (playercontrol.localPC.homeShip)
                             homeship3 = playercontrol.localPC.homeShip.gameObject;
-                        QuestManager.qm.AdvanceQuestObjective(9, 1);
-                        playercontrol.localPC.cmds.CallCmdRequestContract(cwd.contractData, homeship3);
+                        QuestManager.qm.AdvanceQuestObjective(9, 1, 1);
+                        playercontrol.localPC.cmds.CmdRequestContract(cwd.contractData, homeship3);
                         break;
                     case Contract.ContractType.rescue:
                         if (playercontrol.localPC.hpModule.isCaptain & !QuestManager.qm.IsChallengeComplete(QuestManager.Challenge.acceptRescue))
@@ -707,8 +707,8 @@ public class Fortress : MonoBehaviour
                         GameObject homeship4 = null;
                         if (playercontrol.localPC.homeShip)
                             homeship4 = playercontrol.localPC.homeShip.gameObject;
-                        QuestManager.qm.AdvanceQuestObjective(10, 0);
-                        playercontrol.localPC.cmds.CallCmdRequestContract(cwd.contractData, homeship4);
+                        QuestManager.qm.AdvanceQuestObjective(10, 0, 1);
+                        playercontrol.localPC.cmds.CmdRequestContract(cwd.contractData, homeship4);
                         break;
                     case Contract.ContractType.capture:
                         if (playercontrol.localPC.hpModule.isCaptain & !QuestManager.qm.IsChallengeComplete(QuestManager.Challenge.acceptCapture))
@@ -716,8 +716,8 @@ public class Fortress : MonoBehaviour
                         GameObject homeship5 = null;
                         if (playercontrol.localPC.homeShip)
                             homeship5 = playercontrol.localPC.homeShip.gameObject;
-                        QuestManager.qm.AdvanceQuestObjective(11, 0);
-                        playercontrol.localPC.cmds.CallCmdRequestContract(cwd.contractData, homeship5);
+                        QuestManager.qm.AdvanceQuestObjective(11, 0, 1);
+                        playercontrol.localPC.cmds.CmdRequestContract(cwd.contractData, homeship5);
                         break;
                 }
                 QuickContract contract = new QuickContract()

@@ -185,7 +185,7 @@ public class CargoDump : MonoBehaviour
     {
         if (pc.inventory.CanPickUpTool(9))
         {
-            pc.cmds.CallCmdRequestParcelFromDump(cd.location.x, cd.location.y, savedToIndex, id, ind);
+            pc.cmds.CmdRequestParcelFromDump(cd.location.x, cd.location.y, savedToIndex, id, ind);
         }
     }
     public void Activate(playercontrol pc)
@@ -202,12 +202,12 @@ public class CargoDump : MonoBehaviour
     }
     void RequestContents(playercontrol pc)
     {
-        pc.cmds.CallCmdRequestDumpContents(cd.location.x, cd.location.y, savedToIndex);
+        pc.cmds.CmdRequestDumpContents(cd.location.x, cd.location.y, savedToIndex);
     }
     public void SendContents(playercontrol pc)
     {
         if (dumpsAvailable < 1) return;
-        pc.cmds.onlyThisUser.CallRpcSendDumpConents(cd.location.x, cd.location.y, savedToIndex, GetContents());
+        pc.cmds.onlyThisUser.RpcSendDumpConents(cd.location.x, cd.location.y, savedToIndex, GetContents());
     }
     public void ReceiveContents(CargoGroup[] groups, playercontrol pc)
     {
@@ -245,7 +245,7 @@ public class CargoDump : MonoBehaviour
             if (pc.activeTool == item) inventory.QuickDropActiveTool(false);
             else inventory.DropTool(itr);
             cargo[data.givesResource.CargoToIndex()] += data.capacity;
-            pc.cmds.CallCmdExtractParcel(inventoryCargo.cargoParcel.id, cd.location.x, cd.location.y, savedToIndex);
+            pc.cmds.CmdExtractParcel(inventoryCargo.cargoParcel.id, cd.location.x, cd.location.y, savedToIndex);
             success = true;
         }
         if (success)

@@ -65,7 +65,7 @@ public class UICargoDump : MonoBehaviour
                         
 
                         cargoToGive[(int)(cargo.cargoParcel.cargoType).CargoToIndex()] += cd.capacity;
-                        playerThatOpenned.cmds.CallCmdDestroyParcel(cargo.cargoParcel.id);
+                        playerThatOpenned.cmds.CmdDestroyParcel(cargo.cargoParcel.id);
                         success = true;
                     }
                 }

@@ -307,7 +307,7 @@ public class AutoPilot : MonoBehaviour
                         var a = AirshipGenerator.AsyncFileToShip(ssd, spawnLocation, Quaternion.LookRotation(-direction), commands.cmds, 7, shipToManage.team, true);
                         shipManager aaa = a.GetComponent<shipManager>();
                         aaa.GiveBounty(reward);
-                        aaa.CallRpcCallToCell(shipToManage.currentCell.x, shipToManage.currentCell.y);
+                        aaa.RpcCallToCell(shipToManage.currentCell.x, shipToManage.currentCell.y);
                         aaa.ServerBuffShip(shipToManage.dmgBuff, shipToManage.buffEffect, shipToManage.hpBuff);
                     }
                 }
@@ -536,16 +536,16 @@ public class AutoPilot : MonoBehaviour
         switch (g)
         {
             case 0:
-                shipToManage.NetworkfirePort = s;
+                shipToManage.firePort = s;
                 return;
             case 1:
-                shipToManage.NetworkfireStarboard = s;
+                shipToManage.fireStarboard = s;
                 return;
             case 2:
-                shipToManage.NetworkfireForward = s;
+                shipToManage.fireForward = s;
                 return;
             case 3:
-                shipToManage.NetworkfireAft = s;
+                shipToManage.fireAft = s;
                 return;
         }
     }
@@ -840,9 +840,9 @@ public class AutoPilot : MonoBehaviour
 
     public void Reverse()
     {
-        shipToManage.NetworkfThrust = -1;
-        shipToManage.NetworkvTurn = 0;
-        shipToManage.NetworkuLift = Mathf.Clamp(Hover(), -1, 1);
+        shipToManage.fThrust = -1;
+        shipToManage.vTurn = 0;
+        shipToManage.uLift = Mathf.Clamp(Hover(), -1, 1);
     }
 
     public void SetupReturnHome()
@@ -920,7 +920,7 @@ public class AutoPilot : MonoBehaviour
     public void Target()
     {
         CalculateErrors(shipToFollow.transform.position);
-        shipToManage.NetworkfThrust = 0;
+        shipToManage.fThrust = 0;
         matchDestinationHeight();
         desiredRotationPoint = favoredBroadsideRotation * (shipToFollow.transform.position - transform.position).normalized;
         matchRotation();
@@ -952,7 +952,7 @@ public class AutoPilot : MonoBehaviour
         }
         targetPos -= transform.TransformDirection(favoredBroadsidePosition);
         CalculateErrors(targetPos);
-        shipToManage.NetworkfThrust = 1;
+        shipToManage.fThrust = 1;
         matchDestinationHeight();
         desiredRotationPoint = favoredBroadsideRotation * Vector3.Scale(targetPos - transform.position, flatMask).normalized;
         matchRotationMoving();
@@ -1243,9 +1243,9 @@ public class AutoPilot : MonoBehaviour
 
     void Idle()
     {
-        shipToManage.NetworkfThrust = 0;
-        shipToManage.NetworkvTurn = 0;
-        shipToManage.NetworkuLift = 0;
+        shipToManage.fThrust = 0;
+        shipToManage.vTurn = 0;
+        shipToManage.uLift = 0;
     }
 
     void Brake()
@@ -1255,8 +1255,8 @@ public class AutoPilot : MonoBehaviour
         {
             reverse = -1;
         }
-        shipToManage.NetworkfThrust = Mathf.Clamp(-reverse * new Vector3(rb.velocity.x, 0, rb.velocity.z).magnitude * thrustKD, -0.5f, 0.5f);
-        shipToManage.NetworkvTurn = Mathf.Clamp(-rb.angularVelocity.y * turnDGain, -1, 1);
+        shipToManage.fThrust = Mathf.Clamp(-reverse * new Vector3(rb.velocity.x, 0, rb.velocity.z).magnitude * thrustKD, -0.5f, 0.5f);
+        shipToManage.vTurn = Mathf.Clamp(-rb.angularVelocity.y * turnDGain, -1, 1);
         rb.AddForce(-transform.forward * rb.velocity.magnitude * rb.mass * 0.05f);
     }
     //base method used for moving to a position
@@ -1271,11 +1271,11 @@ public class AutoPilot : MonoBehaviour
         {
             if (sProps.canPointTurn)
             {
-                shipToManage.NetworkfThrust = 0;
+                shipToManage.fThrust = 0;
             }
             else
             {
-                shipToManage.NetworkfThrust = 1;
+                shipToManage.fThrust = 1;
             }
         }
         if (Mathf.Abs(shipToManage.fThrust) < 0.01f && flatError.sqrMagnitude > 2)
@@ -1371,7 +1371,7 @@ public class AutoPilot : MonoBehaviour
         if (queuePos <= 0)
         {
             float tempTurnP = angleError * rTurnPGain;
-            shipToManage.NetworkvTurn = Mathf.Clamp(tempTurnP - rTurnDGain * (lastAngleError - angleError) + TurnAway() + DodgeWalls(), -1f, 1f);
+            shipToManage.vTurn = Mathf.Clamp(tempTurnP - rTurnDGain * (lastAngleError - angleError) + TurnAway() + DodgeWalls(), -1f, 1f);
         }
         else
         {
@@ -1381,7 +1381,7 @@ public class AutoPilot : MonoBehaviour
             posError = new Vector3(posError.x, 0, posError.z);
             float flatForward = Vector3.SignedAngle(posError, new Vector3(transform.forward.x, 0, transform.forward.z), Vector3.up);
             flatForward *= -rTurnPGain;
-            shipToManage.NetworkvTurn = Mathf.Clamp(flatForward - rTurnDGain * (lastAngleError - angleError) + DodgeWalls(), -1f, 1f);
+            shipToManage.vTurn = Mathf.Clamp(flatForward - rTurnDGain * (lastAngleError - angleError) + DodgeWalls(), -1f, 1f);
         }
     }
 
@@ -1452,7 +1452,7 @@ public class AutoPilot : MonoBehaviour
         turnModP = angleError2 * turnPGain;
         turnModV = turnDGain * (lastAngleError2 - angleError2);
         lastAngleError2 = angleError2;
-        shipToManage.NetworkvTurn = Mathf.Clamp(turnModP - turnModV, -1f, 1f);
+        shipToManage.vTurn = Mathf.Clamp(turnModP - turnModV, -1f, 1f);
     }
 
     void matchRotation()
@@ -1469,7 +1469,7 @@ public class AutoPilot : MonoBehaviour
         turnModP = angleError2 * turnPGain;
         turnModV = turnDGain * (lastAngleError2 - angleError2);
         lastAngleError2 = angleError2;
-        shipToManage.NetworkvTurn = Mathf.Clamp(turnModP - turnModV, -1f, 1f);
+        shipToManage.vTurn = Mathf.Clamp(turnModP - turnModV, -1f, 1f);
     }
 
     void matchRotationMoving()
@@ -1485,7 +1485,7 @@ public class AutoPilot : MonoBehaviour
         turnModP = angleError2 * rTurnPGain;
         turnModV = rTurnDGain * (lastAngleError2 - angleError2);
         lastAngleError2 = angleError2;
-        shipToManage.NetworkvTurn = Mathf.Clamp(turnModP - turnModV + TurnAway() + DodgeWalls(), -1f, 1f);
+        shipToManage.vTurn = Mathf.Clamp(turnModP - turnModV + TurnAway() + DodgeWalls(), -1f, 1f);
     }
 
     void matchDestinationXZ(Vector3 dPos)
@@ -1501,11 +1501,11 @@ public class AutoPilot : MonoBehaviour
         {
             reverse = -1;
         }
-        shipToManage.NetworkfThrust = Mathf.Clamp(magnitudeVSign * error * thrustKP - reverse * new Vector3(posErrorVelocity.x, 0, posErrorVelocity.z).magnitude * thrustKD, -1, 1);
+        shipToManage.fThrust = Mathf.Clamp(magnitudeVSign * error * thrustKP - reverse * new Vector3(posErrorVelocity.x, 0, posErrorVelocity.z).magnitude * thrustKD, -1, 1);
     }
     void matchDestinationHeight()
     {
-        shipToManage.NetworkuLift = Mathf.Clamp(posError.y * liftKP - posErrorVelocity.y * liftKD + Hover() + AscendAway(), -1, 1);
+        shipToManage.uLift = Mathf.Clamp(posError.y * liftKP - posErrorVelocity.y * liftKD + Hover() + AscendAway(), -1, 1);
     }
 
     private float DodgeWalls()

@@ -911,7 +911,7 @@ public class garage : MonoBehaviour
         for (int i = 0; i < CargoParcel.allCargoDatas.acquireableCargoCount; i++) {
             resourceCost = shipCost.resources[i];
             resourceCostsText.text += resourceCost.ToString() + "\n";
-            CargoItem itm = CargoItemExtensions.TransformIndexToCargo(i);
+            CargoParcel.CargoItem itm = CargoItemExtensions.TransformIndexToCargo(i);
             if (!isFort) {
                 resourceCost = Mathf.Clamp(resourceCost - buildPrefabs.bpf.GetCostDeduction(itm), 0, int.MaxValue);
             }
@@ -919,7 +919,7 @@ public class garage : MonoBehaviour
             resourceFinalCostText.text += resourceCost.ToString() + "\n";
             
 
-            int parcelAmount = buildPrefabs.bpf.UnboxParcel(itm, out itm);
+            int parcelAmount = buildPrefabs.bpf.UnboxParcel(itm, out _);
 
             parcelCostsText.text += ((resourceCost / parcelAmount) + (((resourceCost % parcelAmount) > 0) ? 1 : 0)).ToString() + "\n";
         }
@@ -1012,7 +1012,7 @@ public class garage : MonoBehaviour
 
         int j = 0;
         for(int i = 0; i < CargoParcel.allCargoDatas.acquireableCargoCount; i++) {
-            CargoItem itm = CargoItemExtensions.TransformIndexToCargo(i);
+            CargoParcel.CargoItem itm = CargoItemExtensions.TransformIndexToCargo(i);
             if (shipCost.resources[i] > 0) { 
                 if(!resourceCostHUDDisplays[j].gameObject.activeSelf) {
                     resourceCostHUDDisplays[j].gameObject.SetActive(true);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;
-using UI_HUDManager;
+using static UI_HUDManager;
 using UnityEngine;
 using UnityEngine.Networking;
 using static cubeProps;
@@ -110,7 +110,7 @@ public partial class shipManager : NetworkBehaviour
                 PositionSkullBountyMarker();
                 if (isClient && team == playercontrol.localPC.hpModule.team)
                 {
-                    HUDCanvas.QuestCompletePopup("Skull Bounty Acquired", $"Destroy skull bounty ship for resource rewards.");
+                    HUDCanvas.QuestCompletePopup("Skull Bounty Acquired", $"Destroy skull bounty ship for resource rewards.", string.Empty);
                     HUDCanvas.AddCompassMarker(CompassMarkerIDs.skullBounty, new UI_HUDManager.CompassMarker(), "", true, true);
                 }
             }
@@ -126,7 +126,7 @@ public partial class shipManager : NetworkBehaviour
         if (!isServer || !GMData.GMDataScript.allowBounties)
             return;
         if (IncreaseBounty(b))
-            CallRpcSetBounty(bounty, 3);
+            RpcSetBounty(bounty, 3);
     }
 
     private bool IncreaseBounty(int amount)
@@ -149,7 +149,7 @@ public partial class shipManager : NetworkBehaviour
                 PositionSkullBountyMarker();
                 if (isClient && team == playercontrol.localPC.hpModule.team)
                 {
-                    HUDCanvas.QuestCompletePopup("Skull Bounty Acquired", $"Destroy skull bounty ship for resource rewards.");
+                    HUDCanvas.QuestCompletePopup("Skull Bounty Acquired", $"Destroy skull bounty ship for resource rewards.", string.Empty);
                     HUDCanvas.AddCompassMarker(CompassMarkerIDs.skullBounty, new UI_HUDManager.CompassMarker(), "", true, true);
                 }
             }
@@ -173,7 +173,7 @@ public partial class shipManager : NetworkBehaviour
             if ((sm.transform.position - transform.position).magnitude < 1000 && sm.everHadABounty)
             {
                 if (sm.IncreaseBounty(b))
-                    sm.CallRpcSetBounty(sm.bounty, 1);
+                    sm.RpcSetBounty(sm.bounty, 1);
             }
         }
     }
@@ -209,14 +209,14 @@ public partial class shipManager : NetworkBehaviour
 
                     foreach (playerHP playerHp in tData.livingPlayers)
                         if (playerHp)
-                            playerHp.pc.cmds.onlyThisUser.CallRpcShipDestroyedReward(amount, gameObject, special);
+                            playerHp.pc.cmds.onlyThisUser.RpcShipDestroyedReward(amount, gameObject, special);
                 }
             }
         }
 
         if (IncreaseBounty(-bounty))
         {
-            CallRpcSetBounty(0, 0);
+            RpcSetBounty(0, 0);
         }
     }
 
@@ -277,7 +277,7 @@ public partial class shipManager : NetworkBehaviour
         {
             var stackArray = influenceBombList.ToArray();
             cd.InfluenceBomb(stackArray);
-            commands.cmds.CallRpcInfluenceBomb(currentCell.x, currentCell.y, stackArray);
+            commands.cmds.RpcInfluenceBomb(currentCell.x, currentCell.y, stackArray);
         }
     }
 
@@ -307,7 +307,7 @@ public partial class shipManager : NetworkBehaviour
         }
         if (!lastDamagedBy)
             return;
-        HashSet<playerHP> otherPlayers = GMData.GMDataScript.teamData[lastDamagedBy.team].livingPlayers;
+        List<playerHP> otherPlayers = GMData.GMDataScript.teamData[lastDamagedBy.team].livingPlayers;
         bool skullBountyCollected = false;
         bool forceAwardAll = false;
         int captainShares = GMData.GMDataScript.teamData[lastDamagedBy.team].captainShares;
@@ -365,7 +365,7 @@ public partial class shipManager : NetworkBehaviour
                     cargo[i] = (int)cost;
                 }
 
-                otherPlayer.pc.cmds.onlyThisUser.CallRpcSendCargoHaul(cargo, 7, 0, 0);
+                otherPlayer.pc.cmds.onlyThisUser.RpcSendCargoHaul(cargo, 7, 0, 0);
             }
         }
         //non skull bounties give king coins
@@ -379,7 +379,7 @@ public partial class shipManager : NetworkBehaviour
                 foreach (playerHP otherPlayer in otherPlayers)
                 {
                     cargo[CargoParcel.CargoItem.pirateKingCoin.CargoToIndex()] = kingcoins;
-                    otherPlayer.pc.cmds.onlyThisUser.CallRpcSendCargoHaul(cargo, 11, 0, 0);
+                    otherPlayer.pc.cmds.onlyThisUser.RpcSendCargoHaul(cargo, 11, 0, 0);
                 }
             }
         }
@@ -455,7 +455,7 @@ public partial class shipManager : NetworkBehaviour
                                 Mathf.Clamp(resource.cost * crewShares / teamCount / pieces, 1, Int32.MaxValue);
                         }
                     }
-                    playerHp.pc.cmds.onlyThisUser.CallRpcSendCargoHaul(cargo, 1, 0, 0);
+                    playerHp.pc.cmds.onlyThisUser.RpcSendCargoHaul(cargo, 1, 0, 0);
                 }
             }
         }
@@ -774,7 +774,7 @@ public partial class shipManager : NetworkBehaviour
                         if (damagedByShips.Add(sm) && !sProps.defeated && !everHadABounty)
                         {
                             if (sm.IncreaseBounty(5))
-                                sm.CallRpcSetBounty(sm.bounty, 0);
+                                sm.RpcSetBounty(sm.bounty, 0);
                         }
                     }
                 }
@@ -813,7 +813,7 @@ public partial class shipManager : NetworkBehaviour
                 t.UpdateDummyAppearance();
             }
             if (isServer)
-                commands.cmds.CallRpcFirstSetShipTeam(gameObject, team);
+                commands.cmds.RpcFirstSetShipTeam(gameObject, team);
         }
     }
 

@@ -35,11 +35,11 @@ public class WeatherController : MonoBehaviour
             }
             GMData.GMDataScript.skipNextWeatherChange = true;
             GMData.GMDataScript.newWeather = newValue;
-            commands.cmds.CallRpcSyncWeather(newValue);
+            commands.cmds.RpcSyncWeather(newValue);
             desiredState = 0;
             tree.treeHP--;
             CellData cd = transform.root.GetComponent<CellData>();
-            commands.cmds.CallRpcDamageTree(tree.treeID, (short)cd.location.x, (short)cd.location.y);
+            commands.cmds.RpcDamageTree(tree.treeID, (short)cd.location.x, (short)cd.location.y);
         }
     }
 

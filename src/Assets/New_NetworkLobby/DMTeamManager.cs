@@ -638,7 +638,7 @@ public class DMTeamManager : NetworkBehaviour
     public void PlayerSelectClan(int value)
     {
         var a = playerClans[value];
-        lobbyPlayerManager.localLobbyPM.CallCmdSetPlayerClan(a.steamID);
+        lobbyPlayerManager.localLobbyPM.CmdSetPlayerClan(a.steamID);
         PlayerPrefs.SetInt("lastFactionIDPart1", (int)a.steamID);
         PlayerPrefs.SetInt("lastFactionIDPart2", (int)(a.steamID >> 32));
     }
@@ -694,7 +694,7 @@ public class DMTeamManager : NetworkBehaviour
             DMManager.mainMenu.mapSelector.AddOptions(gameModeMaps[gm]);
             DMManager.mainMenu.gameModeSelector.RefreshShownValue();
             EMShowMenu(gameModeLobbySettings[gm].startingMenu);
-            CallRpcSetGameMode(serverInfo.gameMode);
+            RpcSetGameMode(serverInfo.gameMode);
             ServerSetMap(serverInfo.map);
             teamData.UncaptainAll();
             UpdateMassBalance();
@@ -756,7 +756,7 @@ public class DMTeamManager : NetworkBehaviour
             m = Mathf.Clamp(m, 0, maps[Mathf.Clamp(serverInfo.gameMode, 0, maps.Length - 1)].maps.Length - 1);
             serverInfo.map = m;
             UpdateServerInfo();
-            CallRpcSetMap(serverInfo.map);
+            RpcSetMap(serverInfo.map);
             DMManager.mainMenu.mapSelector.SetValueWithoutNotify(serverInfo.map);
             if(DMManager.mainMenu.startedSteamServer) {
                 if(m == 0) {
@@ -883,7 +883,7 @@ public class DMTeamManager : NetworkBehaviour
         {
             if (isServer)
             {
-                CallRpcChangeAIShip(team, captain, ship);
+                RpcChangeAIShip(team, captain, ship);
             }
             teamData.GetCaptain(team, captain).GetComponent<AILobbyPlayer>().ship = ship;
             teamData.SwapShip(teamData.GetCaptain(team, captain).GetComponent<AILobbyPlayer>().GetShipSave(), team, captain);
@@ -958,19 +958,19 @@ public class DMTeamManager : NetworkBehaviour
                     sender.setPosition(i, team);
                     RedrawPlayerList();
                     if (isServer)
-                        CallRpcPropogateCaptainPosition(sender.gameObject, team, i, false, ship);
+                        RpcPropogateCaptainPosition(sender.gameObject, team, i, false, ship);
                     return true;
                 case 1:
                     Destroy(teamData.GetCaptain(team, captainNum));
                     configureAICaptainSlot(false, team, captainNum);
-                    CallRpcEmptyByID(team, captainNum);
+                    RpcEmptyByID(team, captainNum);
                     abandonPost(sender.gameObject);
                     teamData.RegisterCaptain(sender, team, captainNum, ship);
                     UpdateMassBalance();
                     sender.setPosition(captainNum, team);
                     RedrawPlayerList();
                     if (isServer)
-                        CallRpcPropogateCaptainPosition(sender.gameObject, team, captainNum, false, ship);
+                        RpcPropogateCaptainPosition(sender.gameObject, team, captainNum, false, ship);
                     return true;
                 default:
                     print("position filled");
@@ -1029,8 +1029,8 @@ public class DMTeamManager : NetworkBehaviour
                                         {
 
                                             JoinTimer = 1;
-                                            lobbyPlayerManager.localLobbyPM.CallCmdSendSmartCaptainRequest(t);
-                                            lobbyPlayerManager.localLobbyPM.CallCmdSendLockRequest(lockCrew);
+                                            lobbyPlayerManager.localLobbyPM.CmdSendSmartCaptainRequest(t);
+                                            lobbyPlayerManager.localLobbyPM.CmdSendLockRequest(lockCrew);
                                             return true;
                                         }
                                         else
@@ -1078,7 +1078,7 @@ public class DMTeamManager : NetworkBehaviour
             ChatManager.chatManager.AddMessage("Siege is not available on this map", null, Color.red, FontStyles.Italic);
             return;
         }
-        lobbyPlayerManager.localLobbyPM.CallCmdRequestSiege();
+        lobbyPlayerManager.localLobbyPM.CmdRequestSiege();
     }
     public int TryAddingToSiege(lobbyPlayerManager playerRequesting){
         if(!GetMapData().allowSiege) {
@@ -1121,7 +1121,7 @@ public class DMTeamManager : NetworkBehaviour
                 {
                     ChatManager.chatManager.AddMessage("Your crew is now public.", null, Color.grey, FontStyles.Italic);
                 }
-                lobbyPlayerManager.localLobbyPM.CallCmdSendLockRequest(lockCrew);
+                lobbyPlayerManager.localLobbyPM.CmdSendLockRequest(lockCrew);
             }
             else
             {
@@ -1155,9 +1155,9 @@ public class DMTeamManager : NetworkBehaviour
                 }
                 if (playercontrol.localPC)
                 {
-                    playercontrol.localPC.cmds.CallCmdSendLockRequest(newState);
+                    playercontrol.localPC.cmds.CmdSendLockRequest(newState);
                 }else
-                    lobbyPlayerManager.localLobbyPM.CallCmdSendLockRequest(newState);
+                    lobbyPlayerManager.localLobbyPM.CmdSendLockRequest(newState);
             }
             else
             {
@@ -1176,7 +1176,7 @@ public class DMTeamManager : NetworkBehaviour
         if (team > -1 & captain > -1 && teamData.GetCaptain(team, captain) == sender)
         {
             teamData.SetCrewPrivate(team, captain, s);
-            CallRpcLockSlot(team, captain, s);
+            RpcLockSlot(team, captain, s);
             return true;
         }
         return false;
@@ -1188,7 +1188,7 @@ public class DMTeamManager : NetworkBehaviour
         if (team > -1 & captain > -1)
         {
             teamData.SetCrewPrivate(team, captain, s);
-            CallRpcLockSlot(team, captain, s);
+            RpcLockSlot(team, captain, s);
             return true;
         }
         return false;
@@ -1332,7 +1332,7 @@ public class DMTeamManager : NetworkBehaviour
                         JoinTimer = 1;
                         if (JoiningCrewIsBalanced(t, c)) {
                             if (!teamData.IsCrewPrivate(t, c)) {
-                                lobbyPlayerManager.localLobbyPlayer.GetComponent<lobbyPlayerManager>().CallCmdSendCrewRequest(t, c);
+                                lobbyPlayerManager.localLobbyPlayer.GetComponent<lobbyPlayerManager>().CmdSendCrewRequest(t, c);
                             }
                             else {
                                 ChatManager.chatManager.AddMessage("This crew is private", null, Color.red, FontStyles.Italic);
@@ -1372,7 +1372,7 @@ public class DMTeamManager : NetworkBehaviour
                     {
                         JoinTimer = 1;
                         if (JoiningCrewIsBalanced(t, c))
-                        { lobbyPlayerManager.localLobbyPlayer.GetComponent<lobbyPlayerManager>().CallCmdSendCrewRequest(t, c); }
+                        { lobbyPlayerManager.localLobbyPlayer.GetComponent<lobbyPlayerManager>().CmdSendCrewRequest(t, c); }
                         else
                         {
                             ChatManager.chatManager.AddMessage("Crews must be balanced", null, Color.red, FontStyles.Italic);
@@ -1496,7 +1496,7 @@ public class DMTeamManager : NetworkBehaviour
         teamData.SwapShip(ship, team, captainNum);
         UpdateMassBalance();
         RedrawPlayerList();
-        CallRpcUpdateCaptainShip(team, captainNum, ship);
+        RpcUpdateCaptainShip(team, captainNum, ship);
         return true;
     }
     public bool registerCaptain(lobbyPlayerManager sender, int team, int captainNum, SaveData3 ship = null, bool ignoreRestrictions = false)
@@ -1530,21 +1530,21 @@ public class DMTeamManager : NetworkBehaviour
                     RedrawPlayerList();
                 }
                 if (isServer)
-                    CallRpcPropogateCaptainPosition(sender.gameObject, team, captainNum, false, !ignoreRestrictions ? ship : new SaveData3());
+                    RpcPropogateCaptainPosition(sender.gameObject, team, captainNum, false, !ignoreRestrictions ? ship : new SaveData3());
                 return true;
             }
             if (teamData.GetCaptain(team, captainNum) && teamData.GetCaptain(team, captainNum).tag == "ai")
             {
                 Destroy(teamData.GetCaptain(team, captainNum));
                 configureAICaptainSlot(false, team, captainNum);
-                CallRpcEmptyByID(team, captainNum);
+                RpcEmptyByID(team, captainNum);
                 abandonPost(sender.gameObject);
                 teamData.RegisterCaptain(sender, team, captainNum, ship);
                 UpdateMassBalance();
                 sender.setPosition(captainNum, team);
                 RedrawPlayerList();
                 if (isServer)
-                    CallRpcPropogateCaptainPosition(sender.gameObject, team, captainNum, false, ship);
+                    RpcPropogateCaptainPosition(sender.gameObject, team, captainNum, false, ship);
                 return true;
             }
             print("position filled");
@@ -1571,7 +1571,7 @@ public class DMTeamManager : NetworkBehaviour
             if(DMTM.JoinTimer < 0) {
                 if(lobbyPlayerManager.localLobbyPM.roleLocked == false) {
                     DMTM.JoinTimer = 1;
-                    lobbyPlayerManager.localLobbyPM.CallCmdSpectate();
+                    lobbyPlayerManager.localLobbyPM.CmdSpectate();
                 }
                 else {
                     ChatManager.chatManager.AddMessage("You cannot change positions after the match begins", null, Color.red, FontStyles.Italic);
@@ -1586,7 +1586,7 @@ public class DMTeamManager : NetworkBehaviour
         int team = (int)(p.id / 10);
         int captainNum = p.id % 10;
         if(!isServer) {
-            lobbyPlayerManager.localLobbyPM.CallCmdRequestRemoveAI(team, captainNum);
+            lobbyPlayerManager.localLobbyPM.CmdRequestRemoveAI(team, captainNum);
         }
         else {
             emptyAISlot(team, captainNum);
@@ -1597,7 +1597,7 @@ public class DMTeamManager : NetworkBehaviour
             unready();
             Destroy(teamData.GetCaptain(team, captainNum));
             configureAICaptainSlot(false, team, captainNum);
-            CallRpcEmptyByID(team, captainNum);
+            RpcEmptyByID(team, captainNum);
         }
     }
     void RegisterCaptainForClient(GameObject sender, int team, int captainNum, SaveData3 ship)
@@ -1656,7 +1656,7 @@ public class DMTeamManager : NetworkBehaviour
         lobbyPlayerManager lpm = traitor.GetComponent<lobbyPlayerManager>();
 		lpm.SetGameMode(0);
         if(isServer)
-        CallRpcAbandonPost(traitor);
+        RpcAbandonPost(traitor);
         if(lpm.playerTeamNum > -1 && lpm.playerCaptainNum > -1) {
             if(lpm.IsCaptain() && teamData.GetCaptain(lpm.playerTeamNum, lpm.playerCaptainNum) == lpm) {
                 unready();
@@ -1932,7 +1932,7 @@ public class DMTeamManager : NetworkBehaviour
                 SafeBuildCaptainsShip();
             }
             if(isServer)
-            CallRpcPropogateCrewPosition(sender.gameObject, team, captainNum);
+            RpcPropogateCrewPosition(sender.gameObject, team, captainNum);
         }
     }
     void RegisterCrewForClient(lobbyPlayerManager sender, int team, int captainNum) {
@@ -1963,11 +1963,11 @@ public class DMTeamManager : NetworkBehaviour
                 if (lobbyPlayerManager.localLobbyPM.blackList.Contains(lpm.steamID)){
                     if (lobbyPlayerManager.localLobbyPM.isLocalPlayer)
                     {
-                        lobbyPlayerManager.localLobbyPM.CallCmdKickCrew(lpm.gameObject);
+                        lobbyPlayerManager.localLobbyPM.CmdKickCrew(lpm.gameObject);
                     }
                     else if (playercontrol.localPC.isLocalPlayer)
                     {
-                        playercontrol.localPC.cmds.CallCmdKickLobbyCrew(lpm.gameObject);
+                        playercontrol.localPC.cmds.CmdKickLobbyCrew(lpm.gameObject);
                     }
                 }
             }
@@ -1988,7 +1988,7 @@ public class DMTeamManager : NetworkBehaviour
             {
                 print("Player reconnected");
                 lpm.LockRole();
-                lpm.CallRpcLockRole();
+                lpm.RpcLockRole();
                 LobbyPosition p;
                 lobbyPositionsOnLaunch.TryGetValue(lpm.steamID, out p);
                 if (p.captain > -1)
@@ -2281,11 +2281,11 @@ public class DMTeamManager : NetworkBehaviour
 
                 if (cmds.pc == hp.pc)
                 {
-                    commands.cmds.CallRpcSetPlayerTeam(gpo, lpo, lpm.playerTeamNum, lpm.playerCaptainNum, hp.isCaptain, hp.isMod, QuestManager.GetIntLoadout(lpm.cosmeticLoadout), lpm.alias, lpm.clanID);
+                    commands.cmds.RpcSetPlayerTeam(gpo, lpo, lpm.playerTeamNum, lpm.playerCaptainNum, hp.isCaptain, hp.isMod, QuestManager.GetIntLoadout(lpm.cosmeticLoadout), lpm.alias, lpm.clanID);
                 }
                 else
                 {
-                    cmds.CallRpcSetPlayerTeam(gpo, lpo, lpm.playerTeamNum, lpm.playerCaptainNum, hp.isCaptain, hp.isMod, QuestManager.GetIntLoadout(lpm.cosmeticLoadout), lpm.alias, lpm.clanID);
+                    cmds.RpcSetPlayerTeam(gpo, lpo, lpm.playerTeamNum, lpm.playerCaptainNum, hp.isCaptain, hp.isMod, QuestManager.GetIntLoadout(lpm.cosmeticLoadout), lpm.alias, lpm.clanID);
                 }
                 
                 yield return new WaitForFixedUpdate();
@@ -2299,7 +2299,7 @@ public class DMTeamManager : NetworkBehaviour
     public void endDeathmatch(int winner) {
         if(!matchover) {
             matchover = true;
-            CallRpcEndDeathmatchForPlayers(winner);
+            RpcEndDeathmatchForPlayers(winner);
             if(winner == -2) {
                 DMManager.mainMenu.refreshLobby();
                 return;
@@ -2354,7 +2354,7 @@ public class DMTeamManager : NetworkBehaviour
             return;
         }
         PlayerPrefs.SetInt("captainShares", lobbyPlayerManager.localLobbyPM.captainShares + mod);
-        lobbyPlayerManager.localLobbyPM.CallCmdSetShares(lobbyPlayerManager.localLobbyPM.captainShares + mod, true);
+        lobbyPlayerManager.localLobbyPM.CmdSetShares(lobbyPlayerManager.localLobbyPM.captainShares + mod, true);
     }
     public void ChangeCrewShare(int mod)
     {
@@ -2379,7 +2379,7 @@ public class DMTeamManager : NetworkBehaviour
             return;
         }
         PlayerPrefs.SetInt("crewShares", lobbyPlayerManager.localLobbyPM.crewShares + mod);
-        lobbyPlayerManager.localLobbyPM.CallCmdSetShares(lobbyPlayerManager.localLobbyPM.crewShares + mod, false);
+        lobbyPlayerManager.localLobbyPM.CmdSetShares(lobbyPlayerManager.localLobbyPM.crewShares + mod, false);
     }
     public void UpdateShareUI(int crewShares, int captainShares)
     {
@@ -2504,7 +2504,7 @@ public class DMTeamManager : NetworkBehaviour
     {
         if (lobbyPlayerManager.localLobbyPM.IsCaptain())
         {
-            lobbyPlayerManager.localLobbyPM.CallCmdRequestSpawnFort();
+            lobbyPlayerManager.localLobbyPM.CmdRequestSpawnFort();
         }
         else
             ChatManager.chatManager.AddMessage("Only the captain can select a fort.", null, Color.red);

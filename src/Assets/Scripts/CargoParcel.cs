@@ -1,5 +1,5 @@
 using System;
-using GMData;
+using static GMData;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -270,7 +270,7 @@ public class CargoParcel : Activatable
     {
         if (activator.inventory.CanPickUpTool(inventoryVersion.toolID))
         {
-            activator.cmds.CallCmdRequestParcelPickup(this.id);
+            activator.cmds.CmdRequestParcelPickup(this.id);
         }
         return false;
     }

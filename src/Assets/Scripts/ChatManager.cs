@@ -14,6 +14,7 @@ using UnityEngine.Networking;
 using UnityEngine.Profiling;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem;
+using System.Linq;
 
 public class ChatManager : MonoBehaviour
 {
@@ -329,7 +330,7 @@ public class ChatManager : MonoBehaviour
 					garage hangar = ((Component)garage.garageObj).GetComponent<garage>();
 					hangar.saveName = "autosave";
 					hangar.HardSave(2048);
-					hangar.dismantle(saveIt: true, resave: false);
+					hangar.dismantle(true, false);
 					hangar.battleMTB.EnterBattle("multiplayerLobby");
 					StartCoroutine(JoinWhenLobbySceneLoaded(joinIPAddress));
 				}
@@ -380,7 +381,7 @@ public class ChatManager : MonoBehaviour
 			garage hangar = ((Component)garage.garageObj).GetComponent<garage>();
 			hangar.saveName = "autosave";
 			hangar.HardSave(2048);
-			hangar.dismantle(saveIt: true, resave: false);
+			hangar.dismantle(true, false);
 			hangar.battleMTB.EnterBattle("multiplayerLobby");
 			StartCoroutine(JoinWhenLobbySceneLoaded(address));
 		}
@@ -689,14 +690,14 @@ public class ChatManager : MonoBehaviour
 			{
 				if ((((Component)player).transform.position - origin).magnitude < 1500f)
 				{
-					player.pc.cmds.onlyThisUser.CallRpcSendChatMessage(m, sender, team);
+					player.pc.cmds.onlyThisUser.RpcSendChatMessage(m, sender, team);
 				}
 			}
 			return;
 		}
 		if ((!chatManager.mute || ((UnityEngine.Object)(object)senderPM != (UnityEngine.Object)null && senderPM.permissionLevel > 0)) && (bool)(UnityEngine.Object)(object)senderPM)
 		{
-			senderPM.CallRpcSendChatMessage(m, sender, team);
+			senderPM.RpcSendChatMessage(m, sender, team);
 		}
 	}
 
@@ -767,17 +768,17 @@ public class ChatManager : MonoBehaviour
 				if (a1 == "2")
 				{
 					DMTeamManager.DMTM.strictness = 2;
-					senderPM.CallRpcSendChatMessage("Lobby strictness set to 2", null, -1);
+					senderPM.RpcSendChatMessage("Lobby strictness set to 2", null, -1);
 				}
 				else if (a1 == "1")
 				{
 					DMTeamManager.DMTM.strictness = 1;
-					senderPM.CallRpcSendChatMessage("Lobby strictness set to 1", null, -1);
+					senderPM.RpcSendChatMessage("Lobby strictness set to 1", null, -1);
 				}
 				else if (a1 == "0")
 				{
 					DMTeamManager.DMTM.strictness = 0;
-					senderPM.CallRpcSendChatMessage("Lobby strictness set to 0", null, -1);
+					senderPM.RpcSendChatMessage("Lobby strictness set to 0", null, -1);
 				}
 				break;
 			case "captain":
@@ -949,7 +950,7 @@ public class ChatManager : MonoBehaviour
 				break;
 			case "tod":
 				GMData.GMDataScript.SetTimeOfDay(float.Parse(a1));
-				commands.cmds.CallRpcSetTimeOfDay(float.Parse(a1));
+				commands.cmds.RpcSetTimeOfDay(float.Parse(a1));
 				break;
 			case "kick":
 			{
@@ -1010,7 +1011,7 @@ public class ChatManager : MonoBehaviour
 				CellData.ShipSpawn shipSpawn = CellManager.cellManager.airshipSpawnsByDifficulty[difficulty].shipSpawns[spawnIndex];
 				SaveData3 save = AirshipGenerator.TextToSave(shipSpawn.airship.bytes);
 				Vector2Int cellOfPosition = CellManager.cellManager.GetCellOfPosition(sender.transform.position);
-				GameObject spawnedShip = AirshipGenerator.AsyncFileToShip(save, new Vector3(cellOfPosition.x * 1024, 100f, cellOfPosition.y * 1024), Quaternion.identity, commands.cmds, 7, GMData.GMDataScript.teamData.Length - 1, asEnemy: true);
+				GameObject spawnedShip = AirshipGenerator.AsyncFileToShip(save, new Vector3(cellOfPosition.x * 1024, 100f, cellOfPosition.y * 1024), Quaternion.identity, commands.cmds, 7, GMData.GMDataScript.teamData.Length - 1, ai: true);
 				if (shipSpawn.bounty > 0)
 				{
 					spawnedShip.GetComponent<shipManager>().GiveBounty(shipSpawn.bounty);
@@ -1035,7 +1036,7 @@ public class ChatManager : MonoBehaviour
 				CellData.ShipSpawn cargoSpawn = CellManager.cellManager.cargoShipSpawns.shipSpawns[cargoIndex];
 				SaveData3 cargoSave = AirshipGenerator.TextToSave(cargoSpawn.airship.bytes);
 				Vector2Int cargoCell = CellManager.cellManager.GetCellOfPosition(sender.transform.position);
-				GameObject cargoShip = AirshipGenerator.AsyncFileToShip(cargoSave, new Vector3(cargoCell.x * 1024, 100f, cargoCell.y * 1024), Quaternion.identity, commands.cmds, 7, GMData.GMDataScript.teamData.Length - 1, asEnemy: true);
+				GameObject cargoShip = AirshipGenerator.AsyncFileToShip(cargoSave, new Vector3(cargoCell.x * 1024, 100f, cargoCell.y * 1024), Quaternion.identity, commands.cmds, 7, GMData.GMDataScript.teamData.Length - 1, ai: true);
 				if (cargoSpawn.bounty > 0)
 				{
 					cargoShip.GetComponent<shipManager>().GiveBounty(cargoSpawn.bounty);
@@ -1059,7 +1060,7 @@ public class ChatManager : MonoBehaviour
 			case "easymode":
 			{
 				shipManager specialShip = null;
-				shipManager[] allAirships = GMData.GMDataScript.allAirships;
+				shipManager[] allAirships = GMData.GMDataScript.allAirships.ToArray();
 				foreach (shipManager ship in allAirships)
 				{
 					if (ship.special == 2)
@@ -1118,7 +1119,7 @@ public class ChatManager : MonoBehaviour
 						atInstallation++;
 					}
 				}
-				cmds.onlyThisUser.CallRpcSendChatMessage(occupied + "/" + nearAirships + "/" + blocked + "/" + nearPlayers + "/" + atInstallation + ":" + total, null, -1);
+				cmds.onlyThisUser.RpcSendChatMessage(occupied + "/" + nearAirships + "/" + blocked + "/" + nearPlayers + "/" + atInstallation + ":" + total, null, -1);
 				break;
 			}
 			}
@@ -1149,7 +1150,7 @@ public class ChatManager : MonoBehaviour
 
 	private static void Teleport(int x, int y, lobbyPlayerManager lb)
 	{
-		lb.connectionToClient.playerControllers[0].gameObject.GetComponent<commands>().onlyThisUser.CallRpcTeleport(new Vector3(x * 1024, GMData.GMDataScript.ceilingStart, y * 1024));
+		lb.connectionToClient.playerControllers[0].gameObject.GetComponent<commands>().onlyThisUser.RpcTeleport(new Vector3(x * 1024, GMData.GMDataScript.ceilingStart, y * 1024));
 	}
 
 	public void SendChatMessage(string m)
@@ -1219,16 +1220,16 @@ public class ChatManager : MonoBehaviour
 				Scene activeScene = SceneManager.GetActiveScene();
 				if (activeScene.buildIndex == 2)
 				{
-					lobbyPlayerManager.localLobbyPM.CallCmdSendChatMessage(m, lobbyPlayerManager.localLobbyPlayer);
+					lobbyPlayerManager.localLobbyPM.CmdSendChatMessage(m, lobbyPlayerManager.localLobbyPlayer);
 				}
 				else if (mode == 2)
 				{
-					playercontrol.localPC.cmds.CallCmdSendChatMessage(m, lobbyPlayerManager.localLobbyPlayer, GMData.GMDataScript.GetOriginalTeam());
+					playercontrol.localPC.cmds.CmdSendChatMessage(m, lobbyPlayerManager.localLobbyPlayer, GMData.GMDataScript.GetOriginalTeam());
 				}
 				else
 				{
 					int team = ((mode == 3) ? (-2) : (-1));
-					playercontrol.localPC.cmds.CallCmdSendChatMessage(m, lobbyPlayerManager.localLobbyPlayer, team);
+					playercontrol.localPC.cmds.CmdSendChatMessage(m, lobbyPlayerManager.localLobbyPlayer, team);
 				}
 				return;
 			}
@@ -1390,7 +1391,7 @@ public class ChatManager : MonoBehaviour
 				return true;
 			case "verify":
 			{
-				cubeProps[] existingParts = garage.garageObj.partsThatExist;
+				cubeProps[] existingParts = garage.garageObj.partsThatExist.ToArray();
 				foreach (cubeProps part in existingParts)
 				{
 					((Component)part).gameObject.SetActive(false);
@@ -1502,7 +1503,7 @@ public class ChatManager : MonoBehaviour
 				GMData.GMDataScript.SpawnLocalShipByName(args[1]);
 				return true;
 			case "shipshader":
-				GMData.GMDataScript.airshipMaterial.maximumLOD = int.Parse(args[1]);
+				GMData.GMDataScript.airshipMaterial.shader.maximumLOD = int.Parse(args[1]);
 				return true;
 			case "benchmark":
 				GMData.GMDataScript.Benchmark();
@@ -1527,7 +1528,7 @@ public class ChatManager : MonoBehaviour
 				return true;
 			case "damageengines":
 			{
-				shipManager[] airships = GMData.GMDataScript.allAirships;
+				shipManager[] airships = GMData.GMDataScript.allAirships.ToArray();
 				foreach (shipManager ship in airships)
 				{
 					commands.cmds.DamageShipEngines(((Component)ship).gameObject, 200);
@@ -1554,7 +1555,7 @@ public class ChatManager : MonoBehaviour
 			{
 				int parcel = CargoParcel.SpawnParcel((CargoParcel.CargoItem)int.Parse(args[1]), ((Component)playercontrol.localPC).transform.position);
 				CargoParcel.GetParcel(parcel).hiddenBecausePickedUp = true;
-				playercontrol.localPC.cmds.CallRpcRequestParcelPickup(parcel);
+				playercontrol.localPC.cmds.RpcRequestParcelPickup(parcel);
 				return true;
 			}
 			case "weather":
@@ -1594,7 +1595,7 @@ public class ChatManager : MonoBehaviour
 				ToggleHideChat();
 				return true;
 			case "bounce":
-				playercontrol.localPC.cmds.CallCmdBounceTest();
+				playercontrol.localPC.cmds.CmdBounceTest();
 				return true;
 			case "invite":
 			{
@@ -1604,7 +1605,7 @@ public class ChatManager : MonoBehaviour
 					GameObject playerObject = players[j];
 					if (args.Length > 1 && (bool)(UnityEngine.Object)(object)playerObject.GetComponent<lobbyPlayerManager>() && playerObject.GetComponent<lobbyPlayerManager>().alias.ToLower().StartsWith(args[1].ToLower()))
 					{
-						playercontrol.localPC.cmds.CallCmdSendCrewInvite(playerObject);
+						playercontrol.localPC.cmds.CmdSendCrewInvite(playerObject);
 						return true;
 					}
 				}
@@ -1623,7 +1624,7 @@ public class ChatManager : MonoBehaviour
 						{
 							if ((bool)(UnityEngine.Object)(object)livingPlayer && !((UnityEngine.Object)(object)((Component)livingPlayer).gameObject == (UnityEngine.Object)(object)((Component)playercontrol.localPC).gameObject) && args.Length > 1 && (bool)(UnityEngine.Object)(object)((Component)livingPlayer).GetComponent<playerHP>() && ((Component)livingPlayer).GetComponent<playerHP>().alias.ToLower().StartsWith(args[1].ToLower()))
 							{
-								playercontrol.localPC.cmds.CallCmdKickCrewMember(((Component)livingPlayer).gameObject);
+								playercontrol.localPC.cmds.CmdKickCrewMember(((Component)livingPlayer).gameObject);
 								return true;
 							}
 						}
@@ -1737,7 +1738,7 @@ public class ChatManager : MonoBehaviour
 	{
 		for (int i = 0; i < 30; i++)
 		{
-			commands.cmds.CallRpcRequestParcel(CargoParcel.SpawnParcel((CargoParcel.CargoItem)c, ((Component)playercontrol.localPC).transform.position), ((Component)playercontrol.localPC).transform.position, c);
+			commands.cmds.RpcRequestParcel(CargoParcel.SpawnParcel((CargoParcel.CargoItem)c, ((Component)playercontrol.localPC).transform.position), ((Component)playercontrol.localPC).transform.position, c);
 			yield return new WaitForFixedUpdate();
 		}
 	}

@@ -100,7 +100,7 @@ public class HUDContractSelector : MonoBehaviour {
 
         changeShipButton.SetActive(true);
         DeployPointMode("Retreiving battle state...");
-        playercontrol.localPC.cmds.CallCmdRequestDeathmatchState();
+        playercontrol.localPC.cmds.CmdRequestDeathmatchState();
 
         refreshButton.SetActive(true);
         headerText.text = "Duelmaster";
@@ -109,29 +109,29 @@ public class HUDContractSelector : MonoBehaviour {
         GenericSelector gs = UnityEngine.Object.Instantiate<GameObject>(genericUITabPrefab).GetComponent<GenericSelector>();
         gs.mainText.text = "<size=41>Join Team 1</size>\n<size=32></size>\n<align=\"left\">Join Team 1 for the next battle. The battle will begin shortly after both teams have captains.\n\nYour crew will be automatically extracted when the match begins.\n\nDestroy the engines of all enemy ships to win. Battles last up to 15 minutes. If neither team is destroyed, the team with the most points pins. Gain points by controlling a ship within 200m of the capture point uncontested.\n\nShips have no cost.</align>";
         gs.buttonText.text = "Join";
-        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CallCmdRequestDeathmatchTeam(0); });
-        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CallCmdRequestDeathmatchState(); });
+        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CmdRequestDeathmatchTeam(0); });
+        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CmdRequestDeathmatchState(); });
         AddButton(gs.gameObject);
 
         gs = UnityEngine.Object.Instantiate<GameObject>(genericUITabPrefab).GetComponent<GenericSelector>();
         gs.mainText.text = "<size=41>Join Team 2</size>\n<size=32></size>\n<align=\"left\">Join Team 2 for the next battle. The battle will begin shortly after both teams have captains.\n\nYour crew will be automatically extracted when the match begins.\n\nDestroy the engines of all enemy ships to win. Battles last up to 15 minutes. If neither team is destroyed, the team with the most points pins. Gain points by controlling a ship within 200m of the capture point uncontested.\n\nShips have no cost.</align>";
         gs.buttonText.text = "Join";
-        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CallCmdRequestDeathmatchTeam(1); });
-        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CallCmdRequestDeathmatchState(); });
+        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CmdRequestDeathmatchTeam(1); });
+        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CmdRequestDeathmatchState(); });
         AddButton(gs.gameObject);
 
         gs = UnityEngine.Object.Instantiate<GameObject>(genericUITabPrefab).GetComponent<GenericSelector>();
         gs.mainText.text = "<size=41>Ready Up</size>\n<size=32></size>\n<align=\"left\">Set your crew to ready. If all crews ready, the match will start immediately.</align>";
         gs.buttonText.text = "Ready";
-        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CallCmdReadyDMTeam(true); });
-        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CallCmdRequestDeathmatchState(); });
+        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CmdReadyDMTeam(true); });
+        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CmdRequestDeathmatchState(); });
         AddButton(gs.gameObject);
 
         gs = UnityEngine.Object.Instantiate<GameObject>(genericUITabPrefab).GetComponent<GenericSelector>();
         gs.mainText.text = "<size=41>Leave Team</size>\n<size=32></size>\n<align=\"left\">Leave the team you joined.</align>";
         gs.buttonText.text = "Leave";
-        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CallCmdLeaveDeathmatchTeam(); });
-        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CallCmdRequestDeathmatchState(); });
+        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CmdLeaveDeathmatchTeam(); });
+        gs.acceptButton.onClick.AddListener(() => { playercontrol.localPC.cmds.CmdRequestDeathmatchState(); });
         AddButton(gs.gameObject);
     }
 
@@ -509,7 +509,7 @@ public class HUDContractSelector : MonoBehaviour {
         lastOpenReason = 3;
 
         //notify server to remove your ship as candidate for raptor crash
-        playercontrol.localPC.cmds.CallCmdThinkingAboutInitialSpawn();
+        playercontrol.localPC.cmds.CmdThinkingAboutInitialSpawn();
         
         openedToSelectInitialSpawn = true;
         FullClear();
@@ -689,7 +689,7 @@ public class HUDContractSelector : MonoBehaviour {
             OpenForSpawnSelect();
             break;
          case 4:
-            playercontrol.localPC.cmds.CallCmdRequestDeathmatchState();
+            playercontrol.localPC.cmds.CmdRequestDeathmatchState();
             break;
       }
    }
@@ -768,7 +768,7 @@ public class HUDContractSelector : MonoBehaviour {
             return;
         }
 
-        playercontrol.localPC.cmds.CallCmdExtractOnlyShip(ship.gameObject);
+        playercontrol.localPC.cmds.CmdExtractOnlyShip(ship.gameObject);
    }
 
    public void RepairHere()
@@ -835,7 +835,7 @@ public class HUDContractSelector : MonoBehaviour {
         //clear existing fortress or weirdness could mess up instead
         playercontrol.localPC.cmds.lastFortress = null;
 
-        playercontrol.localPC.cmds.CallCmdRequestCargoExtractionAtProvider(ship.gameObject, lastProvider.cd.location.x, lastProvider.cd.location.y, lastProvider.savedToIndex);
+        playercontrol.localPC.cmds.CmdRequestCargoExtractionAtProvider(ship.gameObject, lastProvider.cd.location.x, lastProvider.cd.location.y, lastProvider.savedToIndex);
    }
 
    public void AbandonShip()
@@ -861,7 +861,7 @@ public class HUDContractSelector : MonoBehaviour {
             return;
         }
 
-        playercontrol.localPC.cmds.CallCmdAbandonShip(ship.gameObject);
+        playercontrol.localPC.cmds.CmdAbandonShip(ship.gameObject);
    }
 
    public void ChangeHangarShip()
@@ -888,12 +888,12 @@ public class HUDContractSelector : MonoBehaviour {
             ChatManager.chatManager.AddMessage("Contract abandon available in: " + ContractAbandoner.FormatTime(900f - secs), null, Color.red);
             return;
       }
-      playercontrol.localPC.cmds.CallCmdAbandonContracts();
+      playercontrol.localPC.cmds.CmdAbandonContracts();
       GMData.GMDataScript.lastContractAbandonTime = GMData.GMDataScript.matchTime;
    }
    public void RequestEnemyIntel()
    {
-        playercontrol.localPC.cmds.CallCmdRequestFactionRivalLocation();
+        playercontrol.localPC.cmds.CmdRequestFactionRivalLocation();
    }
 
    public void RedeployToFort()
@@ -904,7 +904,7 @@ public class HUDContractSelector : MonoBehaviour {
    {
       if(openedToSelectInitialSpawn){
          openedToSelectInitialSpawn = false;
-         playercontrol.localPC.cmds.CallCmdRequestInitialSpawn(-1);
+         playercontrol.localPC.cmds.CmdRequestInitialSpawn(-1);
       }
       UI_HUDManager.HUDCanvas.OpenLastMenu();
    }
@@ -914,7 +914,7 @@ public class HUDContractSelector : MonoBehaviour {
       if(openedToSelectInitialSpawn)
       {
          openedToSelectInitialSpawn = false;
-         playercontrol.localPC.cmds.CallCmdRequestInitialSpawn(-1);
+         playercontrol.localPC.cmds.CmdRequestInitialSpawn(-1);
       }
       lastProvider = null;
    }

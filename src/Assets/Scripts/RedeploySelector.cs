@@ -77,7 +77,7 @@ public class RedeploySelector : MonoBehaviour
 
         UI_HUDManager.HUDCanvas.huds = UI_HUDManager.HudState.hud;
 
-        playercontrol.localPC.cmds.CallCmdRequestRedeploy(regionIndex);
+        playercontrol.localPC.cmds.CmdRequestRedeploy(regionIndex);
     }
 
     public void RequestSpawnHere()
@@ -99,7 +99,7 @@ public class RedeploySelector : MonoBehaviour
 
         UI_HUDManager.HUDCanvas.OpenLastMenu();
 
-        playercontrol.localPC.cmds.CallCmdRequestInitialSpawn(regionIndex);
+        playercontrol.localPC.cmds.CmdRequestInitialSpawn(regionIndex);
     }
 
     public void RequestShiplessSpawnHere()
@@ -108,6 +108,6 @@ public class RedeploySelector : MonoBehaviour
 
         UI_HUDManager.HUDCanvas.OpenLastMenu();
 
-        playercontrol.localPC.cmds.CallCmdRequestInitialSpawn(regionIndex);
+        playercontrol.localPC.cmds.CmdRequestInitialSpawn(regionIndex);
     }
 }

@@ -72,7 +72,7 @@ public class ResourceCache : pseudoTree
             return;
         }
         CellData cd = transform.root.GetComponent<CellData>();
-        playercontrol.localPC.cmds.CallCmdDamageTree(treeID, (short)cd.location.x, (short)cd.location.y);
+        playercontrol.localPC.cmds.CmdDamageTree(treeID, (short)cd.location.x, (short)cd.location.y);
         if (playercontrol.localPC.isServer)
         {
             ServerReduceHP(playercontrol.localPC.hpModule);

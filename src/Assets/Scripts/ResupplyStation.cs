@@ -34,7 +34,7 @@ public class ResupplyStation : MonoBehaviour
             return;
         }
 
-        playercontrol.localPC.cmds.CallCmdRequestShipDestruction(ship.gameObject);
+        playercontrol.localPC.cmds.CmdRequestShipDestruction(ship.gameObject);
     }
 
     public void TryRepairShipDamage()
@@ -57,7 +57,7 @@ public class ResupplyStation : MonoBehaviour
             return;
         }
 
-        playercontrol.localPC.cmds.CallCmdRequestShipRepairs(ship.gameObject);
+        playercontrol.localPC.cmds.CmdRequestShipRepairs(ship.gameObject);
     }
     
     public static void ClientTryRequestingRebuild(Transform anchor)
@@ -81,7 +81,7 @@ public class ResupplyStation : MonoBehaviour
             return;
         }
 
-        playercontrol.localPC.cmds.CallCmdRequestShipRebuild();
+        playercontrol.localPC.cmds.CmdRequestShipRebuild();
     }
 
     public void TryRefillTools()
@@ -104,7 +104,7 @@ public class ResupplyStation : MonoBehaviour
             return;
         }
 
-        playercontrol.localPC.cmds.CallCmdRequestToolRefill(ship.gameObject);
+        playercontrol.localPC.cmds.CmdRequestToolRefill(ship.gameObject);
     }
 
     public void TryRefillScrap()
@@ -127,7 +127,7 @@ public class ResupplyStation : MonoBehaviour
             return;
         }
         
-        playercontrol.localPC.cmds.CallCmdRequestScrapRefill(ship.gameObject);
+        playercontrol.localPC.cmds.CmdRequestScrapRefill(ship.gameObject);
     }
 
     static bool WithinRange(Transform t, Transform anchor) 

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using TMPro;
-using UI_Lib;
 using static UnityEngine.UI.GridLayoutGroup;
 using static GMData;
 using static UnityEngine.GraphicsBuffer;
@@ -76,7 +75,7 @@ public class SiegeStarter : Activatable
     void BeginSiegeServer()
     {
         siegeCell = CellManager.cellManager.GetCellOfPosition(transform.position);
-        commands.cmds.CallRpcStartStorm(sm.gameObject, sp.partNum, siegeCell.x, siegeCell.y);
+        commands.cmds.RpcStartStorm(sm.gameObject, sp.partNum, siegeCell.x, siegeCell.y);
         GMDataScript.teamData[sm.spawnedOnTeam].OnTeamReset += CleanUpSiege;
         StartCoroutine(DelayStartNextWave(30f));
         ReleaseStorm();
@@ -178,8 +177,8 @@ public class SiegeStarter : Activatable
 
         foreach (playerHP hp in GMData.GMDataScript.teamData[sm.spawnedOnTeam].livingPlayers)
         {
-            hp.pc.cmds.onlyThisUser.CallRpcSendCargoHaul(upgradesEarned, 1, collectedBounty, 0);
-            hp.pc.cmds.onlyThisUser.CallRpcPostGameStats(0, null, 0);
+            hp.pc.cmds.onlyThisUser.RpcSendCargoHaul(upgradesEarned, 1, collectedBounty, 0);
+            hp.pc.cmds.onlyThisUser.RpcPostGameStats(0, null, 0);
         }
 
 
@@ -196,7 +195,7 @@ public class SiegeStarter : Activatable
 
     public override bool Activate(playercontrol activator)
     {
-        activator.cmds.CallCmdActivate(sp.sm.gameObject, sp.partNum);
+        activator.cmds.CmdActivate(sp.sm.gameObject, sp.partNum);
         return true;
     }
 
@@ -245,7 +244,7 @@ public class SiegeStarter : Activatable
             playersInSiege.Add(hp);
             if (notify)
             {
-                hp.pc.cmds.onlyThisUser.CallRpcJoinSiegeWaveSuccess();
+                hp.pc.cmds.onlyThisUser.RpcJoinSiegeWaveSuccess();
             }
         }
     }
@@ -307,7 +306,7 @@ public class SiegeStarter : Activatable
 
             siegeWave++;
             activatedByTeam = t;
-            commands.cmds.CallRpcStartSiege(siegeCell.x, siegeCell.y,activatedByTeam, siegeWave, sp.sm.gameObject, sp.partNum);
+            commands.cmds.RpcStartSiege(siegeCell.x, siegeCell.y,activatedByTeam, siegeWave, sp.sm.gameObject, sp.partNum);
             betweenWaves = true;
             shipsInWaveDefeated = 0;
             waveReward = 0;
@@ -389,11 +388,11 @@ public class SiegeStarter : Activatable
             {
                 ship.SubscribeFinalize(() => { AutoPilot.AIDefendCell(ship, siegeCell); });
             }
-            commands.cmds.CallRpcSyncCellDefense(sm.gameObject, siegeCell.x, siegeCell.y);
+            commands.cmds.RpcSyncCellDefense(sm.gameObject, siegeCell.x, siegeCell.y);
 
             yield return new WaitUntil(() => sm.IsDone());
             ship.ServerBuffShip(1, 0, 1.5f);
-            ship.CallRpcCallToCell(siegeCell.x, siegeCell.y);
+            ship.RpcCallToCell(siegeCell.x, siegeCell.y);
             ship.DesignateSiegeShip();
 
             HashSet<int> teamsAlerted = new HashSet<int>();
@@ -408,7 +407,7 @@ public class SiegeStarter : Activatable
                         {
                             if (hpp)
                             {
-                                hpp.pc.cmds.onlyThisUser.CallRpcSyncSiegeShip(ship.gameObject);
+                                hpp.pc.cmds.onlyThisUser.RpcSyncSiegeShip(ship.gameObject);
                             }
                         }
                     }
@@ -442,7 +441,7 @@ public class SiegeStarter : Activatable
         {
             AddPlayersOnTeamToSiege(sm.spawnedOnTeam, false);
             DistributeWaveReward();
-            commands.cmds.CallRpcFinishSiegeWave(sm.gameObject, sp.partNum, siegeWave);
+            commands.cmds.RpcFinishSiegeWave(sm.gameObject, sp.partNum, siegeWave);
 
             if (siegeWave + 1 >= maxWaves)
             {
@@ -535,7 +534,7 @@ public class SiegeStarter : Activatable
         rewardCut /= rewardCount;
         foreach (playerHP hp in distributedPlayers)
         {
-            hp.pc.cmds.onlyThisUser.CallRpcSendSiegeReward(bprefab, rewardCut, siegeWave); 
+            hp.pc.cmds.onlyThisUser.RpcSendSiegeReward(bprefab, rewardCut, siegeWave); 
         }
 
         GameTeamData td = GMDataScript.teamData[sm.spawnedOnTeam];
@@ -614,7 +613,7 @@ public class SiegeStarter : Activatable
 
             GMDataScript.activeSiege = null;
 
-            commands.cmds.CallRpcFinishSiegeWave(sm.gameObject, sp.partNum, maxWaves);
+            commands.cmds.RpcFinishSiegeWave(sm.gameObject, sp.partNum, maxWaves);
             foreach (playerHP hp in GMData.GMDataScript.teamData[sm.spawnedOnTeam].livingPlayers)
             {
                 hp.pc.cmds.lpm.SetGameMode(-1);

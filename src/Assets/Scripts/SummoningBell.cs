@@ -104,7 +104,7 @@ public class SummoningBell : pseudoTree
                         }
                         );
                     }
-                    commands.cmds.CallRpcSyncCellDefense(sm.gameObject, cellToDefend.x, cellToDefend.y); 
+                    commands.cmds.RpcSyncCellDefense(sm.gameObject, cellToDefend.x, cellToDefend.y); 
                 }
 
                 if (newHP == 0 && summoningEffect != null)

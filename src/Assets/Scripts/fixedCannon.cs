@@ -218,7 +218,7 @@ public class fixedCannon:MonoBehaviour {
     }
 
     public void SyncState(shipPart.BuildableSyncMessage syncMessage) {
-        syncMessage.cmds.CallRpcSyncCannonRNG(JsonUtility.ToJson(r), shipMan.gameObject, sp.partNum);
+        syncMessage.cmds.RpcSyncCannonRNG(JsonUtility.ToJson(r), shipMan.gameObject, sp.partNum);
     }
 
     public void Seed(int s) {
@@ -449,12 +449,12 @@ public class fixedCannon:MonoBehaviour {
                     for (int i = 0; i < projectilesPerShot; i++) {
                         GetProjectile().fire();
                     }
-                    playercontrol.localPC.cmds.CallCmdFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (indexer << MaskPart)));
+                    playercontrol.localPC.cmds.CmdFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (indexer << MaskPart)));
                 } else {
                     for (int i = 0; i < projectilesPerShot; i++) {
                         GetProjectile().fire();
                     }
-                    commands.cmds.CallRpcFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (indexer << MaskPart)));
+                    commands.cmds.RpcFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (indexer << MaskPart)));
 
                 }
 
@@ -482,7 +482,7 @@ public class fixedCannon:MonoBehaviour {
             for (int i = 0; i < projectilesPerShot; i++) {
                 GetProjectile().fire();
             }
-            pc.cmds.CallCmdFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (indexer << MaskPart)));
+            pc.cmds.CmdFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (indexer << MaskPart)));
             StartRecoil();
             return true;
         }
@@ -624,7 +624,7 @@ public class fixedCannon:MonoBehaviour {
 
                 } else if (waitingForDouble) {
                     EarlyReload(false);
-                    shipMan.pilot.GetComponent<commands>().CallCmdEarlyReloadOne(shipMan.gameObject, sp.partNum);
+                    shipMan.pilot.GetComponent<commands>().CmdEarlyReloadOne(shipMan.gameObject, sp.partNum);
                     return;
                 }
 

@@ -685,7 +685,7 @@ public class focus : MonoBehaviour
 
                 for (int j = 0; j < Mathf.RoundToInt(-vects[i].x - prevShift.x); j++)
                 {
-                    if (garageFunctions.VectorShift(Vector3Int.right))
+                    if (garageFunctions.VectorShift(Vector3Int.right, null))
                     {
                         shift += Vector3.right;
                     }
@@ -704,7 +704,7 @@ public class focus : MonoBehaviour
 
                 for (int j = 0; j < -Mathf.RoundToInt(48 - vects[i].x - prevShift.x); j++)
                 {
-                    if (garageFunctions.VectorShift(Vector3Int.left))
+                    if (garageFunctions.VectorShift(Vector3Int.left, null))
                     {
                         shift += Vector3.left;
                     }
@@ -718,7 +718,7 @@ public class focus : MonoBehaviour
             {
                 for (int j = 0; j < Mathf.RoundToInt(-vects[i].y - prevShift.y); j++)
                 {
-                    if (garageFunctions.VectorShift(Vector3Int.up))
+                    if (garageFunctions.VectorShift(Vector3Int.up, null))
                     {
                         shift += Vector3.up;
                     }
@@ -732,7 +732,7 @@ public class focus : MonoBehaviour
             {
                 for (int j = 0; j < -Mathf.RoundToInt(48 - vects[i].y - prevShift.y); j++)
                 {
-                    if (garageFunctions.VectorShift(Vector3Int.down))
+                    if (garageFunctions.VectorShift(Vector3Int.down, null))
                     {
                         shift += Vector3.down;
                     }
@@ -746,7 +746,7 @@ public class focus : MonoBehaviour
             {
                 for (int j = 0; j < Mathf.RoundToInt(-vects[i].z - prevShift.z); j++)
                 {
-                    if (garageFunctions.VectorShift(new Vector3Int(0, 0, 1)))
+                    if (garageFunctions.VectorShift(new Vector3Int(0, 0, 1), null))
                     {
                         shift += Vector3.forward;
                     }
@@ -760,7 +760,7 @@ public class focus : MonoBehaviour
             {
                 for (int j = 0; j < -Mathf.RoundToInt(48 - vects[i].z - prevShift.z); j++)
                 {
-                    if (garageFunctions.VectorShift(new Vector3Int(0, 0, -1)))
+                    if (garageFunctions.VectorShift(new Vector3Int(0, 0, -1), null))
                     {
                         shift += Vector3.back;
                     }
@@ -1666,7 +1666,7 @@ public class focus : MonoBehaviour
     public void DeletePart(int x, int y, int z, Quaternion rotation, int partID)
     {
         cubeProps homeCube = null;
-        garage.ConnectionWeb.WebConnection[] connections = garageFunctions.web.connectionWeb[x, y, z];
+        garage.ConnectionWeb.WebConnection[] connections = garageFunctions.web.connectionWeb[x, y, z].ToArray();
 
         foreach (garage.ConnectionWeb.WebConnection wc in connections)
         {

@@ -10,7 +10,6 @@ using UnityEngine.Profiling;
 using System.Runtime.InteropServices.ComTypes;
 
 //Controls of the ship
-[NetworkSettings(sendInterval = 0.05f)]
 public partial class shipManager : NetworkBehaviour
 {
     IEnumerator WaveRebuild()
@@ -616,7 +615,7 @@ public partial class shipManager : NetworkBehaviour
         }
         else
         {
-            CallCmdRepairWave(group);
+            CmdRepairWave(group);
         }
     }
 
@@ -786,9 +785,9 @@ public partial class shipManager : NetworkBehaviour
 
         if (slavedControls)
         {
-            NetworkvTurn = master.vTurn;
-            NetworkfThrust = master.fThrust;
-            NetworkuLift = master.uLift;
+            vTurn = master.vTurn;
+            fThrust = master.fThrust;
+            uLift = master.uLift;
 
             if (hasAuthority)
             {
@@ -796,31 +795,31 @@ public partial class shipManager : NetworkBehaviour
 
                 if (playerInputFireAft != fireAft)
                 {
-                    NetworkfireAft = playerInputFireAft;
+                    fireAft = playerInputFireAft;
                     localNeedsTrigger = true;
                 }
 
                 if(playerInputFirePort != firePort)
                 {
-                    NetworkfirePort = playerInputFirePort;
+                    firePort = playerInputFirePort;
                     localNeedsTrigger = true;
                 }
 
                 if (playerInputFireStarboard != fireStarboard)
                 {
-                    NetworkfireStarboard = playerInputFireStarboard;
+                    fireStarboard = playerInputFireStarboard;
                     localNeedsTrigger = true;
                 }
 
                 if (playerInputFireForward != fireForward)
                 {
-                    NetworkfireForward = playerInputFireForward;
+                    fireForward = playerInputFireForward;
                     localNeedsTrigger = true;
                 }
 
                 if (localNeedsTrigger)
                 {
-                    CallCmdSendControlState(playerInputVTurn, playerInputFThrust, uftLift, playerInputFirePort, playerInputFireStarboard, playerInputFireAft, playerInputFireForward);
+                    CmdSendControlState(playerInputVTurn, playerInputFThrust, uftLift, playerInputFirePort, playerInputFireStarboard, playerInputFireAft, playerInputFireForward);
                 }
             }
         }
@@ -832,7 +831,7 @@ public partial class shipManager : NetworkBehaviour
                 if (sendStateTimer > 0.1f)
                 {
                     sendStateTimer = 0f;
-                    CallCmdSendControlState(vTurn, fThrust, uLift, firePort, fireStarboard, fireAft, fireForward);
+                    CmdSendControlState(vTurn, fThrust, uLift, firePort, fireStarboard, fireAft, fireForward);
                 }
                 return;
             }
@@ -840,49 +839,49 @@ public partial class shipManager : NetworkBehaviour
 
             if (playerInputFThrust != fThrust)
             {
-                NetworkfThrust = playerInputFThrust;
+                fThrust = playerInputFThrust;
                 localNeedsTrigger = true;
             }
 
             if (playerInputVTurn != vTurn)
             {
-                NetworkvTurn = playerInputVTurn;
+                vTurn = playerInputVTurn;
                 localNeedsTrigger = true;
             }
 
             if (uftLift != uLift)
             {
-                NetworkuLift = uftLift;
+                uLift = uftLift;
                 localNeedsTrigger = true;
             }
 
             if (playerInputFireAft != fireAft)
             {
-                NetworkfireAft = playerInputFireAft;
+                fireAft = playerInputFireAft;
                 localNeedsTrigger = true;
             }
 
             if (playerInputFirePort != firePort)
             {
-                NetworkfirePort = playerInputFirePort;
+                firePort = playerInputFirePort;
                 localNeedsTrigger = true;
             }
 
             if (playerInputFireStarboard != fireStarboard)
             {
-                NetworkfireStarboard = playerInputFireStarboard;
+                fireStarboard = playerInputFireStarboard;
                 localNeedsTrigger = true;
             }
 
             if (playerInputFireForward != fireForward)
             {
-                NetworkfireForward = playerInputFireForward;
+                fireForward = playerInputFireForward;
                 localNeedsTrigger = true;
             }
 
             if (localNeedsTrigger)
             {
-                CallCmdSendControlState(playerInputVTurn, playerInputFThrust, uftLift, playerInputFirePort, playerInputFireStarboard, playerInputFireAft, playerInputFireForward);
+                CmdSendControlState(playerInputVTurn, playerInputFThrust, uftLift, playerInputFirePort, playerInputFireStarboard, playerInputFireAft, playerInputFireForward);
             }
         }
     }
@@ -890,13 +889,13 @@ public partial class shipManager : NetworkBehaviour
     [Command]
     public void CmdSendControlState(float vTurn, float fThrust, float uLift, bool fp, bool fs, bool fa, bool ff)
     {
-        NetworkvTurn = vTurn;
-        NetworkfThrust = fThrust;
-        NetworkuLift = uLift;
-        NetworkfirePort = fp;
-        NetworkfireStarboard = fs;
-        NetworkfireAft = fa;
-        NetworkfireForward = ff;
+        vTurn = vTurn;
+        fThrust = fThrust;
+        uLift = uLift;
+        firePort = fp;
+        fireStarboard = fs;
+        fireAft = fa;
+        fireForward = ff;
     }
 
     [ClientRpc]
@@ -1038,16 +1037,16 @@ public partial class shipManager : NetworkBehaviour
         switch (i)
         {
             case 0:
-                NetworkportOwner = g;
+                portOwner = g;
                 break;
             case 1:
-                NetworkstarboardOwner = g;
+                starboardOwner = g;
                 break;
             case 2:
-                NetworkforwardOwner = g;
+                forwardOwner = g;
                 break;
             case 3:
-                NetworkaftOwner = g;
+                aftOwner = g;
                 break;
             default:
                 break;

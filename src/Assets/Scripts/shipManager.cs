@@ -355,7 +355,7 @@ public partial class shipManager : NetworkBehaviour {
         ai.loyal = true;
         turr.isAI = true;
         if (isServer) {
-            CallRpcAddAIGunner(turr.sp.partNum);
+            RpcAddAIGunner(turr.sp.partNum);
             commands.cmds.TurretMountRequest(gameObject, turr.sp.partNum);
         }
         aiGunners += 1;
@@ -396,7 +396,7 @@ public partial class shipManager : NetworkBehaviour {
             ait.isAI = false;
             ait.DetermineIfActive();
             if (isServer) {
-                CallRpcRemoveAIGunner(ait.sp.partNum);
+                RpcRemoveAIGunner(ait.sp.partNum);
             }
         }
     }
@@ -728,7 +728,7 @@ public partial class shipManager : NetworkBehaviour {
             BuffPartHP( hpBuff );
         if( dmgBuff != 1 )
             BuffAITurrets( dmgBuff );
-        CallRpcBuff( dmgBuff, effect, hpBuff );
+        RpcBuff( dmgBuff, effect, hpBuff );
     }
 
     // host server only

@@ -107,7 +107,7 @@ public class toolCabinent : Activatable
             }
             if (sp)
             {
-                activator.cmds.CallCmdIncrementToolCount(sm.gameObject, sp.partNum);
+                activator.cmds.CmdIncrementToolCount(sm.gameObject, sp.partNum);
             }
             return true;
         }
@@ -124,7 +124,7 @@ public class toolCabinent : Activatable
             }
             if (sp)
             {
-                activator.cmds.CallCmdDecrementToolCount(sm.gameObject, sp.partNum);
+                activator.cmds.CmdDecrementToolCount(sm.gameObject, sp.partNum);
             }
 
             return true;

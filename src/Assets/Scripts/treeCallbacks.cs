@@ -10,7 +10,7 @@ public class CallbackTree : pseudoTree
         if (serverManagesHP)
         {
             CellData cd = transform.root.GetComponent<CellData>();
-            playercontrol.localPC.cmds.CallCmdDamageTree(treeID, (short)cd.location.x, (short)cd.location.y);
+            playercontrol.localPC.cmds.CmdDamageTree(treeID, (short)cd.location.x, (short)cd.location.y);
             if (playercontrol.localPC.isServer)
             {
                 ServerReduceHP(playercontrol.localPC.hpModule);

@@ -651,12 +651,12 @@ public class projectile : MonoBehaviour
                                 hitPlayer.hp -= (int)dmg;
                                 if (c.shipMan.isAI)
                                 {
-                                    playercontrol.localPC.cmds.auxiliaryCommands.CallCmdSendPlayerDamage((int)dmg, hitPlayer.gameObject);
+                                    playercontrol.localPC.cmds.auxiliaryCommands.CmdSendPlayerDamage((int)dmg, hitPlayer.gameObject);
                                 }
                                 else
                                 {
                                     CrosshairManager.crosshair.PlayerHitMarker();
-                                    playercontrol.localPC.cmds.CallCmdSendPlayerDamage((int)dmg, hitPlayer.gameObject);
+                                    playercontrol.localPC.cmds.CmdSendPlayerDamage((int)dmg, hitPlayer.gameObject);
                                     if (hitPlayer.hp <= 0 && hitPlayer.team != playercontrol.localPC.hpModule.team && doPlayersKilled)
                                     {
                                         QuestManager.qm.AdvanceChallenge(playersKilledChallenge, 1);
@@ -669,7 +669,7 @@ public class projectile : MonoBehaviour
                             if (GMData.GMDataScript.AllowPvP(c.shipMan.team, hitPlayer.team))
                             {
                                 hitPlayer.hp -= (int)dmg;
-                                commands.cmds.CallRpcServerDamagePlayer((int)dmg, hitPlayer.gameObject);
+                                commands.cmds.RpcServerDamagePlayer((int)dmg, hitPlayer.gameObject);
                             }
                         }
                     }
@@ -744,12 +744,12 @@ public class projectile : MonoBehaviour
 
         if (c.shipMan.isClient)
         {
-            playercontrol.localPC.cmds.CallCmdDetonateCannonShot(c.sp.sm.gameObject, c.sp.partNum, detonationPosition,
+            playercontrol.localPC.cmds.CmdDetonateCannonShot(c.sp.sm.gameObject, c.sp.partNum, detonationPosition,
                 index, gameObjectSmObjectHit);
         }
         else
         {
-            commands.cmds.CallRpcDetonateCannonShot(c.sp.sm.gameObject, c.sp.partNum, detonationPosition, index,
+            commands.cmds.RpcDetonateCannonShot(c.sp.sm.gameObject, c.sp.partNum, detonationPosition, index,
                 gameObjectSmObjectHit);
         }
     }

@@ -8,10 +8,8 @@ using UnityEngine.UI;
 
 public partial class shipManager : NetworkBehaviour
 {
-    public enum TargetingAggression { passive, weapons, engines, defensive, balloons, personnel, propellors, deployables }
     public TargetingAggression targetingAggression = TargetingAggression.defensive;
     private readonly string[] orderDescriptions = new string[] { "Fire at Will", "Hold Fire", "Target Engines", "Target Weapons", "Target Balloons", "Target Crew", "Target Propellers", "Reload Turrets", "Target Deployables" };
-    public enum CrewOrders { fireAtWill, holdFire, targetEngines, targetWeapons, targetBalloons, targetPersonnel, targetProps, reloadTurrets, targetDeployables }
     private readonly CrewOrders[] randomOrders = new CrewOrders[] { CrewOrders.targetEngines, CrewOrders.targetBalloons, CrewOrders.targetWeapons, CrewOrders.targetProps };
     private HashSet<shipManager> damagedByShips = new HashSet<shipManager>();
     private HashSet<playerHP> damagedByPlayers = new HashSet<playerHP>();
@@ -73,7 +71,6 @@ public partial class shipManager : NetworkBehaviour
     private readonly Vector2Int[] francisDrakeDestination = new Vector2Int[] { new Vector2Int(11, 2), new Vector2Int(0, 0), new Vector2Int(1, 10), new Vector2Int(10, 10), new Vector2Int(11, 2) };
     private LOD[] levelsOfDetail = new LOD[3];
     private float[] squareDetailDistances = new float[] { 35 * 35, 275 * 275, 2500 * 2500, float.MaxValue };
-    public delegate void FinalizeParts();
     #region Bonus Thrust
     private float tempMaxBoost = 1;
     private float maxBoost = 1;

@@ -32,7 +32,7 @@ public class PlayerTeleportZone : EnterableZone
             {
                 if(Random.Range(0f,1f) > 0.8f)
                 {
-                    pc.cmds.CallCmdSpookyTeleporterUsed(destination.sp.sm.gameObject, destination.sp.partNum);
+                    pc.cmds.CmdSpookyTeleporterUsed(destination.sp.sm.gameObject, destination.sp.partNum);
                 }
             }
         }

@@ -75,7 +75,7 @@ public class CFJetStream : CellFeature
             }
         }
 
-        if (!NetworkClient.active && GMData.GMDataScript.GameMode != GMData.gameMode.Singleplayer)
+        if (!NetworkClient.active && GMData.GMDataScript.GameMode != GameModesData.GameModes.sand)
         {
             Destroy(ps);
             enabled = false;

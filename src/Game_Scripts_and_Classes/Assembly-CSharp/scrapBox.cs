@@ -70,7 +70,7 @@ public class scrapBox : Activatable {
 				}
 				inv.scrap -= olapDown;
 				UIAudiomanager.UIAM.stowScrap.Play ();
-				activator.cmds.CallCmdDecrementScrap (sm.gameObject, sp.partNum, -olapDown);
+				activator.cmds.CmdDecrementScrap (sm.gameObject, sp.partNum, -olapDown);
 				return true;
 			}	
 		} else {
@@ -89,7 +89,7 @@ public class scrapBox : Activatable {
 				}
 				inv.scrap += olapUp;
 				UIAudiomanager.UIAM.takeScrap.Play ();
-				inv.plcon.cmds.CallCmdDecrementScrap (sm.gameObject, sp.partNum, olapUp);
+				inv.plcon.cmds.CmdDecrementScrap (sm.gameObject, sp.partNum, olapUp);
 			}	
 		} 
 	}

@@ -290,7 +290,7 @@ public class shipPart : MonoBehaviour {
 					pad.ForceAddCargo (parc);
 				} else {
 					Debug.Log ("no target");
-					playercontrol.localPC.cmds.CallCmdMissingCargoAddCargoToPad (sm.gameObject, partNum, (int)value);
+					playercontrol.localPC.cmds.CmdMissingCargoAddCargoToPad (sm.gameObject, partNum, (int)value);
 				}
 				break;
 			}

@@ -33,7 +33,7 @@ public class PilotableSpider : SubVehicle
             e.body = rb;
         }
         body.Activate();
-        userPC.camCon.BackUpCamera(7);
+        userPC.camCon.BackUpCamera(7, true);
         userPC.stabilizeCamera = true;
         engineAudio.pitch = 0.35f;
         CrosshairManager.crosshair.SetToolTip(

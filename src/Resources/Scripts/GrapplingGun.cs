@@ -113,7 +113,7 @@ public class GrapplingGun : toolBase
                 return;
             }
             am.a.SetTrigger(PrimaryAnimHash);
-            pc.cmds.CallCmdFireGrappling();
+            pc.cmds.CmdFireGrappling();
         }
     }
 
@@ -174,7 +174,7 @@ public class GrapplingGun : toolBase
 
         UI_HUDManager.HUDCanvas.SetActiveSlot(-1, equipedToSlot);
 
-        pc.GetComponent<commands>().CallCmdLaunchHookGrappling(pPosition, pVelocity);
+        pc.GetComponent<commands>().CmdLaunchHookGrappling(pPosition, pVelocity);
         pc.fpam.a.ResetTrigger("PullGrapple");
 
         //Move the projectile manually once even if the Fixed Timestep == 0
@@ -248,7 +248,7 @@ public class GrapplingGun : toolBase
                     if (pc.isLocalPlayer)
                     {
                         CrosshairManager.crosshair.PlayerHitMarker(0);
-                        pc.cmds.CallCmdSendPlayerDamage(damage, hitObject);
+                        pc.cmds.CmdSendPlayerDamage(damage, hitObject);
                         php.hp -= damage;
                         killswitch = php.hp <= 0;
                     }
@@ -263,7 +263,7 @@ public class GrapplingGun : toolBase
                 projectile.position = hitData.point;
                 attachedTo = hitData.transform.root;
                 localAttachPoint = attachedTo.InverseTransformPoint(hitData.point);
-                if (pc.isLocalPlayer) pc.GetComponent<commands>().CallCmdGrapplingHit();
+                if (pc.isLocalPlayer) pc.GetComponent<commands>().CmdGrapplingHit();
 
                 attached = true;
                 reeling = true;
@@ -318,7 +318,7 @@ public class GrapplingGun : toolBase
                 if (pc.inventory.CanCarryTool(9))
                 {
                     reloadTimer += timeToReload * 0.8f;
-                    pc.cmds.CallCmdRequestParcelPickup(pickUpThisParcel.id);
+                    pc.cmds.CmdRequestParcelPickup(pickUpThisParcel.id);
                     CrosshairManager.crosshair.HitMarker(-1);
                 }
                 pickUpThisParcel = null;

@@ -215,13 +215,13 @@ public class animationManager : MonoBehaviour
             if(sp)
             {
                 Quaternion rotation = Quaternion.Inverse(sp.transform.rotation) * Quaternion.LookRotation(hit.normal, Vector3.up);
-                pc.cmds.CallCmdSendDropable(
+                pc.cmds.CmdSendDropable(
                     charge.dropID, 
                     sp.sm.gameObject, 
                     sp.partNum, 
                     sp.transform.InverseTransformPoint(hit.point), 
                     rotation);
-                pc.cmds.CallCmdDamageStandalonePart(sp.GetDamageMessage(10));
+                pc.cmds.CmdDamageStandalonePart(sp.GetDamageMessage(10));
                 return true;
             }
         }
@@ -262,10 +262,10 @@ public class animationManager : MonoBehaviour
                         }
                         int preHP = hitting.hp;
                         hitting.hp -= finalToolDamage;
-                        pc.cmds.CallCmdSendPlayerDamage(finalToolDamage, hit);
+                        pc.cmds.CmdSendPlayerDamage(finalToolDamage, hit);
                         if (hitting.hp <= 0)
                         {
-                            toolStats.RegisterKill(hitting);
+                            toolStats.RegisterKill(hitting, false);
                         }
                         else if(preHP - hitting.hp < 0)
                         {
@@ -280,13 +280,13 @@ public class animationManager : MonoBehaviour
                 int finalDamage = damageManager.ApplyDamageReduction(
                     toolStats.getDamages[atk], 
                     toolStats.getArmorPens[atk], 
-                    sp.props.damageReductionPercent);
+                    sp.props.damageReductionPercent, 1);
                 if(finalDamage > 0)
                 {
                     toolStats.RegisterPartDamage(sp, finalDamage, sp.hp - finalDamage <= 0);
                     CrosshairManager.crosshair.HitMarker(0);
 
-                    pc.cmds.CallCmdDamageStandalonePart(sp.GetDamageMessage(finalDamage));
+                    pc.cmds.CmdDamageStandalonePart(sp.GetDamageMessage(finalDamage));
                     if(!sp.standalone)
                         player.GetComponent<playerInventory>().scrap += finalDamage/(float)60*0.5f;
                 }
@@ -337,7 +337,7 @@ public class animationManager : MonoBehaviour
                     {
                         CrosshairManager.crosshair.DisplayHitMarker(3);
                     }
-                    pc.cmds.CallCmdSendPlayerDamage(finalToolDamage, hit);
+                    pc.cmds.CmdSendPlayerDamage(finalToolDamage, hit);
                     Destroy(Instantiate(fireArm.a1HitSuccess, rch.point, Quaternion.FromToRotation(Vector3.forward, rch.normal)), 3.5f);
                     hitting.hp -= finalToolDamage;
                     if (hitting.hp <= 0)
@@ -356,13 +356,13 @@ public class animationManager : MonoBehaviour
                 int finalDamage = damageManager.ApplyDamageReduction(
                     toolDamge,
                     fireArm.getArmorPen,
-                    sp.props.damageReductionPercent);
+                    sp.props.damageReductionPercent, 1);
                 if (finalDamage > 0)
                 {
                     fireArm.RegisterPartDamage(sp, finalDamage, sp.hp - finalDamage <= 0);
                     CrosshairManager.crosshair.HitMarker(-1);
 
-                    pc.cmds.CallCmdDamageStandalonePart(sp.GetDamageMessage(finalDamage));
+                    pc.cmds.CmdDamageStandalonePart(sp.GetDamageMessage(finalDamage));
                     Destroy(Instantiate(fireArm.a1HitSuccess, rch.point, Quaternion.FromToRotation(Vector3.forward, rch.normal)), 3.5f);
                 }else
                 {
@@ -410,7 +410,7 @@ public class animationManager : MonoBehaviour
                     if(sp.hp < sp.props.maxHp)
                     {
                         repairSuccess = true;
-                        pc.cmds.CallCmdDamageStandalonePart(sp.GetDamageMessage(-repairer.getRepairVal));
+                        pc.cmds.CmdDamageStandalonePart(sp.GetDamageMessage(-repairer.getRepairVal));
                         repairer.RegisterPartRepair(sp, repairer.getRepairVal);
                         pc.inventory.scrap -= 1;
                     }else
@@ -423,7 +423,7 @@ public class animationManager : MonoBehaviour
                          && sm.sProps.parts[e].alive && pc.inventory.scrap >= 0.5f )
                         {
                             pc.inventory.scrap -= 0.5f;
-                            pc.cmds.CallCmdDamageStandalonePart(sm.sProps.parts[e].GetDamageMessage(-repairer.getRepairVal/2));
+                            pc.cmds.CmdDamageStandalonePart(sm.sProps.parts[e].GetDamageMessage(-repairer.getRepairVal/2));
                             repairer.RegisterPartRepair(sm.sProps.parts[e], repairer.getRepairVal/2);
                             repairSuccess = true;
                         }
@@ -437,7 +437,7 @@ public class animationManager : MonoBehaviour
                     pc.inventory.scrap -= 1;
                     repairSuccess = true;
 
-                    pc.cmds.CallCmdSendPlayerDamage(valClip, plHP.gameObject);
+                    pc.cmds.CmdSendPlayerDamage(valClip, plHP.gameObject);
                     plHP.hp -= valClip;
                 }
                 if(repairSuccess)

@@ -7,9 +7,9 @@ public class SpotlightTrigger : Activatable
 	public override bool Activate (playercontrol activator)
 	{
 		if (tSpotlight.lightOn) {
-			activator.cmds.CallCmdSendLightState (tSpotlight.sm.gameObject, tSpotlight.sp.partNum, false);
+			activator.cmds.CmdSendLightState (tSpotlight.sm.gameObject, tSpotlight.sp.partNum, false);
 		} else {
-			activator.cmds.CallCmdSendLightState (tSpotlight.sm.gameObject, tSpotlight.sp.partNum, true);
+			activator.cmds.CmdSendLightState (tSpotlight.sm.gameObject, tSpotlight.sp.partNum, true);
 			tSpotlight.SpotlightOn ();
 		}
 		return true;

@@ -18,7 +18,7 @@ public class ContractAbandoner : Activatable
             return false;
         }
 
-        activator.cmds.CallCmdAbandonContracts();
+        activator.cmds.CmdAbandonContracts();
         GMData.GMDataScript.lastContractAbandonTime = GMData.GMDataScript.matchTime;
 
         return true;

@@ -488,7 +488,7 @@ public class playercontrol : NetworkBehaviour
             targ.GetComponent<NetworkIdentity>().AssignClientAuthority(connectionToClient);
         }
         targ.GetComponent<shipManager>().pilot = this.gameObject;
-        CallRpcShareOwnership(targ);
+        RpcShareOwnership(targ);
     }
 
     [ClientRpc]
@@ -496,7 +496,7 @@ public class playercontrol : NetworkBehaviour
     {
         if (!targ)
         {
-            playercontrol.localPC.cmds.CallCmdRequestShipUpdate(NetworkInstanceId.Invalid);
+            playercontrol.localPC.cmds.CmdRequestShipUpdate(NetworkInstanceId.Invalid);
             return;
         }
         targ.GetComponent<shipManager>().pilot = this.gameObject;
@@ -1397,7 +1397,7 @@ public class playercontrol : NetworkBehaviour
         if (fallDmg > 1 && dealtFD <= 0)
         {
             dealtFD += 3;
-            cmds.CallCmdSendPlayerDamage(fallDmg, gameObject);
+            cmds.CmdSendPlayerDamage(fallDmg, gameObject);
             hpModule.hp -= fallDmg;
         }
         Vector3 hitNormXZ = hit.normal;

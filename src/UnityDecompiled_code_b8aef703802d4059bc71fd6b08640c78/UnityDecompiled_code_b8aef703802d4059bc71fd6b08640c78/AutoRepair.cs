@@ -117,7 +117,7 @@ public class AutoRepair : MonoBehaviour
 		}
 		if (depth <= repairRange && depth <= 100 && trueDepth <= 16)
 		{
-			List<int> neighbors = s.props.neighbors;
+			List<int> neighbors = new List<int>(s.props.neighbors);
 			for (int i = 0; i < neighbors.Count; i++)
 			{
 				int num = neighbors[i];

@@ -58,8 +58,8 @@ public class CargoBailer : MonoBehaviour
 				CargoParcel cargoInSlot = networkEndPoint.GetCargoInSlot(i);
 				if ((bool)cargoInSlot)
 				{
-					playercontrol.localPC.cmds.auxiliaryCommands.CallCmdTakeCargoFromPad(sm.gameObject, networkEndPoint.sp.partNum, cargoInSlot.id);
-					playercontrol.localPC.cmds.CallCmdMoveParcel(cargoInSlot.id, dumpLocation.position);
+					playercontrol.localPC.cmds.auxiliaryCommands.CmdTakeCargoFromPad(sm.gameObject, networkEndPoint.sp.partNum, cargoInSlot.id);
+					playercontrol.localPC.cmds.CmdMoveParcel(cargoInSlot.id, dumpLocation.position);
 					return;
 				}
 			}

@@ -41,7 +41,7 @@ public class CargoHopper : MonoBehaviour
 		{
 			if (networkEndPoint.CanAcceptMoreCargo())
 			{
-				playercontrol.localPC.cmds.CallCmdAddCargoToPad(sm.gameObject, networkEndPoint.sp.partNum, p.id);
+				playercontrol.localPC.cmds.CmdAddCargoToPad(sm.gameObject, networkEndPoint.sp.partNum, p.id);
 				break;
 			}
 		}

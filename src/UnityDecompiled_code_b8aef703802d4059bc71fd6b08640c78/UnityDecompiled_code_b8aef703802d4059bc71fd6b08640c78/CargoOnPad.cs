@@ -13,7 +13,7 @@ public class CargoOnPad : Activatable
 	{
 		if (activator.inventory.CanPickUpTool(9) && (bool)pad.GetCargoInSlot(slot))
 		{
-			activator.cmds.CallCmdTakeCargoFromPad(pad.sp.sm.gameObject, pad.sp.partNum, pad.GetCargoInSlot(slot).id);
+			activator.cmds.CmdTakeCargoFromPad(pad.sp.sm.gameObject, pad.sp.partNum, pad.GetCargoInSlot(slot).id);
 			UIAudiomanager.UIAM.takeParcel.Play();
 			return true;
 		}

@@ -41,7 +41,7 @@ public class DropParcelWhenDamaged : MonoBehaviour
 			int num = CargoParcel.SpawnParcel(resource, vector);
 			if (num > -1)
 			{
-				commands.cmds.CallRpcRequestParcel(num, vector, (int)resource);
+				commands.cmds.RpcRequestParcel(num, vector, (int)resource);
 			}
 		}
 	}

@@ -95,7 +95,7 @@ public class BoardingAxe : toolBase
 			return;
 		}
 		primaryHitAudioSource.Play();
-		pc.cmds.CallCmdMeleeHitEffect();
+		pc.cmds.CmdMeleeHitEffect();
 		if (missPenalty)
 		{
 			am.MeleeRecoil();
@@ -129,7 +129,7 @@ public class BoardingAxe : toolBase
 			return;
 		}
 		secondaryHitAudioSource.Play();
-		pc.cmds.CallCmdMeleeHitEffect();
+		pc.cmds.CmdMeleeHitEffect();
 		if (num == 0)
 		{
 			if ((bool)secondaryPartHitPs)

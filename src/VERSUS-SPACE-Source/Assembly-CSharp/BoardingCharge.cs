@@ -32,7 +32,7 @@ public class BoardingCharge : toolBase
 		if (am.damageEvent(this, 1) > -1)
 		{
 			primaryHitAudioSource.Play();
-			pc.cmds.CallCmdMeleeHitEffect();
+			pc.cmds.CmdMeleeHitEffect();
 		}
 	}
 

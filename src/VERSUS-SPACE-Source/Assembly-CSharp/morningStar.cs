@@ -33,7 +33,7 @@ public class morningStar : toolBase
 			am.MeleeRecoil();
 			playerHitPs.Play();
 			primaryHitAudioSource.Play();
-			pc.cmds.CallCmdMeleeHitEffect();
+			pc.cmds.CmdMeleeHitEffect();
 		}
 	}
 
@@ -56,7 +56,7 @@ public class morningStar : toolBase
 			am.MeleeRecoil();
 			playerHitPs.Play();
 			secondaryHitAudioSource.Play();
-			pc.cmds.CallCmdSecMeleeHitEffect();
+			pc.cmds.CmdSecMeleeHitEffect();
 		}
 	}
 

@@ -28,7 +28,7 @@ public partial class commands : NetworkBehaviour
         {
 			targetHP.hp -= damage;
 		}
-		CallRpcSendPlayerDamage(targetHP.hp, target);
+		RpcSendPlayerDamage(targetHP.hp, target);
 		if (newHP <= 0 && !auxiliary)
         {
 			GMData gm = GMData.GMDataScript;
@@ -191,7 +191,7 @@ public partial class commands : NetworkBehaviour
         {
 			dropable.GetComponent<Dropable>().locallyOwned = isLocalPlayer;
 		}
-		CallRpcSendDropable(dropable, ship, p, lPos, lRot);
+		RpcSendDropable(dropable, ship, p, lPos, lRot);
 	}
 	[ClientRpc]
 	public void RpcSendDropable(GameObject dropable, GameObject ship, ushort p, Vector3 lPos, Quaternion lRot)
@@ -213,7 +213,7 @@ public partial class commands : NetworkBehaviour
 	[Command]
 	public void CmdMeleeHitEffect()
 	{
-		CallRpcMeleeHitEffect();
+		RpcMeleeHitEffect();
 	}
 	[ClientRpc]
 	void RpcMeleeHitEffect()
@@ -234,7 +234,7 @@ public partial class commands : NetworkBehaviour
 	[Command]
 	public void CmdSecMeleeHitEffect()
 	{
-		CallRpcSecMeleeHitEffect();
+		RpcSecMeleeHitEffect();
 	}
 	[ClientRpc]
 	void RpcSecMeleeHitEffect()
@@ -259,7 +259,7 @@ public partial class commands : NetworkBehaviour
 		shipPart part = GetPartFromShip(ship, p);
 		turret t = part.GetComponent<turret>();
 		t.EarlyReload(false);
-		CallRpcEarlyReload(ship, p);
+		RpcEarlyReload(ship, p);
     }
 	[ClientRpc]
 	public void RpcEarlyReload(GameObject ship, ushort p)
@@ -280,7 +280,7 @@ public partial class commands : NetworkBehaviour
 			Sail s = part.GetComponent<Sail>();
 			s.SetTrim(angle, fold);
 		}
-		CallRpcSetSailTrim(ship, p, angle, fold);
+		RpcSetSailTrim(ship, p, angle, fold);
 	}
 	[ClientRpc]
 	public void RpcSetSailTrim(GameObject ship, ushort p, float angle, float fold)
@@ -305,7 +305,7 @@ public partial class commands : NetworkBehaviour
 			}
 			else return;
 		}
-		CallRpcSetTurnable(ship, p, tp);
+		RpcSetTurnable(ship, p, tp);
     }
 	[Command]
 	public void CmdSetTurnableBatch(GameObject ship, ushort p, Turnable.TurnablePosition[] tp)
@@ -320,7 +320,7 @@ public partial class commands : NetworkBehaviour
 			}
 			else return;
 		}
-		CallRpcSetTurnableBatch(ship, p, tp);
+		RpcSetTurnableBatch(ship, p, tp);
 	}
 	[ClientRpc]
 	public void RpcSetTurnable(GameObject ship, ushort p, Turnable.TurnablePosition tp)
@@ -354,19 +354,19 @@ public partial class commands : NetworkBehaviour
 		if (ship.IsRecentlyDamaged(false, 60f))
 		{
 			float deltaT = GMData.GMDataScript.matchTime - ship.timeLastDamaged;
-			onlyThisUser.CallRpcRefuseRepairs(60f - deltaT);
+			onlyThisUser.RpcRefuseRepairs(60f - deltaT);
 			return;
 		}
 		if(GMData.GMDataScript.GameMode == GameModesData.GameModes.expedition)
         {
-			onlyThisUser.CallRpcAcceptRebuild(ship.gameObject);
+			onlyThisUser.RpcAcceptRebuild(ship.gameObject);
 		}
 		ship.ServerStartRebuild();
 	}
 	[Command]
 	public void CmdSpookyTeleporterUsed(GameObject ship, ushort p)
     {
-		CallRpcSpookyTeleporterUsed(ship, p);
+		RpcSpookyTeleporterUsed(ship, p);
     }
 	[ClientRpc]
 	public void RpcSpookyTeleporterUsed(GameObject ship, ushort p)
@@ -383,7 +383,7 @@ public partial class commands : NetworkBehaviour
 			fixedCannon t = part.GetComponent<fixedCannon>();
 			t.EarlyReload(false);
 		}
-		CallRpcEarlyReloadOne(ship, p);
+		RpcEarlyReloadOne(ship, p);
 	}
 	[Command]
 	public void CmdEarlyReloadOne(GameObject ship, ushort p)
@@ -409,7 +409,7 @@ public partial class commands : NetworkBehaviour
 			thirdPersonAnimationManager tpam = pc.tpam;
 			tpam.EquipEquipment(tool, equip);
         }
-		CallRpcEquipEquipment(tool, equip);
+		RpcEquipEquipment(tool, equip);
     }
 	[ClientRpc]
 	public void RpcEquipEquipment(int tool, bool equip)
@@ -423,7 +423,7 @@ public partial class commands : NetworkBehaviour
 	[Command]
 	public void CmdFireGrappling()
     {
-		CallRpcFireGrappling();
+		RpcFireGrappling();
 		if(isClient && !isLocalPlayer)
 		{
 			pc.tpam.StartGrapplingGunFire();
@@ -450,7 +450,7 @@ public partial class commands : NetworkBehaviour
 			onlyThisUser.cell.x = x;
 			onlyThisUser.cell.y = y;
 		}
-		CallRpcSetCell(x, y);
+		RpcSetCell(x, y);
 		if (completelyLoadedIn)
 		{
 			StartCoroutine(FindNewAIOwners());
@@ -496,7 +496,7 @@ public partial class commands : NetworkBehaviour
 	[Command]
 	public void CmdLaunchHookGrappling(Vector3 pos, Vector3 dir)
     {
-		CallRpcLaunchHookGrappling(pos, dir);
+		RpcLaunchHookGrappling(pos, dir);
         if (isClient && !isLocalPlayer)
 		{
 			pos = ApplyCellShift(pos);
@@ -531,7 +531,7 @@ public partial class commands : NetworkBehaviour
         {
 			rr.ReadyParcelToTake();
         }
-		CallRpcFinishSmelt(ship, p);
+		RpcFinishSmelt(ship, p);
     }
 	[ClientRpc]
 	public void RpcFinishSmelt(GameObject ship, ushort p)
@@ -549,11 +549,11 @@ public partial class commands : NetworkBehaviour
 		rr.TakeReadyParcel();
 		int i = CargoParcel.SpawnParcel(rr.returnsResource, rr.transform.position);
 		if (i == -1) return;
-		CallRpcRequestParcel(i, rr.transform.position, (int)rr.returnsResource);
+		RpcRequestParcel(i, rr.transform.position, (int)rr.returnsResource);
 		CargoParcel cp = CargoParcel.GetParcel(i);
 		cp.hiddenBecausePickedUp = true;
-		CallRpcRequestParcelPickup(i);
-		CallRpcGiveRefineryParcel(ship, p);
+		RpcRequestParcelPickup(i);
+		RpcGiveRefineryParcel(ship, p);
 	}
 	[ClientRpc]
 	public void RpcGiveRefineryParcel(GameObject ship, ushort p)
@@ -568,7 +568,7 @@ public partial class commands : NetworkBehaviour
 		shipPart part = GetPartFromShip(ship, p);
 		ResourceRefiner rr = part.GetComponent<ResourceRefiner>();
 		rr.AddParcel(isLocalPlayer);
-		CallRpcAddRefineryParcel(ship, p);
+		RpcAddRefineryParcel(ship, p);
 	}
 	[ClientRpc]
 	public void RpcAddRefineryParcel(GameObject ship, ushort p)
@@ -592,7 +592,7 @@ public partial class commands : NetworkBehaviour
 	[Command (channel = 1)]
 	public void CmdPing(float t)
     {
-		CallRpcPing(t);
+		RpcPing(t);
     }
 	[ClientRpc (channel = 1)]
 	public void RpcPing(float t)
@@ -612,14 +612,14 @@ public partial class commands : NetworkBehaviour
 		shipPart part = GetPartFromShip(ship, p);
 		toolCabinent tC = part.GetComponent<toolCabinent>();
 		tC.toolCount--;
-		CallRpcDecrementToolCount(ship, p);
+		RpcDecrementToolCount(ship, p);
 	}
 	[ClientRpc]
 	public void RpcDecrementToolCount(GameObject ship, ushort p)
     {
 		if(!ship)
         {
-			CallCmdRequestShipUpdate(NetworkInstanceId.Invalid);
+			CmdRequestShipUpdate(NetworkInstanceId.Invalid);
 			return;
         }
 		if (!isServer && !isLocalPlayer)
@@ -639,14 +639,14 @@ public partial class commands : NetworkBehaviour
 		shipPart part = GetPartFromShip(ship, p);
 		toolCabinent tC = part.GetComponent<toolCabinent>();
 		tC.toolCount++;
-		CallRpcIncrementToolCount(ship, p);
+		RpcIncrementToolCount(ship, p);
 	}
 	[ClientRpc]
 	public void RpcIncrementToolCount(GameObject ship, ushort p)
 	{
 		if (!ship)
 		{
-			CallCmdRequestShipUpdate(NetworkInstanceId.Invalid);
+			CmdRequestShipUpdate(NetworkInstanceId.Invalid);
 			return;
 		}
 		if (!isServer && !isLocalPlayer)
@@ -663,7 +663,7 @@ public partial class commands : NetworkBehaviour
 		shipPart part = GetPartFromShip(ship, p);
 		scrapBox sB = part.GetComponent<scrapBox>();
 		sB.scrapCount -= scrapAmt;
-		CallRpcDecrementScrap(ship, p, scrapAmt);
+		RpcDecrementScrap(ship, p, scrapAmt);
 	}
 	[ClientRpc]
 	public void RpcDecrementScrap(GameObject ship, ushort p, float scrapAmt)
@@ -685,7 +685,7 @@ public partial class commands : NetworkBehaviour
 		shipPart part = GetPartFromShip(ship, p);
 		Door d = part.GetComponent<Door>();
 		d.isActive = s;
-		CallRpcSendDoorState(ship, p, s);
+		RpcSendDoorState(ship, p, s);
     }
 	[ClientRpc]
 	public void RpcSendDoorState(GameObject ship, ushort p, bool s)
@@ -704,7 +704,7 @@ public partial class commands : NetworkBehaviour
 		shipPart part = GetPartFromShip(ship, p);
 		TurnableSpotlight tsl = part.GetComponent<TurnableSpotlight>();
 		tsl.Toggle(s);
-		CallRpcSendLightState(ship, p, s);
+		RpcSendLightState(ship, p, s);
 	}
 	[ClientRpc]
 	public void RpcSendLightState(GameObject ship, ushort p, bool s)
@@ -723,7 +723,7 @@ public partial class commands : NetworkBehaviour
 			{
 				tree.ServerReduceHP(pc.hpModule);
 			}
-			CallRpcDamageTree(t, x, y);
+			RpcDamageTree(t, x, y);
 		}
 	}
 	[Command]
@@ -740,7 +740,7 @@ public partial class commands : NetworkBehaviour
 		cp.RegisterToCell();
 		cp.EvaulateIfHidden();
 		cp.transform.rotation = Quaternion.identity;
-		CallRpcMoveParcel(parcelId, position);
+		RpcMoveParcel(parcelId, position);
     }
 	[Command]
 	public void CmdMissingCargoMove(int parcelId)
@@ -748,8 +748,8 @@ public partial class commands : NetworkBehaviour
 		CargoParcel cp = CargoParcel.GetParcel(parcelId);
 		if(cp)
         {
-			onlyThisUser.CallRpcRequestParcel(parcelId, cp.transform.position, (int)cp.cargoType);
-			onlyThisUser.CallRpcMoveParcel(parcelId, cp.transform.position);
+			onlyThisUser.RpcRequestParcel(parcelId, cp.transform.position, (int)cp.cargoType);
+			onlyThisUser.RpcMoveParcel(parcelId, cp.transform.position);
 		}
     }
 	[ClientRpc]
@@ -760,7 +760,7 @@ public partial class commands : NetworkBehaviour
 			CargoParcel cp = CargoParcel.GetParcel(parcelId);
 			if(!cp)
             {
-				playercontrol.localPC.cmds.CallCmdMissingCargoMove(parcelId);
+				playercontrol.localPC.cmds.CmdMissingCargoMove(parcelId);
 				return;
             }
 			cp.hiddenBecausePickedUp = false;
@@ -807,7 +807,7 @@ public partial class commands : NetworkBehaviour
         {
 			if(ohp && ohp.gameObject != base.gameObject)
             {
-				ohp.pc.cmds.onlyThisUser.CallRpcSetContractProgress(objective, c.objectives[objective].GetProgress(), contractSlot, ship);
+				ohp.pc.cmds.onlyThisUser.RpcSetContractProgress(objective, c.objectives[objective].GetProgress(), contractSlot, ship);
 			}
         }
 	}
@@ -825,7 +825,7 @@ public partial class commands : NetworkBehaviour
 		{
 			if (ohp && ohp.gameObject != base.gameObject)
 			{
-				ohp.pc.cmds.onlyThisUser.CallRpcSetContractProgress(objective, c.objectives[objective].GetProgress(), contractSlot, ship);
+				ohp.pc.cmds.onlyThisUser.RpcSetContractProgress(objective, c.objectives[objective].GetProgress(), contractSlot, ship);
 			}
 		}
 		if (c.completed)

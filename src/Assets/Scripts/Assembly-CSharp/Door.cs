@@ -63,12 +63,12 @@ public class Door : Activatable
 		{
 			if (!isActive)
 			{
-				activator.cmds.CallCmdSendDoorState(sm.gameObject, sp.partNum, isActive: true);
+				activator.cmds.CmdSendDoorState(sm.gameObject, sp.partNum, s: true);
 				isActive = true;
 			}
 			else if (isActive)
 			{
-				activator.cmds.CallCmdSendDoorState(sm.gameObject, sp.partNum, isActive: false);
+				activator.cmds.CmdSendDoorState(sm.gameObject, sp.partNum, s: false);
 				isActive = false;
 			}
 			return true;

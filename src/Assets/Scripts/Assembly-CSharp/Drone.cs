@@ -339,7 +339,7 @@ public class Drone : MonoBehaviour
 					if (recentReverses < 4)
 					{
 						Reverse();
-						playercontrol.localPC.cmds.CallCmdReverseDrone(sm.gameObject, sp.partNum);
+						playercontrol.localPC.cmds.CmdReverseDrone(sm.gameObject, sp.partNum);
 					}
 					else
 					{
@@ -407,7 +407,7 @@ public class Drone : MonoBehaviour
 		damageManager.ClientDamage(base.transform, sp.hp + 10, 100, sm.isAI);
 		if (explodeOnDeath && timeAlive > armingTime)
 		{
-			shipPart shipPart = damageManager.Explosion(base.transform.localPosition, attackRange, (int)((float)sm.dmgBuff * (float)attackDamage), attackPentration, andSFX: true);
+			shipPart shipPart = damageManager.Explosion(base.transform.localPosition, attackRange, (int)((float)sm.dmgBuff * (float)attackDamage), attackPentration, false);
 			if ((bool)lastExplosion && (bool)shipPart && !shipPart.standalone)
 			{
 				lastExplosion.transform.SetParent(shipPart.transform, worldPositionStays: true);
@@ -421,7 +421,7 @@ public class Drone : MonoBehaviour
 		{
 			DetonateEffects();
 			lastExplosionTime = timeAlive;
-			shipPart shipPart = damageManager.Explosion(base.transform.localPosition, attackRange, (int)((float)sm.dmgBuff * (float)attackDamage), attackPentration, andSFX: true, sp);
+			shipPart shipPart = damageManager.Explosion(base.transform.localPosition, attackRange, (int)((float)sm.dmgBuff * (float)attackDamage), attackPentration, false, sp);
 			if ((bool)lastExplosion && (bool)shipPart && !shipPart.standalone)
 			{
 				lastExplosion.transform.SetParent(shipPart.transform, worldPositionStays: true);
@@ -631,11 +631,11 @@ public class Drone : MonoBehaviour
 		if (didHit)
 		{
 			damageManager.ClientDamage(hitInfo.collider.transform, (int)(attackDamage * sm.dmgBuff), attackPentration, sm.isAI);
-			playercontrol.localPC.cmds.CallCmdFireDrone(sm.gameObject, ds.sp.partNum, index, hitInfo.point);
+			playercontrol.localPC.cmds.CmdFireDrone(sm.gameObject, ds.sp.partNum, index, hitInfo.point);
 		}
 		else
 		{
-			playercontrol.localPC.cmds.CallCmdFireDrone(sm.gameObject, ds.sp.partNum, index, r.origin + r.direction * attackRange);
+			playercontrol.localPC.cmds.CmdFireDrone(sm.gameObject, ds.sp.partNum, index, r.origin + r.direction * attackRange);
 		}
 	}
 

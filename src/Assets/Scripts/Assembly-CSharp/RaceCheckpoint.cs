@@ -29,7 +29,7 @@ public class RaceCheckpoint : MonoBehaviour
 		{
 			int checkpointIndex = this.indexInRace;
 			GMData.GMDataScript.raceManager.PrepareNextCheckpoint(this.indexInRace);
-			playercontrol.localPC.cmds.CallCmdShipEnteredRaceCheckpoint(sm.gameObject, checkpointIndex);
+			playercontrol.localPC.cmds.CmdShipEnteredRaceCheckpoint(sm.gameObject, checkpointIndex);
 			QuestManager.qm.AdvanceChallenge(QuestManager.Challenge.completeCheckpoints, 1);
 		}
 	}

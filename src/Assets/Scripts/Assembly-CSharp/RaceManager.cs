@@ -112,7 +112,7 @@ public class RaceManager : MonoBehaviour
 		}
 		if (commands.cmds.isServer)
 		{
-			commands.cmds.CallRpcSyncRaceRoute(this.activeRaceID, startTime);
+			commands.cmds.RpcSyncRaceRoute(this.activeRaceID, startTime);
 		}
 	}
 
@@ -158,7 +158,7 @@ public class RaceManager : MonoBehaviour
 		}
 		if (commands.cmds.isServer)
 		{
-			commands.cmds.CallRpcEndRace(winner);
+			commands.cmds.RpcEndRace(winner);
 			int[] array = new int[CargoParcel.allCargoDatas.acquireableCargoCount];
 			foreach (KeyValuePair<shipManager, RaceManager.RaceProgress> keyValuePair in this.progressByRacers)
 			{

@@ -24,7 +24,7 @@ public class TurretActivatable : Activatable
         {
             return false;
         }
-        activator.cmds.CallCmdTurretMountRequest(t.sp.sm.gameObject, t.sp.partNum);
+        activator.cmds.CmdTurretMountRequest(t.sp.sm.gameObject, t.sp.partNum);
         return true;
     }
     public void LocalPlayerActivate()
@@ -34,12 +34,12 @@ public class TurretActivatable : Activatable
         {
             return;
         }
-        pc.cmds.CallCmdTurretMountRequest(t.sp.sm.gameObject, t.sp.partNum);
+        pc.cmds.CmdTurretMountRequest(t.sp.sm.gameObject, t.sp.partNum);
     }
 
     public override void Deactivate(playercontrol activator)
     {
-        t.user.cmds.CallCmdTurretDismount(t.sp.sm.gameObject, t.sp.partNum, t.user.gameObject);
+        t.user.cmds.CmdTurretDismount(t.sp.sm.gameObject, t.sp.partNum, t.user.gameObject);
         t.dismount();
     }
     public void LocalPlayerDeactivate()
@@ -48,7 +48,7 @@ public class TurretActivatable : Activatable
         {
             return;
         }
-        playercontrol.localPC.cmds.CallCmdTurretDismount(t.sp.sm.gameObject, t.sp.partNum, t.user.gameObject);
+        playercontrol.localPC.cmds.CmdTurretDismount(t.sp.sm.gameObject, t.sp.partNum, t.user.gameObject);
         t.dismount();
     }
     

@@ -36,7 +36,7 @@ public class TurretController : Activatable
 			}
 			if (activator.isLocalPlayer)
 			{
-				activator.cmds.CallCmdActivateFromClient(this.sp.sm.gameObject, this.sp.partNum);
+				activator.cmds.CmdActivateFromClient(this.sp.sm.gameObject, this.sp.partNum);
 			}
 			return true;
 		}

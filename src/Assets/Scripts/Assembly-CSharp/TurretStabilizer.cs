@@ -33,7 +33,7 @@ public class TurretStabilizer : Activatable
 			this.active = this.t.stabilized;
 			if (!this.t.sm.isServer)
 			{
-				activator.cmds.CallCmdActivateGyro(this.sp.sm.gameObject, this.sp.partNum);
+				activator.cmds.CmdActivateGyro(this.sp.sm.gameObject, this.sp.partNum);
 			}
 			return true;
 		}

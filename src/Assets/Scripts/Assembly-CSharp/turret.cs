@@ -493,7 +493,7 @@ public class turret : MonoBehaviour
 
             if ((UniversalInput.currentInput.GetButtonDown(UniversalControl.activate) || (UniversalInput.currentInput.GetButtonDown(UniversalControl.dismount) && controlPlayerPosition)) && !activationFrame && (UI_HUDManager.HUDCanvas.huds & UI_HUDManager.UIMode.GUNNER) > 0)
             {
-                user.cmds.CallCmdTurretDismount(sm.gameObject, sp.partNum, user.gameObject);
+                user.cmds.CmdTurretDismount(sm.gameObject, sp.partNum, user.gameObject);
             }
             else if (activationFrame)
             {
@@ -652,7 +652,7 @@ public class turret : MonoBehaviour
         Quaternion combinedRot = Quaternion.Euler(user.transform.localRotation.eulerAngles + userCam.transform.localRotation.eulerAngles);
         if ((Quaternion.Angle(combinedRot, oldRot) > 0.5f && rotTimer > 0.05f) || rotTimer > 10f)
         {
-            playercontrol.localPC.cmds.CallCmdRotateTurret(sm.gameObject, sp.partNum, combinedRot);
+            playercontrol.localPC.cmds.CmdRotateTurret(sm.gameObject, sp.partNum, combinedRot);
             oldRot = combinedRot;
             rotTimer = 0;
         }
@@ -688,33 +688,33 @@ public class turret : MonoBehaviour
         {
             if (reloadable && UniversalInput.currentInput.GetButtonDown(UniversalControl.reload) && EarlyReload()) //gets consumed if successful
             {
-                user.cmds.CallCmdEarlyReload(sm.gameObject, sp.partNum);
+                user.cmds.CmdEarlyReload(sm.gameObject, sp.partNum);
             }
             if (UniversalInput.currentInput.GetButton(UniversalControl.leftClick))
             {
                 if (!symbolicG1On)
                 {
                     symbolicG1On = true;
-                    user.cmds.CallCmdSpoolLeft(sm.gameObject, sp.partNum, true);
+                    user.cmds.CmdSpoolLeft(sm.gameObject, sp.partNum, true);
                 }
             }
             else if (symbolicG1On)
             {
                 symbolicG1On = false;
-                user.cmds.CallCmdSpoolLeft(sm.gameObject, sp.partNum, false);
+                user.cmds.CmdSpoolLeft(sm.gameObject, sp.partNum, false);
             }
             if (UniversalInput.currentInput.GetButton(UniversalControl.rightClick))
             {
                 if (!symbolicG2On)
                 {
                     symbolicG2On = true;
-                    user.cmds.CallCmdSpoolRight(sm.gameObject, sp.partNum, true);
+                    user.cmds.CmdSpoolRight(sm.gameObject, sp.partNum, true);
                 }
             }
             else if (symbolicG2On)
             {
                 symbolicG2On = false;
-                user.cmds.CallCmdSpoolRight(sm.gameObject, sp.partNum, false);
+                user.cmds.CmdSpoolRight(sm.gameObject, sp.partNum, false);
             }
 
             if(UniversalInput.currentInput.GetButtonDown(UniversalControl.rightClick) && canZoom && !user.camCon.selfZoom)
@@ -750,7 +750,7 @@ public class turret : MonoBehaviour
             {
                 g2.fireOverride = false;
             }
-            commands.cmds.CallRpcDismountTurret(sm.gameObject, sp.partNum, null);
+            commands.cmds.RpcDismountTurret(sm.gameObject, sp.partNum, null);
         }
     }
     void ToggleDummy(bool newState)

@@ -194,7 +194,7 @@ public class turretAI : MonoBehaviour
         if (this.reloadQueued && this.turr.EarlyReload(false))
         {
             this.reloadQueued = false;
-            this.turr.sm.pilot.GetComponent<commands>().CallCmdEarlyReload(this.turr.sm.gameObject, this.turr.sp.partNum);
+            this.turr.sm.pilot.GetComponent<commands>().CmdEarlyReload(this.turr.sm.gameObject, this.turr.sp.partNum);
         }
         if (this.turr.sm.isServer)
         {
@@ -202,13 +202,13 @@ public class turretAI : MonoBehaviour
             {
                 this.turr.g1On = this.symbolicG1On;
                 this.turr.g1.fireOverride = this.symbolicG1On;
-                commands.cmds.CallRpcSpoolLeft(this.turr.sm.gameObject, this.turr.sp.partNum, this.turr.g1On);
+                commands.cmds.RpcSpoolLeft(this.turr.sm.gameObject, this.turr.sp.partNum, this.turr.g1On);
             }
             if (this.turr.g2 && this.turr.g2On != this.symbolicG2On)
             {
                 this.turr.g2On = this.symbolicG2On;
                 this.turr.g2.fireOverride = this.symbolicG2On;
-                commands.cmds.CallRpcSpoolRight(this.turr.sm.gameObject, this.turr.sp.partNum, this.turr.g2On);
+                commands.cmds.RpcSpoolRight(this.turr.sm.gameObject, this.turr.sp.partNum, this.turr.g2On);
             }
         }
         else if (this.turr.sm.HasAuthority())
@@ -223,11 +223,11 @@ public class turretAI : MonoBehaviour
             }
             if (this.symbolicG1On != this.lastG1On)
             {
-                this.turr.sm.pilot.GetComponent<commands>().CallCmdSpoolLeft(this.turr.sp.sm.gameObject, this.turr.sp.partNum, this.symbolicG1On);
+                this.turr.sm.pilot.GetComponent<commands>().CmdSpoolLeft(this.turr.sp.sm.gameObject, this.turr.sp.partNum, this.symbolicG1On);
             }
             if (this.symbolicG2On != this.lastG2On)
             {
-                this.turr.sm.pilot.GetComponent<commands>().CallCmdSpoolRight(this.turr.sp.sm.gameObject, this.turr.sp.partNum, this.symbolicG2On);
+                this.turr.sm.pilot.GetComponent<commands>().CmdSpoolRight(this.turr.sp.sm.gameObject, this.turr.sp.partNum, this.symbolicG2On);
             }
         }
         this.lastG1On = this.symbolicG1On;
@@ -643,20 +643,20 @@ public class turretAI : MonoBehaviour
         {
             if (playercontrol.localPC)
             {
-                playercontrol.localPC.cmds.CallCmdSyncTurretPartTarget(this.turr.sm.gameObject, this.turr.sp.partNum, this.subTarget.sm.gameObject, this.subTarget.partNum);
+                playercontrol.localPC.cmds.CmdSyncTurretPartTarget(this.turr.sm.gameObject, this.turr.sp.partNum, this.subTarget.sm.gameObject, this.subTarget.partNum);
                 return;
             }
-            commands.cmds.CallRpcSyncTurretPartTarget(this.turr.sm.gameObject, this.turr.sp.partNum, this.subTarget.sm.gameObject, this.subTarget.partNum);
+            commands.cmds.RpcSyncTurretPartTarget(this.turr.sm.gameObject, this.turr.sp.partNum, this.subTarget.sm.gameObject, this.subTarget.partNum);
             return;
         }
         else
         {
             if (playercontrol.localPC)
             {
-                playercontrol.localPC.cmds.CallCmdSyncTurretPlayerTarget(this.turr.sm.gameObject, this.turr.sp.partNum, this.priTarg);
+                playercontrol.localPC.cmds.CmdSyncTurretPlayerTarget(this.turr.sm.gameObject, this.turr.sp.partNum, this.priTarg);
                 return;
             }
-            commands.cmds.CallRpcSyncTurretPlayerTarget(this.turr.sm.gameObject, this.turr.sp.partNum, this.priTarg);
+            commands.cmds.RpcSyncTurretPlayerTarget(this.turr.sm.gameObject, this.turr.sp.partNum, this.priTarg);
             return;
         }
     }

@@ -95,7 +95,7 @@ public partial class commands : NetworkBehaviour {
 			pc.cmds.positionSync.SnapToPosition(fortSpawnPosition, Quaternion.identity);
 			if (!pc.isLocalPlayer)
 			{
-				CallRpcSummonPlayer(fortSpawnPosition);
+				RpcSummonPlayer(fortSpawnPosition);
 			}
 
 			yield return new WaitForSeconds(0.5f);
@@ -114,7 +114,7 @@ public partial class commands : NetworkBehaviour {
 			GameObject newFort = AirshipGenerator.AsyncFileToShip(lpm.fortSave, fortSpawnPosition, fortSpawnRotation, cmds, 5, lpm.playerTeamNum, false);
 			fsm = newFort.GetComponent<shipManager>();
 
-			CallRpcSaveShipForSolo(newFort);
+			RpcSaveShipForSolo(newFort);
 
 			pc.cmds.SetShipPilot(newFort, true);
 
@@ -131,7 +131,7 @@ public partial class commands : NetworkBehaviour {
 
 			yield return new WaitUntil(() => fsm.IsDone());
 
-			CallRpcRequestAirshipCompleteConfirmation(fsm.gameObject);
+			RpcRequestAirshipCompleteConfirmation(fsm.gameObject);
 			yield return WaitForCheckIn();
 
 		}
@@ -155,7 +155,7 @@ public partial class commands : NetworkBehaviour {
 				gtd.originalSpawnX = ssl.linkedDeployPoint.x;
 				gtd.originalSpawnY = ssl.linkedDeployPoint.y;
 
-				CallRpcDesignateOriginalSpawnPoint(ssl.linkedDeployPoint.x, ssl.linkedDeployPoint.y, ssl.linkedDeployPoint.savedToIndex);
+				RpcDesignateOriginalSpawnPoint(ssl.linkedDeployPoint.x, ssl.linkedDeployPoint.y, ssl.linkedDeployPoint.savedToIndex);
 			}
 
 			CellData cd = CellManager.cellManager.GetCellData(spawnCell);
@@ -180,7 +180,7 @@ public partial class commands : NetworkBehaviour {
 
 			if (!pc.isLocalPlayer)
 			{
-				CallRpcSummonPlayer(spawnPosition);
+				RpcSummonPlayer(spawnPosition);
 			}
 		}
 
@@ -204,8 +204,8 @@ public partial class commands : NetworkBehaviour {
 		dontDeleteShip = sm;
 
 		sm.captainSpawningIn = true;
-		CallRpcSaveShipForSolo(newShip);
-		CallRpcStopOrbiting();
+		RpcSaveShipForSolo(newShip);
+		RpcStopOrbiting();
 
 		GMData.GMDataScript.teamData[lpm.playerTeamNum].originalFlagShip = sm;
 		GMData.GMDataScript.teamData[lpm.playerTeamNum].flagShip = sm;
@@ -219,12 +219,12 @@ public partial class commands : NetworkBehaviour {
 
 			GMData.GMDataScript.teamData[lpm.playerTeamNum].extractionPoint = foundExtractionPoint;
 
-			CallRpcSendExtractionPoint(foundExtractionPoint.x, foundExtractionPoint.y);
+			RpcSendExtractionPoint(foundExtractionPoint.x, foundExtractionPoint.y);
         }
 
 		yield return new WaitUntil(() => sm.IsDone());
 
-		CallRpcRequestAirshipCompleteConfirmation(sm.gameObject);
+		RpcRequestAirshipCompleteConfirmation(sm.gameObject);
 		yield return WaitForCheckIn();
 
 		if (ssl != null)
@@ -272,7 +272,7 @@ public partial class commands : NetworkBehaviour {
 				cost[i] = -cost[i];
 			}
 
-			CallRpcChargeCaptain(cost);
+			RpcChargeCaptain(cost);
 
 			if (spawnedAFort)
             {
@@ -310,7 +310,7 @@ public partial class commands : NetworkBehaviour {
     {
 		GMData.GMDataScript.SetTimeOfDay(tod);
 
-		CallRpcSetTimeOfDay(tod);
+		RpcSetTimeOfDay(tod);
 	}
 
 	[ClientRpc]
@@ -326,7 +326,7 @@ public partial class commands : NetworkBehaviour {
 	public void RequestProviderContracts(ContractProvider cp)
     {
 		lastRequestedProvider = cp;
-		CallCmdRequestProviderContracts(cp.cd.location.x, cp.cd.location.y, cp.savedToIndex);
+		CmdRequestProviderContracts(cp.cd.location.x, cp.cd.location.y, cp.savedToIndex);
     }
 
 	[Command]
@@ -334,7 +334,7 @@ public partial class commands : NetworkBehaviour {
     {
 		ContractProvider cp = CellManager.cellManager.GetCellData(x, y).GetContractProvider(cpid);
 
-		onlyThisUser.CallRpcRequestProviderContracts(cp.GetContracts(pc.hpModule));
+		onlyThisUser.RpcRequestProviderContracts(cp.GetContracts(pc.hpModule));
     }
 
 	[ClientRpc]
@@ -375,7 +375,7 @@ public partial class commands : NetworkBehaviour {
 
 		int newXP = dpr.MaximizeXP();
 
-		CallRpcSyncOutpostXP(x, y, index, newXP);
+		RpcSyncOutpostXP(x, y, index, newXP);
 	}
 
 	[Command]
@@ -390,7 +390,7 @@ public partial class commands : NetworkBehaviour {
 
 		dpr.LevelUp(f);
 
-		CallRpcOutpostUpgrade(x, y, index, f);
+		RpcOutpostUpgrade(x, y, index, f);
 	}
 
 	[ClientRpc]
@@ -452,7 +452,7 @@ public partial class commands : NetworkBehaviour {
 
 		if ((lpm && lpm.playerSelectedDifficulty > 1) || baseContract.contractType == 7 || baseContract.contractType == 4)
 		{
-			CallRpcSendContractReward(1, 0, -contract.contractCost);
+			RpcSendContractReward(1, 0, -contract.contractCost);
 		}
 
 		GameObject shipObject = sm ? sm.gameObject : null;
@@ -468,14 +468,14 @@ public partial class commands : NetworkBehaviour {
 						php.pc.inventory.AddToContract(contract, slot);
 					}
 
-					php.pc.cmds.onlyThisUser.CallRpcAssignContract(baseContract, shipObject, slot);
+					php.pc.cmds.onlyThisUser.RpcAssignContract(baseContract, shipObject, slot);
 				}
 			}
 		}
 		else
 		{
 			slot = pc.inventory.AssignContract(contract);
-			CallRpcAssignContract(baseContract, shipObject, slot);
+			RpcAssignContract(baseContract, shipObject, slot);
 		}
 	}
 
@@ -492,7 +492,7 @@ public partial class commands : NetworkBehaviour {
         {
 			if (pc.hpModule.clanId > 0 && GMData.GMDataScript.GetClanData(pc.hpModule.clanId).activeAttacks > 0)
             {
-				onlyThisUser.CallRpcSendChatMessage("Your faction already has an active attack.");
+				onlyThisUser.RpcSendChatMessage("Your faction already has an active attack.", null, -1);
 				return;
             }
         }
@@ -509,7 +509,7 @@ public partial class commands : NetworkBehaviour {
                 {
 					if (!cp.RemoveContract(baseContract))
                     {
-						onlyThisUser.CallRpcSendChatMessage("Contract no longer available.");
+						onlyThisUser.RpcSendChatMessage("Contract no longer available.", null, -1);
 						return;
                     }
                 }
@@ -594,7 +594,7 @@ public partial class commands : NetworkBehaviour {
 	[ClientRpc]
 	void RpcDoYouHaveThisShip(GameObject ship, int checkID)
     {
-		pc.cmds.CallCmdShipCheckIn(!ship, checkID);
+		pc.cmds.CmdShipCheckIn(!ship, checkID);
     }
 
 	IEnumerator ShipUpdateRequest(int batchSize, int batchClumpSize)
@@ -628,7 +628,7 @@ public partial class commands : NetworkBehaviour {
 					continue;
 				}
 
-				CallRpcDoYouHaveThisShip(sm.gameObject, checkId);
+				RpcDoYouHaveThisShip(sm.gameObject, checkId);
 
 				float resendTimer = 0;
 				
@@ -645,7 +645,7 @@ public partial class commands : NetworkBehaviour {
 							shipsChecked = i - 1;
 							checkId++;
 							syncLastSentShip = false;
-							CallRpcDoYouHaveThisShip(sm.gameObject, checkId);
+							RpcDoYouHaveThisShip(sm.gameObject, checkId);
 						}
 					}
                     else
@@ -656,7 +656,7 @@ public partial class commands : NetworkBehaviour {
                         {
 							resendTimer = 0;
 							checkId++;
-							CallRpcDoYouHaveThisShip(sm.gameObject, checkId);
+							RpcDoYouHaveThisShip(sm.gameObject, checkId);
                         }
                     }
 					resendTimer += Time.fixedDeltaTime;
@@ -734,11 +734,11 @@ public partial class commands : NetworkBehaviour {
                 }
             }
 
-			CallRpcSyncAllAirshipHPs(sm.gameObject, hps.ToArray());
+			RpcSyncAllAirshipHPs(sm.gameObject, hps.ToArray());
 
 			if (sm.aiBrain)
             {
-				CallRpcSyncJourneyTarget(sm.gameObject, sm.aiBrain.journeyTarget.x, sm.aiBrain.journeyTarget.y);
+				RpcSyncJourneyTarget(sm.gameObject, sm.aiBrain.journeyTarget.x, sm.aiBrain.journeyTarget.y);
 			}
 		}
 
@@ -766,7 +766,7 @@ public partial class commands : NetworkBehaviour {
 			if (sync.GetSize() >= batchSize)
 			{
 				sync.ship = sm.gameObject;
-				CallRpcSendSyncBatch(sync.GetFinal());
+				RpcSendSyncBatch(sync.GetFinal());
 
 				sync = new shipPart.BuildableSyncMessage(sm.gameObject, this);
 
@@ -792,7 +792,7 @@ public partial class commands : NetworkBehaviour {
 		}
 
 		sync.ship = sm.gameObject;
-		CallRpcSendSyncBatch(sync.GetFinal());
+		RpcSendSyncBatch(sync.GetFinal());
 
 		yield return new WaitForSeconds(0.5f);
 	}
@@ -872,7 +872,7 @@ public partial class commands : NetworkBehaviour {
     {
 		QuestManager.ApplyShipCostMultiplier(resourceCosts);
 
-		QuestManager.qm.AddToStockpile(resourceCosts);
+		QuestManager.qm.AddToStockpile(resourceCosts, 0);
 		QuestManager.qm.SaveResources();
     }
 
@@ -922,7 +922,7 @@ public partial class commands : NetworkBehaviour {
 
 					if (!isClient)
 					{
-						CallRpcSummonPlayer(shipObject.transform.localPosition);
+						RpcSummonPlayer(shipObject.transform.localPosition);
 					}
 
 					//Set home ship
@@ -930,13 +930,13 @@ public partial class commands : NetworkBehaviour {
 					pc.homeShip = pc.originalHomeShip = shipObject;
 
 					//Make sure all other players are released from death
-					CallRpcReleaseAllPlayers(GMData.GMDataScript.matchTime);
+					RpcReleaseAllPlayers(GMData.GMDataScript.matchTime);
 
 					//Sync all required player controls for ship
-					CallRpcFinishResync(shipObject.gameObject);
+					RpcFinishResync(shipObject.gameObject);
 
 					//link LPM
-					pc.cmds.CallRpcLinkPlayers(lpm.gameObject, pc.gameObject);
+					pc.cmds.RpcLinkPlayers(lpm.gameObject, pc.gameObject);
 					yield break;
 				}
 			}
@@ -961,7 +961,7 @@ public partial class commands : NetworkBehaviour {
         {
 			if (pc.originalHomeShip)
             {
-				CallRpcFinishResync(pc.originalHomeShip.gameObject);
+				RpcFinishResync(pc.originalHomeShip.gameObject);
             }
             else
             {
@@ -999,7 +999,7 @@ public partial class commands : NetworkBehaviour {
         {
 			if (GMData.GMDataScript.GameMode == GameModesData.GameModes.expedition)
             {
-				pc.cmds.CallCmdGotNoHomeShip();
+				pc.cmds.CmdGotNoHomeShip();
 				return;
 			}
             else
@@ -1075,7 +1075,7 @@ public partial class commands : NetworkBehaviour {
 	[Command]
 	public void CmdSyncDroneSwarmTarget(GameObject ship, ushort p, GameObject targetShip, ushort targetPart)
     {
-		CallRpcSyncDroneSwarmTarget(ship, p, targetShip, targetPart);
+		RpcSyncDroneSwarmTarget(ship, p, targetShip, targetPart);
 
 		if (ClientHasAuthority())
 		{

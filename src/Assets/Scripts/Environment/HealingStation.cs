@@ -14,7 +14,7 @@ public class HealingStation : Activatable
             HealLocalPlayer();
             if (sp)
             {
-                activator.cmds.CallCmdActivateFromClient(sm.gameObject, sp.partNum);
+                activator.cmds.CmdActivateFromClient(sm.gameObject, sp.partNum);
             }
             PlayEffects();
         }

@@ -14,7 +14,7 @@ public class InventoryCargo : toolBase
 
 	public override void DropTool()
 	{
-		pc.cmds.CallCmdMoveParcel(cargoParcel.id, pc.transform.position);
+		pc.cmds.CmdMoveParcel(cargoParcel.id, pc.transform.position);
 	}
 
 	public override void Equip()

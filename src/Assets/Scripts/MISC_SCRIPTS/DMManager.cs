@@ -246,7 +246,7 @@ public class DMManager : MonoBehaviour
 
         DMTeamManager.DMTM.launched = true;
         launched = true;
-        DMTeamManager.DMTM.CallRpcLoadIntoBattle();
+        DMTeamManager.DMTM.RpcLoadIntoBattle();
         if (serverBrowser.hostPublic)
         {
             if (startedSteamServer)
@@ -458,7 +458,7 @@ public class DMManager : MonoBehaviour
     {
         if (!NetworkServer.active && lobbyPlayerManager.localLobbyPlayer && NetworkClient.active)
         {
-            lobbyPlayerManager.localLobbyPM.CallCmdDisconnectInLobby();
+            lobbyPlayerManager.localLobbyPM.CmdDisconnectInLobby();
         }
         else
         {

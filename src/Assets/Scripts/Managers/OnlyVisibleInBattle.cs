@@ -10,7 +10,7 @@ public class OnlyVisibleInBattle : NetworkBehaviour
 
 	public override bool OnCheckObserver(NetworkConnection newObserver)
 	{
-		if (GMData.GMDataScript && GMData.GMDataScript.GameMode == GMData.GameModes.Free)
+		if (GMData.GMDataScript && GMData.GMDataScript.GameMode == GameModesData.GameModes.sand)
 		{
 			return true;
 		}
@@ -24,7 +24,7 @@ public class OnlyVisibleInBattle : NetworkBehaviour
 	
 	public override bool OnRebuildObservers(HashSet<NetworkConnection> newObservers, bool initial)
 	{
-		if (GMData.GMDataScript && GMData.GMDataScript.GameMode != GMData.GameModes.Free)
+		if (GMData.GMDataScript && GMData.GMDataScript.GameMode != GameModesData.GameModes.sand)
 		{
 			newObservers.Clear();
 			foreach (var conn in NetworkManager.singleton.GetComponent<lobbyOverrides>().connectionsReadyForBattle)

@@ -550,11 +550,6 @@ public partial class commands : NetworkBehaviour
 
     }
 
-    public class TreeSyncBatch
-    { //why can't I sync a primitive type? Who knows lmao
-        public ushort hp;
-        public ushort id;
-    }
     [ClientRpc]
     public void RpcSyncMultipleTreeDamage(ushort x, ushort y, TreeSyncBatch[] batch)
     {

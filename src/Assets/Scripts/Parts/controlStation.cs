@@ -148,14 +148,14 @@ public class controlStation : Activatable
         }
         else
         {
-            activator.cmds.CallCmdWheelMountRequest(sm.gameObject, sp.partNum);
+            activator.cmds.CmdWheelMountRequest(sm.gameObject, sp.partNum);
             return true;
         }
     }
 
     public override void Deactivate(playercontrol activator)
     {
-        user.cmds.CallCmdWheelDismount(sm.gameObject, sp.partNum, user.gameObject);
+        user.cmds.CmdWheelDismount(sm.gameObject, sp.partNum, user.gameObject);
         Dismount();
     }
 
@@ -197,7 +197,7 @@ public class controlStation : Activatable
         user.brain.activePart = gameObject;
         user.stabilizeCamera = user.freeLookOnControlStations;
         user.inventory.setActiveTool(-1);
-        user.CallCmdGiveOwnership(sm.gameObject);
+        user.CmdGiveOwnership(sm.gameObject);
         sm.pilot = user.gameObject;
         if (!sm.playerFortress)
         {
@@ -206,7 +206,7 @@ public class controlStation : Activatable
                 QuestManager.qm.AdvanceChallenge(QuestManager.Challenge.airshipHijacks, 1);
             }
             sm.team = pHp.team;
-            user.cmds.CallCmdSetShipTeam(sm.gameObject);
+            user.cmds.CmdSetShipTeam(sm.gameObject);
         }
         sm.overrideAI++;
         sm.playerInputFireAft = sm.fireAft;
@@ -591,7 +591,7 @@ public class controlStation : Activatable
                 bool pressedDismount = (UniversalInput.currentInput.GetButtonDown(UniversalControl.activate) || UniversalInput.currentInput.GetButtonDown(UniversalControl.dismount));
                 if (pressedDismount && !activationFrame)
                 {
-                    user.cmds.CallCmdWheelDismount(sm.gameObject, sp.partNum, user.gameObject);
+                    user.cmds.CmdWheelDismount(sm.gameObject, sp.partNum, user.gameObject);
                     Dismount();
                 }
                 else if(activationFrame)
@@ -660,7 +660,7 @@ public class controlStation : Activatable
         if (sm.isServer && isActive && user == null)
         {
             isActive = false;
-            commands.cmds.CallRpcDismountWheel(sm.gameObject, sp.partNum, null);
+            commands.cmds.RpcDismountWheel(sm.gameObject, sp.partNum, null);
         }
     }
     #endregion

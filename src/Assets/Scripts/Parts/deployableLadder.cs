@@ -76,12 +76,12 @@ public class deployableLadder : Activatable
     {
         if(!isActive)
         {
-            activator.cmds.CallCmdSendActiveState(sm.gameObject, sp.partNum, true);
+            activator.cmds.CmdSendActiveState(sm.gameObject, sp.partNum, true);
             isActive = true;
         }
         else if(isActive)
         {
-            activator.cmds.CallCmdSendActiveState(sm.gameObject, sp.partNum, false);
+            activator.cmds.CmdSendActiveState(sm.gameObject, sp.partNum, false);
             isActive = false;
         }
         return true;

@@ -106,7 +106,7 @@ public class playerInventory : MonoBehaviour
             Contracts.Contract c = GetContract(a);
             if (c != null)
             {
-                c.objectives[0].SetProgress(-1);
+                c.objectives[0].SetProgress(-1, null);
                 c.objectives[0].SetProgressForAllParticipants();
             }
         }
@@ -158,7 +158,7 @@ public class playerInventory : MonoBehaviour
 
     void RequestParcelDrop(int parcel, Vector3 dropPosition)
     {
-        plcon.cmds.CallCmdRequestParcel(dropPosition, parcel);
+        plcon.cmds.CmdRequestParcel(dropPosition, parcel);
     }
 
     public int CarryingTool(int id)
@@ -242,7 +242,7 @@ public class playerInventory : MonoBehaviour
                 {
                     carryingEquipment = true;
                     equipedEquipment = inventoryTools[i].toolID;
-                    GetComponent<commands>().CallCmdEquipEquipment(inventoryTools[i].toolID, true);
+                    GetComponent<commands>().CmdEquipEquipment(inventoryTools[i].toolID, true);
                     plcon.turretBody.tools[inventoryTools[i].toolID].SetActive(true);
                 }
                 UI_HUDManager.HUDCanvas.FillToolSlot(i,inventoryTools[i].toolID);
@@ -373,7 +373,7 @@ public class playerInventory : MonoBehaviour
                 p.Unequip();
                 carryingEquipment = false;
                 equipedEquipment = -1;
-                plcon.cmds.CallCmdEquipEquipment(p.toolID, false);
+                plcon.cmds.CmdEquipEquipment(p.toolID, false);
                 plcon.turretBody.tools[p.toolID].SetActive(false);
             } else if(p == plcon.activeTool)setActiveTool(-1);
         }
@@ -397,7 +397,7 @@ public class playerInventory : MonoBehaviour
                     t.Unequip();
                     carryingEquipment = false;
                     equipedEquipment = -1;
-                    plcon.cmds.CallCmdEquipEquipment(t.toolID, false);
+                    plcon.cmds.CmdEquipEquipment(t.toolID, false);
                     plcon.turretBody.tools[t.toolID].SetActive(false);
                 }
             }

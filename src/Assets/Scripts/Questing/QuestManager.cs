@@ -1025,7 +1025,7 @@ public class QuestManager : MonoBehaviour
     {
         foreach (cubeProps.ResourceCost rc in rcs)
         {
-            CargoParcel.CargoItem cargoType;
+            int cargoType;
 
             int num = buildPrefabs.bpf.UnboxParcel(rc.resource, out cargoType);
 
@@ -2438,7 +2438,7 @@ public class QuestManager : MonoBehaviour
         int[] cost = new int[CargoParcel.allCargoDatas.acquireableCargoCount];
         foreach (cubeProps.ResourceCost rc in rcs)
         {
-            CargoParcel.CargoItem cargoType;
+            int cargoType;
 
             int num = buildPrefabs.bpf.UnboxParcel(rc.resource, out cargoType);
 

@@ -108,7 +108,7 @@ public partial class commands : NetworkBehaviour
 
         ownerDifficulty = pc.cmds.ownerDifficulty = lpm.playerSelectedDifficulty;
 
-        lpm.CallRpcSetLaunched();
+        lpm.RpcSetLaunched();
         lpm.launched = true;
 
         bool captain = lpm.IsCaptain();
@@ -118,7 +118,7 @@ public partial class commands : NetworkBehaviour
             if (lpm.playerTeamNum < 0)
             {
                 Debug.Log("Captain lost");
-                CallRpcSelfKick(1);
+                RpcSelfKick(1);
                 StartCoroutine(delayedKick());
                 yield break;
             }
@@ -130,17 +130,17 @@ public partial class commands : NetworkBehaviour
             pc.hpModule.clanId = lpm.clanID;
         }
 
-        CallRpcStartResync();
+        RpcStartResync();
 
         yield return new WaitForSeconds(.5f);
 
         reconnectCheckIn = false;
-        CallRpcGenericConfirmation();
+        RpcGenericConfirmation();
         yield return WaitForCheckIn();
 
         yield return SyncCargo();
 
-        CallRpcSetSyncProgress("Building Ships", 0, 1f);
+        RpcSetSyncProgress("Building Ships", 0, 1f);
 
         shipManager[] allShips = GMData.GMDataScript.allAirships.ToArray();
 
@@ -148,13 +148,13 @@ public partial class commands : NetworkBehaviour
 
         yield return new WaitForSeconds(0.5f);
 
-        CallRpcSetSyncProgress("Syncing Players", 0, 1f);
+        RpcSetSyncProgress("Syncing Players", 0, 1f);
 
         // throw them into the mix of players
         NetworkManager.singleton.GetComponent<lobbyOverrides>().connectionsReadyForBattle.Add(pc.connectionToClient);
 
         cmds.GetComponent<NetworkIdentity>().AddObserver(pc.connectionToClient);
-        CallRpcSyncCell(cmds.gameObject, cmds.cell.x, cmds.cell.y);
+        RpcSyncCell(cmds.gameObject, cmds.cell.x, cmds.cell.y);
 
         yield return DMTeamManager.DMTM.StaggerStart(this);
 
@@ -165,12 +165,12 @@ public partial class commands : NetworkBehaviour
                 GMData.GameTeamData team = GMData.GMDataScript.teamData[i];
                 if (team.playersOnTeam > 0) {
                     team = GMData.GMDataScript.teamData[i];
-                    CallRpcSyncAllies(i, team.GetAllies(), team.HasSkullBounty(), team.clanID);
+                    RpcSyncAllies(i, team.GetAllies(), team.HasSkullBounty(), team.clanID);
                     if (i != pc.hpModule.team && captain && pc.hpModule.clanId > 0 && pc.hpModule.clanId == team.clanID) {
                         team.AddAlly(pc.hpModule.team);
                         GMData.GMDataScript.teamData[pc.hpModule.team].AddAlly(i);
-                        team.livingPlayers.First().pc.cmds.CallRpcAddAlly(pc.hpModule.team, true);
-                        pc.cmds.CallRpcAddAlly(team.livingPlayers.First().team, true);
+                        team.livingPlayers.First().pc.cmds.RpcAddAlly(pc.hpModule.team, true);
+                        pc.cmds.RpcAddAlly(team.livingPlayers.First().team, true);
                     }
                     yield return new WaitForSeconds(.1f);
                 }
@@ -180,11 +180,11 @@ public partial class commands : NetworkBehaviour
         yield return new WaitForSeconds(.1f);
 
         if (GMData.GMDataScript.installationCell) {
-            CallRpcSyncInstallationLocation(GMData.GMDataScript.installationCell.location.x, GMData.GMDataScript.installationCell.location.y);
+            RpcSyncInstallationLocation(GMData.GMDataScript.installationCell.location.x, GMData.GMDataScript.installationCell.location.y);
         }
 
         if (GMData.GMDataScript.escortArtifact.gameObject.activeSelf) {
-            CallRpcSetEscortPosition(GMData.GMDataScript.escortArtifact.transform.position);
+            RpcSetEscortPosition(GMData.GMDataScript.escortArtifact.transform.position);
         }
 
         if (GMData.GMDataScript.activeSynthesizer) {
@@ -192,13 +192,13 @@ public partial class commands : NetworkBehaviour
         }
 
         if (GMData.GMDataScript.raceManager.IsRaceActive()) {
-            CallRpcSyncRaceRoute(GMData.GMDataScript.raceManager.activeRaceID, GMData.GMDataScript.raceManager.raceStartsAtTime);
+            RpcSyncRaceRoute(GMData.GMDataScript.raceManager.activeRaceID, GMData.GMDataScript.raceManager.raceStartsAtTime);
         }
 
         if (captain) {
-            CallRpcAskForPreferedSpawn();
+            RpcAskForPreferedSpawn();
         }
-        CallRpcSyncWeather(GMData.GMDataScript.newWeather);
+        RpcSyncWeather(GMData.GMDataScript.newWeather);
 
         yield return new WaitForSeconds(.5f);
         for (int i = 0; i < allShips.Length; i++)
@@ -210,7 +210,7 @@ public partial class commands : NetworkBehaviour
                 continue;
             }
 
-            CallRpcRequestAirshipCompleteConfirmation(sm.gameObject);
+            RpcRequestAirshipCompleteConfirmation(sm.gameObject);
 
             yield return WaitForCheckIn();
 
@@ -239,7 +239,7 @@ public partial class commands : NetworkBehaviour
                             ShipBuildingResults sbr = null;
 
                             if (!requestedInitialSpawnLocation) {
-                                CallRpcSetSyncProgress("Waiting for Spawn Point Selection", 0, 1f);
+                                RpcSetSyncProgress("Waiting for Spawn Point Selection", 0, 1f);
 
                                 float timesBetween = 0;
                                 while (timesBetween < 10 && !requestedInitialSpawnLocation) {
@@ -250,7 +250,7 @@ public partial class commands : NetworkBehaviour
                                 }
                             }
 
-                            CallRpcSetSyncProgress("Building Your Ship", 0, 1f);
+                            RpcSetSyncProgress("Building Your Ship", 0, 1f);
 
                             GMData.GMDataScript.teamData[lpm.playerTeamNum].captainShares = lpm.captainShares;
                             GMData.GMDataScript.teamData[lpm.playerTeamNum].crewShares = lpm.crewShares;
@@ -267,18 +267,18 @@ public partial class commands : NetworkBehaviour
 
                             yield return ChargeCaptainForShips(fortSpawned, ship, fort);
 
-                            CallRpcReleaseAllPlayers(GMData.GMDataScript.matchTime);
+                            RpcReleaseAllPlayers(GMData.GMDataScript.matchTime);
 
-                            CallRpcFinishResync(ship.gameObject);
+                            RpcFinishResync(ship.gameObject);
 
-                            pc.cmds.CallRpcLinkPlayers(lpm.gameObject, pc.gameObject);
+                            pc.cmds.RpcLinkPlayers(lpm.gameObject, pc.gameObject);
 
                             pc.cmds.positionSync.ignorePositionData = false;
 
                             completelyLoadedIn = true;
                             pc.cmds.completelyLoadedIn = true;
                         } else {
-                            CallRpcSetSyncProgress("Joining Crew", 0, 1f);
+                            RpcSetSyncProgress("Joining Crew", 0, 1f);
                             yield return LookForCaptainsShip(lpm.playerTeamNum, lpm.playerCaptainNum);
 
                             if (lpm.playerTeamNum > -1 && pc.originalHomeShip)
@@ -294,7 +294,7 @@ public partial class commands : NetworkBehaviour
                                 //wait for ship to not be fake
                                 yield return new WaitUntil(() => !playerShipSM || playerShipSM.IsDone());
 
-                                CallRpcRequestAirshipCompleteConfirmation(playerShipSM.gameObject);
+                                RpcRequestAirshipCompleteConfirmation(playerShipSM.gameObject);
 
                                 yield return WaitForCheckIn();
 
@@ -307,11 +307,11 @@ public partial class commands : NetworkBehaviour
 
                                 GMData.GameTeamData gdta = GMData.GMDataScript.teamData[lpm.playerTeamNum];
                                 if (gdta.originalSpawnID > -1) {
-                                    CallRpcDesignateOriginalSpawnPoint(gdta.originalSpawnX, gdta.originalSpawnY, gdta.originalSpawnID);
+                                    RpcDesignateOriginalSpawnPoint(gdta.originalSpawnX, gdta.originalSpawnY, gdta.originalSpawnID);
                                 }
                                 if (GMData.GMDataScript.allowExtraction) {
                                     Vector2Int extractionPoint = GMData.GMDataScript.teamData[lpm.playerTeamNum].extractionPoint;
-                                    CallRpcSendExtractionPoint(extractionPoint.x, extractionPoint.y);
+                                    RpcSendExtractionPoint(extractionPoint.x, extractionPoint.y);
                                 }
 
                                 SyncContracts();
@@ -327,7 +327,7 @@ public partial class commands : NetworkBehaviour
                 case 1:
                 {
                     if (GMData.GMDataScript.activeSiege) {
-                        CallRpcSetSyncProgress("Joining Crew", 0, 1f);
+                        RpcSetSyncProgress("Joining Crew", 0, 1f);
                         yield return LookForCaptainsShip(lpm.playerTeamNum, lpm.playerCaptainNum);
 
                         completelyLoadedIn = true;
@@ -346,7 +346,7 @@ public partial class commands : NetworkBehaviour
                             //wait for ship to not be fake
                             yield return new WaitUntil(() => !playerShipSM || playerShipSM.IsDone());
 
-                            CallRpcRequestAirshipCompleteConfirmation(playerShipSM.gameObject);
+                            RpcRequestAirshipCompleteConfirmation(playerShipSM.gameObject);
 
                             yield return WaitForCheckIn();
 
@@ -358,7 +358,7 @@ public partial class commands : NetworkBehaviour
                             playerShipSM.RemoveAIGunner();
                         }
                     } else {
-                        CallRpcSetSyncProgress("Looking For Location", 0, 1f);
+                        RpcSetSyncProgress("Looking For Location", 0, 1f);
 
                         int teamNumber = lpm.playerTeamNum;
 
@@ -374,7 +374,7 @@ public partial class commands : NetworkBehaviour
                             passes += 1;
                         }
 
-                        CallRpcSetSyncProgress("Building Siege Fort", 0, 1f);
+                        RpcSetSyncProgress("Building Siege Fort", 0, 1f);
 
                         CellData.ExpeditionSiege spawnSiege = null;
 
@@ -386,7 +386,7 @@ public partial class commands : NetworkBehaviour
                             pc.cmds.positionSync.SnapToPosition(spawnSiege.fortressSpawn.position, Quaternion.identity);
 
                             if (!isClient) {
-                                CallRpcSummonPlayer(pc.transform.position);
+                                RpcSummonPlayer(pc.transform.position);
                             }
 
                             yield return new WaitForSeconds(0.5f);
@@ -402,7 +402,7 @@ public partial class commands : NetworkBehaviour
 
                         yield return new WaitUntil(() => newFort.IsDone());
 
-                        CallRpcRequestAirshipCompleteConfirmation(newFort.gameObject);
+                        RpcRequestAirshipCompleteConfirmation(newFort.gameObject);
 
                         yield return WaitForCheckIn();
 
@@ -412,7 +412,7 @@ public partial class commands : NetworkBehaviour
                         newFort.AddAIGunner();
                         shipManager sm = newFort;
                         if (lpm.playerShip != null && lpm.selectedSiegeShip) {
-                            CallRpcSetSyncProgress("Building Your Ship", 0, 1f);
+                            RpcSetSyncProgress("Building Your Ship", 0, 1f);
 
                             GameObject newShip = AirshipGenerator.AsyncFileToShip(lpm.playerShip, spawnSiege.shipSpawn.position, Quaternion.identity, cmds, 5, lpm.playerTeamNum, false);
                             shipManager newSipSM = newShip.GetComponent<shipManager>();
@@ -427,7 +427,7 @@ public partial class commands : NetworkBehaviour
                             sm = newSipSM;
                             yield return new WaitUntil(() => newSipSM.IsDone());
 
-                            CallRpcRequestAirshipCompleteConfirmation(newSipSM.gameObject);
+                            RpcRequestAirshipCompleteConfirmation(newSipSM.gameObject);
 
                             yield return WaitForCheckIn();
 
@@ -443,11 +443,11 @@ public partial class commands : NetworkBehaviour
 
                         pc.homeShip = pc.originalHomeShip = sm;
 
-                        CallRpcReleaseAllPlayers(GMData.GMDataScript.matchTime);
+                        RpcReleaseAllPlayers(GMData.GMDataScript.matchTime);
 
-                        CallRpcFinishResync(pc.originalHomeShip.gameObject);
+                        RpcFinishResync(pc.originalHomeShip.gameObject);
 
-                        pc.cmds.CallRpcLinkPlayers(lpm.gameObject, pc.gameObject);
+                        pc.cmds.RpcLinkPlayers(lpm.gameObject, pc.gameObject);
 
                         completelyLoadedIn = true;
                         pc.cmds.completelyLoadedIn = true;
@@ -461,19 +461,19 @@ public partial class commands : NetworkBehaviour
         }
 
         if (GMData.GMDataScript.bonusActivity > -1) {
-            CallRpcSyncBonusInfluenceActivity(GMData.GMDataScript.bonusActivity);
+            RpcSyncBonusInfluenceActivity(GMData.GMDataScript.bonusActivity);
         }
 
-        CallRpcSyncPirateKing(GMData.GMDataScript.pirateKing?.gameObject);
+        RpcSyncPirateKing(GMData.GMDataScript.pirateKing?.gameObject);
 
         if (pc.hpModule.team > -1) {
             for (int i = 0; i < GMData.GMDataScript.teamData.Length; i++) {
                 GMData.GameTeamData team = GMData.GMDataScript.teamData[i];
                 if (team.captainPingPlaced) {
-                    CallRpcSyncIssuedPing(team.captainPingLocation, team.captainPingType, true, i);
+                    RpcSyncIssuedPing(team.captainPingLocation, team.captainPingType, true, i);
                 }
                 if (team.crewPingPlaced) {
-                    CallRpcSyncIssuedPing(team.crewPingLocation, team.crewPingType, false, i);
+                    RpcSyncIssuedPing(team.crewPingLocation, team.crewPingType, false, i);
                 }
 
                 yield return new WaitForSeconds(.1f);

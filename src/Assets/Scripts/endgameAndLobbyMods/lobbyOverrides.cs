@@ -201,13 +201,13 @@ public class lobbyOverrides : NetworkLobbyManager
                             // reset inputs
                             if (!airship.isAI)
                             {
-                                airship.NetworkvTurn = 0;
-                                airship.NetworkfThrust = 0;
-                                airship.NetworkuLift = 0;
-                                airship.NetworkfireAft = false;
-                                airship.NetworkfireForward = false;
-                                airship.NetworkfirePort = false;
-                                airship.NetworkfireStarboard = false;
+                                airship.vTurn = 0;
+                                airship.fThrust = 0;
+                                airship.uLift = 0;
+                                airship.fireAft = false;
+                                airship.fireForward = false;
+                                airship.firePort = false;
+                                airship.fireStarboard = false;
                             }
 
                             airship.pilot = null;
@@ -225,7 +225,7 @@ public class lobbyOverrides : NetworkLobbyManager
                                     }
 
                                     airship.crewOrders = shipManager.CrewOrders.standDown;
-                                    airship.CallRpcSyncOrders((int)shipManager.CrewOrders.standDown);
+                                    airship.RpcSyncOrders((int)shipManager.CrewOrders.standDown);
                                 }
                             }
                         }
@@ -531,7 +531,7 @@ public class lobbyOverrides : NetworkLobbyManager
     {
         if (playercontrol.localPC)
         {
-            playercontrol.localPC.cmds.CallCmdRequestShipUpdate(netID);
+            playercontrol.localPC.cmds.CmdRequestShipUpdate(netID);
         }
     }
 }

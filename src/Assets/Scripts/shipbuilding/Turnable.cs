@@ -688,7 +688,7 @@ Hold RMB: Aim";
         if (timeChanneled > 0.1f)
         {
             timeChanneled = 0f;
-            playercontrol.localPC.cmds.CallCmdSetTurnableBatch(sm.gameObject, sp.partNum, BuildTurnablePositions());
+            playercontrol.localPC.cmds.CmdSetTurnableBatch(sm.gameObject, sp.partNum, BuildTurnablePositions());
         }
     }
 
@@ -893,7 +893,7 @@ Hold RMB: Aim";
         if (timeChanneled > 0.1f)
         {
             timeChanneled = 0f;
-            sm.pilot.GetComponent<commands>().CallCmdSetTurnableBatch(sm.gameObject, cameraRefrence.sp.partNum, BuildTurnablePositions());
+            sm.pilot.GetComponent<commands>().CmdSetTurnableBatch(sm.gameObject, cameraRefrence.sp.partNum, BuildTurnablePositions());
         }
     }
 
@@ -987,7 +987,7 @@ Hold RMB: Aim";
         if (!(desiredTurn - startTurn == 0) | !(desiredTilt - startTilt == 0))
         {
 
-            playercontrol.localPC.cmds.CallCmdSetTurnableBatch(sm.gameObject, sp.partNum, BuildTurnablePositions());
+            playercontrol.localPC.cmds.CmdSetTurnableBatch(sm.gameObject, sp.partNum, BuildTurnablePositions());
         }
         foreach (var t in connectedTurnables)
         {
@@ -997,7 +997,7 @@ Hold RMB: Aim";
                 t.chDot = null;
             }
         }
-        activator.cmds.CallCmdDismountTurnable(sm.gameObject, sp.partNum);
+        activator.cmds.CmdDismountTurnable(sm.gameObject, sp.partNum);
     }
 
     public override string GetNote()
@@ -1033,7 +1033,7 @@ Hold RMB: Aim";
         timeChanneled = 0f;
         startTurn = desiredTurn;
         startTilt = desiredTilt;
-        playercontrol.localPC.cmds.CallCmdMountTurnable(sm.gameObject, sp.partNum);
+        playercontrol.localPC.cmds.CmdMountTurnable(sm.gameObject, sp.partNum);
         foreach (var t in connectedTurnables)
         {
             if (t.sp.alive)

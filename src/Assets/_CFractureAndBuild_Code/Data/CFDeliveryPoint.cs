@@ -71,7 +71,7 @@ public class CFDeliveryPoint : CellFeature
             for(int c = 0; c < 4; c++)
             {
                 Contracts.Contract cd = pc.inventory.GetContract(c);
-                if (cd != null && cd.contractType == Contracts.Contract.ContractType.Delivery)
+                if (cd != null && cd.contractType == Contracts.Contract.ContractType.delivery)
                 {
                     foreach(Contracts.Contract.Objective o in cd.objectives)
                     {
@@ -95,16 +95,16 @@ public class CFDeliveryPoint : CellFeature
             for (int c = 0; c < 4; c++)
             {
                 Contracts.Contract cd = pc.inventory.GetContract(c);
-                if (cd != null && cd.contractType == Contracts.Contract.ContractType.Delivery)
+                if (cd != null && cd.contractType == Contracts.Contract.ContractType.delivery)
                 {
                     foreach (Contracts.Contract.Objective o in cd.objectives)
                     {
                         if (((Contracts.Contract.ObjectiveDelivery)o).GetDeliveryPoint() == this && o.objectiveData.resource == (int)i.cargoParcel.cargoType)
                         {
-                            o.IncreaseProgress(1);
-                            pc.cmds.CallCmdIncreaseContractProgress(o.objectiveNumber, 1, c);
+                            o.IncreaseProgress(1, null);
+                            pc.cmds.CmdIncreaseContractProgress(o.objectiveNumber, 1, c, null);
                             pc.inventory.QuickDropActiveTool(true);
-                            pc.cmds.CallCmdDestroyParcel(i.cargoParcel.id);
+                            pc.cmds.CmdDestroyParcel(i.cargoParcel.id);
                         }
                     }
                 }

@@ -62,18 +62,18 @@ public class AttachingProjectile : projectile
                 case 0:
                     if ((bool)target)
                     {
-                        syncMessage.cmds.CallRpcAttachHarpoon2(sp.sm.gameObject, sp.partNum, target.GetComponent<shipPart>().sm.gameObject, target.GetComponent<shipPart>().partNum, transform.localPosition);
+                        syncMessage.cmds.RpcAttachHarpoon2(sp.sm.gameObject, sp.partNum, target.GetComponent<shipPart>().sm.gameObject, target.GetComponent<shipPart>().partNum, transform.localPosition);
                     }
                     break;
                 case 1:
-                    syncMessage.cmds.CallRpcAttachHarpoon2(sp.sm.gameObject, sp.partNum, null, 0, transform.position);
+                    syncMessage.cmds.RpcAttachHarpoon2(sp.sm.gameObject, sp.partNum, null, 0, transform.position);
                     break;
                 case 2:
                     if ((bool)target)
                     {
                         CellData component = target.transform.root.GetComponent<CellData>();
                         pseudoTree component2 = target.GetComponent<pseudoTree>();
-                        syncMessage.cmds.CallRpcAttachToTree2(sp.sm.gameObject, sp.partNum, (ushort)component.location.x, (ushort)component.location.y, component2.treeID, transform.localPosition);
+                        syncMessage.cmds.RpcAttachToTree2(sp.sm.gameObject, sp.partNum, (ushort)component.location.x, (ushort)component.location.y, component2.treeID, transform.localPosition);
                     }
                     break;
             }
@@ -173,18 +173,18 @@ public class AttachingProjectile : projectile
             shipPart rootPart = damageManager.GetRootPart(target);
             if (rootPart)
             {
-                int amount = damageManager.ApplyDamageReduction(damage, armorPenetration, rootPart.props.damageReductionPercent);
+                int amount = damageManager.ApplyDamageReduction(damage, armorPenetration, rootPart.props.damageReductionPercent, 1);
                 if (!c.shipMan.isClient)
                 {
                     commands.cmds.DamagePart(rootPart, amount);
                 }
                 if (c.shipMan.isAI)
                 {
-                    playercontrol.localPC.cmds.auxiliaryCommands.CallCmdDamageStandalonePart(rootPart.GetDamageMessage(amount));
+                    playercontrol.localPC.cmds.auxiliaryCommands.CmdDamageStandalonePart(rootPart.GetDamageMessage(amount));
                 }
                 else
                 {
-                    playercontrol.localPC.cmds.CallCmdDamageStandalonePart(rootPart.GetDamageMessage(amount));
+                    playercontrol.localPC.cmds.CmdDamageStandalonePart(rootPart.GetDamageMessage(amount));
                 }
             }
             pointOfImpact = predict.point;
@@ -248,18 +248,18 @@ public class AttachingProjectile : projectile
                 {
                     if (!c.shipMan.isClient)
                     {
-                        commands.cmds.CallRpcServerDamagePlayer(damage, target);
+                        commands.cmds.RpcServerDamagePlayer(damage, target);
                         target.GetComponent<playerHP>().hp -= damage;
                     }
                     else if (target.GetComponent<playerHP>().hp > 0)
                     {
                         if (c.shipMan.isAI)
                         {
-                            playercontrol.localPC.cmds.auxiliaryCommands.CallCmdSendPlayerDamage(damage, target);
+                            playercontrol.localPC.cmds.auxiliaryCommands.CmdSendPlayerDamage(damage, target);
                         }
                         else
                         {
-                            playercontrol.localPC.cmds.CallCmdSendPlayerDamage(damage, target);
+                            playercontrol.localPC.cmds.CmdSendPlayerDamage(damage, target);
                             target.GetComponent<playerHP>().hp -= damage;
                         }
                     }
@@ -280,7 +280,7 @@ public class AttachingProjectile : projectile
                     {
                         Affix();
                         CellData cd = target.transform.root.GetComponent<CellData>();
-                        playercontrol.localPC.cmds.CallCmdAttachToTree2(sp.sm.gameObject, sp.partNum, (ushort)cd.location.x, (ushort)cd.location.y, target.GetComponent<pseudoTree>().treeID, target.transform.InverseTransformPoint(transform.position));
+                        playercontrol.localPC.cmds.CmdAttachToTree2(sp.sm.gameObject, sp.partNum, (ushort)cd.location.x, (ushort)cd.location.y, target.GetComponent<pseudoTree>().treeID, target.transform.InverseTransformPoint(transform.position));
                     }
                 }
                 else if (target.transform.root.CompareTag("terrain"))
@@ -373,7 +373,7 @@ public class AttachingProjectile : projectile
         {
             if (playercontrol.localPC)
             {
-                playercontrol.localPC.cmds.CallCmdDestroyPoon2(sp.sm.gameObject, sp.partNum);
+                playercontrol.localPC.cmds.CmdDestroyPoon2(sp.sm.gameObject, sp.partNum);
             }
             else
             {
@@ -400,11 +400,11 @@ public class AttachingProjectile : projectile
     {
         if ((bool)attachTo)
         {
-            playercontrol.localPC.cmds.CallCmdAttachHarpoon2(sp.sm.gameObject, sp.partNum, attachTo.sm.gameObject, attachTo.partNum, ((Component)attachTo).transform.InverseTransformPoint(pointOfImpact));
+            playercontrol.localPC.cmds.CmdAttachHarpoon2(sp.sm.gameObject, sp.partNum, attachTo.sm.gameObject, attachTo.partNum, ((Component)attachTo).transform.InverseTransformPoint(pointOfImpact));
         }
         else
         {
-            playercontrol.localPC.cmds.CallCmdAttachHarpoon2(sp.sm.gameObject, sp.partNum, null, 0, pointOfImpact);
+            playercontrol.localPC.cmds.CmdAttachHarpoon2(sp.sm.gameObject, sp.partNum, null, 0, pointOfImpact);
         }
     }
 

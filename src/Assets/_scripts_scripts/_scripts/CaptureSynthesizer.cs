@@ -109,7 +109,7 @@ public class CaptureSynthesizer : MonoBehaviour
         }
         if (best != closestShip)
         {
-            commands.cmds.CallRpcSetSynthesizerController(best?.gameObject);
+            commands.cmds.RpcSetSynthesizerController(best?.gameObject);
             SetControllingShip(best?.gameObject);
         }
         closestShip = best;
@@ -177,14 +177,14 @@ public class CaptureSynthesizer : MonoBehaviour
         spawnedDefender = false;
         if (commands.cmds.isServer)
         {
-            commands.cmds.CallRpcSetActiveSynthesizer(cd.location.x, cd.location.y, t);
+            commands.cmds.RpcSetActiveSynthesizer(cd.location.x, cd.location.y, t);
         }
     }
 
     public void SendSyncMessage(commands cmds)
     {
-        cmds.CallRpcSetActiveSynthesizer(cd.location.x, cd.location.y, unlockClock);
-        cmds.CallRpcSetSynthesizerController(closestShip?.gameObject);
+        cmds.RpcSetActiveSynthesizer(cd.location.x, cd.location.y, unlockClock);
+        cmds.RpcSetSynthesizerController(closestShip?.gameObject);
     }
 
     public void UnlockSynthesizer()
@@ -225,7 +225,7 @@ public class CaptureSynthesizer : MonoBehaviour
         GMData.GMDataScript.activeSynthesizer = null;
         if (commands.cmds.isServer)
         {
-            commands.cmds.CallRpcDeactivateSynthesizer(cd.location.x, cd.location.y);
+            commands.cmds.RpcDeactivateSynthesizer(cd.location.x, cd.location.y);
         }
     }
 }

@@ -123,13 +123,13 @@ public class MapCasting : MonoBehaviour
             {
                 if (UniversalInput.currentInput.GetButtonDown(UniversalControl.leftClick))
                 {
-                    playercontrol.localPC.cmds.CallCmdIssuePing(pingPosition, 0);
+                    playercontrol.localPC.cmds.CmdIssuePing(pingPosition, 0);
 
                     pingCooldown = 1.0f;
                 }
                 else if (UniversalInput.currentInput.GetButtonDown(UniversalControl.rightClick))
                 {
-                    playercontrol.localPC.cmds.CallCmdIssuePing(pingPosition, 1);
+                    playercontrol.localPC.cmds.CmdIssuePing(pingPosition, 1);
 
                     pingCooldown = 1.0f;
                 }
@@ -195,12 +195,12 @@ public class MapCasting : MonoBehaviour
     {
         if (playercontrol.localPC.hpModule.isCaptain)
         {
-            playercontrol.localPC.cmds.CallCmdIssuePing(Vector3.zero, -1);
+            playercontrol.localPC.cmds.CmdIssuePing(Vector3.zero, -1);
         }
     }
     public void RemoveCrewMarker()
     {
-        playercontrol.localPC.cmds.CallCmdIssuePing(Vector3.zero, -2);
+        playercontrol.localPC.cmds.CmdIssuePing(Vector3.zero, -2);
     }
 
     void UpdateCellInfo()

@@ -235,7 +235,7 @@ public partial class commands : NetworkBehaviour
 					totalDamage += (int)shipPart.hp;
 					if (base.isLocalPlayer && playercontrol.localPC.activeTool)
 					{
-						playercontrol.localPC.activeTool.RegisterPartDamage(shipPart, (float)shipPart.hp, true);
+						playercontrol.localPC.activeTool.RegisterPartDamage(shipPart, (int)shipPart.hp, true);
 					}
 					damageManager.instantKillPart(shipPart);
 				}

@@ -105,7 +105,7 @@ public class DroneSwarm : MonoBehaviour
                             targetShip = null;
                             target = null;
                             subTarget = null;
-                            playercontrol.localPC.cmds.CallCmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, null, 0);
+                            playercontrol.localPC.cmds.CmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, null, 0);
                         }
                         break;
                     case DroneSwarmTargetType.airmen:
@@ -114,7 +114,7 @@ public class DroneSwarm : MonoBehaviour
                             target = null;
                             playerTarget = null;
                             subTarget = null;
-                            playercontrol.localPC.cmds.CallCmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, null, 0);
+                            playercontrol.localPC.cmds.CmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, null, 0);
                         }
                         break;
                     default:
@@ -126,7 +126,7 @@ public class DroneSwarm : MonoBehaviour
                     if (sub != subTarget)
                     {
                         subTarget = sub;
-                        playercontrol.localPC.cmds.CallCmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, targetShip ? targetShip.gameObject : null, subTarget ? subTarget.partNum : (ushort)0);
+                        playercontrol.localPC.cmds.CmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, targetShip ? targetShip.gameObject : null, subTarget ? subTarget.partNum : (ushort)0);
                     }
                 }
             }
@@ -255,12 +255,12 @@ public class DroneSwarm : MonoBehaviour
             {
                 target = targetShip.gameObject;
                 subTarget = turretAI.GetEngineTarget(potentialTarg, 300);
-                playercontrol.localPC.cmds.CallCmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, target, subTarget ? subTarget.partNum : (ushort)0);
+                playercontrol.localPC.cmds.CmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, target, subTarget ? subTarget.partNum : (ushort)0);
             }
             else
             {
                 target = null;
-                playercontrol.localPC.cmds.CallCmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, target, 0);
+                playercontrol.localPC.cmds.CmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, target, 0);
             }
         }
         if (targetShip != null && allowRedeploy)
@@ -292,12 +292,12 @@ public class DroneSwarm : MonoBehaviour
             if (playerTarget)
             {
                 target = playerTarget.gameObject;
-                playercontrol.localPC.cmds.CallCmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, target, 0);
+                playercontrol.localPC.cmds.CmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, target, 0);
             }
             else
             {
                 target = null;
-                playercontrol.localPC.cmds.CallCmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, target, 0);
+                playercontrol.localPC.cmds.CmdSyncDroneSwarmTarget(sm.gameObject, sp.partNum, target, 0);
             }
         }
         if (playerTarget != null)
@@ -346,7 +346,7 @@ public class DroneSwarm : MonoBehaviour
             if (!drones[i].gameObject.activeSelf)
             {
                 Vector3 orbitData = GetOrbitData();
-                playercontrol.localPC.cmds.CallCmdDeployDrone(sm.gameObject, sp.partNum, (byte)i, orbitData);
+                playercontrol.localPC.cmds.CmdDeployDrone(sm.gameObject, sp.partNum, (byte)i, orbitData);
                 return;
             }
         }

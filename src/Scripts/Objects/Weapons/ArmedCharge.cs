@@ -49,8 +49,8 @@ public class ArmedCharge : Dropable
     void Detonate() {
         detonated = true;
         shipPart hit = (parent).GetComponent<shipPart>();
-        int reducedDamage = damageManager.ApplyDamageReduction(Mathf.Max(damage, (int)(hit.props.maxHp * percentHPDamage)), 100, hit.props.damageReductionPercent);
-        placer.GetComponent<commands>().CallCmdCleanUpDropable(gameObject);
+        int reducedDamage = damageManager.ApplyDamageReduction(Mathf.Max(damage, (int)(hit.props.maxHp * percentHPDamage)), 100, hit.props.damageReductionPercent, 1);
+        placer.GetComponent<commands>().CmdCleanUpDropable(gameObject);
         placer.GetComponent<commands>().DamagePartWithProjectile(hit, reducedDamage, pseudoProjectile, true);
     }
 

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.Networking;
 
-using tools;
 
 public class TeamColoredPart : MonoBehaviour {
 

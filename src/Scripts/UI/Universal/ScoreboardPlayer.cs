@@ -243,7 +243,7 @@ public class ScoreboardPlayer : MonoBehaviour, IPointerDownHandler, IPointerExit
             return;
         }
 
-        playercontrol.localPC.cmds.CallCmdAddAlly(player.gameObject, !allyIndicator.activeSelf);
+        playercontrol.localPC.cmds.CmdAddAlly(player.gameObject, !allyIndicator.activeSelf);
     }
 
     public void RemoveAlly()
@@ -254,17 +254,17 @@ public class ScoreboardPlayer : MonoBehaviour, IPointerDownHandler, IPointerExit
             return;
         }
 
-        playercontrol.localPC.cmds.CallCmdAddAlly(player.gameObject, false);
+        playercontrol.localPC.cmds.CmdAddAlly(player.gameObject, false);
     }
 
     public void KickCrewMate()
     {
-        playercontrol.localPC.cmds.CallCmdKickCrewMember(player.gameObject);
+        playercontrol.localPC.cmds.CmdKickCrewMember(player.gameObject);
     }
 
     public void InvitePlayer()
     {
-        playercontrol.localPC.cmds.CallCmdSendCrewInvite(lpm.gameObject);
+        playercontrol.localPC.cmds.CmdSendCrewInvite(lpm.gameObject);
     }
 
     public void FactionInfo()

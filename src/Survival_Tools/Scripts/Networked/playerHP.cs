@@ -825,7 +825,7 @@ public class playerHP : NetworkBehaviour
     shipManager GetShipToRespawnOn()
     {
         shipManager chosenShip = null;
-        if (pc.homeShip && pc.homeShip.GetComponent<shipManager>().FitToRespawn(team))
+        if (pc.homeShip && pc.homeShip.GetComponent<shipManager>().FitToRespawn(team, false))
         {
             chosenShip = pc.homeShip.GetComponent<shipManager>();
             forceRespawn = false;

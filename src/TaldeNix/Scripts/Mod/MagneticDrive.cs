@@ -72,11 +72,11 @@ public class MagneticDrive : MonoBehaviour
 
     void SyncState(shipPart.BuildableSyncMessage syncMessage)
     {
-        if (charging) syncMessage.cmds.CallRpcStartMagDriveCharge(sm.gameObject, sp.partNum, travelDirection);
+        if (charging) syncMessage.cmds.RpcStartMagDriveCharge(sm.gameObject, sp.partNum, travelDirection);
         else if (discharging)
         {
-            syncMessage.cmds.CallRpcStartMagDriveCharge(sm.gameObject, sp.partNum, travelDirection);
-            syncMessage.cmds.CallRpcStartMagDriveDischarge(sm.gameObject, sp.partNum);
+            syncMessage.cmds.RpcStartMagDriveCharge(sm.gameObject, sp.partNum, travelDirection);
+            syncMessage.cmds.RpcStartMagDriveDischarge(sm.gameObject, sp.partNum);
         }
     }
 
@@ -126,7 +126,7 @@ public class MagneticDrive : MonoBehaviour
                 if (Vector3.Angle(travelDirection, transform.forward) > maxDeflection | timeGoingSlow > maxTimeGoingSlow | !sm.GetWeaponGroup(sp.groupNum) | sp.hp < lastHP)
                 {
                     EndDischarge();
-                    playercontrol.localPC.cmds.CallCmdEndMagDriveCharge(sm.gameObject, sp.partNum);
+                    playercontrol.localPC.cmds.CmdEndMagDriveCharge(sm.gameObject, sp.partNum);
                 }
                 lastHP = sp.hp;
             }
@@ -142,7 +142,7 @@ public class MagneticDrive : MonoBehaviour
                     if (sm.HasAuthority())
                     {
                         StartCharge(transform.forward);
-                        playercontrol.localPC.cmds.CallCmdStartMagDriveCharge(sm.gameObject, sp.partNum, travelDirection);
+                        playercontrol.localPC.cmds.CmdStartMagDriveCharge(sm.gameObject, sp.partNum, travelDirection);
                     }
                 }
                 else if (!newCharging & charging)
@@ -164,7 +164,7 @@ public class MagneticDrive : MonoBehaviour
                 if (chargeLevel >= chargeToFire & sm.HasAuthority())
                 {
                     StartDischarge();
-                    playercontrol.localPC.cmds.CallCmdStartMagDriveDischarge(sm.gameObject, sp.partNum); //Alert others to an impending lightspeed boom
+                    playercontrol.localPC.cmds.CmdStartMagDriveDischarge(sm.gameObject, sp.partNum); //Alert others to an impending lightspeed boom
                 }
             }
             else

@@ -41,7 +41,7 @@ public class Minefield : MonoBehaviour
         int seed = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
         PlaceMinesWithSeed(seed);
         
-        commands.cmds.CallRpcActivateMinefield(sm.gameObject, sp.partNum, seed);
+        commands.cmds.RpcActivateMinefield(sm.gameObject, sp.partNum, seed);
     }
 
     public void PlaceMinesWithSeed(int s)

@@ -1343,7 +1343,7 @@ public static class AirshipGenerator
                         if (DMTeamManager.DMTM.UpdateCaptainShip(lpm.playerTeamNum, lpm.playerCaptainNum, save))
                         {
                             lpm.SetShip(save);
-                            lpm.CallRpcSendShip(save);
+                            lpm.RpcSendShip(save);
 
                             if (lpm.GetGameMode() == 1)
                             {
@@ -1354,15 +1354,15 @@ public static class AirshipGenerator
                     else
                     {
                         lpm.SetShip(save);
-                        lpm.CallRpcSendShip(save);
+                        lpm.RpcSendShip(save);
                     }
                 }
                 else
                 {
                     if (playercontrol.localPC)
-                        playercontrol.localPC.cmds.CallCmdSendShip(save);
+                        playercontrol.localPC.cmds.CmdSendShip(save);
                     else
-                        lpm.CallCmdSendShip(save);
+                        lpm.CmdSendShip(save);
                 }
 
                 if (lpm.isClient && GMData.GMDataScript)
@@ -1516,7 +1516,7 @@ public static class AirshipGenerator
     {
         GameObject newShip = Object.Instantiate(NetworkManager.singleton.spawnPrefabs[0], pos, rot);
         NetworkServer.Spawn(newShip);
-        cmds.CallRpcBuildAirship(newShip, rot, pos, save, isAI, team);
+        cmds.RpcBuildAirship(newShip, rot, pos, save, isAI, team);
         Rigidbody newRB = newShip.GetComponent<Rigidbody>();
         newRB.mass = mass;
         newRB.centerOfMass = com;

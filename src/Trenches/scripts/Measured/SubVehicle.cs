@@ -254,7 +254,7 @@ public class SubVehicle : Rideable, ICannonAuthoritySource
             if (d && !d.dockedVehicle && d.dockType == acceptsDockType) {
                 d.DockVehicle(this);
 
-                userPC.cmds.CallCmdDockSubVehicle(potentialDock.sp.sm.gameObject, potentialDock.sp.partNum, sp.sm.gameObject, sp.partNum);
+                userPC.cmds.CmdDockSubVehicle(potentialDock.sp.sm.gameObject, potentialDock.sp.partNum, sp.sm.gameObject, sp.partNum);
                 break;
             }
         }
@@ -440,7 +440,7 @@ public class SubVehicle : Rideable, ICannonAuthoritySource
                 positionMessage.rotation = bodyRollingTransform.rotation;
                 positionMessage.speed = rb.velocity.magnitude;
 
-                lastUser.CallCmdSendSubVehiclePosition(positionMessage);
+                lastUser.CmdSendSubVehiclePosition(positionMessage);
             }
         }
 

@@ -1,6 +1,5 @@
 using UnityEngine;
-using Contracts;
-using ClanSystem;
+using static Contracts;
 
 public class ContractBoard : MonoBehaviour
 {
@@ -60,7 +59,7 @@ public class ContractBoard : MonoBehaviour
         }
 
         QuickContract newContract;
-        if (Contracts.Contracts.TakeContract(cwd.contractData, transform, out newContract))
+        if (Contracts.TakeContract(cwd.contractData, transform, out newContract))
             cwd.SetContract(newContract);
     }
 

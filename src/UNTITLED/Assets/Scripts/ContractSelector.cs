@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Contracts;
-using ClanSystem;
+using static Contracts;
 
 public class ContractSelector : MonoBehaviour
 {
@@ -350,7 +349,7 @@ public class ContractSelector : MonoBehaviour
 
     public void SelectContract()
     {
-        if (Contracts.Contracts.TakeContract(contract, providerLocation, out QuickContract newContract))
+        if (Contracts.TakeContract(contract, providerLocation, out QuickContract newContract))
         {
             if (hideOnSelect)
                 gameObject.SetActive(false);

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Contracts;
+using static Contracts;
 
 public class ContractWorldDisplay : Activatable
 {

@@ -244,7 +244,7 @@ public class DeployPointRandomizer : MonoBehaviour
 
     public void SyncOutpost(commands cmds)
 	{
-        cmds.CallRpcSyncOutpost(x, y, savedToIndex, GetState());
+        cmds.RpcSyncOutpost(x, y, savedToIndex, GetState());
 	}
 
 
@@ -664,7 +664,7 @@ public class DeployPointRandomizer : MonoBehaviour
 
         QuestManager.qm.AddToStockpile(amountsToChop, 2);
 
-        pc.cmds.CallCmdInvestOutpost(x, y, savedToIndex);
+        pc.cmds.CmdInvestOutpost(x, y, savedToIndex);
 
         UI_HUDManager.HUDCanvas.huds = UI_HUDManager.HudState.hud;
     }
@@ -684,7 +684,7 @@ public class DeployPointRandomizer : MonoBehaviour
             return;
         }
 
-        pc.cmds.CallCmdRequestOutpostUpgrade(x, y, savedToIndex, (int)q);
+        pc.cmds.CmdRequestOutpostUpgrade(x, y, savedToIndex, (int)q);
 
         UI_HUDManager.HUDCanvas.huds = UI_HUDManager.HudState.hud;
     }
@@ -705,7 +705,7 @@ public class DeployPointRandomizer : MonoBehaviour
 
         SetUpForLevel();
 
-        commands.cmds.CallRpcDelevelOutpost(x, y, savedToIndex, (int)q);
+        commands.cmds.RpcDelevelOutpost(x, y, savedToIndex, (int)q);
     }
 
     public void RankDown(int q)

@@ -65,7 +65,7 @@ public class ResourceGenerator : OutpostFeature
 
         dump.AddCollection(cargoID, cargo, false);
 
-        commands.cmds.CallRpcAddDump(dump.cd.location.x, dump.cd.location.y, dump.savedToIndex, cargoID, cargo);
+        commands.cmds.RpcAddDump(dump.cd.location.x, dump.cd.location.y, dump.savedToIndex, cargoID, cargo);
     }
 
     private void ParcelTaken(CargoDump.CargoGroup cg)

@@ -180,7 +180,7 @@ public partial class commands : NetworkBehaviour
 
             shipManager sm = sbr.ship;
 
-            yield return ChargeCaptainForShips(false, sm);
+            yield return ChargeCaptainForShips(false, sm, null);
 
             RpcReleaseAllPlayers(GMData.GMDataScript.matchTime);
             RpcFinishResync(sm.gameObject);

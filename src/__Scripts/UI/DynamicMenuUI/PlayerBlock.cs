@@ -49,7 +49,7 @@ public class PlayerBlock : MonoBehaviour
                         if (!DMTeamManager.DMTM.teamData.IsCrewPrivate(lb.playerTeamNum, lb.playerCaptainNum))
                         {
                             DMTeamManager.DMTM.JoinTimer = 1f;
-                            lobbyPlayerManager.localLobbyPlayer.GetComponent<lobbyPlayerManager>().CallCmdSendCrewRequest(lb.playerTeamNum, lb.playerCaptainNum);
+                            lobbyPlayerManager.localLobbyPlayer.GetComponent<lobbyPlayerManager>().CmdSendCrewRequest(lb.playerTeamNum, lb.playerCaptainNum);
                         }
                         else ChatManager.chatManager.AddMessage("This crew is private", null, Color.red, TMPro.FontStyles.Italic);
                     }

@@ -16,7 +16,7 @@ public class PopupMenu : MonoBehaviour, IPointerExitHandler
             if (DMTeamManager.DMTM.JoinTimer < 0)
             {
                 DMTeamManager.DMTM.JoinTimer = 1;
-                lobbyPlayerManager.localLobbyPM.CallCmdRequestAIShip(id / 10, id % 10, ship);
+                lobbyPlayerManager.localLobbyPM.CmdRequestAIShip(id / 10, id % 10, ship);
             }
             else
             {
@@ -70,7 +70,7 @@ public class PopupMenu : MonoBehaviour, IPointerExitHandler
             if (DMTeamManager.DMTM.JoinTimer < 0)
             {
                 DMTeamManager.DMTM.JoinTimer = 0.5f;
-                lobbyPlayerManager.localLobbyPM.CallCmdKickCrew(target.gameObject);
+                lobbyPlayerManager.localLobbyPM.CmdKickCrew(target.gameObject);
             }
             else
             {
@@ -88,7 +88,7 @@ public class PopupMenu : MonoBehaviour, IPointerExitHandler
             {
                 DMTeamManager.DMTM.JoinTimer = 1;
                 ChatManager.chatManager.AddMessage("Invite Sent to " + target.alias, null, Color.white, TMPro.FontStyles.Italic);
-                lobbyPlayerManager.localLobbyPM.CallCmdSendCrewInvite(target.gameObject);
+                lobbyPlayerManager.localLobbyPM.CmdSendCrewInvite(target.gameObject);
             }
             else
             {

@@ -134,7 +134,7 @@ public class Sail : Turnable
         if(timeChanneled > 0.1f)
         {
             timeChanneled = 0;
-            playercontrol.localPC.cmds.CallCmdSetSailTrim(sm.gameObject, sp.partNum, 0, desiredFolded);
+            playercontrol.localPC.cmds.CmdSetSailTrim(sm.gameObject, sp.partNum, 0, desiredFolded);
         }
     }
 
@@ -147,7 +147,7 @@ public class Sail : Turnable
             windPS.Stop(true, ParticleSystemStopBehavior.StopEmitting);
         }
         if(desiredFolded - startFold != 0)
-            activator.cmds.CallCmdSetSailTrim(sm.gameObject, sp.partNum, 0, desiredFolded);
+            activator.cmds.CmdSetSailTrim(sm.gameObject, sp.partNum, 0, desiredFolded);
     }
 
     protected override void StartChannel()

@@ -192,7 +192,7 @@ public class SharkManager : MonoBehaviour {
                 AutoPilot.AIDefendCell(sm, cell);
             else
                 sm.SubscribeFinalize(delegate { AutoPilot.AIDefendCell(sm, cell); });
-            commands.cmds.CallRpcSyncCellDefense(sm.gameObject, cell.x, cell.y);
+            commands.cmds.RpcSyncCellDefense(sm.gameObject, cell.x, cell.y);
         }
     }
 

@@ -67,7 +67,7 @@ public class damageManager
 					int partDamage = damageManager.ApplyDamageReduction(damage, armorPenetration, hitPart.props.damageReductionPercent, hitPart.props.blastResist ? blastResistCount : 1);
 					if (hasLocalPlayer)
 					{
-						playercontrol.localPC.cmds.auxiliaryCommands.CallCmdDamageStandalonePart(hitPart.GetDamageMessage(partDamage));
+						playercontrol.localPC.cmds.auxiliaryCommands.CmdDamageStandalonePart(hitPart.GetDamageMessage(partDamage));
 					}
 					else
 					{
@@ -80,12 +80,12 @@ public class damageManager
 				if (hasLocalPlayer)
 				{
 					playerObject.GetComponent<playerHP>().hp -= damage;
-					playercontrol.localPC.cmds.auxiliaryCommands.CallCmdSendPlayerDamage(damage, playerObject);
+					playercontrol.localPC.cmds.auxiliaryCommands.CmdSendPlayerDamage(damage, playerObject);
 				}
 				else
 				{
 					playerObject.GetComponent<playerHP>().hp -= damage;
-					commands.cmds.CallRpcServerDamagePlayer(damage, playerObject);
+					commands.cmds.RpcServerDamagePlayer(damage, playerObject);
 				}
 			}
 		}
@@ -145,7 +145,7 @@ public class damageManager
 					int partDamage = damageManager.ApplyDamageReduction(damage, armorPenetration, hitPart.props.damageReductionPercent, hitPart.props.blastResist ? blastResistCount : 1);
 					if (hasLocalPlayer)
 					{
-						playercontrol.localPC.cmds.auxiliaryCommands.CallCmdDamageStandalonePart(hitPart.GetDamageMessage(partDamage));
+						playercontrol.localPC.cmds.auxiliaryCommands.CmdDamageStandalonePart(hitPart.GetDamageMessage(partDamage));
 					}
 					else
 					{
@@ -158,12 +158,12 @@ public class damageManager
 				if (hasLocalPlayer)
 				{
 					playerObject.GetComponent<playerHP>().hp -= damage;
-					playercontrol.localPC.cmds.auxiliaryCommands.CallCmdSendPlayerDamage(damage, playerObject);
+					playercontrol.localPC.cmds.auxiliaryCommands.CmdSendPlayerDamage(damage, playerObject);
 				}
 				else
 				{
 					playerObject.GetComponent<playerHP>().hp -= damage;
-					commands.cmds.CallRpcServerDamagePlayer(damage, playerObject);
+					commands.cmds.RpcServerDamagePlayer(damage, playerObject);
 				}
 			}
 		}
@@ -245,10 +245,10 @@ public class damageManager
 			shipPart.DamageMessage damageMessage = part.GetDamageMessage(damage);
 			if (ai)
 			{
-				playercontrol.localPC.cmds.auxiliaryCommands.CallCmdDamageStandalonePartNoGrief(damageMessage);
+				playercontrol.localPC.cmds.auxiliaryCommands.CmdDamageStandalonePartNoGrief(damageMessage);
 				return;
 			}
-			playercontrol.localPC.cmds.CallCmdDamageStandalonePartNoGrief(damageMessage);
+			playercontrol.localPC.cmds.CmdDamageStandalonePartNoGrief(damageMessage);
 			return;
 		}
 		else
@@ -260,10 +260,10 @@ public class damageManager
 			if (ai)
 			{
 				player.hp -= damage;
-				playercontrol.localPC.cmds.auxiliaryCommands.CallCmdSendPlayerDamage(damage, player.gameObject);
+				playercontrol.localPC.cmds.auxiliaryCommands.CmdSendPlayerDamage(damage, player.gameObject);
 				return;
 			}
-			playercontrol.localPC.cmds.CallCmdSendPlayerDamage(damage, player.gameObject);
+			playercontrol.localPC.cmds.CmdSendPlayerDamage(damage, player.gameObject);
 			return;
 		}
 	}
@@ -480,7 +480,7 @@ public class damageManager
 		ship.DestroyCargoOnShip(false, true);
 		ship.CleanUpProcedures();
 		ship.gameObject.SetActive(false);
-		ship.CallRpcDestroyShip();
+		ship.RpcDestroyShip();
 		UnityEngine.Object.Destroy(ship.gameObject, 5f);
 	}
 

@@ -211,7 +211,7 @@ public partial class shipManager : NetworkBehaviour
                 Vector2Int dif = currentCell - pilot.GetComponent<commands>().cell;
                 if (dif.magnitude > 2f)
                 {
-                    AirshipGenerator.FindNewAirshipOwner(this);
+                    AirshipGenerator.FindNewAirshipOwner(this, null);
                 }
             }
         }
@@ -451,10 +451,10 @@ public partial class shipManager : NetworkBehaviour
         combineVerts = null;
         combineUV2 = null;
         pilot = null;
-        NetworkaftOwner = null;
-        NetworkforwardOwner = null;
-        NetworkportOwner = null;
-        NetworkstarboardOwner = null;
+        aftOwner = null;
+        forwardOwner = null;
+        portOwner = null;
+        starboardOwner = null;
         lastDamagedBy = null;
         trueLastDamagedBy = null;
 
@@ -507,11 +507,11 @@ public partial class shipManager : NetworkBehaviour
         {
             // Guard against NaN or infinite control values.
             if (float.IsNaN(vTurn) | float.IsInfinity(vTurn))
-                NetworkvTurn = 0;
+                vTurn = 0;
             if (float.IsNaN(fThrust) | float.IsInfinity(fThrust))
-                NetworkfThrust = 0;
+                fThrust = 0;
             if (float.IsNaN(uLift) | float.IsInfinity(uLift))
-                NetworkuLift = 0;
+                uLift = 0;
 
             if (simulate)
             {
@@ -656,7 +656,7 @@ public partial class shipManager : NetworkBehaviour
         if (order != (int)crewOrders && hasAuthority)
         {
             // Tell the server to set our crew orders to this for all clients
-            CallCmdSetOrders(order);
+            CmdSetOrders(order);
             // Tell ourselves to set our crew orders, which we do locally too, so the value updates immediatedly rather than when the server syncs it
             crewOrders = (CrewOrders)order;
             // Show the new orders on the HUD.
@@ -683,7 +683,7 @@ public partial class shipManager : NetworkBehaviour
             return;
         // Tell the server to set this value for all clients
         crewOrders = (CrewOrders)order;
-        CallRpcSetOrders(order);
+        RpcSetOrders(order);
     }
 
     [ClientRpc]
@@ -721,7 +721,7 @@ public partial class shipManager : NetworkBehaviour
     public void ServerSetExtracted()
     {
         extracted = true;
-        CallRpcMarkExtracted();
+        RpcMarkExtracted();
     }
 
     private void SwapLevelOfDetail(int swapTo)

@@ -153,7 +153,7 @@ public class DeathmatchManager : MonoBehaviour
                     }
                     team.leader = teamLeader.cmds;
                     team.team.pvp = true;
-                    commands.cmds.CallRpcSetTeamPVPState(team.team.teamNumber, true);
+                    commands.cmds.RpcSetTeamPVPState(team.team.teamNumber, true);
 
 
                     foreach (playerHP php in team.team.livingPlayers)
@@ -161,11 +161,11 @@ public class DeathmatchManager : MonoBehaviour
                         if (php)
                         {
                             //Send DM notif, get players to grid
-                            php.pc.cmds.onlyThisUser.CallRpcRedeployAccepted();
+                            php.pc.cmds.onlyThisUser.RpcRedeployAccepted();
                             php.pc.cmds.positionSync.ignorePositionData = true;
                             Vector3 islandLocation = CellManager.cellManager.WorldPositionOfCell(battleCell);
                             islandLocation.y = 200;
-                            php.pc.cmds.CallRpcSummonPlayer(islandLocation);
+                            php.pc.cmds.RpcSummonPlayer(islandLocation);
                             php.pc.cmds.positionSync.SnapToPosition(islandLocation, Quaternion.identity);
 
                             // Update cell
@@ -203,8 +203,8 @@ public class DeathmatchManager : MonoBehaviour
         }
         if(activeBattle)
         {
-            php.pc.cmds.onlyThisUser.CallRpcStartDeathmatch(battleTimer, battleCell.x, battleCell.y);
-            php.pc.cmds.onlyThisUser.CallRpcSetDeathmatchTeam(GetPlayerDMTeam(php));
+            php.pc.cmds.onlyThisUser.RpcStartDeathmatch(battleTimer, battleCell.x, battleCell.y);
+            php.pc.cmds.onlyThisUser.RpcSetDeathmatchTeam(GetPlayerDMTeam(php));
         }
     }
 
@@ -269,7 +269,7 @@ public class DeathmatchManager : MonoBehaviour
                     ships.Add(ship);
                     ship.rejectBounties = true;
                     ship.targetingAggression = shipManager.TargetingAggression.aggressive;
-                    ship.CallRpcSyncAgression(2);
+                    ship.RpcSyncAgression(2);
                     ship.sProps.shipPressurelessEvent += CheckForEnd; //Just for a backup solution
                     ship.captainSpawningIn = true;
                     team.team.originalFlagShip = ship;
@@ -305,10 +305,10 @@ public class DeathmatchManager : MonoBehaviour
             {
                 foreach (playerHP php in team.team.livingPlayers)
                 {
-                    php.pc.cmds.onlyThisUser.CallRpcFinishResync(team.ship.gameObject);
+                    php.pc.cmds.onlyThisUser.RpcFinishResync(team.ship.gameObject);
                     php.pc.cmds.positionSync.ignorePositionData = false;
-                    php.pc.cmds.onlyThisUser.CallRpcStartDeathmatch(0, battleCell.x, battleCell.y);
-                    php.pc.cmds.onlyThisUser.CallRpcSetDeathmatchTeam(teamNumber);
+                    php.pc.cmds.onlyThisUser.RpcStartDeathmatch(0, battleCell.x, battleCell.y);
+                    php.pc.cmds.onlyThisUser.RpcSetDeathmatchTeam(teamNumber);
                 }
             }
             teamNumber++;
@@ -566,15 +566,15 @@ public class DeathmatchManager : MonoBehaviour
                     {
                         if(winner == -1)
                         {
-                            php.pc.cmds.onlyThisUser.CallRpcSendNotification("Match complete. Draw!");
+                            php.pc.cmds.onlyThisUser.RpcSendNotification("Match complete. Draw!");
                         }
                         else if (winner == teamNumber)
                         {
-                            php.pc.cmds.onlyThisUser.CallRpcSendNotification("Match complete. Your team wins!");
+                            php.pc.cmds.onlyThisUser.RpcSendNotification("Match complete. Your team wins!");
                         }
                         else
                         {
-                            php.pc.cmds.onlyThisUser.CallRpcSendNotification("Match complete. Your team lost!");
+                            php.pc.cmds.onlyThisUser.RpcSendNotification("Match complete. Your team lost!");
                         }
                     }
                 }
@@ -588,7 +588,7 @@ public class DeathmatchManager : MonoBehaviour
     private IEnumerator SlowEndMatch()
     {
         ForeachPlayer((playercontrol pc) => {
-            pc.cmds.onlyThisUser.CallRpcEndDeathmatch();
+            pc.cmds.onlyThisUser.RpcEndDeathmatch();
         });
         yield return new WaitForSeconds(10);
         ReturnPlayers();
@@ -604,7 +604,7 @@ public class DeathmatchManager : MonoBehaviour
             {
                 playercontrol flagB = null;
                 team.team.pvp = GMData.GMDataScript.pvp;
-                commands.cmds.CallRpcSetTeamPVPState(team.team.teamNumber, (GMData.GMDataScript.pvp));
+                commands.cmds.RpcSetTeamPVPState(team.team.teamNumber, (GMData.GMDataScript.pvp));
                 foreach (playerHP php in team.team.livingPlayers)
                 {
                     if (php)
@@ -612,8 +612,8 @@ public class DeathmatchManager : MonoBehaviour
                         //Send DM notif, get players to grid
                         php.pc.cmds.lpm.SetAndSyncGameMode(0);
                         php.pc.cmds.onlyThisUser.StartCoroutine(php.pc.cmds.onlyThisUser.RedeployTeam(15, true));
-                        php.pc.cmds.onlyThisUser.CallRpcStartResync();
-                        php.pc.cmds.onlyThisUser.CallRpcRedeployAccepted();
+                        php.pc.cmds.onlyThisUser.RpcStartResync();
+                        php.pc.cmds.onlyThisUser.RpcRedeployAccepted();
                         if (php.isCaptain)
                         {
                             flagB = php.pc;
@@ -623,7 +623,7 @@ public class DeathmatchManager : MonoBehaviour
 
                 if (flagB)
                 {
-                    flagB.cmds.onlyThisUser.CallRpcAskForPreferedSpawn();
+                    flagB.cmds.onlyThisUser.RpcAskForPreferedSpawn();
                 }
 
             }
@@ -777,7 +777,7 @@ public class DeathmatchManager : MonoBehaviour
 
     private void NotifyPlayer(playercontrol pc, string s)
     {
-        pc.cmds.onlyThisUser.CallRpcSendNotification(s);
+        pc.cmds.onlyThisUser.RpcSendNotification(s);
     }
 
     private void SetTeamReady(DMTeam t, bool ready)
@@ -873,7 +873,7 @@ public class DeathmatchManager : MonoBehaviour
 
     public void SendPoints(playercontrol pc)
     {
-        pc.cmds.onlyThisUser.CallRpcSyncDMPoints(teamPoints);
+        pc.cmds.onlyThisUser.RpcSyncDMPoints(teamPoints);
     }
 
     public void SyncPoints(int[] points)

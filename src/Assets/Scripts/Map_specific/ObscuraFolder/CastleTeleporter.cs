@@ -47,7 +47,7 @@ public class CastleTeleporter : MonoBehaviour
 
     public void RequestExtraction()
     {
-        playercontrol.localPC.cmds.CallCmdRequestFortExtract(sm.gameObject);
+        playercontrol.localPC.cmds.CmdRequestFortExtract(sm.gameObject);
     }
 
     private void OnDestroy()

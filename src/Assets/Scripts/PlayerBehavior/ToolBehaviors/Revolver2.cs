@@ -181,7 +181,7 @@ public class Revolver : toolBase
         base.TertiaryHit();
         if(am.damageEvent(this, 1) > -1)
         {
-            pc.cmds.CallCmdMeleeHitEffect();
+            pc.cmds.CmdMeleeHitEffect();
             primaryHitAudioSource.Play();
         }
         

@@ -27,7 +27,7 @@ public class SpyGlass : toolBase
         {
             if (missPenalty) { am.MeleeRecoil(); }
             secondaryHitAudioSource.Play();
-            pc.cmds.CallCmdSecMeleeHitEffect();
+            pc.cmds.CmdSecMeleeHitEffect();
         }
 	}
 }

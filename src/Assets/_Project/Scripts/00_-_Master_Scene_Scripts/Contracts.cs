@@ -158,11 +158,11 @@ public static class Contracts
             }
             if (playerHP.gameObject != captain.gameObject)
             {
-                playerHP.pc.cmds.onlyThisUser.CallRpcSendContractReward(reward, toDistribute * crewShares, 0);
+                playerHP.pc.cmds.onlyThisUser.RpcSendContractReward(reward, toDistribute * crewShares, 0);
                 amount -= toDistribute * crewShares;
             }
         }
-        captain.cmds.onlyThisUser.CallRpcSendContractReward(reward, amount, 0);
+        captain.cmds.onlyThisUser.RpcSendContractReward(reward, amount, 0);
     }
 
 
@@ -286,7 +286,7 @@ public static class Contracts
                     {
                         UI_HUDManager.HUDCanvas.ExplainDelivery();
                     }
-                    pc.cmds.CallCmdRequestContract(qc, shipObject);
+                    pc.cmds.CmdRequestContract(qc, shipObject);
                     QuestManager.qm.AdvanceQuestObjective(2, 0, 1);
                 }
                 break;
@@ -304,7 +304,7 @@ public static class Contracts
                     {
                         UI_HUDManager.HUDCanvas.ExplainHunt();
                     }
-                    pc.cmds.CallCmdRequestContract(qc, shipObject);
+                    pc.cmds.CmdRequestContract(qc, shipObject);
                     QuestManager.qm.AdvanceQuestObjective(4, 0, 1);
                 }
                 break;
@@ -314,7 +314,7 @@ public static class Contracts
                     UI_HUDManager.HUDCanvas.ExplainHarvest();
                 }
                 QuestManager.qm.AdvanceQuestObjective(3, 0, 1);
-                pc.cmds.CallCmdRequestContract(qc, shipObject);
+                pc.cmds.CmdRequestContract(qc, shipObject);
                 break;
             case Contract.ContractType.smuggling:
                 {
@@ -338,7 +338,7 @@ public static class Contracts
                         UI_HUDManager.HUDCanvas.ExplainSmuggling();
                     }
                     QuestManager.qm.AdvanceQuestObjective(9, 1, 1);
-                    pc.cmds.CallCmdRequestContract(qc, shipObject);
+                    pc.cmds.CmdRequestContract(qc, shipObject);
                 }
                 break;
             case Contract.ContractType.rescue:
@@ -347,7 +347,7 @@ public static class Contracts
                     UI_HUDManager.HUDCanvas.ExplainRescue();
                 }
                 QuestManager.qm.AdvanceQuestObjective(10, 0, 1);
-                pc.cmds.CallCmdRequestContract(qc, shipObject);
+                pc.cmds.CmdRequestContract(qc, shipObject);
                 break;
             case Contract.ContractType.capture:
                 if (pc.hpModule.isCaptain & !QuestManager.qm.IsChallengeComplete(QuestManager.Challenge.acceptCapture))
@@ -355,7 +355,7 @@ public static class Contracts
                     UI_HUDManager.HUDCanvas.ExplainCapture();
                 }
                 QuestManager.qm.AdvanceQuestObjective(11, 0, 1);
-                pc.cmds.CallCmdRequestContract(qc, shipObject);
+                pc.cmds.CmdRequestContract(qc, shipObject);
                 break;
             case Contract.ContractType.refining:
                 {
@@ -367,7 +367,7 @@ public static class Contracts
                         ChatManager.chatManager.AddMessage("Contract Denied: Insufficient gold to purchase.", null, Color.red, FontStyles.Normal, false, false, null);
                         return false;
                     }
-                    pc.cmds.CallCmdRequestContract(qc, shipObject);
+                    pc.cmds.CmdRequestContract(qc, shipObject);
                 }
                 break;
         }
@@ -1574,11 +1574,11 @@ public static class Contracts
 
                         if (captain)
                         {
-                            captain.pc.cmds.CallRpcSyncOutpostXP(cp.linkedDeployPoint.x, cp.linkedDeployPoint.y, cp.linkedDeployPoint.savedToIndex, newXP);
+                            captain.pc.cmds.RpcSyncOutpostXP(cp.linkedDeployPoint.x, cp.linkedDeployPoint.y, cp.linkedDeployPoint.savedToIndex, newXP);
                         }
                         else
                         {
-                            commands.cmds.CallRpcSyncOutpostXP(cp.linkedDeployPoint.x, cp.linkedDeployPoint.y, cp.linkedDeployPoint.savedToIndex, newXP);
+                            commands.cmds.RpcSyncOutpostXP(cp.linkedDeployPoint.x, cp.linkedDeployPoint.y, cp.linkedDeployPoint.savedToIndex, newXP);
                         }
                     }
                 }
@@ -1655,7 +1655,7 @@ public static class Contracts
                 }
                 CellData.InfluenceStack[] stacks = new CellData.InfluenceStack[] { new CellData.InfluenceStack(gtd.clanID, influence) };
                 cd.InfluenceBomb(stacks);
-                commands.cmds.CallRpcInfluenceBomb(x, y, stacks);
+                commands.cmds.RpcInfluenceBomb(x, y, stacks);
             }
         }
 
@@ -1691,7 +1691,7 @@ public static class Contracts
                 {
                     if (playerHP.clanId != gtd.clanID & playerHP.clanId != 0 && (playerHP.clanId == involved1 || playerHP.clanId == involved2))
                     {
-                        playerHP.pc.cmds.onlyThisUser.CallRpcWarnOfContract(sourceCell.location.x, sourceCell.location.y, destinationCell.location.x, destinationCell.location.y);
+                        playerHP.pc.cmds.onlyThisUser.RpcWarnOfContract(sourceCell.location.x, sourceCell.location.y, destinationCell.location.x, destinationCell.location.y);
                     }
                 }
             }
@@ -1843,13 +1843,13 @@ public static class Contracts
                 foreach (playerHP player in GMData.GMDataScript.teamData[baseContract.contractedTeam].livingPlayers)
                 {
                     if (player)
-                        player.pc.cmds.onlyThisUser.CallRpcSetContractProgress(objectiveNumber, progress, GetBaseContractSlot(), ship);
+                        player.pc.cmds.onlyThisUser.RpcSetContractProgress(objectiveNumber, progress, GetBaseContractSlot(), ship);
                 }
             }
 
             public virtual void SyncObjective(commands cmds)
             {
-                cmds.CallRpcSetContractProgress(objectiveNumber, progress, baseContract.savedIntoSlot, null); 
+                cmds.RpcSetContractProgress(objectiveNumber, progress, baseContract.savedIntoSlot, null); 
             }
 
             public void CollectResources(shipManager sm, CFDeliveryPoint dp)
@@ -1875,7 +1875,7 @@ public static class Contracts
                         if (cpar != null && !cpar.willBeDeleted && (int)cpar.cargoType == objectiveData.resource)
                         {
                             cpar.willBeDeleted = true;
-                            playercontrol.localPC.cmds.CallCmdDestroyParcelOnPad(sm.gameObject, cp.sp.partNum, cpar.id);
+                            playercontrol.localPC.cmds.CmdDestroyParcelOnPad(sm.gameObject, cp.sp.partNum, cpar.id);
                             parcelsTaken++;
                             pT++;
                             if (pT >= oG || parcelsTaken > 5)
@@ -1900,7 +1900,7 @@ public static class Contracts
                 }
 
                 commands PCORCMDS = sm.pilot.GetComponent<commands>();
-                PCORCMDS.CallCmdIncreaseContractProgress(objectiveNumber, parcelsTaken, GetBaseContractSlot(), sm.gameObject);
+                PCORCMDS.CmdIncreaseContractProgress(objectiveNumber, parcelsTaken, GetBaseContractSlot(), sm.gameObject);
 
             }
 
@@ -1951,7 +1951,7 @@ public static class Contracts
                 }
 
                 commands PCORCMDS = sm.pilot.GetComponent<commands>();
-                PCORCMDS.CallCmdIncreaseContractProgress(objectiveNumber, parcelsTaken, GetBaseContractSlot(), sm.gameObject);
+                PCORCMDS.CmdIncreaseContractProgress(objectiveNumber, parcelsTaken, GetBaseContractSlot(), sm.gameObject);
             }
 
             public virtual void CleanUpObjective()
@@ -1964,6 +1964,7 @@ public static class Contracts
                 SetProgress(-1, null);
                 SetProgressForAllParticipants();
             }
+        }
 
             [Serializable]
             public class ObjectiveDelivery : Objective
@@ -2196,9 +2197,9 @@ public static class Contracts
                     success |= complete;
                     pc.inventory.QuickDropActiveTool(false);
                     UIAudiomanager.UIAM.stowParcel.Play();
-                    pc.cmds.CallCmdDestroyParcel(ic.cargoParcel.id);
+                    pc.cmds.CmdDestroyParcel(ic.cargoParcel.id);
                     IncreaseProgress(1, null);
-                    pc.cmds.CallCmdIncreaseContractProgress(objectiveNumber, 1, baseContract.savedIntoSlot, null);
+                    pc.cmds.CmdIncreaseContractProgress(objectiveNumber, 1, baseContract.savedIntoSlot, null);
                 }
             }
 
@@ -2324,7 +2325,7 @@ public static class Contracts
                             {
                                 Debug.Log("hunt ship defeated");
                             }
-                            playercontrol.localPC.cmds.CallCmdHuntShipDefeated(baseContract.savedIntoSlot, objectiveNumber, sm.gameObject);
+                            playercontrol.localPC.cmds.CmdHuntShipDefeated(baseContract.savedIntoSlot, objectiveNumber, sm.gameObject);
                         }
                         sm.sProps.shipDefeatedEvent -= HuntedShipDestroyed;
                     }
@@ -2344,7 +2345,7 @@ public static class Contracts
                             {
                                 Debug.Log("request sent");
                             }
-                            pc.cmds.CallCmdRequestHuntSpawn(baseContract.savedIntoSlot, objectiveNumber);
+                            pc.cmds.CmdRequestHuntSpawn(baseContract.savedIntoSlot, objectiveNumber);
                             pc.playerEnteredCellEventHandler -= SpawnEncounter;
                         }
                         else
@@ -2386,11 +2387,11 @@ public static class Contracts
                                 cellLocation = Vector2Int.right;
                             }
                             cellLocation = cellData.location + cellLocation;
-                            enemyShip.CallRpcCallToCell(cellLocation.x, cellLocation.y);
+                            enemyShip.RpcCallToCell(cellLocation.x, cellLocation.y);
                         }
                         else
                         {
-                            enemyShip.CallRpcCallToCell(cellData.location.x, cellData.location.y);
+                            enemyShip.RpcCallToCell(cellData.location.x, cellData.location.y);
                         }
 
                         huntShip = enemyShip;
@@ -2432,7 +2433,7 @@ public static class Contracts
                             {
                                 backupShip.GiveBounty(bounty);
                             }
-                            backupShip.CallRpcCallToCell(cellData.location.x, cellData.location.y);
+                            backupShip.RpcCallToCell(cellData.location.x, cellData.location.y);
                             backupShip.ServerBuffShip(handCannonPower, 0, maxHP);
                         }
                     }
@@ -2445,7 +2446,7 @@ public static class Contracts
                     {
                         cObj = huntShip.gameObject;
                     }
-                    cmds.CallRpcSetContractProgress(objectiveNumber, progress, baseContract.savedIntoSlot, cObj);
+                    cmds.RpcSetContractProgress(objectiveNumber, progress, baseContract.savedIntoSlot, cObj);
                 }
 
                 public override void CleanUpObjective()
@@ -2652,9 +2653,9 @@ public static class Contracts
                     success |= complete;
                     pc.inventory.QuickDropActiveTool(false);
                     UIAudiomanager.UIAM.stowParcel.Play();
-                    pc.cmds.CallCmdDestroyParcel(ic.cargoParcel.id);
+                    pc.cmds.CmdDestroyParcel(ic.cargoParcel.id);
                     IncreaseProgress(1, null);
-                    pc.cmds.CallCmdIncreaseContractProgress(objectiveNumber, 1, baseContract.savedIntoSlot, null);
+                    pc.cmds.CmdIncreaseContractProgress(objectiveNumber, 1, baseContract.savedIntoSlot, null);
                 }
             }
 
@@ -2809,9 +2810,9 @@ public static class Contracts
                     success |= complete;
                     pc.inventory.QuickDropActiveTool(false);
                     UIAudiomanager.UIAM.stowParcel.Play();
-                    pc.cmds.CallCmdDestroyParcel(ic.cargoParcel.id);
+                    pc.cmds.CmdDestroyParcel(ic.cargoParcel.id);
                     IncreaseProgress(1, null);
-                    pc.cmds.CallCmdIncreaseContractProgress(objectiveNumber, 1, baseContract.savedIntoSlot, null);
+                    pc.cmds.CmdIncreaseContractProgress(objectiveNumber, 1, baseContract.savedIntoSlot, null);
                 }
             }
 
@@ -2855,7 +2856,7 @@ public static class Contracts
                 public override void SyncObjective(commands cmds)
                 {
                     base.SyncObjective(cmds);
-                    cmds.CallRpcAddDump(objectiveData.location.x, objectiveData.location.y, cargoDump.savedToIndex, dumpID, cg);
+                    cmds.RpcAddDump(objectiveData.location.x, objectiveData.location.y, cargoDump.savedToIndex, dumpID, cg);
                 }
 
                 public override void StartObjective()
@@ -2885,7 +2886,7 @@ public static class Contracts
 
                         foreach (playerHP player in GMData.GMDataScript.teamData[baseContract.contractedTeam].livingPlayers)
                         {
-                            player.pc.cmds.onlyThisUser.CallRpcAddDump(objectiveData.location.x, objectiveData.location.y, cargoDump.savedToIndex, dumpID, cgf);
+                            player.pc.cmds.onlyThisUser.RpcAddDump(objectiveData.location.x, objectiveData.location.y, cargoDump.savedToIndex, dumpID, cgf);
                         }
                     }
                 }
@@ -2962,7 +2963,7 @@ public static class Contracts
                 public override void SyncObjective(commands cmds)
                 {
                     base.SyncObjective(cmds);
-                    cmds.CallRpcAddDump(objectiveData.location.x, objectiveData.location.y, cargoDump.savedToIndex, dumpID, cg);
+                    cmds.RpcAddDump(objectiveData.location.x, objectiveData.location.y, cargoDump.savedToIndex, dumpID, cg);
                 }
 
                 public override void StartObjective()
@@ -2991,7 +2992,7 @@ public static class Contracts
 
                         foreach (playerHP player in GMData.GMDataScript.teamData[baseContract.contractedTeam].livingPlayers)
                         {
-                            player.pc.cmds.onlyThisUser.CallRpcAddDump(objectiveData.location.x, objectiveData.location.y, cargoDump.savedToIndex, dumpID, cgf);
+                            player.pc.cmds.onlyThisUser.RpcAddDump(objectiveData.location.x, objectiveData.location.y, cargoDump.savedToIndex, dumpID, cgf);
                         }
                     }
                 }
@@ -3010,7 +3011,7 @@ public static class Contracts
                             {
                                 Debug.Log("request sent");
                             }
-                            pc.cmds.CallCmdRequestHuntSpawn(baseContract.savedIntoSlot, objectiveNumber);
+                            pc.cmds.CmdRequestHuntSpawn(baseContract.savedIntoSlot, objectiveNumber);
                             pc.playerEnteredCellEventHandler -= SpawnEncounter;
                         }
                         else
@@ -3034,12 +3035,12 @@ public static class Contracts
                         difficulty = Mathf.Clamp(baseContract.contractedShip.GetStartMass() / 8000, 0, 3);
                     }
                     shipManager enemyShip = cellData.SpawnHuntShip(difficulty, GMData.GMDataScript.teamData.Length - 1, false, true);
-                    enemyShip.CallRpcCallToCell(cellData.location.x, cellData.location.y);
+                    enemyShip.RpcCallToCell(cellData.location.x, cellData.location.y);
 
                     if (baseContract.contractedShip)
                     {
                         enemyShip.aiBrain.shipToAttack = baseContract.contractedShip;
-                        commands.cmds.CallRpcSyncShipAttackTarget(enemyShip.gameObject, baseContract.contractedShip.gameObject);
+                        commands.cmds.RpcSyncShipAttackTarget(enemyShip.gameObject, baseContract.contractedShip.gameObject);
                     }
 
                     
@@ -3221,7 +3222,7 @@ public static class Contracts
                         if (progress == 1)
                         {
                             SetProgress(2, rescue);
-                            playercontrol.localPC.cmds.CallCmdSetContractProgress(objectiveNumber, 2, baseContract.savedIntoSlot, rescue.gameObject);
+                            playercontrol.localPC.cmds.CmdSetContractProgress(objectiveNumber, 2, baseContract.savedIntoSlot, rescue.gameObject);
                             dp.abort = true;
                         }
                     }
@@ -3241,7 +3242,7 @@ public static class Contracts
                             {
                                 Debug.Log("request sent");
                             }
-                            pc.cmds.CallCmdRequestHuntSpawn(baseContract.savedIntoSlot, objectiveNumber);
+                            pc.cmds.CmdRequestHuntSpawn(baseContract.savedIntoSlot, objectiveNumber);
                             pc.playerEnteredCellEventHandler -= SpawnEncounter;
                         }
                         else
@@ -3283,7 +3284,7 @@ public static class Contracts
                     {
                         cObj = rescueShip.gameObject;
                     }
-                    cmds.CallRpcSetContractProgress(objectiveNumber, progress, baseContract.savedIntoSlot, cObj);
+                    cmds.RpcSetContractProgress(objectiveNumber, progress, baseContract.savedIntoSlot, cObj);
                 }
 
                 public override void CleanUpObjective()
@@ -3448,7 +3449,7 @@ public static class Contracts
                         if (progress == 1)
                         {
                             SetProgress(2, rescue);
-                            playercontrol.localPC.cmds.CallCmdSetContractProgress(objectiveNumber, 2, baseContract.savedIntoSlot, rescue.gameObject);
+                            playercontrol.localPC.cmds.CmdSetContractProgress(objectiveNumber, 2, baseContract.savedIntoSlot, rescue.gameObject);
                             dp.abort = true;
                         }
                     }
@@ -3468,7 +3469,7 @@ public static class Contracts
                             {
                                 Debug.Log("request sent");
                             }
-                            playercontrol.localPC.cmds.CallCmdRequestHuntSpawn(baseContract.savedIntoSlot, objectiveNumber);
+                            playercontrol.localPC.cmds.CmdRequestHuntSpawn(baseContract.savedIntoSlot, objectiveNumber);
                             pc.playerEnteredCellEventHandler -= SpawnEncounter;
                         }
                         else
@@ -3496,11 +3497,11 @@ public static class Contracts
                             cellLocation *= 2;
                             cellLocation = cellData.location + cellLocation;
                             
-                            enemyShip.CallRpcCallToCell(cellLocation.x, cellLocation.y);
+                            enemyShip.RpcCallToCell(cellLocation.x, cellLocation.y);
                         }
                         else
                         {
-                            enemyShip.CallRpcCallToCell(cellData.location.x, cellData.location.y);
+                            enemyShip.RpcCallToCell(cellData.location.x, cellData.location.y);
                         }
 
                         captureShip = enemyShip;
@@ -3516,7 +3517,7 @@ public static class Contracts
                             SaveData3 bsd = CellData.ShipSpawn.RollOnSpawnSet(CellManager.cellManager.airshipSpawnsByDifficulty[Mathf.Max(baseContract.difficulty - 1, 0)].shipSpawns, out int bounty);
                             shipManager bShip = AirshipGenerator.AsyncFileToShip(bsd, enemyShip.transform.position + enemyShip.transform.right * 100, enemyShip.transform.rotation, commands.cmds, 7, GMData.GMDataScript.teamData.Length - 1).GetComponent<shipManager>();
                             bShip.GiveBounty(bounty);
-                            bShip.CallRpcCallToCell(cellData.location.x, cellData.location.y);
+                            bShip.RpcCallToCell(cellData.location.x, cellData.location.y);
                         }
                     }
                 }
@@ -3528,7 +3529,7 @@ public static class Contracts
                     {
                         cObj = captureShip.gameObject;
                     }
-                    cmds.CallRpcSetContractProgress(objectiveNumber, progress, baseContract.savedIntoSlot, cObj);
+                    cmds.RpcSetContractProgress(objectiveNumber, progress, baseContract.savedIntoSlot, cObj);
                 }
 
                 public override void CleanUpObjective()
@@ -3560,6 +3561,5 @@ public static class Contracts
                 }
 
             }
-        }
     }
 }

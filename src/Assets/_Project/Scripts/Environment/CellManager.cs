@@ -621,7 +621,7 @@ public class CellManager : MonoBehaviour
                 if(++i == 16)
                 {
                     i = 0;
-                    commands.cmds.CallRpcBatchDestroyParcels(batch);
+                    commands.cmds.RpcBatchDestroyParcels(batch);
                     yield return new WaitForSeconds(0.25f);
                 }
             }
@@ -633,7 +633,7 @@ public class CellManager : MonoBehaviour
                 batch[i] = -1;
                 i++;
             }
-            commands.cmds.CallRpcBatchDestroyParcels(batch);
+            commands.cmds.RpcBatchDestroyParcels(batch);
         }
     }
 
@@ -885,7 +885,7 @@ public class CellManager : MonoBehaviour
         int cellX = cell.location.x;
         int cellY = cell.location.y;
         GMData.GMDataScript.SetInstallationLocation(cellX, cellY);
-        commands.cmds.CallRpcSyncInstallationLocation(cellX, cellY);
+        commands.cmds.RpcSyncInstallationLocation(cellX, cellY);
 
         for (int i = 0; i < shipsToSpawn; i++)
         {
@@ -894,7 +894,7 @@ public class CellManager : MonoBehaviour
             shipManager sm = go.GetComponent<shipManager>();
             sm.GiveBounty(ss.bounty);
             GMData.GMDataScript.AddInstallationShip(sm);
-            commands.cmds.CallRpcSyncInstallationShip(go);
+            commands.cmds.RpcSyncInstallationShip(go);
 
             if (buffingHP)
             {

@@ -244,7 +244,7 @@ public class pseudoTree : MonoBehaviour
                 if(QuestManager.qm.explorationProgress.mapsToExplore[cd.index].DiscoverResource((int)dropsResource))
                     UI_HUDManager.HUDCanvas.QuestCompletePopup("Resource Discovered", CargoParcel.GetResourceName(dropsResource), "on " + cd.cellName);
             }
-            pi.plcon.cmds.CallCmdDamageTree(treeID, (short)cd.location.x, (short)cd.location.y);
+            pi.plcon.cmds.CmdDamageTree(treeID, (short)cd.location.x, (short)cd.location.y);
             CrosshairManager.crosshair.HitMarker();
             if(subTree)
             {
@@ -285,7 +285,7 @@ public class pseudoTree : MonoBehaviour
 		if (treeID > -1)
 		{
 			CellData cd = transform.root.GetComponent<CellData>();
-			playercontrol.localPC.cmds.CallCmdDamageTree(treeID, (short)cd.location.x, (short)cd.location.y);
+			playercontrol.localPC.cmds.CmdDamageTree(treeID, (short)cd.location.x, (short)cd.location.y);
 			CrosshairManager.crosshair.HitMarker();
 		}
 	}

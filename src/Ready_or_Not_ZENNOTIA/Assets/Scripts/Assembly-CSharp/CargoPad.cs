@@ -88,7 +88,7 @@ public class CargoPad : Activatable, CargoReceiver
             {
                 if ((bool)cargos[i])
                 {
-                    cmds.CallCmdMoveParcel(cargos[i].id, parcelsOnPad[i].transform.position);
+                    cmds.CmdMoveParcel(cargos[i].id, parcelsOnPad[i].transform.position);
                     sm.cargoWeight -= cargoWeight;
                     sm.sProps.loadedCargoCount--;
                     cargos[i] = null;
@@ -238,7 +238,7 @@ public class CargoPad : Activatable, CargoReceiver
         {
             if (!cargoParcel)
             {
-                pc.cmds.CallCmdAddCargoToPad(sp.sm.gameObject, sp.partNum, pc.activeTool.GetComponent<InventoryCargo>().cargoParcel.id);
+                pc.cmds.CmdAddCargoToPad(sp.sm.gameObject, sp.partNum, pc.activeTool.GetComponent<InventoryCargo>().cargoParcel.id);
                 pc.inventory.QuickDropActiveTool(false);
                 UIAudiomanager.UIAM.stowParcel.Play();
                 return true;
@@ -345,7 +345,7 @@ public class CargoPad : Activatable, CargoReceiver
             if ((bool)cargos[slot])
             {
                 UIAudiomanager.UIAM.takeParcel.Play();
-                pc.cmds.CallCmdTakeCargoFromPad(sp.sm.gameObject, sp.partNum, GetCargoInSlot(slot).id);
+                pc.cmds.CmdTakeCargoFromPad(sp.sm.gameObject, sp.partNum, GetCargoInSlot(slot).id);
                 return true;
             }
         }
@@ -386,7 +386,7 @@ public class CargoPad : Activatable, CargoReceiver
     {
         if (CanAcceptMoreCargo())
         {
-            playercontrol.localPC.cmds.CallCmdAddCargoToPad(sm.gameObject, sp.partNum, pid);
+            playercontrol.localPC.cmds.CmdAddCargoToPad(sm.gameObject, sp.partNum, pid);
             return true;
         }
         return false;

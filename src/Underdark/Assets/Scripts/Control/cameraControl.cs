@@ -1,4 +1,4 @@
-using GMData;
+using static GMData;
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -58,7 +58,7 @@ public class cameraControl : MonoBehaviour
         speedLinesPS = speedLinesT.GetComponentInChildren<ParticleSystem>();
         speedLinesPSEm = speedLinesPS.emission;
         speedLinesPSMain = speedLinesPS.main;
-        if (GMDataScript.GameMode != gameMode.normal)
+        if (GMDataScript.GameMode != GameModesData.GameModes.outpost)
         {
             Cursor.lockState = CursorLockMode.Confined;
             pc.spectating = true;

@@ -101,7 +101,7 @@ public class Rideable : MonoBehaviour
 	{
 		if (!playercontrol.localPC.movementOverride)
 		{
-			playercontrol.localPC.cmds.CallCmdMountRideable(sp.sm.gameObject, sp.partNum);
+			playercontrol.localPC.cmds.CmdMountRideable(sp.sm.gameObject, sp.partNum);
 		}
 	}
 
@@ -133,7 +133,7 @@ public class Rideable : MonoBehaviour
 			playercontrol.turretBody.transform.localPosition = Vector3.zero;
 			playercontrol.turretBody.transform.localRotation = Quaternion.identity;
 			playercontrol.firstPersonBody.gameObject.SetActive(false);
-			playercontrol.turretBody.ToggleHeadShadowsOnly(headShadowsOnly: true);
+			playercontrol.turretBody.ToggleHeadShadowsOnly(shadowsOnly: true);
 		}
 		base.gameObject.tag = "Untagged";
 		if (automaticHandsFree)
@@ -192,11 +192,11 @@ public class Rideable : MonoBehaviour
 					userPC.turretBody.gameObject.SetActive(false);
 					userPC.turretBody.transform.parent = null;
 					userPC.firstPersonBody.gameObject.SetActive(true);
-					userPC.turretBody.ToggleHeadShadowsOnly(headShadowsOnly: false);
+					userPC.turretBody.ToggleHeadShadowsOnly(shadowsOnly: false);
 				}
 				if (networkManageDismount)
 				{
-					userPC.cmds.CallCmdDismountRideable(sp.sm.gameObject, sp.partNum);
+					userPC.cmds.CmdDismountRideable(sp.sm.gameObject, sp.partNum);
 				}
 				base.gameObject.tag = "active";
 				userPC.ResetForces();
@@ -234,7 +234,7 @@ public class Rideable : MonoBehaviour
 				userPC.turretBody.gameObject.SetActive(false);
 				userPC.turretBody.transform.parent = null;
 				userPC.firstPersonBody.gameObject.SetActive(true);
-				userPC.turretBody.ToggleHeadShadowsOnly(headShadowsOnly: false);
+				userPC.turretBody.ToggleHeadShadowsOnly(shadowsOnly: false);
 				userPC.firstPersonBody.OverrideIKTargets(leftFootTarget, rightFootTarget, leftHandTarget, rightHandTarget);
 				userPC.firstPersonBody.OverrideAnimation(animationOverride);
 				userPC.firstPersonBody.transform.parent = bodyAnchor;
@@ -243,7 +243,7 @@ public class Rideable : MonoBehaviour
 				userPC.firstPersonBody.transform.localScale = Vector3.one * 0.7f;
 				userPC.firstPersonBody.swivelTorso = true;
 			}
-			userPC.cmds.CallCmdToggleHandsFreeRideable(sp.sm.gameObject, sp.partNum, handsFreeEnabled: true);
+			userPC.cmds.CmdToggleHandsFreeRideable(sp.sm.gameObject, sp.partNum, handsFree: true);
 		}
 		else
 		{
@@ -272,7 +272,7 @@ public class Rideable : MonoBehaviour
 				userPC.turretBody.transform.localPosition = Vector3.zero;
 				userPC.turretBody.transform.localRotation = Quaternion.identity;
 				userPC.firstPersonBody.gameObject.SetActive(false);
-				userPC.turretBody.ToggleHeadShadowsOnly(headShadowsOnly: true);
+				userPC.turretBody.ToggleHeadShadowsOnly(shadowsOnly: true);
 				userPC.firstPersonBody.OverrideIKTargets(null, null, null, null);
 				userPC.firstPersonBody.OverrideAnimation(0);
 				userPC.firstPersonBody.transform.parent = userPC.transform;
@@ -284,7 +284,7 @@ public class Rideable : MonoBehaviour
 			}
 			if (!dismounting)
 			{
-				userPC.cmds.CallCmdToggleHandsFreeRideable(sp.sm.gameObject, sp.partNum, handsFreeEnabled: false);
+				userPC.cmds.CmdToggleHandsFreeRideable(sp.sm.gameObject, sp.partNum, handsFree: false);
 			}
 		}
 		else
@@ -311,7 +311,7 @@ public class Rideable : MonoBehaviour
 				{
 					if (blockableDismount && Physics.CheckBox(dismountBox.transform.position + dismountBox.transform.rotation * dismountBox.center, Vector3.Scale(dismountBox.size, dismountBox.transform.lossyScale) / 2f, dismountBox.transform.rotation, 257))
 					{
-						CrosshairManager.crosshair.SetToolTip("Dismount Obstructed", 3f, interactive: true);
+						CrosshairManager.crosshair.SetToolTip("Dismount Obstructed", 3f, forceShow: true);
 					}
 					else
 					{
@@ -362,7 +362,7 @@ public class Rideable : MonoBehaviour
 			{
 				MountRemotePlayer(pc);
 			}
-			cmds.CallRpcMountRideable(sp.sm.gameObject, sp.partNum);
+			cmds.RpcMountRideable(sp.sm.gameObject, sp.partNum);
 		}
 	}
 

@@ -7,7 +7,7 @@ public class JointEjector : Activatable
 
     public override bool Activate(playercontrol activator)
     {
-        activator.cmds.CallCmdEjectJoints(sm.gameObject);
+        activator.cmds.CmdEjectJoints(sm.gameObject);
         a.Play();
         return base.Activate(activator);
     }

@@ -72,7 +72,7 @@ public class JointLinker : MonoBehaviour
             {
                 breakTimer = 0;
                 Eject();
-                playercontrol.localPC.cmds.CallCmdEjectJoint(sp.sm.gameObject, sp.partNum);
+                playercontrol.localPC.cmds.CmdEjectJoint(sp.sm.gameObject, sp.partNum);
             }
         }
     }
@@ -83,9 +83,9 @@ public class JointLinker : MonoBehaviour
         {
             if (leadJoint)
             {
-                msg.cmds.CallRpcLinkJoints(sp.sm.gameObject, sp.partNum, neighboringJoint.sp.sm.gameObject, neighboringJoint.sp.partNum);
+                msg.cmds.RpcLinkJoints(sp.sm.gameObject, sp.partNum, neighboringJoint.sp.sm.gameObject, neighboringJoint.sp.partNum);
             }
-            msg.cmds.CallRpcSyncSlave(sp.sm.gameObject, sp.sm.master?.gameObject, sp.sm.slaveDepth);
+            msg.cmds.RpcSyncSlave(sp.sm.gameObject, sp.sm.master?.gameObject, sp.sm.slaveDepth);
         }
     }
 
@@ -196,7 +196,7 @@ public class JointLinker : MonoBehaviour
             {
                 return;
             }
-            playercontrol.localPC.cmds.CallCmdLinkJoints(sp.sm.gameObject, sp.partNum, otherJL.sp.sm.gameObject, otherJL.sp.partNum);
+            playercontrol.localPC.cmds.CmdLinkJoints(sp.sm.gameObject, sp.partNum, otherJL.sp.sm.gameObject, otherJL.sp.partNum);
         }
     }
 

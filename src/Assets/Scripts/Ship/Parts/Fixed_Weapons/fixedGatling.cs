@@ -223,7 +223,7 @@ public class fixedGatling : fixedCannon
                             int odamage = (int)(damage * Mathf.Clamp01(-(hitData.distance-50)/100+1));
                             if (shipMan.isServer && shipMan.isAI)
                             {
-                                commands.cmds.CallRpcServerDamagePlayer(odamage, hitData.collider.transform.root.gameObject);
+                                commands.cmds.RpcServerDamagePlayer(odamage, hitData.collider.transform.root.gameObject);
                                 hitData.collider.transform.root.gameObject.GetComponent<playerHP>().hp -= odamage;
                             }
                             else if (playercontrol.localPC)
@@ -232,11 +232,11 @@ public class fixedGatling : fixedCannon
                                 hitData.collider.transform.root.gameObject.GetComponent<playerHP>().hp -= odamage;
                                 if (shipMan.isAI)
                                 {
-                                    playercontrol.localPC.cmds.auxiliaryCommands.CallCmdSendPlayerDamage(damage, hitData.collider.transform.root.gameObject);
+                                    playercontrol.localPC.cmds.auxiliaryCommands.CmdSendPlayerDamage(damage, hitData.collider.transform.root.gameObject);
                                 }
                                 else
                                 {
-                                    playercontrol.localPC.cmds.CallCmdSendPlayerDamage(damage, hitData.collider.transform.root.gameObject);
+                                    playercontrol.localPC.cmds.CmdSendPlayerDamage(damage, hitData.collider.transform.root.gameObject);
                                     CrosshairManager.crosshair.PlayerHitMarker();
                                 }
                             }
@@ -263,7 +263,7 @@ public class fixedGatling : fixedCannon
                     {
                         if (!shipMan.isServer)
                         {
-                            playercontrol.localPC.cmds.CallCmdEarlyReloadOne(shipMan.gameObject, sp.partNum);
+                            playercontrol.localPC.cmds.CmdEarlyReloadOne(shipMan.gameObject, sp.partNum);
                         }
                         else
                         {

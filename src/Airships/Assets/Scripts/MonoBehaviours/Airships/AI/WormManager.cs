@@ -130,7 +130,7 @@ public class WormManager : MonoBehaviour {
             } else {
                 sm.SubscribeFinalize(() => AutoPilot.AIDefendCell(sm, defendedCell));
             }
-            commands.cmds.CallRpcSyncCellDefense(sm.gameObject, defendedCell.x, defendedCell.y);
+            commands.cmds.RpcSyncCellDefense(sm.gameObject, defendedCell.x, defendedCell.y);
         }
     }
 

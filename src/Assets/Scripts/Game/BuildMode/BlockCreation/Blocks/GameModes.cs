@@ -5,5 +5,10 @@ public static class GameModesData {
 		sand,
 		expedition,
 		battlefield,
+		island,
+		outpost,
+		Survival,
+		Custom,
+		Tournament,
 	}
 }

@@ -1,0 +1,93 @@
+// The start: does the host's part of the Unity player for the game's scripts. It boots the engine
+// stand-in, registers the scene builders (Scenes.cs), loads scene 0 ("build", the hangar), runs frames
+// and feeds the commands read from standard input (see README).
+using System;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        Scenes.Register();
+        UnityEngine.SceneManagement.SceneManager.LoadScene(0);
+        EngineHost.RunFrames(2);
+        string line; bool any = false;
+        while (!EngineHost.QuitRequested && (line = Console.ReadLine()) != null)
+        {
+            any = true;
+            var words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith("#")) continue;
+            try { if (!Run(words)) break; }
+            catch (Exception e) { Console.WriteLine("error: " + e.Message); }
+        }
+        if (!any) EngineHost.RunFrames(120);
+        return 0;
+    }
+
+    static bool Run(string[] w)
+    {
+        switch (w[0])
+        {
+            case "quit": Application.Quit(); return false;
+            case "frames": EngineHost.RunFrames(w.Length > 1 ? int.Parse(w[1]) : 1); return true;
+            case "screen": Screen(); return true;
+            case "key":
+                var key = (KeyCode)Enum.Parse(typeof(KeyCode), w[1], true);
+                var mode = w.Length > 2 ? w[2] : "press";
+                if (mode != "up") Input.SetKey(key, true);
+                if (mode == "press") EngineHost.RunFrame();
+                if (mode != "down") Input.SetKey(key, false);
+                break;
+            case "click":
+                var target = Find(string.Join(" ", w.Skip(1)));
+                var data = new PointerEventData(EventSystem.current);
+                foreach (var h in target.GetComponents<IPointerClickHandler>()) h.OnPointerClick(data);
+                break;
+            case "type":
+                var field = Find(w[1]);
+                var text = w.Length > 2 ? w[2] : "";
+                if (field.GetComponent<InputField>() is InputField f) { f.text = text; f.onEndEdit.Invoke(text); }
+                else if (field.GetComponent<TMP_InputField>() is TMP_InputField t) { t.text = text; t.onEndEdit.Invoke(text); t.onSubmit.Invoke(text); }
+                break;
+            default: Console.WriteLine("unknown command: " + w[0]); return true;
+        }
+        EngineHost.RunFrame();
+        return true;
+    }
+
+    static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+
+    static GameObject Find(string path)
+    {
+        var all = EngineHost.AllGameObjects.Where(g => g.activeInHierarchy).ToList();
+        return all.FirstOrDefault(g => PathOf(g.transform) == path) ?? all.FirstOrDefault(g => g.name == path)
+            ?? throw new ArgumentException("no active object " + path);
+    }
+
+    static void Screen()
+    {
+        foreach (var g in EngineHost.AllGameObjects.Where(g => g.activeInHierarchy))
+        {
+            var p = PathOf(g.transform);
+            foreach (var c in g.GetComponents<Component>())
+            {
+                if (c is Behaviour b && !b.enabled) continue;
+                switch (c)
+                {
+                    case Text t: Console.WriteLine($"text     {p}: {t.text}"); break;
+                    case TMP_Text t: Console.WriteLine($"text     {p}: {t.text}"); break;
+                    case Button _: Console.WriteLine($"button   {p}"); break;
+                    case Toggle t: Console.WriteLine($"toggle   {p}: {(t.isOn ? "on" : "off")}"); break;
+                    case Slider s: Console.WriteLine($"slider   {p}: {s.value}"); break;
+                    case Dropdown d: Console.WriteLine($"dropdown {p}: {(d.options.Count > d.value ? d.options[d.value].text : "")} ({string.Join(", ", d.options.Select(o => o.text))})"); break;
+                    case InputField f: Console.WriteLine($"input    {p}: {f.text}"); break;
+                    case TMP_InputField f: Console.WriteLine($"input    {p}: {f.text}"); break;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,32 @@
+// The scene builders the engine stand-in runs for SceneManager.LoadScene: they put the game's own
+// components on objects, as the scene files would, with only the references those components read.
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+static class Scenes
+{
+    public static void Register()
+    {
+        EngineHost.RegisterScene("build", Hangar);
+    }
+
+    static GameObject Make(string name, Transform parent = null, params System.Type[] components)
+    {
+        var go = new GameObject(name, components);
+        if (parent != null) go.transform.SetParent(parent, false);
+        return go;
+    }
+
+    static void Camera(string tag = "MainCamera")
+    {
+        var cam = Make("Main Camera", null, typeof(Camera));
+        cam.tag = tag;
+        Make("EventSystem", null, typeof(EventSystem));
+    }
+
+    static void Hangar()
+    {
+        Camera();
+        Make("Canvas", null, typeof(RectTransform), typeof(Canvas));
+    }
+}
