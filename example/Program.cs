@@ -42,17 +42,8 @@ static class Program
                 if (mode == "press") EngineHost.RunFrame();
                 if (mode != "down") Input.SetKey(key, false);
                 break;
-            case "click":
-                var target = Find(string.Join(" ", w.Skip(1)));
-                var data = new PointerEventData(EventSystem.current);
-                foreach (var h in target.GetComponents<IPointerClickHandler>()) h.OnPointerClick(data);
-                break;
-            case "type":
-                var field = Find(w[1]);
-                var text = w.Length > 2 ? w[2] : "";
-                if (field.GetComponent<InputField>() is InputField f) { f.text = text; f.onEndEdit.Invoke(text); }
-                else if (field.GetComponent<TMP_InputField>() is TMP_InputField t) { t.text = text; t.onEndEdit.Invoke(text); t.onSubmit.Invoke(text); }
-                break;
+            case "click": UIHost.Click(Find(string.Join(" ", w.Skip(1)))); break;
+            case "type": UIHost.Type(Find(w[1]), w.Length > 2 ? w[2] : ""); break;
             default: Console.WriteLine("unknown command: " + w[0]); return true;
         }
         EngineHost.RunFrame();

@@ -51,6 +51,10 @@ public class cubeProps: MonoBehaviour {
 
 	//0= nothing, 1= driller, 2 = forge, 3 = cannon, 4= drone, 5= cozy drone, 6= pop drone
 	public int ttType;
+	public static class tooltipType
+	{
+		public const int BasicProp = 0, RoundGun = 1, BasicG = 2, WeaponGroup = 3, WeaponGroupB = 4, WeaponGroupC = 5, AIGunnerMode = 6;
+	}
 	public bool hideFromSelection;
 	public List<Vector3> brothers;
 	public GameObject battlePF;

@@ -1119,7 +1119,7 @@ public class AutoPilot : MonoBehaviour
                 inteligence[i] += Mathf.Clamp((sm.sProps.engineCount + sm.capacitorCount) * (shipp.turrets.Count + shipp.fixedCannons.Count) * 50, 0, 200);
             }
             //derelict or grounded ships are avoided
-            inteligence[i] += (((sm.shipState & shipManager.ShipState.derelict) > 0) || ((sm.shipState & shipManager.ShipState.onWater) > 0)) ? -1000 : 0;
+            inteligence[i] += (((sm.shipState & shipManager.disabledStatus.pressureless) > 0) || ((sm.shipState & shipManager.disabledStatus.grounded) > 0)) ? -1000 : 0;
             if (sm == shipToAttack)
             {
                 inteligence[i] += 800;

@@ -364,6 +364,7 @@ namespace UnityEngine
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
             so.name = "";
+            Serial.Fill(so, 0);
             EngineHost.CallIfPresent(so, "Awake");
             EngineHost.CallIfPresent(so, "OnEnable");
             return so;

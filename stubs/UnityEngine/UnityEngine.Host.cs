@@ -156,6 +156,7 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
             finally { pendingGo = prev; }
             c.go = go; go.comps.Add(c);
+            Serial.Fill(c, 0);
             if (c is MonoBehaviour mb) behaviours.Add(mb);
             return c;
         }
@@ -508,6 +509,23 @@ namespace UnityEngine
             || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(Transform) || t == typeof(ScriptableObject);
         static bool Engine(Type t) => t.Assembly == typeof(Object).Assembly;
         internal static Type ListElem(Type t) => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
+        // Unity's serializer never leaves a serialized string, array, list or [Serializable] class field null.
+        internal static void Fill(object o, int depth)
+        {
+            if (depth > 7 || Engine(o.GetType())) return;
+            foreach (var f in Fields(o.GetType()))
+            {
+                var t = f.FieldType;
+                if (f.GetValue(o) != null || t.IsValueType || typeof(Object).IsAssignableFrom(t) || t.IsAbstract || t.IsInterface) continue;
+                if (t == typeof(string)) f.SetValue(o, "");
+                else if (t.IsArray) f.SetValue(o, Array.CreateInstance(t.GetElementType(), 0));
+                else if (ListElem(t) != null || (t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null))
+                {
+                    var v = Activator.CreateInstance(t); f.SetValue(o, v);
+                    if (ListElem(t) == null && !t.IsGenericType) Fill(v, depth + 1);
+                }
+            }
+        }
         internal static object Create(Type t)
         {
             if (t.IsValueType || t == typeof(string) || t.IsArray) return t.IsValueType ? Activator.CreateInstance(t) : null;

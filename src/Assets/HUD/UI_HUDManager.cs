@@ -23,6 +23,14 @@ public class UI_HUDManager : MonoBehaviour
         lastEntry
     }
 
+    // markerStyle indices of AddCompassMarker (other callers pass the numbers: 0-3, 5, 6, 9-13, 15-18, 23, 26)
+    public static class CompassMarkerIDs
+    {
+        public const int skullBounty = 4;
+        public const int synthesizer = 7;
+        public const int SiegeTarget = 14;
+    }
+
     public class CompassMarker
     {
         public CompassMarker(Transform t, float hideDistance = Mathf.Infinity, bool flatten = false)
@@ -1124,8 +1132,6 @@ public class UI_HUDManager : MonoBehaviour
         if (DMManager.mainMenu)
         {
             DMManager.mainMenu.toHangar();
-        } else if(menus.mainMenu) { 
-            menus.mainMenu.GetComponent<multiBattleBegin>().toHangar();
         }
     }
 

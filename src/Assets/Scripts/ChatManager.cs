@@ -417,7 +417,7 @@ public class ChatManager : MonoBehaviour
 		{
 			GetStats();
 		}
-		PlayerList.UserRecord[] users = ListSerializer.GetLists("mutelist").users;
+		List<PlayerList.UserRecord> users = ListSerializer.GetLists("mutelist").users;
 		foreach (PlayerList.UserRecord userRecord in users)
 		{
 			mutedUsers.users.Add(userRecord);

@@ -4,6 +4,8 @@ using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 
 public class fixedCannon:MonoBehaviour {
+    // layers a shell can hit (as projectile.defaultTargettingMask)
+    protected const int hittableForProjectiles = (1<<0) + (1<<8) + (1<<11) + (1<<17) + (1<<19) + (1<<30);
     /*When a shipPart is set to active, enable firing for this cannon*/
 
     //this script is the interface between individual cannons and the shipManager

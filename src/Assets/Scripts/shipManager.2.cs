@@ -171,7 +171,7 @@ public partial class shipManager : NetworkBehaviour
 
         if (isClient & !sProps.defeated)
         {
-            int cmIndex = UI_HUDManager.HUDCanvas.AddCompassMarker(CompassMarkerType.SiegeTarget, new UI_HUDManager.CompassMarker(transform, float.MaxValue, false), "", true, true, true);
+            int cmIndex = UI_HUDManager.HUDCanvas.AddCompassMarker(UI_HUDManager.CompassMarkerIDs.SiegeTarget, new UI_HUDManager.CompassMarker(transform, float.MaxValue, false), "", true, true, true);
             sProps.shipDefeatedEvent += (sm) =>
             {
                 UI_HUDManager.HUDCanvas.RemoveMarker(cmIndex);

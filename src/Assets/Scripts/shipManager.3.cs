@@ -33,6 +33,20 @@ public partial class shipManager : NetworkBehaviour
         clipped = 0x008,
         disarmed = 0x010
     }
+
+    // values of the int shipManager.special (1, 2 and 5-7 are used as numbers elsewhere)
+    public static class SpecialVariants
+    {
+        public const int heliumSalesman = 3;
+        public const int cameraMan = 4;
+        public const int whale = 8;
+    }
+
+    // values of the int shipManager.buffEffect (see ServerBuffShip)
+    public static class BuffEffecs
+    {
+        public const int ghost = 1;
+    }
     #endregion Enums
 
     public delegate void ApplyThrustsCallback();

@@ -299,7 +299,7 @@ public class shipProps : MonoBehaviour
                 }
             }
 
-            if (sm.isClient && sm.DidPlayerDamageShip(playercontrol.localPC.hpModule) && sm.special == CombatClassParse.SpecialParseType.whale)
+            if (sm.isClient && sm.DidPlayerDamageShip(playercontrol.localPC.hpModule) && sm.special == shipManager.SpecialVariants.whale)
                 QuestManager.qm.AdvanceChallenge(QuestManager.Challenge.achWhaleKill);
 
         }

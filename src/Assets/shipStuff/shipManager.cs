@@ -116,6 +116,25 @@ public partial class shipManager : NetworkBehaviour
     #region Ship-Wide Parts    
     private int materialReplacement = -1;
     private List<ShipWidePartData> shipWidePartDatas = new List<ShipWidePartData>();
+
+    // The ship's one shared T for this key, made (and created = true) on first request.
+    public T GetShipWidePartData<T>(out bool created, int key) where T : ShipWidePartData, new()
+    {
+        foreach (ShipWidePartData data in shipWidePartDatas)
+        {
+            if (data is T found && data.id == key)
+            {
+                created = false;
+                return found;
+            }
+        }
+        T newData = new T();
+        newData.id = key;
+        newData.Create(this);
+        shipWidePartDatas.Add(newData);
+        created = true;
+        return newData;
+    }
     #endregion Ship-Wide Parts
     public void Condense(GroupableRend[] rends)
     {

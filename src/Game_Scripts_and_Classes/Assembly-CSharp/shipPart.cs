@@ -176,6 +176,12 @@ public class shipPart : MonoBehaviour {
 	}
 
 
+	// sync operations as ApplySync decodes them
+	public static class BUILDABLE_SYNC_TYPE{
+		public const ushort GUNNER = 6, MsgSetPilot = 9, MsgLadderDeploySync = 10, AI_INDEX = 16;
+		public const ushort weaponTargeting = 31, weaponSubTargeting = 32, fabricatorCount = 33, fabricatorNum = 34;
+	}
+
 	public class BuildableSyncMessage{
 		public GameObject ship;
 		int size = 0;

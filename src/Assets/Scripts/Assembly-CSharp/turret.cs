@@ -315,8 +315,8 @@ public class turret : MonoBehaviour
 
             if (CrosshairManager.crosshair.showToolTips)
             {
-                menus.mainMenu.defaultControlsGunner.SetActive(false);
-                menus.mainMenu.defaultControlsMan.SetActive(true);
+                DMManager.mainMenu.defaultControlsGunner.SetActive(false);
+                DMManager.mainMenu.defaultControlsMan.SetActive(true);
             }
         }
         this.userCam = null;
@@ -380,8 +380,8 @@ public class turret : MonoBehaviour
 
             if (CrosshairManager.crosshair.showToolTips)
             {
-                menus.mainMenu.defaultControlsGunner.SetActive(true);
-                menus.mainMenu.defaultControlsMan.SetActive(false);
+                DMManager.mainMenu.defaultControlsGunner.SetActive(true);
+                DMManager.mainMenu.defaultControlsMan.SetActive(false);
             }
             if (rideable)
             {
@@ -491,7 +491,7 @@ public class turret : MonoBehaviour
             }
             ManageGuns();
 
-            if ((UniversalInput.currentInput.GetButtonDown(UniversalControl.activate) || (UniversalInput.currentInput.GetButtonDown(UniversalControl.dismount) && controlPlayerPosition)) && !activationFrame && (UI_HUDManager.HUDCanvas.huds & UI_HUDManager.UIMode.GUNNER) > 0)
+            if ((UniversalInput.currentInput.GetButtonDown(UniversalControl.activate) || (UniversalInput.currentInput.GetButtonDown(UniversalControl.dismount) && controlPlayerPosition)) && !activationFrame && UI_HUDManager.HUDCanvas.huds == UI_HUDManager.HudState.hud)
             {
                 user.cmds.CmdTurretDismount(sm.gameObject, sp.partNum, user.gameObject);
             }

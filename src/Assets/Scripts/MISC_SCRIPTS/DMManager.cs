@@ -37,6 +37,11 @@ public class DMManager : MonoBehaviour
 
     public static DMManager mainMenu;
 
+    // control hints shown while walking, gunning or piloting (turret, controlStation)
+    public GameObject defaultControlsMan;
+    public GameObject defaultControlsGunner;
+    public GameObject defaultControlsPilot;
+
     [SerializeField]
     private DMTeamManager dmtm;
 

@@ -589,6 +589,15 @@ public partial class commands : NetworkBehaviour
         StartCoroutine(ResyncPlayerAsync(conn, gamePlayer, lobbyPlayer));
     }
 
+    IEnumerator ResyncPlayerAsync(NetworkConnection conn, GameObject gamePlayer, GameObject lobbyPlayer)
+    {
+        if (!pc)
+        {
+            pc = gamePlayer.GetComponent<playercontrol>();
+        }
+        yield return CompleteResync(conn, lobbyPlayer);
+    }
+
     [ClientRpc]
     public void RpcSendSyncBatch(shipPart.SyncMessage syncMessage)
     {

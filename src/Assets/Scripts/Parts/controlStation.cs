@@ -88,7 +88,7 @@ public class controlStation : Activatable
     {
         if(user)
         {
-            syncMessage.AddEntry(sp.partNum, (ushort)MessageTypes.MsgSetPilot, user.GetComponent<NetworkIdentity>().netId.Value);
+            syncMessage.AddEntry(sp.partNum, shipPart.BUILDABLE_SYNC_TYPE.MsgSetPilot, user.GetComponent<NetworkIdentity>().netId.Value);
         }
     }
     public void initProps()
@@ -221,8 +221,8 @@ public class controlStation : Activatable
 
         if(CrosshairManager.crosshair.showToolTips)
         {
-            menus.mainMenu.defaultControlsPilot.SetActive(true);
-            menus.mainMenu.defaultControlsMan.SetActive(false);
+            DMManager.mainMenu.defaultControlsPilot.SetActive(true);
+            DMManager.mainMenu.defaultControlsMan.SetActive(false);
         }
         scrollDelay = 0f;
 
@@ -270,8 +270,8 @@ public class controlStation : Activatable
         }
         if(CrosshairManager.crosshair && CrosshairManager.crosshair.showToolTips)
         {
-            menus.mainMenu.defaultControlsPilot.SetActive(false);
-            menus.mainMenu.defaultControlsMan.SetActive(true);
+            DMManager.mainMenu.defaultControlsPilot.SetActive(false);
+            DMManager.mainMenu.defaultControlsMan.SetActive(true);
         }
 
         if(rideable)

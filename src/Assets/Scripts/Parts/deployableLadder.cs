@@ -22,7 +22,7 @@ public class deployableLadder : Activatable
     {
         if(isActive)
         {
-            syncMessage.AddEntry(sp.partNum, (ushort)MessageTypes.MsgLadderDeploySync, 0);
+            syncMessage.AddEntry(sp.partNum, shipPart.BUILDABLE_SYNC_TYPE.MsgLadderDeploySync, 0);
         }
     }
 

@@ -52,6 +52,11 @@ public class QuestManager : MonoBehaviour
         "Bounty Coin\n",
         "Loop Charging\n"
     };
+    // reasons for AddToStockpile: indices into haulReasons
+    public static class StockpileTypes
+    {
+        public const int itemsGained = 1, partsGained = 3, bountyEarned = 4, bountyLost = 5;
+    }
     [SerializeField] private float challengeTimer = 100f;
 
     public static int shipCostMultiplier = 1;

@@ -167,11 +167,11 @@ public class ResourceRefiner : MonoBehaviour, CargoReceiver
     {
         if (loadedParcels > 0)
         {
-            bsm.AddEntry(sp.partNum, shipPart.BuildableSyncMessage.Cargo.fabricatorCount, (uint)loadedParcels);
+            bsm.AddEntry(sp.partNum, shipPart.BUILDABLE_SYNC_TYPE.fabricatorCount, (uint)loadedParcels);
         }
         if (parcelsReadyToTake > 0)
         {
-            bsm.AddEntry(sp.partNum, shipPart.BuildableSyncMessage.Cargo.fabricatorNum, (uint)parcelsReadyToTake);
+            bsm.AddEntry(sp.partNum, shipPart.BUILDABLE_SYNC_TYPE.fabricatorNum, (uint)parcelsReadyToTake);
         }
     }
 	void GetDraw(ref int draw)

@@ -166,7 +166,7 @@ public class CaptureSynthesizer : MonoBehaviour
         {
             NotificationCenter.Notify("Synthesizer active. The nearest functioning ship will claim its contents.");
             UI_HUDManager.CompassMarker m = new UI_HUDManager.CompassMarker(capturePoint, 400f, false);
-            markerIndex = UI_HUDManager.HUDCanvas.AddCompassMarker(UI_HUDManager.MarkerType.synthesizer, m, "", true, true, true);
+            markerIndex = UI_HUDManager.HUDCanvas.AddCompassMarker(UI_HUDManager.CompassMarkerIDs.synthesizer, m, "", true, true, true);
             mapMarkerSprite = UI_HUDManager.HUDCanvas.GetMarkerSprite(markerIndex);
             m.mapMarker = mapMarkerTransform;
             m.customMapMarker = true;

@@ -173,11 +173,11 @@ public class DroneSwarm : MonoBehaviour
         ushort p = sp.partNum;
         if (target)
         {
-            syncMessage.AddEntry(p, (ushort)shipPart.BuildableSyncSetting.weaponTargeting, target.GetComponent<UnityEngine.Networking.NetworkIdentity>().netId.Value);
+            syncMessage.AddEntry(p, shipPart.BUILDABLE_SYNC_TYPE.weaponTargeting, target.GetComponent<UnityEngine.Networking.NetworkIdentity>().netId.Value);
         }
         if (subTarget)
         {
-            syncMessage.AddEntry(p, (ushort)shipPart.BuildableSyncSetting.weaponSubTargeting, subTarget.partNum);
+            syncMessage.AddEntry(p, shipPart.BUILDABLE_SYNC_TYPE.weaponSubTargeting, subTarget.partNum);
         }
     }
     void ManageDeployment()
