@@ -1,13 +1,16 @@
 // The scene builders the engine stand-in runs for SceneManager.LoadScene: they put the game's own
 // components on objects, as the scene files would, with only the references those components read.
+// One file per scene: HangarScene.cs ("build"), LobbyScene.cs ("multiplayerLobby"), WorldScene.cs ("deathmatch").
 using UnityEngine;
 using UnityEngine.EventSystems;
 
-static class Scenes
+static partial class Scenes
 {
     public static void Register()
     {
         EngineHost.RegisterScene("build", Hangar);
+        EngineHost.RegisterScene("multiplayerLobby", Lobby);
+        EngineHost.RegisterScene("deathmatch", World);
     }
 
     static GameObject Make(string name, Transform parent = null, params System.Type[] components)
@@ -22,11 +25,5 @@ static class Scenes
         var cam = Make("Main Camera", null, typeof(Camera));
         cam.tag = tag;
         Make("EventSystem", null, typeof(EventSystem));
-    }
-
-    static void Hangar()
-    {
-        Camera();
-        Make("Canvas", null, typeof(RectTransform), typeof(Canvas));
     }
 }

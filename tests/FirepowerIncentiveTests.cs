@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
-public class FirepowerIncentiveTests
+public class FirepowerIncentiveTests : EngineTest
 {
     static FPIncentive Cannon(float yaw)
     {
