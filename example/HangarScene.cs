@@ -1,11 +1,525 @@
-// Scene "build" (scene 0): the hangar.
+// Scene "build" (scene 0): the hangar. The game's own components wired as the scene file does, with only the
+// references they read; every root is built inactive and then switched on, so Awake sees its fields set.
+// Controls (UniversalInput's actions, bound to keys): W/A/S/D move, Space/LeftControl up/down, arrow keys look,
+// Mouse0 place part, Mouse1 delete, Mouse2 pick part, R next face, Q rotate, Tab parts menu, Z/X undo/redo,
+// Home/End mouse wheel, 1-4 weapon groups, I/K/J/L + PageUp/PageDown shift the ship.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
 
 static partial class Scenes
 {
-    static void Hangar()
+    static void Hangar() => HangarScene.Build();
+}
+
+static class HangarScene
+{
+    static readonly List<GameObject> roots = new List<GameObject>();
+
+    public static void Build()
     {
-        Camera();
-        Make("Canvas", null, typeof(RectTransform), typeof(Canvas));
+        roots.Clear();
+        if (!SteamManager.SafeInstance) Root("SteamManager", typeof(SteamManager));
+        if (!UnityEngine.Object.FindObjectOfType<UniversalInput>()) UnityEngine.Object.DontDestroyOnLoad(InputObject());
+        Parts.NewBuildPrefabs();
+        Root("EventSystem", typeof(EventSystem));
+
+        // The build volume: a 49x49x49 grid over the floor; the floor's root is the garage (a valid first face).
+        var garageGo = Root("Garage");
+        var floor = Child("Floor", garageGo.transform, typeof(BoxCollider));
+        floor.GetComponent<BoxCollider>().center = new Vector3(24, -1, 24);
+        floor.GetComponent<BoxCollider>().size = new Vector3(49, 1, 49);
+        var g = garageGo.AddComponent<garage>();
+        var mbm = garageGo.AddComponent<MultiBuildManager>();
+
+        // The builder: a free-flying player whose camera carries focus (gaze, ghost, placing) and the wand.
+        var player = Root("Player");
+        player.transform.position = new Vector3(24, 8, 21.5f); // looking straight down, the gaze lands in grid column (24, z 22)
+        var camGo = Child("Main Camera", player.transform, typeof(Camera), typeof(AudioListener));
+        camGo.tag = "MainCamera";
+        var uiCam = Child("UI Camera", camGo.transform, typeof(Camera));
+        var cam = camGo.AddComponent<camera>();
+        var fc = camGo.AddComponent<focus>();
+        var pc = player.AddComponent<playercontroller>();
+        var wandGo = Child("Wand", camGo.transform, typeof(Animation));
+        wandGo.transform.localPosition = new Vector3(0.5f, -0.4f, 1f);
+        var wand = wandGo.AddComponent<currentCube>();
+        var ghost = Root("GhostCube", typeof(Rigidbody));
+        ghost.GetComponent<Rigidbody>().isKinematic = true;
+        var gc = ghost.AddComponent<ghostcube>();
+        var ghostM = EngineHost.NewPrefab("GhostCubeM", typeof(Rigidbody), typeof(ghostcubeM));
+        ghostM.GetComponent<Rigidbody>().isKinematic = true;
+
+        // UI
+        var canvas = Root("Canvas", typeof(RectTransform), typeof(Canvas));
+        var m = canvas.AddComponent<menu>();
+        var ct = canvas.transform;
+
+        var splash = MkPanel("Splash", ct);
+        MkText("Title", splash, "AIRMEN - Hangar");
+        MkButton("Build", splash, "Build", () => m.SetMenuMode((int)menu.MenuMode.building));
+        MkButton("Multiplayer", splash, "Multiplayer", () => m.EnterServerBrowser(false));
+        MkButton("Research", splash, "Research", () => m.SetMenuMode((int)menu.MenuMode.research));
+        MkButton("Settings", splash, "Settings", () => m.SetMenuMode((int)menu.MenuMode.settings));
+        var welcome = MkText("Welcome", splash, "Welcome, captain. Build your airship, then take it to multiplayer.").gameObject;
+        var claimable = MkText("QuestRewardReady", splash, "A quest reward is ready to claim.").gameObject;
+        var sandboxDrop = UI("SandboxMap", splash, typeof(Dropdown)).GetComponent<Dropdown>();
+        sandboxDrop.options.Add(new Dropdown.OptionData("Open Sky"));
+        sandboxDrop.options.Add(new Dropdown.OptionData("Islands"));
+        sandboxDrop.onValueChanged.AddListener(m.SetSandboxMap);
+        var maps = new[] { Child("Sandbox Open Sky", garageGo.transform), Child("Sandbox Islands", garageGo.transform) };
+
+        // Build HUD: the garage's live analytics.
+        var hud = MkPanel("BuildHUD", ct);
+        Text meter(string n, object p, string label) { MkText(n + "Label", p, label); return MkText(n, p, "0"); }
+        var partCountHUD = MkText("PartCount", hud, "0/700");
+        var massT = UI("Mass", hud, typeof(Text)); MkText("MassLabel", hud, "Mass");
+        var liftT = UI("Lift", hud, typeof(Text)); MkText("LiftLabel", hud, "Lift");
+        var armorT = UI("Hitpoints", hud, typeof(Text));
+        var pressure = meter("Pressure", hud, "Pressure");
+        var draw = meter("Draw", hud, "Draw");
+        var cpuT = UI("PressureUse", hud, typeof(Text));
+        var fp = meter("Firepower", hud, "Firepower / mass");
+        var rawFp = meter("RawFirepower", hud, "Firepower");
+        var topSpeed = meter("TopSpeed", hud, "Top speed");
+        var pursuit = meter("PursuitSpeed", hud, "Pursuit speed");
+        var stability = MkText("Stability", hud, "Stable");
+        var shipType = MkText("ShipType", hud, "Airship");
+        var buoy = meter("Buoyancy", hud, "Buoyancy");
+        var capTime = meter("CapacitorTime", hud, "Capacitor");
+        var cargoMass = meter("CargoMass", hud, "Cargo mass");
+        var cargoCap = meter("CargoCapacity", hud, "Cargo capacity");
+        var partCountT = meter("Parts", hud, "Parts");
+        var moveDraw = meter("MovementDraw", hud, "Movement draw");
+        var weaponDraw = meter("WeaponDraw", hud, "Weapon draw");
+        var utilDraw = meter("UtilityDraw", hud, "Utility draw");
+        var groupDraws = Enumerable.Range(1, 4).Select(i => meter("Group" + i + "Draw", hud, "Group " + i)).ToArray();
+        var stockpile = meter("Stockpile", hud, "Stockpile");
+        var costs = meter("ResourceCosts", hud, "Resource cost");
+        var parcels = meter("ParcelCosts", hud, "Parcels");
+        var finalCosts = meter("FinalCosts", hud, "Final cost");
+        var costHeader = MkText("CostHeader", hud, "Ship cost").gameObject;
+        var costRows = Enumerable.Range(0, 15).Select(i => Row("Cost" + i, hud)).ToArray();
+        foreach (var r in costRows) r.gameObject.SetActive(false);
+        var partNameDisp = UI("TargetName", hud, typeof(Text));
+        var partCountDisp = UI("TargetCount", hud, typeof(Text));
+        var showCoM = MkText("CenterOfMassLabel", hud, "Hide Center of Mass");
+        var vlg = UI("Warnings", hud, typeof(VerticalLayoutGroup)).transform;
+        string[] warningTexts = {
+            "Warning: not enough lift for the ship's mass", "Too much lift: at most 1.5x the mass", "Too much firepower for the ship's mass",
+            "More than 700 parts", "Ship heavier than 30000", "More than 3 control stations", "Saved airship updated to the new version",
+            "Movement draws more pressure than the engines make", "More than 1 light", "Research Medium/Heavy Airships to fly this mass",
+            "More than 1 flag", "Ship is not in one piece" };
+        var warnings = warningTexts.Select((w, i) => Warning("Warning" + i, vlg, w)).ToArray();
+        GameObject fortWarn = Warning("NowBuildingFort", vlg, "Now building a fort"), needTele = Warning("NeedsTeleporter", vlg, "A fort needs a teleporter"),
+            manyTele = Warning("TooManyTeleporters", vlg, "Too many teleporters"), manyVeh = Warning("TooManyVehicles", vlg, "Too many vehicles"),
+            manyWheels = Warning("TooManyWheels", vlg, "Too many wheels"), nonFort = Warning("NonFortPart", vlg, "Part not allowed on forts");
+        var meters = new Dictionary<string, RectTransform>();
+        foreach (var cls in new[] { "light", "medium", "heavy" })
+            foreach (var k in new[] { "Lift", "Mass", "Fp", "NextFp" })
+                meters[cls + "Meter" + k] = UI(cls + "Meter" + k, hud).GetComponent<RectTransform>();
+        foreach (var r in meters.Values) r.sizeDelta = new Vector2(10, 100);
+        var compMeter = UI("ClassMeter", hud, typeof(Animator)).GetComponent<Animator>();
+
+        // Part menus: the depot (part buttons), the selected part's stats, the clerical (save/load/...) buttons.
+        var partMenus = MkPanel("PartMenus", ct);
+        var partsMenu = UI("PartsMenu", partMenus, typeof(partMenuManager));
+        var pmm = partsMenu.GetComponent<partMenuManager>();
+        pmm.leftExtent = UI("Left", partsMenu.transform); pmm.rightExtent = UI("Right", partsMenu.transform);
+        var depotGo = UI("Depot", partsMenu.transform);
+        var search = UI("Search", depotGo.transform, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
+        var buttonParent = UI("Parts", depotGo.transform).transform;
+        var foldout = UI("Foldout", depotGo.transform);
+        var partButton = EngineHost.NewPrefab("PartButton", typeof(RectTransform), typeof(Image), typeof(Button), typeof(UICustomButton));
+        var pbText = EngineHost.NewPrefab("Label", typeof(RectTransform), typeof(TextMeshProUGUI));
+        pbText.transform.SetParent(partButton.transform, false);
+        var ucb = partButton.GetComponent<UICustomButton>();
+        ucb.text1 = pbText.GetComponent<TextMeshProUGUI>(); ucb.button = partButton.GetComponent<Button>();
+        var cd = depotGo.AddComponent<cubeDepot>();
+        Parts.Set(cd, "buttonPrefab", partButton); Parts.Set(cd, "buttonParent", buttonParent);
+        Parts.Set(cd, "searchBar", search); Parts.Set(cd, "foldoutMenu", foldout);
+
+        var info = UI("PartInfo", partsMenu.transform, typeof(VerticalLayoutGroup));
+        var cubeName = MkText("Name", info.transform, "");
+        var stats = Enumerable.Range(0, 6).Select(i => Row("Stat" + i, info.transform)).ToArray();
+        var desc = Row("Description", info.transform);
+        desc.nameText.text = "Description";
+        var resCosts = Enumerable.Range(0, 3).Select(i => Row("Cost" + i, info.transform)).ToArray();
+        var unlocksBox = UI("Unlocks", info.transform);
+        MkText("UnlocksLabel", unlocksBox.transform, "Unlocks with");
+        var unlocks = MkText("UnlocksWith", unlocksBox.transform, "None");
+        var guidesHeader = MkText("Guides", info.transform, "Guides").gameObject;
+        var guideLink = Row("GuideLink", info.transform, typeof(Button));
+        guideLink.gameObject.SetActive(false);
+
+        var clerical = UI("Options", partMenus, typeof(optionsMenuManager));
+        var omm = clerical.GetComponent<optionsMenuManager>();
+        omm.leftExtent = UI("Left", clerical.transform); omm.rightExtent = UI("Right", clerical.transform);
+        var ct2 = clerical.transform;
+        MkText("ShipNameLabel", ct2, "Ship name");
+        var nameSaver = UI("ShipName", ct2, typeof(Image), typeof(InputField));
+        nameSaver.GetComponent<InputField>().onEndEdit.AddListener(g.SetSaveName);
+        MkButton("Save", ct2, "Save", () => g.hardSave(true));
+        MkButton("Load", ct2, "Load", g.OpenSaveBrowser);
+        MkButton("Dismantle", ct2, "Dismantle", g.ButtonDismante);
+        MkButton("Rotate", ct2, "Rotate Ship", g.rotateBot);
+        MkButton("Undo", ct2, "Undo", g.actualUndo);
+        MkButton("Redo", ct2, "Redo", g.actualRedo);
+        var mirrorText = MkButton("MirrorMode", ct2, "Disable Mirror Mode", fc.togMirMode);
+        MkButton("ToggleCoM", ct2, "Center of Mass", g.ToggleCoM);
+        MkButton("ShipStats", ct2, "Ship Stats", () => m.SetMenuMode((int)menu.MenuMode.shipStats));
+        MkButton("Multiplayer", ct2, "Multiplayer", () => m.EnterServerBrowser(false));
+        MkButton("MainMenu", ct2, "Main Menu", () => m.SetMenuMode((int)menu.MenuMode.splashMenu));
+        MkButton("Done", ct2, "Back to Building", fc.MenusOff);
+
+        var options = MkPanel("Settings", ct);
+        var sm = options.AddComponent<SettingsMenu>();
+        var sens = MkSlider("Sensitivity", options.transform, 2, 50);
+        var speed = MkSlider("MoveSpeed", options.transform, 1, 50);
+        var fov = MkSlider("FieldOfView", options.transform, 40, 110);
+        var tips = MkToggle("ShowTooltips", options.transform);
+        var faces = MkToggle("ShowConnectionFaces", options.transform);
+        var hideWarn = MkToggle("HideWarnings", options.transform);
+        var invert = MkToggle("InvertLook", options.transform);
+        var fovText = MkText("FieldOfViewValue", options.transform, "");
+        Set(sm, ("applyDefaultsOnStartUp", true), ("sensitivitySlider", sens), ("moveSpeedSlider", speed), ("fovSlider", fov),
+            ("showTooltipsToggle", tips), ("showConnectionFaces", faces), ("hideWarningsToggle", hideWarn), ("invertToggle", invert), ("fovText", fovText));
+        sens.onValueChanged.AddListener(sm.AdjustSensitivity); speed.onValueChanged.AddListener(sm.AdjustSpeed); fov.onValueChanged.AddListener(sm.SetFOV);
+        tips.onValueChanged.AddListener(sm.SetShowTooltips); faces.onValueChanged.AddListener(sm.SetShowConnectionFaces);
+        hideWarn.onValueChanged.AddListener(sm.SetHideWarnings); invert.onValueChanged.AddListener(sm.SetInv);
+        MkButton("Apply", options.transform, "Apply", sm.ApplySettings);
+        MkButton("Back", options.transform, "Back", () => m.SetMenuMode((int)menu.MenuMode.splashMenu));
+
+        var shipStats = MkPanel("ShipStatsMenu", ct);
+        MkButton("Back", shipStats.transform, "Back", () => m.SetMenuMode((int)menu.MenuMode.building));
+        var hudGo = UI("HUD", ct);
+
+        // Saved ships browser (the garage's tile selector) and the tile prefab it makes.
+        var tile = EngineHost.NewPrefab("ShipTile", typeof(RectTransform), typeof(Image), typeof(Button), typeof(TSTile));
+        var tileText = EngineHost.NewPrefab("Name", typeof(RectTransform), typeof(Text)); tileText.transform.SetParent(tile.transform, false);
+        var tileImg = EngineHost.NewPrefab("Image", typeof(RectTransform), typeof(RawImage)); tileImg.transform.SetParent(tile.transform, false);
+        var tileBorder = EngineHost.NewPrefab("Border", typeof(RectTransform)); tileBorder.transform.SetParent(tile.transform, false);
+        var tst = tile.GetComponent<TSTile>();
+        tst.t = tileText.GetComponent<Text>(); tst.butt = tile.GetComponent<Button>(); tst.border = tileBorder;
+        Parts.Set(tst, "img", tileImg.GetComponent<RawImage>());
+        var saveBrowser = TileSelectorPanel("SaveBrowser", ct, tile, m, fc, TileSelector.MenuRole.loading);
+
+        // Crosshair and the hangar part tooltip.
+        var ch = UI("Crosshair", ct, typeof(CrosshairManager)).GetComponent<CrosshairManager>();
+        ch.actText = MkTMP("Action", ch.transform, "");
+        ch.lBracket = UI("LBracket", ch.transform).GetComponent<RectTransform>(); ch.rBracket = UI("RBracket", ch.transform).GetComponent<RectTransform>();
+        ch.lPivot = UI("LPivot", ch.transform).GetComponent<RectTransform>(); ch.rPivot = UI("RPivot", ch.transform).GetComponent<RectTransform>();
+        ch.lAmmo = MkTMP("LAmmo", ch.transform, ""); ch.rAmmo = MkTMP("RAmmo", ch.transform, "");
+        ch.dot = UI("Dot", ch.transform); ch._crosshairSize = 1; ch.baseBloomMult = 1;
+        ch.connectionFaceDots = Enumerable.Range(0, 5).Select(i => UI("FaceDot" + i, ch.transform)).ToArray();
+        ch.hitMarkerDatum = Enumerable.Range(0, 3).Select(i => new CrosshairManager.HitMarkerData { ticks = new Image[0], timeToDisplay = 0.3f, falloffCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1)) }).ToArray();
+        Parts.Set(ch, "toolTipText", MkTMP("ToolTip", ch.transform, ""));
+        Parts.Set(ch, "dotParent", UI("Dots", ch.transform).GetComponent<RectTransform>());
+
+        var tipGo = UI("PartTooltip", ct, typeof(UI_HangarManager));
+        var hm = tipGo.GetComponent<UI_HangarManager>();
+        hm.partStatsPopup = UI("Popup", tipGo.transform);
+        hm.partName = MkText("PartName", hm.partStatsPopup.transform, "");
+        var holderType = typeof(UI_HangarManager).GetNestedType("PartStatHolder", System.Reflection.BindingFlags.NonPublic);
+        var holders = Array.CreateInstance(holderType, 4);
+        for (int i = 0; i < 4; i++)
+        {
+            var h = Activator.CreateInstance(holderType);
+            var root = UI("Stat" + i, hm.partStatsPopup.transform);
+            Parts.Set(h, "root", root); Parts.Set(h, "title", MkText("Title", root.transform, "")); Parts.Set(h, "value", MkText("Value", root.transform, ""));
+            holders.SetValue(h, i);
+        }
+        Set(hm, ("g", g), ("partStatHolders", holders));
+
+        // Hangar markers and the screenshot rig used when saving.
+        GameObject xcom = Child("XCOM", garageGo.transform), ycom = Child("YCOM", garageGo.transform), zcom = Child("ZCOM", garageGo.transform);
+        var colMarker = Child("CoLMarker", garageGo.transform).transform;
+        var shotRig = Child("ScreenshotRig", garageGo.transform).transform;
+        var shotCam = Child("ScreenshotCamera", shotRig, typeof(Camera)).GetComponent<Camera>();
+        shotCam.orthographic = true; shotCam.enabled = false;
+
+        // Chat (its own canvas; kept across scenes by ChatManager itself).
+        var chatCanvas = Root("ChatCanvas", typeof(RectTransform), typeof(Canvas));
+        chatCanvas.GetComponent<RectTransform>().sizeDelta = new Vector2(1920, 1080);
+        var chat = UI("Chat", chatCanvas.transform);
+        chat.GetComponent<RectTransform>().sizeDelta = new Vector2(500, 300);
+        var chatBox = UI("Messages", chat.transform, typeof(VerticalLayoutGroup));
+        var lines = Enumerable.Range(0, 8).Select(i => MkTMP("Line" + i, chatBox.transform, "")).ToArray();
+        var chatInput = UI("Input", chat.transform, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
+        var cm = chat.AddComponent<ChatManager>();
+        cm.chatContainer = chatBox; cm.chatMessages = lines; cm.chatRects = lines.Select(l => l.GetComponent<RectTransform>()).ToArray();
+        cm.ipf = chatInput; cm.lg = chatBox.GetComponent<VerticalLayoutGroup>(); cm.canvas = chatCanvas.GetComponent<Canvas>();
+        cm.messagesAnchor = chatBox.GetComponent<RectTransform>();
+        Parts.Set(cm, "chatTypeText", MkTMP("Channel", chat.transform, "[Global]:"));
+
+        // Meta progress (quests, research, cosmetics): its own canvas, kept across scenes by QuestManager.
+        var qmCanvas = Root("QuestCanvas", typeof(RectTransform), typeof(Canvas));
+        var qt = qmCanvas.transform;
+        var research = MkPanel("Research", qt);
+        var rm = research.AddComponent<ResearchManager>();
+        MkText("Title", research.transform, "Research");
+        var rpage = UI("Page1", research.transform);
+        Set(rm, ("researchTutorialPopup", MkText("Tutorial", research.transform, "Research unlocks new parts.").gameObject), ("pages", new[] { rpage }),
+            ("researchPanel", rpage.GetComponent<RectTransform>()), ("researchNameText", MkText("Name", research.transform, "")),
+            ("researchDescriptionText", MkText("Description", research.transform, "")), ("researchUnlocksText", MkText("Unlocks", research.transform, "")),
+            ("researchButtonText", MkText("Status", research.transform, "")), ("researchProgressBar", UI("Progress", research.transform).GetComponent<RectTransform>()));
+        MkButton("Back", research.transform, "Back", () => m.SetMenuMode((int)menu.MenuMode.splashMenu));
+        var challenges = MkPanel("Challenges", qt); var cosmetics = MkPanel("Cosmetics", qt); var stock = MkPanel("Stockpile", qt);
+        var tutorials = MkPanel("Tutorials", qt); var haul = MkPanel("CargoHaul", qt);
+        var questPanel = MkPanel("Quests", qt);
+        var qlist = questPanel.AddComponent<QuestList>();
+        var qm = qmCanvas.AddComponent<QuestManager>();
+        var swap = TileSelectorPanel("ShipSwap", qt, tile, m, fc, TileSelector.MenuRole.swapping);
+        ChallengeEntry Entry(string n, Transform p)
+        {
+            var e = UI(n, p, typeof(ChallengeEntry)).GetComponent<ChallengeEntry>();
+            e.gameObject.SetActive(false);
+            e.progressBar = UI("Bar", e.transform).GetComponent<RectTransform>();
+            e.challengeName = MkText("Name", e.transform, ""); e.newText = MkText("New", e.transform, ""); e.challengeProgress = MkText("Progress", e.transform, "");
+            e.border = UI("Border", e.transform);
+            return e;
+        }
+        var challengeNames = Enum.GetNames(typeof(QuestManager.Challenge));
+        var datum = challengeNames.Select(n => new QuestManager.ChallengeData { name = Nice(n), shortName = Nice(n), description = Nice(n), goal = n == "none" ? 0 : 1 }).ToArray();
+        var quests = Enumerable.Range(0, 16).Select(i => new QuestManager.Quest
+        {
+            questName = i == 1 ? "First Expedition" : i >= 13 ? "Daily Quest " + (i - 12) : "Quest " + i,
+            questDescription = "",
+            questStages = new[] { new QuestManager.QuestStage { questChallenge = (QuestManager.Challenge)(i + 1), requiresChallenges = new QuestManager.Challenge[0] } },
+            completionChallenge = QuestManager.Challenge.unachievable,
+            completionReward = new cubeProps.PartCost(),
+            menuHeader = MkText("Quest" + i, questPanel.transform, i == 1 ? "First Expedition" : "Quest " + i).transform,
+        }).ToArray();
+        var dummy = Child("PlayerDummy", qt, typeof(PlayerDummy)).GetComponent<PlayerDummy>();
+        dummy.tools = new[] { Child("Body", dummy.transform) }; dummy.bump = new[] { 0f }; dummy.origin = dummy;
+        var dailies = new[] { (QuestManager.Challenge)2, (QuestManager.Challenge)3 };
+        Set(qm, ("importableChatData", new TextAsset(JsonUtility.ToJson(new ChallengeFile { data = datum }))), ("allQuests", quests),
+            ("cosmeticData", new QuestManager.CosmeticData[0]), ("cosmeticGroups", new QuestManager.CosmeticGroup[0]),
+            ("testDummy", dummy), ("dummySwivel", Child("DummySwivel", qt).transform),
+            ("shipColorPaletteBase", new Texture2D(16, 16)), ("shipSpecularPaletteBase", new Texture2D(16, 16)),
+            ("shipCosmeticPreviewMaterial", new Material(Shader.Find("Standard"))),
+            ("challengeEntryProto", Entry("ChallengeEntry", challenges.transform)), ("cosmeticEntryProto", Entry("CosmeticEntry", cosmetics.transform)),
+            ("researchMenu", research), ("tutorialMenu", tutorials), ("challengeMenu", challenges), ("cosmeticMenu", cosmetics),
+            ("stockpileMenu", stock), ("cargoHaulMenu", haul), ("questMenu", qlist), ("shipSwapMenu", swap.gameObject),
+            ("dailyQuestsEasy", dailies), ("dailyQuestsMedium", dailies), ("dailyQuestsHard", dailies));
+        Set(qlist, ("qm", qm), ("completeQuestsHeader", UI("Complete", questPanel.transform).transform),
+            ("uncompleteQuestsHeader", UI("Open", questPanel.transform).transform), ("unclaimedQuestsHeader", UI("Unclaimed", questPanel.transform).transform),
+            ("claimRewardButton", UI("ClaimReward", questPanel.transform)), ("claimRewardText", MkText("ClaimRewardText", questPanel.transform, "")),
+            ("trackButtonText", MkText("TrackText", questPanel.transform, "Track Quest")), ("trackQuestButton", UI("Track", questPanel.transform)),
+            ("questObjectiveProto", Entry("Objective", questPanel.transform)), ("descriptionText", MkText("Description", questPanel.transform, "")));
+        foreach (var p in new[] { research, challenges, cosmetics, stock, tutorials, haul, questPanel }) p.SetActive(false);
+
+        // Wiring the builder classes.
+        var ghostMat = new Material(Shader.Find("Standard")) { name = "ghost" };
+        Set(fc, ("bpfPrefab", buildPrefabs.bpf.gameObject), ("garageFunctions", g), ("menus", m), ("HUD", hudGo), ("ghostCube", gc),
+            ("ghostCubeM", ghostM), ("wand", wand), ("placementSound", EngineHost.NewPrefab("PlacementSound", typeof(AudioSource))),
+            ("ghostOn", ghostMat), ("ghostOff", ghostMat), ("ghostOffRed", ghostMat), ("invalidMaterial", ghostMat), ("coveredByAutoHammerMaterial", ghostMat),
+            ("universalMaterial", ghostMat), ("cubeNameDisp", cubeName.gameObject), ("cubeStatDisps", stats), ("descriptionStat", desc),
+            ("resourceCostDisplays", resCosts), ("unlocksWithText", unlocks), ("statsVLG", info.GetComponent<RectTransform>()),
+            ("guidesHeader", guidesHeader), ("guidesLinkPrefab", guideLink.gameObject), ("mirrorModeText", mirrorText),
+            ("mirrorModeLine", Child("MirrorLine", garageGo.transform)), ("mbm", mbm), ("depot", depotGo), ("targetInfo", partNameDisp.gameObject));
+        gc.f = fc;
+        Set(wand, ("a", wandGo.GetComponent<Animation>()), ("bottomIndicator", Child("Bottom", wandGo.transform).transform));
+        pc.f = fc;
+        Set(cam, ("player", player), ("mainCamera", camGo.GetComponent<Camera>()), ("uiCamera", uiCam.GetComponent<Camera>()));
+        var leave = MkButton("Disconnect", ct2, "Leave Co-op Build", mbm.Disconnect).transform.parent.gameObject;
+        leave.SetActive(false);
+        Set(mbm, ("foc", fc), ("g", g), ("disconnectButton", leave));
+        Set(g, ("fc", fc), ("cd", cd), ("nameSaver", nameSaver), ("menus", m), ("groupCt", 4), ("fpMult", 1f),
+            ("maxLight", 1000f), ("maxMedium", 2000f), ("maxHeavy", 3000f),
+            ("partCountText", partCountT), ("firepowerText", fp), ("totalPressureText", pressure), ("totalDrawText", draw),
+            ("totalCapTimeText", capTime), ("totalBuoyancyText", buoy), ("topSpeedText", topSpeed), ("rawFirepowerText", rawFp),
+            ("stabilityText", stability), ("shipTypeText", shipType), ("cargoMassDisplay", cargoMass), ("cargoCapacityDisplay", cargoCap),
+            ("resourceCostHUDDisplays", costRows), ("playerStockpileText", stockpile), ("resourceCostsText", costs), ("parcelCostsText", parcels),
+            ("resourceFinalCostText", finalCosts), ("pursuitSpeedText", pursuit), ("compMeterAnim", compMeter),
+            ("partCountHUDText", partCountHUD), ("movementDrawText", moveDraw), ("WeaponDrawsText", groupDraws), ("WeaponDrawText", weaponDraw),
+            ("UtilityDrawText", utilDraw), ("vlg", vlg.GetComponent<RectTransform>()), ("warnings", warnings), ("costHeader", costHeader),
+            ("warningScaleOverTime", new AnimationCurve(new Keyframe(0, 1), new Keyframe(5, 1))), ("CoLMarker", colMarker), ("showCoMText", showCoM),
+            ("deleteConfirmationButton", UI("ConfirmDelete", ct2)), ("screenShotCamera", shotCam), ("cameraTransform", shotRig),
+            ("saveTileSelector", saveBrowser), ("updatingShipsOverlay", MkText("UpdatingShips", ct, "Updating saved airships...").gameObject),
+            ("nowBuildingFortWarning", fortWarn), ("needsATeleporter", needTele), ("tooManyTeleporters", manyTele),
+            ("tooManyVehicles", manyVeh), ("tooManyWheels", manyWheels), ("placedNonFortPartOnFortWarning", nonFort),
+            ("XCOM", xcom), ("YCOM", ycom), ("ZCOM", zcom), ("armorDisp", armorT), ("cpuDisp", cpuT), ("massDisp", massT), ("costDisp", liftT),
+            ("partNameDisp", partNameDisp.gameObject), ("partCountDisp", partCountDisp.gameObject), ("defaultFiles", new[] { ExampleShip() }));
+        foreach (var k in meters) Parts.Set(g, k.Key, k.Value);
+        g.saveTileSelector = saveBrowser;
+        g.updatingShipsOverlay.SetActive(false);
+        Set(m, ("splashMenus", splash), ("partMenus", partMenus), ("optionsMenu", options), ("buildHUD", hud), ("shipStatsMenu", shipStats),
+            ("foc", fc), ("partsMenu", partsMenu), ("clericalButtons", clerical), ("sandboxMapDropDown", sandboxDrop), ("welcomeMessage", welcome),
+            ("claimableQuestPopup", claimable), ("depot", cd), ("KeyBinders", new GameObject[0]), ("sandboxMaps", maps),
+            ("bottle", EngineHost.NewPrefab("bottle", typeof(localPlayer))), ("tileSelector", saveBrowser.gameObject));
+        m.settingsMenu = sm; m.mainScript = camGo; m.player = player; m.cam = camGo; m.frame = garageGo; m.ground = floor;
+        welcome.SetActive(false); claimable.SetActive(false); saveBrowser.gameObject.SetActive(false); swap.gameObject.SetActive(false);
+        foreach (var w in warnings.Concat(new[] { fortWarn, needTele, manyTele, manyVeh, manyWheels, nonFort })) w.SetActive(false);
+
+        foreach (var r in roots) r.SetActive(true);
+    }
+
+    // The Input System actions UniversalInput indexes by UniversalControl, bound to keys (see the file's first comment).
+    public static GameObject InputObject()
+    {
+        var keys = new Dictionary<UniversalControl, (KeyCode, float)[]>
+        {
+            [UniversalControl.moveHorizontal] = new[] { (KeyCode.D, 1f), (KeyCode.A, -1f) },
+            [UniversalControl.moveForward] = new[] { (KeyCode.W, 1f), (KeyCode.S, -1f) },
+            [UniversalControl.ascendDescend] = new[] { (KeyCode.Space, 1f), (KeyCode.LeftControl, -1f) },
+            [UniversalControl.mouseX] = new[] { (KeyCode.RightArrow, 1f), (KeyCode.LeftArrow, -1f) },
+            [UniversalControl.mouseY] = new[] { (KeyCode.UpArrow, 1f), (KeyCode.DownArrow, -1f) },
+            [UniversalControl.mouseWheel] = new[] { (KeyCode.Home, 1f), (KeyCode.End, -1f) },
+            [UniversalControl.leftClick] = new[] { (KeyCode.Mouse0, 1f) }, [UniversalControl.rightClick] = new[] { (KeyCode.Mouse1, 1f) },
+            [UniversalControl.placePart] = new[] { (KeyCode.Mouse0, 1f) }, [UniversalControl.deletePart] = new[] { (KeyCode.Mouse1, 1f) },
+            [UniversalControl.pickCube] = new[] { (KeyCode.Mouse2, 1f) }, [UniversalControl.nextFace] = new[] { (KeyCode.R, 1f) },
+            [UniversalControl.rotatePart] = new[] { (KeyCode.Q, 1f) }, [UniversalControl.openMenus] = new[] { (KeyCode.Tab, 1f) },
+            [UniversalControl.undo] = new[] { (KeyCode.Z, 1f) }, [UniversalControl.redo] = new[] { (KeyCode.X, 1f) },
+            [UniversalControl.group1] = new[] { (KeyCode.Alpha1, 1f) }, [UniversalControl.group2] = new[] { (KeyCode.Alpha2, 1f) },
+            [UniversalControl.group3] = new[] { (KeyCode.Alpha3, 1f) }, [UniversalControl.group4] = new[] { (KeyCode.Alpha4, 1f) },
+            [UniversalControl.shiftUp] = new[] { (KeyCode.PageUp, 1f) }, [UniversalControl.shiftDown] = new[] { (KeyCode.PageDown, 1f) },
+            [UniversalControl.shiftForward] = new[] { (KeyCode.I, 1f) }, [UniversalControl.shiftBackward] = new[] { (KeyCode.K, 1f) },
+            [UniversalControl.shiftLeft] = new[] { (KeyCode.J, 1f) }, [UniversalControl.shiftRight] = new[] { (KeyCode.L, 1f) },
+            [UniversalControl.openChat] = new[] { (KeyCode.T, 1f) }, [UniversalControl.submit] = new[] { (KeyCode.Return, 1f) },
+            [UniversalControl.sendChat] = new[] { (KeyCode.Return, 1f) }, [UniversalControl.cancel] = new[] { (KeyCode.Escape, 1f) },
+            [UniversalControl.activate] = new[] { (KeyCode.E, 1f) }, [UniversalControl.jump] = new[] { (KeyCode.Space, 1f) },
+            [UniversalControl.pilotForward] = new[] { (KeyCode.W, 1f) }, [UniversalControl.pilotReverse] = new[] { (KeyCode.S, 1f) },
+            [UniversalControl.pilotTurnRight] = new[] { (KeyCode.D, 1f) }, [UniversalControl.pilotTurnLeft] = new[] { (KeyCode.A, 1f) },
+            [UniversalControl.pilotAscend] = new[] { (KeyCode.Space, 1f) }, [UniversalControl.pilotDescend] = new[] { (KeyCode.LeftControl, 1f) },
+            [UniversalControl.pilotBrake] = new[] { (KeyCode.B, 1f) }, [UniversalControl.dismount] = new[] { (KeyCode.F, 1f) },
+            [UniversalControl.reload] = new[] { (KeyCode.R, 1f) }, [UniversalControl.dropItem] = new[] { (KeyCode.G, 1f) },
+            [UniversalControl.openMap] = new[] { (KeyCode.M, 1f) }, [UniversalControl.crouch] = new[] { (KeyCode.C, 1f) },
+            [UniversalControl.equipTool1] = new[] { (KeyCode.Alpha1, 1f) }, [UniversalControl.equipTool2] = new[] { (KeyCode.Alpha2, 1f) },
+            [UniversalControl.equipTool3] = new[] { (KeyCode.Alpha3, 1f) }, [UniversalControl.openPlayers] = new[] { (KeyCode.P, 1f) },
+        };
+        var asset = new InputActionAsset();
+        var map = asset.AddActionMap("Player");
+        foreach (UniversalControl c in Enum.GetValues(typeof(UniversalControl)))
+        {
+            var a = map.AddAction(c.ToString());
+            if (keys.TryGetValue(c, out var ks)) foreach (var (k, v) in ks) a.Bind(k, v);
+        }
+        var go = new GameObject("UniversalInput");
+        go.SetActive(false);
+        go.AddComponent<PlayerInput>().actions = asset;
+        Parts.Set(go.AddComponent<UniversalInput>(), "pi", go.GetComponent<PlayerInput>());
+        go.SetActive(true);
+        return go;
+    }
+
+    // The example ship the game ships with (garage.defaultFiles, BinaryFormatter bytes): loaded into an empty hangar
+    // on first start and saved as "Ex Skiff". Hull, respawn chamber, helm, balloon on a column; engine, cannon, propeller beside.
+    static TextAsset ExampleShip()
+    {
+        var parts = new (int id, int x, int y, int z)[] { (Parts.Hull, 24, 0, 24), (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 24, 2, 24),
+            (Parts.Balloon, 24, 3, 24), (Parts.Engine, 24, 0, 25), (Parts.Cannon, 24, 1, 25), (Parts.Propeller, 24, 0, 23) };
+        var save = new SaveData3
+        {
+            version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length],
+            posx = parts.Select(p => (byte)p.x).ToArray(), posy = parts.Select(p => (byte)p.y).ToArray(), posz = parts.Select(p => (byte)p.z).ToArray(),
+            savedWeaponGroups = parts.Select(p => (sbyte)(p.id == Parts.Cannon ? 0 : -1)).ToArray(),
+        };
+        var ms = new System.IO.MemoryStream();
+#pragma warning disable SYSLIB0011
+        new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(ms, save);
+#pragma warning restore SYSLIB0011
+        var asset = new TextAsset { name = "Skiff" };
+        Parts.Set(asset, "data", ms.ToArray());
+        return asset;
+    }
+
+    [Serializable] class ChallengeFile { public QuestManager.ChallengeData[] data; }
+
+    static string Nice(string n) => char.ToUpper(n[0]) + n.Substring(1);
+
+    static Transform Tr(object p) => p is GameObject g ? g.transform : (Transform)p;
+
+    static GameObject Root(string name, params Type[] types)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        foreach (var t in types) go.AddComponent(t);
+        roots.Add(go);
+        return go;
+    }
+
+    static GameObject Child(string name, object parent, params Type[] types)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(Tr(parent), false);
+        foreach (var t in types) go.AddComponent(t);
+        return go;
+    }
+
+    static GameObject UI(string name, object parent, params Type[] types) => Child(name, parent, new[] { typeof(RectTransform) }.Concat(types).ToArray());
+    static GameObject MkPanel(string name, object parent) => UI(name, parent, typeof(Image));
+
+    static Text MkText(string name, object parent, string text)
+    {
+        var t = UI(name, parent, typeof(Text)).GetComponent<Text>();
+        t.text = text;
+        return t;
+    }
+
+    static TextMeshProUGUI MkTMP(string name, object parent, string text)
+    {
+        var t = UI(name, parent, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+        t.text = text;
+        return t;
+    }
+
+    // A button with a Text label (returned); onClick calls the game's public method, as the scene's persistent call does.
+    static Text MkButton(string name, object parent, string label, UnityAction onClick)
+    {
+        var b = UI(name, parent, typeof(Image), typeof(Button));
+        b.GetComponent<Button>().onClick.AddListener(onClick);
+        return MkText("Text", b.transform, label);
+    }
+
+    static custCube Row(string name, object parent, params Type[] extra)
+    {
+        var row = UI(name, parent, new[] { typeof(custCube) }.Concat(extra).ToArray()).GetComponent<custCube>();
+        row.nameText = MkText("Name", row.transform, ""); row.valueText = MkText("Value", row.transform, "");
+        row.rect = row.GetComponent<RectTransform>();
+        return row;
+    }
+
+    static GameObject Warning(string name, object parent, string text)
+    {
+        var w = UI(name, parent);
+        MkText("Text", w.transform, text);
+        return w;
+    }
+
+    static Slider MkSlider(string name, object parent, float min, float max)
+    {
+        var s = UI(name, parent, typeof(Slider)).GetComponent<Slider>();
+        s.minValue = min; s.maxValue = max;
+        return s;
+    }
+    static Toggle MkToggle(string name, object parent) => UI(name, parent, typeof(Toggle)).GetComponent<Toggle>();
+
+    static TileSelector TileSelectorPanel(string name, object parent, GameObject tilePrefab, menu m, focus fc, TileSelector.MenuRole role)
+    {
+        var p = UI(name, parent, typeof(Image));
+        var ts = p.AddComponent<TileSelector>();
+        var container = UI("Tiles", p.transform);
+        var layout = UI("Layout", container.transform, typeof(GridLayoutGroup));
+        Set(ts, ("menuRole", role), ("mainMenu", m), ("foc", fc), ("tilePrefab", tilePrefab),
+            ("tileContainer", container.GetComponent<RectTransform>()), ("tileLayout", layout.GetComponent<RectTransform>()),
+            ("gridLayoutGroup", layout.GetComponent<GridLayoutGroup>()), ("searchField", UI("Search", p.transform, typeof(InputField)).GetComponent<InputField>()),
+            ("scrollbar", UI("Scrollbar", p.transform, typeof(Scrollbar)).GetComponent<Scrollbar>()),
+            ("thumbnailToggle", MkToggle("Thumbnails", p.transform)), ("generatingTilesPopup", UI("Generating", p.transform)),
+            ("selectedShipImage", UI("Selected", p.transform, typeof(RawImage)).GetComponent<RawImage>()),
+            ("selectedShipDetails", MkTMP("Details", p.transform, "")), ("sortTabs", new SortTabSource[0]));
+        MkButton("Close", p.transform, "Close", ts.CloseMenu);
+        return ts;
+    }
+
+    static void Set(object target, params (string field, object value)[] values)
+    {
+        foreach (var (f, v) in values) Parts.Set(target, f, v);
     }
 }

@@ -1,10 +1,300 @@
-// Scene "multiplayerLobby": crews, captains and ships before launch.
+// Scene "multiplayerLobby": crews, captains and ships before launch. The host's NetworkManager (lobbyOverrides),
+// DMManager (lobby menu, kept into the world), DMTeamManager (crews and ships) and the prefabs the lobby spawns.
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
 
 static partial class Scenes
 {
     static void Lobby()
     {
         Camera();
+        LW.ServerSettings();
+        if (!ServerBrowser.sb) Make("ServerBrowser", null, typeof(ServerBrowser));
+        if (!NetworkManagerPresent()) LW.NetworkManager();
+        if (!buildPrefabs.bpf) Parts.NewBuildPrefabs();
+        if (DMManager.mainMenu) return; // the lobby menu lives on (DontDestroyOnLoad)
+
+        // DMManager's object is the lobby's UI root; DMTeamManager is a networked scene object beside it.
+        var root = LW.Inactive("DMManager", null, typeof(RectTransform), typeof(Canvas));
+        var ui = LW.Panel("Lobby", root.transform);
+        var dmtmGo = LW.Inactive("DMTeamManager", null, typeof(DMTeamManager));
+        var dm = root.AddComponent<DMManager>();
+        var dmtm = dmtmGo.GetComponent<DMTeamManager>();
+
+        // host / solo / join: the multiplayer buttons
+        var main = LW.Panel("Main", ui.transform);
+        var mp = LW.Panel("Multiplayer", main.transform);
+        LW.Button("Host", mp.transform, dm.host);
+        LW.Button("Solo", mp.transform, dm.localSingle);
+        var ip = LW.Input("IP", main.transform, dm.submitIP);
+        LW.Button("Join", mp.transform, () => dm.connect2IP());
+        LW.Button("ToHangar", ui.transform, dm.toHangar);
+        var connecting = LW.Panel("Connecting", ui.transform);
+        LW.Text("Icon", connecting.transform, ""); LW.Text("Spinner", connecting.transform, ""); LW.Text("Status", connecting.transform, "Connecting");
+        connecting.SetActive(false);
+        var disconnect = LW.Button("Disconnect", ui.transform, dm.DisconnectInLobby);
+        disconnect.SetActive(false);
+        var launch = LW.Panel("HostOptions", ui.transform);
+        LW.Button("Launch", launch.transform, dmtm.LoadInLate);
+        var gameMode = LW.Dropdown("GameMode", launch.transform, "Expedition", "Battlefield");
+        gameMode.onValueChanged.AddListener(dmtm.DropDownSelectGameMode);
+        var map = LW.Dropdown("Map", launch.transform, "Archipelago");
+        map.onValueChanged.AddListener(dmtm.ServerSetMap);
+        var community = LW.Panel("CommunityPlay", ui.transform);
+        var timer = LW.Text("Timer", community.transform, "");
+        var joinWarning = LW.Panel("JoinInProgressWarning", ui.transform);
+        joinWarning.SetActive(false);
+        var controls = LW.Panel("Controls", root.transform);
+        dm.allUIObjects = ui;
+        dm.multiplayerButtons = mp;
+        dm.disconnectButton = disconnect;
+        dm.attemptingConnectionButton = connecting;
+        dm.ipField = ip.gameObject;
+        dm.gameModeSelector = gameMode;
+        dm.mapSelector = map;
+        dm.toHangarButton = ui.transform.Find("ToHangar").gameObject;
+        dm.defaultControlsMan = LW.Text("Walking", controls.transform, "WASD move, Space jump, E use").gameObject;
+        dm.defaultControlsGunner = LW.Text("Gunning", controls.transform, "Mouse aim, Left click fire, E leave").gameObject;
+        dm.defaultControlsPilot = LW.Text("Piloting", controls.transform, "W/S thrust, A/D turn, Space/Shift lift, E leave").gameObject;
+        foreach (Transform c in controls.transform) c.gameObject.SetActive(false);
+        LW.Set(dm, "dmtm", dmtm);
+        LW.Set(dm, "communityPlayPopup", community);
+        LW.Set(dm, "communityPlayTimer", timer);
+        LW.Set(dm, "JoinInProgressWarningPopup", joinWarning);
+
+        // the side menu pages (sideMenuManager: 0 main, 2 in a lobby)
+        var side = ui.AddComponent<sideMenuManager>();
+        side.menus = new[] { main, null, launch };
+        launch.SetActive(false);
+
+        // crews: one block per ship slot, made from the template; the player list; the crew panel
+        var pages = new GameObject[8];
+        string[] pageNames = { "Roles", "", "Captain", "SelectShip", "ShipReady", "Contracts", "", "Battlefield" };
+        for (int i = 0; i < pages.Length; i++)
+            if (pageNames[i] != "") { pages[i] = LW.Panel(pageNames[i], ui.transform); pages[i].SetActive(i == 0); }
+        var ships = LW.Panel("Ships", pages[0].transform);
+        var block = LW.Panel("ShipBlock", ships.transform);
+        var ecb = block.AddComponent<ExpeditionCaptainBlock>();
+        ecb.captainNameText = LW.Text("Captain", block.transform, "Open");
+        ecb.crewText = LW.Text("Crew", block.transform, "");
+        ecb.captainButton = LW.Button("TakeCaptain", block.transform, null).GetComponent<Button>();
+        ecb.joinButton = LW.Button("JoinCrew", block.transform, null).GetComponent<Button>();
+        block.SetActive(false);
+        LW.Button("Spectate", pages[0].transform, dmtm.Spectate);
+        LW.Button("UseHangarShip", pages[2].transform, dmtm.SwapToHangarShip);
+        LW.Button("UseExampleShip", pages[2].transform, dmtm.SwapToExampleShip);
+        LW.Button("Abandon", pages[2].transform, dmtm.Spectate);
+        LW.Button("UseHangarShip", pages[4].transform, dmtm.SwapToHangarShip);
+        LW.Button("PrivateCrew", pages[4].transform, dmtm.TogglePrivateCrew);
+        LW.Button("CaptainSharePlus", pages[4].transform, () => dmtm.ChangeCaptainShare(1));
+        LW.Button("CaptainShareMinus", pages[4].transform, () => dmtm.ChangeCaptainShare(-1));
+        LW.Button("CrewSharePlus", pages[4].transform, () => dmtm.ChangeCrewShare(1));
+        LW.Button("CrewShareMinus", pages[4].transform, () => dmtm.ChangeCrewShare(-1));
+        LW.Button("Abandon", pages[4].transform, dmtm.Spectate);
+        var fortButton = LW.Button("SelectFort", pages[4].transform, dmtm.RequestShowFortSelectMenu);
+        var siegeButton = LW.Button("SelectSiegeShip", pages[4].transform, dmtm.RequestShowSiegeShipSelectMenu);
+        var players = LW.Panel("Players", ui.transform);
+        var crewPanel = LW.Panel("Crew", ui.transform);
+        var crewInfo = new DMTeamManager.PlayerCrewInfo { crewMemberBlockParent = crewPanel.transform };
+        LW.Set(crewInfo, "crewPrivateText", LW.Text("Privacy", crewPanel.transform, ""));
+        LW.Set(crewInfo, "crewPrivateText2", LW.Text("Privacy2", pages[4].transform, ""));
+        var shares = LW.Panel("Shares", pages[4].transform);
+        var mass = LW.Panel("MassBalance", ui.transform);
+        var faction = LW.Dropdown("Faction", ui.transform);
+        var overlay = LW.Text("ConnectingToServer", ui.transform, "Connecting to server...").gameObject;
+        overlay.SetActive(false);
+
+        dmtm.pbAnchor = players.transform;
+        dmtm.playerCrewInfo = crewInfo;
+        dmtm.connectingToServerOverlay = overlay;
+        dmtm.ExpeditionMenus = pages;
+        dmtm.redCaptainButton = LW.Button("JoinRedTeam", pages[7].transform, () => dmtm.ButtonRegisterPlayerAsCaptain(1));
+        dmtm.version = "1.0";
+        dmtm.maps = new[] { new MapCollection { maps = new[] { LW.Map("Archipelago", 8, 1, true) } },
+                            new MapCollection { maps = new[] { LW.Map("Archipelago", 2, 4, false) } } };
+        dmtm.brManager = LW.ShipPreview();
+        LW.Set(dmtm, "shipBlockPrefab", block);
+        LW.Set(dmtm, "massBalance", mass.GetComponent<RectTransform>());
+        LW.Set(dmtm, "t1MassText", LW.Text("Team1", mass.transform, "0K"));
+        LW.Set(dmtm, "t2MassText", LW.Text("Team2", mass.transform, "0K"));
+        LW.Set(dmtm, "teamCaptainColor", new[] { Color.blue, Color.red, Color.green, Color.yellow, new Color(0, 1, 1), new Color(1, 0, 1), Color.white, Color.grey,
+            Color.blue, Color.red, Color.green, Color.yellow, new Color(0, 1, 1), new Color(1, 0, 1), Color.white, Color.grey });
+        LW.Set(dmtm, "gold", new Color(1f, 0.84f, 0f));
+        LW.Set(dmtm, "massBrackets", new[] { 0, 10000, 20000, 40000, 1000000 });
+        LW.Set(dmtm, "clanSelectSlider", faction);
+        LW.Set(dmtm, "captainSharesText", LW.Text("Captain", shares.transform, "3"));
+        LW.Set(dmtm, "crewSharesText", LW.Text("Crew", shares.transform, "1"));
+        LW.Set(dmtm, "shipSelectButtonText", LW.Text("SelectButton", pages[3].transform, "Select Ship"));
+        LW.Set(dmtm, "shipSelectHeaderText", LW.Text("Header", pages[3].transform, "Ship Cost"));
+        LW.Set(dmtm, "fortSelectButton", fortButton);
+        LW.Set(dmtm, "siegeShipSelectButton", siegeButton);
+        LW.Set(dmtm, "contractSelectors", new ContractSelector[0]);
+
+        root.SetActive(true); // DMTeamManager stays inactive until the server spawns it
+    }
+
+    static bool NetworkManagerPresent() => UnityEngine.Networking.NetworkManager.singleton;
+
+    // Lobby/world helpers (own names: the other scene files share this partial class).
+    static partial class LW
+    {
+        public static void Set(object o, string field, object value)
+        {
+            for (var t = o.GetType(); t != null; t = t.BaseType)
+            {
+                var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                if (f != null) { f.SetValue(o, value); return; }
+            }
+            throw new System.MissingFieldException(o.GetType().Name, field);
+        }
+
+        // A scene object to fill in before its components wake (as the scene file's serialized fields are).
+        public static GameObject Inactive(string name, Transform parent, params System.Type[] components)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            if (parent) go.transform.SetParent(parent, false);
+            foreach (var c in components) go.AddComponent(c);
+            return go;
+        }
+
+        public static GameObject Panel(string name, Transform parent) => Make(name, parent, typeof(RectTransform));
+
+        public static Text Text(string name, Transform parent, string text)
+        {
+            var t = Make(name, parent, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+            t.text = text;
+            return t;
+        }
+
+        public static GameObject Button(string name, Transform parent, UnityAction onClick)
+        {
+            var go = Make(name, parent, typeof(RectTransform), typeof(Image), typeof(Button));
+            if (onClick != null) go.GetComponent<Button>().onClick.AddListener(onClick);
+            return go;
+        }
+
+        public static InputField Input(string name, Transform parent, UnityAction<string> onEnd)
+        {
+            var f = Make(name, parent, typeof(RectTransform), typeof(InputField)).GetComponent<InputField>();
+            f.onEndEdit.AddListener(onEnd);
+            return f;
+        }
+
+        public static Dropdown Dropdown(string name, Transform parent, params string[] options)
+        {
+            var d = Make(name, parent, typeof(RectTransform), typeof(Image), typeof(Dropdown)).GetComponent<Dropdown>();
+            d.targetGraphic = d.GetComponent<Image>();
+            d.AddOptions(new System.Collections.Generic.List<string>(options));
+            return d;
+        }
+
+        public static GameObject Prefab(string name, Transform parent, params System.Type[] components)
+        {
+            var go = EngineHost.NewPrefab(name, components);
+            if (parent) go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        // A map prefab: its rules (MapData; ExpeditionMapData for the expedition: spawn regions of the world).
+        public static GameObject Map(string name, int teams, int ships, bool expedition)
+        {
+            var go = Prefab(name, null, expedition ? typeof(ExpeditionMapData) : typeof(MapData));
+            var md = go.GetComponent<MapData>();
+            md.teams = teams; md.maxShipsPerTeam = ships; md.ffa = expedition; md.lockLastTeam = expedition;
+            md.captainInProgress = expedition; md.allowWaterCraft = true; md.allowLandships = true;
+            md.allowSiege = expedition; md.allowForts = expedition; md.allowEdgeExtraction = expedition;
+            md.maxGlobalMass = 400000; md.metersAcross = 4096;
+            return go;
+        }
+
+        // The host's server settings, as the game keeps them (ServerSettings.txt, read by ServerBrowser and DMTeamManager).
+        public static void ServerSettings()
+        {
+            string path = Application.persistentDataPath + "/ServerSettings.txt";
+            if (File.Exists(path)) return;
+            var si = new ServerInfo { name = "New Airmen Server", pvp = true, maxMass = 200000, maxPartCount = 2048 };
+            File.WriteAllText(path, JsonUtility.ToJson(si, true));
+        }
+
+        public static BackgroundManager ShipPreview()
+        {
+            var go = Inactive("ShipPreview", null, typeof(BackgroundManager));
+            var bm = go.GetComponent<BackgroundManager>();
+            var anchor = Make("CamAnchor", go.transform);
+            var pitch = Make("Pitch", anchor.transform);
+            var cam = Make("PreviewCamera", pitch.transform);
+            bm.shipLocation = Make("ShipLocation", go.transform).transform;
+            bm.spinSpeed = 10;
+            Set(bm, "camAnchor", anchor.transform);
+            Set(bm, "pitchController", pitch.transform);
+            Set(bm, "camTran", cam.transform);
+            Set(bm, "minZoom", 20f);
+            Set(bm, "maxZoom", 80f);
+            go.SetActive(true);
+            return bm;
+        }
+
+        public static void NetworkManager()
+        {
+            var go = Inactive("NetworkManager", null, typeof(lobbyOverrides));
+            go.tag = "network";
+            var lo = go.GetComponent<lobbyOverrides>();
+            lo.lobbyScene = "multiplayerLobby";
+            lo.playScene = "deathmatch";
+            lo.maxPlayers = 16;
+            lo.maxConnections = 64;
+            lo.lobbyPlayerPrefab = LobbyPlayerPrefab().GetComponent<UnityEngine.Networking.NetworkLobbyPlayer>();
+            lo.gamePlayerPrefab = GamePlayerPrefab();
+            lo.spawnPrefabs.Add(ShipPrefab());
+            go.SetActive(true);
+        }
+
+        // The player in the lobby (lobbyPlayerManager) with its name tag block and crew row prefabs.
+        static GameObject LobbyPlayerPrefab()
+        {
+            var pb = Prefab("PlayerBlock", null, typeof(RectTransform), typeof(Image), typeof(PlayerBlock)).GetComponent<PlayerBlock>();
+            pb.rt = pb.GetComponent<RectTransform>();
+            pb.nameTagBackground = pb.GetComponent<Image>();
+            pb.nameTag = Prefab("Name", pb.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+            pb.isYouFlag = Prefab("Flag", pb.transform, typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+
+            var cb = Prefab("CrewMember", null, typeof(RectTransform), typeof(CrewMemberBlock)).GetComponent<CrewMemberBlock>();
+            cb.nameText = Prefab("Name", cb.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+            cb.roleText = Prefab("Role", cb.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+            cb.kickButtonButton = Prefab("Kick", cb.transform, typeof(RectTransform), typeof(Image), typeof(Button)).GetComponent<Button>();
+
+            var lp = Prefab("LobbyPlayer", null, typeof(UnityEngine.Networking.NetworkIdentity), typeof(UnityEngine.Networking.NetworkLobbyPlayer), typeof(lobbyPlayerManager));
+            lp.tag = "Player";
+            var lpm = lp.GetComponent<lobbyPlayerManager>();
+            lpm.pb = pb;
+            Set(lpm, "crewBlockPrefab", cb.gameObject);
+            Set(lpm, "defaultShips", new[] { ShipText(ExampleShip()) });
+            return lp;
+        }
+
+        // The game's example ship (lobbyPlayerManager.defaultShips): a save as the garage writes it.
+        static SaveData3 ExampleShip()
+        {
+            var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 24, 0, 24), (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 24, 2, 24),
+                (Parts.Balloon, 24, 3, 24), (Parts.Engine, 24, 0, 25), (Parts.Propeller, 24, 0, 23) };
+            return new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(),
+                posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(), savedWeaponGroups = parts.Select(p => (sbyte)-1).ToArray() };
+        }
+
+        static TextAsset ShipText(SaveData3 save)
+        {
+            var ms = new MemoryStream();
+#pragma warning disable SYSLIB0011
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(ms, save);
+#pragma warning restore SYSLIB0011
+            var t = new TextAsset();
+            typeof(TextAsset).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(t, ms.ToArray());
+            return t;
+        }
     }
 }

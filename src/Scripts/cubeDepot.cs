@@ -43,11 +43,12 @@ public class cubeDepot : MonoBehaviour
         foreach (GameObject prefab in g.fc.obj)
         {
             cubeProps cp = prefab ? prefab.GetComponent<cubeProps>() : null;
-            if (!cp || !Available(cp, g.isFort) || (search.Length > 0 && !cp.cubeName.ToLower().Contains(search)))
+            if (!cp || !Available(cp, g.fortOnlyParts > 0) || (search.Length > 0 && !cp.cubeName.ToLower().Contains(search)))
             {
                 continue;
             }
             GameObject button = Instantiate(buttonPrefab, buttonParent);
+            button.name = cp.cubeName;
             button.SetActive(true);
             UICustomButton ui = button.GetComponent<UICustomButton>();
             ui.text1.text = cp.cubeName;

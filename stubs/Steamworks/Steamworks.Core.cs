@@ -28,6 +28,10 @@ namespace Steamworks
         }
 
         public static void Clear(bool ofServer) { lock (client) (ofServer ? server : client).Clear(); }
+
+        // SteamAPI.Shutdown ends the session: the client callbacks registered in it go too.
+        public static event Action SessionEnded;
+        public static void EndSession() => SessionEnded?.Invoke();
     }
 
     // The local user and the data folder (env AIRMEN_DATA, else ./airmen-data, as the engine stand-in uses).
@@ -53,6 +57,8 @@ namespace Steamworks
         static readonly List<Callback<T>> registered = new List<Callback<T>>();
         readonly DispatchDelegate func;
         readonly bool gameServer;
+
+        static Callback() { Dispatch.SessionEnded += () => { lock (registered) registered.RemoveAll(c => !c.gameServer); }; }
 
         public Callback(DispatchDelegate func, bool gameServer = false)
         {
@@ -109,6 +115,7 @@ namespace Steamworks
         {
             Local.initialized = false;
             Dispatch.Clear(false);
+            Dispatch.EndSession();
             SteamMatchmaking.Reset();
             SteamNetworking.Reset();
             SteamUserStats.Reset();

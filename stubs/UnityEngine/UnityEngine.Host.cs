@@ -311,7 +311,7 @@ namespace UnityEngine
                 co.wait = y; co.kind = 0; co.stamp = Time.frameCount;
                 switch (y)
                 {
-                    case CustomYieldInstruction cy: if (!Keep(co, cy)) continue; break;
+                    case CustomYieldInstruction _: break; // keepWaiting is first asked in a later frame
                     case IEnumerator ie:
                         var child = StartCoroutine(co.owner, ie, null);
                         if (child == null || child.done) continue;
@@ -518,7 +518,7 @@ namespace UnityEngine
                 var t = f.FieldType;
                 if (f.GetValue(o) != null || t.IsValueType || typeof(Object).IsAssignableFrom(t) || t.IsAbstract || t.IsInterface) continue;
                 if (t == typeof(string)) f.SetValue(o, "");
-                else if (t.IsArray) f.SetValue(o, Array.CreateInstance(t.GetElementType(), 0));
+                else if (t.IsArray) { if (t.GetArrayRank() == 1) f.SetValue(o, Array.CreateInstance(t.GetElementType(), 0)); }
                 else if (ListElem(t) != null || (t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null))
                 {
                     var v = Activator.CreateInstance(t); f.SetValue(o, v);

@@ -250,6 +250,7 @@ namespace UnityEngine.Networking
         internal static NetworkConnection ConnectLocal(NetworkClient client)
         {
             localClientActive = true;
+            foreach (var id in objects.Values.ToArray()) if (id != null) id.StartOnLocalClient(); // the host's client has every object
             return Pair(client, "localClient", 0);
         }
 
@@ -309,6 +310,8 @@ namespace UnityEngine.Networking
         // Scene objects with a NetworkIdentity are spawned once their scene is up.
         internal static void SpawnObjects()
         {
+            // Networked scene objects wait inactive until the server spawns them (UNet's SpawnObjects activates them).
+            foreach (var id in Object.FindObjectsOfType<NetworkIdentity>(true)) if (!id.gameObject.activeSelf && !IsSpawned(id)) id.gameObject.SetActive(true);
             foreach (var nb in Object.FindObjectsOfType<NetworkBehaviour>()) IdentityOf(nb.gameObject);
             foreach (var id in Object.FindObjectsOfType<NetworkIdentity>()) if (!IsSpawned(id)) SpawnIdentity(id, true);
         }
@@ -451,6 +454,13 @@ namespace UnityEngine.Networking
             }
             if (m_HasAuthority) foreach (var b in Behaviours) Call(() => b.OnStartAuthority());
             RebuildObservers(true);
+        }
+
+        internal void StartOnLocalClient()
+        {
+            if (m_IsClient || !m_IsServer) return;
+            m_IsClient = true;
+            foreach (var b in Behaviours) Call(() => b.PreStartClient());
         }
 
         // On the host an object that stops being the local player keeps its authority.

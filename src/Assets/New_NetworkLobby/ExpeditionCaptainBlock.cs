@@ -16,6 +16,7 @@ public class ExpeditionCaptainBlock : MonoBehaviour
     {
         team = t;
         captain = c;
+        gameObject.SetActive(true); // made from the hidden template block
         captainButton.onClick.AddListener(() => DMTeamManager.DMTM.ButtonRegisterPlayerAsCaptain(team));
         joinButton.onClick.AddListener(() => DMTeamManager.DMTM.registerPlayerAsCrew(team * 100 + captain * 10));
     }

@@ -960,7 +960,7 @@ public class GMData : NetworkBehaviour
 				continue;
 			foreach (ExpeditionMapData.ShipSpawnLocation l in region.redployLocations)
 			{
-				if (!((airship && l.safeForAir) || (watercraft && l.safeForBoats) || (landship && l.safeForLand)))
+				if (!((airship && (l.safeForAir || l.safeForBoats || l.safeForLand)) || (watercraft && l.safeForBoats) || (landship && l.safeForLand)))
 					continue;
 				fitting.Add(l);
 				if (FreeSpawnLocation(l))

@@ -889,9 +889,9 @@ public partial class shipManager : NetworkBehaviour
     [Command]
     public void CmdSendControlState(float vTurn, float fThrust, float uLift, bool fp, bool fs, bool fa, bool ff)
     {
-        vTurn = vTurn;
-        fThrust = fThrust;
-        uLift = uLift;
+        this.vTurn = vTurn;
+        this.fThrust = fThrust;
+        this.uLift = uLift;
         firePort = fp;
         fireStarboard = fs;
         fireAft = fa;

@@ -37,6 +37,7 @@ public class syncPlayerPos : NetworkBehaviour
     void Awake()
     {
         cmds = GetComponent<commands>();
+        connectedController = GetComponent<playercontrol>();
 
         defaultTransform = new GameObject();
         defaultTransform.transform.position = Vector3.zero;

@@ -1,0 +1,92 @@
+// The ship part prefabs as the game indexes them (buildPrefabs.prefabs = focus.obj, index = cubeProps.objID):
+// the hangar piece (cubeProps, hitpoints, PartStatistics, a solid box on layer 8, a trigger box on layer 2 for
+// overlap checks, a renderer, connection faces) and its battlePF (shipPart and the part's battle component).
+// Built once as prefab assets; rebuilt on demand after EngineHost.Reset. No art: blank placeholders.
+using System;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using static BuildPart;
+using Cargo = CargoParcel.CargoItem;
+
+public static class Parts
+{
+    public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6;
+
+    static GameObject[] prefabs;
+    public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Build());
+
+    // A scene object holding the part list as the scene's buildPrefabs (buildPrefabs.bpf), with its cargo tables.
+    public static GameObject NewBuildPrefabs()
+    {
+        var go = new GameObject("BuildPrefabs");
+        go.SetActive(false);
+        var bpf = go.AddComponent<buildPrefabs>();
+        bpf.prefabs = Prefabs;
+        int n = CargoParcel.allCargoDatas.cargoDatas.Length;
+        Set(bpf, "resourceStockpileCaps", Enumerable.Repeat(99999, n).ToArray());
+        Set(bpf, "resourceCostDeductions", new int[n]);
+        var common = new[] { Cargo.wood, Cargo.aetherium, Cargo.cyprium, Cargo.nitranite, Cargo.oil };
+        foreach (var f in new[] { "deliverableCargo", "rewardCargo", "cargoShipCargo", "smugglingCargo" }) Set(bpf, f, common);
+        go.SetActive(true);
+        return go;
+    }
+
+    static GameObject[] Build() => new[]
+    {
+        Part(Hull, "Hull Block", "Sturdy wooden block: the frame of a ship.", 200, 100, new[] { partTypes.structure }, typeof(shipPart), cost: 10),
+        Part(Balloon, "Balloon", "Lifts 650 mass.", 150, 60, new[] { partTypes.lift }, typeof(balloon), cost: 20, p => { p.isBalloon = true; p.thrust = 6500; p.thrustOffset = Vector3.up; }),
+        Part(Propeller, "Propeller", "Pushes the ship forward.", 100, 50, new[] { partTypes.propulsion }, typeof(propellor), cost: 15, p => { p.thrust = 120; p.drawType = DrawType.movement; p.pressureDraw = 10; }),
+        Part(Engine, "Engine", "Generates pressure for propellers and weapons.", 150, 100, new[] { partTypes.engine }, typeof(engine), cost: 25, p => { p.pressure = 100; p.ttType = cubeProps.tooltipType.BasicG; }),
+        Part(Cannon, "Cannon", "Fires heavy shot. Weapon group 1-4.", 120, 80, new[] { partTypes.weapon }, typeof(fixedCannon), cost: 30, p => { p.firepower = 100; p.pressureDraw = 20; p.drawType = DrawType.weapon; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; }),
+        Part(Helm, "Helm", "The control station the captain steers from.", 100, 50, new[] { partTypes.control }, typeof(controlStation), cost: 15, p => p.controlStation = true),
+        Part(RespawnPod, "Respawn Chamber", "The crew respawn here.", 100, 80, new[] { partTypes.structure }, typeof(reconPod), cost: 20, p => p.reconPod = true),
+    };
+
+    static GameObject Part(int id, string name, string description, int hp, float mass, partTypes[] types, Type battle, int cost, Action<cubeProps> setup = null)
+    {
+        var go = EngineHost.NewPrefab(name, typeof(MeshFilter), typeof(MeshRenderer), typeof(BoxCollider), typeof(hitpoints), typeof(PartStatistics), typeof(cubeProps));
+        go.layer = 8;
+        go.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
+        var trigger = EngineHost.NewPrefab("Overlap", typeof(BoxCollider));
+        trigger.layer = 2;
+        trigger.GetComponent<BoxCollider>().isTrigger = true;
+        trigger.GetComponent<BoxCollider>().size = Vector3.one * 0.8f;
+        trigger.transform.SetParent(go.transform, false);
+        var faces = EngineHost.NewPrefab("ConnectionFaces");
+        faces.transform.SetParent(go.transform, false);
+
+        var ps = go.GetComponent<PartStatistics>();
+        ps.statNames = new[] { "#hp", "#ma", "Description" };
+        ps.statValues = new[] { "", "", description };
+
+        var cp = go.GetComponent<cubeProps>();
+        cp.ps = ps; cp.cubeName = name; cp.sortName = name; cp.objID = id; cp.maxHp = hp; cp.mass = mass;
+        cp.partType = types; cp.drawType = DrawType.movement; cp.handScale = 1; cp.groupNum = -1;
+        cp.partCost = new cubeProps.PartCost(Cargo.wood, cost);
+        cp.connections = Enumerable.Range(0, 6).Select(d => new cubeProps.PartConnection(Vector3Int.zero, Dir(d), 1)).ToArray();
+        cp.brothers = new System.Collections.Generic.List<Vector3>();
+        cp.connectionFaces = faces;
+        cp.sortCatagories = new PartCategories[0];
+        setup?.Invoke(cp);
+
+        var pf = EngineHost.NewPrefab(name + " (battle)", typeof(MeshFilter), typeof(MeshRenderer), typeof(BoxCollider), typeof(shipPart));
+        pf.GetComponent<shipPart>().hp = hp;
+        if (battle != typeof(shipPart)) pf.AddComponent(battle);
+        cp.battlePF = pf;
+        return go;
+    }
+
+    static Vector3Int Dir(int d) => d switch { 0 => Vector3Int.right, 1 => Vector3Int.up, 2 => new Vector3Int(0, 0, 1), 3 => Vector3Int.left, 4 => Vector3Int.down, _ => new Vector3Int(0, 0, -1) };
+
+    // Sets a serialized field (public or [SerializeField] private) as the scene file would.
+    public static void Set(object target, string field, object value)
+    {
+        for (var t = target.GetType(); t != null; t = t.BaseType)
+        {
+            var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+            if (f != null) { f.SetValue(target, value); return; }
+        }
+        throw new MissingFieldException(target.GetType().Name, field);
+    }
+}
