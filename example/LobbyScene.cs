@@ -18,8 +18,9 @@ static partial class Scenes
         if (!buildPrefabs.bpf) Parts.NewBuildPrefabs();
         if (DMManager.mainMenu) return; // the lobby menu lives on (DontDestroyOnLoad)
 
-        // DMManager's object is the lobby's UI root; DMTeamManager is a networked scene object beside it.
-        var root = LW.Inactive("DMManager", null, typeof(RectTransform), typeof(Canvas));
+        // The lobby canvas: DMManager's object holds the lobby UI; DMTeamManager is a networked scene object beside it.
+        var canvas = LW.Inactive("LobbyCanvas", null, typeof(RectTransform), typeof(Canvas));
+        var root = Make("DMManager", canvas.transform, typeof(RectTransform));
         var ui = LW.Panel("Lobby", root.transform);
         var dmtmGo = LW.Inactive("DMTeamManager", null, typeof(DMTeamManager));
         var dm = root.AddComponent<DMManager>();
@@ -48,7 +49,7 @@ static partial class Scenes
         var timer = LW.Text("Timer", community.transform, "");
         var joinWarning = LW.Panel("JoinInProgressWarning", ui.transform);
         joinWarning.SetActive(false);
-        var controls = LW.Panel("Controls", root.transform);
+        var controls = LW.Panel("Controls", canvas.transform); // control hints shown in the world (turret, controlStation)
         dm.allUIObjects = ui;
         dm.multiplayerButtons = mp;
         dm.disconnectButton = disconnect;
@@ -134,7 +135,7 @@ static partial class Scenes
         LW.Set(dmtm, "siegeShipSelectButton", siegeButton);
         LW.Set(dmtm, "contractSelectors", new ContractSelector[0]);
 
-        root.SetActive(true); // DMTeamManager stays inactive until the server spawns it
+        canvas.SetActive(true); // DMTeamManager stays inactive until the server spawns it
     }
 
     static bool NetworkManagerPresent() => UnityEngine.Networking.NetworkManager.singleton;

@@ -25,7 +25,9 @@ public static class Parts
         bpf.prefabs = Prefabs;
         int n = CargoParcel.allCargoDatas.cargoDatas.Length;
         Set(bpf, "resourceStockpileCaps", Enumerable.Repeat(99999, n).ToArray());
-        Set(bpf, "resourceCostDeductions", new int[n]);
+        var deductions = new int[n];
+        deductions[(int)Cargo.wood] = 150; // a starter ship's wood is free, so a new player can captain one
+        Set(bpf, "resourceCostDeductions", deductions);
         var common = new[] { Cargo.wood, Cargo.aetherium, Cargo.cyprium, Cargo.nitranite, Cargo.oil };
         foreach (var f in new[] { "deliverableCargo", "rewardCargo", "cargoShipCargo", "smugglingCargo" }) Set(bpf, f, common);
         go.SetActive(true);
