@@ -5,29 +5,29 @@ using System.IO;
 
 namespace Steamworks
 {
-    // Queued callbacks and call results; SteamAPI.RunCallbacks / GameServer.RunCallbacks run them.
+    // Queued callbacks and call results; SteamAPI.RunCallbacks runs them.
     internal static class Dispatch
     {
-        static readonly List<Action> client = new List<Action>(), server = new List<Action>();
+        static readonly List<Action> client = new List<Action>();
         static ulong lastCall;
 
         public static SteamAPICall_t NewCall() => new SteamAPICall_t(++lastCall);
 
-        public static void Post<T>(T data, SteamAPICall_t call = default, bool toServer = false)
+        public static void Post<T>(T data, SteamAPICall_t call = default)
         {
-            Queue(() => { Callback<T>.Fire(data, toServer); if (call.m_SteamAPICall != 0) CallResult<T>.Fire(call, data); }, toServer);
+            Queue(() => { Callback<T>.Fire(data); if (call.m_SteamAPICall != 0) CallResult<T>.Fire(call, data); });
         }
 
-        public static void Queue(Action a, bool toServer = false) { lock (client) (toServer ? server : client).Add(a); }
+        public static void Queue(Action a) { lock (client) client.Add(a); }
 
-        public static void Run(bool fromServer)
+        public static void Run()
         {
             Action[] due;
-            lock (client) { var q = fromServer ? server : client; due = q.ToArray(); q.Clear(); }
+            lock (client) { due = client.ToArray(); client.Clear(); }
             foreach (var a in due) a();
         }
 
-        public static void Clear(bool ofServer) { lock (client) (ofServer ? server : client).Clear(); }
+        public static void Clear() { lock (client) client.Clear(); }
 
         // SteamAPI.Shutdown ends the session: the client callbacks registered in it go too.
         public static event Action SessionEnded;
@@ -56,26 +56,24 @@ namespace Steamworks
         public delegate void DispatchDelegate(T param);
         static readonly List<Callback<T>> registered = new List<Callback<T>>();
         readonly DispatchDelegate func;
-        readonly bool gameServer;
 
-        static Callback() { Dispatch.SessionEnded += () => { lock (registered) registered.RemoveAll(c => !c.gameServer); }; }
+        static Callback() { Dispatch.SessionEnded += () => { lock (registered) registered.Clear(); }; }
 
-        public Callback(DispatchDelegate func, bool gameServer = false)
+        public Callback(DispatchDelegate func)
         {
-            this.func = func; this.gameServer = gameServer;
+            this.func = func;
             lock (registered) registered.Add(this);
         }
 
         public static Callback<T> Create(DispatchDelegate func) => new Callback<T>(func);
-        public static Callback<T> CreateGameServer(DispatchDelegate func) => new Callback<T>(func, true);
         public void Unregister() { lock (registered) registered.Remove(this); }
         public void Dispose() => Unregister();
 
-        internal static void Fire(T data, bool toServer)
+        internal static void Fire(T data)
         {
             Callback<T>[] all;
             lock (registered) all = registered.ToArray();
-            foreach (var c in all) if (c.gameServer == toServer) c.func?.Invoke(data);
+            foreach (var c in all) c.func?.Invoke(data);
         }
     }
 
@@ -109,12 +107,12 @@ namespace Steamworks
     {
         public static bool Init() { Local.initialized = true; return true; }
         public static bool RestartAppIfNecessary(AppId_t unOwnAppID) => false;
-        public static void RunCallbacks() => Dispatch.Run(false);
+        public static void RunCallbacks() => Dispatch.Run();
 
         public static void Shutdown()
         {
             Local.initialized = false;
-            Dispatch.Clear(false);
+            Dispatch.Clear();
             Dispatch.EndSession();
             SteamMatchmaking.Reset();
             SteamNetworking.Reset();

@@ -176,14 +176,13 @@ namespace Steamworks
             return true;
         }
 
-        public static void RunCallbacks() => Dispatch.Run(true);
+        public static void RunCallbacks() { }
 
         public static void Shutdown()
         {
             if (current == null) return;
             servers.Remove(current);
             current = null;
-            Dispatch.Clear(true);
         }
 
         internal static ulong NextId() => 0x0140000000000000UL + ++lastServerId;
@@ -198,14 +197,12 @@ namespace Steamworks
             if (S == null || S.loggedOn) return;
             S.loggedOn = true;
             S.id = new CSteamID(GameServer.NextId());
-            Dispatch.Post(new SteamServersConnected_t(), default, true);
         }
 
         public static void LogOff()
         {
             if (S == null || !S.loggedOn) return;
             S.loggedOn = false;
-            Dispatch.Post(new SteamServersDisconnected_t { m_eResult = EResult.k_EResultOK }, default, true);
         }
 
         public static CSteamID GetSteamID() => S != null && S.loggedOn ? S.id : CSteamID.Nil;
@@ -232,7 +229,6 @@ namespace Steamworks
             uint handle = SteamUser.Check(pAuthTicket, cbAuthTicket, steamID);
             if (handle == 0) return EBeginAuthSessionResult.k_EBeginAuthSessionResultInvalidTicket;
             S.sessions[steamID] = handle;
-            Dispatch.Post(new ValidateAuthTicketResponse_t { m_SteamID = steamID, m_eAuthSessionResponse = EAuthSessionResponse.k_EAuthSessionResponseOK }, default, true);
             return EBeginAuthSessionResult.k_EBeginAuthSessionResultOK;
         }
 
@@ -242,10 +238,7 @@ namespace Steamworks
         {
             if (S == null) return;
             foreach (var p in S.sessions.Where(kv => kv.Value == handle).Select(kv => kv.Key).ToList())
-            {
                 S.sessions.Remove(p);
-                Dispatch.Post(new ValidateAuthTicketResponse_t { m_SteamID = p, m_eAuthSessionResponse = EAuthSessionResponse.k_EAuthSessionResponseAuthTicketCanceled }, default, true);
-            }
         }
     }
 

@@ -88,7 +88,6 @@ namespace Steamworks
     public enum EPersonaState { k_EPersonaStateOffline = 0, k_EPersonaStateOnline = 1 }
     public enum EServerMode { eServerModeAuthentication = 2 }
     public enum EBeginAuthSessionResult { k_EBeginAuthSessionResultOK = 0, k_EBeginAuthSessionResultInvalidTicket = 1, k_EBeginAuthSessionResultDuplicateRequest = 2 }
-    public enum EAuthSessionResponse { k_EAuthSessionResponseOK = 0, k_EAuthSessionResponseAuthTicketCanceled = 6 }
     public enum EMatchMakingServerResponse { eServerResponded = 0, eServerFailedToRespond = 1, eNoServersListedOnMasterServer = 2 }
     public enum EActivateGameOverlayToWebPageMode { k_EActivateGameOverlayToWebPageMode_Default = 0 }
     public enum EItemState { k_EItemStateNone = 0, k_EItemStateSubscribed = 1, k_EItemStateInstalled = 4 }
@@ -105,7 +104,6 @@ namespace Steamworks
     public struct GameServerChangeRequested_t { public string m_rgchServer, m_rgchPassword; }
     public struct GameOverlayActivated_t { public byte m_bActive; }
     public struct GetAuthSessionTicketResponse_t { public HAuthTicket m_hAuthTicket; public EResult m_eResult; }
-    public struct ValidateAuthTicketResponse_t { public CSteamID m_SteamID; public EAuthSessionResponse m_eAuthSessionResponse; }
     public struct P2PSessionRequest_t { public CSteamID m_steamIDRemote; }
     public struct P2PSessionConnectFail_t { public CSteamID m_steamIDRemote; public byte m_eP2PSessionError; }
     public struct SteamServersConnected_t { }

@@ -64,11 +64,9 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal int nameHash;
         public int tagHash { get; internal set; }
         public float normalizedTime { get; internal set; }
         public bool IsTag(string tag) => tagHash == Animator.StringToHash(tag);
-        public bool IsName(string name) => nameHash == Animator.StringToHash(name);
     }
 
     public abstract class StateMachineBehaviour : ScriptableObject
@@ -78,7 +76,7 @@ namespace UnityEngine
         public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
     }
 
-    // Unity keeps states and transitions in an editor asset; here the host describes them on the controller.
+    // Unity keeps states in an editor asset; here the host describes them on the controller.
     public class RuntimeAnimatorController : Object
     {
         public class State
@@ -90,10 +88,7 @@ namespace UnityEngine
             public AnimationClip motion;
             public List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
         }
-        // from == null: from any state. exitTime < 0: no exit time. Conditions: "Trig", "Bool", "!Bool", "Int==2", "F>0.5", "I<1", "I!=0".
-        public class Transition { public string from, to; public float exitTime = -1; public string[] conditions = new string[0]; }
         public List<State> states = new List<State>();
-        public List<Transition> transitions = new List<Transition>();
         internal virtual RuntimeAnimatorController Source => this;
         internal virtual AnimationClip Clip(AnimationClip c) => c;
         public AnimationClip[] animationClips => Source.states.Select(s => s.motion).Where(c => c != null).Distinct().ToArray();
@@ -128,7 +123,6 @@ namespace UnityEngine
         public Animator() { EngineHost.BeforeUpdate -= tickAll; EngineHost.BeforeUpdate += tickAll; all.Add(this); }
 
         [NonSerialized] readonly Dictionary<int, float> values = new Dictionary<int, float>();
-        [NonSerialized] readonly HashSet<int> triggers = new HashSet<int>();
         [NonSerialized] readonly List<Layer> layers = new List<Layer>();
         [NonSerialized] readonly Dictionary<RuntimeAnimatorController.State, StateMachineBehaviour[]> behaviours = new Dictionary<RuntimeAnimatorController.State, StateMachineBehaviour[]>();
         RuntimeAnimatorController controller;
@@ -191,13 +185,12 @@ namespace UnityEngine
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => GetFloat(id) != 0;
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
-        public void SetTrigger(int id) { values[id] = 1; triggers.Add(id); }
+        public void SetTrigger(int id) => values[id] = 1;
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) { values[id] = 0; triggers.Add(id); }
+        public void ResetTrigger(int id) => values[id] = 0;
 
         public int layerCount { get { Ensure(); return controller != null ? layers.Count : 0; } }
         public void SetLayerWeight(int layerIndex, float weight) { Ensure(); if (layerIndex >= 0 && layerIndex < layers.Count) layers[layerIndex].weight = weight; }
-        public float GetLayerWeight(int layerIndex) => layerIndex >= 0 && layerIndex < layers.Count ? layers[layerIndex].weight : 0;
         public bool IsInTransition(int layerIndex) => false;
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => Ensure(layerIndex) < layers.Count ? Info(layers[layerIndex]) : default;
@@ -212,7 +205,7 @@ namespace UnityEngine
         }
         AnimatorStateInfo Info(Layer l) => new AnimatorStateInfo
         {
-            nameHash = l.hash, tagHash = l.state != null ? StringToHash(l.state.tag) : 0,
+            tagHash = l.state != null ? StringToHash(l.state.tag) : 0,
             normalizedTime = l.state != null ? l.time / Length(l.state) : l.time
         };
 
@@ -242,7 +235,7 @@ namespace UnityEngine
 
         public void Update(float deltaTime) => Tick(deltaTime);
 
-        // Advances every layer, runs OnStateUpdate and takes at most one transition per layer.
+        // Advances every layer and runs OnStateUpdate.
         void Tick(float dt)
         {
             Ensure();
@@ -260,35 +253,7 @@ namespace UnityEngine
                 if (l.state == null) continue;
                 l.time += dt * (l.state.speedParameter != null ? GetFloat(l.state.speedParameter) : 1);
                 if (behaviours.TryGetValue(l.state, out var bs)) { var info = Info(l); foreach (var b in bs) b.OnStateUpdate(this, info, li); }
-                float nt = l.time / Length(l.state);
-                foreach (var t in src.transitions)
-                {
-                    var to = src.states.Find(s => s.name == t.to);
-                    if (to == null || to.layer != li || (t.from == null ? to == l.state : t.from != l.state.name)) continue;
-                    if (t.exitTime >= 0 && nt < t.exitTime) continue;
-                    var used = new List<int>();
-                    if (!t.conditions.All(c => Holds(c, used))) continue;
-                    foreach (var h in used) values[h] = 0;
-                    Enter(li, to, StringToHash(to.name), 0);
-                    break;
-                }
             }
-        }
-
-        bool Holds(string cond, List<int> usedTriggers)
-        {
-            foreach (var op in new[] { "==", "!=", ">", "<" })
-            {
-                int i = cond.IndexOf(op, StringComparison.Ordinal);
-                if (i < 0) continue;
-                float v = GetFloat(cond.Substring(0, i).Trim()), x = float.Parse(cond.Substring(i + op.Length), System.Globalization.CultureInfo.InvariantCulture);
-                return op == "==" ? v == x : op == "!=" ? v != x : op == ">" ? v > x : v < x;
-            }
-            bool neg = cond.StartsWith("!");
-            int h = StringToHash(cond.TrimStart('!').Trim());
-            bool on = GetFloat(h) != 0;
-            if (on && !neg && triggers.Contains(h)) usedTriggers.Add(h);
-            return neg ? !on : on;
         }
     }
 }

@@ -171,7 +171,6 @@ namespace UnityEngine
             }
             return EngineHost.SceneObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag) => EngineHost.SceneObjects().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
         public static GameObject[] FindGameObjectsWithTag(string tag) => EngineHost.SceneObjects().Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
     }
@@ -315,7 +314,6 @@ namespace UnityEngine
             hasChanged = true;
             EngineHost.Refresh(go);
         }
-        public int GetSiblingIndex() => par != null ? par.kids.IndexOf(this) : EngineHost.SceneObjects().Where(g => g.tr.par == null).ToList().IndexOf(go);
         public void SetSiblingIndex(int index)
         {
             if (par == null) { EngineHost.MoveRoot(go, index); return; }
@@ -323,7 +321,6 @@ namespace UnityEngine
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var k in kids.ToArray()) k.SetParent(null, true); }
     }
 
     public class Behaviour : Component
@@ -349,13 +346,7 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) => EngineHost.StopCoroutines(this, c => c == routine);
         public void StopCoroutine(IEnumerator routine) => EngineHost.StopCoroutines(this, c => c.routine == routine);
         public void StopCoroutine(string methodName) => EngineHost.StopCoroutines(this, c => c.method == methodName);
-        public void StopAllCoroutines() => EngineHost.StopCoroutines(this, c => true);
-        public void Invoke(string methodName, float time) => EngineHost.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineHost.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => EngineHost.invokes.RemoveAll(i => i.owner == this);
-        public void CancelInvoke(string methodName) => EngineHost.invokes.RemoveAll(i => i.owner == this && i.method == methodName);
-        public bool IsInvoking() => EngineHost.invokes.Exists(i => i.owner == this);
-        public bool IsInvoking(string methodName) => EngineHost.invokes.Exists(i => i.owner == this && i.method == methodName);
+        public void Invoke(string methodName, float time) => EngineHost.AddInvoke(this, methodName, time);
     }
 
     public class ScriptableObject : Object
@@ -386,10 +377,7 @@ namespace UnityEngine
     public sealed class HideInInspector : Attribute { }
     public class PropertyAttribute : Attribute { }
     public sealed class HeaderAttribute : PropertyAttribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    public sealed class TooltipAttribute : PropertyAttribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    public sealed class SpaceAttribute : PropertyAttribute { public readonly float height; public SpaceAttribute() : this(8f) { } public SpaceAttribute(float height) { this.height = height; } }
     public sealed class RangeAttribute : PropertyAttribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
-    public sealed class MultilineAttribute : PropertyAttribute { public readonly int lines; public MultilineAttribute() : this(3) { } public MultilineAttribute(int lines) { this.lines = lines; } }
     public sealed class TextAreaAttribute : PropertyAttribute
     {
         public readonly int minLines, maxLines;
@@ -405,10 +393,7 @@ namespace UnityEngine
         public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
     }
     public sealed class ExecuteInEditMode : Attribute { }
-    public sealed class ExecuteAlways : Attribute { }
     public sealed class DisallowMultipleComponent : Attribute { }
-    public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menuName) { } public AddComponentMenu(string menuName, int order) { } }
-    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)] public sealed class ContextMenu : Attribute { public ContextMenu(string itemName) { } }
     public sealed class CreateAssetMenuAttribute : Attribute { public string menuName { get; set; } public string fileName { get; set; } public int order { get; set; } }
 }
 

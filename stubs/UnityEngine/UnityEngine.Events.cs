@@ -15,7 +15,6 @@ namespace UnityEngine.Events
         List<Delegate> List => calls ??= new List<Delegate>();
 
         protected void Add(Delegate d) { if (d != null) List.Add(d); }
-        protected void Remove(Delegate d) { int i = List.LastIndexOf(d); if (i >= 0) List.RemoveAt(i); }
         protected Delegate[] Calls() => List.ToArray();
         public void RemoveAllListeners() => List.Clear();
     }
@@ -24,7 +23,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
         public void Invoke() { foreach (UnityAction a in Calls()) a(); }
     }
 
@@ -32,7 +30,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Calls()) a(arg0); }
     }
 }

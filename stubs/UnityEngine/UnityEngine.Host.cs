@@ -19,7 +19,7 @@ namespace UnityEngine
         public static bool QuitRequested { get; private set; }
         public static bool InFrame { get; private set; }
 
-        internal sealed class Invocation { internal MonoBehaviour owner; internal string method; internal double at; internal float rate; }
+        internal sealed class Invocation { internal MonoBehaviour owner; internal string method; internal double at; }
         internal const int DdolHandle = -1;
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -359,8 +359,8 @@ namespace UnityEngine
             }
             coroutines.RemoveAll(c => c.done);
         }
-        internal static void AddInvoke(MonoBehaviour mb, string name, float time, float rate) =>
-            invokes.Add(new Invocation { owner = mb, method = name, at = Time.Now + time, rate = rate });
+        internal static void AddInvoke(MonoBehaviour mb, string name, float time) =>
+            invokes.Add(new Invocation { owner = mb, method = name, at = Time.Now + time });
         static void RunInvokes()
         {
             foreach (var i in invokes.ToArray())
@@ -368,7 +368,7 @@ namespace UnityEngine
                 if (!invokes.Contains(i)) continue;
                 if (!Object.Alive(i.owner)) { invokes.Remove(i); continue; }
                 if (i.at > Time.t + 1e-6) continue;
-                if (i.rate > 0) i.at += i.rate; else invokes.Remove(i);
+                invokes.Remove(i);
                 var m = FindMethod(i.owner.GetType(), i.method, 0);
                 if (m == null) Debug.LogError("Trying to Invoke method: " + i.owner.GetType().Name + "." + i.method + " couldn't be called.");
                 else Invoke(i.owner, m, null);
@@ -402,7 +402,7 @@ namespace UnityEngine
             int h = nextScene++;
             sceneInfo[h] = (scenes[index].name, index);
             loadedScenes.Add(h);
-            if (mode == LoadSceneMode.Single) { activeScene = h; Time.levelStart = Time.t; }
+            if (mode == LoadSceneMode.Single) activeScene = h;
             var was = loadingScene; loadingScene = h;
             try { scenes[index].build?.Invoke(); } catch (Exception e) { Debug.LogException(e); } finally { loadingScene = was; }
             SceneManager.RaiseLoaded(new Scene(h), mode);

@@ -109,7 +109,7 @@ namespace UnityEngine.Networking
         public virtual void Disconnect()
         {
             if (serverSide) NetworkServer.Drop(this, true, true);
-            else NetworkServer.Drop(peer, client == null || !client.local, false);
+            else NetworkServer.Drop(peer, client == null, false);
             isConnected = false;
         }
 
@@ -129,12 +129,10 @@ namespace UnityEngine.Networking
     {
         static readonly List<NetworkClient> s_Clients = new List<NetworkClient>();
         public static bool active { get; internal set; }
-        internal readonly bool local;
         internal string serverIp = "";
         internal int serverPort;
 
-        public NetworkClient() { s_Clients.Add(this); active = true; local = true; }
-        internal NetworkClient(bool external) { local = !external; if (!external) { s_Clients.Add(this); active = true; } }
+        public NetworkClient() { s_Clients.Add(this); active = true; }
 
         public Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
         public NetworkConnection connection { get; internal set; }
@@ -233,18 +231,6 @@ namespace UnityEngine.Networking
             bool ok = true;
             foreach (var c in s_Connections.ToArray()) if (c != null) ok &= c.Send(msgType, msg);
             return ok;
-        }
-
-        // Host-side helper of the stand-in: a remote player's client, connected from "outside" (no scene of its own).
-        // Its handlers receive what the server sends it; ClientScene.Ready/AddPlayer(client.connection) act for it.
-        public static NetworkClient ConnectExternalClient(string address = null)
-        {
-            if (!active || s_Connections.Skip(1).Count(c => c != null) >= s_MaxConnections) return null;
-            var client = new NetworkClient(true);
-            client.RegisterHandler(MsgType.Scene, m => { });
-            var cc = Pair(client, address ?? "::ffff:10.0.0." + s_Connections.Count, s_Connections.Count);
-            if (cc.isConnected) cc.Invoke(MsgType.Connect);
-            return client;
         }
 
         internal static NetworkConnection ConnectLocal(NetworkClient client)

@@ -8,7 +8,7 @@ namespace UnityEngine
 
     public class ParticleSystemRenderer : Renderer { }
 
-    // Particles are kept in a list and simulated lazily from Time.time: emission by rate and bursts, ageing, death.
+    // Particles are kept in a list and simulated lazily from Time.time: emission by rate, ageing, death.
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
@@ -26,12 +26,7 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
-        public struct Burst
-        {
-            public float time;
-            public MinMaxCurve count;
-            public Burst(float time, short count) { this.time = time; this.count = count; }
-        }
+        public struct Burst { public MinMaxCurve count; }
 
         public struct Particle
         {
@@ -67,7 +62,6 @@ namespace UnityEngine
             public MinMaxCurve rateOverTime { get => ps.rate; set => ps.rate = value; }
             public float rateOverTimeMultiplier { get => ps.rate.constant; set => ps.rate = value; }
             public Burst GetBurst(int index) => ps.bursts[index];
-            public void SetBursts(Burst[] bursts) => ps.bursts = (Burst[])bursts.Clone();
         }
 
         public struct ShapeModule
@@ -120,14 +114,9 @@ namespace UnityEngine
                 rateDebt += rate.constant * (to - from);
                 int n = (int)rateDebt; rateDebt -= n;
                 for (int i = 0; i < n; i++) Spawn(1, default, clock + dt - (from + (to - from) * (i + 1) / n));
-                foreach (var b in bursts) if (b.time > from && b.time <= to) Spawn((int)b.count.constant, default, clock + dt - b.time);
                 clock = clock + dt;
                 if (!loop && clock >= duration) emitting = false;
-                else if (loop && clock >= duration)
-                {
-                    clock -= duration;
-                    foreach (var b in bursts) if (b.time <= clock) Spawn((int)b.count.constant, default, clock - b.time);
-                }
+                else if (loop && clock >= duration) clock -= duration;
             }
             if (!emitting && particles.Count == 0) playing = false;
         }
@@ -153,7 +142,6 @@ namespace UnityEngine
                 ps.Simulate();
                 if (ps.emitting) continue;
                 ps.playing = ps.emitting = true; ps.clock = 0f; ps.rateDebt = 0f; ps.lastSim = Time.time;
-                foreach (var b in ps.bursts) if (b.time <= 0f) ps.Spawn((int)b.count.constant, default);
             }
         }
 

@@ -281,21 +281,13 @@ namespace UnityEngine.Rendering
         internal static void Clear() => beginCameraRendering = null;
     }
 
-    public abstract class RenderPipelineAsset : ScriptableObject { }
-
     public class VolumeComponent : ScriptableObject { public bool active = true; }
 
-    public abstract class VolumeParameter { public bool overrideState; }
-
-    public class VolumeParameter<T> : VolumeParameter
+    public class Vector4Parameter
     {
-        public T value;
-        public void Override(T x) { overrideState = true; value = x; }
-    }
-
-    public class Vector4Parameter : VolumeParameter<Vector4>
-    {
+        public Vector4 value; public bool overrideState;
         public Vector4Parameter(Vector4 value, bool overrideState = false) { this.value = value; this.overrideState = overrideState; }
+        public void Override(Vector4 x) { overrideState = true; value = x; }
     }
 
     public class VolumeProfile : ScriptableObject
@@ -321,11 +313,10 @@ namespace UnityEngine.Rendering.Universal
         public void SetActive(bool active) => isActive = active;
     }
 
-    public class ScriptableRendererData : ScriptableObject
+    public class UniversalRendererData : ScriptableObject
     {
         public List<ScriptableRendererFeature> rendererFeatures { get; } = new List<ScriptableRendererFeature>();
     }
 
-    public class UniversalRendererData : ScriptableRendererData { }
-    public class UniversalRenderPipelineAsset : RenderPipelineAsset { }
+    public class UniversalRenderPipelineAsset : ScriptableObject { }
 }

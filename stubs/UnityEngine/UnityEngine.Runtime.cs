@@ -14,25 +14,21 @@ namespace UnityEngine
 {
     public static class Time
     {
-        internal static double t, ut, ft, levelStart;
+        internal static double t, ut, ft;
         internal static float dt, udt;
         internal static bool inFixed;
         internal static int frames;
         internal static double Now => inFixed ? ft : t;
         public static float time => (float)Now;
         public static float deltaTime => inFixed ? fixedDeltaTime : dt;
-        public static float smoothDeltaTime => dt;
         public static float unscaledTime => (float)ut;
         public static float unscaledDeltaTime => inFixed ? fixedDeltaTime : udt;
         public static float fixedTime => (float)ft;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float timeScale { get; set; } = 1f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static int frameCount => frames;
-        public static float realtimeSinceStartup => (float)ut;
-        public static float timeSinceLevelLoad => (float)((inFixed ? ft : t) - levelStart);
-        internal static void Clear() { t = ut = ft = levelStart = 0; dt = udt = 0; inFixed = false; frames = 0; fixedDeltaTime = 0.02f; timeScale = 1f; maximumDeltaTime = 1f / 3f; }
+        internal static void Clear() { t = ut = ft = 0; dt = udt = 0; inFixed = false; frames = 0; fixedDeltaTime = 0.02f; timeScale = 1f; maximumDeltaTime = 1f / 3f; }
     }
 
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
@@ -103,8 +99,6 @@ namespace UnityEngine
         public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue);
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
         public static bool HasKey(string key) => D.ContainsKey(key);
-        public static void DeleteKey(string key) { if (D.Remove(key)) dirty = true; }
-        public static void DeleteAll() { D.Clear(); dirty = true; }
         public static void Save()
         {
             var d = D;
@@ -310,22 +304,6 @@ namespace UnityEngine
         public bool MoveNext() => keepWaiting;
         public virtual void Reset() { }
     }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        double until = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (until < 0) until = Time.ut + waitTime;
-                if (Time.ut < until) return true;
-                until = -1; return false;
-            }
-        }
-        public override void Reset() => until = -1;
-    }
     public sealed class WaitUntil : CustomYieldInstruction
     {
         readonly Func<bool> predicate;
@@ -343,7 +321,6 @@ namespace UnityEngine
         Action<AsyncOperation> done;
         public bool isDone { get; private set; }
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<AsyncOperation> completed
         {

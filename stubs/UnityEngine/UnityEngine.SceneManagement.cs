@@ -17,7 +17,6 @@ namespace UnityEngine.SceneManagement
         public string path => name == null ? null : "Assets/Scenes/" + name + ".unity";
         public bool isLoaded => EngineHost.loadedScenes.Contains(h) || h == EngineHost.DdolHandle;
         public bool IsValid() => h != 0 && EngineHost.SceneInfo(h).name != null;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() { int me = h; return EngineHost.SceneObjects().Where(g => g.tr.par == null && g.sceneHandle == me).ToArray(); }
         public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
         public bool Equals(Scene other) => h == other.h;
@@ -38,19 +37,8 @@ namespace UnityEngine.SceneManagement
         internal static void RaiseActiveChanged(Scene a, Scene b) { if (activeSceneChanged != null) Raise(() => activeSceneChanged(a, b)); }
         internal static void ClearEvents() { sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null; }
 
-        public static int sceneCount => EngineHost.loadedScenes.Count;
-        public static int sceneCountInBuildSettings => EngineHost.SceneCount;
         public static Scene GetActiveScene() => new Scene(EngineHost.activeScene);
         public static Scene GetSceneAt(int index) => new Scene(EngineHost.loadedScenes[index]);
-        public static Scene GetSceneByName(string name) => new Scene(EngineHost.loadedScenes.FirstOrDefault(h => EngineHost.SceneInfo(h).name == name));
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(EngineHost.loadedScenes.FirstOrDefault(h => EngineHost.SceneInfo(h).index == buildIndex));
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded || scene.handle == EngineHost.DdolHandle) return false;
-            var old = GetActiveScene(); EngineHost.activeScene = scene.handle;
-            if (old != scene) RaiseActiveChanged(old, scene);
-            return true;
-        }
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => EngineHost.LoadScene(EngineHost.SceneIndexOf(sceneName, true), mode, null);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => EngineHost.LoadScene(sceneBuildIndex, mode, null);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => LoadSceneAsync(EngineHost.SceneIndexOf(sceneName, true), mode);
