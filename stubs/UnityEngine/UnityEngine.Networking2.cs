@@ -83,10 +83,10 @@ namespace UnityEngine.Networking
             return client;
         }
 
-        // Nothing answers at that address: the attempt ends like a refused connection, a moment later.
+        // Nothing answers at that address: UNet gives up after MaxConnectionAttempt (10) x ConnectTimeout (2 s) and disconnects.
         IEnumerator Refused(NetworkClient c)
         {
-            yield return null;
+            yield return new WaitForSeconds(20f);
             if (c == client && !c.isConnected)
             {
                 Debug.Log("Client disconnected: no server at " + c.serverIp + ":" + c.serverPort + " (connection refused)");

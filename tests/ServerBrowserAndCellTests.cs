@@ -1,0 +1,405 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+public static class ServerBrowserAndCellTests
+{
+// The server browser lists what the game hosts, and a join to nobody ends the way the game reports it;
+// wired as the lobby scene has them (SteamManager, chat, ServerBrowser, lobbyOverrides, DMManager, DMTeamManager).
+public class Browser : EngineTest, System.IDisposable
+{
+    readonly List<string> errors = new List<string>();
+
+    public Browser()
+    {
+        EngineHost.Logged += (t, m) => { if (t == LogType.Exception || t == LogType.Error) errors.Add(m); };
+        typeof(SteamManager).GetField("s_EverInialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        EngineHost.RegisterScene("build", () => { });
+        EngineHost.RegisterScene("multiplayerLobby", Lobby);
+        new GameObject("SteamManager").AddComponent<SteamManager>();
+        Input();
+        SceneManager.LoadScene("multiplayerLobby");
+        EngineHost.RunFrame();
+        Chat();
+        EngineHost.RunFrames(2);
+    }
+
+    // The game server this process registered goes with the test (Steam keeps it process-wide).
+    public new void Dispose() { Steamworks.GameServer.Shutdown(); base.Dispose(); }
+
+    static GameObject Make(string name, Transform parent, params System.Type[] types)
+    {
+        var go = new GameObject(name, types.Prepend(typeof(RectTransform)).ToArray());
+        if (parent) go.transform.SetParent(parent, false);
+        return go;
+    }
+
+    static Text Label(string name, Transform parent) => Make(name, parent, typeof(Text)).GetComponent<Text>();
+
+    static GameObject Button(string name, Transform parent, UnityEngine.Events.UnityAction onClick)
+    {
+        var go = Make(name, parent, typeof(Image), typeof(Button));
+        if (onClick != null) go.GetComponent<Button>().onClick.AddListener(onClick);
+        return go;
+    }
+
+    // The input relay (UniversalInput) the menus read, as NetworkAndSteamTests wires it.
+    static void Input()
+    {
+        var actions = new InputActionAsset();
+        var map = actions.AddActionMap("Player");
+        foreach (var n in System.Enum.GetNames(typeof(UniversalControl))) map.AddAction(n);
+        var input = new GameObject("Input");
+        input.SetActive(false);
+        input.AddComponent<PlayerInput>().actions = actions;
+        Set(input.AddComponent<UniversalInput>(), "pi", input.GetComponent<PlayerInput>());
+        input.SetActive(true);
+    }
+
+    // The chat panel (ChatManager), as NetworkAndSteamTests wires it.
+    static void Chat()
+    {
+        var root = new GameObject("Chat", typeof(RectTransform));
+        root.SetActive(false);
+        var cm = root.AddComponent<ChatManager>();
+        cm.chatContainer = Make("Messages", root.transform);
+        cm.chatRects = Enumerable.Range(0, 8).Select(i => Make("Line" + i, cm.chatContainer.transform, typeof(TextMeshProUGUI)).GetComponent<RectTransform>()).ToArray();
+        cm.chatMessages = new TextMeshProUGUI[cm.chatRects.Length];
+        cm.lg = cm.chatContainer.AddComponent<VerticalLayoutGroup>();
+        cm.ipf = Make("ChatInput", root.transform, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
+        Set(cm, "chatTypeText", Make("Channel", root.transform, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>());
+        root.SetActive(true);
+    }
+
+    static string[] ChatLines() => ChatManager.chatManager.chatMessages.Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
+
+    // Scene "multiplayerLobby": the lobby menu (DMManager) with its server browser panel, DMTeamManager, the lobby NetworkManager.
+    static void Lobby()
+    {
+        new GameObject("EventSystem", typeof(EventSystem));
+        if (!ServerBrowser.sb) new GameObject("ServerBrowser").AddComponent<ServerBrowser>();
+        if (!NetworkManager.singleton)
+        {
+            var nm = new GameObject("NetworkManager");
+            nm.SetActive(false);
+            nm.tag = "network";
+            var lo = nm.AddComponent<lobbyOverrides>();
+            lo.lobbyScene = "multiplayerLobby";
+            lo.playScene = "deathmatch";
+            lo.maxPlayers = 16;
+            lo.lobbyPlayerPrefab = LobbyPlayerPrefab();
+            nm.SetActive(true);
+        }
+        var canvas = new GameObject("LobbyCanvas", typeof(RectTransform), typeof(Canvas));
+        canvas.SetActive(false);
+        var root = Make("DMManager", canvas.transform);
+        var dmtmGo = new GameObject("DMTeamManager");
+        dmtmGo.SetActive(false);
+        var dmtm = dmtmGo.AddComponent<DMTeamManager>();
+        var dm = root.AddComponent<DMManager>();
+        dmtm.version = "1.0";
+        dmtm.connectingToServerOverlay = Make("ConnectingToServer", root.transform);
+
+        var main = Make("Main", root.transform);
+        var mp = Make("Multiplayer", main.transform);
+        dm.ipField = Make("IP", main.transform, typeof(InputField));
+        dm.ipField.GetComponent<InputField>().onEndEdit.AddListener(dm.submitIP);
+        Button("Join", mp.transform, () => dm.connect2IP());
+        var connecting = Make("Connecting", root.transform);
+        Label("Icon", connecting.transform); Label("Spinner", connecting.transform); Label("Status", connecting.transform);
+        connecting.SetActive(false);
+        dm.attemptingConnectionButton = connecting;
+        dm.multiplayerButtons = mp;
+        dm.disconnectButton = Make("Disconnect", root.transform);
+        dm.disconnectButton.SetActive(false);
+        dm.allUIObjects = root;
+        dm.gameModeSelector = Make("GameMode", root.transform, typeof(Image), typeof(Dropdown)).GetComponent<Dropdown>();
+        dm.gameModeSelector.targetGraphic = dm.gameModeSelector.GetComponent<Image>();
+        dm.mapSelector = Make("Map", root.transform, typeof(Dropdown)).GetComponent<Dropdown>();
+        var hostOptions = Make("HostOptions", root.transform);
+        hostOptions.SetActive(false);
+        root.AddComponent<sideMenuManager>().menus = new[] { main, null, hostOptions };
+        // DMTeamManager's crews UI (as LobbyScene): menu pages, a ship block template per crew slot, the maps of each mode
+        var pages = new[] { "Roles", "", "Captain", "SelectShip", "ShipReady", "Contracts", "", "Battlefield" }
+            .Select((n, i) => n == "" ? null : Make(n, root.transform)).ToArray();
+        foreach (var p in pages.Skip(1)) if (p) p.SetActive(false);
+        var block = Make("ShipBlock", pages[0].transform);
+        var ecb = block.AddComponent<ExpeditionCaptainBlock>();
+        ecb.captainNameText = Label("Captain", block.transform); ecb.crewText = Label("Crew", block.transform);
+        ecb.captainButton = Button("TakeCaptain", block.transform, null).GetComponent<Button>();
+        ecb.joinButton = Button("JoinCrew", block.transform, null).GetComponent<Button>();
+        block.SetActive(false);
+        dmtm.ExpeditionMenus = pages;
+        dmtm.redCaptainButton = Button("JoinRedTeam", pages[7].transform, null);
+        dmtm.maps = new[] { new MapCollection { maps = new[] { Map(8, 1, true) } }, new MapCollection { maps = new[] { Map(2, 4, false) } } };
+        var mass = Make("MassBalance", root.transform);
+        Set(dmtm, "shipBlockPrefab", block);
+        Set(dmtm, "massBalance", mass.GetComponent<RectTransform>());
+        Set(dmtm, "t1MassText", Label("Team1", mass.transform));
+        Set(dmtm, "t2MassText", Label("Team2", mass.transform));
+        Set(dmtm, "teamCaptainColor", Enumerable.Repeat(Color.blue, 16).ToArray());
+        Set(dmtm, "massBrackets", new[] { 0, 10000, 20000, 40000, 1000000 });
+        Set(dmtm, "clanSelectSlider", Make("Faction", root.transform, typeof(Dropdown)).GetComponent<Dropdown>());
+        var preview = new GameObject("ShipPreview");
+        preview.SetActive(false);
+        dmtm.brManager = preview.AddComponent<BackgroundManager>();
+        dmtm.brManager.shipLocation = preview.transform;
+        Set(dmtm.brManager, "camAnchor", new GameObject("CamAnchor").transform);
+        Set(dmtm.brManager, "pitchController", new GameObject("Pitch").transform);
+        Set(dmtm.brManager, "camTran", new GameObject("PreviewCamera").transform);
+        preview.SetActive(true);
+        Set(dm, "dmtm", dmtm);
+        Set(dm, "communityPlayPopup", Make("CommunityPlay", root.transform));
+        Set(dm, "communityPlayTimer", Label("Timer", root.transform));
+        Set(dm, "JoinInProgressWarningPopup", Make("JoinInProgressWarning", root.transform));
+
+        // the server browser panel: a row template (ServerJoinButton) under a scroll content, the filler line, host options
+        var browser = Make("ServerBrowser", root.transform);
+        browser.SetActive(false);
+        var ui = browser.AddComponent<ServerBrowserUI>();
+        ui.contentContainer = Make("Content", browser.transform).GetComponent<RectTransform>();
+        var row = EngineHost.NewPrefab("ServerRow", typeof(RectTransform), typeof(ServerJoinButton));
+        row.GetComponent<RectTransform>().sizeDelta = new Vector2(400, 30);
+        var sjb = row.GetComponent<ServerJoinButton>();
+        sjb.serverName = Label("Name", row.transform); sjb.matchTimeDisplay = Label("Time", row.transform); sjb.playerCountDisplay = Label("Players", row.transform);
+        ui.joinButtonProto = row;
+        Set(ui, "fillerText", Label("NoServers", ui.contentContainer.transform));
+        var serverName = Make("ServerName", browser.transform, typeof(InputField)).GetComponent<InputField>();
+        serverName.onEndEdit.AddListener(ui.SetServerName);
+        Set(ui, "serverNameField", serverName);
+        Set(ui, "gameModeSelector", Make("ServerMode", browser.transform, typeof(Dropdown)).GetComponent<Dropdown>());
+        Set(ui, "publicHostToggle", Make("PublicHost", browser.transform, typeof(Toggle)).GetComponent<Toggle>());
+        Button("Refresh", browser.transform, ui.GetSteamLobbyList);
+        Button("Launch", browser.transform, ui.LaunchServer);
+        dm.serverBrowserUI = ui;
+        browser.SetActive(true);
+        canvas.SetActive(true);
+    }
+
+    // A map prefab: its rules (MapData; ExpeditionMapData for the expedition).
+    static GameObject Map(int teams, int ships, bool expedition)
+    {
+        var go = EngineHost.NewPrefab("Archipelago", expedition ? typeof(ExpeditionMapData) : typeof(MapData));
+        var md = go.GetComponent<MapData>();
+        md.teams = teams; md.maxShipsPerTeam = ships; md.ffa = md.lockLastTeam = md.captainInProgress = md.allowSiege = md.allowForts = expedition;
+        md.allowWaterCraft = md.allowLandships = true;
+        md.maxGlobalMass = 400000;
+        return go;
+    }
+
+    // The lobby player (lobbyPlayerManager) with its name tag block and crew row, as the lobby scene's prefab.
+    static NetworkLobbyPlayer LobbyPlayerPrefab()
+    {
+        var pb = EngineHost.NewPrefab("PlayerBlock", typeof(RectTransform), typeof(Image), typeof(PlayerBlock)).GetComponent<PlayerBlock>();
+        pb.rt = pb.GetComponent<RectTransform>();
+        pb.nameTagBackground = pb.GetComponent<Image>();
+        pb.nameTag = Label("Name", pb.transform);
+        pb.isYouFlag = Make("Flag", pb.transform, typeof(Image)).GetComponent<Image>();
+        var cb = EngineHost.NewPrefab("CrewMember", typeof(RectTransform), typeof(CrewMemberBlock)).GetComponent<CrewMemberBlock>();
+        cb.nameText = Label("Name", cb.transform); cb.roleText = Label("Role", cb.transform);
+        cb.kickButtonButton = Make("Kick", cb.transform, typeof(Image), typeof(Button)).GetComponent<Button>();
+        var lp = EngineHost.NewPrefab("LobbyPlayer", typeof(NetworkIdentity), typeof(NetworkLobbyPlayer), typeof(lobbyPlayerManager));
+        lp.tag = "Player";
+        var lpm = lp.GetComponent<lobbyPlayerManager>();
+        lpm.pb = pb;
+        Set(lpm, "crewBlockPrefab", cb.gameObject);
+        Set(lpm, "defaultShips", new[] { ShipText(new SaveData3 { version = 1, objID = new int[0], rot = new byte[0], posx = new byte[0], posy = new byte[0], posz = new byte[0], savedWeaponGroups = new sbyte[0] }) });
+        return lp.GetComponent<NetworkLobbyPlayer>();
+    }
+
+    static TextAsset ShipText(SaveData3 save)
+    {
+        var ms = new System.IO.MemoryStream();
+#pragma warning disable SYSLIB0011
+        new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(ms, save);
+#pragma warning restore SYSLIB0011
+        var t = new TextAsset();
+        typeof(TextAsset).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(t, ms.ToArray());
+        return t;
+    }
+
+    static GameObject Find(string path) => EngineHost.AllGameObjects.First(g => Path(g).EndsWith(path));
+    static string Path(GameObject g) => g.transform.parent ? Path(g.transform.parent.gameObject) + "/" + g.name : g.name;
+
+    static ServerJoinButton[] Rows() => DMManager.mainMenu.serverBrowserUI.contentContainer.GetComponentsInChildren<ServerJoinButton>();
+
+    [Fact]
+    public void PublicServerHostedByTheGameIsListedInTheServerBrowser()
+    {
+        Assert.Empty(Rows());
+        System.IO.File.WriteAllText(Application.persistentDataPath + "/ServerSettings.txt", JsonUtility.ToJson(new ServerInfo { requireSteam = true }));
+        UIHost.Type(Find("ServerBrowser/ServerName"), "Sky Pirates");
+        UIHost.Click(Find("ServerBrowser/Launch"));
+        EngineHost.RunFrames(5);
+        Assert.True(NetworkServer.active && DMManager.mainMenu.startedSteamServer);
+
+        UIHost.Click(Find("ServerBrowser/Refresh"));
+        EngineHost.RunFrames(5);
+        var row = Assert.Single(Rows());
+        Assert.Equal("Sky Pirates", row.serverName.text);
+        Assert.Equal("In Lobby", row.matchTimeDisplay.text);
+        Assert.Equal("1", row.playerCountDisplay.text);
+        Assert.Equal("127.0.0.1", row.ip);
+        Assert.Equal("1.0", row.version);
+        Assert.Equal("Archipelago", ServerBrowser.sb.steamServers.Single().map);
+        Assert.False(Find("NoServers").activeSelf);
+
+        // a browser of another build may not join it: the row says why and no connection is tried
+        DMTeamManager.DMTM.version = "1.1";
+        row.joinServer(); // the row's button (a prefab listener: not carried by Instantiate here)
+        EngineHost.RunFrames(2);
+        Assert.Contains("Version incompatible. Your version: 1.1 Server Version: 1.0", ChatLines());
+        Assert.False(Find("DMManager/Connecting").activeSelf);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void JoiningAnAddressWithNoHostReportsItCouldNotConnect()
+    {
+        UIHost.Type(Find("Main/IP"), "203.0.113.7");
+        UIHost.Click(Find("Multiplayer/Join"));
+        EngineHost.RunFrames(2);
+        Assert.True(Find("DMManager/Connecting").activeSelf);
+
+        EngineHost.RunFrames(300);
+        Assert.Contains("Could not connect to server: may be offline or on an unconfigured network", ChatLines());
+        Assert.False(Find("DMManager/Connecting").activeSelf);
+        Assert.False(NetworkClient.active);
+        Assert.Equal("203.0.113.7", PlayerPrefs.GetString("lastIP"));
+        Assert.Empty(errors);
+    }
+}
+
+// The floating origin: the world map (CellManager) recentres on the local player when the ship carrying it leaves
+// the centre cell, moving every CellTransform back by whole cells; the ship's own cell follows its position.
+public class WorldCells : EngineTest
+{
+    readonly CellManager cells;
+    readonly shipManager ship;
+    readonly playercontrol player;
+    readonly List<string> errors = new List<string>();
+
+    public WorldCells()
+    {
+        EngineHost.Logged += (t, m) => { if (t == LogType.Exception || t == LogType.Error) errors.Add(m); };
+        var gm = new GameObject("GMData").AddComponent<GMData>();
+        gm.ceilingStart = 500;
+        gm.waterBase = new GameObject("Water").AddComponent<UnityStandardAssets.Water.WaterBase>();
+        // the world map as the world scene has it: 4 x 4 cells of 1024 m, one island
+        var go = new GameObject("CellManager");
+        go.SetActive(false);
+        cells = go.AddComponent<CellManager>();
+        cells.mapSize = 4;
+        cells.cellSize = 1024;
+        var island = EngineHost.NewPrefab("Home Isle", typeof(CellData));
+        island.GetComponent<CellData>().location = new Vector2Int(2, 2);
+        island.GetComponent<CellData>().discoverable = false;
+        EngineHost.RegisterResource("Cells/Home Isle", island);
+        cells.cellsOnMap = new CellData[1];
+        cells.cellAddresses = new[] { "Cells/Home Isle" };
+        cells.influenceMapDisplayPrefab = EngineHost.NewPrefab("InfluenceMap", typeof(InfluenceMapDisplay));
+        go.SetActive(true);
+
+        var nm = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        nm.playerPrefab = EngineHost.NewPrefab("Player", typeof(NetworkIdentity), typeof(commands));
+        nm.StartHost();
+        // the local player with its camera, which the map follows
+        var p = new GameObject("localPC");
+        p.SetActive(false);
+        var pc = playercontrol.localPC = p.AddComponent<playercontrol>();
+        pc.hpModule = p.AddComponent<playerHP>();
+        pc.cam = new GameObject("cam");
+        pc.cam.transform.SetParent(p.transform);
+        pc.camCon = pc.cam.AddComponent<cameraControl>();
+        pc.camCon.pc = pc;
+        pc.camCon.cam = pc.cam.AddComponent<Camera>();
+        pc.cmds = nm.client.connection.playerControllers[0].gameObject.GetComponent<commands>(); // the host's own player
+        ship = Ship(new Vector3(0, 100, 0));
+        pc.SnapToPosition(new Vector3(0, 102, 0), ship.transform); // aboard: the ship is the player's platform
+        EngineHost.RunFrame();
+        cells.SetPlayer(pc.cam.transform); // as playercontrol.Start does for the local player
+        player = pc;
+        EngineHost.RunFrame();
+    }
+
+    // The airship (ShipPhysicsAndDamageTests' wiring), a CellTransform like the ship prefab, built and spawned.
+    static shipManager Ship(Vector3 position)
+    {
+        var prefab = EngineHost.NewPrefab("airship", typeof(Rigidbody), typeof(shipProps), typeof(shipManager), typeof(CellTransform));
+        var sm = prefab.GetComponent<shipManager>();
+        sm.rb = prefab.GetComponent<Rigidbody>();
+        sm.rb.useGravity = false;
+        sm.rb.isKinematic = true; // the test moves it
+        sm.sProps = prefab.GetComponent<shipProps>();
+        sm.sProps.blip = Child(prefab, "blip");
+        sm.sProps.blipRenderer = Child(sm.sProps.blip, "core", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+        sm.sProps.allyRend = Child(sm.sProps.blip, "ally", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+        sm.sProps.skullRend = Child(sm.sProps.blip, "skull", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+        Set(sm, "bountyAmountText", Child(sm.sProps.blip, "bounty", typeof(TMPro.TextMeshPro)).GetComponent<TMPro.TextMeshPro>());
+        sm.propSpin = Child(prefab, "propSpin", typeof(AudioSource)).GetComponent<AudioSource>();
+        sm.tireLoop = Child(prefab, "tireLoop", typeof(AudioSource)).GetComponent<AudioSource>();
+        var mat = new Material((Shader)null) { mainTexture = new Texture2D(1, 1) };
+        mat.SetTexture("_SpecularTex", new Texture2D(1, 1));
+        sm.partMaterials = Enumerable.Repeat(mat, 11).ToArray();
+        sm.universalPartMaterial = mat;
+        Set(sm, "mapMarkerPrefab", EngineHost.NewPrefab("mapMarker", typeof(SpriteRenderer), typeof(Note)));
+        var s = Object.Instantiate(prefab, position, Quaternion.identity).GetComponent<shipManager>();
+        NetworkServer.Spawn(s.gameObject);
+        s.sProps.parts = new shipPart[0];
+        s.MarkDone();
+        return s;
+    }
+
+    static GameObject Child(GameObject parent, string name, params System.Type[] types)
+    {
+        var go = EngineHost.NewPrefab(name, types);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
+    // The ship flies to x, carrying the player (playercontrol rides its platform each frame).
+    void Fly(float x)
+    {
+        ship.transform.position = new Vector3(x, 100, 0);
+        player.RelocateOnPlatform(false);
+        EngineHost.RunFrame();
+    }
+
+    [Fact]
+    public void CrossingPastTheMarginShiftsTheWorldBackByACellAndTheShipKeepsItsNewCell()
+    {
+        var emptyCells = GameObject.Find("Empty Cell").transform; // CellManager's own CellTransform for the empty cells
+        Assert.Contains(ship, cells.cellPropsGrid[0, 0].shipsInCell);
+
+        Fly(540); // over the boundary (512 m) but inside the 10% margin: the ship changes cell, the world stays
+        Assert.Equal(new Vector2Int(1, 0), ship.currentCell);
+        Assert.Equal(Vector2Int.zero, cells.currentCell);
+        Assert.Equal(540, ship.transform.position.x, 3);
+
+        Fly(600); // past the margin: the centre moves one cell east and everything shifts 1024 m west
+        Assert.Equal(new Vector2Int(1, 0), cells.currentCell);
+        Assert.Equal(new Vector2Int(1, 0), GMData.GMDataScript.waterBase.cell);
+        Assert.Equal(600 - 1024, ship.transform.position.x, 3);
+        Assert.Equal(600 - 1024, player.transform.position.x, 3); // carried on the shifted ship
+        Assert.Equal(-1024, emptyCells.position.x, 3);
+        Assert.Equal(new Vector2Int(1, 0), ship.currentCell);
+        Assert.Contains(ship, cells.cellPropsGrid[1, 0].shipsInCell);
+        Assert.DoesNotContain(ship, cells.cellPropsGrid[0, 0].shipsInCell);
+
+        Fly(-1000); // back west past the margin: the centre returns to the first cell
+        Assert.Equal(Vector2Int.zero, cells.currentCell);
+        Assert.Equal(24, ship.transform.position.x, 3);
+        Assert.Equal(Vector2Int.zero, ship.currentCell);
+        Assert.Equal(0, emptyCells.position.x, 3);
+        Assert.Empty(errors);
+    }
+}
+}

@@ -1,0 +1,395 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+using Object = UnityEngine.Object;
+
+// Ship designs from the hangar to the lobby's check, and the cannons they carry firing in the world.
+public static class ShipDesignAndWeaponTests
+{
+// A pilot's broadside: the helm's fire input → shipManager (weapon group active) → fixedCannon fires its projectile →
+// the projectile's raycast hits a part → commands.DamagePartsWithProjectile / DamageManyParts (PvP rules) → part hp.
+// Host, ships and parts wired as the world scene and AirshipGenerator do it (as in ShipPhysicsAndDamageTests).
+public class CannonFire : EngineTest
+{
+    const int partLayer = 11;
+    readonly playercontrol pc;
+
+    public CannonFire()
+    {
+        var gm = new GameObject("GameManager").AddComponent<GMData>();
+        gm.ceilingStart = 500;
+        gm.waterBase = new GameObject("water").AddComponent<UnityStandardAssets.Water.WaterBase>();
+        new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
+        var cells = EngineHost.NewPrefab("CellManager", typeof(CellManager)).GetComponent<CellManager>();
+        cells.mapSize = 0;
+        cells.cellSize = 1000;
+        Object.Instantiate(cells);
+        // The local player as far as ships and weapons read it; its commands belong to it, as on the player prefab.
+        var player = new GameObject("localPC");
+        player.SetActive(false);
+        pc = playercontrol.localPC = player.AddComponent<playercontrol>();
+        pc.hpModule = player.AddComponent<playerHP>();
+        pc.hpModule.SetTeam(1, 0);
+        pc.cam = new GameObject("cam");
+        pc.cam.transform.SetParent(player.transform);
+        pc.camCon = pc.cam.AddComponent<cameraControl>();
+        pc.camCon.cam = pc.cam.AddComponent<Camera>();
+        pc.cmds = new GameObject("player commands").AddComponent<commands>();
+        pc.cmds.pc = pc;
+        pc.cmds.auxiliaryCommands = new GameObject("auxiliary commands").AddComponent<commands>();
+        pc.cmds.auxiliaryCommands.auxiliary = true;
+        NetworkServer.Spawn(pc.cmds.gameObject);
+        NetworkServer.Spawn(pc.cmds.auxiliaryCommands.gameObject);
+        EngineHost.RunFrame();
+    }
+
+    static shipManager Ship(Vector3 position, int partCount, int team)
+    {
+        var prefab = EngineHost.NewPrefab("airship", typeof(Rigidbody), typeof(shipProps), typeof(shipManager));
+        var sm = prefab.GetComponent<shipManager>();
+        sm.rb = prefab.GetComponent<Rigidbody>();
+        sm.rb.useGravity = false;
+        sm.rb.mass = 1000;
+        sm.sProps = prefab.GetComponent<shipProps>();
+        sm.sProps.blip = Child(prefab, "blip");
+        sm.sProps.blipRenderer = Child(sm.sProps.blip, "core", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+        sm.sProps.allyRend = Child(sm.sProps.blip, "ally", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+        sm.sProps.skullRend = Child(sm.sProps.blip, "skull", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+        Set(sm, "bountyAmountText", Child(sm.sProps.blip, "bounty", typeof(TMPro.TextMeshPro)).GetComponent<TMPro.TextMeshPro>());
+        sm.propSpin = Child(prefab, "propSpin", typeof(AudioSource)).GetComponent<AudioSource>();
+        sm.tireLoop = Child(prefab, "tireLoop", typeof(AudioSource)).GetComponent<AudioSource>();
+        var mat = new Material((Shader)null) { mainTexture = new Texture2D(1, 1) };
+        mat.SetTexture("_SpecularTex", new Texture2D(1, 1));
+        sm.partMaterials = new Material[11];
+        for (int i = 0; i < sm.partMaterials.Length; i++) sm.partMaterials[i] = mat;
+        sm.universalPartMaterial = mat;
+        Set(sm, "mapMarkerPrefab", EngineHost.NewPrefab("mapMarker", typeof(SpriteRenderer), typeof(Note)));
+        var ship = Object.Instantiate(prefab, position, Quaternion.identity).GetComponent<shipManager>();
+        NetworkServer.Spawn(ship.gameObject);
+        ship.sProps.parts = new shipPart[partCount];
+        ship.team = ship.spawnedOnTeam = team;
+        ship.rb.isKinematic = true; // holding still: only the shot moves
+        return ship;
+    }
+
+    static GameObject Child(GameObject parent, string name, params System.Type[] types)
+    {
+        var go = EngineHost.NewPrefab(name, types);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
+    static GameObject PartPrefab<T>(string json = "{}", params System.Type[] extra) where T : Component
+    {
+        var types = new System.Collections.Generic.List<System.Type> { typeof(BoxCollider), typeof(shipPart) };
+        types.AddRange(extra);
+        types.Add(typeof(T));
+        var prefab = EngineHost.NewPrefab(typeof(T).Name, types.ToArray());
+        prefab.layer = partLayer;
+        var sp = prefab.GetComponent<shipPart>();
+        sp.props = new partProps { maxHp = 100, neighbors = new int[0] };
+        JsonUtility.FromJsonOverwrite(json, prefab.GetComponent<T>());
+        foreach (var f in typeof(T).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+            if (f.FieldType == typeof(shipPart)) f.SetValue(prefab.GetComponent<T>(), sp);
+        return prefab;
+    }
+
+    // AirshipGenerator.AddPartToNodeDM.
+    static shipPart AddPart(shipManager ship, GameObject prefab, ushort partNum, Vector3 localPosition, int groupNum = -1)
+    {
+        var go = Object.Instantiate(prefab, ship.transform);
+        go.transform.localPosition = localPosition;
+        var sp = go.GetComponent<shipPart>();
+        sp.partNum = partNum;
+        sp.sm = ship;
+        ship.sProps.parts[partNum] = sp;
+        sp.groupNum = groupNum;
+        sp.syncProps(ship);
+        sp.initialize.Invoke();
+        return sp;
+    }
+
+    // A forward-firing cannon in weapon group 0 (port): barrel pointing back (shots leave along -barrel.forward), one
+    // 40-damage shot that flies straight at 200 m/s; the muzzle clear of the cannon's own box.
+    static GameObject CannonPrefab()
+    {
+        var prefab = PartPrefab<fixedCannon>("{\"playSelfAudio\":true}", typeof(AudioSource), typeof(Animator));
+        var fc = prefab.GetComponent<fixedCannon>();
+        Set(fc, "a", prefab.GetComponent<Animator>());
+        fc.barrel = Child(prefab, "barrel");
+        fc.barrel.transform.localRotation = Quaternion.Euler(0, 180, 0);
+        fc.projSpawnPosition = Child(prefab, "muzzle").transform;
+        fc.projSpawnPosition.localPosition = new Vector3(0, 0, 1.5f);
+        var shot = Child(prefab, "shot", typeof(projectile)).GetComponent<projectile>();
+        JsonUtility.FromJsonOverwrite("{\"speed\":200,\"lifeTime\":2,\"damage\":40,\"drop\":0,\"superShortRangeNerf\":false}", shot);
+        shot.damageFalloff = new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 1));
+        shot.c = fc;
+        fc.pArray = new[] { shot };
+        return prefab;
+    }
+
+    // The local player at the attacker's helm holding the port guns' trigger, the target 30 m ahead; returns the part hit
+    // and one beside it out of the line of fire.
+    (shipPart hit, shipPart beside) Broadside(int targetTeam, float x = 0)
+    {
+        var attacker = Ship(new Vector3(x, 100, 0), 1, pc.hpModule.team);
+        var target = Ship(new Vector3(x, 100, 30), 2, targetTeam);
+        var block = PartPrefab<Transform>();
+        var hit = AddPart(target, block, 0, Vector3.zero);
+        var beside = AddPart(target, block, 1, new Vector3(5, 0, 0));
+        AddPart(attacker, CannonPrefab(), 0, Vector3.zero, groupNum: 0);
+        attacker.MarkDone(); target.MarkDone();
+        attacker.pressureMax = target.pressureMax = 1000;
+        attacker.pilot = pc.gameObject;
+        attacker.playerInputFirePort = true;
+        EngineHost.RunFrames(60);
+        return (hit, beside);
+    }
+
+    [Fact]
+    public void PilotsCannonShotDamagesTheEnemyPartItHits()
+    {
+        var (hit, beside) = Broadside(GMData.GMDataScript.teamData.Length - 1); // the AI team: always fair game
+        Assert.Equal(60, hit.hp);
+        Assert.Equal(100, beside.hp);
+    }
+
+    [Fact]
+    public void ShotAtAnotherCrewsShipHurtsOnlyWhenBothCrewsAllowPvP()
+    {
+        Assert.Equal(100, Broadside(2).hit.hp);
+        pc.cmds.RpcSetTeamPVPState(1, true);
+        pc.cmds.RpcSetTeamPVPState(2, true);
+        Assert.Equal(60, Broadside(2, x: 100).hit.hp);
+    }
+}
+
+// The hangar's garage (with its builder, focus, and the co-build manager) wired as the hangar scene does, with the part
+// list as buildPrefabs holds it: a design is placed the way a save is loaded (AirshipGenerator.FileToHangar), saved by
+// the garage's Save (BinaryFormatter .ship under persistentDataPath) and loaded back by its Load (garage.HardLoad).
+// The buttons' handlers are called as their onClick does; no frames run while in the hangar (its per-frame builder,
+// focus/garage Update, is another job).
+public class Hangar : EngineTest
+{
+    const int Hull = 0, Balloon = 1, Engine = 2, Cannon = 3, Helm = 4, RespawnPod = 5;
+    readonly garage g;
+
+    public Hangar()
+    {
+        new GameObject("EventSystem", typeof(EventSystem));
+        var bpf = new GameObject("BuildPrefabs");
+        bpf.SetActive(false);
+        bpf.AddComponent<buildPrefabs>().prefabs = new[] {
+            Part(Hull, "Hull Block", 100, typeof(shipPart)),
+            Part(Balloon, "Balloon", 60, typeof(balloon), cp => { cp.isBalloon = true; cp.thrust = 6500; cp.partType = new[] { BuildPart.partTypes.lift }; }),
+            Part(Engine, "Engine", 100, typeof(engine), cp => { cp.pressure = 100; cp.partType = new[] { BuildPart.partTypes.engine }; }),
+            Part(Cannon, "Cannon", 80, typeof(fixedCannon), cp => { cp.firepower = 100; cp.groupable = true; cp.drawType = BuildPart.DrawType.weapon; cp.partType = new[] { BuildPart.partTypes.weapon }; }),
+            Part(Helm, "Helm", 50, typeof(controlStation), cp => { cp.controlStation = true; cp.partType = new[] { BuildPart.partTypes.control }; }),
+            Part(RespawnPod, "Respawn Chamber", 80, typeof(reconPod), cp => cp.reconPod = true) };
+        bpf.SetActive(true);
+
+        // The meta-progress manager only as far as saving reads it (the ship-swap browser to refresh).
+        var qmGo = new GameObject("QuestManager");
+        qmGo.SetActive(false);
+        QuestManager.qm = qmGo.AddComponent<QuestManager>();
+        QuestManager.qm.shipSwapMenu = UI("ShipSwap", qmGo);
+        QuestManager.qm.shipSwapMenu.AddComponent<TileSelector>();
+
+        var garageGo = new GameObject("Garage");
+        garageGo.SetActive(false);
+        g = garageGo.AddComponent<garage>();
+        var mbm = garageGo.AddComponent<MultiBuildManager>();
+        var camGo = new GameObject("Main Camera");
+        camGo.SetActive(false);
+        var fc = camGo.AddComponent<focus>();
+        fc.bpfPrefab = bpf; fc.HUD = UI("HUD", null);
+        Set(fc, "garageFunctions", g); fc.mbm = mbm;
+        var button = EngineHost.NewPrefab("PartButton", typeof(RectTransform), typeof(Button), typeof(TextMeshProUGUI), typeof(UICustomButton));
+        button.GetComponent<UICustomButton>().text1 = button.GetComponent<TextMeshProUGUI>();
+        button.GetComponent<UICustomButton>().button = button.GetComponent<Button>();
+        var cd = UI("Depot", null, typeof(cubeDepot)).GetComponent<cubeDepot>();
+        Set(cd, "buttonPrefab", button); Set(cd, "buttonParent", UI("Parts", cd.gameObject).transform);
+        Set(mbm, "foc", fc); Set(mbm, "g", g); Set(mbm, "disconnectButton", UI("Disconnect", null));
+        foreach (var size in new[] { "light", "medium", "heavy" })
+            foreach (var k in new[] { "Lift", "Mass", "Fp", "NextFp" })
+                Set(g, size + "Meter" + k, UI(size + k, garageGo).GetComponent<RectTransform>());
+        foreach (var t in new[] { "partCountHUDText", "partCountText", "firepowerText" }) Set(g, t, UI(t, garageGo, typeof(Text)).GetComponent<Text>());
+        foreach (var t in new[] { "armorDisp", "massDisp", "costDisp", "partNameDisp", "partCountDisp" }) Set(g, t, UI(t, garageGo, typeof(Text)));
+        foreach (var t in new[] { "XCOM", "YCOM", "ZCOM" }) Set(g, t, UI(t, garageGo));
+        var warnings = Enumerable.Range(0, 12).Select(i => UI("Warning" + i, garageGo)).ToArray();
+        foreach (var w in warnings) w.SetActive(false);
+        Set(g, "warnings", warnings);
+        Set(g, "warningScaleOverTime", new AnimationCurve(new Keyframe(0, 1), new Keyframe(5, 1)));
+        Set(g, "vlg", UI("Warnings", garageGo).GetComponent<RectTransform>());
+        Set(g, "CoLMarker", UI("CoL", garageGo).transform);
+        Set(g, "nameSaver", UI("ShipName", garageGo, typeof(InputField)));
+        g.fc = fc; g.cd = cd; Set(g, "groupCt", 4); Set(g, "fpMult", 1f);
+        garageGo.SetActive(true);
+        fc.gameObject.SetActive(true);
+        g.dismantle(true, false); // an empty hangar, as the Dismantle button leaves it
+    }
+
+    static GameObject UI(string name, GameObject parent, params Type[] types)
+    {
+        var go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(types).ToArray());
+        if (parent) go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
+    // A part as buildPrefabs lists it: the hangar piece (cubeProps) and its battle prefab.
+    static GameObject Part(int id, string name, float mass, Type battle, Action<cubeProps> setup = null)
+    {
+        var go = EngineHost.NewPrefab(name, typeof(BoxCollider), typeof(hitpoints), typeof(cubeProps));
+        var cp = go.GetComponent<cubeProps>();
+        cp.cubeName = name; cp.objID = id; cp.mass = mass; cp.maxHp = 100; cp.groupNum = -1;
+        cp.partType = new[] { BuildPart.partTypes.structure };
+        cp.connections = new[] { Vector3Int.right, Vector3Int.left, Vector3Int.up, Vector3Int.down, new Vector3Int(0, 0, 1), new Vector3Int(0, 0, -1) }
+            .Select(d => new cubeProps.PartConnection(Vector3Int.zero, d, 1)).ToArray();
+        cp.brothers = new System.Collections.Generic.List<Vector3>();
+        cp.connectionFaces = EngineHost.NewPrefab("ConnectionFaces");
+        cp.connectionFaces.transform.SetParent(go.transform, false);
+        cp.partCost = new cubeProps.PartCost(CargoParcel.CargoItem.wood, 10);
+        setup?.Invoke(cp);
+        cp.battlePF = EngineHost.NewPrefab(name + " (battle)", typeof(BoxCollider), typeof(shipPart), battle);
+        return go;
+    }
+
+    // A design as the garage saves it: (part, x, y, z, weapon group) on the 49-cell grid.
+    static SaveData3 Design(params (int id, int x, int y, int z, int group)[] parts) => new SaveData3
+    {
+        version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length],
+        posx = parts.Select(p => (byte)p.x).ToArray(), posy = parts.Select(p => (byte)p.y).ToArray(), posz = parts.Select(p => (byte)p.z).ToArray(),
+        savedWeaponGroups = parts.Select(p => (sbyte)p.group).ToArray(),
+    };
+
+    // Hull, respawn chamber, helm and a balloon on a column; an engine and a cannon (port group) beside: 470 mass, 650 lift.
+    static SaveData3 Skiff() => Design((Hull, 24, 0, 24, -1), (RespawnPod, 24, 1, 24, -1), (Helm, 24, 2, 24, -1), (Balloon, 24, 3, 24, -1),
+        (Engine, 24, 0, 25, -1), (Cannon, 24, 1, 25, 0));
+
+    string[] Layout() => g.partsThatExist.Select(cp => $"{cp.objID}@{cp.transform.position} g{cp.groupNum}").OrderBy(s => s).ToArray();
+
+    [Fact]
+    public void ShipSavedInTheHangarLoadsBackPartForPart()
+    {
+        AirshipGenerator.FileToHangar(Skiff(), g);
+        var built = Layout();
+        float mass = g.totalMass;
+        g.SetSaveName("Skiff");
+        g.hardSave(false);
+        Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "Skiff.ship")));
+
+        g.ButtonDismante();
+        Assert.Empty(g.partsThatExist);
+        g.loadName = "Skiff";
+        Assert.NotNull(g.HardLoad());
+        Assert.Equal(built, Layout());
+        Assert.Equal(mass, g.totalMass);
+        Assert.Single(g.weaponGroups[0]);
+        Assert.Equal("Skiff", g.saveName);
+    }
+
+    [Fact]
+    public void HangarRefusesTooMuchLiftAndTooManyHelmsButPassesTheSkiff()
+    {
+        AirshipGenerator.FileToHangar(Skiff(), g);
+        Assert.False(g.CheckForViolations());
+
+        AirshipGenerator.PlacePart(g, Balloon, new Vector3(24, 4, 24), Quaternion.identity); // 1300 lift for 530 mass: over 1.5x
+        Assert.True(g.CheckForViolations());
+        Assert.True(g.warnings[1].activeSelf);
+
+        g.dismantle(true, false);
+        AirshipGenerator.FileToHangar(Skiff(), g);
+        for (int x = 25; x < 28; x++) AirshipGenerator.PlacePart(g, Helm, new Vector3(x, 2, 24), Quaternion.identity); // 4 control stations
+        Assert.True(g.CheckForViolations());
+        Assert.True(g.warnings[5].activeSelf);
+    }
+
+    // The lobby server checks a captain's ship again (DMTeamManager.SwapShip → AirshipGenerator.IndependentVerification)
+    // against the server's rules (DMTeamManager.serverInfo) and the map's (no boats or landships here); refusals go to the
+    // chat. The team manager's own lobby upkeep (Start/Update) is another job: it is woken but left disabled.
+    DMTeamManager Lobby()
+    {
+        var actions = new InputActionAsset();
+        var map = actions.AddActionMap("Player");
+        foreach (var n in Enum.GetNames(typeof(UniversalControl))) map.AddAction(n);
+        var input = new GameObject("Input");
+        input.SetActive(false);
+        input.AddComponent<PlayerInput>().actions = actions;
+        Set(input.AddComponent<UniversalInput>(), "pi", input.GetComponent<PlayerInput>());
+        input.SetActive(true);
+        var chat = new GameObject("Chat", typeof(RectTransform));
+        chat.SetActive(false);
+        var cm = chat.AddComponent<ChatManager>();
+        cm.chatContainer = UI("Messages", chat);
+        cm.chatRects = Enumerable.Range(0, 8).Select(i => UI("Line" + i, cm.chatContainer, typeof(TextMeshProUGUI)).GetComponent<RectTransform>()).ToArray();
+        cm.chatMessages = new TextMeshProUGUI[cm.chatRects.Length];
+        cm.lg = cm.chatContainer.AddComponent<VerticalLayoutGroup>();
+        cm.ipf = UI("ChatInput", chat, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
+        Set(cm, "chatTypeText", UI("Channel", chat, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>());
+        chat.SetActive(true);
+
+        var dmtmGo = new GameObject("DMTeamManager");
+        dmtmGo.SetActive(false);
+        var dmtm = dmtmGo.AddComponent<DMTeamManager>();
+        var block = UI("ShipBlock", UI("Ships", null), typeof(ExpeditionCaptainBlock)).GetComponent<ExpeditionCaptainBlock>();
+        block.captainNameText = UI("Captain", block.gameObject, typeof(Text)).GetComponent<Text>();
+        block.crewText = UI("Crew", block.gameObject, typeof(Text)).GetComponent<Text>();
+        block.captainButton = UI("TakeCaptain", block.gameObject, typeof(Button)).GetComponent<Button>();
+        block.joinButton = UI("JoinCrew", block.gameObject, typeof(Button)).GetComponent<Button>();
+        block.gameObject.SetActive(false);
+        Set(dmtm, "shipBlockPrefab", block.gameObject);
+        var mapGo = EngineHost.NewPrefab("Archipelago", typeof(MapData));
+        mapGo.GetComponent<MapData>().captainInProgress = true;
+        dmtm.maps = new[] { new MapCollection { maps = new[] { mapGo } } };
+        dmtm.serverInfo = new ServerInfo { maxPartCount = 2048 };
+        dmtm.enabled = false;
+        dmtmGo.SetActive(true);
+        EngineHost.RunFrame();
+        return dmtm;
+    }
+
+    static bool? Verify(DMTeamManager dmtm, SaveData3 save)
+    {
+        bool? passed = null;
+        var md = dmtm.GetMapData();
+        var lpm = new GameObject("LobbyPlayer");
+        lpm.SetActive(false);
+        dmtm.StartCoroutine(AirshipGenerator.IndependentVerification(save, lpm.AddComponent<lobbyPlayerManager>(), md.allowWaterCraft, md.allowLandships,
+            AirshipGenerator.BuildType.ship, (ok, s, l) => passed = ok));
+        EngineHost.RunFrames(5);
+        return passed;
+    }
+
+    static string[] Chat() => ChatManager.chatManager.chatMessages.Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)).ToArray();
+
+    [Fact]
+    public void LobbyRefusesAShipThatCannotLiftItselfOrHasTooManyParts()
+    {
+        AirshipGenerator.FileToHangar(Skiff(), g);
+        g.SetSaveName("Skiff");
+        g.hardSave(false);
+        Object.DestroyImmediate(g.fc.gameObject); // off to the lobby: the hangar is gone
+        Object.DestroyImmediate(g.gameObject);
+        var dmtm = Lobby();
+        Assert.True(Verify(dmtm, (SaveData3)AirshipGenerator.GetSaveFromFile("Skiff"))); // as SwapShip reads it
+
+        var noBalloon = Skiff();
+        noBalloon.objID[3] = Hull; // 470 mass, no lift
+        Assert.False(Verify(dmtm, noBalloon));
+        Assert.Contains(Chat(), l => l.Contains("Verification Failed: Ship has insufficient lift!"));
+
+        dmtm.serverInfo.maxPartCount = 5;
+        Assert.Null(Verify(dmtm, Skiff())); // never accepted
+        Assert.Contains(Chat(), l => l.Contains("Verification Failed: Ship has more than 5 parts."));
+    }
+}
+}
