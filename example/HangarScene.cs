@@ -268,7 +268,12 @@ static class HangarScene
         Set(rm, ("researchTutorialPopup", MkText("Tutorial", research.transform, "Research unlocks new parts.").gameObject), ("pages", new[] { rpage }),
             ("researchPanel", rpage.GetComponent<RectTransform>()), ("researchNameText", MkText("Name", research.transform, "")),
             ("researchDescriptionText", MkText("Description", research.transform, "")), ("researchUnlocksText", MkText("Unlocks", research.transform, "")),
-            ("researchButtonText", MkText("Status", research.transform, "")), ("researchProgressBar", UI("Progress", research.transform).GetComponent<RectTransform>()));
+            ("researchButtonText", MkText("Status", research.transform, "")), ("researchProgressBar", UI("Progress", research.transform).GetComponent<RectTransform>()),
+            ("costDisplays", new[] { Cost("Cost0", research), Cost("Cost1", research) }), ("shortcutProgress", Cost("Shortcut", research)));
+        // Research nodes (held click, 2 s): Heavy Weaponry unlocks the Heavy Cannon for free; Medium Airships (heavier ships) costs 2 wood parcels.
+        ResearchNode("HeavyWeaponry", rpage, rm, "Heavy Weaponry", "Heavier guns for your airship.", QuestManager.Challenge.rsHeavyWp);
+        ResearchNode("MediumAirships", rpage, rm, "Medium Airships", "Fly ships of the medium mass class.", QuestManager.Challenge.rsMediumShips,
+            new cubeProps.ResourceCost(CargoParcel.CargoItem.wood, 2));
         MkButton("Back", research.transform, "Back", () => m.SetMenuMode((int)menu.MenuMode.splashMenu));
         var challenges = MkPanel("Challenges", qt); var cosmetics = MkPanel("Cosmetics", qt); var stock = MkPanel("Stockpile", qt);
         var tutorials = MkPanel("Tutorials", qt); var haul = MkPanel("CargoHaul", qt);
@@ -476,6 +481,22 @@ static class HangarScene
         var b = UI(name, parent, typeof(Image), typeof(Button));
         b.GetComponent<Button>().onClick.AddListener(onClick);
         return MkText("Text", b.transform, label);
+    }
+
+    static ResearchCost Cost(string name, object parent)
+    {
+        var rc = UI(name, parent, typeof(ResearchCost)).GetComponent<ResearchCost>();
+        rc.resourceText = MkText("Resource", rc.transform, ""); rc.resourceProgress = MkText("Progress", rc.transform, "");
+        rc.progressBar = UI("Bar", rc.transform).GetComponent<RectTransform>();
+        return rc;
+    }
+
+    static void ResearchNode(string name, object page, ResearchManager rm, string title, string description, QuestManager.Challenge completes, params cubeProps.ResourceCost[] cost)
+    {
+        var node = UI(name, page, typeof(Image)).AddComponent<ResearchItem>();
+        node.researchName = title; node.reseatchDescription = description; node.challengeCompletes = completes; node.researchCost = cost;
+        Set(node, ("rm", rm), ("challengesRequiredToAttempt", new QuestManager.Challenge[0]),
+            ("researchStatusRing", UI("Ring", node.transform, typeof(Image)).GetComponent<Image>()), ("researchIcon", node.GetComponent<Image>()));
     }
 
     static custCube Row(string name, object parent, params Type[] extra)

@@ -60,7 +60,7 @@ static partial class Scenes
         dm.toHangarButton = ui.transform.Find("ToHangar").gameObject;
         dm.defaultControlsMan = LW.Text("Walking", controls.transform, "WASD move, Space jump, E use").gameObject;
         dm.defaultControlsGunner = LW.Text("Gunning", controls.transform, "Mouse aim, Left click fire, E leave").gameObject;
-        dm.defaultControlsPilot = LW.Text("Piloting", controls.transform, "W/S thrust, A/D turn, Space/Shift lift, E leave").gameObject;
+        dm.defaultControlsPilot = LW.Text("Piloting", controls.transform, "W/S thrust, A/D turn, Space/LeftControl lift, 1-4 fire groups, E leave").gameObject;
         foreach (Transform c in controls.transform) c.gameObject.SetActive(false);
         LW.Set(dm, "dmtm", dmtm);
         LW.Set(dm, "communityPlayPopup", community);
@@ -281,10 +281,15 @@ static partial class Scenes
         // The game's example ship (lobbyPlayerManager.defaultShips): a save as the garage writes it.
         static SaveData3 ExampleShip()
         {
-            var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 24, 0, 24), (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 24, 2, 24),
-                (Parts.Balloon, 24, 3, 24), (Parts.Engine, 24, 0, 25), (Parts.Propeller, 24, 0, 23) };
+            // A deck of three hull blocks; the respawn chamber at one end faces the helm (on a riser, at eye height) at the other end:
+            // the crewman steps out between them, looking at the helm;
+            // engine, propeller, a cannon over the propeller (weapon group 1, firing aft) and two balloons above the chamber.
+            var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 24, 0, 24), (Parts.Hull, 23, 0, 24), (Parts.Hull, 22, 0, 24),
+                (Parts.Hull, 22, 1, 24), (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 22, 2, 24), (Parts.Engine, 24, 0, 25), (Parts.Propeller, 24, 0, 23),
+                (Parts.Cannon, 24, 1, 23), (Parts.Balloon, 24, 2, 24), (Parts.Balloon, 24, 2, 25) };
             return new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(),
-                posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(), savedWeaponGroups = parts.Select(p => (sbyte)-1).ToArray() };
+                posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(),
+                savedWeaponGroups = parts.Select(p => (sbyte)(p.id == Parts.Cannon ? 0 : -1)).ToArray() };
         }
 
         static TextAsset ShipText(SaveData3 save)

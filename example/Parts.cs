@@ -11,7 +11,7 @@ using Cargo = CargoParcel.CargoItem;
 
 public static class Parts
 {
-    public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6;
+    public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6, HeavyCannon = 7;
 
     static GameObject[] prefabs;
     public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Build());
@@ -26,7 +26,7 @@ public static class Parts
         int n = CargoParcel.allCargoDatas.cargoDatas.Length;
         Set(bpf, "resourceStockpileCaps", Enumerable.Repeat(99999, n).ToArray());
         var deductions = new int[n];
-        deductions[(int)Cargo.wood] = 150; // a starter ship's wood is free, so a new player can captain one
+        deductions[(int)Cargo.wood] = 200; // a starter ship's wood is free, so a new player can captain one
         Set(bpf, "resourceCostDeductions", deductions);
         var common = new[] { Cargo.wood, Cargo.aetherium, Cargo.cyprium, Cargo.nitranite, Cargo.oil };
         foreach (var f in new[] { "deliverableCargo", "rewardCargo", "cargoShipCargo", "smugglingCargo" }) Set(bpf, f, common);
@@ -38,11 +38,12 @@ public static class Parts
     {
         Part(Hull, "Hull Block", "Sturdy wooden block: the frame of a ship.", 200, 100, new[] { partTypes.structure }, typeof(shipPart), cost: 10),
         Part(Balloon, "Balloon", "Lifts 650 mass.", 150, 60, new[] { partTypes.lift }, typeof(balloon), cost: 20, p => { p.isBalloon = true; p.thrust = 6500; p.thrustOffset = Vector3.up; }),
-        Part(Propeller, "Propeller", "Pushes the ship forward.", 100, 50, new[] { partTypes.propulsion }, typeof(propellor), cost: 15, p => { p.thrust = 120; p.drawType = DrawType.movement; p.pressureDraw = 10; }),
+        Part(Propeller, "Propeller", "Pushes the ship forward.", 100, 50, new[] { partTypes.propulsion }, typeof(propellor), cost: 15, p => { p.thrust = 1500; p.drawType = DrawType.movement; p.pressureDraw = 10; }),
         Part(Engine, "Engine", "Generates pressure for propellers and weapons.", 150, 100, new[] { partTypes.engine }, typeof(engine), cost: 25, p => { p.pressure = 100; p.ttType = cubeProps.tooltipType.BasicG; }),
         Part(Cannon, "Cannon", "Fires heavy shot. Weapon group 1-4.", 120, 80, new[] { partTypes.weapon }, typeof(fixedCannon), cost: 30, p => { p.firepower = 100; p.pressureDraw = 20; p.drawType = DrawType.weapon; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; }),
         Part(Helm, "Helm", "The control station the captain steers from.", 100, 50, new[] { partTypes.control }, typeof(controlStation), cost: 15, p => p.controlStation = true),
         Part(RespawnPod, "Respawn Chamber", "The crew respawn here.", 100, 80, new[] { partTypes.structure }, typeof(reconPod), cost: 20, p => p.reconPod = true),
+        Part(HeavyCannon, "Heavy Cannon", "Fires heavier shot. Unlocked by the research Heavy Weaponry.", 200, 150, new[] { partTypes.weapon }, typeof(fixedCannon), cost: 45, p => { p.firepower = 200; p.pressureDraw = 35; p.drawType = DrawType.weapon; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; p.unlocksWithChallenge = QuestManager.Challenge.rsHeavyWp; }),
     };
 
     static GameObject Part(int id, string name, string description, int hp, float mass, partTypes[] types, Type battle, int cost, Action<cubeProps> setup = null)
