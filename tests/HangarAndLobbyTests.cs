@@ -1,17 +1,14 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 
 // Menus, lobby and hangar jobs through the game's own classes, wired as their scenes would be.
-public class HangarAndLobbyTests : EngineTest
+public class HangarAndLobbyTests : TestWorld
 {
     static T Child<T>(GameObject parent, string name) where T : Component
     {
@@ -158,32 +155,12 @@ public class HangarAndLobbyTests : EngineTest
     // ---- issue 10: the chat mute list (ListSerializer/PlayerList) kept across runs ----
     static ChatManager OpenChat()
     {
-        var actions = new InputActionAsset();
-        InputActionMap map = actions.AddActionMap("Player");
-        foreach (string n in Enum.GetNames(typeof(UniversalControl))) map.AddAction(n);
-        GameObject input = Inactive("Input");
-        var pi = input.AddComponent<PlayerInput>();
-        pi.actions = actions;
-        Set(input.AddComponent<UniversalInput>(), "pi", pi);
-        input.SetActive(true);
-
+        InputRelay();
         GameObject audio = Inactive("UIAudio");
         audio.AddComponent<UIAudiomanager>().mouseover = audio.AddComponent<AudioSource>();
         audio.SetActive(true);
 
-        var canvas = new GameObject("ChatCanvas", typeof(RectTransform), typeof(Canvas));
-        GameObject chat = Inactive("Chat");
-        chat.transform.SetParent(canvas.transform, false);
-        var cm = chat.AddComponent<ChatManager>();
-        cm.chatContainer = new GameObject("Messages", typeof(RectTransform));
-        cm.chatContainer.transform.SetParent(chat.transform, false);
-        cm.lg = cm.chatContainer.AddComponent<VerticalLayoutGroup>();
-        cm.chatRects = Enumerable.Range(0, 6).Select(i => (RectTransform)Child<TextMeshProUGUI>(cm.chatContainer, "Message" + i).transform).ToArray();
-        cm.chatMessages = new TextMeshProUGUI[cm.chatRects.Length];
-        cm.ipf = Child<TMP_InputField>(chat, "ChatInput");
-        cm.ipf.onEndEdit.AddListener(cm.SendChatMessage);
-        Set(cm, "chatTypeText", Child<TextMeshProUGUI>(chat, "ChatType"));
-        chat.SetActive(true);
+        var cm = Chat(6);
         EngineHost.RunFrame();
         return cm;
     }
@@ -246,52 +223,13 @@ public class HangarAndLobbyTests : EngineTest
     }
 
     // ---- issue 10: the hangar's part palette (cubeDepot) over the garage's part list ----
-    static GameObject Part(int id, string name, Action<cubeProps> rule = null)
-    {
-        GameObject prefab = EngineHost.NewPrefab(name, typeof(cubeProps));
-        var cp = prefab.GetComponent<cubeProps>();
-        cp.objID = id;
-        cp.cubeName = name;
-        rule?.Invoke(cp);
-        return prefab;
-    }
-
-    // garage and focus keep only their Awake here (the part list and garageObj); the palette is the job.
     static cubeDepot OpenHangar(params GameObject[] parts)
     {
-        GameObject bpf = EngineHost.NewPrefab("BuildPrefabs", typeof(buildPrefabs));
-        bpf.GetComponent<buildPrefabs>().prefabs = parts;
-        GameObject hangar = Inactive("Hangar");
-        var fc = hangar.AddComponent<focus>();
-        fc.bpfPrefab = bpf;
-        fc.HUD = new GameObject("HUD");
-        var g = hangar.AddComponent<garage>();
-        g.fc = fc;
-        foreach (string size in new[] { "light", "medium", "heavy" })
-            foreach (string bar in new[] { "Lift", "Mass", "Fp", "NextFp" })
-                Set(g, size + "Meter" + bar, Child<RectTransform>(hangar, size + bar));
-        fc.enabled = g.enabled = false;
-
-        GameObject button = EngineHost.NewPrefab("PartButton", typeof(RectTransform), typeof(Button), typeof(TextMeshProUGUI), typeof(UICustomButton));
-        var ui = button.GetComponent<UICustomButton>();
-        ui.button = button.GetComponent<Button>();
-        ui.text1 = button.GetComponent<TextMeshProUGUI>();
-        GameObject palette = Inactive("PartPalette");
-        var depot = palette.AddComponent<cubeDepot>();
-        Set(depot, "buttonPrefab", button);
-        Set(depot, "buttonParent", Child<RectTransform>(palette, "Buttons").transform);
-        Set(depot, "searchBar", Child<TMP_InputField>(palette, "Search"));
-        g.cd = depot;
-        hangar.SetActive(true);
-        palette.SetActive(true);
+        var g = Garage(parts);
+        Set(g.cd, "searchBar", Child<TMP_InputField>(g.cd.gameObject, "Search"));
+        g.gameObject.SetActive(true);
         EngineHost.RunFrame();
-        return depot;
-    }
-
-    static string[] Palette(cubeDepot depot)
-    {
-        EngineHost.RunFrame();
-        return depot.GetComponentsInChildren<UICustomButton>().Select(b => b.text1.text).ToArray();
+        return g.cd;
     }
 
     [Fact]

@@ -1,86 +1,11 @@
-using System;
 using System.Linq;
-using System.Reflection;
-using TMPro;
 using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.UI;
 using Xunit;
 
 // The match manager (GMData: alliances, PvP, game-mode rules, scoreboard), contracts and spawn regions,
 // with players built as the game's player prefab is.
-public class MatchAndContractTests : EngineTest
+public class MatchAndContractTests : TestWorld
 {
-    static GameObject Child(string name, Transform parent, params Type[] types)
-    {
-        var g = new GameObject(name, types);
-        g.transform.SetParent(parent);
-        return g;
-    }
-
-    // The world scene's GMData with its scoreboard (row prefab as the scene has it), on the game's network manager as a server.
-    // Client RPCs run where they are called (no weaver), so a test that needs the local player's view sets playercontrol.localPC.
-    static GMData Match()
-    {
-        var row = EngineHost.NewPrefab("ScoreboardPlayer", typeof(RectTransform), typeof(ScoreboardPlayer));
-        var scp = row.GetComponent<ScoreboardPlayer>();
-        var popup = Child("popup", row.transform, typeof(RectTransform), typeof(ScPPopup)).GetComponent<ScPPopup>();
-        foreach (var b in new[] { "kickButton", "addAllyButton", "removeAllyButton", "inviteButton", "profileButton", "unmute", "mute", "unban", "ban", "faction" })
-            Set(popup, b, Child(b, popup.transform));
-        foreach (var g in new[] { "allyIndicator", "reverseAllyIndicator", "crewStopper" })
-            Set(scp, g, Child(g, row.transform));
-        foreach (var t in new[] { "playerName", "shipDamage", "shipRepair", "kills" })
-            Set(scp, t, Child(t, row.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>());
-        Set(scp, "popup", popup);
-
-        var go = new GameObject("GMData");
-        go.SetActive(false);
-        var gm = go.AddComponent<GMData>();
-        Set(gm, "scoreboardPlayerPrefab", scp);
-        Set(gm, "scoreboardContent", Child("Scoreboard", null, typeof(RectTransform)).transform);
-        go.SetActive(true);
-        Assert.True(new GameObject("NetworkManager").AddComponent<lobbyOverrides>().StartServer());
-        return gm;
-    }
-
-    static GameObject playerPrefab;
-
-    // A player as the player prefab is made (playerHP, playercontrol, commands, inventory, third-person skeleton), put on a team.
-    static playerHP Player(int team, bool captain, string alias)
-    {
-        if (!playerPrefab)
-        {
-            var skele = EngineHost.NewPrefab("TPSkele", typeof(Animator), typeof(thirdPersonAnimationManager));
-            var tpam = skele.GetComponent<thirdPersonAnimationManager>();
-            tpam.skeleton = skele.GetComponent<Animator>();
-            tpam.tools = new GameObject[0];
-            playerPrefab = EngineHost.NewPrefab("Player", typeof(NetworkIdentity), typeof(CharacterController), typeof(playerHP), typeof(playercontrol), typeof(commands), typeof(playerInventory));
-            playerPrefab.GetComponent<NetworkIdentity>().localPlayerAuthority = true;
-            var pc = playerPrefab.GetComponent<playercontrol>();
-            pc.cc = playerPrefab.GetComponent<CharacterController>();
-            pc.TPSkele = skele;
-            pc.hpModule = playerPrefab.GetComponent<playerHP>();
-            pc.cmds = playerPrefab.GetComponent<commands>();
-            pc.inventory = playerPrefab.GetComponent<playerInventory>();
-            pc.hpModule.pc = pc;
-            pc.hpModule.hpMax = 100;
-            pc.cmds.pc = pc;
-        }
-        var p = UnityEngine.Object.Instantiate(playerPrefab).GetComponent<playerHP>();
-        NetworkServer.Spawn(p.gameObject);
-        var solo = new GameObject("solo", typeof(commands)).GetComponent<commands>();
-        solo.pc = p.pc;
-        NetworkServer.Spawn(solo.gameObject);
-        p.pc.cmds.onlyThisUser = solo;
-        p.alias = alias;
-        p.hp = p.hpMax;
-        p.SetTeam(team, 0);
-        p.isCaptain = captain;
-        GMData.GMDataScript.teamData[team].AddPlayerToTeam(p);
-        GMData.GMDataScript.UpdatePlayerScoreboardData(p, p.pc.cmds.scp); // as the team assignment (SetPlayerTeam) does
-        return p;
-    }
-
     static ScoreboardPlayer Row(playerHP p) => p.pc.cmds.scp;
 
     [Fact]
@@ -106,7 +31,7 @@ public class MatchAndContractTests : EngineTest
     [Fact]
     public void AllianceNeedsBothSidesAndEndsWhenATeamEmpties()
     {
-        var gm = Match(); var chat = Chat();
+        var gm = Match(); var chat = Chat(1).chatMessages[0];
         var a = Player(1, true, "a"); var b = Player(2, true, "b");
         playercontrol.localPC = b.pc;
         a.pc.cmds.CmdAddAlly(b.gameObject, true);
@@ -126,7 +51,7 @@ public class MatchAndContractTests : EngineTest
     [Fact]
     public void KillOfAnUnalliedPlayerScoresAndMarksTheAttack()
     {
-        var gm = Match(); Chat();
+        var gm = Match(); Chat(1);
         var a = Player(1, true, "a"); var b = Player(2, true, "b"); var c = Player(3, true, "c");
         playercontrol.localPC = a.pc;
         foreach (int t in new[] { 1, 2, 3 }) a.pc.cmds.RpcSetTeamPVPState(t, true);
@@ -160,7 +85,7 @@ public class MatchAndContractTests : EngineTest
     [Fact]
     public void ScoreboardPutsOwnTeamFirstCaptainsFirstAndMarksAllies()
     {
-        Match(); Chat();
+        Match(); Chat(1);
         var crew3 = Player(3, false, "crew3"); var cap3 = Player(3, true, "cap3");
         var cap2 = Player(2, true, "cap2"); var crew1 = Player(1, false, "crew1"); var cap1 = Player(1, true, "cap1");
         playercontrol.localPC = cap2.pc;
@@ -202,46 +127,13 @@ public class MatchAndContractTests : EngineTest
         go.SetActive(true);
     }
 
-    // The chat window: one line, showing the newest message.
-    static TextMeshProUGUI Chat()
-    {
-        var go = new GameObject("Chat");
-        go.SetActive(false);
-        var chat = go.AddComponent<ChatManager>();
-        chat.chatContainer = Child("container", go.transform, typeof(RectTransform));
-        var line = Child("line", chat.chatContainer.transform, typeof(RectTransform), typeof(TextMeshProUGUI));
-        chat.chatRects = new[] { (RectTransform)line.transform };
-        chat.chatMessages = new[] { line.GetComponent<TextMeshProUGUI>() };
-        go.SetActive(true);
-        return chat.chatMessages[0];
-    }
-
     static Contracts.QuickContract Offer(Contracts.Contract.ContractType type = Contracts.Contract.ContractType.harvest)
         => new Contracts.QuickContract { contractType = (int)type, seed = 7, providerIndex = -1 };
-
-    // The crew's airship as the ship prefab is made (what its Awake reads), with room for the given cargo.
-    static shipManager Ship(Vector3 at, int cargoCapacity)
-    {
-        var prefab = EngineHost.NewPrefab("airship", typeof(Rigidbody), typeof(shipProps), typeof(shipManager));
-        var sm = prefab.GetComponent<shipManager>();
-        sm.rb = prefab.GetComponent<Rigidbody>();
-        sm.sProps = prefab.GetComponent<shipProps>();
-        sm.sProps.blip = Child("blip", prefab.transform);
-        var mat = new Material((Shader)null) { mainTexture = new Texture2D(1, 1) };
-        mat.SetTexture("_SpecularTex", new Texture2D(1, 1));
-        sm.partMaterials = Enumerable.Repeat(mat, 11).ToArray();
-        sm.universalPartMaterial = mat;
-        Set(sm, "mapMarkerPrefab", EngineHost.NewPrefab("mapMarker", typeof(SpriteRenderer)));
-        var ship = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<shipManager>();
-        NetworkServer.Spawn(ship.gameObject);
-        ship.sProps.cargoCapacity = cargoCapacity;
-        return ship;
-    }
 
     [Fact]
     public void TakingAContractIsRefusedToCrewToFullSlotsAndWithoutAFittingShipNearby()
     {
-        var gm = Match(); Cargo(); var chat = Chat();
+        var gm = Match(); Cargo(); var chat = Chat(1).chatMessages[0];
         var p = Player(1, false, "p");
         playercontrol.localPC = p.pc;
         Assert.False(Contracts.TakeContract(Offer(), p.transform, out _));
@@ -257,7 +149,8 @@ public class MatchAndContractTests : EngineTest
         Assert.Equal(0, replacement.seed);
 
         var delivery = Offer(Contracts.Contract.ContractType.delivery); // 32 parcels to load at the fort
-        p.pc.homeShip = Ship(p.transform.position + new Vector3(150f, 0f, 0f), 40);
+        p.pc.homeShip = Ship(p.transform.position + new Vector3(150f, 0f, 0f));
+        p.pc.homeShip.sProps.cargoCapacity = 40;
         Assert.False(Contracts.TakeContract(delivery, p.transform, out _));
         Assert.Equal("Contract Denied: No ship nearby to load cargo.", chat.text);
         p.pc.homeShip.transform.position = p.transform.position + new Vector3(50f, 0f, 0f);

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 using Challenge = QuestManager.Challenge;
@@ -12,140 +10,30 @@ using Challenge = QuestManager.Challenge;
 // Meta progress: research spends the stockpile and unlocks parts, challenges unlock parts, and both are saved under
 // persistentDataPath/progress (QuestManager and the research panel wired as the hangar scene has them).
 // Crew orders: the HUD's orders menu reaches the captain's ship and its AI gunners (wired as the world scene has them).
-public class ProgressAndOrdersTests : EngineTest
+public class ProgressAndOrdersTests : TestWorld
 {
     const Challenge gate = Challenge.rsMagneticWp;
     static readonly int wood = CargoParcel.CargoItem.wood.CargoToIndex();
-
-    static GameObject UI(string name, Transform parent, params Type[] types)
-    {
-        var go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(types).ToArray());
-        go.transform.SetParent(parent, false);
-        return go;
-    }
-    static Text Label(string name, Transform parent) => UI(name, parent, typeof(Text)).GetComponent<Text>();
-
-    // UniversalInput with the left mouse button bound (research is a held click).
-    static void InputObject()
-    {
-        var asset = new InputActionAsset();
-        var map = asset.AddActionMap("Player");
-        foreach (UniversalControl c in Enum.GetValues(typeof(UniversalControl)))
-        {
-            var a = map.AddAction(c.ToString());
-            if (c == UniversalControl.leftClick) a.Bind(KeyCode.Mouse0);
-        }
-        var go = new GameObject("UniversalInput");
-        go.SetActive(false);
-        go.AddComponent<PlayerInput>().actions = asset;
-        Set(go.AddComponent<UniversalInput>(), "pi", go.GetComponent<PlayerInput>());
-        go.SetActive(true);
-    }
-
-    static GameObject Part(int id, string name, Challenge unlocksWith)
-    {
-        var go = EngineHost.NewPrefab(name, typeof(cubeProps));
-        var cp = go.GetComponent<cubeProps>();
-        cp.objID = id; cp.cubeName = name; cp.unlocksWithChallenge = unlocksWith;
-        return go;
-    }
-
-    [Serializable] class ChallengeFile { public QuestManager.ChallengeData[] data; }
 
     // A run of the game: the hangar's part list, palette and stockpile readout, and QuestManager (which loads the saved progress).
     (QuestManager qm, cubeDepot depot, Text stockpile) Start()
     {
         new GameObject("EventSystem", typeof(EventSystem));
-        InputObject();
-        var parts = new[] { Part(0, "Plank", Challenge.none), Part(1, "Magnet Cannon", gate) };
-        var bpfGo = new GameObject("BuildPrefabs");
-        bpfGo.SetActive(false);
-        bpfGo.AddComponent<buildPrefabs>().prefabs = parts;
-        bpfGo.SetActive(true);
-
-        var hangar = new GameObject("Hangar");
-        hangar.SetActive(false);
-        var fc = hangar.AddComponent<focus>();
-        fc.bpfPrefab = bpfGo;
-        fc.HUD = new GameObject("HUD");
-        var g = hangar.AddComponent<garage>();
-        g.fc = fc;
-        foreach (string size in new[] { "light", "medium", "heavy" })
-            foreach (string bar in new[] { "Lift", "Mass", "Fp", "NextFp" })
-                Set(g, size + "Meter" + bar, UI(size + bar, hangar.transform).GetComponent<RectTransform>());
-        var stockpile = Label("Stockpile", hangar.transform);
+        InputRelay().FindAction("leftClick").Bind(KeyCode.Mouse0); // research is a held click
+        var g = Garage(Part(0, "Plank"), Part(1, "Magnet Cannon", cp => cp.unlocksWithChallenge = gate));
+        var stockpile = Label("Stockpile", g.transform);
         Set(g, "playerStockpileText", stockpile);
-        fc.enabled = g.enabled = false; // their Awake only: garageObj and the part list
-        var button = EngineHost.NewPrefab("PartButton", typeof(RectTransform), typeof(Button), typeof(TextMeshProUGUI), typeof(UICustomButton));
-        var ucb = button.GetComponent<UICustomButton>();
-        ucb.button = button.GetComponent<Button>(); ucb.text1 = button.GetComponent<TextMeshProUGUI>();
-        var depot = UI("PartPalette", hangar.transform, typeof(cubeDepot)).GetComponent<cubeDepot>();
-        Set(depot, "buttonPrefab", button);
-        Set(depot, "buttonParent", UI("Buttons", depot.transform).transform);
-        g.cd = depot;
-        hangar.SetActive(true);
-
-        // QuestManager on its canvas (HangarScene.Build): challenge names and goals from its data file, quests, menus.
-        var canvas = new GameObject("QuestCanvas", typeof(RectTransform), typeof(Canvas));
-        canvas.SetActive(false);
-        var qt = canvas.transform;
-        var menus = new[] { "Research", "Challenges", "Cosmetics", "Stockpile", "Tutorials", "CargoHaul", "Quests" }.Select(n => UI(n, qt, typeof(Image))).ToArray();
-        var qlist = menus[6].AddComponent<QuestList>();
-        var qm = canvas.AddComponent<QuestManager>();
-        ChallengeEntry Entry(string n, Transform p)
-        {
-            var e = UI(n, p, typeof(ChallengeEntry)).GetComponent<ChallengeEntry>();
-            e.gameObject.SetActive(false);
-            e.progressBar = UI("Bar", e.transform).GetComponent<RectTransform>();
-            e.challengeName = Label("Name", e.transform); e.newText = Label("New", e.transform); e.challengeProgress = Label("Progress", e.transform);
-            e.border = UI("Border", e.transform);
-            return e;
-        }
-        var datum = Enum.GetNames(typeof(Challenge)).Select(n => new QuestManager.ChallengeData { name = n, shortName = n, description = n, goal = n == "none" ? 0 : 1 }).ToArray();
-        datum[(int)gate].name = "Magnetic Weapons";
-        var quests = Enumerable.Range(0, 16).Select(i => new QuestManager.Quest
-        {
-            questName = "Quest " + i, questDescription = "", completionChallenge = Challenge.unachievable, completionReward = new cubeProps.PartCost(),
-            questStages = new[] { new QuestManager.QuestStage { questChallenge = (Challenge)(i + 1), requiresChallenges = new Challenge[0] } },
-            menuHeader = Label("Quest" + i, menus[6].transform).transform,
-        }).ToArray();
-        var dummy = UI("PlayerDummy", qt, typeof(PlayerDummy)).GetComponent<PlayerDummy>();
-        dummy.tools = new[] { UI("Body", dummy.transform) }; dummy.bump = new[] { 0f }; dummy.origin = dummy;
-        var dailies = new[] { (Challenge)2, (Challenge)3 };
-        foreach (var (f, v) in new (string, object)[] {
-            ("importableChatData", new TextAsset(JsonUtility.ToJson(new ChallengeFile { data = datum }))), ("allQuests", quests),
-            ("cosmeticData", new QuestManager.CosmeticData[0]), ("cosmeticGroups", new QuestManager.CosmeticGroup[0]),
-            ("testDummy", dummy), ("dummySwivel", UI("DummySwivel", qt).transform),
-            ("shipColorPaletteBase", new Texture2D(16, 16)), ("shipSpecularPaletteBase", new Texture2D(16, 16)),
-            ("shipCosmeticPreviewMaterial", new Material(Shader.Find("Standard"))),
-            ("challengeEntryProto", Entry("ChallengeEntry", menus[1].transform)), ("cosmeticEntryProto", Entry("CosmeticEntry", menus[2].transform)),
-            ("researchMenu", menus[0]), ("challengeMenu", menus[1]), ("cosmeticMenu", menus[2]), ("stockpileMenu", menus[3]),
-            ("tutorialMenu", menus[4]), ("cargoHaulMenu", menus[5]), ("questMenu", qlist), ("shipSwapMenu", UI("ShipSwap", qt)),
-            ("dailyQuestsEasy", dailies), ("dailyQuestsMedium", dailies), ("dailyQuestsHard", dailies) })
-            Set(qm, f, v);
-        var qp = menus[6].transform;
-        foreach (var (f, v) in new (string, object)[] {
-            ("qm", qm), ("completeQuestsHeader", UI("Complete", qp).transform), ("uncompleteQuestsHeader", UI("Open", qp).transform),
-            ("unclaimedQuestsHeader", UI("Unclaimed", qp).transform), ("claimRewardButton", UI("ClaimReward", qp)),
-            ("claimRewardText", Label("ClaimRewardText", qp)), ("trackButtonText", Label("TrackText", qp)), ("trackQuestButton", UI("Track", qp)),
-            ("questObjectiveProto", Entry("Objective", qp)), ("descriptionText", Label("Description", qp)) })
-            Set(qlist, f, v);
-        foreach (var m in menus) m.SetActive(false);
-        canvas.SetActive(true);
+        g.gameObject.SetActive(true);
+        var qm = Quests();
+        qm.challengeDatum[(int)gate].name = "Magnetic Weapons";
         EngineHost.RunFrame();
-        return (qm, depot, stockpile);
-    }
-
-    static string[] Palette(cubeDepot depot)
-    {
-        EngineHost.RunFrame();
-        return depot.GetComponentsInChildren<UICustomButton>().Select(b => b.text1.text).ToArray();
+        return (qm, g.cd, stockpile);
     }
 
     // A new run on the same data folder.
     static void Restart() => EngineHost.Reset();
 
-    // The research panel (ResearchManager) with one node researching `gate` for 2 parcels of wood.
+    // The research panel (ResearchManager) with one node researching `gate` for 2 parcels of wood, opened.
     static (ResearchManager rm, ResearchItem node, Text status) ResearchPanel(QuestManager qm)
     {
         var panel = qm.researchMenu;
@@ -173,6 +61,8 @@ public class ProgressAndOrdersTests : EngineTest
         foreach (var (f, v) in new (string, object)[] { ("rm", rm), ("challengesRequiredToAttempt", new Challenge[0]),
             ("researchStatusRing", UI("Ring", node.transform, typeof(Image)).GetComponent<Image>()), ("researchIcon", node.GetComponent<Image>()) })
             Set(node, f, v);
+        qm.ToggleResearchMenu(true);
+        EngineHost.RunFrame();
         return (rm, node, status);
     }
 
@@ -192,8 +82,6 @@ public class ProgressAndOrdersTests : EngineTest
         var (qm, depot, stockpile) = Start();
         qm.resourceStockpile.resources[wood] = 100;
         var (rm, node, status) = ResearchPanel(qm);
-        qm.ToggleResearchMenu(true);
-        EngineHost.RunFrame();
         Assert.Equal(new[] { "Plank" }, Palette(depot));
 
         HoldResearch(node, 1f); // let go early: nothing happens
@@ -222,8 +110,6 @@ public class ProgressAndOrdersTests : EngineTest
         var (qm, depot, _) = Start();
         qm.resourceStockpile.resources[wood] = 59;
         var (_, node, status) = ResearchPanel(qm);
-        qm.ToggleResearchMenu(true);
-        EngineHost.RunFrame();
         HoldResearch(node, 3f);
         Assert.Equal("Insufficient Resources", status.text);
         Assert.False(qm.IsChallengeComplete(gate));
@@ -256,20 +142,6 @@ public class ProgressAndOrdersTests : EngineTest
 
     // ---- crew orders: the HUD's orders menu → playerHP → the ship the player last piloted → its AI turrets ----
 
-    // The chat window: one line, showing the newest message (MatchAndContractTests).
-    static TextMeshProUGUI Chat()
-    {
-        var go = new GameObject("Chat");
-        go.SetActive(false);
-        var chat = go.AddComponent<ChatManager>();
-        chat.chatContainer = UI("container", go.transform);
-        var line = UI("line", chat.chatContainer.transform, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
-        chat.chatRects = new[] { (RectTransform)line.transform };
-        chat.chatMessages = new[] { line };
-        go.SetActive(true);
-        return line;
-    }
-
     // The world's HUD (WorldScene): the menus it switches between, the crew-orders menu, the quest popup, the tool slots.
     static UI_HUDManager Hud()
     {
@@ -296,54 +168,12 @@ public class ProgressAndOrdersTests : EngineTest
         return hm;
     }
 
-    // A host with the local player (ShipPhysicsAndDamageTests) who last piloted an airship spawned by the server.
+    // A host with the local player who last piloted an airship spawned by the server.
     static shipManager CaptainsShip()
     {
-        var gm = new GameObject("GameManager").AddComponent<GMData>();
-        gm.waterBase = new GameObject("water").AddComponent<UnityStandardAssets.Water.WaterBase>();
-        new GameObject("NetworkManager").AddComponent<UnityEngine.Networking.NetworkManager>().StartHost();
-        var cells = EngineHost.NewPrefab("CellManager", typeof(CellManager)).GetComponent<CellManager>();
-        cells.mapSize = 0; // open sea
-        cells.cellSize = 1000;
-        UnityEngine.Object.Instantiate(cells);
-        var player = new GameObject("localPC");
-        player.SetActive(false);
-        var pc = playercontrol.localPC = player.AddComponent<playercontrol>();
-        pc.hpModule = player.AddComponent<playerHP>();
-        pc.cam = UI("cam", player.transform);
-        pc.camCon = pc.cam.AddComponent<cameraControl>();
-        pc.camCon.cam = pc.cam.AddComponent<Camera>();
-        pc.cmds = new GameObject("player commands").AddComponent<commands>();
-        UnityEngine.Networking.NetworkServer.Spawn(pc.cmds.gameObject);
-        EngineHost.RunFrame(); // commands.cmds set
-        var ship = Ship(1);
+        var pc = HostWorld(-1); // on no team yet
+        var ship = Ship(Vector3.zero, team: 1);
         pc.hpModule.lastPilotedShip = ship;
-        return ship;
-    }
-
-    // The airship prefab as the server spawns it, on a team.
-    static shipManager Ship(int team)
-    {
-        var prefab = EngineHost.NewPrefab("airship", typeof(Rigidbody), typeof(shipProps), typeof(shipManager));
-        var sm = prefab.GetComponent<shipManager>();
-        sm.rb = prefab.GetComponent<Rigidbody>();
-        sm.sProps = prefab.GetComponent<shipProps>();
-        sm.sProps.blip = UI("blip", prefab.transform);
-        var blip = sm.sProps.blip.transform;
-        sm.sProps.blipRenderer = UI("core", blip, typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        sm.sProps.allyRend = UI("ally", blip, typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        sm.sProps.skullRend = UI("skull", blip, typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        Set(sm, "bountyAmountText", UI("bounty", blip, typeof(TextMeshPro)).GetComponent<TextMeshPro>());
-        sm.propSpin = UI("propSpin", prefab.transform, typeof(AudioSource)).GetComponent<AudioSource>();
-        sm.tireLoop = UI("tireLoop", prefab.transform, typeof(AudioSource)).GetComponent<AudioSource>();
-        var mat = new Material((Shader)null) { mainTexture = new Texture2D(1, 1) };
-        mat.SetTexture("_SpecularTex", new Texture2D(1, 1));
-        sm.partMaterials = Enumerable.Repeat(mat, 11).ToArray();
-        sm.universalPartMaterial = mat;
-        Set(sm, "mapMarkerPrefab", EngineHost.NewPrefab("mapMarker", typeof(SpriteRenderer)));
-        var ship = UnityEngine.Object.Instantiate(prefab).GetComponent<shipManager>();
-        UnityEngine.Networking.NetworkServer.Spawn(ship.gameObject);
-        ship.team = ship.spawnedOnTeam = team;
         return ship;
     }
 
@@ -359,7 +189,7 @@ public class ProgressAndOrdersTests : EngineTest
     [Fact]
     public void CrewOrderFromTheHudReachesTheShipAfterItsCooldown()
     {
-        var hm = Hud(); var chat = Chat();
+        var hm = Hud(); var chat = Chat(1).chatMessages[0];
         var ship = CaptainsShip();
         EngineHost.RunFrames(2);
         Order(hm, ship, shipManager.CrewOrders.targetBalloons);
@@ -382,9 +212,9 @@ public class ProgressAndOrdersTests : EngineTest
     [Fact]
     public void TargetingChosenInTheOrdersMenuDecidesWhichShipsTheGunnersMayEngage()
     {
-        var hm = Hud(); var chat = Chat();
+        var hm = Hud(); var chat = Chat(1).chatMessages[0];
         var ship = CaptainsShip();
-        var enemy = Ship(2);
+        var enemy = Ship(Vector3.zero, team: 2);
         var teams = GMData.GMDataScript.teamData;
         teams[1].pvp = teams[2].pvp = true;
         EngineHost.RunFrame();
@@ -406,24 +236,12 @@ public class ProgressAndOrdersTests : EngineTest
         Assert.False(ship.VerifyTarget(enemy));
     }
 
-    // A part as AirshipGenerator adds it (ShipPhysicsAndDamageTests): collider, shipPart, the part's class linked to its shipPart.
+    // A part prefab, set up by the caller, added as AirshipGenerator adds it.
     static T AddPart<T>(shipManager ship, ushort partNum, Vector3 at, Action<GameObject> prefabSetup = null) where T : Component
     {
-        var prefab = EngineHost.NewPrefab(typeof(T).Name, typeof(BoxCollider), typeof(shipPart), typeof(T));
-        prefab.layer = 11;
-        var sp = prefab.GetComponent<shipPart>();
-        sp.props = new partProps { maxHp = 100, neighbors = new int[0] };
-        foreach (var f in typeof(T).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
-            if (f.FieldType == typeof(shipPart)) f.SetValue(prefab.GetComponent<T>(), sp);
+        var prefab = PartPrefab<T>();
         prefabSetup?.Invoke(prefab);
-        var go = UnityEngine.Object.Instantiate(prefab, ship.transform);
-        go.transform.localPosition = at;
-        sp = go.GetComponent<shipPart>();
-        sp.partNum = partNum; sp.sm = ship; sp.groupNum = -1;
-        ship.sProps.parts[partNum] = sp;
-        sp.syncProps(ship);
-        sp.initialize.Invoke();
-        return go.GetComponent<T>();
+        return AddPart(ship, prefab, partNum, at).GetComponent<T>();
     }
 
     // An auto-turret whose AI gunner (turretAI, a child of the turret) fires a cannon; only its aim is looked at here.
@@ -454,7 +272,7 @@ public class ProgressAndOrdersTests : EngineTest
         var ship = CaptainsShip();
         ship.sProps.parts = new shipPart[1];
         var turret = AutoTurret(ship);
-        var enemy = Ship(2);
+        var enemy = Ship(Vector3.zero, team: 2);
         ship.transform.position = new Vector3(0, 100, 0);
         enemy.transform.position = new Vector3(0, 100, 40);
         ship.rb.isKinematic = enemy.rb.isKinematic = true; // holding still: only the aim moves

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -14,18 +12,18 @@ public static class ServerBrowserAndCellTests
 {
 // The server browser lists what the game hosts, and a join to nobody ends the way the game reports it;
 // wired as the lobby scene has them (SteamManager, chat, ServerBrowser, lobbyOverrides, DMManager, DMTeamManager).
-public class Browser : EngineTest, System.IDisposable
+public class Browser : TestWorld, System.IDisposable
 {
     readonly List<string> errors = new List<string>();
 
     public Browser()
     {
         EngineHost.Logged += (t, m) => { if (t == LogType.Exception || t == LogType.Error) errors.Add(m); };
-        typeof(SteamManager).GetField("s_EverInialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        NewSteamSession();
         EngineHost.RegisterScene("build", () => { });
         EngineHost.RegisterScene("multiplayerLobby", Lobby);
         new GameObject("SteamManager").AddComponent<SteamManager>();
-        Input();
+        InputRelay();
         SceneManager.LoadScene("multiplayerLobby");
         EngineHost.RunFrame();
         Chat();
@@ -35,51 +33,12 @@ public class Browser : EngineTest, System.IDisposable
     // The game server this process registered goes with the test (Steam keeps it process-wide).
     public new void Dispose() { Steamworks.GameServer.Shutdown(); base.Dispose(); }
 
-    static GameObject Make(string name, Transform parent, params System.Type[] types)
-    {
-        var go = new GameObject(name, types.Prepend(typeof(RectTransform)).ToArray());
-        if (parent) go.transform.SetParent(parent, false);
-        return go;
-    }
-
-    static Text Label(string name, Transform parent) => Make(name, parent, typeof(Text)).GetComponent<Text>();
-
     static GameObject Button(string name, Transform parent, UnityEngine.Events.UnityAction onClick)
     {
-        var go = Make(name, parent, typeof(Image), typeof(Button));
+        var go = UI(name, parent, typeof(Image), typeof(Button));
         if (onClick != null) go.GetComponent<Button>().onClick.AddListener(onClick);
         return go;
     }
-
-    // The input relay (UniversalInput) the menus read, as NetworkAndSteamTests wires it.
-    static void Input()
-    {
-        var actions = new InputActionAsset();
-        var map = actions.AddActionMap("Player");
-        foreach (var n in System.Enum.GetNames(typeof(UniversalControl))) map.AddAction(n);
-        var input = new GameObject("Input");
-        input.SetActive(false);
-        input.AddComponent<PlayerInput>().actions = actions;
-        Set(input.AddComponent<UniversalInput>(), "pi", input.GetComponent<PlayerInput>());
-        input.SetActive(true);
-    }
-
-    // The chat panel (ChatManager), as NetworkAndSteamTests wires it.
-    static void Chat()
-    {
-        var root = new GameObject("Chat", typeof(RectTransform));
-        root.SetActive(false);
-        var cm = root.AddComponent<ChatManager>();
-        cm.chatContainer = Make("Messages", root.transform);
-        cm.chatRects = Enumerable.Range(0, 8).Select(i => Make("Line" + i, cm.chatContainer.transform, typeof(TextMeshProUGUI)).GetComponent<RectTransform>()).ToArray();
-        cm.chatMessages = new TextMeshProUGUI[cm.chatRects.Length];
-        cm.lg = cm.chatContainer.AddComponent<VerticalLayoutGroup>();
-        cm.ipf = Make("ChatInput", root.transform, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
-        Set(cm, "chatTypeText", Make("Channel", root.transform, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>());
-        root.SetActive(true);
-    }
-
-    static string[] ChatLines() => ChatManager.chatManager.chatMessages.Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
 
     // Scene "multiplayerLobby": the lobby menu (DMManager) with its server browser panel, DMTeamManager, the lobby NetworkManager.
     static void Lobby()
@@ -100,38 +59,38 @@ public class Browser : EngineTest, System.IDisposable
         }
         var canvas = new GameObject("LobbyCanvas", typeof(RectTransform), typeof(Canvas));
         canvas.SetActive(false);
-        var root = Make("DMManager", canvas.transform);
+        var root = UI("DMManager", canvas.transform);
         var dmtmGo = new GameObject("DMTeamManager");
         dmtmGo.SetActive(false);
         var dmtm = dmtmGo.AddComponent<DMTeamManager>();
         var dm = root.AddComponent<DMManager>();
         dmtm.version = "1.0";
-        dmtm.connectingToServerOverlay = Make("ConnectingToServer", root.transform);
+        dmtm.connectingToServerOverlay = UI("ConnectingToServer", root.transform);
 
-        var main = Make("Main", root.transform);
-        var mp = Make("Multiplayer", main.transform);
-        dm.ipField = Make("IP", main.transform, typeof(InputField));
+        var main = UI("Main", root.transform);
+        var mp = UI("Multiplayer", main.transform);
+        dm.ipField = UI("IP", main.transform, typeof(InputField));
         dm.ipField.GetComponent<InputField>().onEndEdit.AddListener(dm.submitIP);
         Button("Join", mp.transform, () => dm.connect2IP());
-        var connecting = Make("Connecting", root.transform);
+        var connecting = UI("Connecting", root.transform);
         Label("Icon", connecting.transform); Label("Spinner", connecting.transform); Label("Status", connecting.transform);
         connecting.SetActive(false);
         dm.attemptingConnectionButton = connecting;
         dm.multiplayerButtons = mp;
-        dm.disconnectButton = Make("Disconnect", root.transform);
+        dm.disconnectButton = UI("Disconnect", root.transform);
         dm.disconnectButton.SetActive(false);
         dm.allUIObjects = root;
-        dm.gameModeSelector = Make("GameMode", root.transform, typeof(Image), typeof(Dropdown)).GetComponent<Dropdown>();
+        dm.gameModeSelector = UI("GameMode", root.transform, typeof(Image), typeof(Dropdown)).GetComponent<Dropdown>();
         dm.gameModeSelector.targetGraphic = dm.gameModeSelector.GetComponent<Image>();
-        dm.mapSelector = Make("Map", root.transform, typeof(Dropdown)).GetComponent<Dropdown>();
-        var hostOptions = Make("HostOptions", root.transform);
+        dm.mapSelector = UI("Map", root.transform, typeof(Dropdown)).GetComponent<Dropdown>();
+        var hostOptions = UI("HostOptions", root.transform);
         hostOptions.SetActive(false);
         root.AddComponent<sideMenuManager>().menus = new[] { main, null, hostOptions };
         // DMTeamManager's crews UI (as LobbyScene): menu pages, a ship block template per crew slot, the maps of each mode
         var pages = new[] { "Roles", "", "Captain", "SelectShip", "ShipReady", "Contracts", "", "Battlefield" }
-            .Select((n, i) => n == "" ? null : Make(n, root.transform)).ToArray();
+            .Select((n, i) => n == "" ? null : UI(n, root.transform)).ToArray();
         foreach (var p in pages.Skip(1)) if (p) p.SetActive(false);
-        var block = Make("ShipBlock", pages[0].transform);
+        var block = UI("ShipBlock", pages[0].transform);
         var ecb = block.AddComponent<ExpeditionCaptainBlock>();
         ecb.captainNameText = Label("Captain", block.transform); ecb.crewText = Label("Crew", block.transform);
         ecb.captainButton = Button("TakeCaptain", block.transform, null).GetComponent<Button>();
@@ -140,14 +99,14 @@ public class Browser : EngineTest, System.IDisposable
         dmtm.ExpeditionMenus = pages;
         dmtm.redCaptainButton = Button("JoinRedTeam", pages[7].transform, null);
         dmtm.maps = new[] { new MapCollection { maps = new[] { Map(8, 1, true) } }, new MapCollection { maps = new[] { Map(2, 4, false) } } };
-        var mass = Make("MassBalance", root.transform);
+        var mass = UI("MassBalance", root.transform);
         Set(dmtm, "shipBlockPrefab", block);
         Set(dmtm, "massBalance", mass.GetComponent<RectTransform>());
         Set(dmtm, "t1MassText", Label("Team1", mass.transform));
         Set(dmtm, "t2MassText", Label("Team2", mass.transform));
         Set(dmtm, "teamCaptainColor", Enumerable.Repeat(Color.blue, 16).ToArray());
         Set(dmtm, "massBrackets", new[] { 0, 10000, 20000, 40000, 1000000 });
-        Set(dmtm, "clanSelectSlider", Make("Faction", root.transform, typeof(Dropdown)).GetComponent<Dropdown>());
+        Set(dmtm, "clanSelectSlider", UI("Faction", root.transform, typeof(Dropdown)).GetComponent<Dropdown>());
         var preview = new GameObject("ShipPreview");
         preview.SetActive(false);
         dmtm.brManager = preview.AddComponent<BackgroundManager>();
@@ -157,26 +116,26 @@ public class Browser : EngineTest, System.IDisposable
         Set(dmtm.brManager, "camTran", new GameObject("PreviewCamera").transform);
         preview.SetActive(true);
         Set(dm, "dmtm", dmtm);
-        Set(dm, "communityPlayPopup", Make("CommunityPlay", root.transform));
+        Set(dm, "communityPlayPopup", UI("CommunityPlay", root.transform));
         Set(dm, "communityPlayTimer", Label("Timer", root.transform));
-        Set(dm, "JoinInProgressWarningPopup", Make("JoinInProgressWarning", root.transform));
+        Set(dm, "JoinInProgressWarningPopup", UI("JoinInProgressWarning", root.transform));
 
         // the server browser panel: a row template (ServerJoinButton) under a scroll content, the filler line, host options
-        var browser = Make("ServerBrowser", root.transform);
+        var browser = UI("ServerBrowser", root.transform);
         browser.SetActive(false);
         var ui = browser.AddComponent<ServerBrowserUI>();
-        ui.contentContainer = Make("Content", browser.transform).GetComponent<RectTransform>();
+        ui.contentContainer = UI("Content", browser.transform).GetComponent<RectTransform>();
         var row = EngineHost.NewPrefab("ServerRow", typeof(RectTransform), typeof(ServerJoinButton));
         row.GetComponent<RectTransform>().sizeDelta = new Vector2(400, 30);
         var sjb = row.GetComponent<ServerJoinButton>();
         sjb.serverName = Label("Name", row.transform); sjb.matchTimeDisplay = Label("Time", row.transform); sjb.playerCountDisplay = Label("Players", row.transform);
         ui.joinButtonProto = row;
         Set(ui, "fillerText", Label("NoServers", ui.contentContainer.transform));
-        var serverName = Make("ServerName", browser.transform, typeof(InputField)).GetComponent<InputField>();
+        var serverName = UI("ServerName", browser.transform, typeof(InputField)).GetComponent<InputField>();
         serverName.onEndEdit.AddListener(ui.SetServerName);
         Set(ui, "serverNameField", serverName);
-        Set(ui, "gameModeSelector", Make("ServerMode", browser.transform, typeof(Dropdown)).GetComponent<Dropdown>());
-        Set(ui, "publicHostToggle", Make("PublicHost", browser.transform, typeof(Toggle)).GetComponent<Toggle>());
+        Set(ui, "gameModeSelector", UI("ServerMode", browser.transform, typeof(Dropdown)).GetComponent<Dropdown>());
+        Set(ui, "publicHostToggle", UI("PublicHost", browser.transform, typeof(Toggle)).GetComponent<Toggle>());
         Button("Refresh", browser.transform, ui.GetSteamLobbyList);
         Button("Launch", browser.transform, ui.LaunchServer);
         dm.serverBrowserUI = ui;
@@ -202,10 +161,10 @@ public class Browser : EngineTest, System.IDisposable
         pb.rt = pb.GetComponent<RectTransform>();
         pb.nameTagBackground = pb.GetComponent<Image>();
         pb.nameTag = Label("Name", pb.transform);
-        pb.isYouFlag = Make("Flag", pb.transform, typeof(Image)).GetComponent<Image>();
+        pb.isYouFlag = UI("Flag", pb.transform, typeof(Image)).GetComponent<Image>();
         var cb = EngineHost.NewPrefab("CrewMember", typeof(RectTransform), typeof(CrewMemberBlock)).GetComponent<CrewMemberBlock>();
         cb.nameText = Label("Name", cb.transform); cb.roleText = Label("Role", cb.transform);
-        cb.kickButtonButton = Make("Kick", cb.transform, typeof(Image), typeof(Button)).GetComponent<Button>();
+        cb.kickButtonButton = UI("Kick", cb.transform, typeof(Image), typeof(Button)).GetComponent<Button>();
         var lp = EngineHost.NewPrefab("LobbyPlayer", typeof(NetworkIdentity), typeof(NetworkLobbyPlayer), typeof(lobbyPlayerManager));
         lp.tag = "Player";
         var lpm = lp.GetComponent<lobbyPlayerManager>();
@@ -280,7 +239,7 @@ public class Browser : EngineTest, System.IDisposable
 
 // The floating origin: the world map (CellManager) recentres on the local player when the ship carrying it leaves
 // the centre cell, moving every CellTransform back by whole cells; the ship's own cell follows its position.
-public class WorldCells : EngineTest
+public class WorldCells : TestWorld
 {
     readonly CellManager cells;
     readonly shipManager ship;
@@ -312,57 +271,17 @@ public class WorldCells : EngineTest
         nm.playerPrefab = EngineHost.NewPrefab("Player", typeof(NetworkIdentity), typeof(commands));
         nm.StartHost();
         // the local player with its camera, which the map follows
-        var p = new GameObject("localPC");
-        p.SetActive(false);
-        var pc = playercontrol.localPC = p.AddComponent<playercontrol>();
-        pc.hpModule = p.AddComponent<playerHP>();
-        pc.cam = new GameObject("cam");
-        pc.cam.transform.SetParent(p.transform);
-        pc.camCon = pc.cam.AddComponent<cameraControl>();
+        var pc = LocalPlayer();
         pc.camCon.pc = pc;
-        pc.camCon.cam = pc.cam.AddComponent<Camera>();
         pc.cmds = nm.client.connection.playerControllers[0].gameObject.GetComponent<commands>(); // the host's own player
-        ship = Ship(new Vector3(0, 100, 0));
+        ship = Ship(new Vector3(0, 100, 0), 0, -1, typeof(CellTransform)); // a CellTransform like the ship prefab
+        ship.rb.isKinematic = true; // the test moves it
+        ship.MarkDone();
         pc.SnapToPosition(new Vector3(0, 102, 0), ship.transform); // aboard: the ship is the player's platform
         EngineHost.RunFrame();
         cells.SetPlayer(pc.cam.transform); // as playercontrol.Start does for the local player
         player = pc;
         EngineHost.RunFrame();
-    }
-
-    // The airship (ShipPhysicsAndDamageTests' wiring), a CellTransform like the ship prefab, built and spawned.
-    static shipManager Ship(Vector3 position)
-    {
-        var prefab = EngineHost.NewPrefab("airship", typeof(Rigidbody), typeof(shipProps), typeof(shipManager), typeof(CellTransform));
-        var sm = prefab.GetComponent<shipManager>();
-        sm.rb = prefab.GetComponent<Rigidbody>();
-        sm.rb.useGravity = false;
-        sm.rb.isKinematic = true; // the test moves it
-        sm.sProps = prefab.GetComponent<shipProps>();
-        sm.sProps.blip = Child(prefab, "blip");
-        sm.sProps.blipRenderer = Child(sm.sProps.blip, "core", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        sm.sProps.allyRend = Child(sm.sProps.blip, "ally", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        sm.sProps.skullRend = Child(sm.sProps.blip, "skull", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        Set(sm, "bountyAmountText", Child(sm.sProps.blip, "bounty", typeof(TMPro.TextMeshPro)).GetComponent<TMPro.TextMeshPro>());
-        sm.propSpin = Child(prefab, "propSpin", typeof(AudioSource)).GetComponent<AudioSource>();
-        sm.tireLoop = Child(prefab, "tireLoop", typeof(AudioSource)).GetComponent<AudioSource>();
-        var mat = new Material((Shader)null) { mainTexture = new Texture2D(1, 1) };
-        mat.SetTexture("_SpecularTex", new Texture2D(1, 1));
-        sm.partMaterials = Enumerable.Repeat(mat, 11).ToArray();
-        sm.universalPartMaterial = mat;
-        Set(sm, "mapMarkerPrefab", EngineHost.NewPrefab("mapMarker", typeof(SpriteRenderer), typeof(Note)));
-        var s = Object.Instantiate(prefab, position, Quaternion.identity).GetComponent<shipManager>();
-        NetworkServer.Spawn(s.gameObject);
-        s.sProps.parts = new shipPart[0];
-        s.MarkDone();
-        return s;
-    }
-
-    static GameObject Child(GameObject parent, string name, params System.Type[] types)
-    {
-        var go = EngineHost.NewPrefab(name, types);
-        go.transform.SetParent(parent.transform, false);
-        return go;
     }
 
     // The ship flies to x, carrying the player (playercontrol rides its platform each frame).

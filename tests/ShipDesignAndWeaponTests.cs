@@ -1,13 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using TMPro;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using UnityEngine;
-using UnityEngine.Networking;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -16,112 +13,22 @@ public static class ShipDesignAndWeaponTests
 {
 // A pilot's broadside: the helm's fire input → shipManager (weapon group active) → fixedCannon fires its projectile →
 // the projectile's raycast hits a part → commands.DamagePartsWithProjectile / DamageManyParts (PvP rules) → part hp.
-// Host, ships and parts wired as the world scene and AirshipGenerator do it (as in ShipPhysicsAndDamageTests).
-public class CannonFire : EngineTest
+// Host, ships and parts wired as the world scene and AirshipGenerator do it (TestWorld).
+public class CannonFire : TestWorld
 {
-    const int partLayer = 11;
     readonly playercontrol pc;
 
     public CannonFire()
     {
-        var gm = new GameObject("GameManager").AddComponent<GMData>();
-        gm.ceilingStart = 500;
-        gm.waterBase = new GameObject("water").AddComponent<UnityStandardAssets.Water.WaterBase>();
-        new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
-        var cells = EngineHost.NewPrefab("CellManager", typeof(CellManager)).GetComponent<CellManager>();
-        cells.mapSize = 0;
-        cells.cellSize = 1000;
-        Object.Instantiate(cells);
-        // The local player as far as ships and weapons read it; its commands belong to it, as on the player prefab.
-        var player = new GameObject("localPC");
-        player.SetActive(false);
-        pc = playercontrol.localPC = player.AddComponent<playercontrol>();
-        pc.hpModule = player.AddComponent<playerHP>();
-        pc.hpModule.SetTeam(1, 0);
-        pc.cam = new GameObject("cam");
-        pc.cam.transform.SetParent(player.transform);
-        pc.camCon = pc.cam.AddComponent<cameraControl>();
-        pc.camCon.cam = pc.cam.AddComponent<Camera>();
-        pc.cmds = new GameObject("player commands").AddComponent<commands>();
-        pc.cmds.pc = pc;
-        pc.cmds.auxiliaryCommands = new GameObject("auxiliary commands").AddComponent<commands>();
-        pc.cmds.auxiliaryCommands.auxiliary = true;
-        NetworkServer.Spawn(pc.cmds.gameObject);
-        NetworkServer.Spawn(pc.cmds.auxiliaryCommands.gameObject);
-        EngineHost.RunFrame();
-    }
-
-    static shipManager Ship(Vector3 position, int partCount, int team)
-    {
-        var prefab = EngineHost.NewPrefab("airship", typeof(Rigidbody), typeof(shipProps), typeof(shipManager));
-        var sm = prefab.GetComponent<shipManager>();
-        sm.rb = prefab.GetComponent<Rigidbody>();
-        sm.rb.useGravity = false;
-        sm.rb.mass = 1000;
-        sm.sProps = prefab.GetComponent<shipProps>();
-        sm.sProps.blip = Child(prefab, "blip");
-        sm.sProps.blipRenderer = Child(sm.sProps.blip, "core", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        sm.sProps.allyRend = Child(sm.sProps.blip, "ally", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        sm.sProps.skullRend = Child(sm.sProps.blip, "skull", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        Set(sm, "bountyAmountText", Child(sm.sProps.blip, "bounty", typeof(TMPro.TextMeshPro)).GetComponent<TMPro.TextMeshPro>());
-        sm.propSpin = Child(prefab, "propSpin", typeof(AudioSource)).GetComponent<AudioSource>();
-        sm.tireLoop = Child(prefab, "tireLoop", typeof(AudioSource)).GetComponent<AudioSource>();
-        var mat = new Material((Shader)null) { mainTexture = new Texture2D(1, 1) };
-        mat.SetTexture("_SpecularTex", new Texture2D(1, 1));
-        sm.partMaterials = new Material[11];
-        for (int i = 0; i < sm.partMaterials.Length; i++) sm.partMaterials[i] = mat;
-        sm.universalPartMaterial = mat;
-        Set(sm, "mapMarkerPrefab", EngineHost.NewPrefab("mapMarker", typeof(SpriteRenderer), typeof(Note)));
-        var ship = Object.Instantiate(prefab, position, Quaternion.identity).GetComponent<shipManager>();
-        NetworkServer.Spawn(ship.gameObject);
-        ship.sProps.parts = new shipPart[partCount];
-        ship.team = ship.spawnedOnTeam = team;
-        ship.rb.isKinematic = true; // holding still: only the shot moves
-        return ship;
-    }
-
-    static GameObject Child(GameObject parent, string name, params System.Type[] types)
-    {
-        var go = EngineHost.NewPrefab(name, types);
-        go.transform.SetParent(parent.transform, false);
-        return go;
-    }
-
-    static GameObject PartPrefab<T>(string json = "{}", params System.Type[] extra) where T : Component
-    {
-        var types = new System.Collections.Generic.List<System.Type> { typeof(BoxCollider), typeof(shipPart) };
-        types.AddRange(extra);
-        types.Add(typeof(T));
-        var prefab = EngineHost.NewPrefab(typeof(T).Name, types.ToArray());
-        prefab.layer = partLayer;
-        var sp = prefab.GetComponent<shipPart>();
-        sp.props = new partProps { maxHp = 100, neighbors = new int[0] };
-        JsonUtility.FromJsonOverwrite(json, prefab.GetComponent<T>());
-        foreach (var f in typeof(T).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
-            if (f.FieldType == typeof(shipPart)) f.SetValue(prefab.GetComponent<T>(), sp);
-        return prefab;
-    }
-
-    // AirshipGenerator.AddPartToNodeDM.
-    static shipPart AddPart(shipManager ship, GameObject prefab, ushort partNum, Vector3 localPosition, int groupNum = -1)
-    {
-        var go = Object.Instantiate(prefab, ship.transform);
-        go.transform.localPosition = localPosition;
-        var sp = go.GetComponent<shipPart>();
-        sp.partNum = partNum;
-        sp.sm = ship;
-        ship.sProps.parts[partNum] = sp;
-        sp.groupNum = groupNum;
-        sp.syncProps(ship);
-        sp.initialize.Invoke();
-        return sp;
+        pc = HostWorld(1);
+        pc.cmds.pc = pc; // its commands belong to it, as on the player prefab
     }
 
     // A forward-firing cannon in weapon group 0 (port): barrel pointing back (shots leave along -barrel.forward), one
     // 40-damage shot that flies straight at 200 m/s; the muzzle clear of the cannon's own box.
     static GameObject CannonPrefab()
     {
-        var prefab = PartPrefab<fixedCannon>("{\"playSelfAudio\":true}", typeof(AudioSource), typeof(Animator));
+        var prefab = PartPrefab<fixedCannon>("{\"playSelfAudio\":true}", 100, 0, typeof(AudioSource), typeof(Animator));
         var fc = prefab.GetComponent<fixedCannon>();
         Set(fc, "a", prefab.GetComponent<Animator>());
         fc.barrel = Child(prefab, "barrel");
@@ -142,6 +49,7 @@ public class CannonFire : EngineTest
     {
         var attacker = Ship(new Vector3(x, 100, 0), 1, pc.hpModule.team);
         var target = Ship(new Vector3(x, 100, 30), 2, targetTeam);
+        attacker.rb.isKinematic = target.rb.isKinematic = true; // holding still: only the shot moves
         var block = PartPrefab<Transform>();
         var hit = AddPart(target, block, 0, Vector3.zero);
         var beside = AddPart(target, block, 1, new Vector3(5, 0, 0));
@@ -177,7 +85,7 @@ public class CannonFire : EngineTest
 // the garage's Save (BinaryFormatter .ship under persistentDataPath) and loaded back by its Load (garage.HardLoad).
 // The buttons' handlers are called as their onClick does; no frames run while in the hangar (its per-frame builder,
 // focus/garage Update, is another job).
-public class Hangar : EngineTest
+public class Hangar : TestWorld
 {
     const int Hull = 0, Balloon = 1, Engine = 2, Cannon = 3, Helm = 4, RespawnPod = 5;
     readonly garage g;
@@ -237,12 +145,7 @@ public class Hangar : EngineTest
         g.dismantle(true, false); // an empty hangar, as the Dismantle button leaves it
     }
 
-    static GameObject UI(string name, GameObject parent, params Type[] types)
-    {
-        var go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(types).ToArray());
-        if (parent) go.transform.SetParent(parent.transform, false);
-        return go;
-    }
+    static GameObject UI(string name, GameObject parent, params Type[] types) => TestWorld.UI(name, parent ? parent.transform : null, types);
 
     // A part as buildPrefabs lists it: the hangar piece (cubeProps) and its battle prefab.
     static GameObject Part(int id, string name, float mass, Type battle, Action<cubeProps> setup = null)
@@ -318,24 +221,8 @@ public class Hangar : EngineTest
     // chat. The team manager's own lobby upkeep (Start/Update) is another job: it is woken but left disabled.
     DMTeamManager Lobby()
     {
-        var actions = new InputActionAsset();
-        var map = actions.AddActionMap("Player");
-        foreach (var n in Enum.GetNames(typeof(UniversalControl))) map.AddAction(n);
-        var input = new GameObject("Input");
-        input.SetActive(false);
-        input.AddComponent<PlayerInput>().actions = actions;
-        Set(input.AddComponent<UniversalInput>(), "pi", input.GetComponent<PlayerInput>());
-        input.SetActive(true);
-        var chat = new GameObject("Chat", typeof(RectTransform));
-        chat.SetActive(false);
-        var cm = chat.AddComponent<ChatManager>();
-        cm.chatContainer = UI("Messages", chat);
-        cm.chatRects = Enumerable.Range(0, 8).Select(i => UI("Line" + i, cm.chatContainer, typeof(TextMeshProUGUI)).GetComponent<RectTransform>()).ToArray();
-        cm.chatMessages = new TextMeshProUGUI[cm.chatRects.Length];
-        cm.lg = cm.chatContainer.AddComponent<VerticalLayoutGroup>();
-        cm.ipf = UI("ChatInput", chat, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
-        Set(cm, "chatTypeText", UI("Channel", chat, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>());
-        chat.SetActive(true);
+        InputRelay();
+        Chat();
 
         var dmtmGo = new GameObject("DMTeamManager");
         dmtmGo.SetActive(false);
@@ -369,8 +256,6 @@ public class Hangar : EngineTest
         return passed;
     }
 
-    static string[] Chat() => ChatManager.chatManager.chatMessages.Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)).ToArray();
-
     [Fact]
     public void LobbyRefusesAShipThatCannotLiftItselfOrHasTooManyParts()
     {
@@ -385,11 +270,11 @@ public class Hangar : EngineTest
         var noBalloon = Skiff();
         noBalloon.objID[3] = Hull; // 470 mass, no lift
         Assert.False(Verify(dmtm, noBalloon));
-        Assert.Contains(Chat(), l => l.Contains("Verification Failed: Ship has insufficient lift!"));
+        Assert.Contains(ChatLines(), l => l.Contains("Verification Failed: Ship has insufficient lift!"));
 
         dmtm.serverInfo.maxPartCount = 5;
         Assert.Null(Verify(dmtm, Skiff())); // never accepted
-        Assert.Contains(Chat(), l => l.Contains("Verification Failed: Ship has more than 5 parts."));
+        Assert.Contains(ChatLines(), l => l.Contains("Verification Failed: Ship has more than 5 parts."));
     }
 }
 }

@@ -1,105 +1,11 @@
-using System.Reflection;
 using UnityEngine;
-using UnityEngine.Networking;
 using Xunit;
 
 // Ships fly through the physics stand-in and take damage through damageManager, wired as the world scene and
 // AirshipGenerator do it (ship prefab spawned on a host, parts instantiated under it and initialized).
-public class ShipPhysicsAndDamageTests : EngineTest
+public class ShipPhysicsAndDamageTests : TestWorld
 {
-    const int partLayer = 11; // in damageManager.defaultDamageMask and the drones' collision mask, not an explosion obstacle
-
-    public ShipPhysicsAndDamageTests()
-    {
-        var gm = new GameObject("GameManager").AddComponent<GMData>();
-        gm.ceilingStart = 500;
-        gm.waterBase = new GameObject("water").AddComponent<UnityStandardAssets.Water.WaterBase>();
-        new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
-        var cells = EngineHost.NewPrefab("CellManager", typeof(CellManager)).GetComponent<CellManager>();
-        cells.mapSize = 0; // open sea: every cell is a temporary one
-        cells.cellSize = 1000;
-        Object.Instantiate(cells);
-        // The local player only as far as ships and weapons read it (camera, team, commands); its own setup is another job.
-        var player = new GameObject("localPC");
-        player.SetActive(false);
-        var pc = playercontrol.localPC = player.AddComponent<playercontrol>();
-        pc.hpModule = player.AddComponent<playerHP>();
-        pc.hpModule.SetTeam(0, 0);
-        pc.cam = new GameObject("cam");
-        pc.cam.transform.SetParent(player.transform);
-        pc.camCon = pc.cam.AddComponent<cameraControl>();
-        pc.camCon.cam = pc.cam.AddComponent<Camera>();
-        pc.cmds = new GameObject("player commands").AddComponent<commands>();
-        pc.cmds.auxiliaryCommands = new GameObject("auxiliary commands").AddComponent<commands>();
-        pc.cmds.auxiliaryCommands.auxiliary = true;
-        NetworkServer.Spawn(pc.cmds.gameObject);
-        NetworkServer.Spawn(pc.cmds.auxiliaryCommands.gameObject);
-        EngineHost.RunFrame(); // the world is up (commands.cmds set) before ships spawn
-    }
-
-    // The ship prefab (NetworkManager.spawnPrefabs[0]) as AirshipGenerator.createNodeDM spawns it.
-    static shipManager Ship(Vector3 position, int partCount, int team = 0)
-    {
-        var prefab = EngineHost.NewPrefab("airship", typeof(Rigidbody), typeof(shipProps), typeof(shipManager));
-        var sm = prefab.GetComponent<shipManager>();
-        sm.rb = prefab.GetComponent<Rigidbody>();
-        sm.rb.useGravity = false; // the ship applies its own gravity (gravityForce)
-        sm.rb.mass = 1000;
-        sm.sProps = prefab.GetComponent<shipProps>();
-        sm.sProps.blip = Child(prefab, "blip");
-        sm.sProps.blipRenderer = Child(sm.sProps.blip, "core", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        sm.sProps.allyRend = Child(sm.sProps.blip, "ally", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        sm.sProps.skullRend = Child(sm.sProps.blip, "skull", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
-        Set(sm, "bountyAmountText", Child(sm.sProps.blip, "bounty", typeof(TMPro.TextMeshPro)).GetComponent<TMPro.TextMeshPro>());
-        sm.propSpin = Child(prefab, "propSpin", typeof(AudioSource)).GetComponent<AudioSource>();
-        sm.tireLoop = Child(prefab, "tireLoop", typeof(AudioSource)).GetComponent<AudioSource>();
-        var mat = new Material((Shader)null) { mainTexture = new Texture2D(1, 1) };
-        mat.SetTexture("_SpecularTex", new Texture2D(1, 1));
-        sm.partMaterials = new Material[11];
-        for (int i = 0; i < sm.partMaterials.Length; i++) sm.partMaterials[i] = mat;
-        sm.universalPartMaterial = mat;
-        Set(sm, "mapMarkerPrefab", EngineHost.NewPrefab("mapMarker", typeof(SpriteRenderer), typeof(Note)));
-        var ship = Object.Instantiate(prefab, position, Quaternion.identity).GetComponent<shipManager>();
-        NetworkServer.Spawn(ship.gameObject);
-        ship.sProps.parts = new shipPart[partCount];
-        ship.team = ship.spawnedOnTeam = team;
-        return ship;
-    }
-
-    static GameObject Child(GameObject parent, string name, params System.Type[] types)
-    {
-        var go = EngineHost.NewPrefab(name, types);
-        go.transform.SetParent(parent.transform, false);
-        return go;
-    }
-
-    // A part prefab: collider, shipPart and the part's own class (its serialized fields from json, its shipPart field linked).
-    static GameObject PartPrefab<T>(string json = "{}", int maxHp = 100, int damageReduction = 0) where T : Component
-    {
-        var prefab = EngineHost.NewPrefab(typeof(T).Name, typeof(BoxCollider), typeof(shipPart), typeof(T));
-        prefab.layer = partLayer;
-        var sp = prefab.GetComponent<shipPart>();
-        sp.props = new partProps { maxHp = maxHp, damageReductionPercent = damageReduction, neighbors = new int[0] };
-        JsonUtility.FromJsonOverwrite(json, prefab.GetComponent<T>());
-        foreach (var f in typeof(T).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
-            if (f.FieldType == typeof(shipPart)) f.SetValue(prefab.GetComponent<T>(), sp);
-        return prefab;
-    }
-
-    // AirshipGenerator.AddPartToNodeDM (a part outside any weapon group).
-    static shipPart AddPart(shipManager ship, GameObject prefab, ushort partNum, Vector3 localPosition)
-    {
-        var go = Object.Instantiate(prefab, ship.transform);
-        go.transform.localPosition = localPosition;
-        var sp = go.GetComponent<shipPart>();
-        sp.partNum = partNum;
-        sp.sm = ship;
-        ship.sProps.parts[partNum] = sp;
-        sp.groupNum = -1;
-        sp.syncProps(ship);
-        sp.initialize.Invoke();
-        return sp;
-    }
+    public ShipPhysicsAndDamageTests() => HostWorld(0);
 
     // A plain hull block: collider and shipPart only.
     static shipPart Block(shipManager ship, ushort partNum, Vector3 localPosition, int damageReduction = 0)
@@ -108,7 +14,7 @@ public class ShipPhysicsAndDamageTests : EngineTest
     // A ship with one forward propellor astern, its pilot at full throttle.
     static shipManager PropellorShip(int pressure)
     {
-        var ship = Ship(new Vector3(0, 100, 0), 1);
+        var ship = Ship(new Vector3(0, 100, 0), 1, 0);
         var prop = PartPrefab<propellor>("{\"thrustForce\":2000,\"thrustDirection\":{\"x\":0,\"y\":0,\"z\":1}}");
         Set(prop.GetComponent<propellor>(), "propBladeTransform", Child(prop, "blades").transform);
         AddPart(ship, prop, 0, new Vector3(0, 0, -3));
@@ -139,7 +45,7 @@ public class ShipPhysicsAndDamageTests : EngineTest
     [Fact]
     public void KamikazeDroneDamagesTheTargetShipsPartsWithinItsBlast()
     {
-        var attacker = Ship(new Vector3(0, 100, 0), 2);
+        var attacker = Ship(new Vector3(0, 100, 0), 2, 0);
         var target = Ship(new Vector3(0, 100, 40), 2, team: 1);
         attacker.rb.isKinematic = target.rb.isKinematic = true; // holding still: only the drone moves
         var swarmPrefab = PartPrefab<DroneSwarm>("{\"droneCount\":1,\"deployWithoutTarget\":true,\"targetType\":2}");

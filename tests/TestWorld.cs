@@ -1,0 +1,312 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Networking;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+// The scene wiring several test classes share, each piece as the game's scenes and prefabs have it.
+public abstract class TestWorld : EngineTest
+{
+    // SteamManager allows one SteamAPI init a process; each test (and each restart) is a session of its own.
+    protected static void NewSteamSession() => typeof(SteamManager).GetField("s_EverInialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+
+    protected static GameObject UI(string name, Transform parent, params Type[] types)
+    {
+        var go = new GameObject(name, types.Prepend(typeof(RectTransform)).ToArray());
+        if (parent) go.transform.SetParent(parent, false);
+        return go;
+    }
+
+    protected static Text Label(string name, Transform parent) => UI(name, parent, typeof(Text)).GetComponent<Text>();
+
+    // A child of a prefab asset.
+    protected static GameObject Child(GameObject parent, string name, params Type[] types)
+    {
+        var go = EngineHost.NewPrefab(name, types);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
+    // The input relay (UniversalInput) the menus and the chat read, an action for each UniversalControl.
+    protected static InputActionAsset InputRelay()
+    {
+        var actions = new InputActionAsset();
+        var map = actions.AddActionMap("Player");
+        foreach (var n in Enum.GetNames(typeof(UniversalControl))) map.AddAction(n);
+        var input = new GameObject("Input");
+        input.SetActive(false);
+        input.AddComponent<PlayerInput>().actions = actions;
+        Set(input.AddComponent<UniversalInput>(), "pi", input.GetComponent<PlayerInput>());
+        input.SetActive(true);
+        return actions;
+    }
+
+    // The chat panel (ChatManager): message lines in a container, the input field that sends what is typed, the channel label.
+    protected static ChatManager Chat(int lines = 8)
+    {
+        var root = new GameObject("Chat", typeof(RectTransform));
+        root.SetActive(false);
+        var cm = root.AddComponent<ChatManager>();
+        cm.chatContainer = UI("Messages", root.transform);
+        cm.chatMessages = Enumerable.Range(0, lines).Select(i => UI("Line" + i, cm.chatContainer.transform, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>()).ToArray();
+        cm.chatRects = cm.chatMessages.Select(t => t.GetComponent<RectTransform>()).ToArray();
+        cm.lg = cm.chatContainer.AddComponent<VerticalLayoutGroup>();
+        cm.ipf = UI("ChatInput", root.transform, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
+        cm.ipf.onEndEdit.AddListener(cm.SendChatMessage);
+        Set(cm, "chatTypeText", UI("Channel", root.transform, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>());
+        root.SetActive(true);
+        return cm;
+    }
+
+    protected static string[] ChatLines() => ChatManager.chatManager.chatMessages.Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
+
+    // The local player only as far as ships, weapons and the map read it (camera, team); its own setup is another job.
+    protected static playercontrol LocalPlayer()
+    {
+        var player = new GameObject("localPC");
+        player.SetActive(false);
+        var pc = playercontrol.localPC = player.AddComponent<playercontrol>();
+        pc.hpModule = player.AddComponent<playerHP>();
+        pc.cam = new GameObject("cam");
+        pc.cam.transform.SetParent(player.transform);
+        pc.camCon = pc.cam.AddComponent<cameraControl>();
+        pc.camCon.cam = pc.cam.AddComponent<Camera>();
+        return pc;
+    }
+
+    // The world scene's managers (GMData, its water, CellManager over open sea) on a started host, and the local player
+    // on a team with its commands (and their auxiliary ones) spawned.
+    protected static playercontrol HostWorld(int team)
+    {
+        var gm = new GameObject("GameManager").AddComponent<GMData>();
+        gm.ceilingStart = 500;
+        gm.waterBase = new GameObject("water").AddComponent<UnityStandardAssets.Water.WaterBase>();
+        new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
+        var cells = EngineHost.NewPrefab("CellManager", typeof(CellManager)).GetComponent<CellManager>();
+        cells.mapSize = 0; // open sea: every cell is a temporary one
+        cells.cellSize = 1000;
+        Object.Instantiate(cells);
+        var pc = LocalPlayer();
+        pc.hpModule.SetTeam(team, 0);
+        pc.cmds = new GameObject("player commands").AddComponent<commands>();
+        pc.cmds.auxiliaryCommands = new GameObject("auxiliary commands").AddComponent<commands>();
+        pc.cmds.auxiliaryCommands.auxiliary = true;
+        NetworkServer.Spawn(pc.cmds.gameObject);
+        NetworkServer.Spawn(pc.cmds.auxiliaryCommands.gameObject);
+        EngineHost.RunFrame(); // the world is up (commands.cmds set) before ships spawn
+        return pc;
+    }
+
+    // The ship prefab (NetworkManager.spawnPrefabs[0]) as AirshipGenerator.createNodeDM spawns it, room for its parts, on a
+    // team (-1: none yet, as the prefab has it).
+    protected static shipManager Ship(Vector3 position, int partCount = 0, int team = -1, params Type[] extra)
+    {
+        var prefab = EngineHost.NewPrefab("airship", new[] { typeof(Rigidbody), typeof(shipProps), typeof(shipManager) }.Concat(extra).ToArray());
+        var sm = prefab.GetComponent<shipManager>();
+        sm.rb = prefab.GetComponent<Rigidbody>();
+        sm.rb.useGravity = false; // the ship applies its own gravity (gravityForce)
+        sm.rb.mass = 1000;
+        sm.sProps = prefab.GetComponent<shipProps>();
+        sm.sProps.blip = Child(prefab, "blip");
+        sm.sProps.blipRenderer = Child(sm.sProps.blip, "core", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+        sm.sProps.allyRend = Child(sm.sProps.blip, "ally", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+        sm.sProps.skullRend = Child(sm.sProps.blip, "skull", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+        Set(sm, "bountyAmountText", Child(sm.sProps.blip, "bounty", typeof(TextMeshPro)).GetComponent<TextMeshPro>());
+        sm.propSpin = Child(prefab, "propSpin", typeof(AudioSource)).GetComponent<AudioSource>();
+        sm.tireLoop = Child(prefab, "tireLoop", typeof(AudioSource)).GetComponent<AudioSource>();
+        var mat = new Material((Shader)null) { mainTexture = new Texture2D(1, 1) };
+        mat.SetTexture("_SpecularTex", new Texture2D(1, 1));
+        sm.partMaterials = Enumerable.Repeat(mat, 11).ToArray();
+        sm.universalPartMaterial = mat;
+        Set(sm, "mapMarkerPrefab", EngineHost.NewPrefab("mapMarker", typeof(SpriteRenderer), typeof(Note)));
+        var ship = Object.Instantiate(prefab, position, Quaternion.identity).GetComponent<shipManager>();
+        NetworkServer.Spawn(ship.gameObject);
+        ship.sProps.parts = new shipPart[partCount];
+        ship.team = ship.spawnedOnTeam = team;
+        return ship;
+    }
+
+    // A part prefab: collider, shipPart and the part's own class (its serialized fields from json, its shipPart field linked).
+    protected static GameObject PartPrefab<T>(string json = "{}", int maxHp = 100, int damageReduction = 0, params Type[] extra) where T : Component
+    {
+        var prefab = EngineHost.NewPrefab(typeof(T).Name, new[] { typeof(BoxCollider), typeof(shipPart) }.Concat(extra).Append(typeof(T)).ToArray());
+        prefab.layer = 11; // in damageManager.defaultDamageMask and the drones' collision mask, not an explosion obstacle
+        var sp = prefab.GetComponent<shipPart>();
+        sp.props = new partProps { maxHp = maxHp, damageReductionPercent = damageReduction, neighbors = new int[0] };
+        JsonUtility.FromJsonOverwrite(json, prefab.GetComponent<T>());
+        foreach (var f in typeof(T).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+            if (f.FieldType == typeof(shipPart)) f.SetValue(prefab.GetComponent<T>(), sp);
+        return prefab;
+    }
+
+    // AirshipGenerator.AddPartToNodeDM.
+    protected static shipPart AddPart(shipManager ship, GameObject prefab, ushort partNum, Vector3 localPosition, int groupNum = -1)
+    {
+        var sp = Object.Instantiate(prefab, ship.transform).GetComponent<shipPart>();
+        sp.transform.localPosition = localPosition;
+        sp.partNum = partNum;
+        sp.sm = ship;
+        ship.sProps.parts[partNum] = sp;
+        sp.groupNum = groupNum;
+        sp.syncProps(ship);
+        sp.initialize.Invoke();
+        return sp;
+    }
+
+    // The world scene's GMData with its scoreboard (row prefab as the scene has it), on the game's network manager as a server.
+    // Client RPCs run where they are called (no weaver), so a test that needs the local player's view sets playercontrol.localPC.
+    protected static GMData Match()
+    {
+        var row = EngineHost.NewPrefab("ScoreboardPlayer", typeof(RectTransform), typeof(ScoreboardPlayer));
+        var scp = row.GetComponent<ScoreboardPlayer>();
+        GameObject Plain(string name, Transform parent) { var g = new GameObject(name); g.transform.SetParent(parent); return g; }
+        var popup = UI("popup", row.transform, typeof(ScPPopup)).GetComponent<ScPPopup>();
+        foreach (var b in new[] { "kickButton", "addAllyButton", "removeAllyButton", "inviteButton", "profileButton", "unmute", "mute", "unban", "ban", "faction" })
+            Set(popup, b, Plain(b, popup.transform));
+        foreach (var g in new[] { "allyIndicator", "reverseAllyIndicator", "crewStopper" })
+            Set(scp, g, Plain(g, row.transform));
+        foreach (var t in new[] { "playerName", "shipDamage", "shipRepair", "kills" })
+            Set(scp, t, UI(t, row.transform, typeof(Text)).GetComponent<Text>());
+        Set(scp, "popup", popup);
+        var go = new GameObject("GMData");
+        go.SetActive(false);
+        var gm = go.AddComponent<GMData>();
+        Set(gm, "scoreboardPlayerPrefab", scp);
+        Set(gm, "scoreboardContent", UI("Scoreboard", null).transform);
+        go.SetActive(true);
+        Xunit.Assert.True(new GameObject("NetworkManager").AddComponent<lobbyOverrides>().StartServer());
+        return gm;
+    }
+
+    // A player as the player prefab is made (playerHP, playercontrol, commands, inventory, third-person skeleton), spawned
+    // with its own commands for messages to it alone, and put on a team as the team assignment (SetPlayerTeam) does.
+    protected static playerHP Player(int team, bool captain, string alias)
+    {
+        var skele = EngineHost.NewPrefab("TPSkele", typeof(Animator), typeof(thirdPersonAnimationManager));
+        var tpam = skele.GetComponent<thirdPersonAnimationManager>();
+        tpam.skeleton = skele.GetComponent<Animator>();
+        tpam.tools = new GameObject[0];
+        var prefab = EngineHost.NewPrefab("Player", typeof(NetworkIdentity), typeof(CharacterController), typeof(playerHP), typeof(playercontrol), typeof(commands), typeof(playerInventory));
+        prefab.GetComponent<NetworkIdentity>().localPlayerAuthority = true;
+        var pc = prefab.GetComponent<playercontrol>();
+        pc.cc = prefab.GetComponent<CharacterController>(); pc.TPSkele = skele;
+        pc.hpModule = prefab.GetComponent<playerHP>(); pc.cmds = prefab.GetComponent<commands>(); pc.inventory = prefab.GetComponent<playerInventory>();
+        pc.hpModule.pc = pc; pc.hpModule.hpMax = 100; pc.cmds.pc = pc;
+        var p = Object.Instantiate(prefab).GetComponent<playerHP>();
+        NetworkServer.Spawn(p.gameObject);
+        var solo = new GameObject("solo", typeof(commands)).GetComponent<commands>();
+        solo.pc = p.pc;
+        NetworkServer.Spawn(solo.gameObject);
+        p.pc.cmds.onlyThisUser = solo;
+        p.alias = alias; p.hp = p.hpMax; p.isCaptain = captain;
+        p.SetTeam(team, 0);
+        GMData.GMDataScript.teamData[team].AddPlayerToTeam(p);
+        GMData.GMDataScript.UpdatePlayerScoreboardData(p, p.pc.cmds.scp);
+        return p;
+    }
+
+    // A part as the hangar's part list (buildPrefabs) holds it.
+    protected static GameObject Part(int id, string name, Action<cubeProps> rule = null)
+    {
+        var go = EngineHost.NewPrefab(name, typeof(cubeProps));
+        var cp = go.GetComponent<cubeProps>();
+        cp.objID = id; cp.cubeName = name;
+        rule?.Invoke(cp);
+        return go;
+    }
+
+    // The hangar's garage and focus (their Awake only: garageObj and the part list) with its part palette (cubeDepot);
+    // returned inactive for the caller's own pieces.
+    protected static garage Garage(params GameObject[] parts)
+    {
+        var bpf = new GameObject("BuildPrefabs");
+        bpf.SetActive(false);
+        bpf.AddComponent<buildPrefabs>().prefabs = parts;
+        bpf.SetActive(true);
+        var hangar = new GameObject("Hangar");
+        hangar.SetActive(false);
+        var fc = hangar.AddComponent<focus>();
+        fc.bpfPrefab = bpf;
+        fc.HUD = new GameObject("HUD");
+        var g = hangar.AddComponent<garage>();
+        g.fc = fc;
+        foreach (var size in new[] { "light", "medium", "heavy" })
+            foreach (var bar in new[] { "Lift", "Mass", "Fp", "NextFp" })
+                Set(g, size + "Meter" + bar, UI(size + bar, hangar.transform).GetComponent<RectTransform>());
+        fc.enabled = g.enabled = false;
+        var button = EngineHost.NewPrefab("PartButton", typeof(RectTransform), typeof(Button), typeof(TextMeshProUGUI), typeof(UICustomButton));
+        var ucb = button.GetComponent<UICustomButton>();
+        ucb.button = button.GetComponent<Button>(); ucb.text1 = button.GetComponent<TextMeshProUGUI>();
+        g.cd = UI("PartPalette", hangar.transform, typeof(cubeDepot)).GetComponent<cubeDepot>();
+        Set(g.cd, "buttonPrefab", button);
+        Set(g.cd, "buttonParent", UI("Buttons", g.cd.transform).transform);
+        return g;
+    }
+
+    // The names on the palette's buttons after a frame.
+    protected static string[] Palette(cubeDepot depot)
+    {
+        EngineHost.RunFrame();
+        return depot.GetComponentsInChildren<UICustomButton>().Select(b => b.text1.text).ToArray();
+    }
+
+    [Serializable] class ChallengeFile { public QuestManager.ChallengeData[] data; }
+
+    // QuestManager on its canvas as the hangar scene has it (meta progress, loaded from the data folder in Awake): challenge
+    // names and goals from its data file, quests, daily quests, its menus (Research, Challenges, Cosmetics, Stockpile,
+    // Tutorials, CargoHaul, Quests: all closed) and their entry templates.
+    protected static QuestManager Quests()
+    {
+        var canvas = new GameObject("QuestCanvas", typeof(RectTransform), typeof(Canvas));
+        canvas.SetActive(false);
+        var qt = canvas.transform;
+        var menus = new[] { "Research", "Challenges", "Cosmetics", "Stockpile", "Tutorials", "CargoHaul", "Quests" }.Select(n => UI(n, qt, typeof(Image))).ToArray();
+        var qlist = menus[6].AddComponent<QuestList>();
+        var qm = canvas.AddComponent<QuestManager>();
+        ChallengeEntry Entry(string n, Transform p)
+        {
+            var e = UI(n, p, typeof(ChallengeEntry)).GetComponent<ChallengeEntry>();
+            e.gameObject.SetActive(false);
+            e.progressBar = UI("Bar", e.transform).GetComponent<RectTransform>();
+            e.challengeName = Label("Name", e.transform); e.newText = Label("New", e.transform); e.challengeProgress = Label("Progress", e.transform);
+            e.border = UI("Border", e.transform);
+            return e;
+        }
+        var datum = Enum.GetNames(typeof(QuestManager.Challenge)).Select(n => new QuestManager.ChallengeData { name = n, shortName = n, description = n, goal = n == "none" ? 0 : 1 }).ToArray();
+        var quests = Enumerable.Range(0, 16).Select(i => new QuestManager.Quest
+        {
+            questName = "Quest " + i, questDescription = "", completionChallenge = QuestManager.Challenge.unachievable, completionReward = new cubeProps.PartCost(),
+            questStages = new[] { new QuestManager.QuestStage { questChallenge = (QuestManager.Challenge)(i + 1), requiresChallenges = new QuestManager.Challenge[0] } },
+            menuHeader = Label("Quest" + i, menus[6].transform).transform,
+        }).ToArray();
+        var dummy = UI("PlayerDummy", qt, typeof(PlayerDummy)).GetComponent<PlayerDummy>();
+        dummy.tools = new[] { UI("Body", dummy.transform) }; dummy.bump = new[] { 0f }; dummy.origin = dummy;
+        dummy.cosmeticAnchors = new PlayerCosmeticAnchor[0]; dummy.teamColoredRends = new TeamColoredRender[0];
+        var dailies = new[] { (QuestManager.Challenge)2, (QuestManager.Challenge)3 };
+        foreach (var (f, v) in new (string, object)[] {
+            ("importableChatData", new TextAsset(JsonUtility.ToJson(new ChallengeFile { data = datum }))), ("allQuests", quests),
+            ("cosmeticData", new QuestManager.CosmeticData[0]), ("cosmeticGroups", new QuestManager.CosmeticGroup[0]),
+            ("testDummy", dummy), ("dummySwivel", UI("DummySwivel", qt).transform),
+            ("shipColorPaletteBase", new Texture2D(16, 16)), ("shipSpecularPaletteBase", new Texture2D(16, 16)),
+            ("shipCosmeticPreviewMaterial", new Material(Shader.Find("Standard"))),
+            ("challengeEntryProto", Entry("ChallengeEntry", menus[1].transform)), ("cosmeticEntryProto", Entry("CosmeticEntry", menus[2].transform)),
+            ("researchMenu", menus[0]), ("challengeMenu", menus[1]), ("cosmeticMenu", menus[2]), ("stockpileMenu", menus[3]),
+            ("tutorialMenu", menus[4]), ("cargoHaulMenu", menus[5]), ("questMenu", qlist), ("shipSwapMenu", UI("ShipSwap", qt)),
+            ("dailyQuestsEasy", dailies), ("dailyQuestsMedium", dailies), ("dailyQuestsHard", dailies) })
+            Set(qm, f, v);
+        var qp = menus[6].transform;
+        foreach (var (f, v) in new (string, object)[] {
+            ("qm", qm), ("completeQuestsHeader", UI("Complete", qp).transform), ("uncompleteQuestsHeader", UI("Open", qp).transform),
+            ("unclaimedQuestsHeader", UI("Unclaimed", qp).transform), ("claimRewardButton", UI("ClaimReward", qp)),
+            ("claimRewardText", Label("ClaimRewardText", qp)), ("trackButtonText", Label("TrackText", qp)), ("trackQuestButton", UI("Track", qp)),
+            ("questObjectiveProto", Entry("Objective", qp)), ("descriptionText", Label("Description", qp)) })
+            Set(qlist, f, v);
+        foreach (var m in menus) m.SetActive(false);
+        canvas.SetActive(true);
+        return qm;
+    }
+}
