@@ -40,7 +40,7 @@ static class HangarScene
 
         // The builder: a free-flying player whose camera carries focus (gaze, ghost, placing) and the wand.
         var player = Root("Player");
-        player.transform.position = new Vector3(24, 8, 21.5f); // looking straight down, the gaze lands in grid column (24, z 22)
+        player.transform.position = new Vector3(24, 8, 21.5f); // looking down (85 degrees, the camera's limit), the gaze lands in grid column (24, z 22)
         var camGo = Child("Main Camera", player.transform, typeof(Camera), typeof(AudioListener));
         camGo.tag = "MainCamera";
         var uiCam = Child("UI Camera", camGo.transform, typeof(Camera));
