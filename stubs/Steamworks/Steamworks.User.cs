@@ -66,27 +66,29 @@ namespace Steamworks
         public static void ActivateGameOverlayToWebPage(string pchURL, EActivateGameOverlayToWebPageMode eMode = EActivateGameOverlayToWebPageMode.k_EActivateGameOverlayToWebPageMode_Default) { }
     }
 
-    // Packets reach only this process's user; a send to anyone else fails its session.
+    // Packets reach this process's user and the friends the host says run the game elsewhere (Friends: what is sent to
+    // one waits in its outbox; Deliver hands this process a packet from one); a send to anyone else fails its session.
     public static class SteamNetworking
     {
         class Packet { public CSteamID from; public byte[] data; public int channel; }
         static readonly List<Packet> inbox = new List<Packet>();
         static readonly HashSet<CSteamID> sessions = new HashSet<CSteamID>();
+        public static readonly Dictionary<CSteamID, List<byte[]>> Friends = new Dictionary<CSteamID, List<byte[]>>();
 
-        internal static void Reset() { inbox.Clear(); sessions.Clear(); }
+        internal static void Reset() { inbox.Clear(); sessions.Clear(); Friends.Clear(); }
+
+        public static void Deliver(CSteamID from, byte[] data, int channel = 0) => inbox.Add(new Packet { from = from, data = data, channel = channel });
 
         public static bool SendP2PPacket(CSteamID steamIDRemote, byte[] pubData, uint cubData, EP2PSend eP2PSendType, int nChannel = 0)
         {
             if (pubData == null || cubData > pubData.Length || steamIDRemote == CSteamID.Nil) return false;
             sessions.Add(steamIDRemote);
-            if (steamIDRemote != Local.Id)
-            {
-                Dispatch.Post(new P2PSessionConnectFail_t { m_steamIDRemote = steamIDRemote, m_eP2PSessionError = 1 }); // not running the app
-                return true;
-            }
             var d = new byte[cubData];
             Array.Copy(pubData, d, cubData);
-            inbox.Add(new Packet { from = Local.Id, data = d, channel = nChannel });
+            if (Friends.TryGetValue(steamIDRemote, out var outbox)) outbox.Add(d);
+            else if (steamIDRemote != Local.Id)
+                Dispatch.Post(new P2PSessionConnectFail_t { m_steamIDRemote = steamIDRemote, m_eP2PSessionError = 1 }); // not running the app
+            else inbox.Add(new Packet { from = Local.Id, data = d, channel = nChannel });
             return true;
         }
 

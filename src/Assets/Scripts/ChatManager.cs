@@ -330,8 +330,8 @@ public class ChatManager : MonoBehaviour
 					garage hangar = ((Component)garage.garageObj).GetComponent<garage>();
 					hangar.saveName = "autosave";
 					hangar.HardSave(2048);
-					hangar.dismantle(true, false);
 					hangar.battleMTB.EnterBattle("multiplayerLobby");
+					hangar.dismantle(true, false);
 					StartCoroutine(JoinWhenLobbySceneLoaded(joinIPAddress));
 				}
 				else
@@ -381,8 +381,8 @@ public class ChatManager : MonoBehaviour
 			garage hangar = ((Component)garage.garageObj).GetComponent<garage>();
 			hangar.saveName = "autosave";
 			hangar.HardSave(2048);
-			hangar.dismantle(true, false);
 			hangar.battleMTB.EnterBattle("multiplayerLobby");
+			hangar.dismantle(true, false);
 			StartCoroutine(JoinWhenLobbySceneLoaded(address));
 		}
 		else

@@ -1,0 +1,329 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+// The world's events, wired as the world scene has them: the "Transmutation Loop" race (RaceManager, its RaceCheckpoint
+// rings entered through ShipEnterableZone triggers, commands syncing the passes), the escort artifact (EscortTheArtifact
+// charged by transmuting pressureless ships near the ship it follows) and the weather shrine (WeatherController → GMData).
+public class WorldEventsTests : TestWorld
+{
+    readonly List<string> errors = new List<string>();
+    public WorldEventsTests() { EngineHost.Logged += (type, msg) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(msg); }; }
+    void NoErrors() => Assert.True(errors.Count == 0, string.Join("\n", errors));
+
+    // The world's HUD: menus, quest popup, and for every marker style a compass marker and an objective entry (hide button).
+    static UI_HUDManager Hud()
+    {
+        var hud = new GameObject("HUD", typeof(RectTransform), typeof(Canvas));
+        hud.SetActive(false);
+        var hm = hud.AddComponent<UI_HUDManager>();
+        var t = hud.transform;
+        hm.allMenus = Enumerable.Range(0, 12).Select(i => UI("Menu" + i, t)).ToArray();
+        hm.HUDContainer = UI("HUDContainer", t);
+        hm.a = hud.AddComponent<Animator>();
+        hm.mapCamera = UI("MapCamera", t, typeof(Camera)).GetComponent<Camera>();
+        var compass = EngineHost.NewPrefab("CompassMarker", typeof(RectTransform));
+        Child(compass, "Distance", typeof(RectTransform), typeof(Text));
+        var objective = UI("Objective", t, typeof(ObjectiveButton));
+        var ob = objective.GetComponent<ObjectiveButton>();
+        Label("Label", objective.transform);
+        ob.primaryButton = UI("Go", objective.transform, typeof(Button)).GetComponent<Button>();
+        ob.hideButton = UI("Hide", objective.transform, typeof(Button)).GetComponent<Button>();
+        Set(ob, "buttonText", Label("HideLabel", ob.hideButton.transform));
+        objective.SetActive(false);
+        foreach (var (f, v) in new (string, object)[] {
+            ("reconnectOverlay", UI("Reconnect", t)), ("crewOrdersMenu", UI("CrewOrders", t)), ("compassMarks", UI("Compass", t).transform),
+            ("compassMarksWrapped", UI("CompassWrapped", t).transform), ("markerAnchor", UI("Markers", t).transform),
+            ("questNameText", Label("QuestName", t)), ("questRewardText", Label("QuestReward", t)), ("rewardSubtextText", Label("QuestSubtext", t)),
+            ("slotImages", Enumerable.Range(0, 3).Select(i => UI("Slot" + i, t, typeof(Image)).GetComponent<Image>()).ToArray()),
+            ("toolImages", Enumerable.Range(0, 3).Select(i => UI("Icon" + i, t, typeof(RawImage)).GetComponent<RawImage>()).ToArray()),
+            ("compassMarkerPrefabs", Enumerable.Repeat(compass, 32).ToArray()), ("objectivePrefabs", Enumerable.Repeat(objective, 32).ToArray()),
+            ("mapMarkerPrefabs", new GameObject[32]) })
+            Set(hm, f, v);
+        t.Find("Reconnect").gameObject.SetActive(false);
+        t.Find("CrewOrders").gameObject.SetActive(false);
+        hud.SetActive(true);
+        return hm;
+    }
+
+    // An expedition host (GMData, the world map of 4 x 4 cells, the host's own player commands), its HUD and meta progress
+    // (the artifact escort quest's stages), the local player captain of team 0 with its commands for messages to it alone,
+    // and the player's own airship.
+    static shipManager World(float mass = 1000, Action<GameObject> onIsland = null)
+    {
+        NewSteamSession();
+        var bpf = new GameObject("buildPrefabs");
+        bpf.SetActive(false);
+        bpf.AddComponent<buildPrefabs>().prefabs = new GameObject[0];
+        Set(bpf.GetComponent<buildPrefabs>(), "resourceStockpileCaps", Enumerable.Repeat(99999, CargoParcel.allCargoDatas.cargoDatas.Length).ToArray());
+        Set(bpf.GetComponent<buildPrefabs>(), "rewardCargo", new[] { CargoParcel.CargoItem.wood, CargoParcel.CargoItem.oil }); // the daily quests' rewards
+        bpf.SetActive(true);
+        new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
+        InputRelay(); // the chat (where hauls are listed) reads its keys from it
+        Chat();
+        var qm = Quests();
+        qm.allQuests[8].questStages = new[] { QuestManager.Challenge.artifactEscortFound, QuestManager.Challenge.artifactEscortControlled, QuestManager.Challenge.artifactEscortDelivered }
+            .Select(c => new QuestManager.QuestStage { questChallenge = c, requiresChallenges = new QuestManager.Challenge[0] }).ToArray();
+        Hud();
+
+        var gm = new GameObject("GMData").AddComponent<GMData>();
+        gm.GameMode = GameModesData.GameModes.expedition;
+        gm.ceilingStart = 500;
+        gm.waterBase = new GameObject("Water").AddComponent<UnityStandardAssets.Water.WaterBase>();
+        var go = new GameObject("CellManager");
+        go.SetActive(false);
+        var cells = go.AddComponent<CellManager>();
+        cells.mapSize = 4;
+        cells.cellSize = 1024;
+        var island = EngineHost.NewPrefab("Home Isle", typeof(CellData));
+        island.GetComponent<CellData>().location = Vector2Int.zero;
+        island.GetComponent<CellData>().discoverable = false;
+        var cake = island.GetComponent<CellData>().lc = island.AddComponent<LayerCake>(); // its trees; brought up (SetActive) with quality by the player's distance
+        onIsland?.Invoke(island);
+        cake.GetTrees();
+        EngineHost.RegisterResource("Cells/Home Isle", island);
+        cells.cellsOnMap = new CellData[1];
+        cells.cellAddresses = new[] { "Cells/Home Isle" };
+        cells.influenceMapDisplayPrefab = EngineHost.NewPrefab("InfluenceMap", typeof(InfluenceMapDisplay));
+        go.SetActive(true);
+
+        var nm = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        nm.playerPrefab = EngineHost.NewPrefab("Player", typeof(NetworkIdentity), typeof(commands));
+        nm.StartHost();
+        var pc = LocalPlayer();
+        pc.cmds = nm.client.connection.playerControllers[0].gameObject.GetComponent<commands>(); // the host's own player
+        pc.cmds.pc = pc;
+        pc.hpModule.pc = pc;
+        pc.hpModule.SetTeam(0, 0);
+        pc.hpModule.isCaptain = true;
+        var solo = new GameObject("solo").AddComponent<commands>();
+        solo.pc = pc;
+        NetworkServer.Spawn(solo.gameObject);
+        pc.cmds.onlyThisUser = solo;
+        gm.teamData[0].AddPlayerToTeam(pc.hpModule);
+        EngineHost.RunFrame();
+        pc.camCon.pc = pc;
+        cells.SetPlayer(pc.cam.transform); // as playercontrol.Start does for the local player: the cells around it come up
+
+        var ship = Ship(new Vector3(0, 150, 0), team: 0, extra: typeof(BoxCollider));
+        ship.rb.mass = mass;
+        pc.originalHomeShip = ship;
+        EngineHost.RunFrame();
+        return ship;
+    }
+
+    // The HUD's quest popups shown over the next frames (one a frame, as the popup animation allows).
+    static List<string> Popups(int frames)
+    {
+        var shown = new List<string>();
+        var name = UI_HUDManager.HUDCanvas.transform.Find("QuestName").GetComponent<Text>();
+        for (int i = 0; i < frames; i++)
+        {
+            name.text = "";
+            EngineHost.RunFrame();
+            if (name.text != "") shown.Add(name.text);
+        }
+        return shown;
+    }
+
+    static int Stockpiled => QuestManager.qm.resourceStockpile.resources.Sum();
+
+    // ---- the race: rings around the home isle; a ring's trigger zone (ShipEnterableZone) tells its RaceCheckpoint ----
+
+    // The "Transmutation Loop" course (WorldScene.RaceCourse) with each ring's trigger zone, clear effect and sound.
+    static (RaceManager, RaceCheckpoint[]) RaceCourse()
+    {
+        var go = new GameObject("RaceManager");
+        go.SetActive(false);
+        var rm = go.AddComponent<RaceManager>();
+        var rings = new RaceCheckpoint[3];
+        for (int i = 0; i < rings.Length; i++)
+        {
+            var c = new GameObject("Checkpoint" + i);
+            c.transform.SetParent(go.transform);
+            c.transform.position = new Vector3(Mathf.Cos(i * 2.1f) * 300, 150, Mathf.Sin(i * 2.1f) * 300); // in the home cell
+            c.SetActive(false);
+            var cp = rings[i] = c.AddComponent<RaceCheckpoint>();
+            var ring = new GameObject("Ring", typeof(BoxCollider), typeof(ShipEnterableZone), typeof(ParticleSystem), typeof(AudioSource));
+            ring.transform.SetParent(c.transform, false);
+            var trigger = ring.GetComponent<BoxCollider>();
+            trigger.isTrigger = true;
+            trigger.size = new Vector3(40, 40, 4);
+            var entered = new ShipEnterableZone.ShipEnteredEvent();
+            entered.AddListener(cp.ShipArrivedAtCheckpoint);
+            Set(ring.GetComponent<ShipEnterableZone>(), "action", entered);
+            cp.visibleElements = ring.transform;
+            var lights = new GameObject("RingLights");
+            lights.transform.SetParent(ring.transform, false);
+            Set(cp, "ringLights", lights);
+            Set(cp, "checkpointClearEffect", ring.GetComponent<ParticleSystem>());
+            Set(cp, "checkpointClearSound", ring.GetComponent<AudioSource>());
+        }
+        var raceType = typeof(RaceManager).GetNestedType("Race", BindingFlags.NonPublic);
+        var race = Activator.CreateInstance(raceType, true);
+        raceType.GetField("checkpoints").SetValue(race, rings);
+        var races = Array.CreateInstance(raceType, 1);
+        races.SetValue(race, 0);
+        Set(rm, "allRaces", races);
+        var timer = new GameObject("raceTimer", typeof(TextMeshPro));
+        timer.transform.SetParent(go.transform);
+        timer.SetActive(false);
+        Set(rm, "raceTimer", timer);
+        Set(rm, "raceTimerText", timer.GetComponent<TextMeshPro>());
+        foreach (var r in rings) r.gameObject.SetActive(true);
+        go.SetActive(true);
+        return (rm, rings);
+    }
+
+    // The server announces the race (as a cell spawning it or "/race" does) starting 2 s from now; it starts.
+    static RaceCheckpoint[] StartedRace(out List<string> popups)
+    {
+        var (rm, rings) = RaceCourse();
+        EngineHost.RunFrame();
+        rm.AnnounceRace(GMData.GMDataScript.matchTime + 2, 0);
+        popups = Popups(150);
+        return rings;
+    }
+
+    // The ship flies through the ring (into its trigger, then on out of it); the HUD's popups meanwhile.
+    static List<string> FlyThrough(shipManager ship, RaceCheckpoint ring)
+    {
+        ship.transform.position = ring.visibleElements.position;
+        var popups = Popups(3);
+        ship.transform.position = ring.visibleElements.position + Vector3.up * 100;
+        return popups.Concat(Popups(3)).ToList();
+    }
+
+    [Fact]
+    public void ShipPassingTheRingsInOrderCompletesTheCircuitAndTheTeamIsPaidButARingOutOfOrderDoesNotCount()
+    {
+        var ship = World();
+        var rings = StartedRace(out var popups);
+        var race = GMData.GMDataScript.raceManager;
+        Assert.Contains("Transmutation Loop Activating", popups);
+        Assert.Equal(new[] { 0, 1, 2 }, rings.Select(r => r.indexInRace)); // every ring open for a start
+
+        Assert.Contains("Ring Passed", FlyThrough(ship, rings[1])); // start anywhere: then round the loop back to the start ring
+        Assert.Equal(new[] { -1, -1, 2 }, rings.Select(r => r.indexInRace));
+        FlyThrough(ship, rings[0]); // out of order: the ring is closed, the pass does not count
+        Assert.Equal(new[] { -1, -1, 2 }, rings.Select(r => r.indexInRace));
+        FlyThrough(ship, rings[2]);
+        FlyThrough(ship, rings[0]);
+        Assert.True(race.IsRaceActive());
+        var last = FlyThrough(ship, rings[1]); // the fourth counted pass closes the loop
+
+        Assert.False(race.IsRaceActive());
+        Assert.All(rings, r => Assert.Equal(-1, r.indexInRace));
+        Assert.Contains("Transmutation Loop Charged", last);
+        Assert.True(Stockpiled > 0);
+        NoErrors();
+    }
+
+    // ---- the escort artifact: follows the heaviest player ship near it; pressureless ships near it are transmuted ----
+
+    // The artifact (WorldScene: inactive until spotted) in the world of an expedition map.
+    static EscortTheArtifact Artifact()
+    {
+        var md = new GameObject("Map").AddComponent<ExpeditionMapData>();
+        md.metersAcross = 4096;
+        GMData.GMDataScript.md = md;
+        var go = new GameObject("EscortArtifact", typeof(ParticleSystem));
+        go.SetActive(false);
+        var artifact = GMData.GMDataScript.escortArtifact = go.AddComponent<EscortTheArtifact>();
+        Set(artifact, "chargedPS", go.GetComponent<ParticleSystem>());
+        return artifact;
+    }
+
+    // An enemy ship of the given mass with one engine (its pressure).
+    static shipPart EnemyWithEngine(Vector3 position, float mass)
+    {
+        var enemy = Ship(position, 1, team: 1);
+        enemy.rb.mass = mass;
+        enemy.sProps.sm = enemy; // as the ship prefab links them
+        var prefab = PartPrefab<engine>("{\"noisy\":false}");
+        Set(prefab.GetComponent<engine>(), "exhaustPoint", Child(prefab, "exhaust").transform);
+        Set(enemy, "startMass", mass); // what FinalizeBuild records once the parts are in
+        return AddPart(enemy, prefab, 0, Vector3.zero);
+    }
+
+    [Fact]
+    public void ArtifactIsChargedByTransmutedShipsUntilItDeliversToTheEscort()
+    {
+        var ship = World(5000);
+        var artifact = Artifact();
+        var notes = new List<string>();
+        NotificationCenter.CreateNotification note = (n, _) => { if (n.text.Contains("transmuted")) notes.Add(n.text); };
+        NotificationCenter.createNotification += note;
+        try
+        {
+            // the server spots it in a cell (CellData) and tells the clients
+            var spot = new Vector3(30, 0, 0);
+            artifact.SnapToPosition(spot);
+            commands.cmds.RpcSetEscortPosition(spot);
+            Assert.True(artifact.gameObject.activeSelf);
+            Assert.Contains("Artifact Spotted", Popups(3));
+
+            var first = EnemyWithEngine(new Vector3(200, 150, 0), 30000);
+            var second = EnemyWithEngine(new Vector3(-200, 150, 0), 30000);
+            EngineHost.RunFrames(70); // it picks the ship to follow
+            Assert.True(ship.escorting);
+
+            damageManager.DamagePart(first, 1000); // the engine is lost: pressureless
+            EngineHost.RunFrames(2);
+            Assert.Equal(new[] { "Ship transmuted, artifact charged!(60%)" }, notes);
+            Assert.True(artifact.gameObject.activeSelf);
+
+            damageManager.DamagePart(second, 1000);
+            var shown = Popups(5);
+            Assert.False(artifact.gameObject.activeSelf); // 60000 t of the 50000 t it holds: delivered
+            Assert.False(ship.escorting);
+            Assert.Contains("Artifact Fully Charged", shown);
+            Assert.True(Stockpiled > 0);
+        }
+        finally { NotificationCenter.createNotification -= note; }
+        NoErrors();
+    }
+
+    // ---- the weather shrine on the home isle: four levers' bits set the world's weather, each change costs its tree a hit ----
+
+    static void WeatherShrine(GameObject island)
+    {
+        var tree = Child(island.GetComponent<CellData>().lc.gameObject, "ShrineTree", typeof(pseudoTree)).GetComponent<pseudoTree>();
+        var shrine = Child(island, "WeatherShrine", typeof(ParticleSystem), typeof(AudioSource), typeof(WeatherController)).GetComponent<WeatherController>();
+        Set(shrine, "tree", tree);
+        Set(shrine, "ps", shrine.GetComponent<ParticleSystem>());
+        Set(shrine, "aud", shrine.GetComponent<AudioSource>());
+    }
+
+    [Fact]
+    public void WeatherSetAtTheShrineHoldsThroughTheNextNewDay()
+    {
+        World(onIsland: WeatherShrine);
+        var gm = GMData.GMDataScript;
+        var shrine = Object.FindObjectOfType<WeatherController>();
+        var tree = Object.FindObjectOfType<pseudoTree>();
+        foreach (int bit in new[] { 1, 1, 1, 1 }) shrine.SubmitBit(bit);
+        Assert.Equal(7, gm.newWeather); // (0b01010101 + 2) % 16
+        Assert.Equal(2, tree.treeHP);
+        foreach (int bit in new[] { 0, 0, 1, 3 }) shrine.SubmitBit(bit);
+        Assert.Equal(-1, gm.newWeather); // past the 9 kinds of weather: none
+        Assert.Equal(1, tree.treeHP);
+
+        UnityEngine.Random.InitState(1); // the server's draw for a new day would be 3
+        commands.cmds.CmdSetTimeOfDay(0.999f);
+        EngineHost.RunFrames(120); // midnight: a new day brings new weather, but not right after a change at the shrine
+        Assert.True(gm.GetTimeOfDay() < 0.5f);
+        Assert.Equal(-1, gm.newWeather);
+        commands.cmds.CmdSetTimeOfDay(0.999f);
+        EngineHost.RunFrames(120); // the next midnight draws new weather again
+        Assert.NotEqual(-1, gm.newWeather);
+        NoErrors();
+    }
+}
