@@ -13,11 +13,6 @@ using Cargo = CargoParcel.CargoItem;
 // banking an extracted ship's parts and cargo, wired as the hangar and world scenes do.
 public class CargoAndStockpileTests : TestWorld
 {
-    // Errors and exceptions the game logged (the engine logs what a frame or callback throws).
-    readonly List<string> errors = new List<string>();
-    public CargoAndStockpileTests() { EngineHost.Logged += (type, msg) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(msg); }; }
-    void NoErrors() => Assert.True(errors.Count == 0, string.Join("\n", errors));
-
     static GameObject Child(string name, Transform parent, params Type[] types)
     {
         var g = new GameObject(name, types);

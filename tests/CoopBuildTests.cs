@@ -23,11 +23,9 @@ public class CoopBuildTests : TestWorld
     readonly Mbm mbm;
     readonly GameObject acceptDialog;
     readonly List<byte[]> toFriend = new List<byte[]>();
-    readonly List<string> errors = new List<string>();
 
     public CoopBuildTests()
     {
-        EngineHost.Logged += (t, m) => { if (t == LogType.Exception || t == LogType.Error) errors.Add(m); };
         NewSteamSession();
         SteamNetworking.Friends[Friend] = toFriend;
         new GameObject("EventSystem", typeof(EventSystem));
@@ -129,8 +127,6 @@ public class CoopBuildTests : TestWorld
         toFriend.RemoveAll(p => p[0] == (byte)Mbm.NetworkMessageType.transform);
         return toFriend.Select(p => (Mbm.NetworkMessageType)p[0]).ToArray();
     }
-
-    void NoErrors() => Assert.True(errors.Count == 0, string.Join("\n", errors));
 
     // The friend asked to join (ChatManager.JoinFriendsLobby sends it 8 zero bytes), the host accepted.
     void FriendJoins()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
@@ -14,7 +15,14 @@ public abstract class EngineTest : IDisposable
     {
         Environment.SetEnvironmentVariable("AIRMEN_DATA", dataFolder);
         EngineHost.Reset();
+        CatchErrors();
     }
+
+    // Errors and exceptions the game logged (the engine logs what a frame or callback throws); a reset drops the hook.
+    protected readonly List<string> errors = new List<string>();
+    void Catch(LogType type, string message) { if (type == LogType.Error || type == LogType.Exception) errors.Add(message); }
+    protected void CatchErrors() { EngineHost.Logged -= Catch; EngineHost.Logged += Catch; }
+    protected void NoErrors() => Xunit.Assert.True(errors.Count == 0, string.Join("\n", errors));
 
     // Sets a serialized field, public or private, the way a scene or prefab file does.
     protected static void Set(object o, string field, object value)

@@ -24,12 +24,9 @@ public class HangarAndLobbyTests : TestWorld
         return go;
     }
 
-    // Errors and exceptions the game logged (the engine logs what a frame or callback throws).
-    readonly List<string> errors = new List<string>();
-
     void NewWorld()
     {
-        EngineHost.Logged += (type, msg) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(msg); };
+        CatchErrors();
         SettingsMenu.SettingsUpdateEvent = null; // focus subscribes in Awake; the old world's objects are gone
         new GameObject("EventSystem", typeof(EventSystem));
     }

@@ -9,11 +9,8 @@ using Xunit;
 // UNet host + commands, and the Steam-backed chat lobbies, through the game's own classes.
 public class NetworkAndSteamTests : TestWorld
 {
-    readonly List<string> errors = new List<string>();
-
     public NetworkAndSteamTests()
     {
-        EngineHost.Logged += (t, m) => { if (t == LogType.Exception || t == LogType.Error) errors.Add(m); };
         NewSteamSession();
     }
 
@@ -26,9 +23,6 @@ public class NetworkAndSteamTests : TestWorld
         new GameObject("SteamManager").AddComponent<SteamManager>();
         EngineHost.RunFrame();
     }
-
-    void NoErrors() => Assert.True(errors.Count == 0, string.Join("\n", errors));
-
 
     // The world scene's managers, then a started host whose player carries the game's commands.
     static commands WorldHost()

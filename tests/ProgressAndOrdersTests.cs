@@ -142,32 +142,6 @@ public class ProgressAndOrdersTests : TestWorld
 
     // ---- crew orders: the HUD's orders menu → playerHP → the ship the player last piloted → its AI turrets ----
 
-    // The world's HUD (WorldScene): the menus it switches between, the crew-orders menu, the quest popup, the tool slots.
-    static UI_HUDManager Hud()
-    {
-        var hud = new GameObject("HUD", typeof(RectTransform), typeof(Canvas));
-        hud.SetActive(false);
-        var hm = hud.AddComponent<UI_HUDManager>();
-        var t = hud.transform;
-        hm.allMenus = Enumerable.Range(0, 12).Select(i => UI("Menu" + i, t)).ToArray();
-        hm.HUDContainer = UI("HUDContainer", t);
-        hm.a = hud.AddComponent<Animator>();
-        hm.mapCamera = UI("MapCamera", t, typeof(Camera)).GetComponent<Camera>();
-        var orders = UI("CrewOrders", hm.allMenus[2].transform);
-        orders.SetActive(false);
-        foreach (var (f, v) in new (string, object)[] {
-            ("reconnectOverlay", UI("Reconnect", t)), ("crewOrdersMenu", orders), ("targettingToolTipText", Label("Tooltip", orders.transform)),
-            ("firepowerStatusText", Label("Firepower", orders.transform)), ("compassMarks", UI("Compass", t).transform),
-            ("compassMarksWrapped", UI("CompassWrapped", t).transform), ("questNameText", Label("QuestName", t)),
-            ("questRewardText", Label("QuestReward", t)), ("rewardSubtextText", Label("QuestSubtext", t)),
-            ("slotImages", Enumerable.Range(0, 3).Select(i => UI("Slot" + i, t, typeof(Image)).GetComponent<Image>()).ToArray()),
-            ("toolImages", Enumerable.Range(0, 3).Select(i => UI("Icon" + i, t, typeof(RawImage)).GetComponent<RawImage>()).ToArray()) })
-            Set(hm, f, v);
-        t.Find("Reconnect").gameObject.SetActive(false);
-        hud.SetActive(true);
-        return hm;
-    }
-
     // A host with the local player who last piloted an airship spawned by the server.
     static shipManager CaptainsShip()
     {

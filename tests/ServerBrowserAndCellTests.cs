@@ -14,11 +14,8 @@ public static class ServerBrowserAndCellTests
 // wired as the lobby scene has them (SteamManager, chat, ServerBrowser, lobbyOverrides, DMManager, DMTeamManager).
 public class Browser : TestWorld, System.IDisposable
 {
-    readonly List<string> errors = new List<string>();
-
     public Browser()
     {
-        EngineHost.Logged += (t, m) => { if (t == LogType.Exception || t == LogType.Error) errors.Add(m); };
         NewSteamSession();
         EngineHost.RegisterScene("build", () => { });
         EngineHost.RegisterScene("multiplayerLobby", Lobby);
@@ -244,36 +241,16 @@ public class WorldCells : TestWorld
     readonly CellManager cells;
     readonly shipManager ship;
     readonly playercontrol player;
-    readonly List<string> errors = new List<string>();
 
     public WorldCells()
     {
-        EngineHost.Logged += (t, m) => { if (t == LogType.Exception || t == LogType.Error) errors.Add(m); };
         var gm = new GameObject("GMData").AddComponent<GMData>();
         gm.ceilingStart = 500;
         gm.waterBase = new GameObject("Water").AddComponent<UnityStandardAssets.Water.WaterBase>();
-        // the world map as the world scene has it: 4 x 4 cells of 1024 m, one island
-        var go = new GameObject("CellManager");
-        go.SetActive(false);
-        cells = go.AddComponent<CellManager>();
-        cells.mapSize = 4;
-        cells.cellSize = 1024;
-        var island = EngineHost.NewPrefab("Home Isle", typeof(CellData));
-        island.GetComponent<CellData>().location = new Vector2Int(2, 2);
-        island.GetComponent<CellData>().discoverable = false;
-        EngineHost.RegisterResource("Cells/Home Isle", island);
-        cells.cellsOnMap = new CellData[1];
-        cells.cellAddresses = new[] { "Cells/Home Isle" };
-        cells.influenceMapDisplayPrefab = EngineHost.NewPrefab("InfluenceMap", typeof(InfluenceMapDisplay));
-        go.SetActive(true);
-
-        var nm = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        nm.playerPrefab = EngineHost.NewPrefab("Player", typeof(NetworkIdentity), typeof(commands));
-        nm.StartHost();
+        cells = WorldMap(new Vector2Int(2, 2));
         // the local player with its camera, which the map follows
-        var pc = LocalPlayer();
+        var pc = HostPlayer();
         pc.camCon.pc = pc;
-        pc.cmds = nm.client.connection.playerControllers[0].gameObject.GetComponent<commands>(); // the host's own player
         ship = Ship(new Vector3(0, 100, 0), 0, -1, typeof(CellTransform)); // a CellTransform like the ship prefab
         ship.rb.isKinematic = true; // the test moves it
         ship.MarkDone();

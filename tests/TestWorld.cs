@@ -111,6 +111,7 @@ public abstract class TestWorld : EngineTest
         sm.rb.useGravity = false; // the ship applies its own gravity (gravityForce)
         sm.rb.mass = 1000;
         sm.sProps = prefab.GetComponent<shipProps>();
+        sm.sProps.sm = sm;
         sm.sProps.blip = Child(prefab, "blip");
         sm.sProps.blipRenderer = Child(sm.sProps.blip, "core", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
         sm.sProps.allyRend = Child(sm.sProps.blip, "ally", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
@@ -308,5 +309,77 @@ public abstract class TestWorld : EngineTest
         foreach (var m in menus) m.SetActive(false);
         canvas.SetActive(true);
         return qm;
+    }
+
+    // The world's HUD (WorldScene): the menus it switches between, the crew-orders menu, the quest popup, the tool slots, and
+    // for every marker style a compass marker and an objective entry (hide button).
+    protected static UI_HUDManager Hud()
+    {
+        var hud = new GameObject("HUD", typeof(RectTransform), typeof(Canvas));
+        hud.SetActive(false);
+        var hm = hud.AddComponent<UI_HUDManager>();
+        var t = hud.transform;
+        hm.allMenus = Enumerable.Range(0, 12).Select(i => UI("Menu" + i, t)).ToArray();
+        hm.HUDContainer = UI("HUDContainer", t);
+        hm.a = hud.AddComponent<Animator>();
+        hm.mapCamera = UI("MapCamera", t, typeof(Camera)).GetComponent<Camera>();
+        var orders = UI("CrewOrders", hm.allMenus[2].transform);
+        orders.SetActive(false);
+        var compass = EngineHost.NewPrefab("CompassMarker", typeof(RectTransform));
+        Child(compass, "Distance", typeof(RectTransform), typeof(Text));
+        var objective = UI("Objective", t, typeof(ObjectiveButton));
+        var ob = objective.GetComponent<ObjectiveButton>();
+        Label("Label", objective.transform);
+        ob.primaryButton = UI("Go", objective.transform, typeof(Button)).GetComponent<Button>();
+        ob.hideButton = UI("Hide", objective.transform, typeof(Button)).GetComponent<Button>();
+        Set(ob, "buttonText", Label("HideLabel", ob.hideButton.transform));
+        objective.SetActive(false);
+        foreach (var (f, v) in new (string, object)[] {
+            ("reconnectOverlay", UI("Reconnect", t)), ("crewOrdersMenu", orders), ("targettingToolTipText", Label("Tooltip", orders.transform)),
+            ("firepowerStatusText", Label("Firepower", orders.transform)), ("compassMarks", UI("Compass", t).transform),
+            ("compassMarksWrapped", UI("CompassWrapped", t).transform), ("markerAnchor", UI("Markers", t).transform),
+            ("questNameText", Label("QuestName", t)), ("questRewardText", Label("QuestReward", t)), ("rewardSubtextText", Label("QuestSubtext", t)),
+            ("slotImages", Enumerable.Range(0, 3).Select(i => UI("Slot" + i, t, typeof(Image)).GetComponent<Image>()).ToArray()),
+            ("toolImages", Enumerable.Range(0, 3).Select(i => UI("Icon" + i, t, typeof(RawImage)).GetComponent<RawImage>()).ToArray()),
+            ("compassMarkerPrefabs", Enumerable.Repeat(compass, 32).ToArray()), ("objectivePrefabs", Enumerable.Repeat(objective, 32).ToArray()),
+            ("mapMarkerPrefabs", new GameObject[32]) })
+            Set(hm, f, v);
+        t.Find("Reconnect").gameObject.SetActive(false);
+        hud.SetActive(true);
+        return hm;
+    }
+
+    // The world map as the world scene has it: 4 x 4 cells of 1024 m, one island ("Home Isle", a Resources cell, not
+    // discoverable) at home; onIsland adds the island's own pieces to its prefab.
+    protected static CellManager WorldMap(Vector2Int home, Action<GameObject> onIsland = null)
+    {
+        var go = new GameObject("CellManager");
+        go.SetActive(false);
+        var cells = go.AddComponent<CellManager>();
+        cells.mapSize = 4;
+        cells.cellSize = 1024;
+        var island = EngineHost.NewPrefab("Home Isle", typeof(CellData));
+        island.GetComponent<CellData>().location = home;
+        island.GetComponent<CellData>().discoverable = false;
+        onIsland?.Invoke(island);
+        EngineHost.RegisterResource("Cells/Home Isle", island);
+        cells.cellsOnMap = new CellData[1];
+        cells.cellAddresses = new[] { "Cells/Home Isle" };
+        cells.influenceMapDisplayPrefab = EngineHost.NewPrefab("InfluenceMap", typeof(InfluenceMapDisplay));
+        go.SetActive(true);
+        return cells;
+    }
+
+    // A started host whose player prefab carries the player's commands, and the local player on the host's own player.
+    protected static playercontrol HostPlayer()
+    {
+        var nm = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        nm.playerPrefab = EngineHost.NewPrefab("Player", typeof(NetworkIdentity), typeof(commands));
+        nm.StartHost();
+        var pc = LocalPlayer();
+        pc.cmds = nm.client.connection.playerControllers[0].gameObject.GetComponent<commands>();
+        pc.cmds.pc = pc;
+        pc.hpModule.pc = pc;
+        return pc;
     }
 }

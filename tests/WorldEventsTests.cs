@@ -14,45 +14,6 @@ using Object = UnityEngine.Object;
 // charged by transmuting pressureless ships near the ship it follows) and the weather shrine (WeatherController → GMData).
 public class WorldEventsTests : TestWorld
 {
-    readonly List<string> errors = new List<string>();
-    public WorldEventsTests() { EngineHost.Logged += (type, msg) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(msg); }; }
-    void NoErrors() => Assert.True(errors.Count == 0, string.Join("\n", errors));
-
-    // The world's HUD: menus, quest popup, and for every marker style a compass marker and an objective entry (hide button).
-    static UI_HUDManager Hud()
-    {
-        var hud = new GameObject("HUD", typeof(RectTransform), typeof(Canvas));
-        hud.SetActive(false);
-        var hm = hud.AddComponent<UI_HUDManager>();
-        var t = hud.transform;
-        hm.allMenus = Enumerable.Range(0, 12).Select(i => UI("Menu" + i, t)).ToArray();
-        hm.HUDContainer = UI("HUDContainer", t);
-        hm.a = hud.AddComponent<Animator>();
-        hm.mapCamera = UI("MapCamera", t, typeof(Camera)).GetComponent<Camera>();
-        var compass = EngineHost.NewPrefab("CompassMarker", typeof(RectTransform));
-        Child(compass, "Distance", typeof(RectTransform), typeof(Text));
-        var objective = UI("Objective", t, typeof(ObjectiveButton));
-        var ob = objective.GetComponent<ObjectiveButton>();
-        Label("Label", objective.transform);
-        ob.primaryButton = UI("Go", objective.transform, typeof(Button)).GetComponent<Button>();
-        ob.hideButton = UI("Hide", objective.transform, typeof(Button)).GetComponent<Button>();
-        Set(ob, "buttonText", Label("HideLabel", ob.hideButton.transform));
-        objective.SetActive(false);
-        foreach (var (f, v) in new (string, object)[] {
-            ("reconnectOverlay", UI("Reconnect", t)), ("crewOrdersMenu", UI("CrewOrders", t)), ("compassMarks", UI("Compass", t).transform),
-            ("compassMarksWrapped", UI("CompassWrapped", t).transform), ("markerAnchor", UI("Markers", t).transform),
-            ("questNameText", Label("QuestName", t)), ("questRewardText", Label("QuestReward", t)), ("rewardSubtextText", Label("QuestSubtext", t)),
-            ("slotImages", Enumerable.Range(0, 3).Select(i => UI("Slot" + i, t, typeof(Image)).GetComponent<Image>()).ToArray()),
-            ("toolImages", Enumerable.Range(0, 3).Select(i => UI("Icon" + i, t, typeof(RawImage)).GetComponent<RawImage>()).ToArray()),
-            ("compassMarkerPrefabs", Enumerable.Repeat(compass, 32).ToArray()), ("objectivePrefabs", Enumerable.Repeat(objective, 32).ToArray()),
-            ("mapMarkerPrefabs", new GameObject[32]) })
-            Set(hm, f, v);
-        t.Find("Reconnect").gameObject.SetActive(false);
-        t.Find("CrewOrders").gameObject.SetActive(false);
-        hud.SetActive(true);
-        return hm;
-    }
-
     // An expedition host (GMData, the world map of 4 x 4 cells, the host's own player commands), its HUD and meta progress
     // (the artifact escort quest's stages), the local player captain of team 0 with its commands for messages to it alone,
     // and the player's own airship.
@@ -77,30 +38,14 @@ public class WorldEventsTests : TestWorld
         gm.GameMode = GameModesData.GameModes.expedition;
         gm.ceilingStart = 500;
         gm.waterBase = new GameObject("Water").AddComponent<UnityStandardAssets.Water.WaterBase>();
-        var go = new GameObject("CellManager");
-        go.SetActive(false);
-        var cells = go.AddComponent<CellManager>();
-        cells.mapSize = 4;
-        cells.cellSize = 1024;
-        var island = EngineHost.NewPrefab("Home Isle", typeof(CellData));
-        island.GetComponent<CellData>().location = Vector2Int.zero;
-        island.GetComponent<CellData>().discoverable = false;
-        var cake = island.GetComponent<CellData>().lc = island.AddComponent<LayerCake>(); // its trees; brought up (SetActive) with quality by the player's distance
-        onIsland?.Invoke(island);
-        cake.GetTrees();
-        EngineHost.RegisterResource("Cells/Home Isle", island);
-        cells.cellsOnMap = new CellData[1];
-        cells.cellAddresses = new[] { "Cells/Home Isle" };
-        cells.influenceMapDisplayPrefab = EngineHost.NewPrefab("InfluenceMap", typeof(InfluenceMapDisplay));
-        go.SetActive(true);
+        var cells = WorldMap(Vector2Int.zero, island =>
+        {
+            var cake = island.GetComponent<CellData>().lc = island.AddComponent<LayerCake>(); // its trees; brought up (SetActive) with quality by the player's distance
+            onIsland?.Invoke(island);
+            cake.GetTrees();
+        });
 
-        var nm = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        nm.playerPrefab = EngineHost.NewPrefab("Player", typeof(NetworkIdentity), typeof(commands));
-        nm.StartHost();
-        var pc = LocalPlayer();
-        pc.cmds = nm.client.connection.playerControllers[0].gameObject.GetComponent<commands>(); // the host's own player
-        pc.cmds.pc = pc;
-        pc.hpModule.pc = pc;
+        var pc = HostPlayer();
         pc.hpModule.SetTeam(0, 0);
         pc.hpModule.isCaptain = true;
         var solo = new GameObject("solo").AddComponent<commands>();
@@ -246,7 +191,6 @@ public class WorldEventsTests : TestWorld
     {
         var enemy = Ship(position, 1, team: 1);
         enemy.rb.mass = mass;
-        enemy.sProps.sm = enemy; // as the ship prefab links them
         var prefab = PartPrefab<engine>("{\"noisy\":false}");
         Set(prefab.GetComponent<engine>(), "exhaustPoint", Child(prefab, "exhaust").transform);
         Set(enemy, "startMass", mass); // what FinalizeBuild records once the parts are in
