@@ -244,6 +244,11 @@ static class HangarScene
         var shotCam = Child("ScreenshotCamera", shotRig, typeof(Camera)).GetComponent<Camera>();
         shotCam.orthographic = true; shotCam.enabled = false;
 
+        // UI sounds (kept across scenes by UIAudiomanager itself).
+        var uiam = Root("UIAudio", typeof(UIAudiomanager)).GetComponent<UIAudiomanager>();
+        foreach (var f in typeof(UIAudiomanager).GetFields().Where(f => f.FieldType == typeof(AudioSource)))
+            f.SetValue(uiam, uiam.gameObject.AddComponent<AudioSource>());
+
         // Chat (its own canvas; kept across scenes by ChatManager itself).
         var chatCanvas = Root("ChatCanvas", typeof(RectTransform), typeof(Canvas));
         chatCanvas.GetComponent<RectTransform>().sizeDelta = new Vector2(1920, 1080);
@@ -256,6 +261,7 @@ static class HangarScene
         cm.chatContainer = chatBox; cm.chatMessages = lines; cm.chatRects = lines.Select(l => l.GetComponent<RectTransform>()).ToArray();
         cm.ipf = chatInput; cm.lg = chatBox.GetComponent<VerticalLayoutGroup>(); cm.canvas = chatCanvas.GetComponent<Canvas>();
         cm.messagesAnchor = chatBox.GetComponent<RectTransform>();
+        chatInput.onEndEdit.AddListener(cm.SendChatMessage);
         Parts.Set(cm, "chatTypeText", MkTMP("Channel", chat.transform, "[Global]:"));
 
         // Meta progress (quests, research, cosmetics): its own canvas, kept across scenes by QuestManager.

@@ -22,7 +22,7 @@ static class Program
             var words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0 || words[0].StartsWith("#")) continue;
             try { if (!Run(words)) break; }
-            catch (Exception e) { Console.WriteLine("error: " + e.Message); }
+            catch (Exception e) { Console.WriteLine("error: " + e); }
         }
         if (!any) EngineHost.RunFrames(120);
         return 0;

@@ -8,9 +8,10 @@ static partial class Scenes
 {
     public static void Register()
     {
+        // Build order as the game reads SceneManager's buildIndex (ChatManager, DMManager, hostReset).
         EngineHost.RegisterScene("build", Hangar);
-        EngineHost.RegisterScene("multiplayerLobby", Lobby);
         EngineHost.RegisterScene("deathmatch", World);
+        EngineHost.RegisterScene("multiplayerLobby", Lobby);
     }
 
     static GameObject Make(string name, Transform parent = null, params System.Type[] components)
