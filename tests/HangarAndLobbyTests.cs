@@ -136,7 +136,7 @@ public class HangarAndLobbyTests : TestWorld
     public void RenamingTheServerKeepsItsBansAndAdmins()
     {
         var admin = new ServerInfo { name = "Old", maxMass = 30000, steamBans = new ulong[] { 42 } };
-        admin.admins.Add("10.0.0.5");
+        admin.admins.Add("127.0.0.5");
         File.WriteAllText(SettingsFile, JsonUtility.ToJson(admin, true));
 
         UIHost.Type(NameField(OpenServerBrowser()).gameObject, "New");
@@ -145,7 +145,7 @@ public class HangarAndLobbyTests : TestWorld
         Assert.Equal("New", saved.name);
         Assert.Equal(30000, saved.maxMass);
         Assert.Equal(new ulong[] { 42 }, saved.steamBans);
-        Assert.Equal(new[] { "10.0.0.5" }, saved.admins);
+        Assert.Equal(new[] { "127.0.0.5" }, saved.admins);
         Assert.Empty(errors);
     }
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Networking;
@@ -18,7 +17,7 @@ public class Browser : TestWorld, System.IDisposable
     {
         NewSteamSession();
         EngineHost.RegisterScene("build", () => { });
-        EngineHost.RegisterScene("multiplayerLobby", Lobby);
+        EngineHost.RegisterScene("multiplayerLobby", LobbyWithBrowser);
         new GameObject("SteamManager").AddComponent<SteamManager>();
         InputRelay();
         SceneManager.LoadScene("multiplayerLobby");
@@ -30,95 +29,12 @@ public class Browser : TestWorld, System.IDisposable
     // The game server this process registered goes with the test (Steam keeps it process-wide).
     public new void Dispose() { Steamworks.GameServer.Shutdown(); base.Dispose(); }
 
-    static GameObject Button(string name, Transform parent, UnityEngine.Events.UnityAction onClick)
+    // Scene "multiplayerLobby": the lobby (MultiplayerLobby) with its server browser panel.
+    static void LobbyWithBrowser()
     {
-        var go = UI(name, parent, typeof(Image), typeof(Button));
-        if (onClick != null) go.GetComponent<Button>().onClick.AddListener(onClick);
-        return go;
-    }
-
-    // Scene "multiplayerLobby": the lobby menu (DMManager) with its server browser panel, DMTeamManager, the lobby NetworkManager.
-    static void Lobby()
-    {
-        new GameObject("EventSystem", typeof(EventSystem));
-        if (!ServerBrowser.sb) new GameObject("ServerBrowser").AddComponent<ServerBrowser>();
-        if (!NetworkManager.singleton)
-        {
-            var nm = new GameObject("NetworkManager");
-            nm.SetActive(false);
-            nm.tag = "network";
-            var lo = nm.AddComponent<lobbyOverrides>();
-            lo.lobbyScene = "multiplayerLobby";
-            lo.playScene = "deathmatch";
-            lo.maxPlayers = 16;
-            lo.lobbyPlayerPrefab = LobbyPlayerPrefab();
-            nm.SetActive(true);
-        }
-        var canvas = new GameObject("LobbyCanvas", typeof(RectTransform), typeof(Canvas));
-        canvas.SetActive(false);
-        var root = UI("DMManager", canvas.transform);
-        var dmtmGo = new GameObject("DMTeamManager");
-        dmtmGo.SetActive(false);
-        var dmtm = dmtmGo.AddComponent<DMTeamManager>();
-        var dm = root.AddComponent<DMManager>();
-        dmtm.version = "1.0";
-        dmtm.connectingToServerOverlay = UI("ConnectingToServer", root.transform);
-
-        var main = UI("Main", root.transform);
-        var mp = UI("Multiplayer", main.transform);
-        dm.ipField = UI("IP", main.transform, typeof(InputField));
-        dm.ipField.GetComponent<InputField>().onEndEdit.AddListener(dm.submitIP);
-        Button("Join", mp.transform, () => dm.connect2IP());
-        var connecting = UI("Connecting", root.transform);
-        Label("Icon", connecting.transform); Label("Spinner", connecting.transform); Label("Status", connecting.transform);
-        connecting.SetActive(false);
-        dm.attemptingConnectionButton = connecting;
-        dm.multiplayerButtons = mp;
-        dm.disconnectButton = UI("Disconnect", root.transform);
-        dm.disconnectButton.SetActive(false);
-        dm.allUIObjects = root;
-        dm.gameModeSelector = UI("GameMode", root.transform, typeof(Image), typeof(Dropdown)).GetComponent<Dropdown>();
-        dm.gameModeSelector.targetGraphic = dm.gameModeSelector.GetComponent<Image>();
-        dm.mapSelector = UI("Map", root.transform, typeof(Dropdown)).GetComponent<Dropdown>();
-        var hostOptions = UI("HostOptions", root.transform);
-        hostOptions.SetActive(false);
-        root.AddComponent<sideMenuManager>().menus = new[] { main, null, hostOptions };
-        // DMTeamManager's crews UI (as LobbyScene): menu pages, a ship block template per crew slot, the maps of each mode
-        var pages = new[] { "Roles", "", "Captain", "SelectShip", "ShipReady", "Contracts", "", "Battlefield" }
-            .Select((n, i) => n == "" ? null : UI(n, root.transform)).ToArray();
-        foreach (var p in pages.Skip(1)) if (p) p.SetActive(false);
-        var block = UI("ShipBlock", pages[0].transform);
-        var ecb = block.AddComponent<ExpeditionCaptainBlock>();
-        ecb.captainNameText = Label("Captain", block.transform); ecb.crewText = Label("Crew", block.transform);
-        ecb.captainButton = Button("TakeCaptain", block.transform, null).GetComponent<Button>();
-        ecb.joinButton = Button("JoinCrew", block.transform, null).GetComponent<Button>();
-        block.SetActive(false);
-        dmtm.ExpeditionMenus = pages;
-        dmtm.redCaptainButton = Button("JoinRedTeam", pages[7].transform, null);
-        dmtm.maps = new[] { new MapCollection { maps = new[] { Map(8, 1, true) } }, new MapCollection { maps = new[] { Map(2, 4, false) } } };
-        var mass = UI("MassBalance", root.transform);
-        Set(dmtm, "shipBlockPrefab", block);
-        Set(dmtm, "massBalance", mass.GetComponent<RectTransform>());
-        Set(dmtm, "t1MassText", Label("Team1", mass.transform));
-        Set(dmtm, "t2MassText", Label("Team2", mass.transform));
-        Set(dmtm, "teamCaptainColor", Enumerable.Repeat(Color.blue, 16).ToArray());
-        Set(dmtm, "massBrackets", new[] { 0, 10000, 20000, 40000, 1000000 });
-        Set(dmtm, "clanSelectSlider", UI("Faction", root.transform, typeof(Dropdown)).GetComponent<Dropdown>());
-        var preview = new GameObject("ShipPreview");
-        preview.SetActive(false);
-        dmtm.brManager = preview.AddComponent<BackgroundManager>();
-        dmtm.brManager.shipLocation = preview.transform;
-        Set(dmtm.brManager, "camAnchor", new GameObject("CamAnchor").transform);
-        Set(dmtm.brManager, "pitchController", new GameObject("Pitch").transform);
-        Set(dmtm.brManager, "camTran", new GameObject("PreviewCamera").transform);
-        preview.SetActive(true);
-        Set(dm, "dmtm", dmtm);
-        Set(dm, "communityPlayPopup", UI("CommunityPlay", root.transform));
-        Set(dm, "communityPlayTimer", Label("Timer", root.transform));
-        Set(dm, "JoinInProgressWarningPopup", UI("JoinInProgressWarning", root.transform));
-
+        var dm = MultiplayerLobby();
         // the server browser panel: a row template (ServerJoinButton) under a scroll content, the filler line, host options
-        var browser = UI("ServerBrowser", root.transform);
+        var browser = UI("ServerBrowser", dm.transform);
         browser.SetActive(false);
         var ui = browser.AddComponent<ServerBrowserUI>();
         ui.contentContainer = UI("Content", browser.transform).GetComponent<RectTransform>();
@@ -137,49 +53,6 @@ public class Browser : TestWorld, System.IDisposable
         Button("Launch", browser.transform, ui.LaunchServer);
         dm.serverBrowserUI = ui;
         browser.SetActive(true);
-        canvas.SetActive(true);
-    }
-
-    // A map prefab: its rules (MapData; ExpeditionMapData for the expedition).
-    static GameObject Map(int teams, int ships, bool expedition)
-    {
-        var go = EngineHost.NewPrefab("Archipelago", expedition ? typeof(ExpeditionMapData) : typeof(MapData));
-        var md = go.GetComponent<MapData>();
-        md.teams = teams; md.maxShipsPerTeam = ships; md.ffa = md.lockLastTeam = md.captainInProgress = md.allowSiege = md.allowForts = expedition;
-        md.allowWaterCraft = md.allowLandships = true;
-        md.maxGlobalMass = 400000;
-        return go;
-    }
-
-    // The lobby player (lobbyPlayerManager) with its name tag block and crew row, as the lobby scene's prefab.
-    static NetworkLobbyPlayer LobbyPlayerPrefab()
-    {
-        var pb = EngineHost.NewPrefab("PlayerBlock", typeof(RectTransform), typeof(Image), typeof(PlayerBlock)).GetComponent<PlayerBlock>();
-        pb.rt = pb.GetComponent<RectTransform>();
-        pb.nameTagBackground = pb.GetComponent<Image>();
-        pb.nameTag = Label("Name", pb.transform);
-        pb.isYouFlag = UI("Flag", pb.transform, typeof(Image)).GetComponent<Image>();
-        var cb = EngineHost.NewPrefab("CrewMember", typeof(RectTransform), typeof(CrewMemberBlock)).GetComponent<CrewMemberBlock>();
-        cb.nameText = Label("Name", cb.transform); cb.roleText = Label("Role", cb.transform);
-        cb.kickButtonButton = UI("Kick", cb.transform, typeof(Image), typeof(Button)).GetComponent<Button>();
-        var lp = EngineHost.NewPrefab("LobbyPlayer", typeof(NetworkIdentity), typeof(NetworkLobbyPlayer), typeof(lobbyPlayerManager));
-        lp.tag = "Player";
-        var lpm = lp.GetComponent<lobbyPlayerManager>();
-        lpm.pb = pb;
-        Set(lpm, "crewBlockPrefab", cb.gameObject);
-        Set(lpm, "defaultShips", new[] { ShipText(new SaveData3 { version = 1, objID = new int[0], rot = new byte[0], posx = new byte[0], posy = new byte[0], posz = new byte[0], savedWeaponGroups = new sbyte[0] }) });
-        return lp.GetComponent<NetworkLobbyPlayer>();
-    }
-
-    static TextAsset ShipText(SaveData3 save)
-    {
-        var ms = new System.IO.MemoryStream();
-#pragma warning disable SYSLIB0011
-        new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(ms, save);
-#pragma warning restore SYSLIB0011
-        var t = new TextAsset();
-        typeof(TextAsset).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(t, ms.ToArray());
-        return t;
     }
 
     static GameObject Find(string path) => EngineHost.AllGameObjects.First(g => Path(g).EndsWith(path));
@@ -220,7 +93,7 @@ public class Browser : TestWorld, System.IDisposable
     [Fact]
     public void JoiningAnAddressWithNoHostReportsItCouldNotConnect()
     {
-        UIHost.Type(Find("Main/IP"), "203.0.113.7");
+        UIHost.Type(Find("Main/IP"), "127.0.0.2");
         UIHost.Click(Find("Multiplayer/Join"));
         EngineHost.RunFrames(2);
         Assert.True(Find("DMManager/Connecting").activeSelf);
@@ -229,7 +102,7 @@ public class Browser : TestWorld, System.IDisposable
         Assert.Contains("Could not connect to server: may be offline or on an unconfigured network", ChatLines());
         Assert.False(Find("DMManager/Connecting").activeSelf);
         Assert.False(NetworkClient.active);
-        Assert.Equal("203.0.113.7", PlayerPrefs.GetString("lastIP"));
+        Assert.Equal("127.0.0.2", PlayerPrefs.GetString("lastIP"));
         Assert.Empty(errors);
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.Networking;
 using UnityEngine.UI;
@@ -381,5 +382,140 @@ public abstract class TestWorld : EngineTest
         pc.cmds.pc = pc;
         pc.hpModule.pc = pc;
         return pc;
+    }
+
+    protected static GameObject Button(string name, Transform parent, UnityEngine.Events.UnityAction onClick)
+    {
+        var go = UI(name, parent, typeof(Image), typeof(Button));
+        if (onClick != null) go.GetComponent<Button>().onClick.AddListener(onClick);
+        return go;
+    }
+
+    // Scene "multiplayerLobby": lobbyOverrides as the NetworkManager (with the lobby player prefab), DMManager's lobby menu
+    // (IP field and Join), DMTeamManager (inactive until the server spawns it) with its crew pages, ship blocks and maps.
+    protected static DMManager MultiplayerLobby()
+    {
+        new GameObject("EventSystem", typeof(EventSystem));
+        if (!ServerBrowser.sb) new GameObject("ServerBrowser").AddComponent<ServerBrowser>();
+        if (!NetworkManager.singleton)
+        {
+            var nm = new GameObject("NetworkManager");
+            nm.SetActive(false);
+            nm.tag = "network";
+            var lo = nm.AddComponent<lobbyOverrides>();
+            lo.lobbyScene = "multiplayerLobby";
+            lo.playScene = "deathmatch";
+            lo.maxPlayers = 16;
+            lo.lobbyPlayerPrefab = LobbyPlayerPrefab();
+            nm.SetActive(true);
+        }
+        var canvas = new GameObject("LobbyCanvas", typeof(RectTransform), typeof(Canvas));
+        canvas.SetActive(false);
+        var root = UI("DMManager", canvas.transform);
+        var dmtmGo = new GameObject("DMTeamManager");
+        dmtmGo.SetActive(false);
+        var dmtm = dmtmGo.AddComponent<DMTeamManager>();
+        var dm = root.AddComponent<DMManager>();
+        dmtm.version = "1.0";
+        dmtm.connectingToServerOverlay = UI("ConnectingToServer", root.transform);
+
+        var main = UI("Main", root.transform);
+        var mp = UI("Multiplayer", main.transform);
+        dm.ipField = UI("IP", main.transform, typeof(InputField));
+        dm.ipField.GetComponent<InputField>().onEndEdit.AddListener(dm.submitIP);
+        Button("Join", mp.transform, () => dm.connect2IP());
+        var connecting = UI("Connecting", root.transform);
+        Label("Icon", connecting.transform); Label("Spinner", connecting.transform); Label("Status", connecting.transform);
+        connecting.SetActive(false);
+        dm.attemptingConnectionButton = connecting;
+        dm.multiplayerButtons = mp;
+        dm.disconnectButton = UI("Disconnect", root.transform);
+        dm.disconnectButton.SetActive(false);
+        dm.allUIObjects = root;
+        dm.gameModeSelector = UI("GameMode", root.transform, typeof(Image), typeof(Dropdown)).GetComponent<Dropdown>();
+        dm.gameModeSelector.targetGraphic = dm.gameModeSelector.GetComponent<Image>();
+        dm.mapSelector = UI("Map", root.transform, typeof(Dropdown)).GetComponent<Dropdown>();
+        var hostOptions = UI("HostOptions", root.transform);
+        hostOptions.SetActive(false);
+        root.AddComponent<sideMenuManager>().menus = new[] { main, null, hostOptions };
+        // DMTeamManager's crews UI (as LobbyScene): menu pages, a ship block template per crew slot, the maps of each mode,
+        // where the player blocks and crew rows go
+        var pages = new[] { "Roles", "", "Captain", "SelectShip", "ShipReady", "Contracts", "", "Battlefield" }
+            .Select((n, i) => n == "" ? null : UI(n, root.transform)).ToArray();
+        foreach (var p in pages.Skip(1)) if (p) p.SetActive(false);
+        var block = UI("ShipBlock", pages[0].transform);
+        var ecb = block.AddComponent<ExpeditionCaptainBlock>();
+        ecb.captainNameText = Label("Captain", block.transform); ecb.crewText = Label("Crew", block.transform);
+        ecb.captainButton = Button("TakeCaptain", block.transform, null).GetComponent<Button>();
+        ecb.joinButton = Button("JoinCrew", block.transform, null).GetComponent<Button>();
+        block.SetActive(false);
+        dmtm.ExpeditionMenus = pages;
+        dmtm.redCaptainButton = Button("JoinRedTeam", pages[7].transform, null);
+        dmtm.maps = new[] { new MapCollection { maps = new[] { Map(8, 1, true) } }, new MapCollection { maps = new[] { Map(2, 4, false) } } };
+        dmtm.pbAnchor = UI("Players", root.transform).transform;
+        dmtm.playerCrewInfo = new DMTeamManager.PlayerCrewInfo { crewMemberBlockParent = UI("Crew", root.transform).transform };
+        Set(dmtm.playerCrewInfo, "crewPrivateText", Label("Privacy", root.transform));
+        Set(dmtm.playerCrewInfo, "crewPrivateText2", Label("Privacy2", root.transform));
+        var mass = UI("MassBalance", root.transform);
+        Set(dmtm, "shipBlockPrefab", block);
+        Set(dmtm, "massBalance", mass.GetComponent<RectTransform>());
+        Set(dmtm, "t1MassText", Label("Team1", mass.transform));
+        Set(dmtm, "t2MassText", Label("Team2", mass.transform));
+        Set(dmtm, "teamCaptainColor", Enumerable.Repeat(Color.blue, 16).ToArray());
+        Set(dmtm, "massBrackets", new[] { 0, 10000, 20000, 40000, 1000000 });
+        Set(dmtm, "clanSelectSlider", UI("Faction", root.transform, typeof(Dropdown)).GetComponent<Dropdown>());
+        Set(dmtm, "contractSelectors", new ContractSelector[0]);
+        var preview = new GameObject("ShipPreview");
+        preview.SetActive(false);
+        dmtm.brManager = preview.AddComponent<BackgroundManager>();
+        dmtm.brManager.shipLocation = preview.transform;
+        Set(dmtm.brManager, "camAnchor", new GameObject("CamAnchor").transform);
+        Set(dmtm.brManager, "pitchController", new GameObject("Pitch").transform);
+        Set(dmtm.brManager, "camTran", new GameObject("PreviewCamera").transform);
+        preview.SetActive(true);
+        Set(dm, "dmtm", dmtm);
+        Set(dm, "communityPlayPopup", UI("CommunityPlay", root.transform));
+        Set(dm, "communityPlayTimer", Label("Timer", root.transform));
+        Set(dm, "JoinInProgressWarningPopup", UI("JoinInProgressWarning", root.transform));
+        canvas.SetActive(true);
+        return dm;
+    }
+
+    // A map prefab: its rules (MapData; ExpeditionMapData for the expedition).
+    static GameObject Map(int teams, int ships, bool expedition)
+    {
+        var go = EngineHost.NewPrefab("Archipelago", expedition ? typeof(ExpeditionMapData) : typeof(MapData));
+        var md = go.GetComponent<MapData>();
+        md.teams = teams; md.maxShipsPerTeam = ships; md.ffa = md.lockLastTeam = md.captainInProgress = md.allowSiege = md.allowForts = expedition;
+        md.allowWaterCraft = md.allowLandships = true;
+        md.maxGlobalMass = 400000;
+        return go;
+    }
+
+    // The lobby player (lobbyPlayerManager) with its name tag block, crew row and default ship (an empty save).
+    static NetworkLobbyPlayer LobbyPlayerPrefab()
+    {
+        var pb = EngineHost.NewPrefab("PlayerBlock", typeof(RectTransform), typeof(Image), typeof(PlayerBlock)).GetComponent<PlayerBlock>();
+        pb.rt = pb.GetComponent<RectTransform>();
+        pb.nameTagBackground = pb.GetComponent<Image>();
+        pb.nameTag = Label("Name", pb.transform);
+        pb.isYouFlag = UI("Flag", pb.transform, typeof(Image)).GetComponent<Image>();
+        var cb = EngineHost.NewPrefab("CrewMember", typeof(RectTransform), typeof(CrewMemberBlock)).GetComponent<CrewMemberBlock>();
+        cb.nameText = Label("Name", cb.transform); cb.roleText = Label("Role", cb.transform);
+        cb.kickButtonButton = UI("Kick", cb.transform, typeof(Image), typeof(Button)).GetComponent<Button>();
+        var lp = EngineHost.NewPrefab("LobbyPlayer", typeof(NetworkIdentity), typeof(NetworkLobbyPlayer), typeof(lobbyPlayerManager));
+        lp.tag = "Player";
+        var lpm = lp.GetComponent<lobbyPlayerManager>();
+        lpm.pb = pb;
+        Set(lpm, "crewBlockPrefab", cb.gameObject);
+        var ms = new System.IO.MemoryStream();
+#pragma warning disable SYSLIB0011
+        new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(ms,
+            new SaveData3 { version = 1, objID = new int[0], rot = new byte[0], posx = new byte[0], posy = new byte[0], posz = new byte[0], savedWeaponGroups = new sbyte[0] });
+#pragma warning restore SYSLIB0011
+        var ship = new TextAsset();
+        typeof(TextAsset).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ship, ms.ToArray());
+        Set(lpm, "defaultShips", new[] { ship });
+        return lp.GetComponent<NetworkLobbyPlayer>();
     }
 }

@@ -143,11 +143,12 @@ namespace UnityEngine.Networking
         public bool Send(short msgType, MessageBase msg) => connection != null && connection.Send(msgType, msg);
 
         // Only a host in this process can answer; any other address is refused (the connection never opens).
-        internal void Connect(string serverIp, int serverPort)
+        // The first client is the host's own; later ones stand for remote players (the host calls this for them).
+        public void Connect(string serverIp, int serverPort)
         {
             this.serverIp = serverIp; this.serverPort = serverPort;
             bool here = serverIp == "localhost" || serverIp == "::1" || (serverIp ?? "").StartsWith("127.");
-            if (here && NetworkServer.active && NetworkServer.listenPort == serverPort && !NetworkServer.localClientActive)
+            if (here && NetworkServer.active && NetworkServer.listenPort == serverPort)
                 NetworkServer.ConnectLocal(this);
             else
                 connection = new NetworkConnection { address = serverIp, handlers = handlers, client = this, connectionId = -1 };
@@ -235,6 +236,7 @@ namespace UnityEngine.Networking
 
         internal static NetworkConnection ConnectLocal(NetworkClient client)
         {
+            if (localClientActive) return Pair(client, "::ffff:127.0.0." + (s_Connections.Count + 1), s_Connections.Count);
             localClientActive = true;
             foreach (var id in objects.Values.ToArray()) if (id != null) id.StartOnLocalClient(); // the host's client has every object
             return Pair(client, "localClient", 0);

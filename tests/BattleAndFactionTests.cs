@@ -1,0 +1,312 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.Networking;
+using UnityEngine.UI;
+using Xunit;
+
+// The Duelmaster two-team battle in the world (DeathmatchManager, its DMCapturePoint, the commands that enlist crews) and
+// the factions' facilities (ListeningPost, FactionBunker on an island cell) changing hands with the cell's influence.
+public class BattleAndFactionTests : TestWorld, System.IDisposable
+{
+    readonly List<string> notes = new List<string>();
+
+    public BattleAndFactionTests() => NotificationCenter.createNotification = (n, _) => notes.Add(n.text);
+
+    public new void Dispose() { NotificationCenter.createNotification = null; base.Dispose(); }
+
+    // The world's GMData and its scoreboard on a server, with the world's commands object (commands.cmds: world-wide Rpcs).
+    static GMData Server()
+    {
+        var gm = Match();
+        gm.waterBase = new GameObject("Water").AddComponent<UnityStandardAssets.Water.WaterBase>();
+        var net = new GameObject("ServerCommands");
+        net.tag = "network";
+        NetworkServer.Spawn(net.AddComponent<commands>().gameObject);
+        EngineHost.RunFrame();
+        return gm;
+    }
+
+    // A remote captain on the server; its body's own frame (playercontrol, playerHP: walking, name tag) is not this job's.
+    static playerHP Captain(int team, string alias)
+    {
+        var p = Player(team, true, alias);
+        p.enabled = p.pc.enabled = false;
+        return p;
+    }
+
+    // ---- Duelmaster ----
+
+    // The world's Duelmaster on a server: its battle timer, both teams' point displays, and the capture node over the battle
+    // cell (a DMCapturePoint, hidden until a battle; its compass marker style 26 has the Image it colours). The HUD, the
+    // world map, and two captains, "blue" (team 2) and "red" (team 5).
+    static DeathmatchManager Duelmaster(out playerHP blue, out playerHP red)
+    {
+        var hm = Hud();
+        var marks = (GameObject[])typeof(UI_HUDManager).GetField("compassMarkerPrefabs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hm);
+        marks[26] = EngineHost.NewPrefab("CapturePointMarker", typeof(RectTransform), typeof(Image));
+        var gm = Server();
+        WorldMap(new Vector2Int(1, 1));
+        var go = new GameObject("Duelmaster");
+        go.SetActive(false);
+        var dm = gm.deathmatchManager = go.AddComponent<DeathmatchManager>();
+        var timer = Label("Timer", go.transform);
+        timer.gameObject.SetActive(false);
+        var node = new GameObject("CaptureNode");
+        node.SetActive(false);
+        node.transform.SetParent(go.transform);
+        Set(dm, "timerText", timer);
+        Set(dm, "teamPointDisplays", new[] { Label("Team1Points", go.transform), Label("Team2Points", go.transform) });
+        Set(dm, "captureNode", node.transform);
+        Set(dm, "capturePoint", node.AddComponent<DMCapturePoint>());
+        Set(dm, "battleCellOptions", new[] { new Vector2Int(2, 2) });
+        go.SetActive(true);
+        blue = Captain(2, "blue");
+        red = Captain(5, "red");
+        return dm;
+    }
+
+    static shipManager ShipAt(playerHP captain, Vector3 at)
+    {
+        var ship = Ship(at, team: captain.team);
+        ship.rb.isKinematic = true;
+        ship.MarkDone();
+        return ship;
+    }
+
+    // As SpawnShips ends: the local client (blue's) hears the battle start on the cell and its side.
+    static void BattleStarts(playerHP local, Vector2Int cell, int side)
+    {
+        local.pc.cmds.onlyThisUser.RpcStartDeathmatch(0, cell.x, cell.y);
+        local.pc.cmds.onlyThisUser.RpcSetDeathmatchTeam(side);
+    }
+
+    static void RunSeconds(float s)
+    {
+        EngineHost.frameTime = 1f / 3f;
+        EngineHost.RunFrames(Mathf.RoundToInt(s * 3));
+    }
+
+    static Image PointMarker() => UI_HUDManager.HUDCanvas.GetComponentsInChildren<Image>(true).SingleOrDefault(i => i.name.StartsWith("CapturePointMarker"));
+
+    [Fact]
+    public void ShipHoldingTheCapturePointAloneScoresForItsTeamWhichWinsWhenTheBattleTimeRunsOut()
+    {
+        var dm = Duelmaster(out var blue, out var red);
+        var center = CellManager.cellManager.WorldPositionOfCell(new Vector2Int(2, 2));
+        var blueShip = ShipAt(blue, center + new Vector3(100, 150, 0));
+        var redShip = ShipAt(red, center + new Vector3(900, 150, 0));
+
+        blue.pc.cmds.CmdRequestDeathmatchTeam(0);
+        red.pc.cmds.CmdRequestDeathmatchTeam(1);
+        Assert.Equal(new[] { "blue has joined Team 1. Awaiting additional captains.",
+            "red has joined Team 2. Match starts in 2 minutes.", "red has joined Team 2. Match starts in 2 minutes." }, notes);
+        notes.Clear();
+
+        BattleStarts(blue, new Vector2Int(2, 2), 0);
+        Text Shown(string name) => dm.transform.Find(name).GetComponent<Text>();
+        Assert.Equal(Color.white, PointMarker().color); // contested until somebody holds it
+        RunSeconds(31); // three point rounds (every 10 s) with blue alone within 200 m of the point
+        Assert.Equal(new[] { "3", "0" }, new[] { Shown("Team1Points").text, Shown("Team2Points").text });
+        Assert.Equal(Color.blue, PointMarker().color);
+        Assert.Equal("14:29", Shown("Timer").text);
+
+        redShip.transform.position = center + new Vector3(-120, 150, 50); // red contests the point: nobody scores
+        RunSeconds(20);
+        Assert.Equal(new[] { "3", "0" }, new[] { Shown("Team1Points").text, Shown("Team2Points").text });
+        Assert.Equal(Color.white, PointMarker().color);
+
+        redShip.sProps.destroyed = true; // a wreck holds nothing
+        blueShip.transform.position = center + new Vector3(900, 150, 0);
+        RunSeconds(850);
+        Assert.Equal(new[] { "Match complete. Your team wins!", "Match complete. Your team lost!" }, notes);
+        Assert.False(Shown("Timer").gameObject.activeSelf); // the battle is over on the client: timer and capture point gone
+        Assert.Null(PointMarker());
+        NoErrors();
+    }
+
+    // The world HUD's deployment menu (HUDContractSelector, in the HUD's contracts menu) where the duel is joined: its header, explanation and deploy point
+    // text, the buttons it switches, and the tab template (GenericSelector) its choices are made from.
+    static HUDContractSelector DeploymentMenu(UI_HUDManager hm)
+    {
+        var go = UI("Deployment", hm.allMenus[6].transform);
+        go.SetActive(false);
+        var cs = go.AddComponent<HUDContractSelector>();
+        var list = UI("Regions", cs.transform, typeof(ScrollRect));
+        Set(cs, "scrollRect", list.GetComponent<ScrollRect>());
+        Set(cs, "redployDisplayProto", UI("Region", list.transform));
+        foreach (var b in new[] { "extractionButton", "scrapRefillButton", "repairButton", "toolRefillButton", "extractCargoButton",
+            "changeShipButton", "abandonShipButton", "abandonContractsButton", "enemyIntelButton", "refreshButton", "mapHUD", "deployPointHUD" })
+            Set(cs, b, UI(b, cs.transform));
+        Set(cs, "headerText", Label("Header", cs.transform));
+        Set(cs, "explanationText", Label("Explanation", cs.transform));
+        Set(cs, "deployPointText", UI("DeployPointText", cs.transform, typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>());
+        var tab = EngineHost.NewPrefab("Tab", typeof(RectTransform), typeof(GenericSelector));
+        var gs = tab.GetComponent<GenericSelector>();
+        gs.mainText = Child(tab, "Body", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
+        gs.buttonText = Child(tab, "Label", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
+        gs.acceptButton = Child(tab, "Button", typeof(RectTransform), typeof(Image), typeof(Button)).GetComponent<Button>();
+        Set(cs, "genericUITabPrefab", tab);
+        cs.gameObject.SetActive(true);
+        return hm.contractContainer = cs;
+    }
+
+    [Fact]
+    public void DuelmasterMenuEnlistsReadiesAndWithdrawsTheLocalCaptainsCrew()
+    {
+        Duelmaster(out var blue, out var red);
+        playercontrol.localPC = blue.pc;
+        blue.pc.cam = new GameObject("cam"); // the player's camera, which the HUD's compass reads
+        var menu = DeploymentMenu(UI_HUDManager.HUDCanvas);
+        var state = menu.transform.Find("DeployPointText").GetComponent<TMPro.TextMeshProUGUI>();
+        void Choose(string tab) => UIHost.Click(menu.GetComponentsInChildren<GenericSelector>().Single(g => g.mainText.text.Contains(tab)).acceptButton.gameObject);
+
+        UI_HUDManager.HUDCanvas.OpenDeathmatch();
+        Assert.Equal("Duelmaster", menu.transform.Find("Header").GetComponent<Text>().text);
+        Assert.Equal("Awaiting additional captains...\n\nTeam 1:<size=12>\nNo Captains</size=12>\n\nTeam 2:<size=12>\nNo Captains</size=12>", state.text);
+
+        Choose("Join Team 1");
+        Assert.Equal("Awaiting additional captains...\n\nTeam 1:<size=12>\nblue</size=12>\n\nTeam 2:<size=12>\nNo Captains\n\nReady Captains: 0/1</size=12>", state.text);
+        red.pc.cmds.CmdRequestDeathmatchTeam(1);
+        Choose("Ready Up");
+        Assert.Equal("Match starting soon...\n\nTeam 1:<size=12>\nblue</size=12>\n\nTeam 2:<size=12>\nred\n\nReady Captains: 1/2</size=12>", state.text);
+
+        notes.Clear();
+        Choose("Leave Team");
+        Assert.Equal(new[] { "Team 1 captain has left. Awaiting additional captains." }, notes); // told to those still enlisted (red)
+        Assert.StartsWith("Awaiting additional captains...\n\nTeam 1:<size=12>\nNo Captains", state.text);
+        NoErrors();
+    }
+
+    // ---- faction facilities ----
+
+    // An island cell (1, 1) of the 4 x 4 world map with a listening post and a bunker (each with its map marker), the server (GMData's
+    // enemy position marker) and the chat; captains of faction 1 ("Azure Knights", team 1) and faction 2 (team 3).
+    static CellData FactionIsle(out playerHP azure, out playerHP scarlet)
+    {
+        var gm = Server();
+        gm.enemyPositionMarker = EngineHost.NewPrefab("EnemyPosition");
+        Chat();
+        var cells = WorldMap(new Vector2Int(1, 1), island =>
+        {
+            foreach (var facility in new[] { typeof(ListeningPost), typeof(FactionBunker) })
+            {
+                var f = Child(island, facility.Name, facility);
+                Set(f.GetComponent(facility), "mapMarker", Child(f, "MapMarker", typeof(SpriteRenderer)));
+            }
+        });
+        azure = Captain(1, "azure");
+        scarlet = Captain(3, "scarlet");
+        gm.teamData[1].clanID = 1;
+        gm.teamData[3].clanID = 2;
+        return cells.GetCellData(1, 1);
+    }
+
+    // A contract the team's crew completed that brings its faction influence in the cell (server side).
+    static void ContractDone(int team, int influence = 200) => new Contracts.Contract { contractedTeam = team }.TryApplyingInfluence(1, 1, influence);
+
+    static int[] Held(GMData.ClanData clan) => new[] { clan.factoriesControlled, clan.listeningPostsControlled };
+
+    [Fact]
+    public void FacilitiesGoToTheFactionThatControlsTheirCellBoostItsInfluenceAndGiveItIntel()
+    {
+        var cell = FactionIsle(out var azure, out var scarlet);
+        var gm = GMData.GMDataScript;
+        var (azureClan, scarletClan) = (gm.GetClanData(1), gm.GetClanData(2));
+        Assert.Contains("<b>Listening Post.</b>", cell.factionFacilitiesDescription);
+        Assert.Contains("<b>Bunker.</b>", cell.factionFacilitiesDescription);
+
+        azure.pc.cmds.CmdRequestFactionRivalLocation();
+        Assert.Contains("Your faction controls no listening post.", ChatLines());
+
+        ContractDone(1); ContractDone(1);
+        Assert.Equal(new[] { 0, 0 }, Held(azureClan)); // 400 influence: not yet in control
+        ContractDone(1);
+        Assert.Equal(1UL, cell.mainInfluencer.factionID); // 600: the cell and both facilities are azure's
+        Assert.Equal(new[] { 2, 1 }, Held(azureClan));
+        ContractDone(1);
+        Assert.Equal(600 + 240, cell.GetInfluences().Single(i => i != null && i.factionID == 1).influence); // +10 % a facility
+
+        var rival = Ship(new Vector3(300, 100, 200), team: 3);
+        scarletClan.AddShip(rival);
+        azure.pc.cmds.CmdRequestFactionRivalLocation(); // the listening post pings the nearest rival faction ship
+        Assert.Equal(new Vector3(300, 0, 200), Object.FindObjectsOfType<Transform>().Single(t => t.name.StartsWith("EnemyPosition")).position);
+
+        ContractDone(3); ContractDone(3); // scarlet's work pushes azure below control: the facilities are nobody's
+        Assert.Null(cell.mainInfluencer);
+        Assert.Equal(new[] { 0, 0 }, Held(azureClan));
+        ContractDone(3);
+        Assert.Equal(2UL, cell.mainInfluencer.factionID);
+        Assert.Equal(new[] { 2, 1 }, Held(scarletClan));
+        NoErrors();
+    }
+
+    // ---- the lobby battle's end (DMTeamManager) ----
+
+    // The world on a host (GMData, the local player) with its HUD and chat, and the lobby's managers that came
+    // along (DontDestroyOnLoad): the lobby menu (DMManager: IP field, community play popup and timer) and DMTeamManager (its
+    // crew slot template, spawned as the lobby's networked scene object). Scene 0 is the hangar.
+    static DMTeamManager LobbyManagersInTheWorld()
+    {
+        NewSteamSession(); // the chat looks at Steam when the hangar loads
+        EngineHost.RegisterScene("build", () => new GameObject("Hangar", typeof(EventSystem)));
+        new GameObject("EventSystem", typeof(EventSystem));
+        new GameObject("GMData").AddComponent<GMData>();
+        HostPlayer();
+        Hud();
+        InputRelay(); // the chat reads its keys from it
+        Chat();
+        var root = UI("DMManager", null);
+        root.SetActive(false);
+        var dmtmGo = new GameObject("DMTeamManager");
+        dmtmGo.SetActive(false);
+        var dmtm = dmtmGo.AddComponent<DMTeamManager>();
+        var dm = root.AddComponent<DMManager>();
+        dmtm.connectingToServerOverlay = UI("ConnectingToServer", root.transform);
+        var block = UI("ShipBlock", root.transform, typeof(ExpeditionCaptainBlock));
+        var ecb = block.GetComponent<ExpeditionCaptainBlock>();
+        ecb.captainNameText = Label("Captain", block.transform); ecb.crewText = Label("Crew", block.transform);
+        ecb.captainButton = UI("TakeCaptain", block.transform, typeof(Button)).GetComponent<Button>();
+        ecb.joinButton = UI("JoinCrew", block.transform, typeof(Button)).GetComponent<Button>();
+        block.SetActive(false);
+        Set(dmtm, "shipBlockPrefab", block);
+        dm.ipField = UI("IP", root.transform, typeof(InputField));
+        Set(dm, "dmtm", dmtm);
+        Set(dm, "communityPlayPopup", UI("CommunityPlay", root.transform));
+        Set(dm, "communityPlayTimer", Label("Timer", root.transform));
+        root.SetActive(true);
+        dmtmGo.SetActive(true);
+        NetworkServer.Spawn(dmtmGo);
+        EngineHost.RunFrame();
+        return dmtm;
+    }
+
+    [Fact]
+    public void BattleEndAnnouncesTheWinningTeamOnceAndTakesThePlayerBackToTheHangar()
+    {
+        var dmtm = LobbyManagersInTheWorld();
+        var name = UI_HUDManager.HUDCanvas.transform.Find("QuestName").GetComponent<Text>();
+        dmtm.endDeathmatch(1);
+        dmtm.endDeathmatch(0); // the battle is already over
+        var shown = new List<string>();
+        for (int i = 0; i < 60; i++) // the HUD's popups over the next second
+        {
+            name.text = "";
+            EngineHost.RunFrame();
+            if (name.text != "") shown.Add(name.text);
+        }
+        Assert.Equal(new[] { "Red Team Wins" }, shown);
+        Assert.Equal("Returning to hangar", UI_HUDManager.HUDCanvas.transform.Find("QuestReward").GetComponent<Text>().text);
+
+        EngineHost.RunFrames(9 * 60 + 10); // ten seconds on: back in the hangar, the network and the lobby's managers gone
+        Assert.Equal("build", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.NotNull(GameObject.Find("Hangar"));
+        Assert.Null(NetworkManager.singleton);
+        Assert.False(DMTeamManager.DMTM);
+        // On a host the server's lobby reset (DelayedEnd) may run after toHangar cleared DMManager.mainMenu and throw:
+        // the game's own fault, left as it is; nothing else may fail.
+        Assert.All(errors, e => Assert.Contains("DMTeamManager.DelayedEnd", e));
+    }
+}

@@ -1,0 +1,228 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+// An expedition fort (Fortress on the home isle with its ContractProvider, contract boards, delivery point and level
+// board), the captain at it: contracts offered by reputation, taking one, rerolling, resupply, and reputation levels.
+public class FortressTests : TestWorld
+{
+    const QuestManager.Challenge Rep = QuestManager.Challenge.harborFortressReputation;
+    static int Gold => QuestManager.qm.resourceStockpile.resources[0];
+
+    static Text Text(GameObject parent, string name) => Child(parent, name, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+
+    // A contract board (ContractWorldDisplay) with its five lines of text.
+    static ContractWorldDisplay NewBoard(GameObject fort, string name)
+    {
+        var go = Child(fort, name, typeof(ContractWorldDisplay));
+        var cwd = go.GetComponent<ContractWorldDisplay>();
+        cwd.texts = Enumerable.Range(0, 5).Select(i => Text(go, "line" + i)).ToArray();
+        return cwd;
+    }
+
+    // The fort's pieces on the island prefab: a harvest board from level 0, a delivery board from level 1; cargo extraction
+    // from level 1 (70 %), 2 (80 %), 3 (90 %), 4 (100 %); the ship's extraction at 5; no further benefits.
+    static void BuildFort(GameObject island)
+    {
+        var go = Child(island, "Fort", typeof(ContractProvider), typeof(Fortress));
+        var f = go.GetComponent<Fortress>();
+        f.benefitUnlocksAtLevel = new[] { 1, 2, 3, 4, 0, 99, 99, 99, 1, 99, 5 }.Concat(Enumerable.Repeat(99, 13)).ToArray();
+        f.reputationChallenge = Rep;
+        var point = Child(island, "DeliveryPoint", typeof(CFDeliveryPoint));
+        point.transform.localPosition = new Vector3(40, 0, 0);
+        f.deliveryPoints = new[] { point.GetComponent<CFDeliveryPoint>() };
+        go.GetComponent<ContractProvider>().deliveryPoint = f.deliveryPoints[0]; // where its harvests are handed in
+        var activator = Child(go, "ExtractCargo");
+        activator.SetActive(false);
+        foreach (var (field, value) in new (string, object)[] {
+            ("provider", go.GetComponent<ContractProvider>()), ("challengesRequiringLevel", new QuestManager.Challenge[0]),
+            ("harvestContractDisplays", new[] { NewBoard(go, "Harvest") }), ("harvestContractDifficulties", new[] { 0 }), ("harvestContractLevelsUnlocked", new[] { 0 }),
+            ("deliveryContractDisplays", new[] { NewBoard(go, "Delivery") }), ("deliveryContractDifficulties", new[] { 0 }), ("deliveryContractLevelsUnlocked", new[] { 1 }),
+            ("huntContractDisplays", new ContractWorldDisplay[0]),
+            ("levelText", Text(go, "Level")), ("reputationText", Text(go, "Reputation")), ("levelUpProgress", Child(go, "Progress", typeof(RectTransform)).GetComponent<RectTransform>()),
+            ("levelUpBenefitsText", Text(go, "Benefits")), ("cargoExtractionActivator", activator), ("cargoExtractionEfficiencyText", Text(activator, "Efficiency")) })
+            Set(f, field, value);
+    }
+
+    // An expedition host (meta progress with the fort's saved reputation and the gold in the stockpile, HUD, chat, the world
+    // map with the fort on the home isle), the local player captain of team 1 (shares from the lobby) with a ship at the fort.
+    (Fortress, playerHP) World(int gold, int reputation = 0)
+    {
+        NewSteamSession();
+        var bpfGo = new GameObject("buildPrefabs");
+        bpfGo.SetActive(false);
+        var bpf = bpfGo.AddComponent<buildPrefabs>();
+        bpf.prefabs = new GameObject[0];
+        Set(bpf, "resourceStockpileCaps", Enumerable.Repeat(99999, CargoParcel.allCargoDatas.cargoDatas.Length).ToArray());
+        var cargo = new[] { CargoParcel.CargoItem.wood, CargoParcel.CargoItem.aetherium, CargoParcel.CargoItem.nitranite };
+        Set(bpf, "rewardCargo", cargo);
+        Set(bpf, "deliverableCargo", cargo);
+        bpfGo.SetActive(true);
+        new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
+        InputRelay();
+        Chat(1);
+        var qm = Quests();
+        qm.AddToStockpile(new[] { gold }, QuestManager.StockpileTypes.itemsGained);
+        qm.AdvanceChallenge(Rep, reputation);
+        var popup = new GameObject("HarvestPopup"); // the explanation shown when a captain takes a first harvest contract
+        popup.SetActive(false);
+        var hud = Hud();
+        Set(hud, "harvestPopup", popup);
+        hud.resourceInfoWindows = CargoParcel.allCargoDatas.cargoDatas.Select(d => new GameObject("Info")).ToArray(); // a resource's help window
+        var gm = Match();
+        gm.GameMode = GameModesData.GameModes.expedition;
+        gm.waterBase = new GameObject("Water").AddComponent<UnityStandardAssets.Water.WaterBase>();
+        var net = new GameObject("ServerCommands"); // the world's commands object (commands.cmds: world-wide Rpcs)
+        net.tag = "network";
+        UnityEngine.Networking.NetworkServer.Spawn(net.AddComponent<commands>().gameObject);
+        EngineHost.RunFrame();
+        var pc = LocalPlayer(); // the local player as far as the fort reads it: captain of team 1, inventory, commands
+        var cap = pc.hpModule;
+        pc.inventory = pc.gameObject.AddComponent<playerInventory>();
+        cap.pc = pc; cap.isCaptain = true; cap.alias = "cap";
+        cap.SetTeam(1, 0);
+        gm.teamData[1].AddPlayerToTeam(cap);
+        pc.cmds = new GameObject("player commands").AddComponent<commands>();
+        pc.cmds.onlyThisUser = new GameObject("solo").AddComponent<commands>();
+        pc.cmds.pc = pc.cmds.onlyThisUser.pc = pc;
+        UnityEngine.Networking.NetworkServer.Spawn(pc.cmds.gameObject);
+        UnityEngine.Networking.NetworkServer.Spawn(pc.cmds.onlyThisUser.gameObject);
+        var lobby = new GameObject("lobby player");
+        lobby.SetActive(false);
+        pc.cmds.lpm = lobby.AddComponent<lobbyPlayerManager>();
+        pc.cmds.lpm.captainShares = 2; pc.cmds.lpm.crewShares = 1;
+        playercontrol.localPC = pc;
+        var cells = WorldMap(Vector2Int.zero, island =>
+        {
+            island.GetComponent<CellData>().lc = island.AddComponent<LayerCake>(); // the isle's scenery, brought up by the player's distance
+            island.GetComponent<CellData>().contractDestinations = new[] { Vector2Int.zero }; // deliveries go to its own delivery point, the map's only one
+            BuildFort(island);
+            island.GetComponent<LayerCake>().GetTrees();
+        });
+        pc.camCon.pc = pc;
+        cells.SetPlayer(pc.cam.transform); // as playercontrol.Start does for the local player: the cells around it come up
+        cap.pc.homeShip = Ship(new Vector3(60, 20, 0), 3, team: 1);
+        EngineHost.RunFrame(); // the fort starts: its level from the reputation, its boards rolled
+        NoErrors();
+        return (Object.FindObjectOfType<Fortress>(), cap);
+    }
+
+    static ContractWorldDisplay Board(Fortress f, string name) => f.transform.Find(name).GetComponent<ContractWorldDisplay>();
+    static string Last() => ChatManager.chatManager.chatMessages[0].text;
+
+    [Fact]
+    public void CaptainTakesAHarvestContractAtTheFortAndTheBoardOffersANewOne()
+    {
+        var (fort, cap) = World(gold: 0);
+        var harvest = Board(fort, "Harvest");
+        Assert.True(harvest.gameObject.activeSelf);
+        Assert.False(Board(fort, "Delivery").gameObject.activeSelf); // level 0: the delivery board is locked
+        var offer = harvest.contractData;
+        Assert.Equal(2, offer.contractType);
+        Assert.Equal(0, offer.providerIndex); // the fort's provider, registered with its cell
+        Assert.Equal("8", harvest.DeliverySize().text);
+
+        fort.TakeContract(harvest);
+        var c = cap.pc.inventory.GetContract(0);
+        Assert.Equal(offer.seed, c.baseContract.seed);
+        Assert.Equal(8, c.objectives[0].objectiveData.goal);
+        Assert.NotNull(GameObject.Find("HarvestPopup")); // a first harvest contract: its explanation is shown
+        Assert.NotEqual(offer.seed, harvest.contractData.seed); // a fresh offer on the board
+        Assert.Equal(0, harvest.contractData.providerIndex);
+        NoErrors();
+    }
+
+    [Fact]
+    public void FortRefusesDeliveriesAndRerollsItCannotBeChargedFor()
+    {
+        PlayerPrefs.SetInt("difficulty", 2); // a captain on hard pays for deliveries
+        var (fort, cap) = World(gold: 15, reputation: 1000); // level 1: the delivery board is open; 15 gold is less than its 20 or a reroll's 25
+        var delivery = Board(fort, "Delivery");
+        fort.TakeContract(delivery);
+        Assert.Equal("Contract Denied: Insufficient gold to purchase.", Last());
+        Assert.Null(cap.pc.inventory.GetContract(0));
+
+        var offer = Board(fort, "Harvest").contractData;
+        fort.TryPayToRerollContracts();
+        Assert.Equal("Contract Refresh Denied: Insufficient gold to purchase.", Last());
+        Assert.Equal(offer.seed, Board(fort, "Harvest").contractData.seed);
+        QuestManager.qm.AddToStockpile(new[] { 10 }, QuestManager.StockpileTypes.itemsGained);
+        fort.TryPayToRerollContracts();
+        Assert.Equal(0, Gold);
+        Assert.NotEqual(offer.seed, Board(fort, "Harvest").contractData.seed);
+        NoErrors();
+    }
+
+    [Fact]
+    public void ResupplyAtTheFortRepairsLivingPartsForThreeGoldOnceTheShipIsOutOfCombat()
+    {
+        var (fort, cap) = World(gold: 2);
+        var ship = cap.pc.homeShip;
+        var block = PartPrefab<Transform>();
+        var parts = new[] { AddPart(ship, block, 0, Vector3.zero), AddPart(ship, block, 1, new Vector3(5, 0, 0)), AddPart(ship, block, 2, new Vector3(10, 0, 0)) };
+        ship.partCount = 3;
+        ship.MarkDone(); // as AirshipGenerator ends the build
+        damageManager.DamagePart(parts[0], 60); // a hit, as commands.DamageManyParts applies it
+        damageManager.DamagePart(parts[1], 30);
+        damageManager.DamagePart(parts[2], 1000);
+        ship.SetRecentlyDamaged(GMData.GMDataScript.matchTime, false);
+
+        fort.TryRepairShipDamage();
+        Assert.Equal("Repairs Denied: Insufficient gold to purchase.", Last());
+        QuestManager.qm.AddToStockpile(new[] { 8 }, QuestManager.StockpileTypes.itemsGained);
+        EngineHost.RunFrame();
+        fort.TryRepairShipDamage();
+        Assert.StartsWith("Ship recently damaged. Available in: ", Last());
+        ship.transform.position += new Vector3(300, 0, 0);
+        fort.TryRepairShipDamage();
+        Assert.Equal("Failed: Homeship is not nearby.", Last());
+        Assert.Equal(10, Gold);
+        Assert.Equal(new[] { 40, 70, 0 }, parts.Select(p => p.hp));
+
+        ship.transform.position -= new Vector3(300, 0, 0);
+        EngineHost.frameTime = 0.25f;
+        EngineHost.RunFrames(120); // out of combat for 30 s
+        fort.TryRepairShipDamage();
+        Assert.Equal(7, Gold);
+        Assert.Equal(new[] { 100, 100, 0 }, parts.Select(p => p.hp)); // a destroyed part waits for a rebuild
+        Assert.False(parts[2].alive);
+        fort.TryRefillScrap(); // the scrap refill costs 2
+        Assert.Equal(5, Gold);
+        NoErrors();
+    }
+
+    [Fact]
+    public void CompletingTheFortsContractPaysTheCaptainAndRaisesTheFortALevel()
+    {
+        var (fort, cap) = World(gold: 0, reputation: 900);
+        var level = fort.transform.Find("Level").GetComponent<Text>();
+        var benefits = fort.transform.Find("Benefits").GetComponent<Text>();
+        var extraction = fort.transform.Find("ExtractCargo").gameObject;
+        Assert.Equal("0", level.text);
+        Assert.Equal("900/1000", fort.transform.Find("Reputation").GetComponent<Text>().text);
+        Assert.Equal("Additional harvest contract option\nLEVEL 1: <color=#343434ff>Extract cargo from the fort at 70% efficiency</color>\n", benefits.text);
+        Assert.False(extraction.activeSelf);
+        Assert.False(Board(fort, "Delivery").gameObject.activeSelf);
+
+        fort.TakeContract(Board(fort, "Harvest"));
+        var c = cap.pc.inventory.GetContract(0);
+        int goal = c.objectives[0].objectiveData.goal;
+        cap.pc.cmds.CmdIncreaseContractProgress(0, goal, 0, null); // the harvested cargo handed in
+        Assert.True(c.completed);
+        Assert.Null(cap.pc.inventory.GetContract(0));
+        Assert.Equal(c.reward.cost, QuestManager.qm.resourceStockpile.resources[c.reward.resource.CargoToIndex()]); // all of it: a lone captain
+        Assert.Equal(1100, QuestManager.qm.GetChallengeProgress(Rep)); // 200 for a rank-0 contract
+
+        Assert.Equal("1", level.text);
+        Assert.Equal("100/1000", fort.transform.Find("Reputation").GetComponent<Text>().text);
+        Assert.True(extraction.activeSelf);
+        Assert.Equal("70%", extraction.transform.Find("Efficiency").GetComponent<Text>().text);
+        Assert.True(Board(fort, "Delivery").gameObject.activeSelf);
+        Assert.Equal(0, Board(fort, "Delivery").contractData.contractType);
+        Assert.Equal("Additional harvest contract option\nExtract cargo from the fort at 70% efficiency\nAdditional delivery contract option\n"
+            + "LEVEL 2: <color=#343434ff>Extract cargo from the fort at 80% efficiency</color>\n", benefits.text);
+        NoErrors();
+    }
+}
