@@ -38,23 +38,6 @@ public class ServerModerationTests : TestWorld, System.IDisposable
 
     public new void Dispose() { Steamworks.GameServer.Shutdown(); base.Dispose(); }
 
-    // A remote player connects, is given a lobby player, and its client asks for the lobby state with its Steam id
-    // (lobbyPlayerManager.Start does that on the joining client; here the host runs that command for it).
-    static (NetworkClient client, lobbyPlayerManager player) Join(string alias, ulong steamID)
-    {
-        var client = new NetworkClient();
-        client.Connect("127.0.0.1", NetworkManager.singleton.networkPort);
-        ClientScene.Ready(client.connection);
-        ClientScene.AddPlayer(client.connection, 0);
-        EngineHost.RunFrame();
-        var lpm = client.connection.playerControllers.FirstOrDefault()?.gameObject?.GetComponent<lobbyPlayerManager>();
-        if (lpm == null) return (client, null);
-        lpm.alias = alias;
-        typeof(lobbyPlayerManager).GetMethod("CmdRequestLobbyState", BindingFlags.Instance | BindingFlags.NonPublic)
-            .Invoke(lpm, new object[] { DMTeamManager.DMTM.version, steamID, new byte[1024], 1024 });
-        EngineHost.RunFrames(3);
-        return (client, lpm);
-    }
 
     static void HostTypes(string line) { UIHost.Type(ChatManager.chatManager.ipf.gameObject, line); EngineHost.RunFrame(); }
 

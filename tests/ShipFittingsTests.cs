@@ -265,18 +265,8 @@ public class Aboard : TestWorld, IDisposable
         ship.turretAIModule = gunner;
         var t = Turret(0, typeof(TurretController)).GetComponent<turret>();
         var box = t.GetComponent<TurretController>();
-        foreach (var f in new[] { "creek", "engineHuff", "autoRepairSound" }) Set(ship, f, ship.gameObject.AddComponent<AudioSource>());
         Set(ship, "angularDragCoefficientCurve", new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 1)));
-        ship.positionSync = ship.gameObject.AddComponent<syncPos>();
-        Set(ship.positionSync, "sm", ship);
-        var sounds = new GameObject("Sounds"); // the ship's rented sounds (RentASound), as the world's ship prefab has them
-        sounds.SetActive(false);
-        sounds.transform.SetParent(ship.transform, false);
-        ship.rentASound = sounds.AddComponent<RentASound>();
-        var sound = EngineHost.NewPrefab("Sound", typeof(AudioSource));
-        sound.GetComponent<AudioSource>().clip = new AudioClip { length = 1 };
-        Set(ship.rentASound, "RentableSounds", Enumerable.Range(0, 8).Select(i => new RentASound.RentableSound(sound, 2, sounds.transform)).ToArray());
-        sounds.SetActive(true);
+        ShipSounds(ship);
         GMData.GMDataScript.md = new GameObject("Map").AddComponent<MapData>(); // clear weather
         ship.FinalizeBuild(); // AirshipGenerator, once every part is in
         EngineHost.RunFrame();

@@ -163,6 +163,19 @@ public abstract class TestWorld : EngineTest
     // Client RPCs run where they are called (no weaver), so a test that needs the local player's view sets playercontrol.localPC.
     protected static GMData Match()
     {
+        var go = new GameObject("GMData");
+        go.SetActive(false);
+        var gm = go.AddComponent<GMData>();
+        Set(gm, "scoreboardPlayerPrefab", ScoreboardRow());
+        Set(gm, "scoreboardContent", UI("Scoreboard", null).transform);
+        go.SetActive(true);
+        Xunit.Assert.True(new GameObject("NetworkManager").AddComponent<lobbyOverrides>().StartServer());
+        return gm;
+    }
+
+    // The scoreboard's row prefab (GMData.scoreboardPlayerPrefab) with its popup.
+    protected static ScoreboardPlayer ScoreboardRow()
+    {
         var row = EngineHost.NewPrefab("ScoreboardPlayer", typeof(RectTransform), typeof(ScoreboardPlayer));
         var scp = row.GetComponent<ScoreboardPlayer>();
         GameObject Plain(string name, Transform parent) { var g = new GameObject(name); g.transform.SetParent(parent); return g; }
@@ -174,14 +187,7 @@ public abstract class TestWorld : EngineTest
         foreach (var t in new[] { "playerName", "shipDamage", "shipRepair", "kills" })
             Set(scp, t, UI(t, row.transform, typeof(Text)).GetComponent<Text>());
         Set(scp, "popup", popup);
-        var go = new GameObject("GMData");
-        go.SetActive(false);
-        var gm = go.AddComponent<GMData>();
-        Set(gm, "scoreboardPlayerPrefab", scp);
-        Set(gm, "scoreboardContent", UI("Scoreboard", null).transform);
-        go.SetActive(true);
-        Xunit.Assert.True(new GameObject("NetworkManager").AddComponent<lobbyOverrides>().StartServer());
-        return gm;
+        return scp;
     }
 
     // A player as the player prefab is made (playerHP, playercontrol, commands, inventory, third-person skeleton), spawned
@@ -517,5 +523,39 @@ public abstract class TestWorld : EngineTest
         typeof(TextAsset).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ship, ms.ToArray());
         Set(lpm, "defaultShips", new[] { ship });
         return lp.GetComponent<NetworkLobbyPlayer>();
+    }
+
+    // A remote player connects, is given a lobby player, and its client asks for the lobby state with its Steam id
+    // (lobbyPlayerManager.Start does that on the joining client; here the host runs that command for it).
+    protected static (NetworkClient client, lobbyPlayerManager player) Join(string alias, ulong steamID)
+    {
+        var client = new NetworkClient();
+        client.Connect("127.0.0.1", NetworkManager.singleton.networkPort);
+        ClientScene.Ready(client.connection);
+        ClientScene.AddPlayer(client.connection, 0);
+        EngineHost.RunFrame();
+        var lpm = client.connection.playerControllers.FirstOrDefault()?.gameObject?.GetComponent<lobbyPlayerManager>();
+        if (lpm == null) return (client, null);
+        lpm.alias = alias;
+        typeof(lobbyPlayerManager).GetMethod("CmdRequestLobbyState", BindingFlags.Instance | BindingFlags.NonPublic)
+            .Invoke(lpm, new object[] { DMTeamManager.DMTM.version, steamID, new byte[1024], 1024 });
+        EngineHost.RunFrames(3);
+        return (client, lpm);
+    }
+
+    // What the world's ship prefab adds for a ship that flies: its position sync, rented sounds and engine sounds.
+    protected static void ShipSounds(shipManager ship)
+    {
+        ship.positionSync = ship.gameObject.AddComponent<syncPos>();
+        Set(ship.positionSync, "sm", ship);
+        var sounds = new GameObject("Sounds");
+        sounds.SetActive(false);
+        sounds.transform.SetParent(ship.transform, false);
+        ship.rentASound = sounds.AddComponent<RentASound>();
+        var sound = EngineHost.NewPrefab("Sound", typeof(AudioSource));
+        sound.GetComponent<AudioSource>().clip = new AudioClip { length = 1 };
+        Set(ship.rentASound, "RentableSounds", Enumerable.Range(0, 8).Select(i => new RentASound.RentableSound(sound, 2, sounds.transform)).ToArray());
+        sounds.SetActive(true);
+        foreach (var f in new[] { "creek", "engineHuff", "autoRepairSound" }) Set(ship, f, ship.gameObject.AddComponent<AudioSource>());
     }
 }
