@@ -169,7 +169,6 @@ public class LateJoinTests : TestWorld, System.IDisposable
         }
     }
 
-
     [Fact]
     public void PlayerJoiningAMatchUnderWayIsResyncedOntoHisCaptainsShip()
     {

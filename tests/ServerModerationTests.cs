@@ -38,7 +38,6 @@ public class ServerModerationTests : TestWorld, System.IDisposable
 
     public new void Dispose() { Steamworks.GameServer.Shutdown(); base.Dispose(); }
 
-
     static void HostTypes(string line) { UIHost.Type(ChatManager.chatManager.ipf.gameObject, line); EngineHost.RunFrame(); }
 
     static ServerInfo Saved() => JsonUtility.FromJson<ServerInfo>(File.ReadAllText(Settings));
