@@ -14,7 +14,7 @@ public static class Parts
     public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6, HeavyCannon = 7;
 
     static GameObject[] prefabs;
-    public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Build());
+    public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Scenes.LW.CompletePartPrefabs(Build()));
 
     // A scene object holding the part list as the scene's buildPrefabs (buildPrefabs.bpf), with its cargo tables.
     public static GameObject NewBuildPrefabs()
