@@ -143,15 +143,7 @@ static partial class Scenes
     // Lobby/world helpers (own names: the other scene files share this partial class).
     static partial class LW
     {
-        public static void Set(object o, string field, object value)
-        {
-            for (var t = o.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f != null) { f.SetValue(o, value); return; }
-            }
-            throw new System.MissingFieldException(o.GetType().Name, field);
-        }
+        public static void Set(object o, string field, object value) => Parts.Set(o, field, value);
 
         // A scene object to fill in before its components wake (as the scene file's serialized fields are).
         public static GameObject Inactive(string name, Transform parent, params System.Type[] components)
