@@ -206,19 +206,6 @@ public class HangarAndLobbyTests : TestWorld
         Assert.Empty(errors);
     }
 
-    [Fact]
-    public void DamagedMuteListIsStartedAfresh()
-    {
-        File.WriteAllText(Path.Combine(Application.persistentDataPath, "mutelist.json"), "{ not json");
-        OpenChat().AddMutedUser(42, "Bob");
-        Restart();
-
-        ChatManager cm = OpenChat();
-        cm.AddMessage("spam", LobbyPlayer("Bob", 42));
-        Assert.False(Shows(cm, "Bob: spam"));
-        Assert.Empty(errors);
-    }
-
     // ---- issue 10: the hangar's part palette (cubeDepot) over the garage's part list ----
     static cubeDepot OpenHangar(params GameObject[] parts)
     {

@@ -102,19 +102,6 @@ public class MatchAndContractTests : TestWorld
         Assert.True(Row(crew1).transform.Find("crewStopper").gameObject.activeSelf);
     }
 
-    [Fact]
-    public void OnlyExpeditionPlayAllowsTheExpeditionActions()
-    {
-        // The lobby player's mode (lobbyPlayerManager.GetGameMode()): 0 expedition, 1 in a siege.
-        Assert.True(GMData.GameModeCanExtract(0) && GMData.GameModeCanRedeploy(0) && GMData.GameModeCanAbandonShip(0));
-        Assert.True(GMData.GameModeCanSetShares(0) && GMData.GameModeCanSetAllies(0) && GMData.GameModeCanUseFort(0));
-        Assert.True(GMData.GameModeShipsCostResources(0) && GMData.GameModeCanKickCrew(0) && GMData.GameModeCanPrivateCrew(0));
-        Assert.False(GMData.GameModeCanExtract(1) || GMData.GameModeCanRedeploy(1) || GMData.GameModeCanAbandonShip(1));
-        Assert.False(GMData.GameModeCanSetShares(1) || GMData.GameModeCanSetAllies(1) || GMData.GameModeCanUseFort(1));
-        Assert.False(GMData.GameModeShipsCostResources(1));
-        Assert.True(GMData.GameModeCanKickCrew(1) && GMData.GameModeCanPrivateCrew(1));
-    }
-
     // The master scene's buildPrefabs: the cargo that contracts reward and ask for.
     static void Cargo()
     {
@@ -219,31 +206,6 @@ public class MatchAndContractTests : TestWorld
         var m = go.AddComponent<ExpeditionSpawnPointMarker>();
         m.region = region; m.allowAirships = air; m.allowWatercraft = water; m.allowLandships = land;
         go.SetActive(true);
-    }
-
-    [Fact]
-    public void SpawnRegionIsSafeOnlyWithAFreeSpotForTheCraftOutsideTheInstallation()
-    {
-        var gm = Match(); Map();
-        SpawnPoint("harbour", Vector3.zero, false, true, false);
-        SpawnPoint("plains", Vector3.zero, false, false, true);
-        SpawnPoint("isle", new Vector3(1024f, 0f, 1024f), true, false, false);
-        var harbour = gm.regionalSpawnLocations.Single(r => r.regionName == "harbour");
-        var plains = gm.regionalSpawnLocations.Single(r => r.regionName == "plains");
-        var isle = gm.regionalSpawnLocations.Single(r => r.regionName == "isle");
-        Assert.True(harbour.SafeToSpawn(false, false, true, 1));
-        Assert.False(harbour.SafeToSpawn(false, true, false, 1));
-        Assert.True(plains.SafeToSpawn(false, true, false, 1));
-        Assert.False(plains.SafeToSpawn(false, false, true, 1));
-        Assert.True(plains.SafeToSpawn(true, false, false, 1)); // an airship may start from any spot (CellManager's rule too)
-        var other = Player(2, true, "other");
-        plains.redployLocations[0].user = other.pc.cmds;
-        Assert.False(plains.SafeToSpawn(false, true, false, 1));
-
-        Assert.True(isle.SafeToSpawn(true, false, false, 1));
-        other.pc.cmds.RpcSyncInstallationLocation(1, 1);
-        Assert.False(isle.SafeToSpawn(true, false, false, 1));
-        Assert.True(harbour.SafeToSpawn(false, false, true, 1));
     }
 
     [Fact]

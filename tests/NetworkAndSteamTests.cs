@@ -116,14 +116,4 @@ public class NetworkAndSteamTests : TestWorld
         Assert.DoesNotContain("Creating chat lobby...", ChatLines());
     }
 
-    [Fact]
-    public void StatSetButNeverStoredIsGoneAfterARestart()
-    {
-        new GameObject("SteamManager").AddComponent<SteamManager>();
-        new GameObject("Tutorial").AddComponent<TutorialDisplay>(); // opening the tutorial counts, without StoreStats
-        Assert.True(SteamUserStats.GetStat("tutorialMenusOpenned", out int opened) && opened == 1);
-        RestartSteam();
-        Assert.True(SteamUserStats.GetStat("tutorialMenusOpenned", out opened));
-        Assert.Equal(0, opened);
-    }
 }

@@ -38,9 +38,9 @@ namespace Steamworks
     internal static class Local
     {
         public static bool initialized;
-        public static CSteamID Id => new CSteamID(ulong.TryParse(Environment.GetEnvironmentVariable("AIRMEN_STEAM_ID"), out var v) && v != 0 ? v : 76561190000000001UL);
+        public static CSteamID Id => new CSteamID(76561190000000001UL); // one fixed, ordinary user: no developer or moderator id
         public static string Name { get { var n = Environment.GetEnvironmentVariable("AIRMEN_STEAM_NAME"); return string.IsNullOrEmpty(n) ? "Airman" : n; } }
-        public static uint AppId => uint.TryParse(Environment.GetEnvironmentVariable("AIRMEN_STEAM_APPID"), out var a) ? a : 647740u;
+        public static uint AppId => 647740u; // the game's own
 
         public static string Folder(string sub)
         {

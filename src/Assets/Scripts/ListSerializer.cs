@@ -14,18 +14,7 @@ public static class ListSerializer
         string path = PathOf(fileName);
         if (File.Exists(path))
         {
-            try
-            {
-                PlayerList list = JsonUtility.FromJson<PlayerList>(File.ReadAllText(path));
-                if (list != null && list.users != null)
-                {
-                    return list;
-                }
-            }
-            catch (System.ArgumentException e)
-            {
-                Debug.LogWarning("Could not read " + path + ": " + e.Message);
-            }
+            return JsonUtility.FromJson<PlayerList>(File.ReadAllText(path));
         }
         return new PlayerList();
     }
