@@ -8,6 +8,8 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("tests")] // the tests drive the start's scenes with its commands
+
 static class Program
 {
     static int Main(string[] args)
@@ -19,13 +21,18 @@ static class Program
         while (!EngineHost.QuitRequested && (line = Console.ReadLine()) != null)
         {
             any = true;
-            var words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 0 || words[0].StartsWith("#")) continue;
-            try { if (!Run(words)) break; }
+            try { if (!Command(line)) break; }
             catch (Exception e) { Console.WriteLine("error: " + e); }
         }
         if (!any) EngineHost.RunFrames(120);
         return 0;
+    }
+
+    // One line of input (see README); false when it ends the program.
+    internal static bool Command(string line)
+    {
+        var words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        return words.Length == 0 || words[0].StartsWith("#") || Run(words);
     }
 
     static bool Run(string[] w)

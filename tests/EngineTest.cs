@@ -24,6 +24,16 @@ public abstract class EngineTest : IDisposable
     protected void CatchErrors() { EngineHost.Logged -= Catch; EngineHost.Logged += Catch; }
     protected void NoErrors() => Xunit.Assert.True(errors.Count == 0, string.Join("\n", errors));
 
+    // The start as a player runs it: scene 0 (the hangar) from the start's scene builders, then its commands, one a line (README).
+    protected static void StartGame()
+    {
+        Scenes.Register();
+        UnityEngine.SceneManagement.SceneManager.LoadScene(0);
+        EngineHost.RunFrames(2);
+    }
+
+    protected static void Do(params string[] lines) { foreach (var l in lines) Program.Command(l); }
+
     // Sets a serialized field, public or private, the way a scene or prefab file does.
     protected static void Set(object o, string field, object value)
     {
