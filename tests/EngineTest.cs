@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
@@ -27,12 +28,21 @@ public abstract class EngineTest : IDisposable
     // The start as a player runs it: scene 0 (the hangar) from the start's scene builders, then its commands, one a line (README).
     protected static void StartGame()
     {
+        typeof(SteamManager).GetField("s_EverInialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false); // a new process's Steam session
         Scenes.Register();
         UnityEngine.SceneManagement.SceneManager.LoadScene(0);
         EngineHost.RunFrames(2);
     }
 
     protected static void Do(params string[] lines) { foreach (var l in lines) Program.Command(l); }
+
+    // The README's example session up to the deployment: a ship built and saved in the hangar, hosted, launched, deployed.
+    protected static void Deploy()
+    {
+        var readme = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "../../../../README.md"));
+        int first = Array.IndexOf(readme, "    click Canvas/Splash/Research");
+        Do(readme.Skip(first).TakeWhile(l => l != "    screen").ToArray());
+    }
 
     // Sets a serialized field, public or private, the way a scene or prefab file does.
     protected static void Set(object o, string field, object value)

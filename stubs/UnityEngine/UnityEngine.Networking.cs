@@ -334,7 +334,8 @@ namespace UnityEngine.Networking
             var id = IdentityOf(player);
             if (conn == null || id == null) return false;
             var old = conn.GetPlayerController(playerControllerId);
-            if (old?.unetView != null && old.unetView != id) { old.unetView.SetLocalPlayer(false); old.unetView.clientAuthorityOwner = null; }
+            // the host's own old player (the lobby player the lobby manager keeps) stays its local player
+            if (old?.unetView != null && old.unetView != id) { if (conn != localConnection) old.unetView.SetLocalPlayer(false); old.unetView.clientAuthorityOwner = null; }
             conn.SetPlayerController(new PlayerController(player, playerControllerId));
             id.connectionToClient = conn;
             id.playerControllerId = playerControllerId;

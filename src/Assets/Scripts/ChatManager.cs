@@ -1974,7 +1974,7 @@ public class ChatManager : MonoBehaviour
 	{
 		public string message;
 
-		public string sentUnderAlias;
+		public string sentUnderAlias = string.Empty;
 
 		public ulong senderSteamID;
 	}
