@@ -50,6 +50,7 @@ static class Program
                 if (mode != "down") Input.SetKey(key, false);
                 break;
             case "click": UIHost.Click(Find(string.Join(" ", w.Skip(1)))); break;
+            case "hover": UIHost.Enter(Find(string.Join(" ", w.Skip(1)))); break;
             case "type": UIHost.Type(Find(w[1]), w.Length > 2 ? w[2] : ""); break;
             default: Console.WriteLine("unknown command: " + w[0]); return true;
         }
@@ -59,9 +60,13 @@ static class Program
 
     static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
+    // "path#n": the n-th active object of that path (entries of a list share one).
     static GameObject Find(string path)
     {
         var all = EngineHost.AllGameObjects.Where(g => g.activeInHierarchy).ToList();
+        int hash = path.LastIndexOf('#');
+        if (hash > 0 && int.TryParse(path.Substring(hash + 1), out int n))
+            return all.Where(g => PathOf(g.transform) == path.Substring(0, hash)).Skip(n - 1).FirstOrDefault() ?? throw new ArgumentException("no active object " + path);
         return all.FirstOrDefault(g => PathOf(g.transform) == path) ?? all.FirstOrDefault(g => g.name == path)
             ?? throw new ArgumentException("no active object " + path);
     }

@@ -61,7 +61,9 @@ namespace Steamworks
         public static string GetClanName(CSteamID steamIDClan) => "";
         public static string GetClanTag(CSteamID steamIDClan) => "";
         public static bool IsClanOfficialGameGroup(CSteamID steamIDClan) => false;
-        public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) { }
+        // There is no overlay: its invite dialog says on standard output which lobby it invites friends to.
+        public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) =>
+            Console.WriteLine("Steam overlay: invite friends to lobby " + steamIDLobby + " (" + SteamMatchmaking.GetLobbyData(steamIDLobby, "gm") + ", " + SteamMatchmaking.GetNumLobbyMembers(steamIDLobby) + " in it)");
         public static void ActivateGameOverlayToUser(string pchDialog, CSteamID steamID) { }
         public static void ActivateGameOverlayToWebPage(string pchURL, EActivateGameOverlayToWebPageMode eMode = EActivateGameOverlayToWebPageMode.k_EActivateGameOverlayToWebPageMode_Default) { }
     }

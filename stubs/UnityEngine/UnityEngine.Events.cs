@@ -1,21 +1,25 @@
-// Stand-in for UnityEngine.Events: UnityEvent and UnityAction (Airmen build without Unity).
+// Stand-in for UnityEngine.Events: UnityEvent and UnityAction, and UnityEditor.Events.UnityEventTools (Airmen build without Unity).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
-    // Listeners added from code; there are no inspector (persistent) listeners without scene files.
+    // Listeners added from code, and the inspector's (persistent) ones a scene builder sets (UnityEventTools): only these
+    // are copied with the object, remapped to the copy, and RemoveAllListeners leaves them, as in Unity.
     [Serializable]
     public abstract class UnityEventBase
     {
         [NonSerialized] List<Delegate> calls;
+        List<Delegate> persistentCalls;
         List<Delegate> List => calls ??= new List<Delegate>();
 
         protected void Add(Delegate d) { if (d != null) List.Add(d); }
-        protected Delegate[] Calls() => List.ToArray();
+        internal void AddPersistent(Delegate d) => (persistentCalls ??= new List<Delegate>()).Add(d);
+        protected Delegate[] Calls() => (persistentCalls ?? new List<Delegate>()).Concat(List).ToArray();
         public void RemoveAllListeners() => List.Clear();
     }
 
@@ -31,5 +35,14 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Calls()) a(arg0); }
+    }
+}
+
+namespace UnityEditor.Events
+{
+    // The editor's way to add an inspector listener: what a scene file's persistent call is.
+    public static class UnityEventTools
+    {
+        public static void AddPersistentListener(UnityEngine.Events.UnityEvent unityEvent, UnityEngine.Events.UnityAction call) => unityEvent.AddPersistent(call);
     }
 }
