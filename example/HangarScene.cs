@@ -296,34 +296,38 @@ static class HangarScene
             e.border = UI("Border", e.transform);
             return e;
         }
-        var challengeNames = Enum.GetNames(typeof(QuestManager.Challenge));
-        var datum = challengeNames.Select(n => new QuestManager.ChallengeData { name = Nice(n), shortName = Nice(n), description = Nice(n), goal = n == "none" ? 0 : 1 }).ToArray();
+        var datum = Enum.GetValues<QuestManager.Challenge>().Where(c => c >= 0).Select(ChallengeDatum).ToArray();
+        QuestManager.Challenge[] easy = { QuestManager.Challenge.dailyHuntEasyContractComplete, QuestManager.Challenge.dailyDeliveryEasyContractComplete, QuestManager.Challenge.dailyHarvestEasyContractComplete },
+            medium = { QuestManager.Challenge.dailyMediumHuntContract, QuestManager.Challenge.dailyMediumDeliveryContract, QuestManager.Challenge.dailyMediumHarvestContract },
+            hard = { QuestManager.Challenge.dailyHardHuntContract, QuestManager.Challenge.dailyHardDeliveryContract, QuestManager.Challenge.dailyHardHarvestContract };
+        QuestManager.Challenge[] dailyDone = { QuestManager.Challenge.dailyQuestIComplete, QuestManager.Challenge.dailyQuestIIComplete, QuestManager.Challenge.dailyQuestIIIComplete };
+        string questName(int i) => i == 1 ? "First Expedition" : i >= 13 ? "Daily Quest " + (i - 12) : "Quest " + i;
         var quests = Enumerable.Range(0, 16).Select(i => new QuestManager.Quest
         {
-            questName = i == 1 ? "First Expedition" : i >= 13 ? "Daily Quest " + (i - 12) : "Quest " + i,
+            questName = questName(i),
             questDescription = "",
             questStages = new[] { new QuestManager.QuestStage { questChallenge = (QuestManager.Challenge)(i + 1), requiresChallenges = new QuestManager.Challenge[0] } },
-            completionChallenge = QuestManager.Challenge.unachievable,
+            completionChallenge = i >= 13 ? dailyDone[i - 13] : QuestManager.Challenge.unachievable, // a daily's reward is claimed once a day
             completionReward = new cubeProps.PartCost(),
-            menuHeader = MkText("Quest" + i, questPanel.transform, i == 1 ? "First Expedition" : "Quest " + i).transform,
+            menuHeader = MkText("Quest" + i, questPanel.transform, questName(i)).transform,
         }).ToArray();
         var dummy = Child("PlayerDummy", qt, typeof(PlayerDummy)).GetComponent<PlayerDummy>();
         dummy.tools = new[] { Child("Body", dummy.transform) }; dummy.bump = new[] { 0f }; dummy.origin = dummy;
-        var dailies = new[] { (QuestManager.Challenge)2, (QuestManager.Challenge)3 };
         Set(qm, ("importableChatData", new TextAsset(JsonUtility.ToJson(new ChallengeFile { data = datum }))), ("allQuests", quests),
-            ("cosmeticData", new QuestManager.CosmeticData[0]), ("cosmeticGroups", new QuestManager.CosmeticGroup[0]),
+            ("cosmeticData", Enum.GetValues<QuestManager.Cosmetic>().Select(CosmeticDatum).ToArray()), ("cosmeticGroups", cosmeticGroups),
             ("testDummy", dummy), ("dummySwivel", Child("DummySwivel", qt).transform),
             ("shipColorPaletteBase", new Texture2D(16, 16)), ("shipSpecularPaletteBase", new Texture2D(16, 16)),
             ("shipCosmeticPreviewMaterial", new Material(Shader.Find("Standard"))),
             ("challengeEntryProto", Entry("ChallengeEntry", challenges.transform)), ("cosmeticEntryProto", Entry("CosmeticEntry", cosmetics.transform)),
             ("researchMenu", research), ("tutorialMenu", tutorials), ("challengeMenu", challenges), ("cosmeticMenu", cosmetics),
             ("stockpileMenu", stock), ("cargoHaulMenu", haul), ("questMenu", qlist), ("shipSwapMenu", swap.gameObject),
-            ("dailyQuestsEasy", dailies), ("dailyQuestsMedium", dailies), ("dailyQuestsHard", dailies));
+            ("dailyQuestsEasy", easy), ("dailyQuestsMedium", medium), ("dailyQuestsHard", hard));
         Set(qlist, ("qm", qm), ("completeQuestsHeader", UI("Complete", questPanel.transform).transform),
             ("uncompleteQuestsHeader", UI("Open", questPanel.transform).transform), ("unclaimedQuestsHeader", UI("Unclaimed", questPanel.transform).transform),
             ("claimRewardButton", UI("ClaimReward", questPanel.transform)), ("claimRewardText", MkText("ClaimRewardText", questPanel.transform, "")),
             ("trackButtonText", MkText("TrackText", questPanel.transform, "Track Quest")), ("trackQuestButton", UI("Track", questPanel.transform)),
             ("questObjectiveProto", Entry("Objective", questPanel.transform)), ("descriptionText", MkText("Description", questPanel.transform, "")));
+        ProgressMenus(qm, qlist, m, splash.transform, hud.transform);
         foreach (var p in new[] { research, challenges, cosmetics, stock, tutorials, haul, questPanel }) p.SetActive(false);
 
         // Wiring the builder classes.
@@ -342,6 +346,7 @@ static class HangarScene
         var leave = MkButton("Disconnect", ct2, "Leave Co-op Build", mbm.Disconnect).transform.parent.gameObject;
         leave.SetActive(false);
         Set(mbm, ("foc", fc), ("g", g), ("disconnectButton", leave));
+        CoopBuildHUD(mbm, ct, ct2);
         Set(g, ("fc", fc), ("cd", cd), ("nameSaver", nameSaver), ("menus", m), ("groupCt", 4), ("fpMult", 1f),
             ("maxLight", 1000f), ("maxMedium", 2000f), ("maxHeavy", 3000f),
             ("partCountText", partCountT), ("firepowerText", fp), ("totalPressureText", pressure), ("totalDrawText", draw),
@@ -442,6 +447,136 @@ static class HangarScene
     }
 
     [Serializable] class ChallengeFile { public QuestManager.ChallengeData[] data; }
+
+    // The meta-progress menus as the main menu opens them (Back returns there, or to the world HUD): challenges (a tab per
+    // group; entries with their progress, the description of the one under the pointer), cosmetics (a tab per group; an
+    // entry equips its cosmetic, the equipped one framed), quests (a header per quest shows it; claim, track), the
+    // stockpile (the garage's stockpile column beside the resource names) and the guides the part menu links to.
+    static void ProgressMenus(QuestManager qm, QuestList qlist, menu m, Transform splash, Transform buildHud)
+    {
+        GameObject challenges = qm.challengeMenu, cosmetics = qm.cosmeticMenu, stock = qm.stockpileMenu, guides = qm.tutorialMenu;
+        MkButton("Challenges", splash, "Challenges", () => { m.ToggleChallengeMenu(); m.SetMenuMode((int)menu.MenuMode.challenges); });
+        MkButton("Cosmetics", splash, "Cosmetics", () => { m.ToggleCosmeticMenu(); m.SetMenuMode((int)menu.MenuMode.cosmetics); });
+        MkButton("Quests", splash, "Quests", () => m.SetMenuMode((int)menu.MenuMode.quests));
+        MkButton("Stockpile", splash, "Stockpile", () => m.SetMenuMode((int)menu.MenuMode.stockpile));
+        foreach (var p in new[] { challenges, cosmetics, qlist.gameObject, stock }) MkButton("Back", p, "Back", qm.ShowLastHangarMenu);
+
+        qm.challengeGroups = challengeGroups;
+        for (int i = 0; i < challengeGroups.Length; i++) { int g = i; MkButton("Group" + i, challenges, challengeGroups[i].groupName, () => qm.ShowChallengeGroup(g)); }
+        qm.descriptionText = MkTMP("Description", challenges, "");
+        UnityEngine.Object.DestroyImmediate(qm.challengeEntryProto.border); // no frame: the description follows the pointer
+        for (int i = 0; i < cosmeticGroups.Length; i++) { int g = i; MkButton("Group" + i, cosmetics, cosmeticGroups[i].groupName, () => qm.ShowCosmeticGroup(g)); }
+        qm.cosmeticDescription = MkTMP("Description", cosmetics, "");
+        var ce = qm.cosmeticEntryProto;
+        UnityEditor.Events.UnityEventTools.AddPersistentListener(ce.gameObject.AddComponent<Button>().onClick, ce.Equipcosmetic);
+        MkText("Text", ce.border, "Equipped");
+        ce.border.SetActive(false);
+
+        for (int i = 0; i < qm.allQuests.Length; i++) { int q = i; qm.allQuests[i].menuHeader.gameObject.AddComponent<Button>().onClick.AddListener(() => qlist.InspectQuest(q)); }
+        qlist.transform.Find("ClaimReward").gameObject.AddComponent<Button>().onClick.AddListener(qlist.ClaimQuestReward);
+        qlist.transform.Find("Track").gameObject.AddComponent<Button>().onClick.AddListener(qlist.PinVisibleQuest);
+
+        MkText("Resources", stock, string.Join("\n", Enumerable.Range(0, CargoParcel.allCargoDatas.acquireableCargoCount).Select(i => CargoParcel.GetCargoName((int)i.TransformIndexToCargo()))));
+        foreach (var n in new[] { "StockpileLabel", "Stockpile" }) buildHud.Find(n).SetParent(stock.transform, false);
+
+        var td = guides.AddComponent<TutorialDisplay>();
+        var scroll = UI("Scroll", guides, typeof(ScrollRect)).GetComponent<ScrollRect>();
+        var page = UI("Page", scroll.transform, typeof(VerticalLayoutGroup)).transform;
+        var line = MkTMP("Text", page, "");
+        line.gameObject.SetActive(false);
+        Set(td, ("textParent", page), ("textPrefab", line.gameObject), ("scrollBar", scroll));
+        MkButton("Back", guides, "Back", () => { qm.ToggleTutorialMenu(false); qm.ShowLastHangarMenu(); });
+        foreach (var (file, text) in guideTexts)
+        {
+            var t = ScriptableObject.CreateInstance<TutorialText>();
+            Parts.Set(t, "baseText", text);
+            EngineHost.RegisterResource("Tutorials/" + file, t);
+        }
+    }
+
+    // Challenge data (the game's ChallengeData.bytes): one per challenge, done once; the ones behind a Steam achievement
+    // link to it (its index in SteamAchievements' table) and say the deed its comment names; "complete all research"
+    // counts every research of the tree (two in the start).
+    static QuestManager.ChallengeData ChallengeDatum(QuestManager.Challenge c)
+    {
+        var d = new QuestManager.ChallengeData { challenge = c, name = Nice(c.ToString()), shortName = Nice(c.ToString()), description = Nice(c.ToString()), goal = 1 };
+        if (achievements.TryGetValue(c, out var a)) { d.linkedToAchievement = true; d.linkedAchievement = a.id; d.description = a.deed; }
+        if (c.ToString().StartsWith("completeAllResearch")) d.goal = 2;
+        return d;
+    }
+
+    static readonly Dictionary<QuestManager.Challenge, (uint id, string deed)> achievements = new Dictionary<QuestManager.Challenge, (uint, string)>
+    {
+        [QuestManager.Challenge.achDeliveryFirst] = (0, "Deliver your first parcel."), [QuestManager.Challenge.achHuntFirst] = (1, "Kill your first whale."),
+        [QuestManager.Challenge.achRescueFirst] = (2, "Rescue your first parcel from a shipwreck."), [QuestManager.Challenge.achCaptureFirst] = (3, "Capture your first installation."),
+        [QuestManager.Challenge.achHarvestFirst] = (4, "Harvest your first piece of ore."), [QuestManager.Challenge.achWhaleKill] = (5, "Kill a whale."),
+        [QuestManager.Challenge.achMechalodonKill] = (6, "Kill a mechalodon."), [QuestManager.Challenge.achInstallationClear] = (7, "Kill all the defenders of an installation."),
+        [QuestManager.Challenge.achHuntARankFirst] = (8, "Complete a high hunter contract."), [QuestManager.Challenge.achGhostShipDestroyed] = (9, "Destroy your first ghost ship."),
+        [QuestManager.Challenge.achSmugglingFirst] = (11, "Reach 10000 gold while smuggling."), [QuestManager.Challenge.achFrancisDrake] = (12, "Francis Drake."),
+        [QuestManager.Challenge.achPirateHunter] = (13, "Kill your first pirate."), [QuestManager.Challenge.openedGuides] = (14, "Open a guide."),
+        [QuestManager.Challenge.completeAllResearchEasy] = (15, "Complete all research on easy."), [QuestManager.Challenge.completeAllResearchMedium] = (16, "Complete all research on medium."),
+        [QuestManager.Challenge.completeAllResearchHard] = (17, "Complete all research on hard."),
+    };
+
+    static QuestManager.ChallengeGroup Group(string name, params QuestManager.Challenge[] cs) => new QuestManager.ChallengeGroup { groupName = name, challenges = cs };
+    static readonly QuestManager.ChallengeGroup[] challengeGroups =
+    {
+        Group("Guides and Research", QuestManager.Challenge.openedGuides, QuestManager.Challenge.rsHeavyWp, QuestManager.Challenge.rsMediumShips,
+            QuestManager.Challenge.completeAllResearchEasy, QuestManager.Challenge.completeAllResearchMedium),
+        Group("First Expedition", QuestManager.Challenge.introMineWood, QuestManager.Challenge.introMineAetherium, QuestManager.Challenge.extractAtEdge,
+            QuestManager.Challenge.extractAtFort, QuestManager.Challenge.extractionIntroQuest),
+        Group("Contracts", QuestManager.Challenge.acceptDelivery, QuestManager.Challenge.completeDelivery, QuestManager.Challenge.acceptHarvest,
+            QuestManager.Challenge.completeHarvest, QuestManager.Challenge.acceptHunt, QuestManager.Challenge.completeHunt),
+        Group("Achievements", QuestManager.Challenge.achDeliveryFirst, QuestManager.Challenge.achHarvestFirst, QuestManager.Challenge.achHuntFirst,
+            QuestManager.Challenge.achRescueFirst, QuestManager.Challenge.achCaptureFirst, QuestManager.Challenge.achPirateHunter),
+    };
+
+    // Cosmetic data: one per cosmetic, free unless a challenge names it (the bought mustaches); groups of the airman's body,
+    // the first of each the default.
+    static QuestManager.CosmeticData CosmeticDatum(QuestManager.Cosmetic c) => new QuestManager.CosmeticData { name = Nice(c.ToString()), description = Nice(c.ToString()),
+        challengeToUnlock = Enum.TryParse<QuestManager.Challenge>("buy" + Nice(c.ToString()), out var buy) ? buy : QuestManager.Challenge.none };
+    static QuestManager.CosmeticGroup Cosmetics(string name, bool required, params QuestManager.Cosmetic[] cs) => new QuestManager.CosmeticGroup { groupName = name, required = required, cosmetics = cs };
+    static readonly QuestManager.CosmeticGroup[] cosmeticGroups =
+    {
+        Cosmetics("Heads", true, QuestManager.Cosmetic.airmanHead, QuestManager.Cosmetic.murmilloHead, QuestManager.Cosmetic.nobleHead, QuestManager.Cosmetic.pirateHat),
+        Cosmetics("Chests", true, QuestManager.Cosmetic.airmanChest, QuestManager.Cosmetic.wolfPeltChest, QuestManager.Cosmetic.pigeonChest),
+        Cosmetics("Legs", true, QuestManager.Cosmetic.airmanLeg, QuestManager.Cosmetic.pegLeg, QuestManager.Cosmetic.kegLeg),
+        Cosmetics("Mustaches", false, QuestManager.Cosmetic.mustache, QuestManager.Cosmetic.blackMustache, QuestManager.Cosmetic.goldMustache, QuestManager.Cosmetic.aetheriumMustache),
+    };
+
+    // The guides the part menu links to (Resources "Tutorials/..."), one page each.
+    static readonly (string file, string text)[] guideTexts =
+    {
+        ("WeaponGroupsTutorial", "<b>Weapon Groups</b>\nLook at a weapon in the hangar and press 1-4 to put it in that group. At the helm, 1-4 turn the groups on and off, and the left mouse button fires the groups that are on."),
+        ("FirepowerTutorial", "<b>Firepower</b>\nEvery weapon adds firepower. A ship carries firepower in proportion to its mass: the build HUD shows firepower per mass and warns when there is too much."),
+        ("PressureTutorial", "<b>Pressure</b>\nEngines make pressure; propellers and weapons draw it. When they draw more than the engines make, the ship moves and fires slower."),
+        ("StabilityTutorial", "<b>Air Stability</b>\nBalloons lift the ship: their lift must carry its mass, and at most 1.5 times it. Spread them around the center of mass to keep the ship level."),
+        ("SpeedTutorial", "<b>Speed</b>\nPropellers push the ship. Its top speed rises with their thrust and falls with its mass."),
+        ("AutohammerTutorial", "<b>Autohammers</b>\nAn autohammer repairs the parts around it; the parts it covers show while you hold one."),
+        ("CargoTubeTutorial", "<b>Cargo Tubes</b>\nCargo tubes carry parcels between the cargo pads and refineries of a ship."),
+    };
+
+    // Co-op building with Steam friends (MultiBuildManager): a friend's request ("X wants to join you": accept or decline), the
+    // co-build panel among the options (who builds here, invite friends through Steam's overlay, sync them all, close the
+    // hangar to friends) and a builder's avatar with its name tag.
+    static void CoopBuildHUD(MultiBuildManager mbm, Transform canvas, Transform options)
+    {
+        var dialog = UI("AcceptDialog", canvas);
+        var text = MkText("Text", dialog, "");
+        MkButton("Accept", dialog, "Accept", () => { mbm.AcceptConnection(); mbm.CloseAcceptDialog(); });
+        MkButton("Decline", dialog, "Decline", mbm.CloseAcceptDialog);
+        dialog.SetActive(false);
+        var coop = UI("CoopBuild", options);
+        MkText("BuildersLabel", coop, "Building here:");
+        var builders = MkText("Builders", coop, "");
+        MkButton("Invite", coop, "Invite Friends", mbm.OpenInviteHUD);
+        MkButton("SyncAll", coop, "Sync All", mbm.SyncAll);
+        MkButton("DisableJoining", coop, "Disable Joining", mbm.DisableJoining);
+        var bp = Scenes.LW.Prefab("BuildPlayer", null, typeof(BuildPlayer)).GetComponent<BuildPlayer>();
+        bp.bod = Scenes.LW.Prefab("Body", bp.transform).transform; bp.eye = Scenes.LW.Prefab("Eye", bp.transform).transform;
+        bp.textMesh = Scenes.LW.Prefab("Name", bp.transform, typeof(TextMeshPro)).GetComponent<TextMeshPro>();
+        Set(mbm, ("acceptDialog", dialog), ("acceptDialogText", text), ("lobbyListText", builders), ("buildPlayerPrefab", bp.gameObject));
+    }
 
     static string Nice(string n) => char.ToUpper(n[0]) + n.Substring(1);
 

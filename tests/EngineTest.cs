@@ -28,6 +28,7 @@ public abstract class EngineTest : IDisposable
     // The start as a player runs it: scene 0 (the hangar) from the start's scene builders, then its commands, one a line (README).
     protected static void StartGame()
     {
+        SettingsMenu.SettingsUpdateEvent = null; // a new process: no builder of an earlier run listens to the settings
         typeof(SteamManager).GetField("s_EverInialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false); // a new process's Steam session
         Scenes.Register();
         UnityEngine.SceneManagement.SceneManager.LoadScene(0);
