@@ -330,6 +330,15 @@ static class HangarScene
         ProgressMenus(qm, qlist, m, splash.transform, hud.transform);
         foreach (var p in new[] { research, challenges, cosmetics, stock, tutorials, haul, questPanel }) p.SetActive(false);
 
+        // Notifications (NotificationCenter: the game's toasts, e.g. the Duelmaster's, challenge popups), on the quest canvas that
+        // is kept across scenes; a popup shows its text, its button dismisses it (Unpin).
+        var popup = EngineHost.NewPrefab("Notification", typeof(RectTransform), typeof(NotificationPopup), typeof(Button)).GetComponent<NotificationPopup>();
+        popup.text = MkText("Text", popup.transform, "");
+        popup.button = popup.GetComponent<Button>();
+        popup.button.onClick.AddListener(popup.Unpin);
+        var notifications = UI("Notifications", qt, typeof(NotificationCenter));
+        Set(notifications.GetComponent<NotificationCenter>(), ("popupPrefab", popup.gameObject), ("popupParent", notifications.transform), ("maxQueuedNotifications", 10));
+
         // Wiring the builder classes.
         var ghostMat = new Material(Shader.Find("Standard")) { name = "ghost" };
         Set(fc, ("bpfPrefab", buildPrefabs.bpf.gameObject), ("garageFunctions", g), ("menus", m), ("HUD", hudGo), ("ghostCube", gc),
