@@ -1,0 +1,25 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// The world HUD's own menus and the game's notifications, driven from the start.
+public class HudAndNotificationTests : EngineTest
+{
+    static string Shown(string path) => GameObject.Find(path).GetComponent<Text>().text;
+
+    [Fact]
+    public void DuelmasterJoinIsNotifiedAndThePrivacyToggleRelabels()
+    {
+        StartGame();
+        Deploy();
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key Tab", "click HUD/Menu/PrivacyToggle");
+        Assert.True(DMTeamManager.DMTM.GetPrivateCrew());
+        Assert.Equal("Set Crew Public", Shown("HUD/Menu/PrivacyToggle/Label"));
+
+        Do("key Tab", "click HUD/Hud/Duelmaster", "click HUD/Contracts/Deployment/Regions/Tab(Clone)/Accept");
+        Assert.Contains("Airman has joined Team 1. Awaiting additional captains.",
+            Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text));
+        NoErrors();
+    }
+}
