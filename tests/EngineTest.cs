@@ -16,6 +16,7 @@ public abstract class EngineTest : IDisposable
     {
         Environment.SetEnvironmentVariable("AIRMEN_DATA", dataFolder);
         EngineHost.Reset();
+        NotificationCenter.createNotification = null; // a new process: no notification center of an earlier test listens
         CatchErrors();
     }
 
