@@ -335,7 +335,7 @@ static class HangarScene
         var popup = EngineHost.NewPrefab("Notification", typeof(RectTransform), typeof(NotificationPopup), typeof(Button)).GetComponent<NotificationPopup>();
         popup.text = MkText("Text", popup.transform, "");
         popup.button = popup.GetComponent<Button>();
-        popup.button.onClick.AddListener(popup.Unpin);
+        UnityEditor.Events.UnityEventTools.AddPersistentListener(popup.button.onClick, popup.Unpin);
         var notifications = UI("Notifications", qt, typeof(NotificationCenter));
         Set(notifications.GetComponent<NotificationCenter>(), ("popupPrefab", popup.gameObject), ("popupParent", notifications.transform), ("maxQueuedNotifications", 10));
 

@@ -20,6 +20,8 @@ public class HudAndNotificationTests : EngineTest
         Do("key Tab", "click HUD/Hud/Duelmaster", "click HUD/Contracts/Deployment/Regions/Tab(Clone)/Accept");
         Assert.Contains("Airman has joined Team 1. Awaiting additional captains.",
             Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text));
+        Do("click QuestCanvas/Notifications/Notification(Clone)", "frames 1"); // dismissed
+        Assert.Empty(Object.FindObjectsOfType<NotificationPopup>());
         NoErrors();
     }
 }
