@@ -9,13 +9,23 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, AnimationCurve> curves = new Dictionary<string, AnimationCurve>();
         public float length { get; set; }
+        readonly List<AnimationEvent> evs = new List<AnimationEvent>();
         public bool legacy { get; set; }
+        public AnimationEvent[] events { get => evs.ToArray(); set { evs.Clear(); evs.AddRange(value ?? new AnimationEvent[0]); } }
+        public void AddEvent(AnimationEvent evt) => evs.Add(evt);
         public WrapMode wrapMode { get; set; }
         public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
         {
             curves[relativePath + "/" + type?.Name + "." + propertyName] = curve;
             if (curve != null && curve.length > 0) length = Math.Max(length, curve[curve.length - 1].time);
         }
+    }
+
+    // A call a clip makes at its time: the Animator playing it sends functionName to its GameObject's scripts.
+    public class AnimationEvent
+    {
+        public float time;
+        public string functionName;
     }
 
     public class AnimationState
@@ -87,6 +97,12 @@ namespace UnityEngine
             public string speedParameter;
             public AnimationClip motion;
             public List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
+            public List<Transition> transitions = new List<Transition>();
+        }
+        // Leaves a state for `to`: when its trigger is set (which it consumes), or with no trigger, when the state has played its length.
+        public class Transition
+        {
+            public string trigger, to;
         }
         public List<State> states = new List<State>();
         internal virtual RuntimeAnimatorController Source => this;
@@ -251,8 +267,16 @@ namespace UnityEngine
                     continue;
                 }
                 if (l.state == null) continue;
-                l.time += dt * (l.state.speedParameter != null ? GetFloat(l.state.speedParameter) : 1);
-                if (behaviours.TryGetValue(l.state, out var bs)) { var info = Info(l); foreach (var b in bs) b.OnStateUpdate(this, info, li); }
+                var s = l.state; float was = l.time;
+                l.time += dt * (s.speedParameter != null ? GetFloat(s.speedParameter) : 1);
+                if (behaviours.TryGetValue(s, out var bs)) { var info = Info(l); foreach (var b in bs) b.OnStateUpdate(this, info, li); }
+                var clip = s.motion != null ? controller.Clip(s.motion) : null;
+                if (clip != null) foreach (var e in clip.events) if (e.time > was && e.time <= l.time) gameObject.SendMessage(e.functionName, SendMessageOptions.DontRequireReceiver);
+                if (l.state != s) continue;
+                var go = s.transitions.Find(t => t.trigger != null ? GetBool(t.trigger) : l.time >= Length(s));
+                if (go == null) continue;
+                if (go.trigger != null) ResetTrigger(go.trigger);
+                Play(go.to, li);
             }
         }
     }

@@ -160,10 +160,11 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         public bool detectCollisions { get; set; } = true;
         public bool isGrounded { get; private set; }
+        public float stepOffset { get; set; } = 0.3f;
         public Vector3 velocity { get; private set; }
         internal override void Local(out Vector3 c, out Vector3 s) { c = center; s = new Vector3(2 * radius, Math.Max(height, 2 * radius), 2 * radius); }
 
-        // Moves by `motion`, then pushes out of solid colliders; ground contact below sets isGrounded.
+        // Moves by `motion`, then pushes out of solid colliders (up onto ledges within stepOffset); ground contact below sets isGrounded.
         public void Move(Vector3 motion)
         {
             var start = transform.position;
@@ -179,6 +180,8 @@ namespace UnityEngine
                     if (c == this || c.isTrigger || c.transform.IsChildOf(transform) || !c.bounds.Intersects(mb)) continue;
                     var other = c.Shape;
                     if (!Box.Overlap(me, other, out var push, out var depth)) continue;
+                    float step = other.Aabb.max.y - mb.min.y; // a ledge no higher than stepOffset is stepped onto, not walked into
+                    if (push.y < 0.7f && step > 0 && step <= stepOffset) { push = Vector3.up; depth = step; }
                     transform.position += push * (depth + 1e-4f);
                     me.c += push * (depth + 1e-4f); mb = me.Aabb; moved = true;
                     if (push.y > 0.7f) isGrounded = true;

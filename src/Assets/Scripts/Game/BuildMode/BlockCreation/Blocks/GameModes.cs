@@ -8,7 +8,7 @@ public static class GameModesData {
 		island,
 		outpost,
 		Survival,
-		Custom,
-		Tournament,
+		Custom = expedition, // playerHP's name for the mode whose dead pick a respawn chamber: the expedition
+		Tournament = 7,
 	}
 }

@@ -1,0 +1,92 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// The world's player (issue 21), driven from the start: the README's example session up to the respawn on the ship, whose
+// propeller and Heavy Cannon give way to a tool cabinet on a two-block stack beside the chamber and two deck blocks behind the helm.
+public class AirmanTests : TestWorld
+{
+    static void Respawned()
+    {
+        var readme = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(typeof(AirmanTests).Assembly.Location), "../../../../README.md")).Select(l => l.Trim()).ToList();
+        int from = readme.IndexOf("click Canvas/Splash/Research"), to = readme.IndexOf("click HUD/Respawn/QuickSelectChamber");
+        var s = readme.GetRange(from, to + 2 - from);
+        int i = s.IndexOf("click Canvas/PartMenus/PartsMenu/Depot/Parts/Propeller") - 1;
+        s.RemoveRange(i, 9);
+        s.InsertRange(i, new[] { "key A down", "frames 5", "key A up", "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Hull Block", "key Tab", "key Mouse0", "key Mouse0",
+            "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Tool Cabinet", "key Tab", "key Mouse0", "key W down", "frames 11", "key W up",
+            "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Hull Block", "key Tab", "key Mouse0", "key A down", "frames 5", "key A up", "key Mouse0" });
+        NewSteamSession();
+        SettingsMenu.SettingsUpdateEvent = null; // the old world's player subscribed
+        StartGame();
+        Do(s.ToArray());
+    }
+
+    static playercontrol PC => playercontrol.localPC;
+    static Vector3 OnDeck => PC.activePlatform.InverseTransformPoint(PC.transform.position);
+
+    [Fact]
+    public void WalksOnTheDeckAndLeavesTheHelm()
+    {
+        Respawned();
+        var start = OnDeck;
+        Do("key D down", "frames 15", "key D up");
+        Assert.True(OnDeck.z - start.z > 0.5f && PC.cc.isGrounded, "walked across the deck: " + start + " to " + OnDeck);
+        Do("key A down", "frames 40", "key A up", "key E", "frames 30");
+        Assert.True(PC.movementOverride, "at the helm");
+        Do("key E", "frames 120");
+        Assert.False(PC.movementOverride);
+        Assert.True(PC.cc.isGrounded && OnDeck.y > start.y - 0.1f, "stands on the ship behind the helm: " + OnDeck);
+        NoErrors();
+    }
+
+    [Fact]
+    public void TheSuicideButtonLeavesABodyAndBringsBackTheRespawnMenu()
+    {
+        Respawned();
+        Do("key Tab", "click HUD/Menu/Suicide", "frames 5");
+        Assert.True(PC.hpModule.dead);
+        Assert.Contains(Object.FindObjectsOfType<DeadBody>(), b => b.gameObject.activeInHierarchy);
+        Do("frames 300");
+        Assert.Equal(UI_HUDManager.HudState.respawn, UI_HUDManager.HUDCanvas.huds);
+        NoErrors();
+    }
+
+    [Fact]
+    public void TheCabinetsRevolverFiresAndReloads()
+    {
+        Respawned();
+        Do("key LeftArrow down", "frames 521", "key LeftArrow up", "key E", "frames 60");
+        var ammo = GameObject.Find("HUD/Hud/Tools/Ammo0").GetComponent<UnityEngine.UI.Text>();
+        Assert.Equal("6", ammo.text);
+        Assert.IsType<Revolver>(PC.activeTool);
+        Do("key Mouse0", "frames 30");
+        Assert.Equal("5", ammo.text);
+        Do("key R", "frames 120");
+        Assert.Equal("6", ammo.text);
+        NoErrors();
+    }
+
+    [Fact]
+    public void APunchDamagesThePartAhead()
+    {
+        Respawned();
+        var helm = PC.homeShip.GetComponentInChildren<controlStation>().GetComponent<shipPart>();
+        int hp = helm.hp;
+        Do("key Mouse1", "frames 40");
+        Assert.True(helm.hp < hp, "helm hp " + hp + " to " + helm.hp);
+        Assert.True(PC.inventory.scrap > 0);
+        NoErrors();
+    }
+
+    [Fact]
+    public void TheSpyglassZooms()
+    {
+        Respawned();
+        PC.inventory.pickUpTool(2);
+        Do("frames 60", "key Mouse0", "frames 30");
+        Assert.True(PC.camCon.zoom);
+        NoErrors();
+    }
+}
