@@ -5,11 +5,11 @@ using Xunit;
 
 // The world's player (issue 21), driven from the start: the README's example session up to the respawn on the ship, whose
 // propeller and Heavy Cannon give way to a tool cabinet on a two-block stack beside the chamber and two deck blocks behind the helm.
-public class AirmanTests : TestWorld
+public class AirmanTests : EngineTest
 {
     static void Respawned()
     {
-        var readme = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(typeof(AirmanTests).Assembly.Location), "../../../../README.md")).Select(l => l.Trim()).ToList();
+        var readme = File.ReadAllLines(Path.Combine(System.AppContext.BaseDirectory, "../../../../README.md")).Select(l => l.Trim()).ToList();
         int from = readme.IndexOf("click Canvas/Splash/Research"), to = readme.IndexOf("click HUD/Respawn/QuickSelectChamber");
         var s = readme.GetRange(from, to + 2 - from);
         int i = s.IndexOf("click Canvas/PartMenus/PartsMenu/Depot/Parts/Propeller") - 1;
@@ -17,8 +17,6 @@ public class AirmanTests : TestWorld
         s.InsertRange(i, new[] { "key A down", "frames 5", "key A up", "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Hull Block", "key Tab", "key Mouse0", "key Mouse0",
             "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Tool Cabinet", "key Tab", "key Mouse0", "key W down", "frames 11", "key W up",
             "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Hull Block", "key Tab", "key Mouse0", "key A down", "frames 5", "key A up", "key Mouse0" });
-        NewSteamSession();
-        SettingsMenu.SettingsUpdateEvent = null; // the old world's player subscribed
         StartGame();
         Do(s.ToArray());
     }

@@ -31,6 +31,7 @@ public abstract class EngineTest : IDisposable
     {
         SettingsMenu.SettingsUpdateEvent = null; // a new process: no builder of an earlier run listens to the settings
         typeof(SteamManager).GetField("s_EverInialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false); // a new process's Steam session
+        SettingsMenu.SettingsUpdateEvent = null; // and no listeners left from the old world's objects
         Scenes.Register();
         UnityEngine.SceneManagement.SceneManager.LoadScene(0);
         EngineHost.RunFrames(2);
