@@ -11,7 +11,7 @@ using Cargo = CargoParcel.CargoItem;
 
 public static class Parts
 {
-    public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6, HeavyCannon = 7, ToolCabinet = 8;
+    public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6, HeavyCannon = 7, ToolCabinet = 8, SpyglassCabinet = 9;
 
     static GameObject[] prefabs;
     public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Scenes.LW.CompletePartPrefabs(Build()));
@@ -44,7 +44,8 @@ public static class Parts
         Part(Helm, "Helm", "The control station the captain steers from.", 100, 50, new[] { partTypes.control }, typeof(controlStation), cost: 15, p => p.controlStation = true),
         Part(RespawnPod, "Respawn Chamber", "The crew respawn here.", 100, 80, new[] { partTypes.structure }, typeof(reconPod), cost: 20, p => p.reconPod = true),
         Part(HeavyCannon, "Heavy Cannon", "Fires heavier shot. Unlocked by the research Heavy Weaponry.", 200, 150, new[] { partTypes.weapon }, typeof(fixedCannon), cost: 45, p => { p.firepower = 200; p.pressureDraw = 35; p.drawType = DrawType.weapon; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; p.unlocksWithChallenge = QuestManager.Challenge.rsHeavyWp; }),
-        Part(ToolCabinet, "Tool Cabinet", "Holds three revolvers for the crew (E: take or return one).", 100, 40, new[] { partTypes.structure }, typeof(toolCabinent), cost: 15),
+        Part(ToolCabinet, "Tool Cabinet", "Holds three revolvers for the crew (E: take or return one).", 100, 40, new[] { partTypes.structure }, typeof(toolCabinent), cost: 10),
+        Part(SpyglassCabinet, "Spyglass Cabinet", "Holds three spyglasses for the crew (E: take or return one).", 100, 40, new[] { partTypes.structure }, typeof(toolCabinent), cost: 10),
     };
 
     static GameObject Part(int id, string name, string description, int hp, float mass, partTypes[] types, Type battle, int cost, Action<cubeProps> setup = null)

@@ -4,19 +4,18 @@ using UnityEngine;
 using Xunit;
 
 // The world's player (issue 21), driven from the start: the README's example session up to the respawn on the ship, whose
-// propeller and Heavy Cannon give way to a tool cabinet on a two-block stack beside the chamber and two deck blocks behind the helm.
+// propeller and Heavy Cannon give way to the README's cabinets (a tool cabinet beside the chamber, a spyglass cabinet on the engine's
+// balloon) and two deck blocks behind the helm.
 public class AirmanTests : EngineTest
 {
     static void Respawned()
     {
-        var readme = File.ReadAllLines(Path.Combine(System.AppContext.BaseDirectory, "../../../../README.md")).Select(l => l.Trim()).ToList();
-        int from = readme.IndexOf("click Canvas/Splash/Research"), to = readme.IndexOf("click HUD/Respawn/QuickSelectChamber");
+        var readme = File.ReadAllLines(Path.Combine(System.AppContext.BaseDirectory, "../../../../README.md")).ToList();
+        int from = readme.IndexOf("    click Canvas/Splash/Research"), to = readme.IndexOf("    click HUD/Respawn/QuickSelectChamber");
         var s = readme.GetRange(from, to + 2 - from);
-        int i = s.IndexOf("click Canvas/PartMenus/PartsMenu/Depot/Parts/Propeller") - 1;
+        int i = s.IndexOf("    click Canvas/PartMenus/PartsMenu/Depot/Parts/Propeller") - 1;
         s.RemoveRange(i, 9);
-        s.InsertRange(i, new[] { "key A down", "frames 5", "key A up", "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Hull Block", "key Tab", "key Mouse0", "key Mouse0",
-            "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Tool Cabinet", "key Tab", "key Mouse0", "key W down", "frames 11", "key W up",
-            "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Hull Block", "key Tab", "key Mouse0", "key A down", "frames 5", "key A up", "key Mouse0" });
+        s.InsertRange(i, readme.Skip(readme.FindIndex(l => l.EndsWith("(the pilot steps off there):")) + 2).TakeWhile(l => l.StartsWith("    ")));
         StartGame();
         Do(s.ToArray());
     }
@@ -82,8 +81,8 @@ public class AirmanTests : EngineTest
     public void TheSpyglassZooms()
     {
         Respawned();
-        PC.inventory.pickUpTool(2);
-        Do("frames 60", "key Mouse0", "frames 30");
+        Do("key D down", "frames 15", "key D up", "key RightArrow down", "frames 1042", "key RightArrow up", "key E", "frames 60", "key Mouse0", "frames 30");
+        Assert.IsType<SpyGlass>(PC.activeTool);
         Assert.True(PC.camCon.zoom);
         NoErrors();
     }
