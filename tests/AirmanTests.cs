@@ -51,6 +51,16 @@ public class AirmanTests : EngineTest
     }
 
     [Fact]
+    public void AFallIntoTheSeaEndsOnTheSeabed()
+    {
+        Respawned();
+        Do("key D down", "frames 60", "key D up", "frames 600");
+        Assert.True(PC.submerged && PC.hpModule.dead);
+        Assert.Equal(UI_HUDManager.HudState.respawn, UI_HUDManager.HUDCanvas.huds);
+        NoErrors();
+    }
+
+    [Fact]
     public void TheCabinetsRevolverFiresAndReloads()
     {
         Respawned();
@@ -62,6 +72,10 @@ public class AirmanTests : EngineTest
         Assert.Equal("5", ammo.text);
         Do("key R", "frames 120");
         Assert.Equal("6", ammo.text);
+        Do("key E", "frames 60");
+        Assert.Null(PC.activeTool);
+        Do("key E", "frames 60");
+        Assert.IsType<Revolver>(PC.activeTool); // returned to the cabinet and taken again
         NoErrors();
     }
 
