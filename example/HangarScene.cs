@@ -201,13 +201,7 @@ static class HangarScene
         var hudGo = UI("HUD", ct);
 
         // Saved ships browser (the garage's tile selector) and the tile prefab it makes.
-        var tile = EngineHost.NewPrefab("ShipTile", typeof(RectTransform), typeof(Image), typeof(Button), typeof(TSTile));
-        var tileText = EngineHost.NewPrefab("Name", typeof(RectTransform), typeof(Text)); tileText.transform.SetParent(tile.transform, false);
-        var tileImg = EngineHost.NewPrefab("Image", typeof(RectTransform), typeof(RawImage)); tileImg.transform.SetParent(tile.transform, false);
-        var tileBorder = EngineHost.NewPrefab("Border", typeof(RectTransform)); tileBorder.transform.SetParent(tile.transform, false);
-        var tst = tile.GetComponent<TSTile>();
-        tst.t = tileText.GetComponent<Text>(); tst.butt = tile.GetComponent<Button>(); tst.border = tileBorder;
-        Parts.Set(tst, "img", tileImg.GetComponent<RawImage>());
+        var tile = ShipTile();
         var saveBrowser = TileSelectorPanel("SaveBrowser", ct, tile, m, fc, TileSelector.MenuRole.loading);
 
         // Crosshair and the hangar part tooltip.
@@ -672,7 +666,20 @@ static class HangarScene
     }
     static Toggle MkToggle(string name, object parent) => UI(name, parent, typeof(Toggle)).GetComponent<Toggle>();
 
-    static TileSelector TileSelectorPanel(string name, object parent, GameObject tilePrefab, menu m, focus fc, TileSelector.MenuRole role)
+    // The saved-ship tile prefab (TSTile) the tile selectors make, one per .ship file.
+    internal static GameObject ShipTile()
+    {
+        var tile = EngineHost.NewPrefab("ShipTile", typeof(RectTransform), typeof(Image), typeof(Button), typeof(TSTile));
+        var tileText = EngineHost.NewPrefab("Name", typeof(RectTransform), typeof(Text)); tileText.transform.SetParent(tile.transform, false);
+        var tileImg = EngineHost.NewPrefab("Image", typeof(RectTransform), typeof(RawImage)); tileImg.transform.SetParent(tile.transform, false);
+        var tileBorder = EngineHost.NewPrefab("Border", typeof(RectTransform)); tileBorder.transform.SetParent(tile.transform, false);
+        var tst = tile.GetComponent<TSTile>();
+        tst.t = tileText.GetComponent<Text>(); tst.butt = tile.GetComponent<Button>(); tst.border = tileBorder;
+        Parts.Set(tst, "img", tileImg.GetComponent<RawImage>());
+        return tile;
+    }
+
+    internal static TileSelector TileSelectorPanel(string name, object parent, GameObject tilePrefab, menu m, focus fc, TileSelector.MenuRole role)
     {
         var p = UI(name, parent, typeof(Image));
         var ts = p.AddComponent<TileSelector>();

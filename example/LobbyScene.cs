@@ -34,6 +34,7 @@ static partial class Scenes
         var ip = LW.Input("IP", main.transform, dm.submitIP);
         LW.Button("Join", mp.transform, () => dm.connect2IP());
         LW.Button("ToHangar", ui.transform, dm.toHangar);
+        LW.ServerBrowserPanel(dm, ui.transform);
         var connecting = LW.Panel("Connecting", ui.transform);
         LW.Text("Icon", connecting.transform, ""); LW.Text("Spinner", connecting.transform, ""); LW.Text("Status", connecting.transform, "Connecting");
         connecting.SetActive(false);
@@ -134,6 +135,7 @@ static partial class Scenes
         LW.Set(dmtm, "fortSelectButton", fortButton);
         LW.Set(dmtm, "siegeShipSelectButton", siegeButton);
         LW.Set(dmtm, "contractSelectors", new ContractSelector[0]);
+        LW.ShipSelect(dmtm, pages);
 
         canvas.SetActive(true); // DMTeamManager stays inactive until the server spawns it
     }
@@ -212,6 +214,50 @@ static partial class Scenes
             if (File.Exists(path)) return;
             var si = new ServerInfo { name = "New Airmen Server", pvp = true, maxMass = 200000, maxPartCount = 2048 };
             File.WriteAllText(path, JsonUtility.ToJson(si, true));
+        }
+
+        // The server browser (ServerBrowserUI): this server's name, mode and public toggle, launch, and the Steam list
+        // of servers, one row (ServerJoinButton, its button joins) per listed server under the filler line.
+        public static void ServerBrowserPanel(DMManager dm, Transform parent)
+        {
+            var panel = Inactive("ServerBrowser", parent, typeof(RectTransform));
+            var ui = panel.AddComponent<ServerBrowserUI>();
+            ui.contentContainer = Panel("Servers", panel.transform).GetComponent<RectTransform>();
+            var row = Prefab("ServerRow", null, typeof(RectTransform), typeof(Image), typeof(Button), typeof(ServerJoinButton));
+            row.GetComponent<RectTransform>().sizeDelta = new Vector2(400, 30);
+            var sjb = row.GetComponent<ServerJoinButton>();
+            row.GetComponent<Button>().onClick.AddListener(sjb.joinServer);
+            sjb.serverName = Prefab("Name", row.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+            sjb.matchTimeDisplay = Prefab("Time", row.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+            sjb.playerCountDisplay = Prefab("Players", row.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+            ui.joinButtonProto = row;
+            Set(ui, "fillerText", Text("NoServers", ui.contentContainer, "No servers found"));
+            Set(ui, "serverNameField", Input("ServerName", panel.transform, ui.SetServerName));
+            var mode = Dropdown("ServerMode", panel.transform, "Expedition", "Battlefield");
+            mode.onValueChanged.AddListener(ui.UpdateServerGameMode);
+            Set(ui, "gameModeSelector", mode);
+            var publicHost = Make("PublicHost", panel.transform, typeof(RectTransform), typeof(Toggle)).GetComponent<Toggle>();
+            publicHost.isOn = true;
+            publicHost.onValueChanged.AddListener(ui.TogglePublicHost);
+            Set(ui, "publicHostToggle", publicHost);
+            Button("Launch", panel.transform, ui.LaunchServer);
+            Button("Refresh", panel.transform, ui.GetSteamLobbyList);
+            dm.serverBrowserUI = ui;
+            panel.SetActive(true);
+        }
+
+        // Choosing a saved ship (or, in fort mode, a fort) for the captain slot: the SelectShip page's tile selector,
+        // opened from the captain page; a tile shows its cost, Select hands it to DMTeamManager's verification.
+        public static void ShipSelect(DMTeamManager dmtm, GameObject[] pages)
+        {
+            var ts = HangarScene.TileSelectorPanel("SavedShips", pages[3].transform, HangarScene.ShipTile(), null, null, TileSelector.MenuRole.selecting);
+            Set(ts, "resouceCostText", Text("Cost", ts.transform, ""));
+            Set(ts, "resourceStockpileText", Text("Stockpile", ts.transform, ""));
+            Set(ts, "resourceNameText", Text("Resources", ts.transform, ""));
+            Set(ts, "selectShipText", Text("Text", Button("Select", ts.transform, ts.SwapToSelectedShip).transform, "Select Ship"));
+            ts.GetComponentInChildren<InputField>(true).onEndEdit.AddListener(ts.SearchFor);
+            Set(dmtm, "tileSelector", ts);
+            Button("SavedShip", pages[2].transform, () => dmtm.EMShowMenu(3));
         }
 
         public static BackgroundManager ShipPreview()

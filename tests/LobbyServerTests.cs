@@ -1,0 +1,56 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+// The lobby of the start: the server browser (launch, Steam list, join), the captain's saved-ship choice, AI crews,
+// and the start run as the dedicated server, driven with the start's own commands.
+public class LobbyServerTests : TestWorld, System.IDisposable
+{
+    public LobbyServerTests()
+    {
+        NewSteamSession();
+        SettingsMenu.SettingsUpdateEvent = null; // the hangar's focus subscribes; the old worlds' objects are gone
+    }
+
+    const string Lobby = "LobbyCanvas/DMManager/Lobby/";
+
+    public new void Dispose() { Steamworks.GameServer.Shutdown(); base.Dispose(); }
+
+    [Fact]
+    public void LaunchedServerIsListedByNameAndJoinedFromTheList()
+    {
+        StartGame();
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Multiplayer", "frames 60",
+           "type " + Lobby + "ServerBrowser/ServerName Sky Pirates", "click " + Lobby + "ServerBrowser/Launch", "frames 60",
+           "click " + Lobby + "ServerBrowser/Refresh", "frames 10");
+        var row = DMManager.mainMenu.serverBrowserUI.contentContainer.GetComponentsInChildren<ServerJoinButton>().Single();
+        Assert.Equal(("Sky Pirates", "In Lobby", "127.0.0.1"), (row.serverName.text, row.matchTimeDisplay.text, row.ip));
+
+        Do("click " + Lobby + "ServerBrowser/Servers/ServerRow(Clone)", "frames 120");
+        Assert.True(NetworkManager.singleton.IsClientConnected());
+        Assert.Equal("127.0.0.1", PlayerPrefs.GetString("lastIP"));
+        NoErrors();
+    }
+
+    [Fact]
+    public void CaptainPicksASavedShipAndAShipFailingVerificationIsRefused()
+    {
+        StartGame();
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key DownArrow down", "frames 600", "key DownArrow up",
+           "key Mouse0", "type Canvas/PartMenus/Options/ShipName Raft", "click Canvas/PartMenus/Options/Save",
+           "click Canvas/PartMenus/Options/Multiplayer", "frames 60", "click " + Lobby + "Main/Multiplayer/Host", "frames 60",
+           "click " + Lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click " + Lobby + "Captain/SavedShip", "frames 30",
+           "type " + Lobby + "SelectShip/SavedShips/Search raft", "click " + Lobby + "SelectShip/SavedShips/Tiles/Layout/ShipTile(Clone)",
+           "click " + Lobby + "SelectShip/SavedShips/Select", "frames 60");
+        Assert.Contains("Verification Failed: Ship has no respawn chambers!", ChatLines());
+        Assert.True(DMTeamManager.DMTM.ExpeditionMenus[3].activeSelf);
+
+        Do("type " + Lobby + "SelectShip/SavedShips/Search skiff", "click " + Lobby + "SelectShip/SavedShips/Tiles/Layout/ShipTile(Clone)",
+           "click " + Lobby + "SelectShip/SavedShips/Select", "frames 120");
+        var skiff = (SaveData3)AirshipGenerator.GetSaveFromFile("Ex Skiff");
+        Assert.Equal(skiff.objID, DMTeamManager.DMTM.teamData.GetShip(0, 0).objID);
+        Assert.True(DMTeamManager.DMTM.ExpeditionMenus[4].activeSelf);
+        NoErrors();
+    }
+}
