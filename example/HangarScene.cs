@@ -243,20 +243,7 @@ static class HangarScene
         foreach (var f in typeof(UIAudiomanager).GetFields().Where(f => f.FieldType == typeof(AudioSource)))
             f.SetValue(uiam, uiam.gameObject.AddComponent<AudioSource>());
 
-        // Chat (its own canvas; kept across scenes by ChatManager itself).
-        var chatCanvas = Root("ChatCanvas", typeof(RectTransform), typeof(Canvas));
-        chatCanvas.GetComponent<RectTransform>().sizeDelta = new Vector2(1920, 1080);
-        var chat = UI("Chat", chatCanvas.transform);
-        chat.GetComponent<RectTransform>().sizeDelta = new Vector2(500, 300);
-        var chatBox = UI("Messages", chat.transform, typeof(VerticalLayoutGroup));
-        var lines = Enumerable.Range(0, 8).Select(i => MkTMP("Line" + i, chatBox.transform, "")).ToArray();
-        var chatInput = UI("Input", chat.transform, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
-        var cm = chat.AddComponent<ChatManager>();
-        cm.chatContainer = chatBox; cm.chatMessages = lines; cm.chatRects = lines.Select(l => l.GetComponent<RectTransform>()).ToArray();
-        cm.ipf = chatInput; cm.lg = chatBox.GetComponent<VerticalLayoutGroup>(); cm.canvas = chatCanvas.GetComponent<Canvas>();
-        cm.messagesAnchor = chatBox.GetComponent<RectTransform>();
-        chatInput.onEndEdit.AddListener(cm.SendChatMessage);
-        Parts.Set(cm, "chatTypeText", MkTMP("Channel", chat.transform, "[Global]:"));
+        ChatCanvas();
 
         // Meta progress (quests, research, cosmetics): its own canvas, kept across scenes by QuestManager.
         var qmCanvas = Root("QuestCanvas", typeof(RectTransform), typeof(Canvas));
@@ -378,6 +365,25 @@ static class HangarScene
         foreach (var w in warnings.Concat(new[] { fortWarn, needTele, manyTele, manyVeh, manyWheels, nonFort })) w.SetActive(false);
 
         foreach (var r in roots) r.SetActive(true);
+    }
+
+    // Chat (its own canvas; kept across scenes by ChatManager itself).
+    internal static GameObject ChatCanvas()
+    {
+        var chatCanvas = Root("ChatCanvas", typeof(RectTransform), typeof(Canvas));
+        chatCanvas.GetComponent<RectTransform>().sizeDelta = new Vector2(1920, 1080);
+        var chat = UI("Chat", chatCanvas.transform);
+        chat.GetComponent<RectTransform>().sizeDelta = new Vector2(500, 300);
+        var chatBox = UI("Messages", chat.transform, typeof(VerticalLayoutGroup));
+        var lines = Enumerable.Range(0, 8).Select(i => MkTMP("Line" + i, chatBox.transform, "")).ToArray();
+        var chatInput = UI("Input", chat.transform, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
+        var cm = chat.AddComponent<ChatManager>();
+        cm.chatContainer = chatBox; cm.chatMessages = lines; cm.chatRects = lines.Select(l => l.GetComponent<RectTransform>()).ToArray();
+        cm.ipf = chatInput; cm.lg = chatBox.GetComponent<VerticalLayoutGroup>(); cm.canvas = chatCanvas.GetComponent<Canvas>();
+        cm.messagesAnchor = chatBox.GetComponent<RectTransform>();
+        chatInput.onEndEdit.AddListener(cm.SendChatMessage);
+        Parts.Set(cm, "chatTypeText", MkTMP("Channel", chat.transform, "[Global]:"));
+        return chatCanvas;
     }
 
     // The Input System actions UniversalInput indexes by UniversalControl, bound to keys (see the file's first comment).

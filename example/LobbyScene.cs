@@ -140,6 +140,24 @@ static partial class Scenes
         canvas.SetActive(true); // DMTeamManager stays inactive until the server spawns it
     }
 
+    // The dedicated server build (run with -batchmode -nographics, the arguments the game relaunches itself with): its scene 0
+    // is the lobby, with the chat (the server's console) and hostReset in server mode, so DMManager hosts at once, a server
+    // with no local client (DMManager.host in scene 0); the world stays scene 1, as DMManager.refreshLobby reads it.
+    public static void RegisterServer()
+    {
+        EngineHost.RegisterScene("multiplayerLobby", () =>
+        {
+            UnityEngine.Object.DontDestroyOnLoad(HangarScene.InputObject());
+            HangarScene.ChatCanvas().SetActive(true);
+            Lobby();
+            var reset = LW.Inactive("hostReset", null, typeof(hostReset));
+            reset.GetComponent<hostReset>().ServerMode = true;
+            reset.SetActive(true);
+        });
+        EngineHost.RegisterScene("deathmatch", World);
+        EngineHost.RegisterScene("build", Hangar);
+    }
+
     static bool NetworkManagerPresent() => UnityEngine.Networking.NetworkManager.singleton;
 
     // Lobby/world helpers (own names: the other scene files share this partial class).

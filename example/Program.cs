@@ -14,7 +14,7 @@ static class Program
 {
     static int Main(string[] args)
     {
-        Scenes.Register();
+        if (args.Contains("-batchmode")) Scenes.RegisterServer(); else Scenes.Register();
         UnityEngine.SceneManagement.SceneManager.LoadScene(0);
         EngineHost.RunFrames(2);
         string line; bool any = false;

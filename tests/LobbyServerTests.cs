@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -52,5 +55,29 @@ public class LobbyServerTests : TestWorld, System.IDisposable
         Assert.Equal(skiff.objID, DMTeamManager.DMTM.teamData.GetShip(0, 0).objID);
         Assert.True(DMTeamManager.DMTM.ExpeditionMenus[4].activeSelf);
         NoErrors();
+    }
+}
+
+// The start run as the dedicated server build: a server with no local client, listed on Steam under the name in
+// ServerSettings.txt; when the match ends it resets: it starts its own executable again (-batchmode -nographics) and quits.
+public class DedicatedServerTests : EngineTest
+{
+    [Fact]
+    public void ServerListsItselfAndWhenTheMatchEndsRestartsItsOwnExecutable()
+    {
+        File.WriteAllText(Path.Combine(Application.persistentDataPath, "ServerSettings.txt"), "{\"name\":\"Sky Pirates\"}");
+        var start = new ProcessStartInfo(AppContext.BaseDirectory.Replace("/tests/", "/example/") + "example", "-batchmode -nographics")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = dataFolder };
+        start.Environment["AIRMEN_DATA"] = dataFolder;
+        using var server = Process.Start(start);
+        server.StandardInput.Write("frames 300\ntype ChatCanvas/Chat/Input /end\nframes 1200\n");
+        server.StandardInput.Close(); // the relaunched server reads no input: it runs its fixed frames and ends
+        var log = server.StandardOutput.ReadToEnd(); // to the end: the relaunched server writes here too, until it ends
+        Assert.True(server.WaitForExit(60000));
+        Assert.Equal(0, server.ExitCode);
+        var first = log.Substring(0, log.IndexOf("resetting lobby"));
+        Assert.Contains("delayed launch", first); // DMTeamManager's headless branch: server, not client
+        Assert.Contains("Steam game server listed: \"Sky Pirates\" (dedicated)", first);
+        Assert.Contains("Steam game server listed: \"Sky Pirates\"", log.Substring(first.Length)); // the relaunched one
     }
 }

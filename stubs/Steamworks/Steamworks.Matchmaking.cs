@@ -150,7 +150,7 @@ namespace Steamworks
     internal class ServerState
     {
         public uint ip, app; public ushort gamePort, queryPort;
-        public bool loggedOn, heartbeats, dedicated;
+        public bool loggedOn, heartbeats, dedicated, announced;
         public CSteamID id;
         public string name = "", map = "", description = "", product = "", modDir = "";
         public int maxPlayers;
@@ -176,7 +176,13 @@ namespace Steamworks
             return true;
         }
 
-        public static void RunCallbacks() { }
+        // Steam's console line for a game server going up, once it is logged on and listed: its name as the server list shows it.
+        public static void RunCallbacks()
+        {
+            if (current == null || !current.Listed || current.announced) return;
+            current.announced = true;
+            Console.WriteLine("Steam game server listed: \"" + current.name + "\"" + (current.dedicated ? " (dedicated)" : ""));
+        }
 
         public static void Shutdown()
         {

@@ -54,7 +54,8 @@ namespace UnityEngine
     public static class Application
     {
         public static string persistentDataPath => EngineHost.DataPath;
-        public static string dataPath => EngineHost.DataPath;
+        // The player's data folder beside its executable, "<exe>_Data" (the game relaunches "<exe>.exe"/".x86_64" from it).
+        public static string dataPath => Path.Combine(Path.GetDirectoryName(Environment.ProcessPath), Path.GetFileNameWithoutExtension(Environment.ProcessPath) + "_Data");
         public static bool isEditor => false;
         public static bool isPlaying => true;
         public static bool isFocused => true;
