@@ -136,6 +136,7 @@ static partial class Scenes
         LW.Set(dmtm, "siegeShipSelectButton", siegeButton);
         LW.Set(dmtm, "contractSelectors", new ContractSelector[0]);
         LW.ShipSelect(dmtm, pages);
+        LW.AICrews(dmtm, pages[0]);
 
         canvas.SetActive(true); // DMTeamManager stays inactive until the server spawns it
     }
@@ -332,6 +333,27 @@ static partial class Scenes
             Set(lpm, "crewBlockPrefab", cb.gameObject);
             Set(lpm, "defaultShips", new[] { ShipText(ExampleShip()) });
             return lp;
+        }
+
+        // AI crews: the host adds an AI captain to a team from the roster's popup (PopupMenu.AddAI, team 0); its prefab
+        // (DMTeamManager.AIPlayer, tagged "ai") is a lobby player without a connection (lobbyPlayerManager off) with an
+        // AILobbyPlayer whose ship comes from the GMData prefab's aiShips (saves of ships of the palette's parts).
+        public static void AICrews(DMTeamManager dmtm, GameObject roles)
+        {
+            var player = ((lobbyOverrides)UnityEngine.Networking.NetworkManager.singleton).lobbyPlayerPrefab.GetComponent<lobbyPlayerManager>();
+            var ai = Prefab("AIPlayer", null, typeof(UnityEngine.Networking.NetworkIdentity), typeof(lobbyPlayerManager), typeof(AILobbyPlayer));
+            ai.tag = "ai";
+            var lpm = ai.GetComponent<lobbyPlayerManager>();
+            lpm.enabled = false;
+            lpm.pb = player.pb;
+            Set(lpm, "crewBlockPrefab", typeof(lobbyPlayerManager).GetField("crewBlockPrefab", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(player));
+            var ap = ai.GetComponent<AILobbyPlayer>();
+            ap.pb = player.pb;
+            ap.gmdPrefab = Prefab("GMData", null, typeof(GMData)).GetComponent<GMData>();
+            ap.gmdPrefab.aiShips = new[] { ShipText(ExampleShip()) };
+            dmtm.AIPlayer = ai;
+            var menu = Panel("AIMenu", roles.transform).AddComponent<PopupMenu>();
+            Button("AddAI", menu.transform, menu.AddAI);
         }
 
         // The game's example ship (lobbyPlayerManager.defaultShips): a save as the garage writes it.

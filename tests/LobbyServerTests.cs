@@ -56,6 +56,20 @@ public class LobbyServerTests : TestWorld, System.IDisposable
         Assert.True(DMTeamManager.DMTM.ExpeditionMenus[4].activeSelf);
         NoErrors();
     }
+
+    [Fact]
+    public void HostAddsAnAICaptainWithItsShipToATeam()
+    {
+        StartGame();
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Multiplayer", "frames 60", "click " + Lobby + "Main/Multiplayer/Host", "frames 120",
+           "click " + Lobby + "Roles/AIMenu/AddAI", "frames 60");
+        var captain = DMTeamManager.DMTM.teamData.GetCaptain(0, 0);
+        Assert.Equal("ai", captain.tag);
+        var ai = captain.GetComponent<AILobbyPlayer>();
+        Assert.Equal("AI: Angler", ai.pb.nameTag.text);
+        Assert.Equal(ai.GetShipSave().objID, DMTeamManager.DMTM.teamData.GetShip(0, 0).objID);
+        NoErrors();
+    }
 }
 
 // The start run as the dedicated server build: a server with no local client, listed on Steam under the name in

@@ -2329,7 +2329,22 @@ public class DMTeamManager : NetworkBehaviour
         DMManager.mainMenu.GetComponent<DMManager>().refreshLobby();
     }
     public void AddAI(int team){
-        
+        if (!isServer || GameObject.FindGameObjectsWithTag("ai").Length >= MaxAI) return;
+        for (int i = 0; i < shipsPerTeam; i++) {
+            if (teamData.GetCaptain(team, i) == null) {
+                GameObject ai = Instantiate(AIPlayer);
+                AILobbyPlayer ap = ai.GetComponent<AILobbyPlayer>();
+                ap.teamNum = team;
+                ap.captainNum = i;
+                NetworkServer.Spawn(ai);
+                teamData.PromoteCaptain(ai.GetComponent<lobbyPlayerManager>(), team, i);
+                teamData.SwapShip(ap.GetShipSave(), team, i);
+                ai.GetComponent<lobbyPlayerManager>().setPosition(i, team);
+                configureAICaptainSlot(true, team, i);
+                UpdateMassBalance();
+                return;
+            }
+        }
     }
     public void ChangeCaptainShare(int mod)
     {
