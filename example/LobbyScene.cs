@@ -245,7 +245,7 @@ static partial class Scenes
             var row = Prefab("ServerRow", null, typeof(RectTransform), typeof(Image), typeof(Button), typeof(ServerJoinButton));
             row.GetComponent<RectTransform>().sizeDelta = new Vector2(400, 30);
             var sjb = row.GetComponent<ServerJoinButton>();
-            row.GetComponent<Button>().onClick.AddListener(sjb.joinServer);
+            UnityEditor.Events.UnityEventTools.AddPersistentListener(row.GetComponent<Button>().onClick, sjb.joinServer);
             sjb.serverName = Prefab("Name", row.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
             sjb.matchTimeDisplay = Prefab("Time", row.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
             sjb.playerCountDisplay = Prefab("Players", row.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>();

@@ -21,13 +21,6 @@ namespace UnityEngine.Events
         internal void AddPersistent(Delegate d) => (persistentCalls ??= new List<Delegate>()).Add(d);
         protected Delegate[] Calls() => (persistentCalls ?? new List<Delegate>()).Concat(List).ToArray();
         public void RemoveAllListeners() => List.Clear();
-
-        // Instantiate keeps the calls wired inside the cloned tree (as a prefab's inspector calls are), retargeted to the clone.
-        internal void CopyCallsInTree(UnityEventBase to, Func<object, object> inTree)
-        {
-            foreach (var d in List)
-                if (d.Target != null && inTree(d.Target) is object t) to.Add(Delegate.CreateDelegate(d.GetType(), t, d.Method));
-        }
     }
 
     [Serializable]

@@ -580,7 +580,6 @@ namespace UnityEngine
             if (!t.IsValueType && !Engine(t) && !t.IsDefined(typeof(SerializableAttribute), false)) return Skip;
             var c = t.IsValueType ? RuntimeHelpers.GetObjectValue(v) : Create(t);
             CopyFieldsDeep(v, c, map, depth + 1);
-            if (v is Events.UnityEventBase ue) ue.CopyCallsInTree((Events.UnityEventBase)c, x => x is Object && map.TryGetValue(x, out var m) ? m : null);
             return c;
         }
         static void CopyFieldsDeep(object s, object d, Dictionary<object, object> map, int depth)
