@@ -11,7 +11,7 @@ using Cargo = CargoParcel.CargoItem;
 
 public static class Parts
 {
-    public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6, HeavyCannon = 7, ToolCabinet = 8, SpyglassCabinet = 9;
+    public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6, HeavyCannon = 7, ToolCabinet = 8, SpyglassCabinet = 9, Teleporter = 10;
 
     static GameObject[] prefabs;
     public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Scenes.LW.CompletePartPrefabs(Build()));
@@ -46,6 +46,7 @@ public static class Parts
         Part(HeavyCannon, "Heavy Cannon", "Fires heavier shot. Unlocked by the research Heavy Weaponry.", 200, 150, new[] { partTypes.weapon }, typeof(fixedCannon), cost: 45, p => { p.firepower = 200; p.pressureDraw = 35; p.drawType = DrawType.weapon; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; p.unlocksWithChallenge = QuestManager.Challenge.rsHeavyWp; }),
         Part(ToolCabinet, "Tool Cabinet", "Holds three revolvers for the crew (E: take or return one).", 100, 40, new[] { partTypes.structure }, typeof(toolCabinent), cost: 10),
         Part(SpyglassCabinet, "Spyglass Cabinet", "Holds three spyglasses for the crew (E: take or return one).", 100, 40, new[] { partTypes.structure }, typeof(toolCabinent), cost: 10),
+        Part(Teleporter, "Teleporter", "A fort's teleportation node: forts only, one per fort.", 150, 100, new[] { partTypes.structure }, typeof(shipPart), cost: 40, p => { p.fortsOnly = true; p.showIfNotFort = true; p.teleporter = true; }),
     };
 
     static GameObject Part(int id, string name, string description, int hp, float mass, partTypes[] types, Type battle, int cost, Action<cubeProps> setup = null)

@@ -58,6 +58,28 @@ public class LobbyServerTests : TestWorld, System.IDisposable
     }
 
     [Fact]
+    public void CaptainPicksAFortOnceTheStockpilePaysForIt()
+    {
+        StartGame();
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key DownArrow down", "frames 600", "key DownArrow up");
+        foreach (var part in new[] { "Respawn Chamber", "Teleporter", "Balloon" }) // a column: an air fort
+            Do("key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/" + part, "key Tab", "key Mouse0");
+        Do("type Canvas/PartMenus/Options/ShipName Keep", "click Canvas/PartMenus/Options/Save", "click Canvas/PartMenus/Options/Multiplayer", "frames 60",
+           "click " + Lobby + "Main/Multiplayer/Host", "frames 60", "click " + Lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60",
+           "click " + Lobby + "Captain/UseExampleShip", "frames 120", "click " + Lobby + "ShipReady/SelectFort", "frames 30",
+           "type " + Lobby + "SelectShip/SavedShips/Search keep", "click " + Lobby + "SelectShip/SavedShips/Tiles/Layout/ShipTile(Clone)");
+        Assert.Equal("<color=red>Cost Too High</color>", GameObject.Find("SavedShips/Select/Text").GetComponent<UnityEngine.UI.Text>().text);
+
+        var haul = new int[QuestManager.qm.resourceStockpile.resources.Length]; // a banked haul of wood pays for fort and ship
+        haul[CargoParcel.CargoItem.wood.CargoToIndex()] = 500;
+        QuestManager.qm.AddToStockpile(haul, 0);
+        Do("click " + Lobby + "SelectShip/SavedShips/Tiles/Layout/ShipTile(Clone)", "click " + Lobby + "SelectShip/SavedShips/Select", "frames 120");
+        Assert.Contains("Fort selection success.", ChatLines());
+        Assert.Equal(((SaveData3)AirshipGenerator.GetSaveFromFile("Keep")).objID, lobbyPlayerManager.localLobbyPM.fortSave.objID);
+        NoErrors();
+    }
+
+    [Fact]
     public void HostAddsAnAICaptainWithItsShipToATeam()
     {
         StartGame();
