@@ -2,7 +2,8 @@
 // references they read; every root is built inactive and then switched on, so Awake sees its fields set.
 // Controls (UniversalInput's actions, bound to keys): W/A/S/D move, Space/LeftControl up/down, arrow keys look,
 // Mouse0 place part, Mouse1 delete, Mouse2 pick part, R next face, Q rotate, Tab parts menu, Z/X undo/redo,
-// Home/End mouse wheel, 1-4 weapon groups, I/K/J/L + PageUp/PageDown shift the ship.
+// Home/End mouse wheel, 1-4 weapon groups, I/K/J/L + PageUp/PageDown shift the ship; in the world Y team chat,
+// U next chat channel (chat open), V spectate, H crew orders (held, at the helm), O objectives.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -418,6 +419,9 @@ static class HangarScene
             [UniversalControl.openMap] = new[] { (KeyCode.M, 1f) }, [UniversalControl.crouch] = new[] { (KeyCode.C, 1f) },
             [UniversalControl.equipTool1] = new[] { (KeyCode.Alpha1, 1f) }, [UniversalControl.equipTool2] = new[] { (KeyCode.Alpha2, 1f) },
             [UniversalControl.equipTool3] = new[] { (KeyCode.Alpha3, 1f) }, [UniversalControl.openPlayers] = new[] { (KeyCode.P, 1f) },
+            [UniversalControl.openTeamChat] = new[] { (KeyCode.Y, 1f) }, [UniversalControl.swapChatChannel] = new[] { (KeyCode.U, 1f) },
+            [UniversalControl.spectate] = new[] { (KeyCode.V, 1f) }, [UniversalControl.crewOrders] = new[] { (KeyCode.H, 1f) },
+            [UniversalControl.openObjective] = new[] { (KeyCode.O, 1f) },
         };
         var asset = new InputActionAsset();
         var map = asset.AddActionMap("Player");

@@ -60,7 +60,7 @@ static class Program
 
     static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
-    // "path#n": the n-th active object of that path (entries of a list share one).
+    // "path#n": the n-th active object of that path (entries of a list share one; `screen` numbers the second and later ones).
     static GameObject Find(string path)
     {
         var all = EngineHost.AllGameObjects.Where(g => g.activeInHierarchy).ToList();
@@ -73,9 +73,12 @@ static class Program
 
     static void Screen()
     {
+        var seen = new System.Collections.Generic.Dictionary<string, int>();
         foreach (var g in EngineHost.AllGameObjects.Where(g => g.activeInHierarchy))
         {
             var p = PathOf(g.transform);
+            seen[p] = seen.TryGetValue(p, out var n) ? n + 1 : 1;
+            if (seen[p] > 1) p += "#" + seen[p];
             foreach (var c in g.GetComponents<Component>())
             {
                 if (c is Behaviour b && !b.enabled) continue;

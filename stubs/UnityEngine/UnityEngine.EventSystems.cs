@@ -61,9 +61,12 @@ namespace UnityEngine.EventSystems
         public static bool Exit(GameObject target) => Send<IPointerExitHandler>(target, h => h.OnPointerExit(new PointerEventData(EventSystem.current)));
 
         // Types into an InputField / TMP_InputField on `target`; with submit, presses Return and ends the edit.
+        // A Slider takes the text as its value, a Dropdown picks the option shown as the text (each raising its onValueChanged).
         public static bool Type(GameObject target, string text, bool submit = true)
         {
             if (!target || !target.activeInHierarchy) return false;
+            if (target.GetComponent<Slider>() is Slider s && s) { s.value = float.Parse(text, System.Globalization.CultureInfo.InvariantCulture); return true; }
+            if (target.GetComponent<Dropdown>() is Dropdown d && d) { int i = d.options.FindIndex(o => o.text == text); if (i >= 0) d.value = i; return i >= 0; }
             InputField f = target.GetComponent<InputField>();
             TMP_InputField t = target.GetComponent<TMP_InputField>();
             if (!f && !t) return false;
