@@ -194,6 +194,11 @@ static class HangarScene
         sens.onValueChanged.AddListener(sm.AdjustSensitivity); speed.onValueChanged.AddListener(sm.AdjustSpeed); fov.onValueChanged.AddListener(sm.SetFOV);
         tips.onValueChanged.AddListener(sm.SetShowTooltips); faces.onValueChanged.AddListener(sm.SetShowConnectionFaces);
         hideWarn.onValueChanged.AddListener(sm.SetHideWarnings); invert.onValueChanged.AddListener(sm.SetInv);
+        var padSens = MkSlider("ControllerSensitivity", options.transform, 0, 1);
+        var freeLook = MkToggle("PilotingFreeLook", options.transform);
+        Set(sm, ("controllerSensitivitySlider", padSens), ("pilotingFreeLookToggle", freeLook));
+        padSens.onValueChanged.AddListener(sm.AdjustControllerSensitvity); freeLook.onValueChanged.AddListener(sm.SetPilotingFreeLook);
+        options.SetActive(false); // hidden in the scene: menu.Start opens it once, so its Awake loads the settings
         MkButton("Apply", options.transform, "Apply", sm.ApplySettings);
         MkButton("Back", options.transform, "Back", () => m.SetMenuMode((int)menu.MenuMode.splashMenu));
 
@@ -310,6 +315,7 @@ static class HangarScene
             ("trackButtonText", MkText("TrackText", questPanel.transform, "Track Quest")), ("trackQuestButton", UI("Track", questPanel.transform)),
             ("questObjectiveProto", Entry("Objective", questPanel.transform)), ("descriptionText", MkText("Description", questPanel.transform, "")));
         ProgressMenus(qm, qlist, m, splash.transform, hud.transform);
+        CargoHaulMenu(qm, haul);
         foreach (var p in new[] { research, challenges, cosmetics, stock, tutorials, haul, questPanel }) p.SetActive(false);
 
         // Notifications (NotificationCenter: the game's toasts, e.g. the Duelmaster's, challenge popups), on the quest canvas that
@@ -651,6 +657,18 @@ static class HangarScene
         node.researchName = title; node.reseatchDescription = description; node.challengeCompletes = completes; node.researchCost = cost;
         Set(node, ("rm", rm), ("challengesRequiredToAttempt", new QuestManager.Challenge[0]),
             ("researchStatusRing", UI("Ring", node.transform, typeof(Image)).GetComponent<Image>()), ("researchIcon", node.GetComponent<Image>()));
+    }
+
+    // The haul summary back in the hangar (QuestManager.ShowCargoHaul): the resources' names, the bounties, and a column per
+    // haul made from the hidden one.
+    static void CargoHaulMenu(QuestManager qm, GameObject haul)
+    {
+        var hauls = UI("Hauls", haul.transform, typeof(VerticalLayoutGroup));
+        var column = MkText("Haul", hauls.transform, "");
+        column.gameObject.SetActive(false);
+        Set(qm, ("resourceNamesText", MkText("Resources", haul.transform, "")), ("collectedBountyText", MkText("CollectedBounty", haul.transform, "")),
+            ("acquiredBountyText", MkText("AcquiredBounty", haul.transform, "")), ("cargoHaulDisplayPrefab", column.gameObject),
+            ("cargoMenuLG", haul.GetComponent<RectTransform>()), ("cargoHaulsLG", hauls.GetComponent<RectTransform>()));
     }
 
     static custCube Row(string name, object parent, params Type[] extra)

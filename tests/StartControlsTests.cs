@@ -9,6 +9,12 @@ public class StartControlsTests : TestWorld
 {
     static readonly string[] hostLobby = { "click Canvas/Splash/Multiplayer", "frames 60", "click LobbyCanvas/DMManager/Lobby/Main/Multiplayer/Host", "frames 120" };
 
+    // From the hangar to the host's captain in the world, respawned on the ship (the example ship, autosaved on first start).
+    internal static readonly string[] deployed = hostLobby.Concat(new[] {
+        "click LobbyCanvas/DMManager/Lobby/Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click LobbyCanvas/DMManager/Lobby/Captain/UseHangarShip",
+        "frames 120", "click LobbyCanvas/DMManager/Lobby/HostOptions/Launch", "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5",
+        "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 700", "click HUD/Respawn/QuickSelectChamber", "frames 400" }).ToArray();
+
     [Fact]
     public void TheFovSliderSetAndAppliedIsThereAfterARestart()
     {
@@ -44,11 +50,8 @@ public class StartControlsTests : TestWorld
     public void TheDuelmastersSecondAndThirdTabsCanBeClicked()
     {
         StartGame();
-        Do(hostLobby);
-        Do("click LobbyCanvas/DMManager/Lobby/Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click LobbyCanvas/DMManager/Lobby/Captain/UseHangarShip",
-            "frames 120", "click LobbyCanvas/DMManager/Lobby/HostOptions/Launch", "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5",
-            "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 700", "click HUD/Respawn/QuickSelectChamber", "frames 400",
-            "click HUD/Hud/Duelmaster", "frames 5", "click HUD/Contracts/Deployment/Regions/Tab(Clone)/Accept#2", "frames 5",
+        Do(deployed);
+        Do("click HUD/Hud/Duelmaster", "frames 5", "click HUD/Contracts/Deployment/Regions/Tab(Clone)/Accept#2", "frames 5",
             "click HUD/Contracts/Deployment/Regions/Tab(Clone)/Accept#3", "frames 5");
         var text = Object.FindObjectsOfType<TMPro.TMP_Text>().Single(t => t.name == "deployPointText").text;
         Assert.Contains("Team 1:<size=12>\nNo Captains", text); // the captain joined team 2 (the second tab)

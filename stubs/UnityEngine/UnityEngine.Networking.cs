@@ -210,10 +210,11 @@ namespace UnityEngine.Networking
             foreach (var c in conns) Drop(c, false, true); // last: a client may become the new host right here
         }
 
-        // The host's client stopping takes the objects spawned at run time with it (scene objects stay).
+        // The host's client stopping takes the objects spawned at run time with it; scene objects stay, switched off until
+        // spawned again (UNet's ClientScene.DestroyAllClientObjects).
         internal static void DestroyRuntimeObjects()
         {
-            foreach (var id in objects.Values.ToArray()) if (id != null && !id.sceneObject) Destroy(id.gameObject);
+            foreach (var id in objects.Values.ToArray()) if (id != null) { if (id.sceneObject) id.gameObject.SetActive(false); else Destroy(id.gameObject); }
         }
 
         public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) => s_Handlers[msgType] = handler;
