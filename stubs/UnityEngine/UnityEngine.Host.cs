@@ -107,11 +107,10 @@ namespace UnityEngine
                 Each("LateUpdate");
                 inEof = true; RunCoroutines(2); inEof = false;
                 if (EndOfFrame != null) Safe(EndOfFrame);
-                var due = destroys.Where(d => d.at <= Time.t + 1e-6).ToList();
-                destroys.RemoveAll(d => d.at <= Time.t + 1e-6);
-                foreach (var d in due) DestroyNow(d.obj);
+                DestroyDue();
                 var loads = pendingLoads.ToArray(); pendingLoads.Clear();
                 foreach (var l in loads) DoLoad(l.index, l.mode, l.op);
+                DestroyDue(); // what a loaded scene's Awake destroyed goes before rendering: it gets no Start
                 PlayerPrefs.Flush();
             }
             finally { InFrame = false; inEof = false; Time.inFixed = false; }
@@ -181,6 +180,12 @@ namespace UnityEngine
             var m = FindMethod(target.GetType(), name, 0);
             if (m == null) return;
             if (Invoke(target, m, null) is IEnumerator e && target is MonoBehaviour mb) StartCoroutine(mb, e, name);
+        }
+        static void DestroyDue()
+        {
+            var due = destroys.Where(d => d.at <= Time.t + 1e-6).ToList();
+            destroys.RemoveAll(d => d.at <= Time.t + 1e-6);
+            foreach (var d in due) DestroyNow(d.obj);
         }
         static void Safe(Action a) { try { a(); } catch (Exception e) { Debug.LogException(e); } }
         static void Each(string name)
@@ -387,7 +392,7 @@ namespace UnityEngine
         internal static void LoadScene(int index, LoadSceneMode mode, AsyncOperation op)
         {
             if (index < 0 || index >= scenes.Count) { if (index >= 0) Debug.LogError("Cannot load scene: Invalid scene index " + index); return; }
-            if (InFrame || op != null) pendingLoads.Add((index, mode, op)); else DoLoad(index, mode, null);
+            if (InFrame || op != null) pendingLoads.Add((index, mode, op)); else { DoLoad(index, mode, null); DestroyDue(); }
         }
         static void DoLoad(int index, LoadSceneMode mode, AsyncOperation op)
         {
