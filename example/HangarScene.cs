@@ -204,11 +204,13 @@ static class HangarScene
 
         var shipStats = MkPanel("ShipStatsMenu", ct);
         MkButton("Back", shipStats.transform, "Back", () => m.SetMenuMode((int)menu.MenuMode.building));
+        ShipStatRows(shipStats, g);
         var hudGo = UI("HUD", ct);
 
         // Saved ships browser (the garage's tile selector) and the tile prefab it makes.
         var tile = ShipTile();
         var saveBrowser = TileSelectorPanel("SaveBrowser", ct, tile, m, fc, TileSelector.MenuRole.loading);
+        SaveBrowserControls(saveBrowser);
 
         // Crosshair and the hangar part tooltip.
         var ch = UI("Crosshair", ct, typeof(CrosshairManager)).GetComponent<CrosshairManager>();
@@ -722,6 +724,58 @@ static class HangarScene
             ("selectedShipDetails", MkTMP("Details", p.transform, "")), ("sortTabs", new SortTabSource[0]));
         MkButton("Close", p.transform, "Close", ts.CloseMenu);
         return ts;
+    }
+
+    // The save browser's own controls: its lists (sort tabs), load/delete, the selected ship's archive/favourite/clear-tag
+    // buttons, and the Workshop upload (the upload menu with its terms, and the in-progress, complete and failed popups).
+    static void SaveBrowserControls(TileSelector ts)
+    {
+        var p = ts.transform;
+        var tabs = new[] { ("All", "All"), ("Favorite", "Favourites"), ("Archive", "Archive"), ("Workshop", "Workshop") }.Select(t =>
+        {
+            var sts = UI("Tab" + t.Item1, p, typeof(SortTabSource)).GetComponent<SortTabSource>();
+            sts.sortString = t.Item1; sts.activeIndicator = UI("Active", sts.transform);
+            MkButton("Button", sts.transform, t.Item2, () => ts.SetSortTab(sts));
+            return sts;
+        }).ToArray();
+        MkButton("LoadShip", p, "Load", ts.LoadActiveTile);
+        MkButton("DeleteShip", p, "Delete", ts.DeleteActiveTile);
+        GameObject tagButton(string name, string label, UnityAction a) => MkButton(name, p, label, a).transform.parent.gameObject;
+        var archive = tagButton("AddToArchive", "Archive", () => ts.SetSelectedShipTab("Archive"));
+        var favourite = tagButton("AddToFavorites", "Favourite", ts.FavoriteActiveTile);
+        var clear = tagButton("ClearTags", "Clear Tag", () => ts.SetSelectedShipTab(""));
+        var upload = UI("UploadMenu", p, typeof(Image));
+        MkText("Terms", upload.transform, "Uploads the selected ship to the Steam Workshop, under the Workshop legal agreement.");
+        MkButton("Upload", upload.transform, "Upload", ts.StartSteamUpload);
+        MkButton("TermsOfService", upload.transform, "Terms of Service", ts.OpenTermsOfService);
+        MkButton("Cancel", upload.transform, "Cancel", () => upload.SetActive(false));
+        MkButton("UploadToWorkshop", p, "Upload to Workshop", () => upload.SetActive(true));
+        MkButton("OpenWorkshop", p, "Open Workshop", ts.OpenWorkshop);
+        var inProgress = Warning("UploadInProgress", p, "Uploading to the Workshop...");
+        GameObject popup(string name, string text) { var w = Warning(name, p, text); MkButton("Ok", w.transform, "OK", ts.UploadCompleteAcknowledge); return w; }
+        var complete = popup("UploadComplete", "Upload complete!");
+        var failed = popup("UploadFailed", "Upload failed.");
+        foreach (var o in new[] { archive, favourite, clear, upload, inProgress, complete, failed }) o.SetActive(false);
+        Set(ts, ("sortTabs", tabs), ("addToArchiveButton", archive), ("addToFavoritesButton", favourite), ("clearTagsButton", clear),
+            ("uploadMenu", upload), ("uploadInProgress", inProgress), ("uploadComplete", complete), ("uploadFailed", failed));
+    }
+
+    // The Ship Stats panel (ShipStatDisplayManager): a row per stat it shows (ShipStatUIDisplay), refreshed as the panel opens.
+    static void ShipStatRows(GameObject panel, garage g)
+    {
+        var ssdm = panel.AddComponent<ShipStatDisplayManager>();
+        var statType = typeof(ShipStatUIDisplay).GetNestedType("ShipStat", System.Reflection.BindingFlags.NonPublic);
+        var rows = new List<ShipStatUIDisplay>();
+        foreach (var (stat, label) in new[] { ("weaponHP", "Weapon HP"), ("balloonHP", "Balloon HP"), ("engineHP", "Engine HP"),
+            ("wellHP", "Well HP"), ("propellerHP", "Propeller HP"), ("topSpeed", "Top speed"), ("thrust", "Thrust"), ("thrustCap", "Thrust cap"),
+            ("drag", "Drag"), ("weaponHPperFP", "Weapon HP per firepower"), ("verticalTopSpeed", "Vertical top speed"), ("verticalThrust", "Vertical thrust") })
+        {
+            var row = UI(char.ToUpper(stat[0]) + stat.Substring(1), panel, typeof(ShipStatUIDisplay)).GetComponent<ShipStatUIDisplay>();
+            MkText("Label", row.transform, label);
+            Set(row, ("manager", ssdm), ("statText", MkText("Value", row.transform, "")), ("statToShow", Enum.Parse(statType, stat)));
+            rows.Add(row);
+        }
+        Set(ssdm, ("statDisplays", rows), ("g", g));
     }
 
     static void Set(object target, params (string field, object value)[] values)

@@ -40,10 +40,10 @@ public static class Parts
         Part(Balloon, "Balloon", "Lifts 650 mass.", 150, 60, new[] { partTypes.lift }, typeof(balloon), cost: 20, p => { p.isBalloon = true; p.thrust = 6500; p.thrustOffset = Vector3.up; }),
         Part(Propeller, "Propeller", "Pushes the ship forward.", 100, 50, new[] { partTypes.propulsion }, typeof(propellor), cost: 15, p => { p.thrust = 1500; p.drawType = DrawType.movement; p.pressureDraw = 10; }),
         Part(Engine, "Engine", "Generates pressure for propellers and weapons.", 150, 100, new[] { partTypes.engine }, typeof(engine), cost: 25, p => { p.pressure = 100; p.ttType = cubeProps.tooltipType.BasicG; }),
-        Part(Cannon, "Cannon", "Fires heavy shot. Weapon group 1-4.", 120, 80, new[] { partTypes.weapon }, typeof(fixedCannon), cost: 30, p => { p.firepower = 100; p.pressureDraw = 20; p.drawType = DrawType.weapon; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; }),
+        Part(Cannon, "Cannon", "Fires heavy shot. Weapon group 1-4.", 120, 80, new[] { partTypes.weapon }, typeof(fixedCannon), cost: 30, p => { p.firepower = 100; p.pressureDraw = 20; p.drawType = DrawType.weapon; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; p.firepowerIncentives = Incentives(20, 40); }),
         Part(Helm, "Helm", "The control station the captain steers from.", 100, 50, new[] { partTypes.control }, typeof(controlStation), cost: 15, p => p.controlStation = true),
         Part(RespawnPod, "Respawn Chamber", "The crew respawn here.", 100, 80, new[] { partTypes.structure }, typeof(reconPod), cost: 20, p => p.reconPod = true),
-        Part(HeavyCannon, "Heavy Cannon", "Fires heavier shot. Unlocked by the research Heavy Weaponry.", 200, 150, new[] { partTypes.weapon }, typeof(fixedCannon), cost: 45, p => { p.firepower = 200; p.pressureDraw = 35; p.drawType = DrawType.weapon; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; p.unlocksWithChallenge = QuestManager.Challenge.rsHeavyWp; }),
+        Part(HeavyCannon, "Heavy Cannon", "Fires heavier shot. Unlocked by the research Heavy Weaponry.", 200, 150, new[] { partTypes.weapon }, typeof(fixedCannon), cost: 45, p => { p.firepower = 200; p.pressureDraw = 35; p.drawType = DrawType.weapon; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; p.unlocksWithChallenge = QuestManager.Challenge.rsHeavyWp; p.firepowerIncentives = Incentives(40, 80); }),
         Part(ToolCabinet, "Tool Cabinet", "Holds three revolvers for the crew (E: take or return one).", 100, 40, new[] { partTypes.structure }, typeof(toolCabinent), cost: 10),
         Part(SpyglassCabinet, "Spyglass Cabinet", "Holds three spyglasses for the crew (E: take or return one).", 100, 40, new[] { partTypes.structure }, typeof(toolCabinent), cost: 10),
         Part(Teleporter, "Teleporter", "A fort's teleportation node: forts only, one per fort.", 150, 100, new[] { partTypes.structure }, typeof(shipPart), cost: 40, p => { p.fortsOnly = true; p.showIfNotFort = true; p.teleporter = true; }),
@@ -81,6 +81,19 @@ public static class Parts
         if (battle != typeof(shipPart)) pf.AddComponent(battle);
         cp.battlePF = pf;
         return go;
+    }
+
+    // A cannon's firepower incentives (the game's provider assets): firepower not counted against the ship when it is
+    // the only cannon, or when it pairs with a cannon facing the opposite broadside (a cannon fires along its -z).
+    static FPIProvider[] Incentives(int single, int paired)
+    {
+        var one = ScriptableObject.CreateInstance<FPISingleCannonProvider>();
+        Set(one, "value", single); Set(one, "tag", "cannon");
+        one.description = $"<b>Single Cannon</b>: the ship's only cannon counts {single / 10} less firepower.";
+        var pair = ScriptableObject.CreateInstance<FPIPairedCannonProvider>();
+        Set(pair, "value", paired); Set(pair, "tag", "broadside"); Set(pair, "localForward", new Vector3(0, 0, -1));
+        pair.description = $"<b>Paired Broadsides</b>: facing a side, opposite another cannon facing the other side, it counts {paired / 10} less firepower.";
+        return new FPIProvider[] { one, pair };
     }
 
     static Vector3Int Dir(int d) => d switch { 0 => Vector3Int.right, 1 => Vector3Int.up, 2 => new Vector3Int(0, 0, 1), 3 => Vector3Int.left, 4 => Vector3Int.down, _ => new Vector3Int(0, 0, -1) };

@@ -1,0 +1,67 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// Issue 18, from the start: the hangar's ship stats and firepower incentives, the save browser, the Workshop upload.
+public class HangarStatsBrowserSandboxTests : TestWorld
+{
+    public HangarStatsBrowserSandboxTests() { NewSteamSession(); SettingsMenu.SettingsUpdateEvent = null; StartGame(); } // focus subscribes in Awake: the last world's is gone
+
+    static string Shown(string path) => GameObject.Find(path).GetComponent<Text>()?.text ?? GameObject.Find(path).GetComponent<TMPro.TMP_Text>().text;
+    static string[] Tiles() => Object.FindObjectsOfType<TSTile>().Where(t => t.gameObject.activeInHierarchy).Select(t => t.shipName).OrderBy(n => n).ToArray();
+    static string Stat(string row) { Do("key Tab", "click Canvas/PartMenus/Options/ShipStats"); var s = Shown("Canvas/ShipStatsMenu/" + row + "/Value"); Do("click Canvas/ShipStatsMenu/Back"); return s; }
+    static void Pick(string part) => Do("key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/" + part, "key Tab");
+
+    static void SaveTwoAndBrowse() => Do("click Canvas/Splash/Build", "type Canvas/PartMenus/Options/ShipName Alpha", "click Canvas/PartMenus/Options/Save",
+        "type Canvas/PartMenus/Options/ShipName Beta", "click Canvas/PartMenus/Options/Save", "click Canvas/PartMenus/Options/Load", "frames 30");
+
+    [Fact]
+    public void ShipStatsCountABalloonAndThePairedBroadsides()
+    {
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key DownArrow down", "frames 600", "key DownArrow up");
+        Pick("Balloon");
+        Do("key Mouse0");
+        Assert.Equal("150", Stat("BalloonHP"));
+        Pick("Cannon"); // two cells off the mirror line, turned to face a side: mirror mode places its twin facing the other side
+        Do("key D down", "frames 12", "key D up", "key Q", "key Mouse0");
+        Assert.Equal("240", Stat("WeaponHP"));
+        Assert.Equal("20.00", Stat("WeaponHPperFP")); // 240 HP over 12 firepower: 2 x 10, less the pair's 2 x 4
+        NoErrors();
+    }
+
+    [Fact]
+    public void TheSaveBrowserSelectsLoadsArchivesAndFavourites()
+    {
+        SaveTwoAndBrowse();
+        Do("click Canvas/SaveBrowser/Tiles/Layout/ShipTile(Clone)");
+        Assert.Equal("Alpha", Shown("Canvas/SaveBrowser/Details").Split('\n')[0]);
+        Do("click Canvas/SaveBrowser/AddToArchive");
+        Assert.Equal(new[] { "Beta", "Ex Skiff" }, Tiles());
+        Do("click Canvas/SaveBrowser/TabArchive/Button", "frames 5");
+        Assert.Equal(new[] { "Alpha" }, Tiles());
+        Do("click Canvas/SaveBrowser/TabAll/Button", "frames 5", "click Canvas/SaveBrowser/Tiles/Layout/ShipTile(Clone)", "click Canvas/SaveBrowser/AddToFavorites",
+            "click Canvas/SaveBrowser/TabFavorite/Button", "frames 5");
+        var favourite = Tiles().Single();
+        Do("click Canvas/SaveBrowser/Tiles/Layout/ShipTile(Clone)", "click Canvas/SaveBrowser/Tiles/Layout/ShipTile(Clone)", "frames 5");
+        Assert.Equal(favourite, garage.garageObj.saveName);
+        Assert.Null(GameObject.Find("Canvas/SaveBrowser"));
+        NoErrors();
+    }
+
+    [Fact]
+    public void ASavedShipUploadsToTheWorkshopAndTheExampleShipIsRefused()
+    {
+        SaveTwoAndBrowse();
+        Do("click Canvas/SaveBrowser/Tiles/Layout/ShipTile(Clone)", "click Canvas/SaveBrowser/UploadToWorkshop", "click Canvas/SaveBrowser/UploadMenu/Upload", "frames 5");
+        Assert.NotNull(GameObject.Find("Canvas/SaveBrowser/UploadComplete"));
+        Assert.Single(Directory.GetFiles(Path.Combine(dataFolder, "steam", "workshop"), "Alpha.ship", SearchOption.AllDirectories));
+        Do("click Canvas/SaveBrowser/UploadComplete/Ok", "click Canvas/SaveBrowser/AddToArchive", "click Canvas/SaveBrowser/Tiles/Layout/ShipTile(Clone)",
+            "click Canvas/SaveBrowser/UploadToWorkshop", "click Canvas/SaveBrowser/UploadMenu/Upload", "frames 5");
+        Assert.Equal("Ex Skiff", Shown("Canvas/SaveBrowser/Details").Split('\n')[0]);
+        Assert.Contains(ChatManager.chatManager.chatMessages, m => m.text == "Cannot upload example ship");
+        Assert.Single(Directory.GetDirectories(Path.Combine(dataFolder, "steam", "workshop")));
+        NoErrors();
+    }
+}
