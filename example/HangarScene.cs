@@ -75,6 +75,7 @@ static class HangarScene
         sandboxDrop.options.Add(new Dropdown.OptionData("Islands"));
         sandboxDrop.onValueChanged.AddListener(m.SetSandboxMap);
         var maps = new[] { Child("Sandbox Open Sky", garageGo.transform), Child("Sandbox Islands", garageGo.transform) };
+        Sandbox(splash, g);
 
         // Build HUD: the garage's live analytics.
         var hud = MkPanel("BuildHUD", ct);
@@ -724,6 +725,18 @@ static class HangarScene
             ("selectedShipDetails", MkTMP("Details", p.transform, "")), ("sortTabs", new SortTabSource[0]));
         MkButton("Close", p.transform, "Close", ts.CloseMenu);
         return ts;
+    }
+
+    // The sandbox: the garage's migrateToBattle takes the built ship (in the bottle it makes) to scene "battle",
+    // from the splash menu's Sandbox button (after the garage's checks; no part-by-part verification: RequireVerification off) or /sandbox.
+    static void Sandbox(GameObject splash, garage g)
+    {
+        var mtb = Child("Sandbox", g.transform).AddComponent<migrateToBattle>();
+        var failed = Warning("VerificationFailed", splash, "Verification failed: see the chat");
+        failed.SetActive(false);
+        Set(mtb, ("bottle", EngineHost.NewPrefab("bottle", typeof(localPlayer))), ("vFailedWarning", failed));
+        MkButton("Sandbox", splash, "Sandbox", () => mtb.migrate("battle"));
+        g.sandboxMTB = mtb;
     }
 
     // The save browser's own controls: its lists (sort tabs), load/delete, the selected ship's archive/favourite/clear-tag

@@ -1,6 +1,7 @@
 // The scene builders the engine stand-in runs for SceneManager.LoadScene: they put the game's own
 // components on objects, as the scene files would, with only the references those components read.
-// One file per scene: HangarScene.cs ("build"), LobbyScene.cs ("multiplayerLobby"), WorldScene.cs ("deathmatch").
+// One file per scene: HangarScene.cs ("build"), LobbyScene.cs ("multiplayerLobby"), WorldScene.cs ("deathmatch"),
+// BattleScene.cs ("battle", the single-player sandbox).
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -12,6 +13,7 @@ static partial class Scenes
         EngineHost.RegisterScene("build", Hangar);
         EngineHost.RegisterScene("deathmatch", World);
         EngineHost.RegisterScene("multiplayerLobby", Lobby);
+        EngineHost.RegisterScene("battle", Battle);
     }
 
     static GameObject Make(string name, Transform parent = null, params System.Type[] components)

@@ -1,13 +1,14 @@
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 18, from the start: the hangar's ship stats and firepower incentives, the save browser, the Workshop upload.
-public class HangarStatsBrowserSandboxTests : TestWorld
+// Issue 18, from the start: the hangar's ship stats and firepower incentives, the save browser, the Workshop upload, the sandbox.
+public class HangarStatsBrowserSandboxTests : EngineTest
 {
-    public HangarStatsBrowserSandboxTests() { NewSteamSession(); SettingsMenu.SettingsUpdateEvent = null; StartGame(); } // focus subscribes in Awake: the last world's is gone
+    public HangarStatsBrowserSandboxTests() { StartGame(); }
 
     static string Shown(string path) => GameObject.Find(path).GetComponent<Text>()?.text ?? GameObject.Find(path).GetComponent<TMPro.TMP_Text>().text;
     static string[] Tiles() => Object.FindObjectsOfType<TSTile>().Where(t => t.gameObject.activeInHierarchy).Select(t => t.shipName).OrderBy(n => n).ToArray();
@@ -62,6 +63,20 @@ public class HangarStatsBrowserSandboxTests : TestWorld
         Assert.Equal("Ex Skiff", Shown("Canvas/SaveBrowser/Details").Split('\n')[0]);
         Assert.Contains(ChatManager.chatManager.chatMessages, m => m.text == "Cannot upload example ship");
         Assert.Single(Directory.GetDirectories(Path.Combine(dataFolder, "steam", "workshop")));
+        NoErrors();
+    }
+
+    [Fact]
+    public void SandboxTakesTheBuiltShipIntoBattle()
+    {
+        Do("type ChatCanvas/Chat/Input /sandboxmap 1", "type ChatCanvas/Chat/Input /sandbox", "frames 120");
+        Assert.Equal("battle", SceneManager.GetActiveScene().name);
+        Assert.Equal(3, SceneManager.GetActiveScene().buildIndex);
+        Assert.Equal(GameModesData.GameModes.sand, GMData.GMDataScript.GameMode);
+        var ship = playercontrol.localPC.originalHomeShip.GetComponent<shipManager>();
+        Assert.Equal(7, ship.GetComponentsInChildren<shipPart>().Length); // the hangar's Ex Skiff
+        Do("type ChatCanvas/Chat/Input /cargo", "frames 30");
+        Assert.Equal(1, PlayerPrefs.GetInt("sandboxMap"));
         NoErrors();
     }
 }

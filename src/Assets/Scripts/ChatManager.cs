@@ -1378,7 +1378,7 @@ public class ChatManager : MonoBehaviour
 				garage.garageObj.sandboxMTB.EnterBattle("battle");
 				return true;
 			case "sandboxmap":
-				PlayerPrefs.SetInt("sandboxMap2", int.Parse(args[1]));
+				PlayerPrefs.SetInt("sandboxMap", int.Parse(args[1]));
 				return true;
 			case "hide":
 				ToggleHideChat();

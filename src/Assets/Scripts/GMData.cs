@@ -430,6 +430,19 @@ public class GMData : NetworkBehaviour
 		}
 		if (NetworkServer.active && GameMode == GameModesData.GameModes.expedition)
 			SetBonusActivity(Random.Range(0, bonusActivities));
+		if (GameMode == GameModesData.GameModes.sand)
+			StartCoroutine(StartSandbox());
+	}
+
+	// The single-player sandbox: the world hosts itself on its network manager, and the ship built in the hangar (its autosave)
+	// spawns for the local player at the scene's spawn point.
+	IEnumerator StartSandbox()
+	{
+		if (!NetworkServer.active && NetworkManager.singleton)
+			NetworkManager.singleton.StartHost();
+		yield return new WaitUntil(() => playercontrol.localPC);
+		matchStarted = true;
+		SpawnLocalPlayerShip();
 	}
 
 	void Update()
