@@ -11,7 +11,8 @@ using Cargo = CargoParcel.CargoItem;
 
 public static class Parts
 {
-    public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6, HeavyCannon = 7, ToolCabinet = 8, SpyglassCabinet = 9, Teleporter = 10;
+    public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6, HeavyCannon = 7, ToolCabinet = 8, SpyglassCabinet = 9, Teleporter = 10,
+        Turret = 11, AutoTurret = 12, Door = 13, HealingStation = 14;
 
     static GameObject[] prefabs;
     public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Scenes.LW.CompletePartPrefabs(Build()));
@@ -47,9 +48,13 @@ public static class Parts
         Part(ToolCabinet, "Tool Cabinet", "Holds three revolvers for the crew (E: take or return one).", 100, 40, new[] { partTypes.structure }, typeof(toolCabinent), cost: 10),
         Part(SpyglassCabinet, "Spyglass Cabinet", "Holds three spyglasses for the crew (E: take or return one).", 100, 40, new[] { partTypes.structure }, typeof(toolCabinent), cost: 10),
         Part(Teleporter, "Teleporter", "A fort's teleportation node: forts only, one per fort.", 150, 100, new[] { partTypes.structure }, typeof(shipPart), cost: 40, p => { p.fortsOnly = true; p.showIfNotFort = true; p.teleporter = true; }),
+        Part(Turret, "Turret", "A gunner's turret: Hold E to man it, aim with the mouse, fire, reload, E to leave.", 150, 90, new[] { partTypes.weapon }, typeof(turret), cost: 40, p => { p.firepower = 80; p.pressureDraw = 10; p.drawType = DrawType.weapon; }, typeof(TurretActivatable)),
+        Part(AutoTurret, "Auto Turret", "A turret with its own targetting brain: E toggles auto targetting.", 150, 100, new[] { partTypes.weapon }, typeof(turret), cost: 50, p => { p.firepower = 80; p.pressureDraw = 15; p.drawType = DrawType.weapon; }, typeof(TurretController)),
+        Part(Door, "Door", "Opens for its crew and allies.", 150, 40, new[] { partTypes.structure }, typeof(Door), cost: 10),
+        Part(HealingStation, "Healing Station", "Heals the crewman who uses it.", 100, 50, new[] { partTypes.structure }, typeof(HealingStation), cost: 25),
     };
 
-    static GameObject Part(int id, string name, string description, int hp, float mass, partTypes[] types, Type battle, int cost, Action<cubeProps> setup = null)
+    static GameObject Part(int id, string name, string description, int hp, float mass, partTypes[] types, Type battle, int cost, Action<cubeProps> setup = null, params Type[] more)
     {
         var go = EngineHost.NewPrefab(name, typeof(MeshFilter), typeof(MeshRenderer), typeof(BoxCollider), typeof(hitpoints), typeof(PartStatistics), typeof(cubeProps));
         go.layer = 8;
@@ -79,6 +84,7 @@ public static class Parts
         var pf = EngineHost.NewPrefab(name + " (battle)", typeof(MeshFilter), typeof(MeshRenderer), typeof(BoxCollider), typeof(shipPart));
         pf.GetComponent<shipPart>().hp = hp;
         if (battle != typeof(shipPart)) pf.AddComponent(battle);
+        foreach (var t in more) pf.AddComponent(t);
         cp.battlePF = pf;
         return go;
     }

@@ -99,15 +99,29 @@ namespace UnityEngine
             public List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
             public List<Transition> transitions = new List<Transition>();
         }
-        // Leaves a state for `to`: when its trigger is set (which it consumes), or with no trigger, when the state has played its length.
+        // Leaves a state for `to`: when its trigger is set (which it consumes), or with no trigger, when the state has played its length;
+        // with a parameter named, only while its value is within [min, max].
         public class Transition
         {
-            public string trigger, to;
+            public string trigger, to, parameter;
+            public float min = float.MinValue, max = float.MaxValue;
         }
         public List<State> states = new List<State>();
+        public List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
         internal virtual RuntimeAnimatorController Source => this;
         internal virtual AnimationClip Clip(AnimationClip c) => c;
         public AnimationClip[] animationClips => Source.states.Select(s => s.motion).Where(c => c != null).Distinct().ToArray();
+    }
+
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+
+    public class AnimatorControllerParameter
+    {
+        public string name;
+        public AnimatorControllerParameterType type;
+        public float defaultFloat;
+        public int defaultInt;
+        public bool defaultBool;
     }
 
     public class AnimatorOverrideController : RuntimeAnimatorController
@@ -171,6 +185,8 @@ namespace UnityEngine
                 while (layers.Count <= s.layer) layers.Add(new Layer());
             }
             if (layers.Count == 0) layers.Add(new Layer());
+            foreach (var p in controller.Source.parameters)
+                values.TryAdd(StringToHash(p.name), p.type == AnimatorControllerParameterType.Float ? p.defaultFloat : p.type == AnimatorControllerParameterType.Int ? p.defaultInt : p.defaultBool ? 1 : 0);
         }
         // Each animator gets its own behaviour instances, as in Unity.
         static StateMachineBehaviour Copy(StateMachineBehaviour b)
@@ -273,7 +289,7 @@ namespace UnityEngine
                 var clip = s.motion != null ? controller.Clip(s.motion) : null;
                 if (clip != null) foreach (var e in clip.events) if (e.time > was && e.time <= l.time) gameObject.SendMessage(e.functionName, SendMessageOptions.DontRequireReceiver);
                 if (l.state != s) continue;
-                var go = s.transitions.Find(t => t.trigger != null ? GetBool(t.trigger) : l.time >= Length(s));
+                var go = s.transitions.Find(t => (t.trigger != null ? GetBool(t.trigger) : l.time >= Length(s)) && (t.parameter == null || GetFloat(t.parameter) >= t.min && GetFloat(t.parameter) <= t.max));
                 if (go == null) continue;
                 if (go.trigger != null) ResetTrigger(go.trigger);
                 Play(go.to, li);

@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+// The start's parts (Parts.Prefabs) on a ship built in the hangar and flown in the world, used by its captain with the
+// start's commands: the README's deck ship with the part under test where the helm stands, so the captain respawns facing it.
+public class ShipPartsTests : TestWorld
+{
+    static void Launch(string part)
+    {
+        StartGame();
+        var readme = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "../../../../README.md"));
+        var session = readme.SkipWhile(l => l != "    click Canvas/Splash/Build").TakeWhile(l => l != "    screen").Select(l => l.Trim().Replace("Parts/Helm", "Parts/" + part)).ToList();
+        session.RemoveRange(session.IndexOf("click Canvas/PartMenus/PartsMenu/Depot/Parts/Heavy Cannon") - 1, 5); // no Heavy Cannon: the wood goes to the part
+        Do(session.Concat(new[] { "click HUD/Respawn/QuickSelectChamber", "frames 400" }).ToArray());
+    }
+
+    static string Note() => CrosshairManager.crosshair.actText.text;
+
+    [Fact]
+    public void AiGunnerHoldsTheTurretUntilTheCaptainTakesItAimsFiresReloadsAndLeaves()
+    {
+        Launch("Turret");
+        var t = Object.FindObjectOfType<turret>();
+        var pc = playercontrol.localPC;
+        Assert.True(t.isAI); // the AI gunner the ship is given at spawn (commands: AddAIGunner)
+        Assert.NotNull(t.GetComponentInChildren<turretAI>());
+        Assert.Equal("Hold E: Replace Gunner", Note());
+
+        Do("key E");
+        Assert.Same(pc, t.user);
+        Do("key RightArrow down", "frames 60", "key RightArrow up", "frames 30");
+        Assert.InRange(t.swivel.transform.localEulerAngles.y, 5, 90);
+
+        var ammo = new List<int>();
+        Do("key Mouse0 down");
+        for (int i = 0; i < 300; i++) { Do("frames 1"); ammo.Add(t.GetAmmo(0)); }
+        Do("key Mouse0 up");
+        int empty = ammo.IndexOf(0), reloaded = ammo.IndexOf(4, empty);
+        Assert.True(empty > 0 && reloaded > empty && ammo.Skip(reloaded).Contains(3), string.Join(",", ammo)); // a magazine of 4 fired, reloaded, fired again
+
+        Do("key E");
+        Assert.Null(t.user);
+        Assert.False(pc.movementOverride);
+        NoErrors();
+    }
+
+    [Fact]
+    public void DoorOpensAndShutsForItsCrew()
+    {
+        Launch("Door");
+        var door = Object.FindObjectOfType<Door>();
+        Assert.Equal("Open", Note());
+        Do("key E", "frames 200");
+        Assert.True(door.isActive);
+        Assert.Equal(1, door.a.GetFloat("active"));
+        Do("key E", "frames 200");
+        Assert.Equal(-1, door.a.GetFloat("active"));
+        NoErrors();
+    }
+
+    [Fact]
+    public void HealingStationHealsTheCrewman()
+    {
+        Launch("Healing Station");
+        var hp = playercontrol.localPC.hpModule;
+        hp.hp = 30;
+        Do("key E");
+        Assert.Equal(80, hp.hp);
+        NoErrors();
+    }
+
+    [Fact]
+    public void AutoTurretToggledOnShootsAPartOffAnEnemyShip()
+    {
+        Launch("Auto Turret");
+        var t = Object.FindObjectOfType<turret>();
+        Assert.Equal("Disable Auto Targetting", Note()); // on from spawn: its own AI gunner
+        Do("key E", "frames 5");
+        Assert.Equal("Enable Auto Targetting", Note());
+        Assert.False(t.isAI);
+        Do("key E", "frames 5");
+        Assert.True(t.isAI);
+
+        t.sm.targetingAggression = shipManager.TargetingAggression.aggressive; // the captain's order (the crew orders menu): any enemy, not only those who fired first
+        var skiff = new SaveData3 { version = 1, objID = new[] { Parts.Hull, Parts.Hull, Parts.Balloon }, rot = new byte[3], posx = new byte[] { 24, 25, 24 },
+            posy = new byte[] { 0, 0, 1 }, posz = new byte[] { 24, 24, 24 }, savedWeaponGroups = new sbyte[] { -1, -1, -1 } };
+        var target = AirshipGenerator.AsyncFileToShip(skiff, t.transform.position - t.ring.transform.forward * 60, Quaternion.identity, commands.cmds, 100,
+            GMData.GMDataScript.teamData.Length - 1).GetComponent<shipManager>(); // a ship of the AI team (always fair game) 60 m down the gun
+        for (int i = 0; i < 40 && target.sProps.parts.All(p => p && p.hp > 0); i++) Do("frames 100");
+        Assert.Contains(target.sProps.parts, p => !p || p.hp <= 0 && !p.gameObject.activeSelf); // shot away: it falls off the ship (or is gone with it)
+        NoErrors();
+    }
+}
