@@ -12,7 +12,8 @@ using Cargo = CargoParcel.CargoItem;
 public static class Parts
 {
     public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6, HeavyCannon = 7, ToolCabinet = 8, SpyglassCabinet = 9, Teleporter = 10,
-        Turret = 11, AutoTurret = 12, Door = 13, HealingStation = 14;
+        Turret = 11, AutoTurret = 12, Door = 13, HealingStation = 14,
+        Ladder = 15, DeployableLadder = 16, Ballast = 17, HardPoint = 18, TiltController = 19, PirateFlag = 20, ScrapBox = 21, Spotlight = 22;
 
     static GameObject[] prefabs;
     public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Scenes.LW.CompletePartPrefabs(Build()));
@@ -52,6 +53,14 @@ public static class Parts
         Part(AutoTurret, "Auto Turret", "A turret with its own targetting brain: E toggles auto targetting.", 150, 100, new[] { partTypes.weapon }, typeof(turret), cost: 50, p => { p.firepower = 80; p.pressureDraw = 15; p.drawType = DrawType.weapon; }, typeof(TurretController)),
         Part(Door, "Door", "Opens for its crew and allies.", 150, 40, new[] { partTypes.structure }, typeof(Door), cost: 10),
         Part(HealingStation, "Healing Station", "Heals the crewman who uses it.", 100, 50, new[] { partTypes.structure }, typeof(HealingStation), cost: 25),
+        Part(Ladder, "Ladder", "Climb it to reach the decks above.", 80, 20, new[] { partTypes.ladder }, typeof(ladder), cost: 5),
+        Part(DeployableLadder, "Deployable Ladder", "E lowers its rungs over the side, or raises them.", 80, 30, new[] { partTypes.ladder }, typeof(deployableLadder), cost: 10),
+        Part(Ballast, "Ballast", "Pushes the ship up while its weapon group is on.", 150, 80, new[] { partTypes.ballast }, typeof(ballast), cost: 20, p => { p.thrust = 3000; p.pressureDraw = 15; p.drawType = DrawType.utility; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; }),
+        Part(HardPoint, "Hard Point", "Armour: lends its hitpoints to the parts around it.", 400, 150, new[] { partTypes.armor }, typeof(HardPoint), cost: 20),
+        Part(TiltController, "Tilt Controller", "Lets the pilot tilt the ship while its weapon group is on.", 100, 50, new[] { partTypes.structure }, typeof(ShipTiltController), cost: 15, p => { p.pressureDraw = 10; p.drawType = DrawType.utility; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; }),
+        Part(PirateFlag, "Pirate Flag", "Flies the black flag: a bounty on the ship after a minute.", 60, 10, new[] { partTypes.flag }, typeof(PirateFlag), cost: 5),
+        Part(ScrapBox, "Scrap Box", "Stores scrap for repairs: tap E to take, hold E to deposit.", 100, 40, new[] { partTypes.structure }, typeof(scrapBox), cost: 10),
+        Part(Spotlight, "Spotlight", "E switches the light on or off.", 80, 30, new[] { partTypes.light }, typeof(TurnableSpotlight), cost: 10, p => p.drawType = DrawType.utility, typeof(SpotlightTrigger)),
     };
 
     static GameObject Part(int id, string name, string description, int hp, float mass, partTypes[] types, Type battle, int cost, Action<cubeProps> setup = null, params Type[] more)
