@@ -14,6 +14,7 @@ public static class Parts
     public const int Hull = 0, Balloon = 1, Propeller = 2, Engine = 3, Cannon = 4, Helm = 5, RespawnPod = 6, HeavyCannon = 7, ToolCabinet = 8, SpyglassCabinet = 9, Teleporter = 10,
         Turret = 11, AutoTurret = 12, Door = 13, HealingStation = 14,
         Ladder = 15, DeployableLadder = 16, Ballast = 17, HardPoint = 18, TiltController = 19, PirateFlag = 20, ScrapBox = 21, Spotlight = 22;
+    public const int Pad = 23, Tube = 24, Refinery = 25;
 
     static GameObject[] prefabs;
     public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Scenes.LW.CompletePartPrefabs(Build()));
@@ -61,6 +62,9 @@ public static class Parts
         Part(PirateFlag, "Pirate Flag", "Flies the black flag: a bounty on the ship after a minute.", 60, 10, new[] { partTypes.flag }, typeof(PirateFlag), cost: 5),
         Part(ScrapBox, "Scrap Box", "Stores scrap for repairs: tap E to take, hold E to deposit.", 100, 40, new[] { partTypes.structure }, typeof(scrapBox), cost: 10),
         Part(Spotlight, "Spotlight", "E switches the light on or off.", 80, 30, new[] { partTypes.light }, typeof(TurnableSpotlight), cost: 10, p => p.drawType = DrawType.utility, typeof(SpotlightTrigger)),
+        Part(Pad, "Cargo Pad", "Holds 32 parcels. E: store the parcel carried, hold E: take one.", 100, 40, new[] { partTypes.structure }, typeof(CargoPad), cost: 20, p => p.cargoCapacity = 32),
+        Part(Tube, "Cargo Tube", "Links cargo pads: E stores a parcel in them, hold E takes one.", 80, 20, new[] { partTypes.structure }, typeof(CargoTube), cost: 10),
+        Part(Refinery, "Resource Refinery", "Refines raw wood into petrified wood. Hold E: add a parcel, E: take the refined one.", 150, 120, new[] { partTypes.structure }, typeof(ResourceRefiner), cost: 40, p => { p.pressureDraw = 10; p.drawType = DrawType.movement; }),
     };
 
     static GameObject Part(int id, string name, string description, int hp, float mass, partTypes[] types, Type battle, int cost, Action<cubeProps> setup = null, params Type[] more)

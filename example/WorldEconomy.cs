@@ -1,0 +1,193 @@
+// The world's economy on the home isle (scene "deathmatch"): the fort (Fortress with its ContractProvider, contract boards,
+// delivery point and cargo dump), a second spawn region, trees and rocks to harvest, a refinery; the cargo parcel prefab
+// (GMData.parcelPrefab) and the parcel a player carries (InventoryCargo, tool 9); the HUD's contract list entry and the
+// resupply buttons; the HUD's "Fort" buttons open the fort's menus as its boards do in the game.
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+
+static partial class Scenes
+{
+    internal static partial class LW
+    {
+        public const int ParcelTool = 9; // the tool id the game picks parcels up as (CargoPad, CargoTube, ResourceRefiner)
+
+        // The isle cell prefab's pieces (before CellManager instantiates it).
+        public static void EconomyIsle(GameObject island)
+        {
+            island.GetComponent<CellData>().cellName = "Home Isle";
+            island.GetComponent<CellData>().contractDestinations = new[] { Vector2Int.zero }; // deliveries go to the isle's own delivery point
+            Fort(island);
+            Harvestables(island);
+            var refinery = Prefab("Refinery", island.transform, typeof(ResourceRefiner)); // a standalone refinery by the fort
+            refinery.transform.localPosition = new Vector3(10, 80, 30);
+            Refiner(refinery.GetComponent<ResourceRefiner>(), null);
+            // a second spawn region, east of the home isle (ExpeditionSpawnPointMarker registers its spot with GMData)
+            var marker = Prefab("EastSpawn", island.transform, typeof(ExpeditionSpawnPointMarker)).GetComponent<ExpeditionSpawnPointMarker>();
+            marker.region = "Eastern Reach"; marker.allowAirships = true; marker.airSpawnPoint = new Vector3(1400, 120, 200);
+        }
+
+        // The rest, on the live isle (cell) once CellManager has it up: the scene file's listeners (the fort boards' E).
+        public static void Economy(CellData isle, GMData gmd, UI_HUDManager hm, HUDContractSelector cs)
+        {
+            gmd.parcelPrefab = ParcelPrefab();
+            gmd.regionalSpawnLocations = gmd.regionalSpawnLocations.Append(new ExpeditionMapData.SpawnRegion { regionName = "Eastern Reach", regionDescription = "Open sea east of the home isles." }).ToArray();
+            var f = isle.GetComponentInChildren<Fortress>(true); // the cell comes up with the player near it
+            var provider = f.GetComponent<ContractProvider>();
+            foreach (var cwd in f.GetComponentsInChildren<ContractWorldDisplay>(true))
+                On(cwd).AddListener(pc => f.TakeContract(cwd));
+            Refinery(isle.GetComponentInChildren<ResourceRefiner>(true));
+
+            // the HUD's contract list entry (ContractSelector) and the resupply menu's buttons
+            var proto = cs.transform.Find("Regions/ContractTemplate");
+            var sel = proto.gameObject.AddComponent<ContractSelector>();
+            foreach (var field in new[] { "contractName", "contractDifficulty", "contractRequirements", "contractRewards", "contractDestination", "contractDescription" })
+                Set(sel, field, Text(field, proto, ""));
+            Set(sel, "selectButton", Button("Accept", proto, sel.SelectContract));
+            foreach (var (b, action) in new (string, UnityAction)[] { ("extractionButton", cs.ExtractHere), ("extractOnlyShipButton", cs.ExtractShipOnlyHere),
+                ("scrapRefillButton", cs.RefillScrapHere), ("repairButton", cs.RepairHere), ("toolRefillButton", cs.RefillToolsHere), ("extractCargoButton", cs.ExtractCargoHere),
+                ("changeShipButton", cs.ChangeHangarShip), ("abandonShipButton", cs.AbandonShip), ("abandonContractsButton", cs.AbandonContracts) })
+                cs.transform.Find(b).GetComponent<Button>().onClick.AddListener(action);
+            Button("rebuildButton", cs.transform, cs.RebuildHere);
+            Button("Close", cs.transform, cs.CloseMenu);
+            var fortMenu = Panel("Fort", hm.allMenus[2].transform);
+            Button("Contracts", fortMenu.transform, provider.OpenContractSelector);
+            Button("Resupply", fortMenu.transform, provider.OpenResupplySelector);
+            Button("Redeploy", fortMenu.transform, provider.OpenRedeploySelector);
+        }
+
+        // The fort by the spawn: its contract provider (deliveries and harvests, extraction), its delivery point and cargo dump
+        // 40 m below the spawn, a harvest board from level 0 and a delivery board from level 1 (taken with E), its level board.
+        static void Fort(GameObject island)
+        {
+            var go = Prefab("Fort", island.transform, typeof(ContractProvider), typeof(Fortress));
+            go.transform.localPosition = new Vector3(0, 80, 30);
+            var provider = go.GetComponent<ContractProvider>();
+            Set(provider, "possibleContractTypes", new[] { Contracts.Contract.ContractType.delivery, Contracts.Contract.ContractType.harvest });
+            Set(provider, "maxDifficulty", 0);
+            provider.contractCount = 3;
+            provider.providesExtraction = true;
+            var point = Prefab("DeliveryPoint", go.transform, typeof(CFDeliveryPoint), typeof(CargoDump));
+            provider.deliveryPoint = point.GetComponent<CFDeliveryPoint>();
+            provider.cargoDump = provider.deliveryPoint.cargoDump = point.GetComponent<CargoDump>();
+            var f = go.GetComponent<Fortress>();
+            f.benefitUnlocksAtLevel = new[] { 1, 2, 3, 4, 0, 99, 99, 99, 1, 99, 5 }.Concat(Enumerable.Repeat(99, 13)).ToArray();
+            f.reputationChallenge = QuestManager.Challenge.harborFortressReputation;
+            f.deliveryPoints = new[] { provider.deliveryPoint };
+            var extract = Prefab("ExtractCargo", go.transform);
+            extract.SetActive(false);
+            Set(f, "provider", provider);
+            Set(f, "challengesRequiringLevel", new QuestManager.Challenge[0]);
+            Set(f, "harvestContractDisplays", new[] { Board(go, "HarvestBoard") });
+            Set(f, "harvestContractDifficulties", new[] { 0 }); Set(f, "harvestContractLevelsUnlocked", new[] { 0 });
+            Set(f, "deliveryContractDisplays", new[] { Board(go, "DeliveryBoard") });
+            Set(f, "deliveryContractDifficulties", new[] { 0 }); Set(f, "deliveryContractLevelsUnlocked", new[] { 1 });
+            Set(f, "huntContractDisplays", new ContractWorldDisplay[0]);
+            Set(f, "levelText", Label("Level", go)); Set(f, "reputationText", Label("Reputation", go));
+            Set(f, "levelUpProgress", Prefab("Progress", go.transform, typeof(RectTransform)).GetComponent<RectTransform>());
+            Set(f, "levelUpBenefitsText", Label("Benefits", go));
+            Set(f, "cargoExtractionActivator", extract); Set(f, "cargoExtractionEfficiencyText", Label("Efficiency", extract));
+        }
+
+        static Text Label(string name, GameObject parent) => Prefab(name, parent.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+
+        // A contract board on the fort: its five lines; E takes its contract (wired in Economy).
+        static ContractWorldDisplay Board(GameObject fort, string name)
+        {
+            var go = Prefab(name, fort.transform, typeof(BoxCollider), typeof(ContractWorldDisplay));
+            go.tag = ActivatableTag;
+            var cwd = go.GetComponent<ContractWorldDisplay>();
+            cwd.texts = Enumerable.Range(0, 5).Select(i => Label("Line" + i, go)).ToArray();
+            return cwd;
+        }
+
+        // Trees (wood) and rocks (aetherium) on the isle: tagged "tree" for the tools that hit them; LayerCake gives them ids.
+        static void Harvestables(GameObject island)
+        {
+            foreach (var (name, x, resource) in new[] { ("Tree", 20, CargoParcel.CargoItem.wood), ("Rock", -20, CargoParcel.CargoItem.aetherium) })
+            {
+                var go = Prefab(name, island.transform, typeof(BoxCollider), typeof(pseudoTree));
+                go.tag = "tree";
+                go.transform.localPosition = new Vector3(x, 80, 0);
+                go.GetComponent<BoxCollider>().size = new Vector3(1, 4, 1);
+                var t = go.GetComponent<pseudoTree>();
+                Set(t, "dropsResource", resource);
+                t.particleSpawnPoint = go.transform;
+            }
+            island.GetComponent<LayerCake>().GetTrees();
+        }
+
+        // A cargo parcel (CargoParcel: floats, "E: Take X parcel"); carried, it is the player's tool 9 (InventoryCargo).
+        static GameObject ParcelPrefab()
+        {
+            var p = Prefab("CargoParcel", null, typeof(Rigidbody), typeof(BoxCollider), typeof(CargoParcel));
+            p.tag = ActivatableTag;
+            var cp = p.GetComponent<CargoParcel>();
+            Set(cp, "rb", p.GetComponent<Rigidbody>());
+            Set(cp, "maxDepth", 1f); Set(cp, "depthForce", 30f); Set(cp, "waterDrag", 2f);
+            Set(cp, "inventoryVersion", ParcelToolPrefab().GetComponent<toolBase>());
+            return p;
+        }
+
+        static GameObject parcelTool;
+        public static GameObject ParcelToolPrefab()
+        {
+            if (parcelTool) return parcelTool;
+            parcelTool = Prefab("ParcelTool", null, typeof(InventoryCargo));
+            var t = parcelTool.GetComponent<InventoryCargo>();
+            t.toolID = ParcelTool; t.toolName = "Parcel";
+            return parcelTool;
+        }
+
+        // A cargo pad's slots (where its parcels sit), one per parcel it holds; E stores, hold E takes (CargoPad is the Activatable).
+        public static void CargoPadSlots(CargoPad pad, int capacity)
+        {
+            pad.tag = ActivatableTag;
+            Set(pad, "cargoCapacity", capacity);
+            Set(pad, "parcelsOnPad", Enumerable.Range(0, capacity).Select(i => Prefab("Slot" + i, pad.transform)).ToArray());
+        }
+
+        // A refinery (on a ship, or standalone with no part): raw wood in, petrified wood out after 10 s; its smoke; its two
+        // activators ("Hold E: Add to refinery", "E: Take Parcel"), whose listeners Refinery() adds on the live object.
+        public static void Refiner(ResourceRefiner rr, shipPart sp)
+        {
+            if (sp) Set(rr, "sp", sp);
+            Set(rr, "acceptsResources", new[] { CargoParcel.CargoItem.wood });
+            rr.returnsResource = CargoParcel.CargoItem.hdWood;
+            Set(rr, "timeToSmeltParcel", 10f);
+            Set(rr, "ps", Prefab("Smoke", rr.transform, typeof(ParticleSystem)).GetComponent<ParticleSystem>());
+            var drop = Prefab("AddParcel", rr.transform, typeof(BoxCollider), typeof(Activatable)).GetComponent<Activatable>();
+            drop.tag = ActivatableTag; drop.channelled = true; drop.channelTime = 1;
+            Set(rr, "dropOffActivatable", drop);
+            var take = Prefab("TakeParcel", rr.transform, typeof(BoxCollider), typeof(Activatable));
+            take.tag = ActivatableTag;
+            take.SetActive(false);
+            Set(rr, "withdrawActivator", take);
+        }
+
+        // The scene file's listeners on a live refinery's activators.
+        static void Refinery(ResourceRefiner rr)
+        {
+            var drop = rr.transform.Find("AddParcel").GetComponent<Activatable>();
+            var take = rr.transform.Find("TakeParcel").GetComponent<Activatable>();
+            On(drop).AddListener(pc => rr.RequestAddParcel());
+            Note(drop).AddListener(a => rr.SetDropOffNote());
+            On(take).AddListener(pc => rr.RequestTakeReadyParcel());
+            Note(take).AddListener(rr.GetWithdrawNote);
+        }
+
+        static UnityEvent<playercontrol> On(Activatable a) => (UnityEvent<playercontrol>)Field(a, "onActivation");
+        static UnityEvent<Activatable> Note(Activatable a) => (UnityEvent<Activatable>)Field(a, "onGetNote");
+        static object Field(Activatable a, string name) => typeof(Activatable).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(a);
+
+        // The player carries parcels as tool 9 (playerInventory.allTools[9]).
+        public static void CarriesParcels(playerInventory inv)
+        {
+            var tools = (GameObject[])typeof(playerInventory).GetField("allTools", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(inv) ?? new GameObject[0];
+            if (tools.Length <= ParcelTool) System.Array.Resize(ref tools, ParcelTool + 1);
+            tools[ParcelTool] = ParcelToolPrefab();
+            Set(inv, "allTools", tools);
+        }
+    }
+}
