@@ -296,7 +296,8 @@ static class HangarScene
         {
             questName = questName(i),
             questDescription = "",
-            questStages = new[] { new QuestManager.QuestStage { questChallenge = (QuestManager.Challenge)(i + 1), requiresChallenges = new QuestManager.Challenge[0] } },
+            questStages = new[] { new QuestManager.QuestStage { questChallenge = (QuestManager.Challenge)(i + 1), requiresChallenges = new QuestManager.Challenge[0] } } // later stages the game advances
+                .Concat(Enumerable.Repeat(new QuestManager.QuestStage { questChallenge = QuestManager.Challenge.none, requiresChallenges = new QuestManager.Challenge[0] }, 6)).ToArray(), // (mining, contracts): untracked here
             completionChallenge = i >= 13 ? dailyDone[i - 13] : QuestManager.Challenge.unachievable, // a daily's reward is claimed once a day
             completionReward = new cubeProps.PartCost(),
             menuHeader = MkText("Quest" + i, questPanel.transform, questName(i)).transform,

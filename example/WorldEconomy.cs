@@ -18,10 +18,13 @@ static partial class Scenes
         {
             island.GetComponent<CellData>().cellName = "Home Isle";
             island.GetComponent<CellData>().contractDestinations = new[] { Vector2Int.zero }; // deliveries go to the isle's own delivery point
+            var ground = Prefab("Ground", island.transform, typeof(BoxCollider)); // the isle's flat top, 100 m up: 200 m across
+            ground.transform.localPosition = new Vector3(0, 99, 0);
+            ground.GetComponent<BoxCollider>().size = new Vector3(200, 2, 200);
             Fort(island);
             Harvestables(island);
             var refinery = Prefab("Refinery", island.transform, typeof(ResourceRefiner)); // a standalone refinery by the fort
-            refinery.transform.localPosition = new Vector3(10, 80, 30);
+            refinery.transform.localPosition = new Vector3(10, 101, 30);
             Refiner(refinery.GetComponent<ResourceRefiner>(), null);
             // a second spawn region, east of the home isle (ExpeditionSpawnPointMarker registers its spot with GMData)
             var marker = Prefab("EastSpawn", island.transform, typeof(ExpeditionSpawnPointMarker)).GetComponent<ExpeditionSpawnPointMarker>();
@@ -51,18 +54,28 @@ static partial class Scenes
                 cs.transform.Find(b).GetComponent<Button>().onClick.AddListener(action);
             Button("rebuildButton", cs.transform, cs.RebuildHere);
             Button("Close", cs.transform, cs.CloseMenu);
+            // the explanations shown for a first contract of a kind, and each resource's help window (a harvest's marker button)
+            foreach (var popup in new[] { "deliveryPopup", "harvestPopup", "huntPopup", "smugglingPopup", "rescuePopup", "capturePopup" })
+            {
+                var window = Text(popup, hm.allMenus[9].transform, "How this kind of contract works.");
+                Button("OK", window.transform, hm.HidePopupWindow).GetComponent<Button>().onClick.AddListener(hm.OpenLastMenu);
+                window.gameObject.SetActive(false);
+                Set(hm, popup, window.gameObject);
+            }
+            hm.resourceInfoWindows = CargoParcel.allCargoDatas.cargoDatas.Select(d => Text(d.cargoName, hm.HUDContainer.transform, d.cargoDescription).gameObject).ToArray();
+            foreach (var w in hm.resourceInfoWindows) w.SetActive(false);
             var fortMenu = Panel("Fort", hm.allMenus[2].transform);
             Button("Contracts", fortMenu.transform, provider.OpenContractSelector);
             Button("Resupply", fortMenu.transform, provider.OpenResupplySelector);
             Button("Redeploy", fortMenu.transform, provider.OpenRedeploySelector);
         }
 
-        // The fort by the spawn: its contract provider (deliveries and harvests, extraction), its delivery point and cargo dump
-        // 40 m below the spawn, a harvest board from level 0 and a delivery board from level 1 (taken with E), its level board.
+        // The fort on the isle below the spawn: its contract provider (deliveries and harvests, extraction), its delivery point and cargo dump
+        // (within the 75 m a ship unloads in), a harvest board from level 0 and a delivery board from level 1 (taken with E), its level board.
         static void Fort(GameObject island)
         {
             var go = Prefab("Fort", island.transform, typeof(ContractProvider), typeof(Fortress));
-            go.transform.localPosition = new Vector3(0, 80, 30);
+            go.transform.localPosition = new Vector3(0, 100, 30);
             var provider = go.GetComponent<ContractProvider>();
             Set(provider, "possibleContractTypes", new[] { Contracts.Contract.ContractType.delivery, Contracts.Contract.ContractType.harvest });
             Set(provider, "maxDifficulty", 0);
@@ -102,17 +115,19 @@ static partial class Scenes
             return cwd;
         }
 
-        // Trees (wood) and rocks (aetherium) on the isle: tagged "tree" for the tools that hit them; LayerCake gives them ids.
+        // A tree (wood) and a rock (aetherium) on the isle, mined by any blow (no tool required): tagged "tree" for the blows that hit
+        // them; LayerCake gives them ids.
         static void Harvestables(GameObject island)
         {
             foreach (var (name, x, resource) in new[] { ("Tree", 20, CargoParcel.CargoItem.wood), ("Rock", -20, CargoParcel.CargoItem.aetherium) })
             {
                 var go = Prefab(name, island.transform, typeof(BoxCollider), typeof(pseudoTree));
                 go.tag = "tree";
-                go.transform.localPosition = new Vector3(x, 80, 0);
+                go.transform.localPosition = new Vector3(x, 102, 0);
                 go.GetComponent<BoxCollider>().size = new Vector3(1, 4, 1);
                 var t = go.GetComponent<pseudoTree>();
                 Set(t, "dropsResource", resource);
+                Set(t, "requiresToolToMine", false);
                 t.particleSpawnPoint = go.transform;
             }
             island.GetComponent<LayerCake>().GetTrees();
@@ -188,6 +203,7 @@ static partial class Scenes
             if (tools.Length <= ParcelTool) System.Array.Resize(ref tools, ParcelTool + 1);
             tools[ParcelTool] = ParcelToolPrefab();
             Set(inv, "allTools", tools);
+            inv.invSize = 3; // the HUD's three tool slots
         }
     }
 }

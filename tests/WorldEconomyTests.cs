@@ -1,0 +1,98 @@
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+// The world's economy as the start builds it: the home isle's fort opened from the HUD (contracts, reputation, resupply,
+// extraction, redeploy), driven with the start's own commands.
+public class WorldEconomyTests : EngineTest
+{
+    // The ship last saved in the hangar (autosave.ship, which the lobby's "Use Hangar Ship" takes): the lobby example ship's deck with a cargo pad where its cannon was.
+    void HangarShipWithCargoPad()
+    {
+        var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 24, 0, 24), (Parts.Hull, 23, 0, 24), (Parts.Hull, 22, 0, 24), (Parts.Hull, 22, 1, 24),
+            (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 22, 2, 24), (Parts.Engine, 24, 0, 25), (Parts.Propeller, 24, 0, 23), (Parts.Pad, 24, 1, 23),
+            (Parts.Balloon, 24, 2, 24), (Parts.Balloon, 24, 2, 25) };
+        var save = new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(),
+            posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(), savedWeaponGroups = parts.Select(p => (sbyte)-1).ToArray() };
+        Directory.CreateDirectory(dataFolder);
+        using var f = File.Create(Path.Combine(dataFolder, "autosave.ship"));
+#pragma warning disable SYSLIB0011
+        new BinaryFormatter().Serialize(f, save);
+#pragma warning restore SYSLIB0011
+    }
+
+    // Host with the hangar's ship, launch, deploy, respawn on the ship over the fort and take its helm.
+    playercontrol Deployed()
+    {
+        StartGame();
+        Do("click Canvas/Splash/Multiplayer", "frames 60");
+        HangarShipWithCargoPad(); // as if saved in the hangar before
+        Do("click LobbyCanvas/DMManager/Lobby/Main/Multiplayer/Host", "frames 120",
+            "click LobbyCanvas/DMManager/Lobby/Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click LobbyCanvas/DMManager/Lobby/Captain/UseHangarShip", "frames 120",
+            "click LobbyCanvas/DMManager/Lobby/HostOptions/Launch", "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5",
+            "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 700", "click HUD/Respawn/QuickSelectChamber", "frames 400", "key E");
+        return playercontrol.localPC;
+    }
+
+    static bool Said(string start) => ChatManager.chatManager.chatMessages.Any(t => t.text.StartsWith(start));
+    static int Rep => QuestManager.qm.GetChallengeProgress(QuestManager.Challenge.harborFortressReputation);
+    static GameObject Offer(string kind) => Object.FindObjectsOfType<ContractSelector>().First(s => s.transform.Find("contractName").GetComponent<Text>().text == kind).transform.Find("Accept").gameObject;
+    static GameObject Region(string name) => Object.FindObjectsOfType<RedeploySelector>().Single(s => s.regionNameText.text == name).button.gameObject;
+
+    [Fact]
+    public void HarvestUnloadedAtTheFortPaysTheRewardAndReputationAndASecondContractIsRefusedForCapacity()
+    {
+        var pc = Deployed();
+        var ship = pc.homeShip;
+        Assert.Equal(32, ship.sProps.cargoCapacity);
+        Random.InitState(0); // the fort's offers, rolled when its board first opens: a harvest and a delivery among them
+        Do("click HUD/Hud/Fort/Contracts", "frames 2");
+        UIHost.Click(Offer("Harvest"));
+        Do("click HUD/Objectives/harvestPopup/OK", "frames 2"); // a first harvest's explanation, then back to the board
+        var c = pc.inventory.GetContract(0);
+        var resource = (CargoParcel.CargoItem)c.objectives[0].objectiveData.resource;
+        var pad = ship.sProps.cargoPads[0];
+        for (int i = 0; i < c.objectives[0].objectiveData.goal; i++) // the harvested parcels stored on the pad (E at the pad with a parcel)
+            pc.cmds.CmdAddCargoToPad(ship.gameObject, (ushort)pad.sp.partNum, CargoParcel.SpawnParcel(resource, ship.transform.position));
+        UIHost.Click(Offer("Delivery"));
+        Assert.True(Said("Contract Denied: Insufficient cargo capacity. Requires 8 additional capacity."));
+        Assert.Null(pc.inventory.GetContract(1));
+
+        EngineHost.RunFrames(900); // the fort's delivery point unloads the ship within 75 m, six parcels every 6 s
+        Assert.True(c.completed);
+        Assert.Equal(0, pad.GetCargoCount());
+        Assert.Equal(c.reward.cost, QuestManager.qm.resourceStockpile.resources[c.reward.resource.CargoToIndex()]);
+        Assert.Equal(200, Rep);
+        Assert.Equal("200/1000", GameObject.Find("Home Isle(Clone)/Fort/Reputation").GetComponent<Text>().text);
+        NoErrors();
+    }
+
+    [Fact]
+    public void ResupplyIsRefusedWithoutGoldAndAwayFromTheFortThenRepairsForGold()
+    {
+        var pc = Deployed();
+        Do("click HUD/Hud/Fort/Resupply", "frames 2", "click HUD/Contracts/Deployment/repairButton");
+        Assert.True(Said("Ship Repair Denied: Insufficient gold to purchase."));
+        QuestManager.qm.AddToStockpile(new[] { 10 }, QuestManager.StockpileTypes.itemsGained);
+        pc.homeShip.transform.position += new Vector3(300, 0, 0);
+        Do("click HUD/Contracts/Deployment/toolRefillButton");
+        Assert.True(Said("Failed: Homeship is not nearby."));
+        pc.homeShip.transform.position -= new Vector3(300, 0, 0);
+        Do("click HUD/Contracts/Deployment/scrapRefillButton", "frames 5");
+        Assert.Equal(8, QuestManager.qm.resourceStockpile.resources[0]);
+        NoErrors();
+    }
+
+    [Fact]
+    public void RedeployToTheSecondRegionIsRefusedWithinFiveMinutesOfTheLast()
+    {
+        var pc = Deployed();
+        Do("click HUD/Hud/Fort/Redeploy", "frames 5");
+        UIHost.Click(Region("Eastern Reach"));
+        Assert.True(Said("Next redeploy available in: "));
+    }
+}
