@@ -1,30 +1,29 @@
 // The world's economy on the home isle (scene "deathmatch"): the fort (Fortress with its ContractProvider, contract boards,
 // delivery point and cargo dump), a second spawn region, trees and rocks to harvest, a refinery; the cargo parcel prefab
-// (GMData.parcelPrefab) and the parcel a player carries (InventoryCargo, tool 9); the HUD's contract list entry and the
+// (GMData.parcelPrefab, carried as the player's tool 9); the HUD's contract list entry and the
 // resupply buttons; the HUD's "Fort" buttons open the fort's menus as its boards do in the game.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
+using Events = UnityEditor.Events.UnityEventTools;
 
 static partial class Scenes
 {
     internal static partial class LW
     {
-        public const int ParcelTool = 9; // the tool id the game picks parcels up as (CargoPad, CargoTube, ResourceRefiner)
-
         // The isle cell prefab's pieces (before CellManager instantiates it).
         public static void EconomyIsle(GameObject island)
         {
             island.GetComponent<CellData>().cellName = "Home Isle";
             island.GetComponent<CellData>().contractDestinations = new[] { Vector2Int.zero }; // deliveries go to the isle's own delivery point
-            var ground = Prefab("Ground", island.transform, typeof(BoxCollider)); // the isle's flat top, 100 m up: 200 m across
-            ground.transform.localPosition = new Vector3(0, 99, 0);
-            ground.GetComponent<BoxCollider>().size = new Vector3(200, 2, 200);
+            var ground = Prefab("Ground", island.transform, typeof(BoxCollider)); // the isle's flat top, 100 m up, south of the spawn (open sea below it)
+            ground.transform.localPosition = new Vector3(0, 99, -150);
+            ground.GetComponent<BoxCollider>().size = new Vector3(200, 2, 180);
             Fort(island);
             Harvestables(island);
             var refinery = Prefab("Refinery", island.transform, typeof(ResourceRefiner)); // a standalone refinery by the fort
-            refinery.transform.localPosition = new Vector3(10, 101, 30);
+            refinery.transform.localPosition = new Vector3(10, 101, -65);
             Refiner(refinery.GetComponent<ResourceRefiner>(), null);
             // a second spawn region, east of the home isle (ExpeditionSpawnPointMarker registers its spot with GMData)
             var marker = Prefab("EastSpawn", island.transform, typeof(ExpeditionSpawnPointMarker)).GetComponent<ExpeditionSpawnPointMarker>();
@@ -40,14 +39,15 @@ static partial class Scenes
             var provider = f.GetComponent<ContractProvider>();
             foreach (var cwd in f.GetComponentsInChildren<ContractWorldDisplay>(true))
                 On(cwd).AddListener(pc => f.TakeContract(cwd));
-            Refinery(isle.GetComponentInChildren<ResourceRefiner>(true));
 
             // the HUD's contract list entry (ContractSelector) and the resupply menu's buttons
             var proto = cs.transform.Find("Regions/ContractTemplate");
             var sel = proto.gameObject.AddComponent<ContractSelector>();
             foreach (var field in new[] { "contractName", "contractDifficulty", "contractRequirements", "contractRewards", "contractDestination", "contractDescription" })
                 Set(sel, field, Text(field, proto, ""));
-            Set(sel, "selectButton", Button("Accept", proto, sel.SelectContract));
+            var accept = Button("Accept", proto, null);
+            UnityEditor.Events.UnityEventTools.AddPersistentListener(accept.GetComponent<Button>().onClick, sel.SelectContract);
+            Set(sel, "selectButton", accept);
             foreach (var (b, action) in new (string, UnityAction)[] { ("extractionButton", cs.ExtractHere), ("extractOnlyShipButton", cs.ExtractShipOnlyHere),
                 ("scrapRefillButton", cs.RefillScrapHere), ("repairButton", cs.RepairHere), ("toolRefillButton", cs.RefillToolsHere), ("extractCargoButton", cs.ExtractCargoHere),
                 ("changeShipButton", cs.ChangeHangarShip), ("abandonShipButton", cs.AbandonShip), ("abandonContractsButton", cs.AbandonContracts) })
@@ -75,7 +75,7 @@ static partial class Scenes
         static void Fort(GameObject island)
         {
             var go = Prefab("Fort", island.transform, typeof(ContractProvider), typeof(Fortress));
-            go.transform.localPosition = new Vector3(0, 100, 30);
+            go.transform.localPosition = new Vector3(0, 100, -60);
             var provider = go.GetComponent<ContractProvider>();
             Set(provider, "possibleContractTypes", new[] { Contracts.Contract.ContractType.delivery, Contracts.Contract.ContractType.harvest });
             Set(provider, "maxDifficulty", 0);
@@ -123,7 +123,7 @@ static partial class Scenes
             {
                 var go = Prefab(name, island.transform, typeof(BoxCollider), typeof(pseudoTree));
                 go.tag = "tree";
-                go.transform.localPosition = new Vector3(x, 102, 0);
+                go.transform.localPosition = new Vector3(x, 102, -70);
                 go.GetComponent<BoxCollider>().size = new Vector3(1, 4, 1);
                 var t = go.GetComponent<pseudoTree>();
                 Set(t, "dropsResource", resource);
@@ -141,18 +141,8 @@ static partial class Scenes
             var cp = p.GetComponent<CargoParcel>();
             Set(cp, "rb", p.GetComponent<Rigidbody>());
             Set(cp, "maxDepth", 1f); Set(cp, "depthForce", 30f); Set(cp, "waterDrag", 2f);
-            Set(cp, "inventoryVersion", ParcelToolPrefab().GetComponent<toolBase>());
+            Set(cp, "inventoryVersion", Tools[ParcelID].GetComponent<toolBase>());
             return p;
-        }
-
-        static GameObject parcelTool;
-        public static GameObject ParcelToolPrefab()
-        {
-            if (parcelTool) return parcelTool;
-            parcelTool = Prefab("ParcelTool", null, typeof(InventoryCargo));
-            var t = parcelTool.GetComponent<InventoryCargo>();
-            t.toolID = ParcelTool; t.toolName = "Parcel";
-            return parcelTool;
         }
 
         // A cargo pad's slots (where its parcels sit), one per parcel it holds; E stores, hold E takes (CargoPad is the Activatable).
@@ -164,7 +154,7 @@ static partial class Scenes
         }
 
         // A refinery (on a ship, or standalone with no part): raw wood in, petrified wood out after 10 s; its smoke; its two
-        // activators ("Hold E: Add to refinery", "E: Take Parcel"), whose listeners Refinery() adds on the live object.
+        // activators ("Hold E: Add to refinery", "E: Take Parcel") and their inspector calls.
         public static void Refiner(ResourceRefiner rr, shipPart sp)
         {
             if (sp) Set(rr, "sp", sp);
@@ -175,35 +165,29 @@ static partial class Scenes
             var drop = Prefab("AddParcel", rr.transform, typeof(BoxCollider), typeof(Activatable)).GetComponent<Activatable>();
             drop.tag = ActivatableTag; drop.channelled = true; drop.channelTime = 1;
             Set(rr, "dropOffActivatable", drop);
-            var take = Prefab("TakeParcel", rr.transform, typeof(BoxCollider), typeof(Activatable));
+            Events.AddVoidPersistentListener(On(drop), rr.RequestAddParcel);
+            Events.AddVoidPersistentListener(Note(drop), rr.SetDropOffNote);
+            var take = Prefab("TakeParcel", rr.transform, typeof(BoxCollider), typeof(Activatable)).GetComponent<Activatable>();
             take.tag = ActivatableTag;
-            take.SetActive(false);
-            Set(rr, "withdrawActivator", take);
+            Events.AddVoidPersistentListener(On(take), rr.RequestTakeReadyParcel);
+            Events.AddPersistentListener(Note(take), rr.GetWithdrawNote);
+            take.gameObject.SetActive(false);
+            Set(rr, "withdrawActivator", take.gameObject);
         }
 
-        // The scene file's listeners on a live refinery's activators.
-        static void Refinery(ResourceRefiner rr)
+        // A cargo tube's activator: E stores the parcel carried in a linked pad, hold E takes one (CargoTube.Activate, ActivateAbort, GetNote).
+        public static void Tube(CargoTube tube, shipPart sp)
         {
-            var drop = rr.transform.Find("AddParcel").GetComponent<Activatable>();
-            var take = rr.transform.Find("TakeParcel").GetComponent<Activatable>();
-            On(drop).AddListener(pc => rr.RequestAddParcel());
-            Note(drop).AddListener(a => rr.SetDropOffNote());
-            On(take).AddListener(pc => rr.RequestTakeReadyParcel());
-            Note(take).AddListener(rr.GetWithdrawNote);
+            Set(tube, "sp", sp);
+            var a = tube.gameObject.AddComponent<Activatable>();
+            tube.tag = ActivatableTag; a.channelled = true; a.channelTime = 1;
+            Events.AddPersistentListener(On(a), tube.Activate);
+            Events.AddPersistentListener((UnityEvent<playercontrol>)Field(a, "onChannelAbort"), tube.ActivateAbort);
+            Events.AddPersistentListener(Note(a), tube.GetNote);
         }
 
         static UnityEvent<playercontrol> On(Activatable a) => (UnityEvent<playercontrol>)Field(a, "onActivation");
         static UnityEvent<Activatable> Note(Activatable a) => (UnityEvent<Activatable>)Field(a, "onGetNote");
         static object Field(Activatable a, string name) => typeof(Activatable).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(a);
-
-        // The player carries parcels as tool 9 (playerInventory.allTools[9]).
-        public static void CarriesParcels(playerInventory inv)
-        {
-            var tools = (GameObject[])typeof(playerInventory).GetField("allTools", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(inv) ?? new GameObject[0];
-            if (tools.Length <= ParcelTool) System.Array.Resize(ref tools, ParcelTool + 1);
-            tools[ParcelTool] = ParcelToolPrefab();
-            Set(inv, "allTools", tools);
-            inv.invSize = 3; // the HUD's three tool slots
-        }
     }
 }

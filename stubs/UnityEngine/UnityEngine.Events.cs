@@ -34,7 +34,7 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Calls()) a(arg0); }
+        public void Invoke(T0 arg0) { foreach (var d in Calls()) if (d is UnityAction<T0> a) a(arg0); else ((UnityAction)d)(); } // a void persistent call takes no argument
     }
 }
 
@@ -44,5 +44,7 @@ namespace UnityEditor.Events
     public static class UnityEventTools
     {
         public static void AddPersistentListener(UnityEngine.Events.UnityEvent unityEvent, UnityEngine.Events.UnityAction call) => unityEvent.AddPersistent(call);
+        public static void AddPersistentListener<T0>(UnityEngine.Events.UnityEvent<T0> unityEvent, UnityEngine.Events.UnityAction<T0> call) => unityEvent.AddPersistent(call);
+        public static void AddVoidPersistentListener(UnityEngine.Events.UnityEventBase unityEvent, UnityEngine.Events.UnityAction call) => unityEvent.AddPersistent(call);
     }
 }
