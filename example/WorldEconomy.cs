@@ -13,8 +13,10 @@ static partial class Scenes
     internal static partial class LW
     {
         // The isle cell prefab's pieces (before CellManager instantiates it).
-        public static void EconomyIsle(GameObject island)
+        public static void EconomyIsle(GameObject island, GMData gmd)
         {
+            gmd.regionalSpawnLocations = gmd.regionalSpawnLocations.Append(new ExpeditionMapData.SpawnRegion { regionName = "Eastern Reach", regionDescription = "Open sea east of the home isles." }).ToArray();
+
             island.GetComponent<CellData>().cellName = "Home Isle";
             island.GetComponent<CellData>().contractDestinations = new[] { Vector2Int.zero }; // deliveries go to the isle's own delivery point
             var ground = Prefab("Ground", island.transform, typeof(BoxCollider)); // the isle's flat top, 100 m up, south of the spawn (open sea below it)
@@ -25,7 +27,7 @@ static partial class Scenes
             var refinery = Prefab("Refinery", island.transform, typeof(ResourceRefiner)); // a standalone refinery by the fort
             refinery.transform.localPosition = new Vector3(10, 101, -65);
             Refiner(refinery.GetComponent<ResourceRefiner>(), null);
-            // a second spawn region, east of the home isle (ExpeditionSpawnPointMarker registers its spot with GMData)
+            // a second spawn region, east of the home isle (the isle's ExpeditionSpawnPointMarker registers its spot with it)
             var marker = Prefab("EastSpawn", island.transform, typeof(ExpeditionSpawnPointMarker)).GetComponent<ExpeditionSpawnPointMarker>();
             marker.region = "Eastern Reach"; marker.allowAirships = true; marker.airSpawnPoint = new Vector3(1400, 120, 200);
         }
@@ -34,7 +36,6 @@ static partial class Scenes
         public static void Economy(CellData isle, GMData gmd, UI_HUDManager hm, HUDContractSelector cs)
         {
             gmd.parcelPrefab = ParcelPrefab();
-            gmd.regionalSpawnLocations = gmd.regionalSpawnLocations.Append(new ExpeditionMapData.SpawnRegion { regionName = "Eastern Reach", regionDescription = "Open sea east of the home isles." }).ToArray();
             var f = isle.GetComponentInChildren<Fortress>(true); // the cell comes up with the player near it
             var provider = f.GetComponent<ContractProvider>();
             foreach (var cwd in f.GetComponentsInChildren<ContractWorldDisplay>(true))

@@ -88,11 +88,22 @@ public class WorldEconomyTests : EngineTest
     }
 
     [Fact]
-    public void RedeployToTheSecondRegionIsRefusedWithinFiveMinutesOfTheLast()
+    public void RedeployIsRefusedWithinFiveMinutesThenTakesTheShipToTheSecondRegion()
     {
         var pc = Deployed();
+        var first = pc.homeShip;
         Do("click HUD/Hud/Fort/Redeploy", "frames 5");
         UIHost.Click(Region("Eastern Reach"));
         Assert.True(Said("Next redeploy available in: "));
+        EngineHost.frameTime = 0.25f;
+        EngineHost.RunFrames(1200); // five minutes on
+        EngineHost.frameTime = 1 / 60f;
+        Do("click HUD/Hud/Fort/Redeploy", "frames 5");
+        UIHost.Click(Region("Eastern Reach"));
+        EngineHost.RunFrames(900);
+        Assert.True(Said("Starting redeploy..."));
+        Assert.False(first); // the old ship despawned, a new one built at the Eastern Reach's spot
+        Assert.True(pc.homeShip && pc.homeShip != first);
+        NoErrors();
     }
 }
