@@ -146,10 +146,10 @@ static partial class Scenes
             return p;
         }
 
-        // A cargo pad's slots (where its parcels sit), one per parcel it holds; E stores, hold E takes (CargoPad is the Activatable).
+        // A cargo pad's slots (where its parcels sit), one per parcel it holds; E stores, hold E (1 s) takes (CargoPad is the Activatable).
         public static void CargoPadSlots(CargoPad pad, int capacity)
         {
-            pad.tag = ActivatableTag;
+            pad.tag = ActivatableTag; pad.channelled = true; pad.channelTime = 1;
             Set(pad, "cargoCapacity", capacity);
             Set(pad, "parcelsOnPad", Enumerable.Range(0, capacity).Select(i => Prefab("Slot" + i, pad.transform)).ToArray());
         }

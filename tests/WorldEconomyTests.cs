@@ -106,4 +106,38 @@ public class WorldEconomyTests : EngineTest
         Assert.True(pc.homeShip && pc.homeShip != first);
         NoErrors();
     }
+
+    [Fact]
+    public void APunchedTreeDropsAWoodParcelTheRefineryTurnsIntoPetrifiedWoodThatIsStoredOnTheShipsPad()
+    {
+        var pc = Deployed();
+        Do("key E", "frames 30"); // off the helm
+        var tree = GameObject.Find("Home Isle(Clone)/Tree").GetComponent<pseudoTree>();
+        for (int i = 0; i < 3; i++) tree.DamageTreeWithTool(pc.inventory); // three punches (a blow's hit on a "tree"-tagged object)
+        EngineHost.RunFrames(5);
+        var wood = Object.FindObjectsOfType<CargoParcel>().Single();
+        Assert.Equal("E: Take Wood parcel", wood.GetNote());
+        wood.Activate(pc);
+        Do("frames 5", "key Alpha1", "frames 60");
+        Assert.IsType<InventoryCargo>(pc.activeTool);
+
+        var refinery = GameObject.Find("Home Isle(Clone)/Refinery");
+        var add = refinery.transform.Find("AddParcel").GetComponent<Activatable>();
+        Assert.StartsWith("Hold E: Add to refinery", add.GetNote());
+        add.Activate(pc); // the hold done
+        Do("frames 700"); // 10 s of smelting
+        var take = refinery.transform.Find("TakeParcel").GetComponent<Activatable>();
+        Assert.True(take.gameObject.activeSelf);
+        Assert.StartsWith("E: Take Parcel", take.GetNote());
+        take.Activate(pc);
+        Do("frames 5", "key Alpha1", "frames 60");
+        Assert.Equal(CargoParcel.CargoItem.hdWood, ((InventoryCargo)pc.activeTool).cargoParcel.cargoType);
+
+        var pad = pc.homeShip.sProps.cargoPads[0];
+        Assert.StartsWith("Cargo Pad Capacity: 0/32\nE: Store Cargo Parcel", pad.GetNote());
+        pad.ActivateAbortion(pc); // E let go before the hold
+        EngineHost.RunFrames(5);
+        Assert.Equal(CargoParcel.CargoItem.hdWood, pad.GetCargoInSlot(0).cargoType);
+        NoErrors();
+    }
 }
