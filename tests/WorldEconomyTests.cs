@@ -10,12 +10,13 @@ using Xunit;
 // extraction, redeploy), driven with the start's own commands.
 public class WorldEconomyTests : EngineTest
 {
-    // The ship last saved in the hangar (autosave.ship, which the lobby's "Use Hangar Ship" takes): the lobby example ship's deck with a cargo pad where its cannon was.
-    void HangarShipWithCargoPad()
+    // The ship last saved in the hangar (autosave.ship, which the lobby's "Use Hangar Ship" takes): the lobby example ship's deck with a cargo pad
+    // where its cannon was (175 wood, within the free 200), or with a cannon as well (205 wood).
+    void HangarShipWithCargoPad(bool cannon)
     {
         var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 24, 0, 24), (Parts.Hull, 23, 0, 24), (Parts.Hull, 22, 0, 24), (Parts.Hull, 22, 1, 24),
             (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 22, 2, 24), (Parts.Engine, 24, 0, 25), (Parts.Propeller, 24, 0, 23), (Parts.Pad, 24, 1, 23),
-            (Parts.Balloon, 24, 2, 24), (Parts.Balloon, 24, 2, 25) };
+            (Parts.Balloon, 24, 2, 24), (Parts.Balloon, 24, 2, 25), (Parts.Cannon, 23, 1, 24) }.Take(cannon ? 12 : 11).ToArray();
         var save = new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(),
             posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(), savedWeaponGroups = parts.Select(p => (sbyte)-1).ToArray() };
         Directory.CreateDirectory(dataFolder);
@@ -26,16 +27,21 @@ public class WorldEconomyTests : EngineTest
     }
 
     // Host with the hangar's ship, launch, deploy, respawn on the ship over the fort and take its helm.
-    playercontrol Deployed()
+    playercontrol Deployed(bool cannon = false)
     {
         StartGame();
+        Launch(cannon);
+        return playercontrol.localPC;
+    }
+
+    void Launch(bool cannon)
+    {
         Do("click Canvas/Splash/Multiplayer", "frames 60");
-        HangarShipWithCargoPad(); // as if saved in the hangar before
+        HangarShipWithCargoPad(cannon); // as if saved in the hangar before
         Do("click LobbyCanvas/DMManager/Lobby/Main/Multiplayer/Host", "frames 120",
             "click LobbyCanvas/DMManager/Lobby/Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click LobbyCanvas/DMManager/Lobby/Captain/UseHangarShip", "frames 120",
             "click LobbyCanvas/DMManager/Lobby/HostOptions/Launch", "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5",
             "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 700", "click HUD/Respawn/QuickSelectChamber", "frames 400", "key E");
-        return playercontrol.localPC;
     }
 
     static bool Said(string start) => ChatManager.chatManager.chatMessages.Any(t => t.text.StartsWith(start));
@@ -72,7 +78,7 @@ public class WorldEconomyTests : EngineTest
     }
 
     [Fact]
-    public void ResupplyIsRefusedWithoutGoldAndAwayFromTheFortThenRepairsForGold()
+    public void ResupplyIsRefusedWithoutGoldOrAwayFromTheFortExtractionBanksTheCargoAndTheNextShipIsCharged()
     {
         var pc = Deployed();
         Do("click HUD/Hud/Fort/Resupply", "frames 2", "click HUD/Contracts/Deployment/repairButton");
@@ -84,8 +90,21 @@ public class WorldEconomyTests : EngineTest
         pc.homeShip.transform.position -= new Vector3(300, 0, 0);
         Do("click HUD/Contracts/Deployment/scrapRefillButton", "frames 5");
         Assert.Equal(8, QuestManager.qm.resourceStockpile.resources[0]);
+
+        var pad = pc.homeShip.sProps.cargoPads[0];
+        foreach (var c in new[] { CargoParcel.CargoItem.wood, CargoParcel.CargoItem.wood }) // two wood parcels stored on the pad
+            pc.cmds.CmdAddCargoToPad(pc.homeShip.gameObject, (ushort)pad.sp.partNum, CargoParcel.SpawnParcel(c, pc.homeShip.transform.position));
+        Do("click HUD/Contracts/Deployment/extractionButton", "frames 600"); // extracted at the fort: back in the hangar
+        Assert.Equal("build", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.Equal(60, Wood); // the cargo banked (a starter ship's parts refund nothing)
+        Assert.Contains("Wood", GameObject.Find("QuestCanvas/CargoHaul/Resources").GetComponent<Text>().text);
+
+        Launch(cannon: true); // a ship of 205 wood: the 5 over the free 200 are charged when it spawns
+        Assert.Equal(55, Wood);
         NoErrors();
     }
+
+    static int Wood => QuestManager.qm.resourceStockpile.resources[CargoParcel.CargoItem.wood.CargoToIndex()];
 
     [Fact]
     public void RedeployIsRefusedWithinFiveMinutesThenTakesTheShipToTheSecondRegion()
