@@ -1,0 +1,42 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// The world of the start as a player reaches it: the host launches with the lobby's example ship, deploys and respawns
+// aboard; then the world map (cells, blips, facilities), weather and hazards.
+public class WorldMapAndWeatherTests : TestWorld
+{
+    public WorldMapAndWeatherTests() => NewSteamSession();
+
+    // The world from the start: the host launches with the lobby's example ship, deploys, respawns aboard and takes the
+    // helm; what the world logs from here on counts.
+    void InWorld()
+    {
+        StartGame();
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Multiplayer", "frames 60",
+            "click LobbyCanvas/DMManager/Lobby/Main/Multiplayer/Host", "frames 120",
+            "click LobbyCanvas/DMManager/Lobby/Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60",
+            "click LobbyCanvas/DMManager/Lobby/Captain/UseExampleShip", "frames 120",
+            "click LobbyCanvas/DMManager/Lobby/HostOptions/Launch", "frames 300",
+            "click HUD/reconnectOverlay/SelectSpawn", "frames 5", "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 700",
+            "click HUD/Respawn/QuickSelectChamber", "frames 400", "key E", "frames 5");
+        errors.Clear();
+    }
+
+    static string MarkerDistance() => GameObject.Find("HUD/markerAnchor/CompassMarker(Clone)/Distance").GetComponent<UnityEngine.UI.Text>().text;
+
+    [Fact]
+    public void TeleportingToACellShiftsTheWorldOnceAndTheExtractionMarkerReadsItsDistance()
+    {
+        InWorld();
+        var gm = GMData.GMDataScript;
+        playercontrol.localPC.cmds.onlyThisUser.RpcTeleport(new Vector3(1 * 1024, gm.ceilingStart, 2 * 1024)); // the host's "/tp 1 2"
+        Do("frames 60");
+        Assert.Equal(new Vector2Int(1, 2), CellManager.cellManager.currentCell);
+        var d = int.Parse(MarkerDistance());
+        Do("frames 120");
+        Assert.InRange(d, 2200, 2400); // (1,2) to the extraction point (3,3): 2290 m
+        Assert.InRange(int.Parse(MarkerDistance()), d - 20, d + 20); // and stays there
+        NoErrors();
+    }
+}
