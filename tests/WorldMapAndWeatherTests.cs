@@ -9,15 +9,16 @@ public class WorldMapAndWeatherTests : TestWorld
     public WorldMapAndWeatherTests() => NewSteamSession();
 
     // The world from the start: the host launches with the lobby's example ship, deploys, respawns aboard and takes the
-    // helm; what the world logs from here on counts.
-    void InWorld()
+    // helm (with a faction if one is named); what the world logs from here on counts.
+    void InWorld(string faction = null)
     {
         StartGame();
         Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Multiplayer", "frames 60",
             "click LobbyCanvas/DMManager/Lobby/Main/Multiplayer/Host", "frames 120",
             "click LobbyCanvas/DMManager/Lobby/Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60",
-            "click LobbyCanvas/DMManager/Lobby/Captain/UseExampleShip", "frames 120",
-            "click LobbyCanvas/DMManager/Lobby/HostOptions/Launch", "frames 300",
+            "click LobbyCanvas/DMManager/Lobby/Captain/UseExampleShip", "frames 120");
+        if (faction != null) Do("type LobbyCanvas/DMManager/Lobby/Faction " + faction, "frames 5");
+        Do("click LobbyCanvas/DMManager/Lobby/HostOptions/Launch", "frames 300",
             "click HUD/reconnectOverlay/SelectSpawn", "frames 5", "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 700",
             "click HUD/Respawn/QuickSelectChamber", "frames 400", "key E", "frames 5");
         errors.Clear();
@@ -37,6 +38,17 @@ public class WorldMapAndWeatherTests : TestWorld
         Do("frames 120");
         Assert.InRange(d, 2200, 2400); // (1,2) to the extraction point (3,3): 2290 m
         Assert.InRange(int.Parse(MarkerDistance()), d - 20, d + 20); // and stays there
+        NoErrors();
+    }
+
+    [Fact]
+    public void ACaptainOfAFactionLaunchesAndHisShipsBlipShowsTheFactionsColours()
+    {
+        InWorld("Azure Knights");
+        var ship = playercontrol.localPC.originalHomeShip;
+        Assert.Equal(1ul, GMData.GMDataScript.teamData[ship.team].clanID);
+        Assert.Equal(Color.blue, ship.sProps.blipRenderer.material.GetColor("_PrimaryColor")); // faction 1's flag: blue and white
+        Assert.True(ship.sProps.blipRenderer.gameObject.activeSelf);
         NoErrors();
     }
 }
