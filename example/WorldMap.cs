@@ -1,4 +1,5 @@
-// Scene "deathmatch", continued: the world map's factions, weather and hazards (WorldScene.cs calls LW.Factions).
+// Scene "deathmatch", continued: the world map's factions, weather and hazards (WorldScene.cs calls LW.Factions and,
+// for the player prefab, LW.WeatherEffects).
 using System.Linq;
 using UnityEngine;
 
@@ -14,6 +15,16 @@ static partial class Scenes
             Set(flags, "patterns", Enumerable.Range(0, 14).Select(i => new Texture2D(16, 16)).ToArray()); // the three factions use patterns 12, 0 and 13
             foreach (var m in new[] { "borderMaterial", "blipCoreMaterial", "bannerMaterial" }) Set(flags, m, new Material(Shader.Find("Standard")) { name = m });
             Set(gm, "flagGenerator", flags);
+            // the nine kinds of weather newWeather selects (0 to 8; /weather, the shrine, a new day): overcast, rain or snow
+            var effects = new[] { MapData.Weather.None, MapData.Weather.rainy, MapData.Weather.snowy };
+            Set(gm, "weathers", Enumerable.Range(0, 9).Select(i => new Microstorm.SubWeather { weatherType = i + 1, weatherEffect = effects[i % 3] }).ToArray());
+        }
+
+        // The local player's view of each kind of weather (playercontrol.weatherEffects, by newWeather): clouds, rain or snow around him.
+        public static void WeatherEffects(playercontrol pc)
+        {
+            pc.weatherEffects = Enumerable.Range(0, 9).Select(i => Prefab("Weather" + i, pc.transform, typeof(ParticleSystem))).ToArray();
+            foreach (var e in pc.weatherEffects) e.SetActive(false);
         }
     }
 }

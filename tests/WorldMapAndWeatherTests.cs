@@ -51,4 +51,27 @@ public class WorldMapAndWeatherTests : TestWorld
         Assert.True(ship.sProps.blipRenderer.gameObject.activeSelf);
         NoErrors();
     }
+
+    [Fact]
+    public void TheWeatherSetByTheHostBecomesTheWorldsAndItsEffectShowsUntilItIsCleared()
+    {
+        InWorld();
+        var gm = GMData.GMDataScript;
+        var effects = playercontrol.localPC.weatherEffects;
+        gm.ForceWeather(2); // the host's "/weather 2": snow
+        Do("frames 2");
+        Assert.True(gm.IsSnowing());
+        Assert.False(gm.IsWeatherActive(MapData.Weather.rainy));
+        Assert.Equal(new[] { 2 }, Enumerable.Range(0, effects.Length).Where(i => effects[i].activeSelf));
+        gm.ForceWeather(1); // rain replaces it
+        Do("frames 2");
+        Assert.True(gm.IsWeatherActive(MapData.Weather.rainy));
+        Assert.False(gm.IsSnowing());
+        gm.ForceWeather(-1);
+        Do("frames 2");
+        Assert.False(gm.IsWeatherActive(MapData.Weather.rainy));
+        Assert.Empty(gm.subWeathers);
+        Assert.DoesNotContain(effects, e => e.activeSelf);
+        NoErrors();
+    }
 }

@@ -375,6 +375,8 @@ public class GMData : NetworkBehaviour
 	public bool interiorWeather;
 	public List<MapData.Weather> extraWeatherEffects = new List<MapData.Weather>();
 	public List<Microstorm.SubWeather> subWeathers = new List<Microstorm.SubWeather>();
+	[SerializeField] Microstorm.SubWeather[] weathers = new Microstorm.SubWeather[0]; // the world's kinds of weather, by newWeather (-1: none)
+	int weather = -1;
 	public float ceilingStart;
 	public float playerHeight;
 	public float waterTime;
@@ -459,6 +461,7 @@ public class GMData : NetworkBehaviour
 		foreach (Timer t in timers.ToArray())
 			t.Update();
 		timers.RemoveAll(t => t.IsComplete());
+		UpdateWeather();
 	}
 
 	// A new day brings new weather, unless somebody just changed it.
@@ -801,6 +804,44 @@ public class GMData : NetworkBehaviour
 		newWeather = w;
 		if (NetworkServer.active && commands.cmds)
 			commands.cmds.RpcSyncWeather(w);
+	}
+
+	// The weather newWeather selects is the world's, at full strength, and the local player sees its effect.
+	void UpdateWeather()
+	{
+		if (newWeather != weather)
+		{
+			SetWeather(weather, false);
+			weather = newWeather;
+			SetWeather(weather, true);
+		}
+		if (playercontrol.localPC)
+		{
+			GameObject[] effects = playercontrol.localPC.weatherEffects;
+			for (int i = 0; i < effects.Length; i++)
+			{
+				if (effects[i].activeSelf != (i == weather))
+					effects[i].SetActive(i == weather);
+			}
+		}
+	}
+
+	void SetWeather(int w, bool on)
+	{
+		if (w < 0 || w >= weathers.Length)
+			return;
+		Microstorm.SubWeather sw = weathers[w];
+		sw.strength = on ? 1f : 0f;
+		if (on)
+			subWeathers.Add(sw);
+		else
+			subWeathers.Remove(sw);
+		if (sw.weatherEffect == MapData.Weather.None)
+			return;
+		if (on)
+			extraWeatherEffects.Add(sw.weatherEffect);
+		else
+			extraWeatherEffects.Remove(sw.weatherEffect);
 	}
 
 	public bool IsWeatherActive(MapData.Weather w)
