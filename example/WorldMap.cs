@@ -1,4 +1,4 @@
-// Scene "deathmatch", continued: the world map's factions, weather and hazards (WorldScene.cs calls LW.Factions and,
+// Scene "deathmatch", continued: the world map's factions, weather and hazards (WorldScene.cs calls LW.MapFeatures and,
 // for the player prefab, LW.WeatherEffects).
 using System.Linq;
 using UnityEngine;
@@ -7,17 +7,35 @@ static partial class Scenes
 {
     internal static partial class LW
     {
+        // The factions, weather and hazards of the world map, on GMData and the island cell (before CellManager places it).
+        public static void MapFeatures(GMData gm, GameObject island)
+        {
+            Factions(gm);
+            Weather(gm);
+        }
+
         // The factions' flags (GMData.flagGenerator): a clan's colours paint its ships' blips, map markers and banners.
-        public static void Factions(GMData gm)
+        static void Factions(GMData gm)
         {
             var flags = ScriptableObject.CreateInstance<FlagGenerator>();
             Set(flags, "highSaturationColors", new[] { Color.red, Color.blue, Color.green, Color.yellow, new Color(0, 1, 1), new Color(1, 0, 1) });
             Set(flags, "patterns", Enumerable.Range(0, 14).Select(i => new Texture2D(16, 16)).ToArray()); // the three factions use patterns 12, 0 and 13
             foreach (var m in new[] { "borderMaterial", "blipCoreMaterial", "bannerMaterial" }) Set(flags, m, new Material(Shader.Find("Standard")) { name = m });
             Set(gm, "flagGenerator", flags);
-            // the nine kinds of weather newWeather selects (0 to 8; /weather, the shrine, a new day): overcast, rain or snow
+        }
+
+        // The nine kinds of weather newWeather selects (0 to 8; /weather, the shrine, a new day): calm (0-2), storm (3-5, type 1:
+        // lightning strikes) or squall (6-8), each overcast, rain or snow; and the lightning strike a storm calls (a particle bolt, thunder).
+        static void Weather(GMData gm)
+        {
             var effects = new[] { MapData.Weather.None, MapData.Weather.rainy, MapData.Weather.snowy };
-            Set(gm, "weathers", Enumerable.Range(0, 9).Select(i => new Microstorm.SubWeather { weatherType = i + 1, weatherEffect = effects[i % 3] }).ToArray());
+            Set(gm, "weathers", Enumerable.Range(0, 9).Select(i => new Microstorm.SubWeather { weatherType = i / 3, weatherEffect = effects[i % 3] }).ToArray());
+            var bolt = Prefab("LightningStrike", null, typeof(ParticleSystem), typeof(AudioSource), typeof(LightningStrike));
+            var ls = bolt.GetComponent<LightningStrike>();
+            Set(ls, "audioSource", bolt.GetComponent<AudioSource>());
+            Set(ls, "nearbyAudioClips", new[] { new AudioClip { length = 2 } });
+            Set(ls, "distantAudioClips", new[] { new AudioClip { length = 4 } });
+            Set(gm, "lightningStrikePrefab", bolt);
         }
 
         // The local player's view of each kind of weather (playercontrol.weatherEffects, by newWeather): clouds, rain or snow around him.

@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 // The world of the start as a player reaches it: the host launches with the lobby's example ship, deploys and respawns
@@ -72,6 +73,22 @@ public class WorldMapAndWeatherTests : TestWorld
         Assert.False(gm.IsWeatherActive(MapData.Weather.rainy));
         Assert.Empty(gm.subWeathers);
         Assert.DoesNotContain(effects, e => e.activeSelf);
+        NoErrors();
+    }
+
+    [Fact]
+    public void AStormStrikesLightningNearThePlayersAndCalmWeatherDoesNot()
+    {
+        InWorld();
+        var gm = GMData.GMDataScript;
+        gm.ForceWeather(1); // rain, no storm
+        Do("frames 600");
+        Assert.Empty(Object.FindObjectsOfType<LightningStrike>());
+        gm.ForceWeather(4); // a rain storm
+        Do("frames 600");
+        var bolts = Object.FindObjectsOfType<LightningStrike>(); // each lives 10 s: one strikes every 2 to 8 s, within 300 m of a player
+        Assert.NotEmpty(bolts);
+        Assert.All(bolts, b => Assert.InRange(Vector3.Distance(b.transform.position, playercontrol.localPC.transform.position), 0, 600));
         NoErrors();
     }
 }

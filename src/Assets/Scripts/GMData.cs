@@ -377,6 +377,7 @@ public class GMData : NetworkBehaviour
 	public List<Microstorm.SubWeather> subWeathers = new List<Microstorm.SubWeather>();
 	[SerializeField] Microstorm.SubWeather[] weathers = new Microstorm.SubWeather[0]; // the world's kinds of weather, by newWeather (-1: none)
 	int weather = -1;
+	float nextLightning;
 	public float ceilingStart;
 	public float playerHeight;
 	public float waterTime;
@@ -462,6 +463,7 @@ public class GMData : NetworkBehaviour
 			t.Update();
 		timers.RemoveAll(t => t.IsComplete());
 		UpdateWeather();
+		UpdateLightning();
 	}
 
 	// A new day brings new weather, unless somebody just changed it.
@@ -826,6 +828,25 @@ public class GMData : NetworkBehaviour
 		}
 	}
 
+	// A storm (a sub-weather of type 1, as a microstorm's) strikes lightning near a player every few seconds, the more often the stronger it is.
+	void UpdateLightning()
+	{
+		float storm = subWeathers.Where(sw => sw.weatherType == 1).Select(sw => sw.strength).DefaultIfEmpty().Max();
+		if (!NetworkServer.active || !commands.cmds || storm <= 0f)
+			return;
+		nextLightning -= Time.deltaTime * storm;
+		if (nextLightning > 0f)
+			return;
+		nextLightning = Random.Range(2f, 8f);
+		playerHP target = allPlayers.Where(pl => pl && !pl.dead).OrderBy(pl => Random.value).FirstOrDefault();
+		if (!target)
+			return;
+		Vector3 p = target.transform.position + new Vector3(Random.Range(-300f, 300f), 0f, Random.Range(-300f, 300f));
+		p.y = GetSeaLevel(p);
+		LightningStrike(p);
+		commands.cmds.RpcCallLightning(p);
+	}
+
 	void SetWeather(int w, bool on)
 	{
 		if (w < 0 || w >= weathers.Length)
@@ -862,7 +883,7 @@ public class GMData : NetworkBehaviour
 	public void LightningStrike(Vector3 p)
 	{
 		if (lightningStrikePrefab)
-			Instantiate(lightningStrikePrefab, p, Quaternion.identity);
+			Instantiate(lightningStrikePrefab, p, Quaternion.identity).GetComponent<global::LightningStrike>().ForceStrike();
 	}
 
 	public Vector3 GetWind()
