@@ -12,6 +12,7 @@ static partial class Scenes
         {
             Factions(gm);
             Weather(gm);
+            Hazards(island);
         }
 
         // The factions' flags (GMData.flagGenerator): a clan's colours paint its ships' blips, map markers and banners.
@@ -43,6 +44,17 @@ static partial class Scenes
         {
             pc.weatherEffects = Enumerable.Range(0, 9).Select(i => Prefab("Weather" + i, pc.transform, typeof(ParticleSystem))).ToArray();
             foreach (var e in pc.weatherEffects) e.SetActive(false);
+        }
+    
+        // The island's hazards: a kill zone off its shore (the saw-toothed rocks: ship parts inside are cut down, with the saw's sound).
+        static void Hazards(GameObject island)
+        {
+            var rocks = Prefab("KillZone", island.transform, typeof(BoxCollider), typeof(KillZone));
+            rocks.transform.localPosition = new Vector3(0, 100, 400);
+            var zone = rocks.GetComponent<BoxCollider>();
+            zone.isTrigger = true;
+            zone.size = new Vector3(60, 60, 60);
+            Fill(rocks.GetComponent<KillZone>(), "sawAudio", "buzzAudio");
         }
     }
 }

@@ -91,4 +91,16 @@ public class WorldMapAndWeatherTests : TestWorld
         Assert.All(bolts, b => Assert.InRange(Vector3.Distance(b.transform.position, playercontrol.localPC.transform.position), 0, 600));
         NoErrors();
     }
+
+    [Fact]
+    public void AShipFlyingIntoTheKillZoneLosesThePartsInside()
+    {
+        InWorld();
+        var ship = playercontrol.localPC.originalHomeShip;
+        Assert.All(ship.sProps.parts, p => Assert.True(p.alive));
+        ship.transform.position = Object.FindObjectOfType<KillZone>().transform.position;
+        Do("frames 60");
+        Assert.Contains(ship.sProps.parts, p => !p.alive);
+        NoErrors();
+    }
 }
