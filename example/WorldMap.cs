@@ -13,6 +13,7 @@ static partial class Scenes
             Factions(gm);
             Weather(gm);
             Hazards(island);
+            Facilities(island);
         }
 
         // The factions' flags (GMData.flagGenerator): a clan's colours paint its ships' blips, map markers and banners.
@@ -55,6 +56,24 @@ static partial class Scenes
             zone.isTrigger = true;
             zone.size = new Vector3(60, 60, 60);
             Fill(rocks.GetComponent<KillZone>(), "sawAudio", "buzzAudio");
+        }
+    
+        // The factions' facilities on the island, held by the faction with the most influence in its cell: a bunker and a ship
+        // factory (more influence), a listening post (rival ship positions), a radar tower (pings 10 t and heavier ships within
+        // 2.5 km on the owner's map), each with its map marker; the owner's banner (InfluenceDisplay).
+        static void Facilities(GameObject island)
+        {
+            int n = 0;
+            foreach (var kind in new[] { typeof(FactionBunker), typeof(ShipFactory), typeof(ListeningPost), typeof(ShipRadar) })
+            {
+                var f = Prefab(kind.Name, island.transform, kind);
+                f.transform.localPosition = new Vector3(-150 + 100 * n++, 30, -150);
+                Set(f.GetComponent(kind), "mapMarker", Prefab("MapMarker", f.transform, typeof(SpriteRenderer), typeof(Note)));
+                f.transform.Find("MapMarker").GetComponent<Note>().note = kind.Name;
+                if (f.GetComponent<ShipRadar>()) Set(f.GetComponent<ShipRadar>(), "radarCenter", f.transform);
+            }
+            var banner = Prefab("Banner", island.transform, typeof(InfluenceDisplay));
+            banner.GetComponent<InfluenceDisplay>().bannerRend = Prefab("Cloth", banner.transform, typeof(MeshRenderer)).GetComponent<MeshRenderer>();
         }
     }
 }

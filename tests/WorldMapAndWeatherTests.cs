@@ -103,4 +103,25 @@ public class WorldMapAndWeatherTests : TestWorld
         Assert.Contains(ship.sProps.parts, p => !p.alive);
         NoErrors();
     }
+
+    [Fact]
+    public void TheIslesFacilitiesGoToTheFactionWithItsInfluenceAndTheRadarShowsTheShipOnItsMap()
+    {
+        InWorld("Azure Knights");
+        var gm = GMData.GMDataScript;
+        var ship = playercontrol.localPC.originalHomeShip;
+        var azure = gm.GetClanData(1);
+        var contract = new Contracts.Contract { contractedTeam = ship.team }; // a contract done for the home isle's cell
+        contract.TryApplyingInfluence(0, 0, 400);
+        Assert.Equal(new[] { 0, 0 }, new[] { azure.factoriesControlled, azure.listeningPostsControlled });
+        contract.TryApplyingInfluence(0, 0, 200);
+        Assert.Equal(new[] { 3, 1 }, new[] { azure.factoriesControlled, azure.listeningPostsControlled }); // bunker, factory, listening post (a facility too)
+        Assert.Equal(azure.flag.bannerMaterial, Object.FindObjectOfType<InfluenceDisplay>().bannerRend.material);
+        Do("frames 660"); // the radar sweeps every 10 s: the example ship (0.9 t) is too light to show
+        Assert.Equal(0, ship.showMapMarker);
+        Set(ship, "startMass", 12000f); // as a medium ship
+        Do("frames 600");
+        Assert.Equal(1, ship.showMapMarker);
+        NoErrors();
+    }
 }
