@@ -31,9 +31,7 @@ public class WorldMapAndWeatherTests : TestWorld
     public void TeleportingToACellShiftsTheWorldOnceAndTheExtractionMarkerReadsItsDistance()
     {
         InWorld();
-        var gm = GMData.GMDataScript;
-        playercontrol.localPC.cmds.onlyThisUser.RpcTeleport(new Vector3(1 * 1024, gm.ceilingStart, 2 * 1024)); // the host's "/tp 1 2"
-        Do("frames 60");
+        Do("type ChatCanvas/Chat/Input /tp 1 2", "frames 60");
         Assert.Equal(new Vector2Int(1, 2), CellManager.cellManager.currentCell);
         var d = int.Parse(MarkerDistance());
         Do("frames 120");
@@ -59,17 +57,14 @@ public class WorldMapAndWeatherTests : TestWorld
         InWorld();
         var gm = GMData.GMDataScript;
         var effects = playercontrol.localPC.weatherEffects;
-        gm.ForceWeather(2); // the host's "/weather 2": snow
-        Do("frames 2");
+        Do("type ChatCanvas/Chat/Input /weather 2", "frames 2"); // snow
         Assert.True(gm.IsSnowing());
         Assert.False(gm.IsWeatherActive(MapData.Weather.rainy));
         Assert.Equal(new[] { 2 }, Enumerable.Range(0, effects.Length).Where(i => effects[i].activeSelf));
-        gm.ForceWeather(1); // rain replaces it
-        Do("frames 2");
+        Do("type ChatCanvas/Chat/Input /weather 1", "frames 2"); // rain replaces it
         Assert.True(gm.IsWeatherActive(MapData.Weather.rainy));
         Assert.False(gm.IsSnowing());
-        gm.ForceWeather(-1);
-        Do("frames 2");
+        Do("type ChatCanvas/Chat/Input /weather -1", "frames 2");
         Assert.False(gm.IsWeatherActive(MapData.Weather.rainy));
         Assert.Empty(gm.subWeathers);
         Assert.DoesNotContain(effects, e => e.activeSelf);
@@ -80,12 +75,9 @@ public class WorldMapAndWeatherTests : TestWorld
     public void AStormStrikesLightningNearThePlayersAndCalmWeatherDoesNot()
     {
         InWorld();
-        var gm = GMData.GMDataScript;
-        gm.ForceWeather(1); // rain, no storm
-        Do("frames 600");
+        Do("type ChatCanvas/Chat/Input /weather 1", "frames 600"); // rain, no storm
         Assert.Empty(Object.FindObjectsOfType<LightningStrike>());
-        gm.ForceWeather(4); // a rain storm
-        Do("frames 600");
+        Do("type ChatCanvas/Chat/Input /weather 4", "frames 600"); // a rain storm
         var bolts = Object.FindObjectsOfType<LightningStrike>(); // each lives 10 s: one strikes every 2 to 8 s, within 300 m of a player
         Assert.NotEmpty(bolts);
         Assert.All(bolts, b => Assert.InRange(Vector3.Distance(b.transform.position, playercontrol.localPC.transform.position), 0, 600));
