@@ -14,6 +14,33 @@ static partial class Scenes
             Weather(gm);
             Hazards(island);
             Facilities(island);
+            island.GetComponent<CellData>().cellName = "Home Isle";
+        }
+
+        // The map (M; the HUD's Map menu): a camera looking down on the world around the player; under the pointer (MapCasting) the
+        // cell's name, owner and influencers, and the note of the map blip there (layer 25: a ship's blip, a facility's marker).
+        public static void MapMenu(UI_HUDManager hm)
+        {
+            var menu = hm.allMenus[7].transform;
+            var map = Make("WorldMap", menu, typeof(RectTransform), typeof(MapCasting)).GetComponent<MapCasting>();
+            map.GetComponent<RectTransform>().sizeDelta = new Vector2(800, 800);
+            Set(map, "mapRect", map.GetComponent<RectTransform>());
+            hm.mapCamera.orthographic = true;
+            hm.mapCamera.transform.rotation = Quaternion.Euler(90, 0, 0);
+            Set(map, "mapCamera", hm.mapCamera);
+            foreach (var f in new[] { "outputText", "locationName", "locationInfo" })
+                Set(map, f, Make(f, map.transform, typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>());
+            Set(map, "ownerImage", Make("Owner", map.transform, typeof(RectTransform), typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.UI.Image>());
+        }
+
+        // A ship's blip as the map's pointer finds it (layer 25).
+        public static void MapBlip(GameObject blip, string note)
+        {
+            blip.layer = 25;
+            var c = blip.AddComponent<BoxCollider>();
+            c.isTrigger = true;
+            c.size = new Vector3(60, 10, 60);
+            blip.AddComponent<Note>().note = note;
         }
 
         // The factions' flags (GMData.flagGenerator): a clan's colours paint its ships' blips, map markers and banners.

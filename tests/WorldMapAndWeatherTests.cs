@@ -116,4 +116,17 @@ public class WorldMapAndWeatherTests : TestWorld
         Assert.Equal(1, ship.showMapMarker);
         NoErrors();
     }
+
+    [Fact]
+    public void TheMapShowsTheCellUnderThePointerWithItsOwnerAndInfluencers()
+    {
+        InWorld("Azure Knights");
+        new Contracts.Contract { contractedTeam = playercontrol.localPC.hpModule.team }.TryApplyingInfluence(2, 2, 600);
+        Do("key M", "frames 30"); // the whole map, the pointer at its centre: cell (2, 2)
+        var map = GameObject.Find("HUD/Map/WorldMap");
+        Assert.Equal("Open Waters", map.transform.Find("locationName").GetComponent<TMPro.TMP_Text>().text);
+        Assert.StartsWith("<align=\"center\">Azure Knights", map.transform.Find("locationInfo").GetComponent<TMPro.TMP_Text>().text);
+        Assert.Contains("600: Azure Knights", map.transform.Find("locationInfo").GetComponent<TMPro.TMP_Text>().text);
+        NoErrors();
+    }
 }
