@@ -33,6 +33,14 @@ static partial class Scenes
             Set(map, "ownerImage", Make("Owner", map.transform, typeof(RectTransform), typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.UI.Image>());
         }
 
+        // The damage modifier over a rival faction's ship (DamageModifierDisplay): the share of damage dealt or taken by fleet power.
+        public static void DamageModifier(shipManager sm)
+        {
+            var d = Prefab("DamageModifier", sm.transform, typeof(TMPro.TextMeshPro), typeof(DamageModifierDisplay)).GetComponent<DamageModifierDisplay>();
+            Set(d, "text", d.GetComponent<TMPro.TextMeshPro>());
+            Set(d, "sm", sm);
+        }
+
         // A ship's blip as the map's pointer finds it (layer 25).
         public static void MapBlip(GameObject blip, string note)
         {
@@ -83,6 +91,7 @@ static partial class Scenes
             zone.isTrigger = true;
             zone.size = new Vector3(60, 60, 60);
             Fill(rocks.GetComponent<KillZone>(), "sawAudio", "buzzAudio");
+            Set(rocks.AddComponent<EffectOnCollision>(), "effect", Prefab("Sparks", null, typeof(ParticleSystem))); // sparks on what enters
         }
     
         // The factions' facilities on the island, held by the faction with the most influence in its cell: a bunker and a ship

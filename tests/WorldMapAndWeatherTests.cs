@@ -91,6 +91,8 @@ public class WorldMapAndWeatherTests : TestWorld
         var ship = playercontrol.localPC.originalHomeShip;
         Assert.All(ship.sProps.parts, p => Assert.True(p.alive));
         ship.transform.position = Object.FindObjectOfType<KillZone>().transform.position;
+        Do("frames 2");
+        Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), p => p.name == "Sparks(Clone)"); // struck off the rocks (EffectOnCollision)
         Do("frames 60");
         Assert.Contains(ship.sProps.parts, p => !p.alive);
         NoErrors();
