@@ -73,6 +73,17 @@ static partial class Scenes
             Set(ls, "nearbyAudioClips", new[] { new AudioClip { length = 2 } });
             Set(ls, "distantAudioClips", new[] { new AudioClip { length = 4 } });
             Set(gm, "lightningStrikePrefab", bolt);
+            // the snow that falls around the camera while snow is the weather (SnowManager): a box of flakes, one burst
+            var snow = Inactive("Snow", null, typeof(SnowManager));
+            var flakes = Make("Flakes", snow.transform, typeof(ParticleSystem), typeof(ParticleSystemRenderer), typeof(AudioSource));
+            var ps = flakes.GetComponent<ParticleSystem>();
+            var shape = ps.shape; shape.scale = Vector3.one * 9;
+            Set(ps, "bursts", new[] { new ParticleSystem.Burst { count = 1600 } });
+            flakes.GetComponent<ParticleSystemRenderer>().material = new Material(Shader.Find("Standard")) { name = "Snowflake" };
+            var sm = snow.GetComponent<SnowManager>();
+            sm.ps = ps; sm.weatherType = MapData.Weather.snowy;
+            Set(sm, "audSrc", flakes.GetComponent<AudioSource>());
+            snow.SetActive(true);
         }
 
         // The local player's view of each kind of weather (playercontrol.weatherEffects, by newWeather): clouds, rain or snow around him.

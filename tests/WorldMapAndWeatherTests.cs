@@ -61,6 +61,9 @@ public class WorldMapAndWeatherTests : TestWorld
         Assert.True(gm.IsSnowing());
         Assert.False(gm.IsWeatherActive(MapData.Weather.rainy));
         Assert.Equal(new[] { 2 }, Enumerable.Range(0, effects.Length).Where(i => effects[i].activeSelf));
+        var snow = Object.FindObjectOfType<SnowManager>().ps;
+        Do("frames 60");
+        Assert.True(snow.isPlaying); // the snow falls around the camera
         Do("type ChatCanvas/Chat/Input /weather 1", "frames 2"); // rain replaces it
         Assert.True(gm.IsWeatherActive(MapData.Weather.rainy));
         Assert.False(gm.IsSnowing());
@@ -68,6 +71,8 @@ public class WorldMapAndWeatherTests : TestWorld
         Assert.False(gm.IsWeatherActive(MapData.Weather.rainy));
         Assert.Empty(gm.subWeathers);
         Assert.DoesNotContain(effects, e => e.activeSelf);
+        Do("frames 300");
+        Assert.False(snow.isPlaying);
         NoErrors();
     }
 
