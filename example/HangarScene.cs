@@ -519,10 +519,10 @@ static class HangarScene
 
     // Challenge data (the game's ChallengeData.bytes): one per challenge, done once; the ones behind a Steam achievement
     // link to it (its index in SteamAchievements' table) and say the deed its comment names; "complete all research"
-    // counts every research of the tree (two in the start).
+    // counts every research of the tree (two in the start). Each notifies the player of its progress (a popup).
     static QuestManager.ChallengeData ChallengeDatum(QuestManager.Challenge c)
     {
-        var d = new QuestManager.ChallengeData { challenge = c, name = Nice(c.ToString()), shortName = Nice(c.ToString()), description = Nice(c.ToString()), goal = 1 };
+        var d = new QuestManager.ChallengeData { challenge = c, name = Nice(c.ToString()), shortName = Nice(c.ToString()), description = Nice(c.ToString()), goal = 1, notifyOfProgress = true };
         if (achievements.TryGetValue(c, out var a)) { d.linkedToAchievement = true; d.linkedAchievement = a.id; d.description = a.deed; }
         if (c.ToString().StartsWith("completeAllResearch")) d.goal = 2;
         return d;

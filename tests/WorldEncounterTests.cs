@@ -1,0 +1,43 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// The world's events and encounters, from the start: its scenes and its commands.
+public class WorldEncounterTests : EngineTest
+{
+    static string[] Notifications() => Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text).ToArray();
+    static string Popup => GameObject.Find("HUD/HUDContainer/QuestPopup/Name").GetComponent<Text>().text;
+    static int Stockpiled => QuestManager.qm.resourceStockpile.resources.Sum();
+
+    [Fact]
+    public void ACompletedChallengeShowsItsPopup()
+    {
+        StartGame();
+        Do("click Canvas/Splash/Build", "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Cannon", "click Canvas/PartMenus/PartsMenu/PartInfo/GuideLink(Clone)#3", "frames 5");
+        Assert.Contains("Completed: OpenedGuides", Notifications());
+        NoErrors();
+    }
+
+    [Fact]
+    public void AShipFlownThroughTheRingsPassesThemAndIsRewardedForTheCircuit()
+    {
+        StartGame();
+        Deploy(); // the home isle's cell announces the race, 3 minutes ahead
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 10400");
+        Assert.False(GameObject.Find("RaceManager").transform.Find("raceTimer").gameObject.activeSelf); // started: the timer hides
+        var ship = playercontrol.localPC.homeShip;
+        var rings = Object.FindObjectsOfType<RaceCheckpoint>().OrderBy(r => r.name).ToArray();
+        foreach (var (ring, i) in new[] { 0, 1, 2, 0 }.Select((r, i) => (rings[r], i)))
+        {
+            ship.transform.position = ring.transform.position; // into the ring's trigger, then on out of it
+            Do("frames 3");
+            if (i == 0) Assert.Equal("Ring Passed", Popup);
+            ship.transform.position += Vector3.up * 100;
+            Do("frames 3");
+        }
+        Assert.False(GMData.GMDataScript.raceManager.IsRaceActive());
+        Assert.True(Stockpiled > 0);
+        NoErrors();
+    }
+}
