@@ -40,4 +40,17 @@ public class WorldEncounterTests : EngineTest
         Assert.True(Stockpiled > 0);
         NoErrors();
     }
+
+    [Fact]
+    public void TheHostsSpawnCommandsBringAIShipsWithBounties()
+    {
+        StartGame();
+        Deploy();
+        int before = GMData.GMDataScript.allAirships.Count(s => s.isAI); // the ships the cells spawned as the player came
+        Do("type ChatCanvas/Chat/Input /spawn 0 0", "type ChatCanvas/Chat/Input /spawncargo 0", "frames 120");
+        var ai = GMData.GMDataScript.allAirships.Where(s => s.isAI).ToArray();
+        Assert.Equal(before + 2, ai.Length);
+        Assert.All(ai, s => Assert.True(s.bounty == 100 && s.aiBrain.enabled && s.sProps.parts.Count(p => p) == 11));
+        NoErrors();
+    }
 }
