@@ -3,6 +3,7 @@
 // fly straight); the AI captain (AutoPilot) the airship prefab gives an AI ship.
 using System.Collections.Generic;
 using System.Linq;
+using UnityEditor.Events;
 using UnityEngine;
 
 static partial class Scenes
@@ -21,11 +22,48 @@ static partial class Scenes
             cm.cargoShipSpawns = Set();
         }
 
-        // switched on by the ship once its parts are in (shipManager.FinalizeBuild)
+        // switched on by the ship once its parts are in (shipManager.FinalizeBuild); the look a buffed (summoned) ship takes
         public static void AICaptain(shipManager sm)
         {
+            Set(sm, "materialSwapOptions", new[] { new Material(Shader.Find("Standard")) { name = "Spectral" } });
             sm.autoCaptainModule = Prefab("AutoCaptain", null, typeof(AutoPilot));
             sm.autoCaptainModule.GetComponent<AutoPilot>().enabled = false;
+        }
+    
+        // The home isle's events: the escort artifact may be spotted over it (CellData.hasEscortArtifact); a summoning bell (rung at
+        // night by a blow, it summons an AI ship with a skull bounty over the isle) and a resource cache (claimed with E for the crew
+        // and its allies), pseudoTrees of its LayerCake, tagged "tree" and "Activatable" for the blows and the use key.
+        public static void IsleEvents(GameObject island, EscortTheArtifact artifact)
+        {
+            var cell = island.GetComponent<CellData>();
+            cell.hasEscortArtifact = true;
+            Set(artifact, "chargedPS", artifact.gameObject.AddComponent<ParticleSystem>());
+            Set(artifact, "mapMarker", Make("MapMarker", artifact.transform).transform);
+            var bell = Prefab("SummoningBell", island.transform, typeof(BoxCollider), typeof(AudioSource), typeof(SummoningBell)).GetComponent<SummoningBell>();
+            bell.tag = "tree";
+            bell.transform.localPosition = new Vector3(0, 102, -60);
+            bell.audSrc = bell.GetComponent<AudioSource>();
+            bell.otherBells = new SummoningBell[0];
+            Set(bell, "shipToSummon", ShipText(ExampleShip()));
+            Set(bell, "requiresToolToMine", false);
+            Set(bell, "dropsResource", CargoParcel.CargoItem.none);
+            Set(bell, "hp", 1000); // rung again and again
+            bell.particleSpawnPoint = bell.transform;
+            var cache = Prefab("ResourceCache", island.transform, typeof(MeshFilter), typeof(BoxCollider), typeof(Activatable), typeof(ResourceCache)).GetComponent<ResourceCache>();
+            cache.tag = ActivatableTag;
+            cache.transform.localPosition = new Vector3(10, 101, -60);
+            Set(cache, "hp", 2); // claimable (3: locked until the isle's installation falls), once the cell rolls its resources
+            cache.spawnChance = 1;
+            Set(cache, "meshFilter", cache.GetComponent<MeshFilter>());
+            Set(cache, "activationCollider", cache.GetComponent<BoxCollider>());
+            Set(cache, "HUDMarker", Prefab("HUDMarker", cache.transform));
+            var use = cache.GetComponent<Activatable>();
+            Set(cache, "activator", use);
+            UnityEventTools.AddVoidPersistentListener((UnityEngine.Events.UnityEventBase)FieldOf(typeof(Activatable), "onActivation").GetValue(use), cache.DamageTree);
+            UnityEventTools.AddVoidPersistentListener((UnityEngine.Events.UnityEventBase)FieldOf(typeof(Activatable), "onGetNote").GetValue(use), cache.GetNote);
+            cache.cacheContents = new cubeProps.PartCost(CargoParcel.CargoItem.wood, 20);
+            cell.resourceCaches = new[] { cache };
+            cell.lc.GetTrees();
         }
     }
 }

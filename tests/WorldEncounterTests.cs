@@ -53,4 +53,26 @@ public class WorldEncounterTests : EngineTest
         Assert.All(ai, s => Assert.True(s.bounty == 100 && s.aiBrain.enabled && s.sProps.parts.Count(p => p) == 11));
         NoErrors();
     }
+
+    [Fact]
+    public void TheIslesBellRungAtNightSummonsASkullBountyShipAndItsCacheIsClaimedOnce()
+    {
+        StartGame();
+        Deploy();
+        var pc = playercontrol.localPC;
+        Do("type ChatCanvas/Chat/Input /tod 0.1", "frames 5");
+        Object.FindObjectOfType<SummoningBell>().DamageTreeWithTool(pc.inventory); // a blow on the bell, as the player's strike lands
+        Do("frames 60");
+        Assert.Contains(GMData.GMDataScript.allAirships, s => s.isAI && s.bounty == 200 && s.special == 1);
+
+        var cache = Object.FindObjectOfType<ResourceCache>().GetComponent<Activatable>();
+        Assert.Equal("Claim Cache for Allies", cache.GetNote());
+        cache.TryActivate(pc); // E, looking at it
+        Do("frames 30");
+        Assert.Equal(20, QuestManager.qm.resourceStockpile.resources[CargoParcel.CargoItem.wood.CargoToIndex()]);
+        Assert.Equal("Cache Empty", cache.GetNote());
+        cache.TryActivate(pc);
+        Assert.Contains("This cache has already been claimed!", ChatManager.chatManager.chatMessages.Select(t => t.text));
+        NoErrors();
+    }
 }
