@@ -20,8 +20,9 @@ public class HudAndNotificationTests : EngineTest
         Do("key Tab", "click HUD/Hud/Duelmaster", "click HUD/Contracts/Deployment/Regions/Tab(Clone)/Accept");
         Assert.Contains("Airman has joined Team 1. Awaiting additional captains.",
             Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text));
+        int shown = Object.FindObjectsOfType<NotificationPopup>().Length; // with the research's progress, from the hangar
         Do("click QuestCanvas/Notifications/Notification(Clone)", "frames 1"); // dismissed
-        Assert.Empty(Object.FindObjectsOfType<NotificationPopup>());
+        Assert.Equal(shown - 1, Object.FindObjectsOfType<NotificationPopup>().Length);
         NoErrors();
     }
 }
