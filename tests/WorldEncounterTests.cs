@@ -42,7 +42,7 @@ public class WorldEncounterTests : EngineTest
     }
 
     [Fact]
-    public void TheHostsSpawnCommandsBringAIShipsWithBounties()
+    public void TheHostsSpawnCommandsBringAIShipsWithBountiesPaidWhenDestroyed()
     {
         StartGame();
         Deploy();
@@ -51,6 +51,12 @@ public class WorldEncounterTests : EngineTest
         var ai = GMData.GMDataScript.allAirships.Where(s => s.isAI).ToArray();
         Assert.Equal(before + 2, ai.Length);
         Assert.All(ai, s => Assert.True(s.bounty == 100 && s.aiBrain.enabled && s.sProps.parts.Count(p => p) == 11));
+
+        var spawned = ai.Last();
+        spawned.DamageByPlayer(playercontrol.localPC.hpModule); // the player's shots break it apart
+        foreach (var part in spawned.sProps.parts.Where(p => p).ToArray()) damageManager.DamagePart(part, 10000);
+        Do("frames 10");
+        Assert.Equal(("Enemy Ship Defeated", "100 gold"), (Popup, GameObject.Find("HUD/HUDContainer/QuestPopup/Reward").GetComponent<Text>().text));
         NoErrors();
     }
 
