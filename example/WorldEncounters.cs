@@ -32,7 +32,7 @@ static partial class Scenes
     
         // The home isle's events: the escort artifact may be spotted over it (CellData.hasEscortArtifact); a summoning bell (rung at
         // night by a blow, it summons an AI ship with a skull bounty over the isle) and a resource cache (claimed with E for the crew
-        // and its allies), pseudoTrees of its LayerCake, tagged "tree" and "Activatable" for the blows and the use key; an AI ship encounter.
+        // and its allies), pseudoTrees of its LayerCake, tagged "tree" and "Activatable" for the blows and the use key.
         public static void IsleEvents(GameObject island, EscortTheArtifact artifact)
         {
             var cell = island.GetComponent<CellData>();
@@ -64,12 +64,6 @@ static partial class Scenes
             cache.cacheContents = new cubeProps.PartCost(CargoParcel.CargoItem.wood, 20);
             cell.resourceCaches = new[] { cache };
             cell.lc.GetTrees();
-            // an AI ship waiting off the isle (CellEncounterShipSpawn), spawned as the first player comes, with its bounty
-            var encounter = Prefab("EncounterShip", island.transform, typeof(CellEncounterShipSpawn)).GetComponent<CellEncounterShipSpawn>();
-            encounter.transform.localPosition = new Vector3(300, 120, 0);
-            Set(encounter, "shipList", new[] { new CellData.ShipSpawn { airship = ShipText(ExampleShip()), spawnOdds = 1, bounty = 100 } });
-            Set(encounter, "spawnChance", 1f);
-            Set(encounter, "safeEncounter", true);
         }
     }
 }

@@ -42,12 +42,11 @@ public class WorldEncounterTests : EngineTest
     }
 
     [Fact]
-    public void TheIslesEncounterAndTheHostsSpawnCommandsBringAIShipsWithBountiesPaidWhenDestroyed()
+    public void TheHostsSpawnCommandsBringAIShipsWithBountiesPaidWhenDestroyed()
     {
         StartGame();
         Deploy();
         int before = GMData.GMDataScript.allAirships.Count(s => s.isAI); // the ships the cells spawned as the player came
-        Assert.Contains(GMData.GMDataScript.allAirships, s => s.isAI && s.bounty == 100 && (s.transform.position - new Vector3(300, 120, 0)).magnitude < 50); // the isle's encounter
         Do("type ChatCanvas/Chat/Input /spawn 0 0", "type ChatCanvas/Chat/Input /spawncargo 0", "frames 120");
         var ai = GMData.GMDataScript.allAirships.Where(s => s.isAI).ToArray();
         Assert.Equal(before + 2, ai.Length);
