@@ -20,6 +20,7 @@ static partial class Scenes
             CellData.SpawnSet Set() => new CellData.SpawnSet { shipSpawns = new[] { spawn }, spawnPoints = new Transform[0], odds = 1 };
             cm.airshipSpawnsByDifficulty = Enumerable.Range(0, 3).Select(i => Set()).ToArray();
             cm.cargoShipSpawns = Set();
+            cm.cargoShipSpawns.shipSpawns = new[] { new CellData.ShipSpawn { airship = spawn.airship, bounty = 100 } }; // odds 0: no cargo ship sails the open sea unbidden
         }
 
         // switched on by the ship once its parts are in (shipManager.FinalizeBuild); the look a buffed (summoned) ship takes

@@ -46,7 +46,7 @@ public class WorldEncounterTests : EngineTest
     {
         StartGame();
         Deploy();
-        int before = GMData.GMDataScript.allAirships.Count(s => s.isAI); // the ships the cells spawned as the player came
+        int before = GMData.GMDataScript.allAirships.Count(s => s.isAI);
         Do("type ChatCanvas/Chat/Input /spawn 0 0", "type ChatCanvas/Chat/Input /spawncargo 0", "frames 120");
         var ai = GMData.GMDataScript.allAirships.Where(s => s.isAI).ToArray();
         Assert.Equal(before + 2, ai.Length);
