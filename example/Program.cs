@@ -51,6 +51,7 @@ static class Program
                 break;
             case "click": UIHost.Click(Find(string.Join(" ", w.Skip(1)))); break;
             case "hover": UIHost.Enter(Find(string.Join(" ", w.Skip(1)))); break;
+            case "pointer": UniversalInput.currentInput.inputCallbacks[(int)UniversalControl.mousePosition].SetValue(new Vector2(float.Parse(w[1]), float.Parse(w[2]))); break;
             case "type": UIHost.Type(Find(w[1]), w.Length > 2 ? w[2] : ""); break;
             default: Console.WriteLine("unknown command: " + w[0]); return true;
         }

@@ -27,6 +27,7 @@ static partial class Scenes
             Set(map, "mapRect", map.GetComponent<RectTransform>());
             hm.mapCamera.orthographic = true;
             hm.mapCamera.transform.rotation = Quaternion.Euler(90, 0, 0);
+            hm.mapCamera.targetTexture = new RenderTexture(800, 800, 16); // the map's square image
             Set(map, "mapCamera", hm.mapCamera);
             foreach (var f in new[] { "outputText", "locationName", "locationInfo" })
                 Set(map, f, Make(f, map.transform, typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>());

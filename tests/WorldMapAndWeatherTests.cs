@@ -125,15 +125,19 @@ public class WorldMapAndWeatherTests : TestWorld
     }
 
     [Fact]
-    public void TheMapShowsTheCellUnderThePointerWithItsOwnerAndInfluencers()
+    public void TheMapShowsTheCellAndTheShipsBlipUnderThePointerAndALeftClickPingsThere()
     {
         InWorld("Azure Knights");
-        new Contracts.Contract { contractedTeam = playercontrol.localPC.hpModule.team }.TryApplyingInfluence(2, 2, 600);
-        Do("key M", "frames 30"); // the whole map, the pointer at its centre: cell (2, 2)
-        var map = GameObject.Find("HUD/Map/WorldMap");
-        Assert.Equal("Open Waters", map.transform.Find("locationName").GetComponent<TMPro.TMP_Text>().text);
-        Assert.StartsWith("<align=\"center\">Azure Knights", map.transform.Find("locationInfo").GetComponent<TMPro.TMP_Text>().text);
-        Assert.Contains("600: Azure Knights", map.transform.Find("locationInfo").GetComponent<TMPro.TMP_Text>().text);
+        new Contracts.Contract { contractedTeam = playercontrol.localPC.hpModule.team }.TryApplyingInfluence(0, 0, 600);
+        Do("key M", "pointer -267 -267", "frames 30"); // the whole map (cells 0-3 across 800 units); the pointer on the home isle
+        var map = GameObject.Find("HUD/Map/WorldMap").transform;
+        string Text(string name) => map.Find(name).GetComponent<TMPro.TMP_Text>().text;
+        Assert.Equal(("Home Isle", "Airship"), (Text("locationName"), Text("outputText"))); // the ship's blip over it
+        Assert.StartsWith("<align=\"center\">Azure Knights", Text("locationInfo"));
+        Assert.Contains("600: Azure Knights", Text("locationInfo"));
+        Do("key Mouse0", "frames 5"); // a ping where the pointer is: a compass marker by the ship
+        var ping = GameObject.Find("HUD/markerAnchor").GetComponentsInChildren<UnityEngine.UI.Text>().Last(t => t.name == "Distance");
+        Assert.InRange(int.Parse(ping.text), 0, 60);
         NoErrors();
     }
 }
