@@ -15,6 +15,7 @@ public static class Parts
         Turret = 11, AutoTurret = 12, Door = 13, HealingStation = 14,
         Ladder = 15, DeployableLadder = 16, Ballast = 17, HardPoint = 18, TiltController = 19, PirateFlag = 20, ScrapBox = 21, Spotlight = 22;
     public const int Pad = 23, Tube = 24, Refinery = 25;
+    public const int Tornado = 26;
 
     static GameObject[] prefabs;
     public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Scenes.LW.CompletePartPrefabs(Build()));
@@ -65,6 +66,7 @@ public static class Parts
         Part(Pad, "Cargo Pad", "Holds 32 parcels. E: store the parcel carried, hold E: take one.", 100, 40, new[] { partTypes.structure }, typeof(CargoPad), cost: 20, p => p.cargoCapacity = 32),
         Part(Tube, "Cargo Tube", "Links cargo pads: E stores a parcel in them, hold E takes one.", 80, 20, new[] { partTypes.structure }, typeof(CargoTube), cost: 10),
         Part(Refinery, "Resource Refinery", "Refines raw wood into petrified wood. Hold E: add a parcel, E: take the refined one.", 150, 120, new[] { partTypes.structure }, typeof(ResourceRefiner), cost: 40, p => { p.pressureDraw = 10; p.drawType = DrawType.movement; }),
+        Part(Tornado, "Tornado", "A whirlwind on the sea: spins, lifts and draws in the ships near its funnel. The world's own, not for building.", 1000, 10, new[] { partTypes.structure }, typeof(TornadoDriver), cost: 0, p => p.hideFromSelection = true),
     };
 
     static GameObject Part(int id, string name, string description, int hp, float mass, partTypes[] types, Type battle, int cost, Action<cubeProps> setup = null, params Type[] more)

@@ -123,5 +123,29 @@ static partial class Scenes
             var banner = Prefab("Banner", island.transform, typeof(InfluenceDisplay));
             banner.GetComponent<InfluenceDisplay>().bannerRend = Prefab("Cloth", banner.transform, typeof(MeshRenderer)).GetComponent<MeshRenderer>();
         }
+
+        // A tornado (TornadoDriver, the Tornado part of a ship of its own): its funnel wanders on the sea up to 100 m about the
+        // part (a slow figure of eight, 1000 s a round) and spins, lifts and draws in the ships of its cell within 150 m of it and
+        // 600 m above the sea.
+        static void Tornado(TornadoDriver td, shipPart sp)
+        {
+            Set(td, "sp", sp);
+            Set(td, "mr", sp.GetComponent<MeshRenderer>());
+            Fill(td, "tornadoRoot", "anchor");
+            var curve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1));
+            foreach (var (f, v) in new[] { ("speedMultiplier", 0.002f), ("maxDisplacement", 100f), ("radius", 150f), ("height", 600f), ("spinForce", 200000f), ("liftForce", 60000f), ("suckForce", -60000f) })
+                Set(td, f, v);
+            Set(td, "radiusCurve", curve);
+            Set(td, "heightCurve", curve);
+        }
+
+        // The tornado as the world spawns it: an AI ship of a tornado and a balloon (odds 0: none rises unbidden; the host's /spawn d 1 brings one).
+        public static void TornadoSpawn(CellManager cm)
+        {
+            var save = new SaveData3 { version = 1, objID = new[] { Parts.Tornado, Parts.Balloon }, rot = new byte[2], posx = new byte[] { 24, 24 }, posy = new byte[] { 0, 1 },
+                posz = new byte[] { 24, 24 }, savedWeaponGroups = new sbyte[] { -1, -1 } };
+            var tornado = new CellData.ShipSpawn { airship = ShipText(save) };
+            foreach (var set in cm.airshipSpawnsByDifficulty) set.shipSpawns = set.shipSpawns.Append(tornado).ToArray();
+        }
     }
 }

@@ -140,4 +140,20 @@ public class WorldMapAndWeatherTests : TestWorld
         Assert.InRange(int.Parse(ping.text), 0, 60);
         NoErrors();
     }
+
+    [Fact]
+    public void ATornadoTheHostSpawnsPushesTheShipNearItsFunnel()
+    {
+        InWorld();
+        var ship = playercontrol.localPC.originalHomeShip;
+        var start = ship.transform.position;
+        Do("frames 300");
+        Assert.InRange(Vector3.Distance(ship.transform.position, start), 0, 5); // the ship hangs where it stopped
+        Do("type ChatCanvas/Chat/Input /spawn 0 1", "frames 300"); // a tornado, an AI ship of its own, at the cell's centre by the ship
+        var tornado = Object.FindObjectOfType<TornadoDriver>();
+        Assert.True(tornado.GetComponentInParent<shipManager>().isAI);
+        Assert.InRange(Vector3.Distance(ship.transform.position, start), 30, 1000); // swept round the funnel
+        Assert.True(ship.transform.position.y > start.y + 5); // and lifted
+        NoErrors();
+    }
 }
