@@ -17,6 +17,7 @@ public abstract class EngineTest : IDisposable
         Environment.SetEnvironmentVariable("AIRMEN_DATA", dataFolder);
         EngineHost.Reset();
         NotificationCenter.createNotification = null; // a new process: no notification center of an earlier test listens
+        SettingsMenu.SettingsUpdateEvent = null; // nor an earlier test's hangar (a reset runs no OnDestroy, so its focus never unsubscribed)
         CatchErrors();
     }
 
