@@ -16,6 +16,7 @@ public static class Parts
         Ladder = 15, DeployableLadder = 16, Ballast = 17, HardPoint = 18, TiltController = 19, PirateFlag = 20, ScrapBox = 21, Spotlight = 22;
     public const int Pad = 23, Tube = 24, Refinery = 25;
     public const int Tornado = 26;
+    public const int Gatling = 27, RailGun = 28, HarpoonCannon = 29, Ram = 30, SmokeScreen = 31, DroneSwarm = 32, Gyro = 33, Sail = 34, DockingJoint = 35, JointEjector = 36, Wheel = 37, Capacitor = 38;
 
     static GameObject[] prefabs;
     public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Scenes.LW.CompletePartPrefabs(Build()));
@@ -67,7 +68,22 @@ public static class Parts
         Part(Tube, "Cargo Tube", "Links cargo pads: E stores a parcel in them, hold E takes one.", 80, 20, new[] { partTypes.structure }, typeof(CargoTube), cost: 10),
         Part(Refinery, "Resource Refinery", "Refines raw wood into petrified wood. Hold E: add a parcel, E: take the refined one.", 150, 120, new[] { partTypes.structure }, typeof(ResourceRefiner), cost: 40, p => { p.pressureDraw = 10; p.drawType = DrawType.movement; }),
         Part(Tornado, "Tornado", "A whirlwind on the sea: spins, lifts and draws in the ships near its funnel. The world's own, not for building.", 1000, 10, new[] { partTypes.structure }, typeof(TornadoDriver), cost: 0, p => p.hideFromSelection = true),
+        Part(Gatling, "Gatling", "Spins up and fires a stream of bullets. Weapon group 1-4.", 120, 80, new[] { partTypes.weapon }, typeof(fixedGatling), cost: 35, Weapon(60, 15)),
+        Part(RailGun, "Rail Gun", "Charges, then fires a beam through everything in its line. Weapon group 1-4.", 150, 120, new[] { partTypes.weapon }, typeof(railGun), cost: 45, p => { Weapon(150, 30)(p); p.groupNum = 0; }), // comes in weapon group 1: its firing sound is its group's
+        Part(HarpoonCannon, "Harpoon Cannon", "Fires a harpoon on a cord that pulls its target in. Weapon group 1-4.", 120, 80, new[] { partTypes.weapon }, typeof(fixedCannon), cost: 30, Weapon(20, 20)),
+        Part(Ram, "Ram", "Damages what the ship drives into.", 300, 150, new[] { partTypes.armor }, typeof(Ram), cost: 20),
+        Part(SmokeScreen, "Smoke Screen", "Its weapon group on: the engines it is bound to pour smoke (a minute to recharge).", 100, 50, new[] { partTypes.weapon }, typeof(SmokeScreen), cost: 20, Weapon(0, 20)),
+        Part(DroneSwarm, "Drone Swarm", "Launches its three drones at an enemy ship ahead: they circle it and beam its engine. Weapon group 1-4.", 150, 100, new[] { partTypes.weapon }, typeof(DroneSwarm), cost: 45, Weapon(80, 20)),
+        Part(Gyro, "Gyro", "E stabilises the turret on it against the ship's roll.", 100, 40, new[] { partTypes.structure }, typeof(TurretStabilizer), cost: 15),
+        Part(Sail, "Sail", "Catches the wind: E turns it.", 80, 20, new[] { partTypes.propulsion }, typeof(Sail), cost: 10, p => p.drawType = DrawType.utility),
+        Part(DockingJoint, "Docking Joint", "Couples to another ship's docking joint it touches.", 150, 60, new[] { partTypes.structure }, typeof(JointLinker), cost: 15),
+        Part(JointEjector, "Joint Ejector", "E lets go of the docked ships.", 80, 30, new[] { partTypes.structure }, typeof(JointEjector), cost: 10),
+        Part(Wheel, "Wheel", "Drives the ship on the ground.", 150, 60, new[] { partTypes.wheel }, typeof(ShipWheel), cost: 15, p => { p.pressureDraw = 10; p.drawType = DrawType.movement; }),
+        Part(Capacitor, "Capacitor", "Stores the engines' spare pressure, gives it back when they fall short.", 100, 60, new[] { partTypes.pressureWell }, typeof(Capacitor), cost: 20),
     };
+
+    // A weapon of a weapon group: its firepower and pressure draw.
+    static Action<cubeProps> Weapon(int firepower, int draw) => p => { p.firepower = firepower; p.pressureDraw = draw; p.drawType = DrawType.weapon; p.groupable = true; p.ttType = cubeProps.tooltipType.WeaponGroup; };
 
     static GameObject Part(int id, string name, string description, int hp, float mass, partTypes[] types, Type battle, int cost, Action<cubeProps> setup = null, params Type[] more)
     {
