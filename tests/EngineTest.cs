@@ -40,6 +40,8 @@ public abstract class EngineTest : IDisposable
 
     protected static void Do(params string[] lines) { foreach (var l in lines) Program.Command(l); }
 
+    protected static string[] ChatLines() => ChatManager.chatManager.chatMessages.Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
+
     // The README's example session up to the deployment: a ship built and saved in the hangar, hosted, launched, deployed.
     protected static void Deploy()
     {

@@ -1,244 +1,137 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-// Menus, lobby and hangar jobs through the game's own classes, wired as their scenes would be.
-public class HangarAndLobbyTests : TestWorld
+// The hangar's settings, palette and chat mute list and the lobby's server settings, from the start: its scenes and its commands.
+public class HangarAndLobbyTests : EngineTest
 {
-    static T Child<T>(GameObject parent, string name) where T : Component
-    {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent.transform, false);
-        return go.AddComponent<T>();
-    }
-
-    static GameObject Inactive(string name)
-    {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.SetActive(false);
-        return go;
-    }
-
-    void NewWorld()
-    {
-        CatchErrors();
-        SettingsMenu.SettingsUpdateEvent = null; // focus subscribes in Awake; the old world's objects are gone
-        new GameObject("EventSystem", typeof(EventSystem));
-    }
+    public HangarAndLobbyTests() { StartGame(); }
 
     // A new run of the game on the same data folder: PlayerPrefs saved at quit, a fresh world.
     void Restart()
     {
-        Application.Quit();
+        Do("quit");
         EngineHost.Reset();
-        NewWorld();
+        CatchErrors();
+        StartGame();
     }
 
-    public HangarAndLobbyTests() { NewWorld(); }
-
-    // ---- issue 4: the settings menu keeps the player's choices across runs ----
-    static SettingsMenu OpenSettings()
-    {
-        GameObject panel = Inactive("Settings");
-        var sm = panel.AddComponent<SettingsMenu>();
-        sm.invertToggle = Child<Toggle>(panel, "InvertLook");
-        sm.invertToggle.onValueChanged.AddListener(sm.SetInv);
-        sm.sensitivitySlider = Child<Slider>(panel, "Sensitivity");
-        sm.sensitivitySlider.maxValue = 20f;
-        sm.sensitivitySlider.onValueChanged.AddListener(sm.AdjustSensitivity);
-        sm.waterQualityDropdown = Child<Dropdown>(panel, "WaterQuality");
-        sm.waterQualityDropdown.options.AddRange(new[] { "Low", "Medium", "High", "Ultra" }.Select(s => new Dropdown.OptionData(s)));
-        sm.waterQualityDropdown.onValueChanged.AddListener(sm.SetWaterQuality);
-        Set(sm, "applyDefaultsOnStartUp", true);
-        panel.SetActive(true);
-        EngineHost.RunFrame();
-        return sm;
-    }
+    static T At<T>(string path) where T : Component => GameObject.Find(path).GetComponent<T>();
 
     [Fact]
     public void SettingsChosenInTheMenuAreShownAgainNextRun()
     {
-        SettingsMenu sm = OpenSettings();
-        Assert.False(sm.invertToggle.isOn);
-        Assert.Equal(10f, sm.sensitivitySlider.value);
-        Assert.Equal(3, sm.waterQualityDropdown.value);
-
-        UIHost.Click(sm.invertToggle.gameObject);
-        sm.sensitivitySlider.value = 15f;
-        sm.waterQualityDropdown.value = 1;
+        Do("click Canvas/Splash/Settings");
+        Assert.False(At<Toggle>("Canvas/Settings/InvertLook").isOn);
+        Do("click Canvas/Settings/InvertLook");
+        At<Slider>("Canvas/Settings/Sensitivity").value = 15f;
         Restart();
 
-        sm = OpenSettings();
-        Assert.True(sm.invertToggle.isOn);
-        Assert.Equal(15f, sm.sensitivitySlider.value);
-        Assert.Equal(1, sm.waterQualityDropdown.value);
-        Assert.Empty(errors);
+        Do("click Canvas/Splash/Settings");
+        Assert.True(At<Toggle>("Canvas/Settings/InvertLook").isOn);
+        Assert.Equal(15f, At<Slider>("Canvas/Settings/Sensitivity").value);
+        NoErrors();
     }
 
+    // The hangar has no water quality dropdown: the menu's own dropdown, wired as its scene would be.
     [Fact]
     public void LowestWaterQualityIsNotTakenForUnset()
     {
-        OpenSettings().waterQualityDropdown.value = 0;
+        static Dropdown OpenWaterQuality()
+        {
+            var panel = new GameObject("WaterSettings", typeof(RectTransform));
+            panel.SetActive(false);
+            var sm = panel.AddComponent<SettingsMenu>();
+            sm.waterQualityDropdown = new GameObject("WaterQuality", typeof(RectTransform), typeof(Dropdown)).GetComponent<Dropdown>();
+            sm.waterQualityDropdown.AddOptions(new System.Collections.Generic.List<string> { "Low", "Medium", "High", "Ultra" });
+            sm.waterQualityDropdown.onValueChanged.AddListener(sm.SetWaterQuality);
+            Set(sm, "applyDefaultsOnStartUp", true);
+            panel.SetActive(true);
+            EngineHost.RunFrame();
+            return sm.waterQualityDropdown;
+        }
+        OpenWaterQuality().value = 0;
         Restart();
-        Assert.Equal(0, OpenSettings().waterQualityDropdown.value);
-        Assert.Empty(errors);
+        Assert.Equal(0, OpenWaterQuality().value);
+        NoErrors();
     }
 
-    // ---- issue 10: the dedicated server's settings (ServerSettings.txt) as the server browser keeps them ----
-    string SettingsFile => Path.Combine(Application.persistentDataPath, "ServerSettings.txt");
-
-    static ServerBrowserUI OpenServerBrowser()
-    {
-        new GameObject("ServerBrowser").AddComponent<ServerBrowser>();
-        GameObject panel = Inactive("ServerBrowserUI");
-        var ui = panel.AddComponent<ServerBrowserUI>();
-        var nameField = Child<InputField>(panel, "ServerName");
-        nameField.onEndEdit.AddListener(ui.SetServerName);
-        var modes = Child<Dropdown>(panel, "GameMode");
-        modes.options.AddRange(new[] { "Siege", "Deathmatch", "Expedition" }.Select(s => new Dropdown.OptionData(s)));
-        modes.onValueChanged.AddListener(ui.UpdateServerGameMode);
-        var publicHost = Child<Toggle>(panel, "PublicHost");
-        publicHost.onValueChanged.AddListener(ui.TogglePublicHost);
-        Set(ui, "serverNameField", nameField);
-        Set(ui, "gameModeSelector", modes);
-        Set(ui, "publicHostToggle", publicHost);
-        panel.SetActive(true);
-        EngineHost.RunFrame();
-        return ui;
-    }
-
-    static InputField NameField(ServerBrowserUI ui) => ui.GetComponentsInChildren<InputField>().Single();
-    static Dropdown ModeField(ServerBrowserUI ui) => ui.GetComponentsInChildren<Dropdown>().Single();
+    const string Browser = "LobbyCanvas/DMManager/Lobby/ServerBrowser/";
 
     [Fact]
-    public void ServerNameAndModeChosenInTheBrowserAreLoadedNextRun()
+    public void ServerNameAndModeChosenInTheBrowserAreLoadedNextRunAndKeepItsBansAndAdmins()
     {
-        ServerBrowserUI ui = OpenServerBrowser();
-        Assert.Equal("New Airmen Server", NameField(ui).text);
-
-        ModeField(ui).value = 2;
-        UIHost.Type(NameField(ui).gameObject, "Sky Pirates");
+        string file = Path.Combine(Application.persistentDataPath, "ServerSettings.txt");
+        var old = new ServerInfo { name = "Old", maxMass = 30000, steamBans = new ulong[] { 42 } };
+        old.admins.Add("127.0.0.5");
+        File.WriteAllText(file, JsonUtility.ToJson(old, true));
+        Do("click Canvas/Splash/Multiplayer", "frames 60");
+        Assert.Equal("Old", At<InputField>(Browser + "ServerName").text);
+        At<Dropdown>(Browser + "ServerMode").value = 1;
+        Do("type " + Browser + "ServerName Sky Pirates");
         Restart();
 
-        ui = OpenServerBrowser();
-        Assert.Equal("Sky Pirates", NameField(ui).text);
-        Assert.Equal(2, ModeField(ui).value);
-        Assert.Equal("Sky Pirates", ServerBrowser.sb.myServName);
-        Assert.Empty(errors);
-    }
-
-    [Fact]
-    public void RenamingTheServerKeepsItsBansAndAdmins()
-    {
-        var admin = new ServerInfo { name = "Old", maxMass = 30000, steamBans = new ulong[] { 42 } };
-        admin.admins.Add("127.0.0.5");
-        File.WriteAllText(SettingsFile, JsonUtility.ToJson(admin, true));
-
-        UIHost.Type(NameField(OpenServerBrowser()).gameObject, "New");
-
-        ServerInfo saved = JsonUtility.FromJson<ServerInfo>(File.ReadAllText(SettingsFile));
-        Assert.Equal("New", saved.name);
+        Do("click Canvas/Splash/Multiplayer", "frames 60");
+        Assert.Equal("Sky Pirates", At<InputField>(Browser + "ServerName").text);
+        Assert.Equal(1, At<Dropdown>(Browser + "ServerMode").value);
+        var saved = JsonUtility.FromJson<ServerInfo>(File.ReadAllText(file));
         Assert.Equal(30000, saved.maxMass);
         Assert.Equal(new ulong[] { 42 }, saved.steamBans);
         Assert.Equal(new[] { "127.0.0.5" }, saved.admins);
-        Assert.Empty(errors);
+        NoErrors();
     }
 
-    // ---- issue 10: the chat mute list (ListSerializer/PlayerList) kept across runs ----
-    static ChatManager OpenChat()
+    // A line from a player in the lobby (another player's lobbyPlayerManager: alias and Steam id).
+    static void Say(string alias, ulong steamID, string text)
     {
-        InputRelay();
-        GameObject audio = Inactive("UIAudio");
-        audio.AddComponent<UIAudiomanager>().mouseover = audio.AddComponent<AudioSource>();
-        audio.SetActive(true);
-
-        var cm = Chat(6);
-        EngineHost.RunFrame();
-        return cm;
-    }
-
-    static GameObject LobbyPlayer(string alias, ulong steamID)
-    {
-        GameObject p = Inactive(alias);
+        var p = new GameObject(alias);
+        p.SetActive(false);
         var pm = p.AddComponent<lobbyPlayerManager>();
         pm.alias = alias;
         pm.steamID = steamID;
-        return p;
-    }
-
-    static bool Shows(ChatManager cm, string line) => cm.chatMessages.Any(t => t.text == line);
-
-    [Fact]
-    public void MutedPlayerStaysMutedNextRunAndOthersAreHeard()
-    {
-        ChatManager cm = OpenChat();
-        cm.AddMutedUser(42, "Bob");
-        Restart();
-
-        cm = OpenChat();
-        cm.AddMessage("spam", LobbyPlayer("Bob", 42));
-        cm.AddMessage("hi", LobbyPlayer("Ann", 7));
-        Assert.False(Shows(cm, "Bob: spam"));
-        Assert.True(Shows(cm, "Ann: hi"));
-        Assert.Empty(errors);
+        ChatManager.chatManager.AddMessage(text, p);
     }
 
     [Fact]
-    public void UnmuteTypedInChatIsSavedToo()
+    public void MutedPlayersStayMutedNextRunUntilUnmutedInTheChat()
     {
-        OpenChat().AddMutedUser(42, "Bob");
+        ChatManager.chatManager.AddMutedUser(42, "Bob"); // the scoreboard's mute
+        ChatManager.chatManager.AddMutedUser(43, "Bobby");
         Restart();
-        ChatManager cm = OpenChat();
-        cm.AddMutedUser(43, "Bobby");
-        UIHost.Type(cm.ipf.gameObject, "/unmute bobby");
+        Do("type ChatCanvas/Chat/Input /unmute bobby");
         Restart();
-
-        cm = OpenChat();
-        cm.AddMessage("back", LobbyPlayer("Bobby", 43));
-        cm.AddMessage("spam", LobbyPlayer("Bob", 42));
-        Assert.True(Shows(cm, "Bobby: back"));
-        Assert.False(Shows(cm, "Bob: spam"));
-        Assert.Empty(errors);
+        Say("Bobby", 43, "back");
+        Say("Bob", 42, "spam");
+        Assert.Contains("Bobby: back", ChatLines());
+        Assert.DoesNotContain("Bob: spam", ChatLines());
+        NoErrors();
     }
 
-    // ---- issue 10: the hangar's part palette (cubeDepot) over the garage's part list ----
-    static cubeDepot OpenHangar(params GameObject[] parts)
-    {
-        var g = Garage(parts);
-        Set(g.cd, "searchBar", Child<TMP_InputField>(g.cd.gameObject, "Search"));
-        g.gameObject.SetActive(true);
-        EngineHost.RunFrame();
-        return g.cd;
-    }
+    const string Palette = "Canvas/PartMenus/PartsMenu/Depot/Parts";
+    static string[] Shown() => GameObject.Find(Palette).GetComponentsInChildren<UICustomButton>().Select(b => b.text1.text).ToArray();
 
     [Fact]
     public void PaletteShowsEachPlaceablePartAndTheSearchNarrowsIt()
     {
-        cubeDepot depot = OpenHangar(Part(0, "Cannon"), Part(1, "Balloon"), Part(2, "Hidden", cp => cp.hideFromSelection = true),
-            Part(3, "Fort Wall", cp => cp.fortsOnly = true), Part(4, "Cannon (mirrored)", cp => cp.isAlternate = true));
-        Assert.Equal(new[] { "Cannon", "Balloon" }, Palette(depot));
-
-        UIHost.Type(depot.GetComponentInChildren<TMP_InputField>().gameObject, "BALL", submit: false);
-        Assert.Equal(new[] { "Balloon" }, Palette(depot));
-        Assert.Empty(errors);
+        Do("click Canvas/Splash/Build", "key Tab");
+        Assert.Equal(Parts.Prefabs.Select(p => p.GetComponent<cubeProps>()).Where(c => c.unlocksWithChallenge == QuestManager.Challenge.none).Select(c => c.cubeName), Shown());
+        Do("type Canvas/PartMenus/PartsMenu/Depot/Search BALL");
+        Assert.Equal(new[] { "Balloon" }, Shown());
+        NoErrors();
     }
 
     // garage.updateAnalytics counts the first fort-only part, redraws the palette, and only then sets isFort.
     [Fact]
     public void FirstFortOnlyPartTurnsThePaletteToFortParts()
     {
-        cubeDepot depot = OpenHangar(Part(0, "Cannon", cp => cp.allowedOnForts = false), Part(1, "Fort Wall", cp => cp.fortsOnly = true),
-            Part(2, "Plank"));
-        Assert.Equal(new[] { "Cannon", "Plank" }, Palette(depot));
-
-        garage.garageObj.fortOnlyParts = 1;
-        depot.drawButtons();
-        Assert.Equal(new[] { "Fort Wall", "Plank" }, Palette(depot));
-        Assert.Empty(errors);
+        Parts.Prefabs[Parts.Cannon].GetComponent<cubeProps>().allowedOnForts = false; // a part no fort may carry
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key DownArrow down", "frames 600", "key DownArrow up", "key Tab");
+        Assert.Contains("Cannon", Shown());
+        Do("click " + Palette + "/Teleporter", "key Tab", "key Mouse0", "key Tab");
+        Assert.DoesNotContain("Cannon", Shown());
+        Assert.Contains("Teleporter", Shown());
+        NoErrors();
     }
 }

@@ -9,17 +9,9 @@ using Xunit;
 using Challenge = QuestManager.Challenge;
 
 // The hangar's challenges, cosmetics, stockpile, guides and co-op building, from the start: its scenes and its commands.
-public class HangarProgressMenusTests : TestWorld
+public class HangarProgressMenusTests : EngineTest
 {
-    public HangarProgressMenusTests() { NewRun(); }
-
-    // A run of the game on this data folder.
-    void NewRun()
-    {
-        CatchErrors();
-        NewSteamSession();
-        StartGame();
-    }
+    public HangarProgressMenusTests() { StartGame(); }
 
     static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
@@ -31,7 +23,8 @@ public class HangarProgressMenusTests : TestWorld
     {
         Do("quit");
         EngineHost.Reset();
-        NewRun();
+        CatchErrors();
+        StartGame();
     }
 
     [Fact]

@@ -8,14 +8,8 @@ using Xunit;
 
 // The lobby of the start: the server browser (launch, Steam list, join), the captain's saved-ship choice, AI crews,
 // and the start run as the dedicated server, driven with the start's own commands.
-public class LobbyServerTests : TestWorld, System.IDisposable
+public class LobbyServerTests : EngineTest, System.IDisposable
 {
-    public LobbyServerTests()
-    {
-        NewSteamSession();
-        SettingsMenu.SettingsUpdateEvent = null; // the hangar's focus subscribes; the old worlds' objects are gone
-    }
-
     const string Lobby = "LobbyCanvas/DMManager/Lobby/";
 
     public new void Dispose() { Steamworks.GameServer.Shutdown(); base.Dispose(); }

@@ -63,8 +63,6 @@ public abstract class TestWorld : EngineTest
         return cm;
     }
 
-    protected static string[] ChatLines() => ChatManager.chatManager.chatMessages.Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
-
     // The local player only as far as ships, weapons and the map read it (camera, team); its own setup is another job.
     protected static playercontrol LocalPlayer()
     {
