@@ -50,6 +50,17 @@ public abstract class EngineTest : IDisposable
         Do(readme.Skip(first).TakeWhile(l => l != "    screen").ToArray());
     }
 
+    // The start's lobby up to the deployment, with the lobby's example ship (LobbyScene): hosted, a captain's slot taken with
+    // that ship, launched, deployed into the world's spawn region.
+    protected static void DeployExampleShip()
+    {
+        const string lobby = "LobbyCanvas/DMManager/Lobby/";
+        Do("click Canvas/Splash/Multiplayer", "frames 60", "click " + lobby + "Main/Multiplayer/Host", "frames 60",
+           "click " + lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click " + lobby + "Captain/UseExampleShip", "frames 60",
+           "click " + lobby + "HostOptions/Launch", "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5",
+           "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 300");
+    }
+
     // Sets a serialized field, public or private, the way a scene or prefab file does.
     protected static void Set(object o, string field, object value)
     {

@@ -1,53 +1,79 @@
+using System.Linq;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
-// Ships fly through the physics stand-in and take damage through damageManager, wired as the world scene and
-// AirshipGenerator do it (ship prefab spawned on a host, parts instantiated under it and initialized).
+// Ships fly through the physics stand-in and take damage through damageManager: the lobby's example ship deployed into the
+// start's world (its parts in save order: hull blocks 0-2 of the deck, 3 the riser, 4 the respawn chamber, 5 the helm, 6 the
+// engine, 7 the propeller, 8 the cannon, 9-10 the balloons).
 public class ShipPhysicsAndDamageTests : TestWorld
 {
-    public ShipPhysicsAndDamageTests() => HostWorld(0);
-
-    // A plain hull block: collider and shipPart only.
-    static shipPart Block(shipManager ship, ushort partNum, Vector3 localPosition, int damageReduction = 0)
-        => AddPart(ship, PartPrefab<Transform>(damageReduction: damageReduction), partNum, localPosition);
-
-    // A ship with one forward propellor astern, its pilot at full throttle.
-    static shipManager PropellorShip(int pressure)
+    public ShipPhysicsAndDamageTests()
     {
-        var ship = Ship(new Vector3(0, 100, 0), 1, 0);
-        var prop = PartPrefab<propellor>("{\"thrustForce\":2000,\"thrustDirection\":{\"x\":0,\"y\":0,\"z\":1}}");
-        Set(prop.GetComponent<propellor>(), "propBladeTransform", Child(prop, "blades").transform);
-        AddPart(ship, prop, 0, new Vector3(0, 0, -3));
-        ship.MarkDone();
-        ship.pressureMax = pressure; // the engines' pressure
-        ship.playerInputFThrust = 1;
-        EngineHost.RunFrames(120);
-        return ship;
+        StartGame();
+        DeployExampleShip();
+    }
+
+    static shipManager Ship => playercontrol.localPC.homeShip;
+    static int[] Hp => Ship.sProps.parts.Select(p => (int)p.hp).ToArray();
+
+    static void Blast(Vector3 at, float radius, int damage, int penetration) { damageManager.Explosion(at, radius, damage, penetration, false); Do("frames 2"); }
+
+    [Fact]
+    public void ThrottledShipStandsWithoutItsEnginesPressureAndFliesForwardOnIt()
+    {
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400");
+        Blast(Ship.sProps.parts[6].transform.position, 0.3f, 500, 0); // the engine is gone: no pressure
+        Do("key E", "key W down", "frames 120");
+        Assert.Equal(0, Ship.efficiency);
+        Assert.True(Ship.rb.velocity.magnitude < 0.5f, "velocity " + Ship.rb.velocity);
+        Ship.sProps.parts[6].Rebuild();
+        Do("frames 120");
+        Assert.True(Vector3.Dot(Ship.rb.velocity, Ship.transform.forward) > 1, "velocity " + Ship.rb.velocity);
+        NoErrors();
     }
 
     [Fact]
-    public void ForwardPropellorPushesTheShipForward()
+    public void BlastDamageFollowsArmourBlastResistanceAndCover()
     {
-        var ship = PropellorShip(1000);
-        Assert.True(ship.rb.velocity.z > 5, "velocity " + ship.rb.velocity);
-        Assert.True(ship.transform.position.z > 5, "position " + ship.transform.position);
-        Assert.Equal(0, ship.rb.velocity.x, 3);
+        Ship.rb.isKinematic = true;
+        var parts = Ship.sProps.parts;
+        parts[0].props.damageReductionPercent = 50; // an armoured hull block
+        Blast(parts[6].transform.position, 0.6f, 60, 10); // at the engine: the hull block beside it, the next one and the chamber over it are in reach
+        Assert.Equal(new[] { 200 - 60 * 55 / 100, 140, 200, 200, 40, 100, 90, 100, 120, 150, 150 }, Hp); // 50% armour, 10 penetration: 55% gets through
+
+        parts[9].props.blastResist = parts[10].props.blastResist = true;
+        Blast((parts[9].transform.position + parts[10].transform.position) / 2, 0.6f, 60, 0); // blast-resistant parts share the blast
+        Assert.Equal(new[] { 120, 120 }, Hp.Skip(9));
+
+        var wall = new GameObject("wall").AddComponent<BoxCollider>(); // default layer: blocks the blast
+        wall.transform.position = parts[7].transform.position + new Vector3(0, 0, -0.8f);
+        wall.size = new Vector3(3, 3, 0.1f);
+        Blast(parts[7].transform.position + new Vector3(0, 0, -1.2f), 1, 60, 0); // behind the propeller and the cannon over it
+        Assert.Equal(new[] { 100, 120 }, Hp.Skip(7).Take(2));
+        NoErrors();
     }
 
     [Fact]
-    public void PropellorWithoutPressureDoesNotPush()
+    public void DestroyedPartTakesTheSmallerSeveredChunkWithIt()
     {
-        var ship = PropellorShip(0);
-        Assert.Equal(0, ship.efficiency);
-        Assert.Equal(0, ship.rb.velocity.z, 3);
+        var parts = Ship.sProps.parts;
+        Blast(parts[1].transform.position, 0.4f, 500, 0); // the middle deck block: the riser and the helm on it are cut off
+        Assert.Equal(new[] { 1, 2, 3, 5 }, parts.Where(p => !p.alive).Select(p => (int)p.partNum));
+        Assert.False(parts[5].gameObject.activeSelf);
+        Assert.Equal(200, parts[0].hp);
+        NoErrors();
     }
 
     [Fact]
     public void KamikazeDroneDamagesTheTargetShipsPartsWithinItsBlast()
     {
-        var attacker = Ship(new Vector3(0, 100, 0), 2, 0);
-        var target = Ship(new Vector3(0, 100, 40), 2, team: 1);
-        attacker.rb.isKinematic = target.rb.isKinematic = true; // holding still: only the drone moves
+        Ship.rb.isKinematic = true;
+        var attacker = Object.Instantiate(NetworkManager.singleton.spawnPrefabs[0], Ship.transform.position + new Vector3(0, 0, -40), Quaternion.identity).GetComponent<shipManager>();
+        NetworkServer.Spawn(attacker.gameObject);
+        attacker.sProps.parts = new shipPart[2];
+        attacker.team = attacker.spawnedOnTeam = 1;
+        attacker.rb.isKinematic = true; // holding still: only the drone moves
         var swarmPrefab = PartPrefab<DroneSwarm>("{\"droneCount\":1,\"deployWithoutTarget\":true,\"targetType\":2}");
         var swarm = swarmPrefab.GetComponent<DroneSwarm>();
         swarm.deployPoint = Child(swarmPrefab, "deployPoint").transform;
@@ -65,54 +91,13 @@ public class ShipPhysicsAndDamageTests : TestWorld
         var swarmPart = AddPart(attacker, swarmPrefab, 0, Vector3.zero);
         var droneSp = swarmPart.GetComponent<DroneSwarm>().drones[0].sp;
         droneSp.partNum = 1; droneSp.sm = attacker; attacker.sProps.parts[1] = droneSp; droneSp.initialize.Invoke(); // AddSlavePartToNode
-        var near = Block(target, 0, new Vector3(0, 0, -2));
-        var far = Block(target, 1, new Vector3(0, 0, 40));
-        attacker.MarkDone(); target.MarkDone();
-        attacker.pressureMax = target.pressureMax = 1000;
-        EngineHost.RunFrames(180);
-        Assert.Equal(50, near.hp);
-        Assert.Equal(100, far.hp);
+        attacker.MarkDone();
+        attacker.pressureMax = 1000;
+        var before = Hp;
+        Do("frames 180");
         Assert.False(droneSp.alive);
-    }
-
-    [Fact]
-    public void BlastDamageFollowsArmourBlastResistanceAndCover()
-    {
-        var ship = Ship(new Vector3(0, 100, 0), 5, team: 1);
-        var plain = Block(ship, 0, new Vector3(3, 0, 0));
-        var armoured = Block(ship, 1, new Vector3(-3, 0, 0), damageReduction: 50);
-        var resistA = Block(ship, 2, new Vector3(0, 0, 3));
-        var resistB = Block(ship, 3, new Vector3(0, 0, -3));
-        resistA.props.blastResist = resistB.props.blastResist = true;
-        var sheltered = Block(ship, 4, new Vector3(0, 6, 0));
-        var wall = new GameObject("wall").AddComponent<BoxCollider>(); // default layer: blocks the blast
-        wall.transform.position = new Vector3(0, 103, 0);
-        wall.size = new Vector3(10, 1, 10);
-        damageManager.Explosion(new Vector3(0, 100, 0), 10, 60, 10, false);
-        Assert.Equal(40, plain.hp);               // 60 full
-        Assert.Equal(100 - 60 * 55 / 100, armoured.hp); // 50% armour, 10 penetration: 55% gets through
-        Assert.Equal(70, resistA.hp);             // blast-resistant parts share the blast: 60 / 2
-        Assert.Equal(70, resistB.hp);
-        Assert.Equal(100, sheltered.hp);          // behind the wall
-    }
-
-    [Fact]
-    public void DestroyedPartTakesTheSmallerSeveredChunkWithIt()
-    {
-        // 4 - 0 - 1 - 2 - 3 in a row, 10 m apart; the blast destroys part 2 only.
-        var ship = Ship(new Vector3(0, 100, 0), 5, team: 1);
-        int[][] neighbors = { new[] { 1, 4 }, new[] { 0, 2 }, new[] { 1, 3 }, new[] { 2 }, new[] { 0 } };
-        var parts = new shipPart[5];
-        for (ushort i = 0; i < 5; i++)
-        {
-            parts[i] = Block(ship, i, new Vector3(i == 4 ? -10 : 10 * i, 0, 0));
-            parts[i].props.neighbors = neighbors[i];
-        }
-        damageManager.Explosion(ship.transform.TransformPoint(parts[2].transform.localPosition), 2, 500, 0, false);
-        Assert.False(parts[2].alive);
-        Assert.False(parts[3].alive);             // severed from the bigger chunk
-        Assert.False(parts[3].gameObject.activeSelf);
-        Assert.True(parts[0].alive && parts[1].alive && parts[4].alive);
-        Assert.Equal(100, parts[1].hp);
+        Assert.Contains(Hp.Zip(before), h => h.First < h.Second);
+        Assert.Equal(before.Skip(9), Hp.Skip(9)); // the balloons, out of its reach
+        NoErrors();
     }
 }
