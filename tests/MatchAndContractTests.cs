@@ -2,17 +2,25 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// The match manager (GMData: alliances, PvP, game-mode rules, scoreboard), contracts and spawn regions,
-// with players built as the game's player prefab is.
+// The match manager (GMData: alliances, PvP, scoreboard), contracts and spawn regions in the start's world: the lobby's
+// example ship deployed, the host's own player ("Airman", captain of team 0) and other players from the start's player prefab.
 public class MatchAndContractTests : TestWorld
 {
+    public MatchAndContractTests()
+    {
+        StartGame();
+        DeployExampleShip();
+    }
+
+    static playerHP Host => playercontrol.localPC.hpModule;
     static ScoreboardPlayer Row(playerHP p) => p.pc.cmds.scp;
 
     [Fact]
-    public void DamageIsRefusedUnlessBothTeamsAllowPvP()
+    public void DamageIsRefusedUnlessBothTeamsAllowPvPAndAKillOfAnUnalliedPlayerScoresAndMarksTheAttack()
     {
-        var gm = Match();
-        var a = Player(1, true, "a"); var b = Player(2, true, "b"); var ai = Player(gm.teamData.Length - 1, true, "ai");
+        var gm = GMData.GMDataScript;
+        var a = RemotePlayer(1, true, "a"); var b = RemotePlayer(2, true, "b"); var c = RemotePlayer(3, true, "c"); var ai = RemotePlayer(gm.teamData.Length - 1, true, "ai");
+        a.pc.cmds.RpcSetTeamPVPState(1, false); // a's crew has PvP off (the world's PvP is on for every crew)
         a.pc.cmds.CmdSendPlayerDamage(30, b.gameObject);
         Assert.Equal(100, b.hp);
         a.pc.cmds.CmdSendPlayerDamage(-10, b.gameObject); // healing is never refused, but stops at full health
@@ -20,88 +28,112 @@ public class MatchAndContractTests : TestWorld
         a.pc.cmds.CmdSendPlayerDamage(30, ai.gameObject);
         Assert.Equal(70, ai.hp);
         a.pc.cmds.RpcSetTeamPVPState(1, true);
+        a.pc.cmds.RpcSetTeamPVPState(2, false);
         a.pc.cmds.CmdSendPlayerDamage(30, b.gameObject);
         Assert.Equal(100, b.hp);
         a.pc.cmds.RpcSetTeamPVPState(2, true);
         a.pc.cmds.CmdSendPlayerDamage(30, b.gameObject);
         Assert.Equal(70, b.hp);
         Assert.Same(a, b.lastDamagedBy);
-    }
 
-    [Fact]
-    public void AllianceNeedsBothSidesAndEndsWhenATeamEmpties()
-    {
-        var gm = Match(); var chat = Chat(1).chatMessages[0];
-        var a = Player(1, true, "a"); var b = Player(2, true, "b");
-        playercontrol.localPC = b.pc;
-        a.pc.cmds.CmdAddAlly(b.gameObject, true);
-        Assert.StartsWith("a has added you as an ally.", chat.text);
-        Assert.True(gm.IsTeamAlly(1, 2));
-        Assert.False(gm.AreTeamsAllied(1, 2));
-        b.pc.cmds.CmdAddAlly(a.gameObject, true);
-        Assert.True(gm.AreTeamsAllied(2, 1));
-
-        UnityEngine.Object.DestroyImmediate(b.gameObject); // b leaves: team 2 is empty and starts afresh
-        Assert.False(gm.IsTeamAlly(1, 2));
-        Assert.False(gm.AreTeamsAllied(1, 2));
-        Assert.True(gm.AreTeamsAllied(1, 1));
-        Assert.False(gm.AreTeamsAllied(1, -1));
-    }
-
-    [Fact]
-    public void KillOfAnUnalliedPlayerScoresAndMarksTheAttack()
-    {
-        var gm = Match(); Chat(1);
-        var a = Player(1, true, "a"); var b = Player(2, true, "b"); var c = Player(3, true, "c");
-        playercontrol.localPC = a.pc;
-        foreach (int t in new[] { 1, 2, 3 }) a.pc.cmds.RpcSetTeamPVPState(t, true);
         a.pc.cmds.CmdAddAlly(c.gameObject, true); c.pc.cmds.CmdAddAlly(a.gameObject, true);
-
         a.pc.cmds.CmdSendPlayerDamage(200, b.gameObject);
         Assert.True(b.dead);
         Assert.True(gm.teamData[2].attackedByTeams[1]);
         a.pc.cmds.CmdSendPlayerDamage(200, c.gameObject);
         Assert.False(gm.teamData[3].attackedByTeams[1]);
         Assert.Equal("2", Row(a).kills.text);
+        NoErrors();
     }
 
     [Fact]
-    public void ScoreboardSumsDamageRepairAndTeamDamage()
+    public void AllianceNeedsBothSidesAndEndsWhenATeamEmpties()
     {
-        var gm = Match();
-        var a = Player(1, true, "a");
-        var part = new GameObject("part"); var other = new GameObject("other");
-        gm.AddScoreboardEntry(a.gameObject, Row(a), part, 0, 120);
-        gm.AddScoreboardEntry(a.gameObject, Row(a), part, 0, 30);
-        gm.AddScoreboardEntry(a.gameObject, Row(a), other, 3, 50);
-        gm.AddScoreboardEntry(a.gameObject, Row(a), part, 1, -40);
-        Assert.Equal("100", Row(a).shipDamage.text);
-        Assert.Equal("40", Row(a).shipRepair.text);
-        Assert.Equal("0", Row(a).kills.text);
-        Assert.Equal(3, Row(a).entries.Count);
-        Assert.Equal(2, Row(a).entries.Single(e => e.type == 0).count);
+        var gm = GMData.GMDataScript;
+        var a = RemotePlayer(1, true, "a"); var b = Host;
+        a.pc.cmds.CmdAddAlly(b.gameObject, true);
+        Assert.Contains(ChatLines(), l => l.StartsWith("a has added you as an ally."));
+        Assert.True(gm.IsTeamAlly(1, 0));
+        Assert.False(gm.AreTeamsAllied(1, 0));
+        b.pc.cmds.CmdAddAlly(a.gameObject, true);
+        Assert.True(gm.AreTeamsAllied(0, 1));
+
+        Object.DestroyImmediate(a.gameObject); // a leaves: team 1 is empty and starts afresh
+        Assert.False(gm.IsTeamAlly(0, 1));
+        Assert.False(gm.AreTeamsAllied(0, 1));
+        Assert.True(gm.AreTeamsAllied(0, 0));
+        Assert.False(gm.AreTeamsAllied(0, -1));
+        NoErrors();
     }
 
     [Fact]
-    public void ScoreboardPutsOwnTeamFirstCaptainsFirstAndMarksAllies()
+    public void ScoreboardSumsDamageRepairAndPutsOwnTeamFirstCaptainsFirstAndMarksAllies()
     {
-        Match(); Chat(1);
-        var crew3 = Player(3, false, "crew3"); var cap3 = Player(3, true, "cap3");
-        var cap2 = Player(2, true, "cap2"); var crew1 = Player(1, false, "crew1"); var cap1 = Player(1, true, "cap1");
-        playercontrol.localPC = cap2.pc;
-        cap2.pc.cmds.CmdAddAlly(cap3.gameObject, true);
-        cap1.pc.cmds.CmdAddAlly(cap2.gameObject, true);
-        var content = Row(cap2).transform.parent;
+        var gm = GMData.GMDataScript;
+        var crew3 = RemotePlayer(3, false, "crew3"); var cap3 = RemotePlayer(3, true, "cap3");
+        var crew1 = RemotePlayer(1, false, "crew1"); var cap1 = RemotePlayer(1, true, "cap1"); var crew0 = RemotePlayer(0, false, "crew0");
+        Host.pc.cmds.CmdAddAlly(cap3.gameObject, true);
+        cap1.pc.cmds.CmdAddAlly(Host.gameObject, true);
+        var content = Row(Host).transform.parent;
         var order = Enumerable.Range(0, content.childCount).Select(i => content.GetChild(i).GetComponent<ScoreboardPlayer>().playerName.text);
-        Assert.Equal(new[] { "cap2", "cap1", "crew1", "cap3", "crew3" }, order);
+        Assert.Equal(new[] { "Airman", "crew0", "cap1", "crew1", "cap3", "crew3" }, order);
         Assert.True(Row(cap3).transform.Find("allyIndicator").gameObject.activeSelf);
         Assert.False(Row(cap3).transform.Find("reverseAllyIndicator").gameObject.activeSelf);
         Assert.False(Row(cap1).transform.Find("allyIndicator").gameObject.activeSelf);
         Assert.True(Row(cap1).transform.Find("reverseAllyIndicator").gameObject.activeSelf);
         Assert.False(Row(cap1).transform.Find("crewStopper").gameObject.activeSelf);
         Assert.True(Row(crew1).transform.Find("crewStopper").gameObject.activeSelf);
+
+        var part = new GameObject("part"); var other = new GameObject("other");
+        gm.AddScoreboardEntry(cap1.gameObject, Row(cap1), part, 0, 120);
+        gm.AddScoreboardEntry(cap1.gameObject, Row(cap1), part, 0, 30);
+        gm.AddScoreboardEntry(cap1.gameObject, Row(cap1), other, 3, 50);
+        gm.AddScoreboardEntry(cap1.gameObject, Row(cap1), part, 1, -40);
+        Assert.Equal(("100", "40", "0"), (Row(cap1).shipDamage.text, Row(cap1).shipRepair.text, Row(cap1).kills.text));
+        Assert.Equal(3, Row(cap1).entries.Count);
+        Assert.Equal(2, Row(cap1).entries.Single(e => e.type == 0).count);
+        NoErrors();
     }
 
+    // Spawn points as the map places them (the start's map has none in this region); each registers its spots with its region.
+    static void SpawnPoint(string region, Vector3 at, bool air, bool water, bool land)
+    {
+        var go = new GameObject("spawn " + region);
+        go.SetActive(false);
+        go.transform.position = at;
+        var m = go.AddComponent<ExpeditionSpawnPointMarker>();
+        m.region = region; m.allowAirships = air; m.allowWatercraft = water; m.allowLandships = land;
+        go.SetActive(true);
+    }
+
+    [Fact]
+    public void SpawnTakesAFreeSpotOfTheRequestedRegionThatSuitsTheCraft()
+    {
+        var gm = GMData.GMDataScript;
+        var spots = new[] { new Vector3(2100f, 0f, 3100f), new Vector3(3100f, 0f, 3100f) }; // in the open sea far from the home isle's ships
+        foreach (var at in spots) SpawnPoint("plains", at, false, false, true);
+        var a = RemotePlayer(1, true, "a"); var b = RemotePlayer(2, true, "b");
+        int region = gm.regionalSpawnLocations.ToList().FindIndex(r => r.regionName == "plains");
+        a.pc.cmds.requestedRedeployRegion = b.pc.cmds.requestedRedeployRegion = region;
+        var first = gm.GetSafeSpawnCell(a.pc.cmds, out var ssl, 1, out var cell, true, false, false); // an airship may start from a land spot
+        Assert.Contains(first, spots);
+        Assert.Same(a.pc.cmds, ssl.user);
+        Assert.Equal(CellManager.cellManager.GetCellOfPosition(first), cell);
+        for (int i = 0; i < 8; i++) // a random pick among the free spots: never the one a took
+        {
+            var second = gm.GetSafeSpawnCell(b.pc.cmds, out var other, 2, out _, false, false, true);
+            Assert.Contains(second, spots);
+            Assert.NotEqual(first, second);
+            other.user = null;
+        }
+        NoErrors();
+    }
+}
+
+// Contracts: the start's world has no contract destinations on its cells nor the HUD's resource windows yet, so these keep
+// their own wiring (TestWorld's match on a server and its players) until the world holds them.
+public class ContractTests : TestWorld
+{
     // The master scene's buildPrefabs: the cargo that contracts reward and ask for.
     static void Cargo()
     {
@@ -179,54 +211,5 @@ public class MatchAndContractTests : TestWorld
         Assert.False(c.completed);
         Assert.Null(cap.pc.inventory.GetContract(0));
         Assert.Null(crew.pc.inventory.GetContract(0));
-    }
-
-    // The expedition map's cells: a 2 x 2 grid with an island at (1, 1), the rest empty sea.
-    static void Map()
-    {
-        var island = EngineHost.NewPrefab("Isle", typeof(CellData));
-        island.GetComponent<CellData>().location = new Vector2Int(1, 1);
-        island.GetComponent<CellData>().discoverable = false;
-        EngineHost.RegisterResource("Cells/Isle", island);
-        var go = new GameObject("CellManager");
-        go.SetActive(false);
-        var cm = go.AddComponent<CellManager>();
-        cm.cellSize = 1024f; cm.mapSize = 2;
-        cm.cellsOnMap = new CellData[1]; cm.cellAddresses = new[] { "Cells/Isle" };
-        cm.influenceMapDisplayPrefab = EngineHost.NewPrefab("Influence", typeof(InfluenceMapDisplay));
-        go.SetActive(true);
-    }
-
-    // Spawn points as the map places them; each registers its spots with its region.
-    static void SpawnPoint(string region, Vector3 at, bool air, bool water, bool land)
-    {
-        var go = new GameObject("spawn " + region);
-        go.SetActive(false);
-        go.transform.position = at;
-        var m = go.AddComponent<ExpeditionSpawnPointMarker>();
-        m.region = region; m.allowAirships = air; m.allowWatercraft = water; m.allowLandships = land;
-        go.SetActive(true);
-    }
-
-    [Fact]
-    public void SpawnTakesAFreeSpotOfTheRequestedRegionThatSuitsTheCraft()
-    {
-        var gm = Match(); Map();
-        SpawnPoint("plains", new Vector3(300f, 0f, 200f), false, false, true);
-        SpawnPoint("plains", new Vector3(-300f, 0f, 200f), false, false, true);
-        var a = Player(1, true, "a"); var b = Player(2, true, "b");
-        a.pc.cmds.requestedRedeployRegion = b.pc.cmds.requestedRedeployRegion = 0;
-        var spots = new[] { new Vector3(300f, 0f, 200f), new Vector3(-300f, 0f, 200f) };
-        var first = gm.GetSafeSpawnCell(a.pc.cmds, out var ssl, 1, out var cell, true, false, false); // an airship may start from a land spot
-        Assert.Contains(first, spots);
-        Assert.Same(a.pc.cmds, ssl.user);
-        Assert.Equal(Vector2Int.zero, cell);
-        for (int i = 0; i < 8; i++) // a random pick among the free spots: never the one a took
-        {
-            var second = gm.GetSafeSpawnCell(b.pc.cmds, out var other, 2, out _, false, false, true);
-            Assert.Contains(second, spots);
-            Assert.NotEqual(first, second);
-            other.user = null;
-        }
     }
 }

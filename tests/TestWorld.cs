@@ -215,6 +215,20 @@ public abstract class TestWorld : EngineTest
         return p;
     }
 
+    // Another player in the start's world: a game player from the start's player prefab, spawned by the server with its own
+    // commands for messages to it alone, and put on a team as the team assignment (SetPlayerTeam) does.
+    protected static playerHP RemotePlayer(int team, bool captain, string alias)
+    {
+        var p = Object.Instantiate(((lobbyOverrides)NetworkManager.singleton).gamePlayerPrefab).GetComponent<playerHP>();
+        NetworkServer.Spawn(p.gameObject);
+        p.pc.cmds.SpawnSoloCommands();
+        p.alias = alias; p.hp = p.hpMax; p.isCaptain = captain;
+        p.SetTeam(team, 0);
+        GMData.GMDataScript.teamData[team].AddPlayerToTeam(p);
+        GMData.GMDataScript.UpdatePlayerScoreboardData(p, p.pc.cmds.scp);
+        return p;
+    }
+
     // A part as the hangar's part list (buildPrefabs) holds it.
     protected static GameObject Part(int id, string name, Action<cubeProps> rule = null)
     {
