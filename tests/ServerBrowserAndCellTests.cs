@@ -1,114 +1,55 @@
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.Networking;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Xunit;
 
 public static class ServerBrowserAndCellTests
 {
-// The server browser lists what the game hosts, and a join to nobody ends the way the game reports it;
-// wired as the lobby scene has them (SteamManager, chat, ServerBrowser, lobbyOverrides, DMManager, DMTeamManager).
-public class Browser : TestWorld, System.IDisposable
+// The lobby's server browser (its launch and list are LobbyServerTests'): a row of another build's server refuses the join,
+// and a join to an address with no host ends the way the game reports it. From the start.
+public class Browser : EngineTest, System.IDisposable
 {
+    const string Lobby = "LobbyCanvas/DMManager/Lobby/";
+
     public Browser()
     {
-        NewSteamSession();
-        EngineHost.RegisterScene("build", () => { });
-        EngineHost.RegisterScene("multiplayerLobby", LobbyWithBrowser);
-        new GameObject("SteamManager").AddComponent<SteamManager>();
-        InputRelay();
-        SceneManager.LoadScene("multiplayerLobby");
-        EngineHost.RunFrame();
-        Chat();
-        EngineHost.RunFrames(2);
+        StartGame();
+        Do("click Canvas/Splash/Multiplayer", "frames 60");
     }
 
     // The game server this process registered goes with the test (Steam keeps it process-wide).
     public new void Dispose() { Steamworks.GameServer.Shutdown(); base.Dispose(); }
 
-    // Scene "multiplayerLobby": the lobby (MultiplayerLobby) with its server browser panel.
-    static void LobbyWithBrowser()
-    {
-        var dm = MultiplayerLobby();
-        // the server browser panel: a row template (ServerJoinButton) under a scroll content, the filler line, host options
-        var browser = UI("ServerBrowser", dm.transform);
-        browser.SetActive(false);
-        var ui = browser.AddComponent<ServerBrowserUI>();
-        ui.contentContainer = UI("Content", browser.transform).GetComponent<RectTransform>();
-        var row = EngineHost.NewPrefab("ServerRow", typeof(RectTransform), typeof(ServerJoinButton));
-        row.GetComponent<RectTransform>().sizeDelta = new Vector2(400, 30);
-        var sjb = row.GetComponent<ServerJoinButton>();
-        sjb.serverName = Label("Name", row.transform); sjb.matchTimeDisplay = Label("Time", row.transform); sjb.playerCountDisplay = Label("Players", row.transform);
-        ui.joinButtonProto = row;
-        Set(ui, "fillerText", Label("NoServers", ui.contentContainer.transform));
-        var serverName = UI("ServerName", browser.transform, typeof(InputField)).GetComponent<InputField>();
-        serverName.onEndEdit.AddListener(ui.SetServerName);
-        Set(ui, "serverNameField", serverName);
-        Set(ui, "gameModeSelector", UI("ServerMode", browser.transform, typeof(Dropdown)).GetComponent<Dropdown>());
-        Set(ui, "publicHostToggle", UI("PublicHost", browser.transform, typeof(Toggle)).GetComponent<Toggle>());
-        Button("Refresh", browser.transform, ui.GetSteamLobbyList);
-        Button("Launch", browser.transform, ui.LaunchServer);
-        dm.serverBrowserUI = ui;
-        browser.SetActive(true);
-    }
-
-    static GameObject Find(string path) => EngineHost.AllGameObjects.First(g => Path(g).EndsWith(path));
-    static string Path(GameObject g) => g.transform.parent ? Path(g.transform.parent.gameObject) + "/" + g.name : g.name;
-
-    static ServerJoinButton[] Rows() => DMManager.mainMenu.serverBrowserUI.contentContainer.GetComponentsInChildren<ServerJoinButton>();
+    static bool Connecting => DMManager.mainMenu.attemptingConnectionButton.activeSelf;
 
     [Fact]
-    public void PublicServerHostedByTheGameIsListedInTheServerBrowser()
+    public void ServerOfAnotherBuildIsListedButNotJoined()
     {
-        Assert.Empty(Rows());
-        System.IO.File.WriteAllText(Application.persistentDataPath + "/ServerSettings.txt", JsonUtility.ToJson(new ServerInfo { requireSteam = true }));
-        UIHost.Type(Find("ServerBrowser/ServerName"), "Sky Pirates");
-        UIHost.Click(Find("ServerBrowser/Launch"));
-        EngineHost.RunFrames(5);
-        Assert.True(NetworkServer.active && DMManager.mainMenu.startedSteamServer);
-
-        UIHost.Click(Find("ServerBrowser/Refresh"));
-        EngineHost.RunFrames(5);
-        var row = Assert.Single(Rows());
-        Assert.Equal("Sky Pirates", row.serverName.text);
-        Assert.Equal("In Lobby", row.matchTimeDisplay.text);
-        Assert.Equal("1", row.playerCountDisplay.text);
-        Assert.Equal("127.0.0.1", row.ip);
-        Assert.Equal("1.0", row.version);
-        Assert.Equal("Archipelago", ServerBrowser.sb.steamServers.Single().map);
-        Assert.False(Find("NoServers").activeSelf);
-
-        // a browser of another build may not join it: the row says why and no connection is tried
-        DMTeamManager.DMTM.version = "1.1";
-        row.joinServer(); // the row's button (a prefab listener: not carried by Instantiate here)
-        EngineHost.RunFrames(2);
+        Do("click " + Lobby + "ServerBrowser/Launch", "frames 60", "click " + Lobby + "ServerBrowser/Refresh", "frames 10");
+        DMTeamManager.DMTM.version = "1.1"; // this browser's build
+        Do("click " + Lobby + "ServerBrowser/Servers/ServerRow(Clone)", "frames 2");
         Assert.Contains("Version incompatible. Your version: 1.1 Server Version: 1.0", ChatLines());
-        Assert.False(Find("DMManager/Connecting").activeSelf);
-        Assert.Empty(errors);
+        Assert.False(Connecting);
+        NoErrors();
     }
 
     [Fact]
     public void JoiningAnAddressWithNoHostReportsItCouldNotConnect()
     {
-        UIHost.Type(Find("Main/IP"), "127.0.0.2");
-        UIHost.Click(Find("Multiplayer/Join"));
-        EngineHost.RunFrames(2);
-        Assert.True(Find("DMManager/Connecting").activeSelf);
-
-        EngineHost.RunFrames(300);
+        Do("type " + Lobby + "Main/IP 127.0.0.2", "click " + Lobby + "Main/Multiplayer/Join", "frames 1");
+        Assert.True(Connecting);
+        Do("frames 300");
         Assert.Contains("Could not connect to server: may be offline or on an unconfigured network", ChatLines());
-        Assert.False(Find("DMManager/Connecting").activeSelf);
+        Assert.False(Connecting);
         Assert.False(NetworkClient.active);
         Assert.Equal("127.0.0.2", PlayerPrefs.GetString("lastIP"));
-        Assert.Empty(errors);
+        NoErrors();
     }
 }
 
 // The floating origin: the world map (CellManager) recentres on the local player when the ship carrying it leaves
 // the centre cell, moving every CellTransform back by whole cells; the ship's own cell follows its position.
+// The start's airship prefab has no CellTransform yet (a recentre leaves its ship behind): this keeps its own wiring until it has.
 public class WorldCells : TestWorld
 {
     readonly CellManager cells;

@@ -83,6 +83,7 @@ public class CannonFire : TestWorld
 // The hangar's garage (with its builder, focus, and the co-build manager) wired as the hangar scene does, with the part
 // list as buildPrefabs holds it: a design is placed the way a save is loaded (AirshipGenerator.FileToHangar), saved by
 // the garage's Save (BinaryFormatter .ship under persistentDataPath) and loaded back by its Load (garage.HardLoad).
+// The start's save browser has no Load button (TileSelector.LoadActiveTile) yet: this keeps its own wiring until it has.
 // The buttons' handlers are called as their onClick does; no frames run while in the hangar (its per-frame builder,
 // focus/garage Update, is another job).
 public class Hangar : TestWorld
@@ -198,83 +199,48 @@ public class Hangar : TestWorld
         Assert.Single(g.weaponGroups[0]);
         Assert.Equal("Skiff", g.saveName);
     }
-
-    [Fact]
-    public void HangarRefusesTooMuchLiftAndTooManyHelmsButPassesTheSkiff()
-    {
-        AirshipGenerator.FileToHangar(Skiff(), g);
-        Assert.False(g.CheckForViolations());
-
-        AirshipGenerator.PlacePart(g, Balloon, new Vector3(24, 4, 24), Quaternion.identity); // 1300 lift for 530 mass: over 1.5x
-        Assert.True(g.CheckForViolations());
-        Assert.True(g.warnings[1].activeSelf);
-
-        g.dismantle(true, false);
-        AirshipGenerator.FileToHangar(Skiff(), g);
-        for (int x = 25; x < 28; x++) AirshipGenerator.PlacePart(g, Helm, new Vector3(x, 2, 24), Quaternion.identity); // 4 control stations
-        Assert.True(g.CheckForViolations());
-        Assert.True(g.warnings[5].activeSelf);
-    }
-
-    // The lobby server checks a captain's ship again (DMTeamManager.SwapShip → AirshipGenerator.IndependentVerification)
-    // against the server's rules (DMTeamManager.serverInfo) and the map's (no boats or landships here); refusals go to the
-    // chat. The team manager's own lobby upkeep (Start/Update) is another job: it is woken but left disabled.
-    DMTeamManager Lobby()
-    {
-        InputRelay();
-        Chat();
-
-        var dmtmGo = new GameObject("DMTeamManager");
-        dmtmGo.SetActive(false);
-        var dmtm = dmtmGo.AddComponent<DMTeamManager>();
-        var block = UI("ShipBlock", UI("Ships", null), typeof(ExpeditionCaptainBlock)).GetComponent<ExpeditionCaptainBlock>();
-        block.captainNameText = UI("Captain", block.gameObject, typeof(Text)).GetComponent<Text>();
-        block.crewText = UI("Crew", block.gameObject, typeof(Text)).GetComponent<Text>();
-        block.captainButton = UI("TakeCaptain", block.gameObject, typeof(Button)).GetComponent<Button>();
-        block.joinButton = UI("JoinCrew", block.gameObject, typeof(Button)).GetComponent<Button>();
-        block.gameObject.SetActive(false);
-        Set(dmtm, "shipBlockPrefab", block.gameObject);
-        var mapGo = EngineHost.NewPrefab("Archipelago", typeof(MapData));
-        mapGo.GetComponent<MapData>().captainInProgress = true;
-        dmtm.maps = new[] { new MapCollection { maps = new[] { mapGo } } };
-        dmtm.serverInfo = new ServerInfo { maxPartCount = 2048 };
-        dmtm.enabled = false;
-        dmtmGo.SetActive(true);
-        EngineHost.RunFrame();
-        return dmtm;
-    }
-
-    static bool? Verify(DMTeamManager dmtm, SaveData3 save)
-    {
-        bool? passed = null;
-        var md = dmtm.GetMapData();
-        var lpm = new GameObject("LobbyPlayer");
-        lpm.SetActive(false);
-        dmtm.StartCoroutine(AirshipGenerator.IndependentVerification(save, lpm.AddComponent<lobbyPlayerManager>(), md.allowWaterCraft, md.allowLandships,
-            AirshipGenerator.BuildType.ship, (ok, s, l) => passed = ok));
-        EngineHost.RunFrames(5);
-        return passed;
-    }
-
-    [Fact]
-    public void LobbyRefusesAShipThatCannotLiftItselfOrHasTooManyParts()
-    {
-        AirshipGenerator.FileToHangar(Skiff(), g);
-        g.SetSaveName("Skiff");
-        g.hardSave(false);
-        Object.DestroyImmediate(g.fc.gameObject); // off to the lobby: the hangar is gone
-        Object.DestroyImmediate(g.gameObject);
-        var dmtm = Lobby();
-        Assert.True(Verify(dmtm, (SaveData3)AirshipGenerator.GetSaveFromFile("Skiff"))); // as SwapShip reads it
-
-        var noBalloon = Skiff();
-        noBalloon.objID[3] = Hull; // 470 mass, no lift
-        Assert.False(Verify(dmtm, noBalloon));
-        Assert.Contains(ChatLines(), l => l.Contains("Verification Failed: Ship has insufficient lift!"));
-
-        dmtm.serverInfo.maxPartCount = 5;
-        Assert.Null(Verify(dmtm, Skiff())); // never accepted
-        Assert.Contains(ChatLines(), l => l.Contains("Verification Failed: Ship has more than 5 parts."));
-    }
 }
+}
+
+// The hangar's design rules and the lobby's check of a captain's ship, from the start: parts placed with its commands.
+public class DesignRules : EngineTest
+{
+    const string Lobby = "LobbyCanvas/DMManager/Lobby/";
+
+    // Each part on top of the last (the gaze lands on the top of the stack).
+    static void Stack(string part, int count = 1)
+    {
+        Do("key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/" + part, "key Tab");
+        for (int i = 0; i < count; i++) Do("key Mouse0");
+    }
+
+    static bool Warned(int i) => garage.garageObj.warnings[i].activeSelf;
+
+    [Fact]
+    public void HangarWarnsOfTooMuchLiftAndTooManyHelms()
+    {
+        StartGame();
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key DownArrow down", "frames 600", "key DownArrow up", "key Mouse0"); // a hull block
+        Stack("Balloon"); // 650 lift for 160 mass: over 1.5x
+        Assert.True(Warned(1));
+        Assert.False(Warned(5));
+        Stack("Helm", 4);
+        Assert.True(Warned(5)); // more than 3 control stations
+        Assert.True(garage.garageObj.CheckForViolations());
+        NoErrors();
+    }
+
+    // The lobby server checks a captain's ship again (DMTeamManager.SwapShip → AirshipGenerator.IndependentVerification) against
+    // the server's rules and the map's; refusals go to the chat. (The start's maps allow landships: no lift rule.)
+    [Fact]
+    public void LobbyRefusesAShipWithMorePartsThanTheServerAllows()
+    {
+        StartGame();
+        Do("click Canvas/Splash/Multiplayer", "frames 60", "click " + Lobby + "Main/Multiplayer/Host", "frames 60",
+           "click " + Lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60");
+        DMTeamManager.DMTM.serverInfo.maxPartCount = 5; // the host's rule (ServerSettings.txt)
+        Do("click " + Lobby + "Captain/UseExampleShip", "frames 120");
+        Assert.Contains("Verification Failed: Ship has more than 5 parts.", ChatLines());
+        Assert.True(DMTeamManager.DMTM.ExpeditionMenus[2].activeSelf); // still choosing a ship
+    }
 }
