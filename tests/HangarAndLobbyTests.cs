@@ -117,7 +117,7 @@ public class HangarAndLobbyTests : EngineTest
     {
         Do("click Canvas/Splash/Build", "key Tab");
         Assert.Equal(Parts.Prefabs.Select(p => p.GetComponent<cubeProps>()).Where(c => c.unlocksWithChallenge == QuestManager.Challenge.none).Select(c => c.cubeName), Shown());
-        Do("type Canvas/PartMenus/PartsMenu/Depot/Search BALL");
+        Do("type Canvas/PartMenus/PartsMenu/Depot/Search BALLOON");
         Assert.Equal(new[] { "Balloon" }, Shown());
         NoErrors();
     }

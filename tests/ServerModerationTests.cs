@@ -10,35 +10,25 @@ using Xunit;
 
 // A host moderates its server from the chat: slash commands typed by the host (or a moderator) kick, ban and promote
 // players in the lobby; bans and moderators go into the server settings (ServerSettings.txt) and hold at the next join.
-// The lobby is wired as the lobby scene has it (lobbyOverrides, DMManager, DMTeamManager, the lobby player prefab, chat);
-// the host's own player is the local client, other players join as further clients.
+// The start's lobby, hosted: the host's own player is the local client, other players join as further clients.
 public class ServerModerationTests : TestWorld, System.IDisposable
 {
     static string Settings => Application.persistentDataPath + "/ServerSettings.txt";
     static ulong Host => SteamUser.GetSteamID().m_SteamID;
 
+    const string Lobby = "LobbyCanvas/DMManager/Lobby/";
+
     public ServerModerationTests()
     {
-        NewSteamSession();
-        // the game's build order: the lobby is scene 2 (ChatManager sends lobby chat through the lobby player there)
-        EngineHost.RegisterScene("build", () => { });
-        EngineHost.RegisterScene("deathmatch", () => new GameObject("EventSystem", typeof(EventSystem)));
-        EngineHost.RegisterScene("multiplayerLobby", () => MultiplayerLobby());
-        new GameObject("SteamManager").AddComponent<SteamManager>();
-        InputRelay();
+        StartGame();
         // the host's settings name it admin
-        File.WriteAllText(Settings, JsonUtility.ToJson(new ServerInfo { name = "Sky Pirates", steamAdmins = new[] { Host } }, true));
-        SceneManager.LoadScene("multiplayerLobby");
-        EngineHost.RunFrame();
-        Chat();
-        EngineHost.RunFrames(2);
-        DMManager.mainMenu.host();
-        EngineHost.RunFrames(5);
+        File.WriteAllText(Settings, JsonUtility.ToJson(new ServerInfo { name = "Sky Pirates", pvp = true, maxMass = 200000, maxPartCount = 2048, steamAdmins = new[] { Host } }, true));
+        Do("click Canvas/Splash/Multiplayer", "frames 60", "click " + Lobby + "Main/Multiplayer/Host", "frames 60");
     }
 
     public new void Dispose() { Steamworks.GameServer.Shutdown(); base.Dispose(); }
 
-    static void HostTypes(string line) { UIHost.Type(ChatManager.chatManager.ipf.gameObject, line); EngineHost.RunFrame(); }
+    static void HostTypes(string line) => Do("type ChatCanvas/Chat/Input " + line, "frames 1");
 
     static ServerInfo Saved() => JsonUtility.FromJson<ServerInfo>(File.ReadAllText(Settings));
 
@@ -112,15 +102,11 @@ public class ServerModerationTests : TestWorld, System.IDisposable
     [Fact]
     public void InTheWorldBanIdDropsThePlayerWithThatSteamIdAndSavesIt()
     {
-        var (bobClient, _) = Join("Bob", 42);
+        Do("click " + Lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click " + Lobby + "Captain/UseExampleShip", "frames 60",
+           "click " + Lobby + "HostOptions/Launch", "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5",
+           "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 60");
+        var (bobClient, _) = Join("Bob", 42); // joining the match under way
         var (annClient, _) = Join("Ann", 7);
-        SceneManager.LoadScene("deathmatch");
-        EngineHost.RunFrame();
-        var host = LocalPlayer(); // the host's own player in the world, its chat going through its commands
-        host.cmds = new GameObject("host commands").AddComponent<commands>();
-        host.cmds.pc = host;
-        NetworkServer.Spawn(host.cmds.gameObject);
-        EngineHost.RunFrame();
 
         HostTypes("/banid bob");
         Assert.True(bobClient.isConnected);

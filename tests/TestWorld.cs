@@ -548,10 +548,10 @@ public abstract class TestWorld : EngineTest
         EngineHost.RunFrame();
         var lpm = client.connection.playerControllers.FirstOrDefault()?.gameObject?.GetComponent<lobbyPlayerManager>();
         if (lpm == null) return (client, null);
-        lpm.alias = alias;
         typeof(lobbyPlayerManager).GetMethod("CmdRequestLobbyState", BindingFlags.Instance | BindingFlags.NonPublic)
             .Invoke(lpm, new object[] { DMTeamManager.DMTM.version, steamID, new byte[1024], 1024 });
         EngineHost.RunFrames(3);
+        lpm.alias = alias; // his own Steam name (this process has one Steam user)
         return (client, lpm);
     }
 
