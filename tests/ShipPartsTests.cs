@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 // start's commands: the README's deck ship with the part under test where the helm stands, so the captain respawns facing it.
 public class ShipPartsTests : TestWorld
 {
-    static void Launch(string part)
+    internal static void Launch(string part)
     {
         StartGame();
         var readme = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "../../../../README.md"));
