@@ -7,13 +7,63 @@ using UnityEngine.UI;
 using Xunit;
 using Challenge = QuestManager.Challenge;
 
-// Meta progress: research spends the stockpile and unlocks parts, challenges unlock parts, and both are saved under
-// persistentDataPath/progress (QuestManager and the research panel wired as the hangar scene has them).
-// Crew orders: the HUD's orders menu reaches the captain's ship and its AI gunners (wired as the world scene has them).
+// Research in the start's hangar: a held click spends the stockpile and unlocks parts, saved under persistentDataPath/progress.
+public class ResearchTests : EngineTest
+{
+    const string R = "QuestCanvas/Research/";
+    static int Wood => QuestManager.qm.resourceStockpile.resources[CargoParcel.CargoItem.wood.CargoToIndex()];
+    static string Status => GameObject.Find(R + "Status").GetComponent<Text>().text;
+
+    // Click the node and hold the mouse button for that many frames.
+    static void Hold(string node, int frames) => Do("key Mouse0 down", "click " + R + "Page1/" + node, "frames " + frames, "key Mouse0 up", "frames 1");
+
+    static void AddWood(int amount)
+    {
+        var haul = new int[QuestManager.qm.resourceStockpile.resources.Length];
+        haul[CargoParcel.CargoItem.wood.CargoToIndex()] = amount;
+        QuestManager.qm.AddToStockpile(haul, QuestManager.StockpileTypes.itemsGained);
+    }
+
+    [Fact]
+    public void ResearchHeldTwoSecondsSpendsTheStockpileUnlocksThePartAndIsSavedButIsRefusedWhenTheStockpileIsShort()
+    {
+        StartGame();
+        AddWood(59);
+        Do("click Canvas/Splash/Research");
+        Hold("MediumAirships", 180); // 2 wood parcels of 30: short by one
+        Assert.Equal("Insufficient Resources", Status);
+        Assert.False(QuestManager.qm.IsChallengeComplete(Challenge.rsMediumShips));
+        Assert.Equal(59, Wood);
+
+        AddWood(41);
+        Hold("MediumAirships", 60); // let go early: nothing happens
+        Assert.Equal("Ready to Research", Status);
+        Hold("MediumAirships", 150);
+        Assert.True(QuestManager.qm.IsChallengeComplete(Challenge.rsMediumShips));
+        Assert.Equal(40, Wood);
+        Hold("MediumAirships", 150); // clicking again shows it done and spends nothing more
+        Assert.Equal("Research Complete", Status);
+        Assert.Equal(40, Wood);
+
+        Hold("HeavyWeaponry", 150); // free: unlocks the Heavy Cannon
+        Do("click " + R + "Back", "click Canvas/Splash/Build", "key Tab");
+        Assert.NotNull(GameObject.Find("Canvas/PartMenus/PartsMenu/Depot/Parts/Heavy Cannon"));
+
+        Do("quit");
+        EngineHost.Reset();
+        StartGame();
+        Assert.True(QuestManager.qm.IsChallengeComplete(Challenge.rsMediumShips) && QuestManager.qm.IsChallengeComplete(Challenge.rsHeavyWp));
+        Assert.Equal(40, Wood);
+        NoErrors();
+    }
+}
+
+// Challenges completed in play and crew orders keep their own wiring for now (QuestManager and the world's HUD and ships as
+// TestWorld builds them): the challenge's part (a Magnet Cannon) is not in the start's palette; the orders are not yet driven
+// from the start's helm.
 public class ProgressAndOrdersTests : TestWorld
 {
     const Challenge gate = Challenge.rsMagneticWp;
-    static readonly int wood = CargoParcel.CargoItem.wood.CargoToIndex();
 
     // A run of the game: the hangar's part list, palette and stockpile readout, and QuestManager (which loads the saved progress).
     (QuestManager qm, cubeDepot depot, Text stockpile) Start()
@@ -32,90 +82,6 @@ public class ProgressAndOrdersTests : TestWorld
 
     // A new run on the same data folder.
     static void Restart() => EngineHost.Reset();
-
-    // The research panel (ResearchManager) with one node researching `gate` for 2 parcels of wood, opened.
-    static (ResearchManager rm, ResearchItem node, Text status) ResearchPanel(QuestManager qm)
-    {
-        var panel = qm.researchMenu;
-        var rm = panel.AddComponent<ResearchManager>();
-        var page = UI("Page1", panel.transform);
-        ResearchCost Cost(string n)
-        {
-            var rc = UI(n, panel.transform, typeof(ResearchCost)).GetComponent<ResearchCost>();
-            rc.resourceText = Label("Resource", rc.transform); rc.resourceProgress = Label("Progress", rc.transform);
-            rc.progressBar = UI("Bar", rc.transform).GetComponent<RectTransform>();
-            return rc;
-        }
-        var status = Label("Status", panel.transform);
-        foreach (var (f, v) in new (string, object)[] {
-            ("researchTutorialPopup", UI("Tutorial", panel.transform)), ("pages", new[] { page }), ("researchPanel", page.GetComponent<RectTransform>()),
-            ("researchNameText", Label("Name", panel.transform)), ("researchDescriptionText", Label("Description", panel.transform)),
-            ("researchUnlocksText", Label("Unlocks", panel.transform)), ("researchButtonText", status),
-            ("researchProgressBar", UI("Progress", panel.transform).GetComponent<RectTransform>()),
-            ("costDisplays", new[] { Cost("Cost0"), Cost("Cost1") }), ("shortcutProgress", Cost("Shortcut")) })
-            Set(rm, f, v);
-        var node = UI("MagneticWeapons", page.transform, typeof(Image)).AddComponent<ResearchItem>();
-        node.researchName = "Magnetic Weapons";
-        node.challengeCompletes = gate;
-        node.researchCost = new[] { new cubeProps.ResourceCost(CargoParcel.CargoItem.wood, 2) };
-        foreach (var (f, v) in new (string, object)[] { ("rm", rm), ("challengesRequiredToAttempt", new Challenge[0]),
-            ("researchStatusRing", UI("Ring", node.transform, typeof(Image)).GetComponent<Image>()), ("researchIcon", node.GetComponent<Image>()) })
-            Set(node, f, v);
-        qm.ToggleResearchMenu(true);
-        EngineHost.RunFrame();
-        return (rm, node, status);
-    }
-
-    // Click the node and hold the mouse button for `seconds`.
-    static void HoldResearch(ResearchItem node, float seconds)
-    {
-        UnityEngine.Input.SetKey(KeyCode.Mouse0, true);
-        UIHost.Click(node.gameObject);
-        EngineHost.RunFrames((int)(seconds * 60));
-        UnityEngine.Input.SetKey(KeyCode.Mouse0, false);
-        EngineHost.RunFrame();
-    }
-
-    [Fact]
-    public void ResearchHeldTwoSecondsSpendsTheStockpileUnlocksThePartAndIsSaved()
-    {
-        var (qm, depot, stockpile) = Start();
-        qm.resourceStockpile.resources[wood] = 100;
-        var (rm, node, status) = ResearchPanel(qm);
-        Assert.Equal(new[] { "Plank" }, Palette(depot));
-
-        HoldResearch(node, 1f); // let go early: nothing happens
-        Assert.Equal("Ready to Research", status.text);
-        Assert.False(qm.IsChallengeComplete(gate));
-        HoldResearch(node, 2.2f);
-        Assert.True(qm.IsChallengeComplete(gate));
-        Assert.Equal(100 - 2 * 30, qm.resourceStockpile.resources[wood]); // a wood parcel is 30 wood
-        Assert.Equal(new[] { "Plank", "Magnet Cannon" }, Palette(depot));
-        Assert.Equal("40", stockpile.text.Split('\n')[wood]);
-        HoldResearch(node, 2.2f); // clicking again shows it done and spends nothing more
-        Assert.Equal("Research Complete", status.text);
-        Assert.Equal(40, qm.resourceStockpile.resources[wood]);
-        Assert.Equal("Magnet Cannon", rm.transform.Find("Unlocks").GetComponent<Text>().text);
-
-        Restart();
-        (qm, depot, _) = Start();
-        Assert.True(qm.IsChallengeComplete(gate));
-        Assert.Equal(40, qm.resourceStockpile.resources[wood]);
-        Assert.Equal(new[] { "Plank", "Magnet Cannon" }, Palette(depot));
-    }
-
-    [Fact]
-    public void ResearchIsRefusedWhenTheStockpileIsShort()
-    {
-        var (qm, depot, _) = Start();
-        qm.resourceStockpile.resources[wood] = 59;
-        var (_, node, status) = ResearchPanel(qm);
-        HoldResearch(node, 3f);
-        Assert.Equal("Insufficient Resources", status.text);
-        Assert.False(qm.IsChallengeComplete(gate));
-        Assert.Equal(59, qm.resourceStockpile.resources[wood]);
-        Assert.Equal(new[] { "Plank" }, Palette(depot));
-    }
 
     [Fact]
     public void ChallengeCompletedInPlayUnlocksItsPartsAndIsSavedAtQuit()
