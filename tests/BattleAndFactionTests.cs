@@ -127,59 +127,6 @@ public class BattleAndFactionTests : TestWorld, System.IDisposable
         NoErrors();
     }
 
-    // The world HUD's deployment menu (HUDContractSelector, in the HUD's contracts menu) where the duel is joined: its header, explanation and deploy point
-    // text, the buttons it switches, and the tab template (GenericSelector) its choices are made from.
-    static HUDContractSelector DeploymentMenu(UI_HUDManager hm)
-    {
-        var go = UI("Deployment", hm.allMenus[6].transform);
-        go.SetActive(false);
-        var cs = go.AddComponent<HUDContractSelector>();
-        var list = UI("Regions", cs.transform, typeof(ScrollRect));
-        Set(cs, "scrollRect", list.GetComponent<ScrollRect>());
-        Set(cs, "redployDisplayProto", UI("Region", list.transform));
-        foreach (var b in new[] { "extractionButton", "scrapRefillButton", "repairButton", "toolRefillButton", "extractCargoButton",
-            "changeShipButton", "abandonShipButton", "abandonContractsButton", "enemyIntelButton", "refreshButton", "mapHUD", "deployPointHUD" })
-            Set(cs, b, UI(b, cs.transform));
-        Set(cs, "headerText", Label("Header", cs.transform));
-        Set(cs, "explanationText", Label("Explanation", cs.transform));
-        Set(cs, "deployPointText", UI("DeployPointText", cs.transform, typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>());
-        var tab = EngineHost.NewPrefab("Tab", typeof(RectTransform), typeof(GenericSelector));
-        var gs = tab.GetComponent<GenericSelector>();
-        gs.mainText = Child(tab, "Body", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
-        gs.buttonText = Child(tab, "Label", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
-        gs.acceptButton = Child(tab, "Button", typeof(RectTransform), typeof(Image), typeof(Button)).GetComponent<Button>();
-        Set(cs, "genericUITabPrefab", tab);
-        cs.gameObject.SetActive(true);
-        return hm.contractContainer = cs;
-    }
-
-    [Fact]
-    public void DuelmasterMenuEnlistsReadiesAndWithdrawsTheLocalCaptainsCrew()
-    {
-        Duelmaster(out var blue, out var red);
-        playercontrol.localPC = blue.pc;
-        blue.pc.cam = new GameObject("cam"); // the player's camera, which the HUD's compass reads
-        var menu = DeploymentMenu(UI_HUDManager.HUDCanvas);
-        var state = menu.transform.Find("DeployPointText").GetComponent<TMPro.TextMeshProUGUI>();
-        void Choose(string tab) => UIHost.Click(menu.GetComponentsInChildren<GenericSelector>().Single(g => g.mainText.text.Contains(tab)).acceptButton.gameObject);
-
-        UI_HUDManager.HUDCanvas.OpenDeathmatch();
-        Assert.Equal("Duelmaster", menu.transform.Find("Header").GetComponent<Text>().text);
-        Assert.Equal("Awaiting additional captains...\n\nTeam 1:<size=12>\nNo Captains</size=12>\n\nTeam 2:<size=12>\nNo Captains</size=12>", state.text);
-
-        Choose("Join Team 1");
-        Assert.Equal("Awaiting additional captains...\n\nTeam 1:<size=12>\nblue</size=12>\n\nTeam 2:<size=12>\nNo Captains\n\nReady Captains: 0/1</size=12>", state.text);
-        red.pc.cmds.CmdRequestDeathmatchTeam(1);
-        Choose("Ready Up");
-        Assert.Equal("Match starting soon...\n\nTeam 1:<size=12>\nblue</size=12>\n\nTeam 2:<size=12>\nred\n\nReady Captains: 1/2</size=12>", state.text);
-
-        notes.Clear();
-        Choose("Leave Team");
-        Assert.Equal(new[] { "Team 1 captain has left. Awaiting additional captains." }, notes); // told to those still enlisted (red)
-        Assert.StartsWith("Awaiting additional captains...\n\nTeam 1:<size=12>\nNo Captains", state.text);
-        NoErrors();
-    }
-
     // ---- faction facilities ----
 
     // An island cell (1, 1) of the 4 x 4 world map with a listening post and a bunker (each with its map marker), the server (GMData's
@@ -242,67 +189,80 @@ public class BattleAndFactionTests : TestWorld, System.IDisposable
         Assert.Equal(new[] { 2, 1 }, Held(scarletClan));
         NoErrors();
     }
+}
 
-    // ---- the lobby battle's end (DMTeamManager) ----
+// The Duelmaster's menu and the battle's end in the start's world: the lobby's example ship deployed, its captain ("Airman")
+// respawned aboard; another captain from the start's player prefab.
+public class DuelmasterInTheWorld : TestWorld
+{
+    readonly List<string> notes = new List<string>();
 
-    // The world on a host (GMData, the local player) with its HUD and chat, and the lobby's managers that came
-    // along (DontDestroyOnLoad): the lobby menu (DMManager: IP field, community play popup and timer) and DMTeamManager (its
-    // crew slot template, spawned as the lobby's networked scene object). Scene 0 is the hangar.
-    static DMTeamManager LobbyManagersInTheWorld()
+    public DuelmasterInTheWorld()
     {
-        NewSteamSession(); // the chat looks at Steam when the hangar loads
-        EngineHost.RegisterScene("build", () => new GameObject("Hangar", typeof(EventSystem)));
-        new GameObject("EventSystem", typeof(EventSystem));
-        new GameObject("GMData").AddComponent<GMData>();
-        HostPlayer();
-        Hud();
-        InputRelay(); // the chat reads its keys from it
-        Chat();
-        var root = UI("DMManager", null);
-        root.SetActive(false);
-        var dmtmGo = new GameObject("DMTeamManager");
-        dmtmGo.SetActive(false);
-        var dmtm = dmtmGo.AddComponent<DMTeamManager>();
-        var dm = root.AddComponent<DMManager>();
-        dmtm.connectingToServerOverlay = UI("ConnectingToServer", root.transform);
-        var block = UI("ShipBlock", root.transform, typeof(ExpeditionCaptainBlock));
-        var ecb = block.GetComponent<ExpeditionCaptainBlock>();
-        ecb.captainNameText = Label("Captain", block.transform); ecb.crewText = Label("Crew", block.transform);
-        ecb.captainButton = UI("TakeCaptain", block.transform, typeof(Button)).GetComponent<Button>();
-        ecb.joinButton = UI("JoinCrew", block.transform, typeof(Button)).GetComponent<Button>();
-        block.SetActive(false);
-        Set(dmtm, "shipBlockPrefab", block);
-        dm.ipField = UI("IP", root.transform, typeof(InputField));
-        Set(dm, "dmtm", dmtm);
-        Set(dm, "communityPlayPopup", UI("CommunityPlay", root.transform));
-        Set(dm, "communityPlayTimer", Label("Timer", root.transform));
-        root.SetActive(true);
-        dmtmGo.SetActive(true);
-        NetworkServer.Spawn(dmtmGo);
-        EngineHost.RunFrame();
-        return dmtm;
+        StartGame();
+        DeployExampleShip();
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400");
+        NotificationCenter.createNotification = (n, _) => notes.Add(n.text);
+    }
+
+    static string Shown(string name) => UI_HUDManager.HUDCanvas.contractContainer.transform.Find(name).GetComponent<TMPro.TMP_Text>()?.text
+        ?? UI_HUDManager.HUDCanvas.contractContainer.transform.Find(name).GetComponent<Text>().text;
+
+    static void Choose(string tab) => UIHost.Click(UI_HUDManager.HUDCanvas.contractContainer.GetComponentsInChildren<GenericSelector>().Single(g => g.mainText.text.Contains(tab)).acceptButton.gameObject);
+
+    [Fact]
+    public void DuelmasterMenuEnlistsReadiesAndWithdrawsTheLocalCaptainsCrew()
+    {
+        var red = RemotePlayer(5, true, "red");
+        Do("click HUD/Hud/Duelmaster");
+        Assert.Equal("Duelmaster", Shown("headerText"));
+        Assert.Equal("Awaiting additional captains...\n\nTeam 1:<size=12>\nNo Captains</size=12>\n\nTeam 2:<size=12>\nNo Captains</size=12>", Shown("deployPointText"));
+
+        Choose("Join Team 1");
+        Assert.Equal("Awaiting additional captains...\n\nTeam 1:<size=12>\nAirman</size=12>\n\nTeam 2:<size=12>\nNo Captains\n\nReady Captains: 0/1</size=12>", Shown("deployPointText"));
+        red.pc.cmds.CmdRequestDeathmatchTeam(1);
+        Choose("Ready Up");
+        Assert.Equal("Match starting soon...\n\nTeam 1:<size=12>\nAirman</size=12>\n\nTeam 2:<size=12>\nred\n\nReady Captains: 1/2</size=12>", Shown("deployPointText"));
+
+        notes.Clear();
+        Choose("Leave Team");
+        Assert.Equal(new[] { "Team 1 captain has left. Awaiting additional captains." }, notes); // told to those still enlisted (red)
+        Assert.StartsWith("Awaiting additional captains...\n\nTeam 1:<size=12>\nNo Captains", Shown("deployPointText"));
+        NoErrors();
+    }
+
+    [Fact]
+    public void BattleStartOnTheClientCountsADeathmatchPlayInSteamStats()
+    {
+        commands.cmds.RpcStartDeathmatch(900, 1, 1); // as the server's SpawnShips ends
+        commands.cmds.RpcStartDeathmatch(900, 1, 1);
+        Assert.True(Steamworks.SteamUserStats.GetStat("DMPlay", out int plays));
+        Assert.Equal(2, plays);
+        Assert.True(GameObject.Find("HUD/Hud/DuelTimer").activeSelf);
+        NoErrors();
     }
 
     [Fact]
     public void BattleEndAnnouncesTheWinningTeamOnceAndTakesThePlayerBackToTheHangar()
     {
-        var dmtm = LobbyManagersInTheWorld();
-        var name = UI_HUDManager.HUDCanvas.transform.Find("QuestName").GetComponent<Text>();
+        var dmtm = DMTeamManager.DMTM;
+        var popup = UI_HUDManager.HUDCanvas.transform.Find("HUDContainer/QuestPopup");
+        var name = popup.Find("Name").GetComponent<Text>();
         dmtm.endDeathmatch(1);
         dmtm.endDeathmatch(0); // the battle is already over
         var shown = new List<string>();
         for (int i = 0; i < 60; i++) // the HUD's popups over the next second
         {
             name.text = "";
-            EngineHost.RunFrame();
+            Do("frames 1");
             if (name.text != "") shown.Add(name.text);
         }
         Assert.Equal(new[] { "Red Team Wins" }, shown);
-        Assert.Equal("Returning to hangar", UI_HUDManager.HUDCanvas.transform.Find("QuestReward").GetComponent<Text>().text);
+        Assert.Equal("Returning to hangar", popup.Find("Reward").GetComponent<Text>().text);
 
-        EngineHost.RunFrames(9 * 60 + 10); // ten seconds on: back in the hangar, the network and the lobby's managers gone
+        Do("frames 550"); // ten seconds on: back in the hangar, the network and the lobby's managers gone
         Assert.Equal("build", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-        Assert.NotNull(GameObject.Find("Hangar"));
+        Assert.NotNull(GameObject.Find("Canvas/Splash"));
         Assert.Null(NetworkManager.singleton);
         Assert.False(DMTeamManager.DMTM);
         // On a host the server's lobby reset (DelayedEnd) may run after toHangar cleared DMManager.mainMenu and throw:
