@@ -9,12 +9,12 @@ using UnityEngine.UI;
 using Xunit;
 using Mbm = MultiBuildManager;
 
-// Co-op building with a Steam friend: the hangar's garage, its builder (focus) and the co-build manager (MultiBuildManager,
-// on the garage as the hangar has it) exchange Steam P2P packets with a friend whose game runs elsewhere. The friend is
+// Co-op building with a Steam friend: the start's hangar (its garage, its builder (focus) and the co-build manager
+// (MultiBuildManager) on the garage) exchanges Steam P2P packets with a friend whose game runs elsewhere. The friend is
 // played at the wire: what the hangar sends it waits in its outbox (SteamNetworking.Friends), and what it sends is made
 // with the game's own message classes (MultiBuildManager.CreateByteArray), as the friend's MultiBuildManager makes them.
-// focus/garage per-frame input is another job: their handlers are called as the keys and buttons call them.
-public class CoopBuildTests : TestWorld
+// Parts are placed with focus.PlacePart, as the builder's click does.
+public class CoopBuildTests : EngineTest
 {
     static readonly CSteamID Friend = new CSteamID(76561190000000777UL);
     const int Hull = 0, Balloon = 1;
@@ -26,84 +26,13 @@ public class CoopBuildTests : TestWorld
 
     public CoopBuildTests()
     {
-        NewSteamSession();
         SteamNetworking.Friends[Friend] = toFriend;
-        new GameObject("EventSystem", typeof(EventSystem));
-        new GameObject("SteamManager").AddComponent<SteamManager>();
-        InputRelay();
-        Chat();
-
-        var bpf = new GameObject("BuildPrefabs");
-        bpf.SetActive(false);
-        bpf.AddComponent<buildPrefabs>().prefabs = new[] { Part(Hull, "Hull Block"), Part(Balloon, "Balloon") };
-        bpf.SetActive(true);
-        var garageGo = new GameObject("Garage");
-        garageGo.SetActive(false);
-        g = garageGo.AddComponent<garage>();
-        mbm = garageGo.AddComponent<Mbm>();
-        var camGo = new GameObject("Main Camera");
-        camGo.SetActive(false);
-        fc = camGo.AddComponent<focus>();
-        fc.bpfPrefab = bpf; fc.HUD = UI("HUD", null); fc.mbm = mbm;
-        fc.placementSound = EngineHost.NewPrefab("PlacementSound");
-        var crosshair = new GameObject("Crosshair").AddComponent<CrosshairManager>(); // only its hit marker ticks (Awake)
-        crosshair.hitMarkerDatum = new[] { new CrosshairManager.HitMarkerData() };
-        crosshair.enabled = false;
-        var hangarHud = new GameObject("HangarHUD");
-        hangarHud.SetActive(false);
-        Set(hangarHud.AddComponent<UI_HangarManager>(), "partStatsPopup", UI("PartStats", hangarHud.transform)); // the part tooltip
-        hangarHud.SetActive(true);
-        var menus = new GameObject("Menus");
-        menus.SetActive(false);
-        fc.menus = menus.AddComponent<menu>();
-        Set(fc.menus, "_menuMode", menu.MenuMode.partsMenu); // the parts menu is open
-        fc.ghostCube = new GameObject("Ghost").AddComponent<ghostcube>();
-        fc.ghostCubeM = new GameObject("GhostMirror");
-        Set(fc, "garageFunctions", g);
-        foreach (var size in new[] { "light", "medium", "heavy" })
-            foreach (var k in new[] { "Lift", "Mass", "Fp", "NextFp" })
-                Set(g, size + "Meter" + k, UI(size + k, garageGo.transform).GetComponent<RectTransform>());
-        foreach (var t in new[] { "partCountHUDText", "partCountText", "firepowerText" }) Set(g, t, Label(t, garageGo.transform));
-        foreach (var t in new[] { "armorDisp", "massDisp", "costDisp", "partNameDisp", "partCountDisp" }) Set(g, t, UI(t, garageGo.transform, typeof(Text)));
-        foreach (var t in new[] { "XCOM", "YCOM", "ZCOM" }) Set(g, t, UI(t, garageGo.transform));
-        Set(g, "warnings", new GameObject[0]);
-        Set(g, "vlg", UI("Warnings", garageGo.transform).GetComponent<RectTransform>());
-        Set(g, "CoLMarker", UI("CoL", garageGo.transform).transform);
-        Set(g, "nameSaver", UI("ShipName", garageGo.transform, typeof(InputField)));
-        var button = EngineHost.NewPrefab("PartButton", typeof(RectTransform), typeof(Button), typeof(TMPro.TextMeshProUGUI), typeof(UICustomButton));
-        button.GetComponent<UICustomButton>().text1 = button.GetComponent<TMPro.TextMeshProUGUI>();
-        button.GetComponent<UICustomButton>().button = button.GetComponent<Button>();
-        g.cd = UI("Depot", null, typeof(cubeDepot)).GetComponent<cubeDepot>();
-        Set(g.cd, "buttonPrefab", button); Set(g.cd, "buttonParent", UI("Parts", g.cd.transform).transform);
-        g.fc = fc; Set(g, "groupCt", 4);
-
-        // The co-build panel: the join dialog, the list of builders, the leave button; a builder's avatar with its name tag.
-        acceptDialog = UI("AcceptDialog", null);
-        acceptDialog.SetActive(false);
-        var avatar = EngineHost.NewPrefab("BuildPlayer", typeof(BuildPlayer));
-        var bp = avatar.GetComponent<BuildPlayer>();
-        bp.bod = Child(avatar, "Body").transform; bp.eye = Child(avatar, "Eye").transform;
-        bp.textMesh = Child(avatar, "Name", typeof(TMPro.TextMeshPro)).GetComponent<TMPro.TextMeshPro>();
-        foreach (var (f, v) in new (string, object)[] { ("foc", fc), ("buildPlayerPrefab", avatar), ("disconnectButton", UI("Leave", null)),
-            ("acceptDialog", acceptDialog), ("acceptDialogText", Label("AcceptText", acceptDialog.transform)), ("lobbyListText", Label("Builders", null)) })
-            Set(mbm, f, v);
-        fc.enabled = g.enabled = false;
-        garageGo.SetActive(true);
-        camGo.SetActive(true);
-        EngineHost.RunFrames(5); // Steam lobby and chat up
-    }
-
-    static GameObject Part(int id, string name)
-    {
-        var go = EngineHost.NewPrefab(name, typeof(BoxCollider), typeof(hitpoints), typeof(cubeProps));
-        var cp = go.GetComponent<cubeProps>();
-        cp.cubeName = name; cp.objID = id; cp.mass = 50; cp.maxHp = 100; cp.groupNum = -1;
-        cp.partType = new[] { BuildPart.partTypes.structure };
-        cp.connections = new[] { Vector3Int.up, Vector3Int.down }.Select(d => new cubeProps.PartConnection(Vector3Int.zero, d, 1)).ToArray();
-        cp.brothers = new List<Vector3>();
-        cp.partCost = new cubeProps.PartCost(CargoParcel.CargoItem.wood, 10);
-        cp.battlePF = EngineHost.NewPrefab(name + " (battle)", typeof(shipPart));
-        return go;
+        StartGame();
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key Tab", "frames 5"); // an empty hangar, the parts menu open
+        g = garage.garageObj;
+        fc = g.fc;
+        mbm = g.GetComponent<Mbm>();
+        acceptDialog = GameObject.Find("Canvas").transform.Find("AcceptDialog").gameObject;
     }
 
     // Parts in the hangar, as "id@x,y,z", sorted.
@@ -261,21 +190,8 @@ public class CoopBuildTests : TestWorld
     [Fact]
     public void JoiningAFriendInBattleTakesThisShipToTheLobby()
     {
-        EngineHost.RegisterScene("build", () => { });
-        EngineHost.RegisterScene("multiplayerLobby", () => new GameObject("EventSystem", typeof(EventSystem))); // the lobby's menus come later
-        var bottle = EngineHost.NewPrefab("Bottle", typeof(localPlayer));
-        // What saving with a thumbnail reads: the builder's wand, the screenshot camera, the ship browsers (on the Archive tab).
-        fc.wand = new GameObject("Wand").AddComponent<currentCube>();
-        Set(g, "cameraTransform", new GameObject("ShotRig").transform);
-        Set(g, "screenShotCamera", new GameObject("ShotCamera").AddComponent<Camera>());
-        var browsers = new GameObject("Browsers");
-        browsers.SetActive(false);
-        g.saveTileSelector = browsers.AddComponent<TileSelector>();
-        g.saveTileSelector.sortTab = "Archive";
-        QuestManager.qm = browsers.AddComponent<QuestManager>();
-        QuestManager.qm.shipSwapMenu = browsers;
-        g.battleMTB = new GameObject("ToBattle").AddComponent<migrateToBattle>();
-        Set(g.battleMTB, "bottle", bottle);
+        g.battleMTB = new GameObject("ToBattle").AddComponent<migrateToBattle>(); // the hangar's way to the lobby: not in the start's hangar yet
+        Set(g.battleMTB, "bottle", EngineHost.NewPrefab("Bottle", typeof(localPlayer)));
         fc.PlacePart(Hull, new Vector3(24, 0, 24), Quaternion.identity, true);
         fc.PlacePart(Balloon, new Vector3(24, 1, 24), Quaternion.identity, true);
 

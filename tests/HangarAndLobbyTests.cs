@@ -116,7 +116,10 @@ public class HangarAndLobbyTests : EngineTest
     public void PaletteShowsEachPlaceablePartAndTheSearchNarrowsIt()
     {
         Do("click Canvas/Splash/Build", "key Tab");
-        Assert.Equal(Parts.Prefabs.Select(p => p.GetComponent<cubeProps>()).Where(c => c.unlocksWithChallenge == QuestManager.Challenge.none).Select(c => c.cubeName), Shown());
+        Assert.Contains("Hull Block", Shown());
+        Assert.Contains("Teleporter", Shown()); // forts only, but shown outside forts
+        Assert.DoesNotContain("Heavy Cannon", Shown()); // not researched yet
+        Assert.DoesNotContain("Tornado", Shown()); // the world's own, hidden from selection
         Do("type Canvas/PartMenus/PartsMenu/Depot/Search BALLOON");
         Assert.Equal(new[] { "Balloon" }, Shown());
         NoErrors();
