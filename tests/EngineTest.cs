@@ -42,12 +42,13 @@ public abstract class EngineTest : IDisposable
 
     protected static string[] ChatLines() => ChatManager.chatManager.chatMessages.Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
 
-    // The README's example session up to the deployment: a ship built and saved in the hangar, hosted, launched, deployed.
-    protected static void Deploy()
+    // The README's example session up to the deployment: a ship built and saved in the hangar, hosted, launched, deployed
+    // (with another part in the Heavy Cannon's place if given).
+    protected static void Deploy(string weapon = "Heavy Cannon")
     {
         var readme = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "../../../../README.md"));
         int first = Array.IndexOf(readme, "    click Canvas/Splash/Research");
-        Do(readme.Skip(first).TakeWhile(l => l != "    screen").ToArray());
+        Do(readme.Skip(first).TakeWhile(l => l != "    screen").Select(l => l.Replace("Parts/Heavy Cannon", "Parts/" + weapon)).ToArray());
     }
 
     // The start's lobby up to the deployment, with the lobby's example ship (LobbyScene): hosted, a captain's slot taken with
