@@ -34,22 +34,29 @@ static partial class Scenes
         // The home isle's events: the escort artifact may be spotted over it (CellData.hasEscortArtifact); a summoning bell (rung at
         // night by a blow, it summons an AI ship with a skull bounty over the isle) and a resource cache (claimed with E for the crew
         // and its allies), pseudoTrees of its LayerCake, tagged "tree" and "Activatable" for the blows and the use key.
+        static SummoningBell Bell(GameObject island, Vector3 at, TextAsset ship)
+        {
+            var bell = Prefab("SummoningBell", island.transform, typeof(BoxCollider), typeof(AudioSource), typeof(SummoningBell)).GetComponent<SummoningBell>();
+            bell.tag = "tree";
+            bell.transform.localPosition = at;
+            bell.audSrc = bell.GetComponent<AudioSource>();
+            bell.otherBells = new SummoningBell[0];
+            Set(bell, "shipToSummon", ship);
+            Set(bell, "requiresToolToMine", false);
+            Set(bell, "dropsResource", CargoParcel.CargoItem.none);
+            Set(bell, "hp", 1000); // rung again and again
+            bell.particleSpawnPoint = bell.transform;
+            return bell;
+        }
+
         public static void IsleEvents(GameObject island, EscortTheArtifact artifact)
         {
             var cell = island.GetComponent<CellData>();
             cell.hasEscortArtifact = true;
             Set(artifact, "chargedPS", artifact.gameObject.AddComponent<ParticleSystem>());
             Set(artifact, "mapMarker", Make("MapMarker", artifact.transform).transform);
-            var bell = Prefab("SummoningBell", island.transform, typeof(BoxCollider), typeof(AudioSource), typeof(SummoningBell)).GetComponent<SummoningBell>();
-            bell.tag = "tree";
-            bell.transform.localPosition = new Vector3(0, 102, -60);
-            bell.audSrc = bell.GetComponent<AudioSource>();
-            bell.otherBells = new SummoningBell[0];
-            Set(bell, "shipToSummon", ShipText(ExampleShip()));
-            Set(bell, "requiresToolToMine", false);
-            Set(bell, "dropsResource", CargoParcel.CargoItem.none);
-            Set(bell, "hp", 1000); // rung again and again
-            bell.particleSpawnPoint = bell.transform;
+            Bell(island, new Vector3(0, 102, -60), ShipText(ExampleShip()));
+            SharkBell(island);
             var cache = Prefab("ResourceCache", island.transform, typeof(MeshFilter), typeof(BoxCollider), typeof(Activatable), typeof(ResourceCache)).GetComponent<ResourceCache>();
             cache.tag = ActivatableTag;
             cache.transform.localPosition = new Vector3(10, 101, -60);

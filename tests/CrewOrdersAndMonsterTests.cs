@@ -2,7 +2,8 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// Issue 25's rest, from the start: the captain's crew orders reach the AI gunner's ship, within the orders' cooldown.
+// Issue 25's rest, from the start: the captain's crew orders reach the AI gunner's ship, within the orders' cooldown; the sea
+// monster summoned by the bell on the home isle's coast.
 public class CrewOrdersAndMonsterTests : TestWorld
 {
     [Fact]
@@ -19,6 +20,26 @@ public class CrewOrdersAndMonsterTests : TestWorld
         Do("key H down", "frames 2", "click HUD/Hud/CrewOrders/targetEngines", "key H up", "frames 5");
         Assert.Equal(shipManager.CrewOrders.targetBalloons, t.sm.crewOrders);
         Assert.Contains(ChatLines(), l => l.StartsWith("You cannot issue another order for 5."));
+        NoErrors();
+    }
+
+    [Fact]
+    public void TheCoastBellSummonsTheSeaMonsterWhichTheHostsEasyModeWoundsToItsLastHitpoint()
+    {
+        StartGame();
+        Deploy();
+        Do("type ChatCanvas/Chat/Input /tod 0.1", "frames 5");
+        GameObject.Find("Home Isle(Clone)/MechalodonBell").GetComponent<SummoningBell>().DamageTreeWithTool(playercontrol.localPC.inventory);
+        Do("frames 120");
+        var shark = GMData.GMDataScript.allAirships.Single(s => s.special == 2);
+        Assert.True(shark.isAI && shark.bounty == 200 && shark.aiBrain.enabled);
+        Assert.True(shark.transform.position.y < 0, "y " + shark.transform.position.y); // in the sea
+        float Distance() => Vector3.ProjectOnPlane(shark.transform.position - playercontrol.localPC.homeShip.transform.position, Vector3.up).magnitude;
+        float first = Distance();
+        Do("frames 600");
+        Assert.True(Distance() < first - 20, first + " -> " + Distance()); // it swims at the player's ship (charge, pass or circle it)
+        Do("type ChatCanvas/Chat/Input /easymode", "frames 5");
+        Assert.All(shark.sProps.parts.Skip(1), p => Assert.Equal(1, p.hp)); // the vitals
         NoErrors();
     }
 }
