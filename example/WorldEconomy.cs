@@ -22,10 +22,13 @@ static partial class Scenes
             var ground = Prefab("Ground", island.transform, typeof(BoxCollider)); // the isle's flat top, 100 m up, south of the spawn (open sea below it)
             ground.transform.localPosition = new Vector3(0, 99, -150);
             ground.GetComponent<BoxCollider>().size = new Vector3(200, 2, 180);
+            var spur = Prefab("Spur", island.transform, typeof(BoxCollider)); // a crag of the isle by the spawn, its top level with a spawned ship's deck
+            spur.transform.localPosition = new Vector3(-3, 118.3f, -4.65f);
+            spur.GetComponent<BoxCollider>().size = new Vector3(6.5f, 2, 8);
             Fort(island);
             Harvestables(island);
-            var refinery = Prefab("Refinery", island.transform, typeof(ResourceRefiner)); // a standalone refinery by the fort
-            refinery.transform.localPosition = new Vector3(10, 101, -65);
+            var refinery = Prefab("Refinery", island.transform, typeof(ResourceRefiner)); // a standalone refinery on the spur
+            refinery.transform.localPosition = new Vector3(-2, 119.9f, -3);
             Refiner(refinery.GetComponent<ResourceRefiner>(), null);
             // a second spawn region, east of the home isle (the isle's ExpeditionSpawnPointMarker registers its spot with it)
             var marker = Prefab("EastSpawn", island.transform, typeof(ExpeditionSpawnPointMarker)).GetComponent<ExpeditionSpawnPointMarker>();
@@ -116,19 +119,20 @@ static partial class Scenes
             return cwd;
         }
 
-        // A tree (wood) and a rock (aetherium) on the isle, mined by any blow (no tool required): tagged "tree" for the blows that hit
+        // A tree (wood) and a rock (aetherium) on the isle's spur, mined by any blow (no tool required): tagged "tree" for the blows that hit
         // them; LayerCake gives them ids.
         static void Harvestables(GameObject island)
         {
-            foreach (var (name, x, resource) in new[] { ("Tree", 20, CargoParcel.CargoItem.wood), ("Rock", -20, CargoParcel.CargoItem.aetherium) })
+            foreach (var (name, x, resource) in new[] { ("Tree", -0.5f, CargoParcel.CargoItem.wood), ("Rock", -4f, CargoParcel.CargoItem.aetherium) })
             {
                 var go = Prefab(name, island.transform, typeof(BoxCollider), typeof(pseudoTree));
                 go.tag = "tree";
-                go.transform.localPosition = new Vector3(x, 102, -70);
+                go.transform.localPosition = new Vector3(x, 121.4f, -6); // on the spur
                 go.GetComponent<BoxCollider>().size = new Vector3(1, 4, 1);
                 var t = go.GetComponent<pseudoTree>();
                 Set(t, "dropsResource", resource);
                 Set(t, "requiresToolToMine", false);
+                t.dropFromPlayer = false; // its parcels drop on its north side, toward the spawn
                 t.particleSpawnPoint = go.transform;
             }
             island.GetComponent<LayerCake>().GetTrees();
@@ -170,6 +174,7 @@ static partial class Scenes
             Events.AddVoidPersistentListener(Note(drop), rr.SetDropOffNote);
             var take = Prefab("TakeParcel", rr.transform, typeof(BoxCollider), typeof(Activatable)).GetComponent<Activatable>();
             take.tag = ActivatableTag;
+            take.transform.localPosition = Vector3.forward; // the output hatch, a metre in front of the intake
             Events.AddVoidPersistentListener(On(take), rr.RequestTakeReadyParcel);
             Events.AddPersistentListener(Note(take), rr.GetWithdrawNote);
             take.gameObject.SetActive(false);
