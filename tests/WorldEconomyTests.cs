@@ -159,4 +159,14 @@ public class WorldEconomyTests : EngineTest
         Assert.Equal(CargoParcel.CargoItem.hdWood, pad.GetCargoInSlot(0).cargoType);
         NoErrors();
     }
+
+    [Fact]
+    public void InTheSandboxCargoFillsTheBuiltShipsPad()
+    {
+        StartGame();
+        Do("click Canvas/Splash/Build", "key DownArrow down", "frames 600", "key DownArrow up", "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Cargo Pad", "key Tab",
+            "key Mouse0", "type ChatCanvas/Chat/Input /sandbox", "frames 120", "type ChatCanvas/Chat/Input /cargo", "frames 60");
+        Assert.Equal(32, playercontrol.localPC.originalHomeShip.sProps.cargoPads.Single().GetCargoCount()); // the Ex Skiff with a cargo pad, its hold full
+        NoErrors();
+    }
 }
