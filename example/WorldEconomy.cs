@@ -128,11 +128,12 @@ static partial class Scenes
                 var go = Prefab(name, island.transform, typeof(BoxCollider), typeof(pseudoTree));
                 go.tag = "tree";
                 go.transform.localPosition = new Vector3(x, 121.4f, -6); // on the spur
-                go.GetComponent<BoxCollider>().size = new Vector3(1, 4, 1);
+                go.GetComponent<BoxCollider>().size = new Vector3(2, 4, 1);
                 var t = go.GetComponent<pseudoTree>();
                 Set(t, "dropsResource", resource);
                 Set(t, "requiresToolToMine", false);
                 t.dropFromPlayer = false; // its parcels drop on its north side, toward the spawn
+                Set(t, "hp", 24); // big ones, 2 m wide: 24 blows (eight parcels at the mine rate) before it falls
                 t.particleSpawnPoint = go.transform;
             }
             island.GetComponent<LayerCake>().GetTrees();
