@@ -69,7 +69,7 @@ public class ShipPhysicsAndDamageTests : TestWorld
     public void KamikazeDroneDamagesTheTargetShipsPartsWithinItsBlast()
     {
         Ship.rb.isKinematic = true;
-        var attacker = Object.Instantiate(NetworkManager.singleton.spawnPrefabs[0], Ship.transform.position + new Vector3(0, 0, -40), Quaternion.identity).GetComponent<shipManager>();
+        var attacker = Object.Instantiate(NetworkManager.singleton.spawnPrefabs[0], Ship.transform.position + new Vector3(0, 0, 40), Quaternion.Euler(0, 180, 0)).GetComponent<shipManager>(); // from the north: the isle's spur is south
         NetworkServer.Spawn(attacker.gameObject);
         attacker.sProps.parts = new shipPart[2];
         attacker.team = attacker.spawnedOnTeam = 1;
@@ -97,7 +97,7 @@ public class ShipPhysicsAndDamageTests : TestWorld
         Do("frames 180");
         Assert.False(droneSp.alive);
         Assert.Contains(Hp.Zip(before), h => h.First < h.Second);
-        Assert.Equal(before.Skip(9), Hp.Skip(9)); // the balloons, out of its reach
+        Assert.Equal(before.Take(4), Hp.Take(4)); // the hull blocks at the far end, out of its reach
         NoErrors();
     }
 }
