@@ -405,6 +405,7 @@ static class HangarScene
             [UniversalControl.moveHorizontal] = new[] { (KeyCode.D, 1f), (KeyCode.A, -1f) },
             [UniversalControl.moveForward] = new[] { (KeyCode.W, 1f), (KeyCode.S, -1f) },
             [UniversalControl.ascendDescend] = new[] { (KeyCode.Space, 1f), (KeyCode.LeftControl, -1f) },
+            [UniversalControl.ladderAscDesc] = new[] { (KeyCode.Space, 1f), (KeyCode.LeftControl, -1f) },
             [UniversalControl.mouseX] = new[] { (KeyCode.RightArrow, 1f), (KeyCode.LeftArrow, -1f) },
             [UniversalControl.mouseY] = new[] { (KeyCode.UpArrow, 1f), (KeyCode.DownArrow, -1f) },
             [UniversalControl.mouseWheel] = new[] { (KeyCode.Home, 1f), (KeyCode.End, -1f) },
