@@ -7,8 +7,8 @@ using UnityEngine.Networking;
 using UnityEngine.UI;
 using Xunit;
 
-// The Duelmaster two-team battle in the world (DeathmatchManager, its DMCapturePoint, the commands that enlist crews) and
-// the factions' facilities (ListeningPost, FactionBunker on an island cell) changing hands with the cell's influence.
+// The Duelmaster two-team battle in the world (DeathmatchManager, its DMCapturePoint, the commands that enlist crews).
+// The factions' facilities are WorldMapAndWeatherTests' (the start's isle).
 public class BattleAndFactionTests : TestWorld, System.IDisposable
 {
     readonly List<string> notes = new List<string>();
@@ -124,69 +124,6 @@ public class BattleAndFactionTests : TestWorld, System.IDisposable
         Assert.Equal(new[] { "Match complete. Your team wins!", "Match complete. Your team lost!" }, notes);
         Assert.False(Shown("Timer").gameObject.activeSelf); // the battle is over on the client: timer and capture point gone
         Assert.Null(PointMarker());
-        NoErrors();
-    }
-
-    // ---- faction facilities ----
-
-    // An island cell (1, 1) of the 4 x 4 world map with a listening post and a bunker (each with its map marker), the server (GMData's
-    // enemy position marker) and the chat; captains of faction 1 ("Azure Knights", team 1) and faction 2 (team 3).
-    static CellData FactionIsle(out playerHP azure, out playerHP scarlet)
-    {
-        var gm = Server();
-        gm.enemyPositionMarker = EngineHost.NewPrefab("EnemyPosition");
-        Chat();
-        var cells = WorldMap(new Vector2Int(1, 1), island =>
-        {
-            foreach (var facility in new[] { typeof(ListeningPost), typeof(FactionBunker) })
-            {
-                var f = Child(island, facility.Name, facility);
-                Set(f.GetComponent(facility), "mapMarker", Child(f, "MapMarker", typeof(SpriteRenderer)));
-            }
-        });
-        azure = Captain(1, "azure");
-        scarlet = Captain(3, "scarlet");
-        gm.teamData[1].clanID = 1;
-        gm.teamData[3].clanID = 2;
-        return cells.GetCellData(1, 1);
-    }
-
-    // A contract the team's crew completed that brings its faction influence in the cell (server side).
-    static void ContractDone(int team, int influence = 200) => new Contracts.Contract { contractedTeam = team }.TryApplyingInfluence(1, 1, influence);
-
-    static int[] Held(GMData.ClanData clan) => new[] { clan.factoriesControlled, clan.listeningPostsControlled };
-
-    [Fact]
-    public void FacilitiesGoToTheFactionThatControlsTheirCellBoostItsInfluenceAndGiveItIntel()
-    {
-        var cell = FactionIsle(out var azure, out var scarlet);
-        var gm = GMData.GMDataScript;
-        var (azureClan, scarletClan) = (gm.GetClanData(1), gm.GetClanData(2));
-        Assert.Contains("<b>Listening Post.</b>", cell.factionFacilitiesDescription);
-        Assert.Contains("<b>Bunker.</b>", cell.factionFacilitiesDescription);
-
-        azure.pc.cmds.CmdRequestFactionRivalLocation();
-        Assert.Contains("Your faction controls no listening post.", ChatLines());
-
-        ContractDone(1); ContractDone(1);
-        Assert.Equal(new[] { 0, 0 }, Held(azureClan)); // 400 influence: not yet in control
-        ContractDone(1);
-        Assert.Equal(1UL, cell.mainInfluencer.factionID); // 600: the cell and both facilities are azure's
-        Assert.Equal(new[] { 2, 1 }, Held(azureClan));
-        ContractDone(1);
-        Assert.Equal(600 + 240, cell.GetInfluences().Single(i => i != null && i.factionID == 1).influence); // +10 % a facility
-
-        var rival = Ship(new Vector3(300, 100, 200), team: 3);
-        scarletClan.AddShip(rival);
-        azure.pc.cmds.CmdRequestFactionRivalLocation(); // the listening post pings the nearest rival faction ship
-        Assert.Equal(new Vector3(300, 0, 200), Object.FindObjectsOfType<Transform>().Single(t => t.name.StartsWith("EnemyPosition")).position);
-
-        ContractDone(3); ContractDone(3); // scarlet's work pushes azure below control: the facilities are nobody's
-        Assert.Null(cell.mainInfluencer);
-        Assert.Equal(new[] { 0, 0 }, Held(azureClan));
-        ContractDone(3);
-        Assert.Equal(2UL, cell.mainInfluencer.factionID);
-        Assert.Equal(new[] { 2, 1 }, Held(scarletClan));
         NoErrors();
     }
 }

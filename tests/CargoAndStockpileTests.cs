@@ -9,19 +9,11 @@ using UnityEngine.Networking;
 using Xunit;
 using Cargo = CargoParcel.CargoItem;
 
-// The expedition economy's stockpile (QuestManager, kept under persistentDataPath/progress): paying for a ship,
-// banking an extracted ship's parts and cargo, wired as the hangar and world scenes do.
+// The expedition economy's stockpile (QuestManager, kept under persistentDataPath/progress): paying for a ship and
+// the refund of destroyed parts (an extraction's banked cargo is WorldEconomyTests'), wired as the hangar and world scenes do.
 public class CargoAndStockpileTests : TestWorld
 {
-    static GameObject Child(string name, Transform parent, params Type[] types)
-    {
-        var g = new GameObject(name, types);
-        g.transform.SetParent(parent);
-        return g;
-    }
-
     static int Wood => QuestManager.qm.resourceStockpile.resources[Cargo.wood.CargoToIndex()];
-    static int Oil => QuestManager.qm.resourceStockpile.resources[Cargo.oil.CargoToIndex()];
 
     // A run of the game: the master scene's buildPrefabs (starter ships' first 150 wood free), the chat, and the
     // hangar's QuestManager (meta progress, loaded from the data folder in Awake). Returns the chat's lines.
@@ -143,48 +135,6 @@ public class CargoAndStockpileTests : TestWorld
         lpm.captainShares = 2; lpm.crewShares = 1; lpm.playerSelectedDifficulty = 0;
         p.pc.cmds.lpm = lpm;
         return p;
-    }
-
-    [Fact]
-    public void ExtractingTheHomeShipBanksItsPartsAndPadCargoButNoOtherShip()
-    {
-        var hull = Part(0, 100);
-        var pad = Part(1, 10, typeof(CargoPad));
-        var padPF = pad.GetComponent<cubeProps>().battlePF;
-        var slots = Enumerable.Range(0, 4).Select(i => Child("slot" + i, padPF.transform)).ToArray();
-        Set(padPF.GetComponent<CargoPad>(), "parcelsOnPad", slots);
-        Set(padPF.GetComponent<CargoPad>(), "cargoCapacity", 4);
-        var lines = Run(hull, pad);
-        Expedition();
-        var cap = Captain(1);
-        var home = Ship(hull, hull, pad);
-        var other = Ship(hull);
-        home.team = 1; other.team = 2; // as AirshipGenerator sets them for their captains
-        cap.pc.originalHomeShip = home;
-        foreach (var c in new[] { Cargo.oil, Cargo.oil, Cargo.hdWood }) // parcels carried onto the pad
-            cap.pc.cmds.CmdAddCargoToPad(home.gameObject, 2, CargoParcel.SpawnParcel(c, home.transform.position));
-        Assert.Equal(3, home.sProps.loadedCargoCount);
-
-        cap.pc.cmds.CmdExtractOnlyShip(other.gameObject);
-        Assert.Contains(lines, l => l.text == "Ship is not your original homeship.");
-        Assert.True(other.gameObject.activeSelf);
-        Assert.Equal(0, Wood);
-
-        cap.pc.cmds.CmdExtractOnlyShip(home.gameObject);
-        Assert.False(home.gameObject.activeSelf); // despawned (destroyed after 5 s)
-        Assert.Equal(210 - 150 + 90, Wood); // the parts' cost less the starter deduction, and a petrified wood parcel's 90 wood
-        Assert.Equal(2 * 10, Oil);          // an oil parcel holds 10 oil
-        var hauls = QuestManager.qm.cargoHauls;
-        Assert.Equal(60, hauls.Single(h => h.reasonAddedToStockpile == QuestManager.StockpileTypes.partsGained).cargo.resources[Cargo.wood.CargoToIndex()]);
-        var items = hauls.Single(h => h.reasonAddedToStockpile == QuestManager.StockpileTypes.itemsGained).cargo.resources;
-        Assert.Equal(new[] { 20, 90 }, new[] { items[Cargo.oil.CargoToIndex()], items[Cargo.wood.CargoToIndex()] });
-
-        Application.Quit(); // the haul is saved when the game quits, and is there next run
-        EngineHost.Reset();
-        Run(hull, pad);
-        Assert.Equal(150, Wood);
-        Assert.Equal(20, Oil);
-        NoErrors();
     }
 
     [Fact]

@@ -5,7 +5,8 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 // An expedition fort (Fortress on the home isle with its ContractProvider, contract boards, delivery point and level
-// board), the captain at it: contracts offered by reputation, taking one, rerolling, resupply, and reputation levels.
+// board), the captain at it: contracts offered by reputation, rerolling, and reputation levels
+// (taking a harvest, its delivery and the resupply from the start's fort are WorldEconomyTests').
 public class FortressTests : TestWorld
 {
     const QuestManager.Challenge Rep = QuestManager.Challenge.harborFortressReputation;
@@ -113,28 +114,6 @@ public class FortressTests : TestWorld
     static string Last() => ChatManager.chatManager.chatMessages[0].text;
 
     [Fact]
-    public void CaptainTakesAHarvestContractAtTheFortAndTheBoardOffersANewOne()
-    {
-        var (fort, cap) = World(gold: 0);
-        var harvest = Board(fort, "Harvest");
-        Assert.True(harvest.gameObject.activeSelf);
-        Assert.False(Board(fort, "Delivery").gameObject.activeSelf); // level 0: the delivery board is locked
-        var offer = harvest.contractData;
-        Assert.Equal(2, offer.contractType);
-        Assert.Equal(0, offer.providerIndex); // the fort's provider, registered with its cell
-        Assert.Equal("8", harvest.DeliverySize().text);
-
-        fort.TakeContract(harvest);
-        var c = cap.pc.inventory.GetContract(0);
-        Assert.Equal(offer.seed, c.baseContract.seed);
-        Assert.Equal(8, c.objectives[0].objectiveData.goal);
-        Assert.NotNull(GameObject.Find("HarvestPopup")); // a first harvest contract: its explanation is shown
-        Assert.NotEqual(offer.seed, harvest.contractData.seed); // a fresh offer on the board
-        Assert.Equal(0, harvest.contractData.providerIndex);
-        NoErrors();
-    }
-
-    [Fact]
     public void FortRefusesDeliveriesAndRerollsItCannotBeChargedFor()
     {
         PlayerPrefs.SetInt("difficulty", 2); // a captain on hard pays for deliveries
@@ -152,44 +131,6 @@ public class FortressTests : TestWorld
         fort.TryPayToRerollContracts();
         Assert.Equal(0, Gold);
         Assert.NotEqual(offer.seed, Board(fort, "Harvest").contractData.seed);
-        NoErrors();
-    }
-
-    [Fact]
-    public void ResupplyAtTheFortRepairsLivingPartsForThreeGoldOnceTheShipIsOutOfCombat()
-    {
-        var (fort, cap) = World(gold: 2);
-        var ship = cap.pc.homeShip;
-        var block = PartPrefab<Transform>();
-        var parts = new[] { AddPart(ship, block, 0, Vector3.zero), AddPart(ship, block, 1, new Vector3(5, 0, 0)), AddPart(ship, block, 2, new Vector3(10, 0, 0)) };
-        ship.partCount = 3;
-        ship.MarkDone(); // as AirshipGenerator ends the build
-        damageManager.DamagePart(parts[0], 60); // a hit, as commands.DamageManyParts applies it
-        damageManager.DamagePart(parts[1], 30);
-        damageManager.DamagePart(parts[2], 1000);
-        ship.SetRecentlyDamaged(GMData.GMDataScript.matchTime, false);
-
-        fort.TryRepairShipDamage();
-        Assert.Equal("Repairs Denied: Insufficient gold to purchase.", Last());
-        QuestManager.qm.AddToStockpile(new[] { 8 }, QuestManager.StockpileTypes.itemsGained);
-        EngineHost.RunFrame();
-        fort.TryRepairShipDamage();
-        Assert.StartsWith("Ship recently damaged. Available in: ", Last());
-        ship.transform.position += new Vector3(300, 0, 0);
-        fort.TryRepairShipDamage();
-        Assert.Equal("Failed: Homeship is not nearby.", Last());
-        Assert.Equal(10, Gold);
-        Assert.Equal(new[] { 40, 70, 0 }, parts.Select(p => p.hp));
-
-        ship.transform.position -= new Vector3(300, 0, 0);
-        EngineHost.frameTime = 0.25f;
-        EngineHost.RunFrames(120); // out of combat for 30 s
-        fort.TryRepairShipDamage();
-        Assert.Equal(7, Gold);
-        Assert.Equal(new[] { 100, 100, 0 }, parts.Select(p => p.hp)); // a destroyed part waits for a rebuild
-        Assert.False(parts[2].alive);
-        fort.TryRefillScrap(); // the scrap refill costs 2
-        Assert.Equal(5, Gold);
         NoErrors();
     }
 

@@ -58,9 +58,8 @@ public class ResearchTests : EngineTest
     }
 }
 
-// Challenges completed in play and crew orders keep their own wiring for now (QuestManager and the world's HUD and ships as
-// TestWorld builds them): the challenge's part (a Magnet Cannon) is not in the start's palette; the orders are not yet driven
-// from the start's helm.
+// Challenges completed in play and the targeting order keep their own wiring for now (QuestManager and the world's HUD and ships as
+// TestWorld builds them): the challenge's part (a Magnet Cannon) is not in the start's palette.
 public class ProgressAndOrdersTests : TestWorld
 {
     const Challenge gate = Challenge.rsMagneticWp;
@@ -106,7 +105,7 @@ public class ProgressAndOrdersTests : TestWorld
         Assert.Equal(new[] { "Plank", "Magnet Cannon" }, Palette(depot));
     }
 
-    // ---- crew orders: the HUD's orders menu → playerHP → the ship the player last piloted → its AI turrets ----
+    // ---- the targeting order: the HUD's orders menu → playerHP → the ship the player last piloted (a crew order to the AI gunner is CrewOrdersAndMonsterTests') ----
 
     // A host with the local player who last piloted an airship spawned by the server.
     static shipManager CaptainsShip()
@@ -115,38 +114,6 @@ public class ProgressAndOrdersTests : TestWorld
         var ship = Ship(Vector3.zero, team: 1);
         pc.hpModule.lastPilotedShip = ship;
         return ship;
-    }
-
-    // The orders menu as the helm opens it (controlStation: crewOrders key down shows it, key up issues the picked order).
-    static void Order(UI_HUDManager hm, shipManager ship, shipManager.CrewOrders order)
-    {
-        hm.ShowOrdersMenu(ship);
-        hm.SetCrewOrders((int)order);
-        hm.IssueOrders();
-        EngineHost.RunFrame();
-    }
-
-    [Fact]
-    public void CrewOrderFromTheHudReachesTheShipAfterItsCooldown()
-    {
-        var hm = Hud(); var chat = Chat(1).chatMessages[0];
-        var ship = CaptainsShip();
-        EngineHost.RunFrames(2);
-        Order(hm, ship, shipManager.CrewOrders.targetBalloons);
-        Assert.Equal(shipManager.CrewOrders.targetBalloons, ship.crewOrders);
-        Assert.Equal("Crew Orders", hm.transform.Find("QuestName").GetComponent<Text>().text);
-        Assert.Equal("Target Balloons", hm.transform.Find("QuestReward").GetComponent<Text>().text);
-
-        EngineHost.RunFrames(60);
-        Order(hm, ship, shipManager.CrewOrders.targetEngines);
-        Assert.Equal("You cannot issue another order for 5.0 seconds.", chat.text);
-        Assert.Equal(shipManager.CrewOrders.targetBalloons, ship.crewOrders);
-        EngineHost.RunFrames(5 * 60);
-        Order(hm, ship, shipManager.CrewOrders.targetBalloons);
-        Assert.Equal("Order already set.", chat.text);
-        Order(hm, ship, shipManager.CrewOrders.targetEngines);
-        Assert.Equal(shipManager.CrewOrders.targetEngines, ship.crewOrders);
-        Assert.Equal("Target Engines", hm.transform.Find("QuestReward").GetComponent<Text>().text);
     }
 
     [Fact]
@@ -174,66 +141,6 @@ public class ProgressAndOrdersTests : TestWorld
         Assert.Equal("Order already set.", chat.text);
         GMData.GMDataScript.teamData[1].AddAlly(2); // allies are never targets
         Assert.False(ship.VerifyTarget(enemy));
-    }
-
-    // A part prefab, set up by the caller, added as AirshipGenerator adds it.
-    static T AddPart<T>(shipManager ship, ushort partNum, Vector3 at, Action<GameObject> prefabSetup = null) where T : Component
-    {
-        var prefab = PartPrefab<T>();
-        prefabSetup?.Invoke(prefab);
-        return AddPart(ship, prefab, partNum, at).GetComponent<T>();
-    }
-
-    // An auto-turret whose AI gunner (turretAI, a child of the turret) fires a cannon; only its aim is looked at here.
-    static turret AutoTurret(shipManager ship)
-    {
-        return AddPart<turret>(ship, 0, Vector3.zero, prefab =>
-        {
-            var t = prefab.GetComponent<turret>();
-            t.enabled = false; // its own gunner-seat work is another job
-            Set(t, "showPlayerModel", false);
-            t.AIRange = 200; t.hAngleMax = 180; t.AIFireMode = 1; // aim only
-            var cannon = EngineHost.NewPrefab("cannon");
-            cannon.SetActive(false);
-            cannon.transform.SetParent(prefab.transform, false);
-            t.g1 = cannon.AddComponent<fixedCannon>();
-            t.g1.projSpawnPosition = cannon.transform;
-            t.g1.pArray = new projectile[0];
-            t.ring = cannon;
-            var ai = EngineHost.NewPrefab("AI", typeof(turretAI));
-            ai.transform.SetParent(prefab.transform, false);
-            Set(ai.GetComponent<turretAI>(), "maxHeatCurve", new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 1)));
-        });
-    }
-
-    [Fact]
-    public void AiGunnerAimsAtThePartTheCrewOrderNames()
-    {
-        var ship = CaptainsShip();
-        ship.sProps.parts = new shipPart[1];
-        var turret = AutoTurret(ship);
-        var enemy = Ship(Vector3.zero, team: 2);
-        ship.transform.position = new Vector3(0, 100, 0);
-        enemy.transform.position = new Vector3(0, 100, 40);
-        ship.rb.isKinematic = enemy.rb.isKinematic = true; // holding still: only the aim moves
-        enemy.sProps.parts = new shipPart[2];
-        var balloon = AddPart<balloon>(enemy, 0, new Vector3(0, 10, 0));
-        var hull = AddPart<Transform>(enemy, 1, new Vector3(0, -10, 0)).GetComponent<shipPart>();
-        hull.hp = 50; // free fire without weapons or engines in sight: the most damaged part
-        ship.partCount = 1; enemy.partCount = 2;
-        ship.MarkDone(); enemy.MarkDone();
-        var gm = GMData.GMDataScript;
-        gm.teamData[1].pvp = gm.teamData[2].pvp = true;
-        gm.matchStarted = true;
-        var captain = playercontrol.localPC.hpModule;
-        captain.SetTargettingAggression((int)shipManager.TargetingAggression.aggressive);
-        float Aim() => (turret.desiredRot * Vector3.forward).y; // > 0 up at the balloon, < 0 down at the hull
-
-        EngineHost.RunFrames(6 * 60);
-        Assert.True(Aim() < -0.1f, "aim " + Aim());
-        captain.SetOrders((int)shipManager.CrewOrders.targetBalloons);
-        EngineHost.RunFrames(5 * 60);
-        Assert.True(Aim() > 0.1f, "aim " + Aim());
     }
 }
 
