@@ -131,12 +131,12 @@ public abstract class TestWorld : EngineTest
     }
 
     // A part prefab: collider, shipPart and the part's own class (its serialized fields from json, its shipPart field linked).
-    protected static GameObject PartPrefab<T>(string json = "{}", int maxHp = 100, int damageReduction = 0, params Type[] extra) where T : Component
+    protected static GameObject PartPrefab<T>(string json = "{}") where T : Component
     {
-        var prefab = EngineHost.NewPrefab(typeof(T).Name, new[] { typeof(BoxCollider), typeof(shipPart) }.Concat(extra).Append(typeof(T)).ToArray());
+        var prefab = EngineHost.NewPrefab(typeof(T).Name, typeof(BoxCollider), typeof(shipPart), typeof(T));
         prefab.layer = 11; // in damageManager.defaultDamageMask and the drones' collision mask, not an explosion obstacle
         var sp = prefab.GetComponent<shipPart>();
-        sp.props = new partProps { maxHp = maxHp, damageReductionPercent = damageReduction, neighbors = new int[0] };
+        sp.props = new partProps { maxHp = 100, neighbors = new int[0] };
         JsonUtility.FromJsonOverwrite(json, prefab.GetComponent<T>());
         foreach (var f in typeof(T).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
             if (f.FieldType == typeof(shipPart)) f.SetValue(prefab.GetComponent<T>(), sp);
@@ -144,14 +144,14 @@ public abstract class TestWorld : EngineTest
     }
 
     // AirshipGenerator.AddPartToNodeDM.
-    protected static shipPart AddPart(shipManager ship, GameObject prefab, ushort partNum, Vector3 localPosition, int groupNum = -1)
+    protected static shipPart AddPart(shipManager ship, GameObject prefab, ushort partNum, Vector3 localPosition)
     {
         var sp = Object.Instantiate(prefab, ship.transform).GetComponent<shipPart>();
         sp.transform.localPosition = localPosition;
         sp.partNum = partNum;
         sp.sm = ship;
         ship.sProps.parts[partNum] = sp;
-        sp.groupNum = groupNum;
+        sp.groupNum = -1;
         sp.syncProps(ship);
         sp.initialize.Invoke();
         return sp;
