@@ -5,8 +5,8 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 // An expedition fort (Fortress on the home isle with its ContractProvider, contract boards, delivery point and level
-// board), the captain at it: contracts offered by reputation, rerolling, and reputation levels
-// (taking a harvest, its delivery and the resupply from the start's fort are WorldEconomyTests').
+// board), the captain at it: a delivery and a reroll it cannot pay for are refused. The start's fort has no reroll button;
+// taking a harvest, its delivery, the level it raises and the resupply from the start's fort are WorldEconomyTests'.
 public class FortressTests : TestWorld
 {
     const QuestManager.Challenge Rep = QuestManager.Challenge.harborFortressReputation;
@@ -131,39 +131,6 @@ public class FortressTests : TestWorld
         fort.TryPayToRerollContracts();
         Assert.Equal(0, Gold);
         Assert.NotEqual(offer.seed, Board(fort, "Harvest").contractData.seed);
-        NoErrors();
-    }
-
-    [Fact]
-    public void CompletingTheFortsContractPaysTheCaptainAndRaisesTheFortALevel()
-    {
-        var (fort, cap) = World(gold: 0, reputation: 900);
-        var level = fort.transform.Find("Level").GetComponent<Text>();
-        var benefits = fort.transform.Find("Benefits").GetComponent<Text>();
-        var extraction = fort.transform.Find("ExtractCargo").gameObject;
-        Assert.Equal("0", level.text);
-        Assert.Equal("900/1000", fort.transform.Find("Reputation").GetComponent<Text>().text);
-        Assert.Equal("Additional harvest contract option\nLEVEL 1: <color=#343434ff>Extract cargo from the fort at 70% efficiency</color>\n", benefits.text);
-        Assert.False(extraction.activeSelf);
-        Assert.False(Board(fort, "Delivery").gameObject.activeSelf);
-
-        fort.TakeContract(Board(fort, "Harvest"));
-        var c = cap.pc.inventory.GetContract(0);
-        int goal = c.objectives[0].objectiveData.goal;
-        cap.pc.cmds.CmdIncreaseContractProgress(0, goal, 0, null); // the harvested cargo handed in
-        Assert.True(c.completed);
-        Assert.Null(cap.pc.inventory.GetContract(0));
-        Assert.Equal(c.reward.cost, QuestManager.qm.resourceStockpile.resources[c.reward.resource.CargoToIndex()]); // all of it: a lone captain
-        Assert.Equal(1100, QuestManager.qm.GetChallengeProgress(Rep)); // 200 for a rank-0 contract
-
-        Assert.Equal("1", level.text);
-        Assert.Equal("100/1000", fort.transform.Find("Reputation").GetComponent<Text>().text);
-        Assert.True(extraction.activeSelf);
-        Assert.Equal("70%", extraction.transform.Find("Efficiency").GetComponent<Text>().text);
-        Assert.True(Board(fort, "Delivery").gameObject.activeSelf);
-        Assert.Equal(0, Board(fort, "Delivery").contractData.contractType);
-        Assert.Equal("Additional harvest contract option\nExtract cargo from the fort at 70% efficiency\nAdditional delivery contract option\n"
-            + "LEVEL 2: <color=#343434ff>Extract cargo from the fort at 80% efficiency</color>\n", benefits.text);
         NoErrors();
     }
 }

@@ -50,7 +50,7 @@ public class WorldEconomyTests : EngineTest
     static GameObject Region(string name) => Object.FindObjectsOfType<RedeploySelector>().Single(s => s.regionNameText.text == name).button.gameObject;
 
     [Fact]
-    public void HarvestUnloadedAtTheFortPaysTheRewardAndReputationAndASecondContractIsRefusedForCapacity()
+    public void HarvestUnloadedAtTheFortPaysTheRewardAndRaisesTheFortALevelAndASecondContractIsRefusedForCapacity()
     {
         var pc = Deployed();
         var ship = pc.homeShip;
@@ -68,12 +68,15 @@ public class WorldEconomyTests : EngineTest
         Assert.True(Said("Contract Denied: Insufficient cargo capacity. Requires 8 additional capacity."));
         Assert.Null(pc.inventory.GetContract(1));
 
+        QuestManager.qm.AdvanceChallenge(QuestManager.Challenge.harborFortressReputation, 900); // 100 short of the fort's level 1
         EngineHost.RunFrames(900); // the fort's delivery point unloads the ship within 75 m, six parcels every 6 s
         Assert.True(c.completed);
         Assert.Equal(0, pad.GetCargoCount());
         Assert.Equal(c.reward.cost, QuestManager.qm.resourceStockpile.resources[c.reward.resource.CargoToIndex()]);
-        Assert.Equal(200, Rep);
-        Assert.Equal("200/1000", GameObject.Find("Home Isle(Clone)/Fort/Reputation").GetComponent<Text>().text);
+        Assert.Equal(1100, Rep); // 200 for a rank-0 contract: the fort rises a level, its cargo extraction open
+        Assert.Equal("100/1000", GameObject.Find("Home Isle(Clone)/Fort/Reputation").GetComponent<Text>().text);
+        Assert.Equal("1", GameObject.Find("Home Isle(Clone)/Fort/Level").GetComponent<Text>().text);
+        Assert.NotNull(GameObject.Find("Home Isle(Clone)/Fort/ExtractCargo"));
         NoErrors();
     }
 
