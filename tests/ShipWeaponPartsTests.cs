@@ -15,6 +15,20 @@ public class ShipWeaponPartsTests : TestWorld
     }
 
     [Fact]
+    public void TheReadmeShipsHeavyCannonInItsWeaponGroupFiresAgainAfterItReloads()
+    {
+        StartGame();
+        Deploy();
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key E");
+        Do("key Alpha1");
+        int Flying() => UnityEngine.Object.FindObjectsOfType<projectile>().Length;
+        int shots = 0, last = Flying();
+        for (int i = 0; i < 1500; i++) { Do("frames 1"); if (Flying() > last) shots++; last = Flying(); }
+        Assert.True(shots >= 2, "shots " + shots);
+        NoErrors();
+    }
+
+    [Fact]
     public void GatlingInItsWeaponGroupSpinsUpFiresItsBeltAndReloads()
     {
         Launch("Gatling");
