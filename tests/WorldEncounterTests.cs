@@ -28,14 +28,20 @@ public class WorldEncounterTests : EngineTest
         Assert.False(GameObject.Find("RaceManager").transform.Find("raceTimer").gameObject.activeSelf); // started: the timer hides
         var ship = playercontrol.localPC.homeShip;
         var rings = Object.FindObjectsOfType<RaceCheckpoint>().OrderBy(r => r.name).ToArray();
-        foreach (var (ring, i) in new[] { 0, 1, 2, 0 }.Select((r, i) => (rings[r], i)))
+        int[] Open() => rings.Select(r => r.indexInRace).ToArray();
+        void FlyThrough(RaceCheckpoint ring, bool passes)
         {
             ship.transform.position = ring.transform.position; // into the ring's trigger, then on out of it
             Do("frames 3");
-            if (i == 0) Assert.Equal("Ring Passed", Popup);
+            if (passes) Assert.Equal("Ring Passed", Popup);
             ship.transform.position += Vector3.up * 100;
             Do("frames 3");
         }
+        FlyThrough(rings[0], true);
+        var open = Open();
+        FlyThrough(rings[2], false); // out of order: the ring is closed, the pass does not count
+        Assert.Equal(open, Open());
+        foreach (var r in new[] { 1, 2, 0 }) FlyThrough(rings[r], false);
         Assert.False(GMData.GMDataScript.raceManager.IsRaceActive());
         Assert.True(Stockpiled > 0);
         NoErrors();

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
@@ -79,97 +77,6 @@ public class WorldEventsTests : TestWorld
     }
 
     static int Stockpiled => QuestManager.qm.resourceStockpile.resources.Sum();
-
-    // ---- the race: rings around the home isle; a ring's trigger zone (ShipEnterableZone) tells its RaceCheckpoint ----
-
-    // The "Transmutation Loop" course (WorldScene.RaceCourse) with each ring's trigger zone, clear effect and sound.
-    static (RaceManager, RaceCheckpoint[]) RaceCourse()
-    {
-        var go = new GameObject("RaceManager");
-        go.SetActive(false);
-        var rm = go.AddComponent<RaceManager>();
-        var rings = new RaceCheckpoint[3];
-        for (int i = 0; i < rings.Length; i++)
-        {
-            var c = new GameObject("Checkpoint" + i);
-            c.transform.SetParent(go.transform);
-            c.transform.position = new Vector3(Mathf.Cos(i * 2.1f) * 300, 150, Mathf.Sin(i * 2.1f) * 300); // in the home cell
-            c.SetActive(false);
-            var cp = rings[i] = c.AddComponent<RaceCheckpoint>();
-            var ring = new GameObject("Ring", typeof(BoxCollider), typeof(ShipEnterableZone), typeof(ParticleSystem), typeof(AudioSource));
-            ring.transform.SetParent(c.transform, false);
-            var trigger = ring.GetComponent<BoxCollider>();
-            trigger.isTrigger = true;
-            trigger.size = new Vector3(40, 40, 4);
-            var entered = new ShipEnterableZone.ShipEnteredEvent();
-            entered.AddListener(cp.ShipArrivedAtCheckpoint);
-            Set(ring.GetComponent<ShipEnterableZone>(), "action", entered);
-            cp.visibleElements = ring.transform;
-            var lights = new GameObject("RingLights");
-            lights.transform.SetParent(ring.transform, false);
-            Set(cp, "ringLights", lights);
-            Set(cp, "checkpointClearEffect", ring.GetComponent<ParticleSystem>());
-            Set(cp, "checkpointClearSound", ring.GetComponent<AudioSource>());
-        }
-        var raceType = typeof(RaceManager).GetNestedType("Race", BindingFlags.NonPublic);
-        var race = Activator.CreateInstance(raceType, true);
-        raceType.GetField("checkpoints").SetValue(race, rings);
-        var races = Array.CreateInstance(raceType, 1);
-        races.SetValue(race, 0);
-        Set(rm, "allRaces", races);
-        var timer = new GameObject("raceTimer", typeof(TextMeshPro));
-        timer.transform.SetParent(go.transform);
-        timer.SetActive(false);
-        Set(rm, "raceTimer", timer);
-        Set(rm, "raceTimerText", timer.GetComponent<TextMeshPro>());
-        foreach (var r in rings) r.gameObject.SetActive(true);
-        go.SetActive(true);
-        return (rm, rings);
-    }
-
-    // The server announces the race (as a cell spawning it or "/race" does) starting 2 s from now; it starts.
-    static RaceCheckpoint[] StartedRace(out List<string> popups)
-    {
-        var (rm, rings) = RaceCourse();
-        EngineHost.RunFrame();
-        rm.AnnounceRace(GMData.GMDataScript.matchTime + 2, 0);
-        popups = Popups(150);
-        return rings;
-    }
-
-    // The ship flies through the ring (into its trigger, then on out of it); the HUD's popups meanwhile.
-    static List<string> FlyThrough(shipManager ship, RaceCheckpoint ring)
-    {
-        ship.transform.position = ring.visibleElements.position;
-        var popups = Popups(3);
-        ship.transform.position = ring.visibleElements.position + Vector3.up * 100;
-        return popups.Concat(Popups(3)).ToList();
-    }
-
-    [Fact]
-    public void ShipPassingTheRingsInOrderCompletesTheCircuitAndTheTeamIsPaidButARingOutOfOrderDoesNotCount()
-    {
-        var ship = World();
-        var rings = StartedRace(out var popups);
-        var race = GMData.GMDataScript.raceManager;
-        Assert.Contains("Transmutation Loop Activating", popups);
-        Assert.Equal(new[] { 0, 1, 2 }, rings.Select(r => r.indexInRace)); // every ring open for a start
-
-        Assert.Contains("Ring Passed", FlyThrough(ship, rings[1])); // start anywhere: then round the loop back to the start ring
-        Assert.Equal(new[] { -1, -1, 2 }, rings.Select(r => r.indexInRace));
-        FlyThrough(ship, rings[0]); // out of order: the ring is closed, the pass does not count
-        Assert.Equal(new[] { -1, -1, 2 }, rings.Select(r => r.indexInRace));
-        FlyThrough(ship, rings[2]);
-        FlyThrough(ship, rings[0]);
-        Assert.True(race.IsRaceActive());
-        var last = FlyThrough(ship, rings[1]); // the fourth counted pass closes the loop
-
-        Assert.False(race.IsRaceActive());
-        Assert.All(rings, r => Assert.Equal(-1, r.indexInRace));
-        Assert.Contains("Transmutation Loop Charged", last);
-        Assert.True(Stockpiled > 0);
-        NoErrors();
-    }
 
     // ---- the escort artifact: follows the heaviest player ship near it; pressureless ships near it are transmuted ----
 
