@@ -42,6 +42,7 @@ static class Program
             case "quit": Application.Quit(); return false;
             case "frames": EngineHost.RunFrames(w.Length > 1 ? int.Parse(w[1]) : 1); return true;
             case "screen": Screen(); return true;
+            case "look": Look(w.Length > 1 ? string.Join(" ", w.Skip(1)) : ""); return true;
             case "key":
                 var key = (KeyCode)Enum.Parse(typeof(KeyCode), w[1], true);
                 var mode = w.Length > 2 ? w[2] : "press";
@@ -70,6 +71,18 @@ static class Program
             return all.Where(g => PathOf(g.transform) == path.Substring(0, hash)).Skip(n - 1).FirstOrDefault() ?? throw new ArgumentException("no active object " + path);
         return all.FirstOrDefault(g => PathOf(g.transform) == path) ?? all.FirstOrDefault(g => g.name == path)
             ?? throw new ArgumentException("no active object " + path);
+    }
+
+    // The world's active objects (not the UI) whose path holds the text: where each is and the game's components on it.
+    static void Look(string text)
+    {
+        foreach (var g in EngineHost.AllGameObjects.Where(g => g.activeInHierarchy && !(g.transform is RectTransform)))
+        {
+            var p = PathOf(g.transform);
+            if (!p.Contains(text)) continue;
+            var parts = g.GetComponents<MonoBehaviour>().Where(c => c.enabled && c.GetType().Assembly != typeof(Text).Assembly).Select(c => c.GetType().Name);
+            Console.WriteLine($"object   {p}: {g.transform.position} {string.Join(" ", parts)}");
+        }
     }
 
     static void Screen()
