@@ -16,7 +16,7 @@ static partial class Scenes
         var spm = spawns.GetComponent<spawnManager>();
         spm.spawnPoints = new[] { Make("ShipSpawn", spawns.transform) };
         spm.spawnPoints[0].transform.position = new Vector3(0, 120, 0);
-        spm.playerSpawn = Make("PlayerSpawn", spawns.transform);
+        spm.playerSpawn = Make("PlayerSpawn", spawns.transform, typeof(NetworkStartPosition)); // the player starts above the ship (V takes him from the free camera to his body)
         spm.playerSpawn.transform.position = new Vector3(0, 125, 0);
         spawns.SetActive(true);
 

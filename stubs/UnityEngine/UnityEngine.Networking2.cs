@@ -187,8 +187,14 @@ namespace UnityEngine.Networking
         public virtual void OnServerAddPlayer(NetworkConnection conn, short playerControllerId)
         {
             if (playerPrefab == null) { Debug.LogError("The PlayerPrefab is empty on the NetworkManager. Please setup a PlayerPrefab object."); return; }
-            NetworkServer.AddPlayerForConnection(conn, Instantiate(playerPrefab, Vector3.zero, Quaternion.identity), playerControllerId);
+            var start = GetStartPosition();
+            NetworkServer.AddPlayerForConnection(conn, start != null ? Instantiate(playerPrefab, start.position, start.rotation) : Instantiate(playerPrefab, Vector3.zero, Quaternion.identity), playerControllerId);
         }
+        // The scene's NetworkStartPositions, where OnServerAddPlayer puts a player (the first one; the origin when there is none).
+        static readonly List<Transform> s_StartPositions = new List<Transform>();
+        internal static void RegisterStartPosition(Transform start) => s_StartPositions.Add(start);
+        internal static void UnRegisterStartPosition(Transform start) => s_StartPositions.Remove(start);
+        public Transform GetStartPosition() => s_StartPositions.FirstOrDefault(t => t != null);
         public virtual void OnServerSceneChanged(string sceneName) { }
         public virtual void OnClientConnect(NetworkConnection conn)
         {
@@ -211,6 +217,13 @@ namespace UnityEngine.Networking
         public virtual void OnMissingNetworkObject(NetworkInstanceId netId) { }
 
         internal static void ResetStatics() { singleton = null; networkSceneName = ""; s_LoadingScene = null; }
+    }
+
+    // A spot in the scene where the NetworkManager spawns a player.
+    public class NetworkStartPosition : MonoBehaviour
+    {
+        void Awake() => NetworkManager.RegisterStartPosition(transform);
+        void OnDestroy() => NetworkManager.UnRegisterStartPosition(transform);
     }
 
     public class NetworkLobbyManager : NetworkManager
