@@ -98,7 +98,7 @@ static partial class Scenes
         static void Hazards(GameObject island)
         {
             var rocks = Prefab("KillZone", island.transform, typeof(BoxCollider), typeof(KillZone));
-            rocks.transform.localPosition = new Vector3(0, 100, 400);
+            rocks.transform.localPosition = new Vector3(0, 100, 300);
             var zone = rocks.GetComponent<BoxCollider>();
             zone.isTrigger = true;
             zone.size = new Vector3(60, 60, 60);

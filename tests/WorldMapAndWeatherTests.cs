@@ -119,8 +119,9 @@ public class WorldMapAndWeatherTests : TestWorld
         Do("frames 660"); // the radar sweeps every 10 s: the example ship (0.9 t) is too light to show
         Assert.Equal(0, ship.showMapMarker);
         Set(ship, "startMass", 12000f); // as a medium ship
-        Do("frames 600");
+        Do("frames 600", "key M", "pointer -267 -267", "frames 30");
         Assert.Equal(1, ship.showMapMarker);
+        Assert.Equal("Ally Ship", GameObject.Find("HUD/Map/WorldMap/outputText").GetComponent<TMPro.TMP_Text>().text); // its marker over it on the map
         NoErrors();
     }
 
