@@ -116,8 +116,9 @@ static partial class Scenes
             {
                 var f = Prefab(kind.Name, island.transform, kind);
                 f.transform.localPosition = new Vector3(-150 + 100 * n++, 30, -150);
-                Set(f.GetComponent(kind), "mapMarker", Prefab("MapMarker", f.transform, typeof(SpriteRenderer), typeof(Note)));
-                f.transform.Find("MapMarker").GetComponent<Note>().note = kind.Name;
+                var marker = Prefab("MapMarker", f.transform, typeof(SpriteRenderer));
+                MapBlip(marker, kind.Name); // the map's pointer names it
+                Set(f.GetComponent(kind), "mapMarker", marker);
                 if (f.GetComponent<ShipRadar>()) Set(f.GetComponent<ShipRadar>(), "radarCenter", f.transform);
             }
             var banner = Prefab("Banner", island.transform, typeof(InfluenceDisplay));

@@ -136,6 +136,9 @@ public class WorldMapAndWeatherTests : TestWorld
         Assert.Equal(("Home Isle", "Airship"), (Text("locationName"), Text("outputText"))); // the ship's blip over it
         Assert.StartsWith("<align=\"center\">Azure Knights", Text("locationInfo"));
         Assert.Contains("600: Azure Knights", Text("locationInfo"));
+        Do("pointer -286 -286", "frames 5"); // 150 m west and south of the isle's centre (7.68 m a unit): the bunker's marker
+        Assert.Equal("FactionBunker", Text("outputText"));
+        Do("pointer -267 -267", "frames 5");
         Do("key Mouse0", "frames 5"); // a ping where the pointer is: a compass marker by the ship
         var ping = GameObject.Find("HUD/markerAnchor").GetComponentsInChildren<UnityEngine.UI.Text>().Last(t => t.name == "Distance");
         Assert.InRange(int.Parse(ping.text), 0, 60);
