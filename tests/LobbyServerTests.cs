@@ -51,23 +51,42 @@ public class LobbyServerTests : EngineTest, System.IDisposable
         NoErrors();
     }
 
+    // Keys held: each "<key> <frames>" pressed for that many frames, let go, then 20 frames; lines repeated n times.
+    static string[] Hold(params string[] keys) => keys.Select(k => k.Split(' ')).SelectMany(k => new[] { $"key {k[0]} down", "frames " + k[1], $"key {k[0]} up", "frames 20" }).ToArray();
+    static string[] Times(int n, params string[] lines) => Enumerable.Repeat(lines, n).SelectMany(l => l).ToArray();
+    static string[] EachSlot(params string[] lines) => new[] { 1, 2, 3 }.SelectMany(n => new[] { "key Alpha" + n, "frames 60" }.Concat(lines)).ToArray();
+
     [Fact]
-    public void CaptainPicksAFortOnceTheStockpilePaysForIt()
+    public void CaptainPicksAFortPaidForWithWoodBroughtFromTheWorld()
     {
         StartGame();
-        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key DownArrow down", "frames 600", "key DownArrow up");
-        foreach (var part in new[] { "Respawn Chamber", "Teleporter", "Balloon" }) // a column: an air fort
-            Do("key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/" + part, "key Tab", "key Mouse0");
-        Do("type Canvas/PartMenus/Options/ShipName Keep", "click Canvas/PartMenus/Options/Save", "click Canvas/PartMenus/Options/Multiplayer", "frames 60",
-           "click " + Lobby + "Main/Multiplayer/Host", "frames 60", "click " + Lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60",
-           "click " + Lobby + "Captain/UseExampleShip", "frames 120", "click " + Lobby + "ShipReady/SelectFort", "frames 30",
-           "type " + Lobby + "SelectShip/SavedShips/Search keep", "click " + Lobby + "SelectShip/SavedShips/Tiles/Layout/ShipTile(Clone)");
-        Assert.Equal("<color=red>Cost Too High</color>", GameObject.Find("SavedShips/Select/Text").GetComponent<UnityEngine.UI.Text>().text);
+        Deploy("Cargo Pad"); // a new player's ship (free) with a cargo pad, over the home isle
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400");
+        Do(Hold("LeftArrow 521", "W 60", "W 30")); // to the tree on the spur
+        Do(Times(9, "key Mouse0", "frames 60")); // four wood parcels drop on its north side
+        Do(Hold("LeftArrow 1042")); Do("key C down"); Do(Times(3, "key E", "frames 30")); // crouched, three taken
+        Do("key C up"); Do(Hold("A 23")); Do("key C down"); Do(EachSlot(Hold("E 70"))); // into the refinery
+        Do("key C up"); Do(Hold("A 25", "W 50", "RightArrow 521")); Do("key C down", "frames 1200"); Do(Times(3, "key E", "frames 30")); // its hatch: petrified wood
+        Do("key C up"); Do(Hold("A 16", "W 35")); Do("key C down"); Do(EachSlot("key E", "frames 60")); // stored on the ship's pad
+        Do("key C up"); Do(Hold("RightArrow 521", "W 30", "A 10")); Do("key C down", "frames 30", "key E", "frames 30"); // the fourth wood parcel
+        Do("key C up"); Do(Hold("LeftArrow 1042", "W 30", "D 10", "RightArrow 521")); Do("key C down", "frames 30", "key Alpha1", "frames 60", "key E", "frames 60");
+        Do("click HUD/Hud/Fort/Resupply", "frames 2", "click HUD/Contracts/Deployment/extractionButton", "frames 600", "key Tab");
+        Assert.Equal(300, QuestManager.qm.resourceStockpile.resources[CargoParcel.CargoItem.wood.CargoToIndex()]); // 3 x 90 + 30, banked
 
-        var haul = new int[QuestManager.qm.resourceStockpile.resources.Length]; // a banked haul of wood pays for fort and ship
-        haul[CargoParcel.CargoItem.wood.CargoToIndex()] = 500;
-        QuestManager.qm.AddToStockpile(haul, 0);
-        Do("click " + Lobby + "SelectShip/SavedShips/Tiles/Layout/ShipTile(Clone)", "click " + Lobby + "SelectShip/SavedShips/Select", "frames 120");
+        Do("click Canvas/Splash/Build", "key DownArrow down", "frames 600", "key DownArrow up");
+        foreach (var (name, parts) in new[] { ("Keep", new[] { "Respawn Chamber", "Teleporter", "Balloon" }), ("Raft", new[] { "Respawn Chamber", "Balloon" }) })
+        {
+            Do("click Canvas/PartMenus/Options/Dismantle");
+            foreach (var part in parts) // a column: an air fort, then the cheapest ship
+                Do("key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/" + part, "key Tab", "key Mouse0");
+            Do("type Canvas/PartMenus/Options/ShipName " + name, "click Canvas/PartMenus/Options/Save");
+        }
+        Do("click Canvas/PartMenus/Options/Multiplayer", "frames 60", "click " + Lobby + "Main/Multiplayer/Host", "frames 60",
+           "click " + Lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click " + Lobby + "Captain/UseHangarShip", "frames 120",
+           "click " + Lobby + "ShipReady/SelectFort", "frames 30", "type " + Lobby + "SelectShip/SavedShips/Search keep",
+           "click " + Lobby + "SelectShip/SavedShips/Tiles/Layout/ShipTile(Clone)");
+        Assert.Equal("280", GameObject.Find("SavedShips/Cost").GetComponent<UnityEngine.UI.Text>().text.Trim()); // the raft's 40, the fort's 80 three times
+        Do("click " + Lobby + "SelectShip/SavedShips/Select", "frames 120");
         Assert.Contains("Fort selection success.", ChatLines());
         Assert.Equal(((SaveData3)AirshipGenerator.GetSaveFromFile("Keep")).objID, lobbyPlayerManager.localLobbyPM.fortSave.objID);
         NoErrors();
