@@ -18,6 +18,7 @@ static partial class Scenes
             gmd.regionalSpawnLocations = gmd.regionalSpawnLocations.Append(new ExpeditionMapData.SpawnRegion { regionName = "Eastern Reach", regionDescription = "Open sea east of the home isles." }).ToArray();
 
             island.GetComponent<CellData>().cellName = "Home Isle";
+            island.AddComponent<CellTransform>(); // the cell moves with the world's origin when the player's cell changes
             island.GetComponent<CellData>().contractDestinations = new[] { Vector2Int.zero }; // deliveries go to the isle's own delivery point
             var ground = Prefab("Ground", island.transform, typeof(BoxCollider)); // the isle's flat top, 100 m up, south of the spawn (open sea below it)
             ground.transform.localPosition = new Vector3(0, 99, -150);
@@ -30,6 +31,7 @@ static partial class Scenes
             var refinery = Prefab("Refinery", island.transform, typeof(ResourceRefiner)); // a standalone refinery on the spur
             refinery.transform.localPosition = new Vector3(-2, 119.9f, -3);
             Refiner(refinery.GetComponent<ResourceRefiner>(), null);
+            Outpost(island);
             // a second spawn region, east of the home isle (the isle's ExpeditionSpawnPointMarker registers its spot with it)
             var marker = Prefab("EastSpawn", island.transform, typeof(ExpeditionSpawnPointMarker)).GetComponent<ExpeditionSpawnPointMarker>();
             marker.region = "Eastern Reach"; marker.allowAirships = true; marker.airSpawnPoint = new Vector3(1400, 120, 200);
@@ -72,6 +74,7 @@ static partial class Scenes
             Button("Contracts", fortMenu.transform, provider.OpenContractSelector);
             Button("Resupply", fortMenu.transform, provider.OpenResupplySelector);
             Button("Redeploy", fortMenu.transform, provider.OpenRedeploySelector);
+            OutpostHud(isle, hm);
         }
 
         // The fort on the isle below the spawn: its contract provider (deliveries and harvests, extraction), its delivery point and cargo dump
