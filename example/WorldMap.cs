@@ -121,8 +121,41 @@ static partial class Scenes
                 Set(f.GetComponent(kind), "mapMarker", marker);
                 if (f.GetComponent<ShipRadar>()) Set(f.GetComponent<ShipRadar>(), "radarCenter", f.transform);
             }
+            FactionBoard(island.transform.Find("FactionBunker").gameObject.AddComponent<ContractProvider>());
             var banner = Prefab("Banner", island.transform, typeof(InfluenceDisplay));
             banner.GetComponent<InfluenceDisplay>().bannerRend = Prefab("Cloth", banner.transform, typeof(MeshRenderer)).GetComponent<MeshRenderer>();
+        }
+
+        // The bunker's contract board (ContractProvider): faction attacks, hunts of difficulty 4 kept by the server for any faction
+        // while it holds no facility or while its faction holds the cell; done, each gives the faction influence in the cell.
+        static void FactionBoard(ContractProvider board)
+        {
+            Set(board, "possibleContractTypes", new[] { Contracts.Contract.ContractType.hunt });
+            Set(board, "minDifficulty", 4); Set(board, "maxDifficulty", 4);
+            board.contractCount = 3;
+            board.factionProvider = true;
+            board.serverManagedContracts = true;
+        }
+
+        // The HUD's "Bunker" button opens the bunker board's contracts as its board does in the game (the live isle's bunker).
+        public static void FactionBoardMenu(CellData isle, UI_HUDManager hm) =>
+            Button("Bunker", hm.allMenus[2].transform, isle.GetComponentInChildren<FactionBunker>(true).GetComponent<ContractProvider>().OpenContractSelector);
+
+        // The hardest of the world's AI ships (airshipSpawnsByDifficulty[3]: a faction attack's quarry; the host's /spawn 3 0): a galleon,
+        // a deck of 10 by 10 hull blocks under twenty balloons, 11.6 t, with the example ship's chamber, helm, engine, propeller and cannon.
+        public static void GalleonSpawn(CellManager cm)
+        {
+            var parts = new System.Collections.Generic.List<(int id, byte x, byte y, byte z)>();
+            for (byte x = 20; x < 30; x++)
+            {
+                for (byte z = 20; z < 30; z++) parts.Add((Parts.Hull, x, 0, z));
+                parts.Add((Parts.Balloon, x, 1, 20)); parts.Add((Parts.Balloon, x, 1, 29));
+            }
+            parts.AddRange(new (int, byte, byte, byte)[] { (Parts.RespawnPod, 26, 1, 24), (Parts.Helm, 22, 1, 24), (Parts.Engine, 24, 1, 25), (Parts.Propeller, 24, 0, 19), (Parts.Cannon, 24, 1, 21) });
+            var save = new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Count], posx = parts.Select(p => p.x).ToArray(),
+                posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(), savedWeaponGroups = parts.Select(p => (sbyte)(p.id == Parts.Cannon ? 0 : -1)).ToArray() };
+            var galleon = new CellData.ShipSpawn { airship = ShipText(save), spawnOdds = 1, bounty = 200 };
+            cm.airshipSpawnsByDifficulty = cm.airshipSpawnsByDifficulty.Append(new CellData.SpawnSet { shipSpawns = new[] { galleon }, spawnPoints = new Transform[0], odds = 1 }).ToArray();
         }
 
         // A tornado (TornadoDriver, the Tornado part of a ship of its own): its funnel wanders on the sea up to 100 m about the

@@ -160,4 +160,21 @@ public class WorldMapAndWeatherTests : TestWorld
         Assert.True(ship.transform.position.y > start.y + 5); // and lifted
         NoErrors();
     }
+
+    [Fact]
+    public void TheBunkerBoardOffersFactionAttacksWhoseQuarryTheGalleonComesWhenTheCaptainEntersItsCell()
+    {
+        Random.InitState(1); // the board's rolls: an attack with no backup ship
+        InWorld("Azure Knights");
+        Do("click HUD/Hud/Bunker", "frames 5");
+        const string offer = "HUD/Contracts/Deployment/Regions/ContractTemplate(Clone)/";
+        Assert.Equal("Faction Attack", GameObject.Find(offer + "contractDifficulty").GetComponent<UnityEngine.UI.Text>().text); // a hunt of difficulty 4
+        Do("click " + offer + "Accept", "frames 5");
+        Assert.DoesNotContain(GMData.GMDataScript.allAirships, s => s.isAI);
+        Do("type ChatCanvas/Chat/Input /tp 1 1", "frames 120"); // no cell 3 or 4 away has a delivery point: the quarry waits at (1,1)
+        var quarry = GMData.GMDataScript.allAirships.Single(s => s.isAI);
+        Assert.True(quarry.GetStartMass() >= 10000); // heavy enough for a radar tower
+        Assert.Equal(1, GMData.GMDataScript.GetClanData(1).activeAttacks);
+        NoErrors();
+    }
 }
