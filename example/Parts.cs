@@ -116,6 +116,7 @@ public static class Parts
 
         var pf = EngineHost.NewPrefab(name + " (battle)", typeof(MeshFilter), typeof(MeshRenderer), typeof(BoxCollider), typeof(shipPart));
         pf.GetComponent<shipPart>().hp = hp;
+        pf.GetComponent<shipPart>().debris = EngineHost.NewPrefab(name + " (debris)", typeof(MeshFilter), typeof(MeshRenderer), typeof(Rigidbody)); // the wreck a destroyed part drops (2 s)
         if (battle != typeof(shipPart)) pf.AddComponent(battle);
         foreach (var t in more) pf.AddComponent(t);
         cp.battlePF = pf;

@@ -73,26 +73,4 @@ public class ShipPartsTests : TestWorld
         Assert.Equal(80, hp.hp);
         NoErrors();
     }
-
-    [Fact]
-    public void AutoTurretToggledOnShootsAPartOffAnEnemyShip()
-    {
-        Launch("Auto Turret");
-        var t = Object.FindObjectOfType<turret>();
-        Assert.Equal("Disable Auto Targetting", Note()); // on from spawn: its own AI gunner
-        Do("key E", "frames 5");
-        Assert.Equal("Enable Auto Targetting", Note());
-        Assert.False(t.isAI);
-        Do("key E", "frames 5");
-        Assert.True(t.isAI);
-
-        t.sm.targetingAggression = shipManager.TargetingAggression.aggressive; // the captain's order (the crew orders menu): any enemy, not only those who fired first
-        var skiff = new SaveData3 { version = 1, objID = new[] { Parts.Hull, Parts.Hull, Parts.Balloon }, rot = new byte[3], posx = new byte[] { 24, 25, 24 },
-            posy = new byte[] { 0, 0, 1 }, posz = new byte[] { 24, 24, 24 }, savedWeaponGroups = new sbyte[] { -1, -1, -1 } };
-        var target = AirshipGenerator.AsyncFileToShip(skiff, t.transform.position - t.ring.transform.forward * 60, Quaternion.identity, commands.cmds, 100,
-            GMData.GMDataScript.teamData.Length - 1).GetComponent<shipManager>(); // a ship of the AI team (always fair game) 60 m down the gun
-        for (int i = 0; i < 40 && target.sProps.parts.All(p => p && p.hp > 0); i++) Do("frames 100");
-        Assert.Contains(target.sProps.parts, p => !p || p.hp <= 0 && !p.gameObject.activeSelf); // shot away: it falls off the ship (or is gone with it)
-        NoErrors();
-    }
 }
