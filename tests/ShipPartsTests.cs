@@ -62,15 +62,4 @@ public class ShipPartsTests : TestWorld
         Assert.Equal(-1, door.a.GetFloat("active"));
         NoErrors();
     }
-
-    [Fact]
-    public void HealingStationHealsTheCrewman()
-    {
-        Launch("Healing Station");
-        var hp = playercontrol.localPC.hpModule;
-        hp.hp = 30;
-        Do("key E");
-        Assert.Equal(80, hp.hp);
-        NoErrors();
-    }
 }

@@ -7,7 +7,8 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 // Issue 22's fights seen from the start: the README's ship with a gun given two more quarter turns (Q twice before it is placed,
-// twice after) so it fires forward, at the AI ship the host brings or at the ship's own far end; a destroyed part drops its wreck.
+// twice after) so it fires forward, at the AI ship the host brings or at the ship's own far end; a destroyed part drops its wreck;
+// a gun turned at the helm hurts its pilot, whom the healing station heals.
 public class ShipsUnderFireTests : TestWorld
 {
     static string Pick(string part) => "click Canvas/PartMenus/PartsMenu/Depot/Parts/" + part;
@@ -61,6 +62,23 @@ public class ShipsUnderFireTests : TestWorld
         Assert.True(!engine.alive && !engine.gameObject.activeSelf && hp.Distinct().Count() > 3, string.Join(",", hp.Distinct())); // shot after shot
         Assert.Contains(EngineHost.AllGameObjects, g => g.name == "Engine (debris)(Clone)" && g.activeInHierarchy);
         Assert.True(playercontrol.localPC.homeShip.gameObject.activeSelf);
+        NoErrors();
+    }
+
+    [Fact]
+    public void HealingStationHealsThePilotHisOwnCannonHurt()
+    {
+        StartGame();
+        var s = Session("click Canvas/Splash/Build");
+        int i = s.IndexOf("key S down");
+        s.RemoveRange(i, s.IndexOf("key Alpha1") + 1 - i); // no propeller and Heavy Cannon: on the engine's balloon a healing station, a Cannon on it firing at the helm
+        s.InsertRange(i, new[] { "key Tab", Pick("Healing Station"), "key Tab", "key Mouse0", "key Tab", Pick("Cannon"), "key Tab", "key Q", "key Mouse0", "key Alpha1" });
+        Do(s.Concat(new[] { "click HUD/Respawn/QuickSelectChamber", "frames 400", "key E", "frames 600", "key Alpha1", "frames 200", "key Alpha1" }).ToArray());
+        var hp = GameObject.Find("HUD/Hud/Hitpoints/Counter").GetComponent<UnityEngine.UI.Text>();
+        Assert.Equal("20", hp.text); // two shots
+        Do("key E", "frames 60", "key RightArrow down", "frames 1042", "key RightArrow up", "key W down", "frames 5", "key W up", "key D down", "frames 4", "key D up",
+           "key C down", "frames 30", "key E", "frames 5");
+        Assert.Equal("70", hp.text);
         NoErrors();
     }
 }
