@@ -30,6 +30,7 @@ static partial class Scenes
         nm.maxConnections = 1;
         nm.playerPrefab = GamePlayerPrefab();
         nm.spawnPrefabs.Add(ShipPrefab());
+        nm.spawnPrefabs.Add(LW.ArmedCharge());
         net.SetActive(true);
 
         var tools = LW.Inactive("Sandbox", UI_HUDManager.HUDCanvas.allMenus[2].transform, typeof(RectTransform), typeof(SandboxMenu));

@@ -309,6 +309,7 @@ static partial class Scenes
             lo.lobbyPlayerPrefab = LobbyPlayerPrefab().GetComponent<UnityEngine.Networking.NetworkLobbyPlayer>();
             lo.gamePlayerPrefab = GamePlayerPrefab();
             lo.spawnPrefabs.Add(ShipPrefab());
+            lo.spawnPrefabs.Add(ArmedCharge());
             go.SetActive(true);
         }
 

@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 // Issue 22's fights seen from the start: the README's ship with a gun given two more quarter turns (Q twice before it is placed,
 // twice after) so it fires forward, at the AI ship the host brings or at the ship's own far end; a destroyed part drops its wreck;
-// a gun turned at the helm hurts its pilot, whom the healing station heals.
+// a gun turned at the helm hurts its pilot, whom the healing station heals; a boarding charge planted on a part blows it off.
 public class ShipsUnderFireTests : TestWorld
 {
     static string Pick(string part) => "click Canvas/PartMenus/PartsMenu/Depot/Parts/" + part;
@@ -79,6 +79,22 @@ public class ShipsUnderFireTests : TestWorld
         Do("key E", "frames 60", "key RightArrow down", "frames 1042", "key RightArrow up", "key W down", "frames 5", "key W up", "key D down", "frames 4", "key D up",
            "key C down", "frames 30", "key E", "frames 5");
         Assert.Equal("70", hp.text);
+        NoErrors();
+    }
+
+    [Fact]
+    public void BoardingChargePlantedOnAPartBlowsItOffUnlessDisarmed()
+    {
+        ShipPartsTests.Launch("Charge Cabinet");
+        Do("key E", "frames 60", "key Mouse0", "frames 60"); // a charge taken from the cabinet, planted on it
+        var charge = Object.FindObjectOfType<ArmedCharge>();
+        Assert.Same(Object.FindObjectOfType<toolCabinent>().transform, charge.parent);
+        Do("key E", "frames 200");
+        Assert.True(!charge); // disarmed: it spins off and is gone
+        var cabinet = Object.FindObjectOfType<toolCabinent>().GetComponent<shipPart>();
+        Do("key E", "frames 60", "key Mouse0", "frames 400");
+        Assert.False(cabinet.alive);
+        Assert.Contains(EngineHost.AllGameObjects, g => g.name == "Charge Cabinet (debris)(Clone)");
         NoErrors();
     }
 }
