@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 
 // The home isle's outpost (DeployPointRandomizer) as the start builds it: its menu opened from the HUD, investing from the
-// stockpile, recruiting at a rank up, and the XP a parcel deposited at its cargo dump brings.
+// stockpile, recruiting at a rank up, the XP a parcel deposited at its cargo dump brings, and the dump's window (hold E).
 public class OutpostTests : EngineTest
 {
     static DeployPointRandomizer Outpost => Object.FindObjectOfType<DeployPointRandomizer>();
@@ -49,6 +49,28 @@ public class OutpostTests : EngineTest
         Assert.Equal(10, Outpost.GetXP()); // a tenth of its 100 gold value
         Assert.Equal(30, QuestManager.qm.resourceStockpile.resources[CargoParcel.CargoItem.wood.CargoToIndex()]);
         Assert.Contains(Notes, n => n.EndsWith("Outpost XP (10/1000)"));
+        NoErrors();
+    }
+
+    [Fact]
+    public void HoldingEAtTheDumpOpensItsWindowWhoseRowGivesTheStorehousesParcelAndDepositBanksTheParcelsCarried()
+    {
+        Deployed();
+        var pc = playercontrol.localPC;
+        CargoParcel.GetParcel(CargoParcel.SpawnParcel(CargoParcel.CargoItem.wood, pc.transform.position)).Activate(pc); // a wood parcel carried
+        Do("frames 3700"); // a minute: the storehouse's wood parcel in the dump
+        GameObject.Find("Home Isle(Clone)/Outpost/CargoDump").GetComponent<Activatable>().Activate(pc); // E held 1 s
+        Assert.Equal(UI_HUDManager.HudState.cargoDump, UI_HUDManager.HUDCanvas.huds);
+        Assert.Equal("1", GameObject.Find("HUD/CargoDump/Contents/CargoRow(Clone)/Amount").GetComponent<TMPro.TextMeshProUGUI>().text);
+
+        Do("click HUD/CargoDump/Contents/CargoRow(Clone)", "frames 5");
+        Assert.Equal(2, pc.inventory.inventoryTools.Count(t => t is InventoryCargo));
+        Assert.False(GameObject.Find("HUD/CargoDump/Contents/CargoRow(Clone)")); // the dump emptied
+
+        Do("click HUD/CargoDump/Deposit", "frames 5");
+        Assert.Equal(60, QuestManager.qm.resourceStockpile.resources[CargoParcel.CargoItem.wood.CargoToIndex()]);
+        Assert.DoesNotContain(pc.inventory.inventoryTools, t => t is InventoryCargo);
+        Assert.Equal(UI_HUDManager.HudState.menus, UI_HUDManager.HUDCanvas.huds);
         NoErrors();
     }
 }
