@@ -319,6 +319,7 @@ static class HangarScene
             ("trackButtonText", MkText("TrackText", questPanel.transform, "Track Quest")), ("trackQuestButton", UI("Track", questPanel.transform)),
             ("questObjectiveProto", Entry("Objective", questPanel.transform)), ("descriptionText", MkText("Description", questPanel.transform, "")));
         ProgressMenus(qm, qlist, m, splash.transform, hud.transform);
+        var stockpileShown = (QuestManager.qm ? QuestManager.qm : qm).stockpileMenu.transform.Find("Stockpile").GetComponent<Text>(); // the kept quest canvas's column: QuestManager discards a later hangar's canvas, its column with it
         CargoHaulMenu(qm, haul);
         foreach (var p in new[] { research, challenges, cosmetics, stock, tutorials, haul, questPanel }) p.SetActive(false);
 
@@ -353,7 +354,7 @@ static class HangarScene
             ("partCountText", partCountT), ("firepowerText", fp), ("totalPressureText", pressure), ("totalDrawText", draw),
             ("totalCapTimeText", capTime), ("totalBuoyancyText", buoy), ("topSpeedText", topSpeed), ("rawFirepowerText", rawFp),
             ("stabilityText", stability), ("shipTypeText", shipType), ("cargoMassDisplay", cargoMass), ("cargoCapacityDisplay", cargoCap),
-            ("resourceCostHUDDisplays", costRows), ("playerStockpileText", stockpile), ("resourceCostsText", costs), ("parcelCostsText", parcels),
+            ("resourceCostHUDDisplays", costRows), ("playerStockpileText", stockpileShown), ("resourceCostsText", costs), ("parcelCostsText", parcels),
             ("resourceFinalCostText", finalCosts), ("pursuitSpeedText", pursuit), ("compMeterAnim", compMeter),
             ("partCountHUDText", partCountHUD), ("movementDrawText", moveDraw), ("WeaponDrawsText", groupDraws), ("WeaponDrawText", weaponDraw),
             ("UtilityDrawText", utilDraw), ("vlg", vlg.GetComponent<RectTransform>()), ("warnings", warnings), ("costHeader", costHeader),
