@@ -74,6 +74,7 @@ static partial class Scenes
             Button("Contracts", fortMenu.transform, provider.OpenContractSelector);
             Button("Resupply", fortMenu.transform, provider.OpenResupplySelector);
             Button("Redeploy", fortMenu.transform, provider.OpenRedeploySelector);
+            Button("Refresh", fortMenu.transform, f.TryPayToRerollContracts); // as the fort's Refresh (E) does
             OutpostHud(isle, hm);
         }
 
@@ -108,6 +109,16 @@ static partial class Scenes
             Set(f, "levelUpProgress", Prefab("Progress", go.transform, typeof(RectTransform)).GetComponent<RectTransform>());
             Set(f, "levelUpBenefitsText", Label("Benefits", go));
             Set(f, "cargoExtractionActivator", extract); Set(f, "cargoExtractionEfficiencyText", Label("Efficiency", extract));
+            Refresh(go, f);
+        }
+
+        // The fort's contract refresh: E rerolls its boards' offers for 25 gold (Fortress.TryPayToRerollContracts).
+        static void Refresh(GameObject fort, Fortress f)
+        {
+            var refresh = Prefab("Refresh", fort.transform, typeof(BoxCollider), typeof(Activatable)).GetComponent<Activatable>();
+            refresh.tag = ActivatableTag;
+            refresh.activateText = "E: Refresh Contracts (25 gold)";
+            Events.AddVoidPersistentListener(On(refresh), f.TryPayToRerollContracts);
         }
 
         static Text Label(string name, GameObject parent) => Prefab(name, parent.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>();

@@ -130,86 +130,67 @@ public class MatchAndContractTests : TestWorld
     }
 }
 
-// Contracts: the start's world has no contract destinations on its cells nor the HUD's resource windows yet, so these keep
-// their own wiring (TestWorld's match on a server and its players) until the world holds them.
+// Contracts taken at the start's fort (the HUD's contract menu, ContractSelector -> Contracts.TakeContract) by the host, captain of
+// the example ship; a capacity refusal and a harvest's completion by unloading at the fort are WorldEconomyTests'.
 public class ContractTests : TestWorld
 {
-    // The master scene's buildPrefabs: the cargo that contracts reward and ask for.
-    static void Cargo()
+    public ContractTests()
     {
-        var go = new GameObject("buildPrefabs");
-        go.SetActive(false);
-        var bpf = go.AddComponent<buildPrefabs>();
-        var kinds = new[] { CargoParcel.CargoItem.wood, CargoParcel.CargoItem.aetherium, CargoParcel.CargoItem.nitranite };
-        Set(bpf, "rewardCargo", kinds);
-        Set(bpf, "deliverableCargo", kinds);
-        go.SetActive(true);
+        StartGame();
+        DeployExampleShip();
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400");
+        Random.InitState(0); // the fort's offers: a harvest and a delivery among them
+        Do("click HUD/Hud/Fort/Contracts", "frames 2");
     }
 
-    static Contracts.QuickContract Offer(Contracts.Contract.ContractType type = Contracts.Contract.ContractType.harvest)
-        => new Contracts.QuickContract { contractType = (int)type, seed = 7, providerIndex = -1 };
+    static void Accept(string kind) => UnityEngine.EventSystems.UIHost.Click(Object.FindObjectsOfType<ContractSelector>()
+        .First(s => s.transform.Find("contractName").GetComponent<UnityEngine.UI.Text>().text == kind).transform.Find("Accept").gameObject);
+    static bool Said(string line) => ChatLines().Contains(line);
 
     [Fact]
-    public void TakingAContractIsRefusedToCrewToFullSlotsAndWithoutAFittingShipNearby()
+    public void TakingAContractIsRefusedToCrewToFullSlotsAndWithoutAShipNearby()
     {
-        var gm = Match(); Cargo(); var chat = Chat(1).chatMessages[0];
-        var p = Player(1, false, "p");
-        playercontrol.localPC = p.pc;
-        Assert.False(Contracts.TakeContract(Offer(), p.transform, out _));
-        Assert.Equal("Contract Denied: Only the captain can accept contracts.", chat.text);
-        p.isCaptain = true;
+        var pc = playercontrol.localPC;
+        pc.hpModule.isCaptain = false;
+        Accept("Harvest");
+        Assert.True(Said("Contract Denied: Only the captain can accept contracts."));
+        pc.hpModule.isCaptain = true;
+        var offer = new Contracts.QuickContract { contractType = (int)Contracts.Contract.ContractType.harvest, seed = 7, providerIndex = -1 };
         for (int s = 0; s < playerInventory.maximumActiveContracts; s++)
-            p.pc.inventory.AddToContract(Contracts.CreateContract(Offer(), gm.teamData[1]), s);
-        Assert.False(Contracts.TakeContract(Offer(), p.transform, out _));
-        Assert.Equal("Contract Denied: Maximum of 4 active contracts.", chat.text);
-        p.pc.inventory.UnlistContract(2);
-        Assert.False(Contracts.TakeContract(Offer(), p.transform, out var replacement));
-        Assert.Equal("Contract Denied: No ship to complete contract.", chat.text);
-        Assert.Equal(0, replacement.seed);
-
-        var delivery = Offer(Contracts.Contract.ContractType.delivery); // 32 parcels to load at the fort
-        p.pc.homeShip = Ship(p.transform.position + new Vector3(150f, 0f, 0f));
-        p.pc.homeShip.sProps.cargoCapacity = 40;
-        Assert.False(Contracts.TakeContract(delivery, p.transform, out _));
-        Assert.Equal("Contract Denied: No ship nearby to load cargo.", chat.text);
-        p.pc.homeShip.transform.position = p.transform.position + new Vector3(50f, 0f, 0f);
-        p.pc.homeShip.sProps.loadedCargoCount = 10;
-        Assert.False(Contracts.TakeContract(delivery, p.transform, out _));
-        Assert.Equal("Contract Denied: Insufficient cargo capacity. Requires 2 additional capacity.", chat.text);
+            pc.inventory.AddToContract(Contracts.CreateContract(offer, GMData.GMDataScript.teamData[0]), s);
+        Accept("Harvest");
+        Assert.True(Said("Contract Denied: Maximum of 4 active contracts."));
+        pc.inventory.UnlistContract(2);
+        var ship = pc.homeShip;
+        pc.homeShip = null;
+        Accept("Harvest");
+        Assert.True(Said("Contract Denied: No ship to complete contract."));
+        pc.homeShip = ship;
+        ship.transform.position += new Vector3(300, 0, 0); // away from the fort
+        Accept("Delivery");
+        Assert.True(Said("Contract Denied: No ship nearby to load cargo."));
+        Assert.Null(pc.inventory.GetContract(2));
+        NoErrors();
     }
 
     [Fact]
-    public void ObjectiveReachingItsGoalCompletesTheCrewsContract()
+    public void ContractIsTheWholeCrewsAndAbandonedItFailsForAll()
     {
-        Match(); Cargo();
-        var cap = Player(1, true, "cap"); var crew = Player(1, false, "crew");
-        cap.pc.cmds.CmdRequestContract(Offer(), null);
-        var c = cap.pc.inventory.GetContract(0);
+        var cap = playercontrol.localPC;
+        var crew = RemotePlayer(0, false, "crew");
+        Accept("Harvest");
+        var c = cap.inventory.GetContract(0);
         Assert.Same(c, crew.pc.inventory.GetContract(0));
         int goal = c.objectives[0].objectiveData.goal;
-        Assert.Equal(8, goal);
-        cap.pc.cmds.CmdIncreaseContractProgress(0, goal - 1, 0, null);
-        Assert.False(c.objectives[0].completed);
-        Assert.Same(c, cap.pc.inventory.GetContract(0));
-        cap.pc.cmds.CmdIncreaseContractProgress(0, 0, 0, null);
+        crew.pc.cmds.CmdIncreaseContractProgress(0, goal - 1, 0, null); // the crewman's harvest counts for the captain too
         Assert.Equal(goal - 1, c.objectives[0].GetProgress());
-        cap.pc.cmds.CmdIncreaseContractProgress(0, 1, 0, null);
-        Assert.True(c.objectives[0].completed && c.completed);
-        Assert.Null(cap.pc.inventory.GetContract(0));
-        Assert.Null(crew.pc.inventory.GetContract(0));
-    }
+        Assert.False(c.objectives[0].completed);
 
-    [Fact]
-    public void AbandonedContractFailsForTheWholeCrew()
-    {
-        Match(); Cargo();
-        var cap = Player(1, true, "cap"); var crew = Player(1, false, "crew");
-        cap.pc.cmds.CmdRequestContract(Offer(), null);
-        var c = cap.pc.inventory.GetContract(0);
-        cap.pc.inventory.ServerAbandonContracts();
+        cap.cmds.CmdAbandonContracts(); // the resupply menu's Abandon Contracts, past its 15 minutes
         Assert.Equal(-1, c.objectives[0].GetProgress());
         Assert.False(c.completed);
-        Assert.Null(cap.pc.inventory.GetContract(0));
+        Assert.Null(cap.inventory.GetContract(0));
         Assert.Null(crew.pc.inventory.GetContract(0));
+        NoErrors();
     }
 }
