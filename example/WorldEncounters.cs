@@ -71,7 +71,40 @@ static partial class Scenes
             UnityEventTools.AddVoidPersistentListener((UnityEngine.Events.UnityEventBase)FieldOf(typeof(Activatable), "onGetNote").GetValue(use), cache.GetNote);
             cache.cacheContents = new cubeProps.PartCost(CargoParcel.CargoItem.wood, 20);
             cell.resourceCaches = new[] { cache };
+            WeatherShrine(island);
             cell.lc.GetTrees();
+        }
+
+        // The weather shrine on the isle's top (WeatherController): four levers, each submitting its bit (0-3); four submissions set the
+        // world's weather (GMData.newWeather), each change costing the shrine's tree (a pseudoTree of the LayerCake) a hit.
+        static void WeatherShrine(GameObject island)
+        {
+            var shrine = Prefab("WeatherShrine", island.transform, typeof(ParticleSystem), typeof(AudioSource), typeof(WeatherController)).GetComponent<WeatherController>();
+            shrine.transform.localPosition = new Vector3(-20, 101, -60);
+            var tree = Prefab("ShrineTree", shrine.transform, typeof(BoxCollider), typeof(pseudoTree)).GetComponent<pseudoTree>();
+            tree.particleSpawnPoint = tree.transform;
+            Set(shrine, "tree", tree);
+            Set(shrine, "ps", shrine.GetComponent<ParticleSystem>());
+            Set(shrine, "aud", shrine.GetComponent<AudioSource>());
+            for (int bit = 0; bit < 4; bit++)
+            {
+                var lever = Prefab("Lever" + bit, shrine.transform, typeof(BoxCollider), typeof(Activatable)).GetComponent<Activatable>();
+                lever.tag = ActivatableTag;
+                lever.activateText = "E: Pull Lever";
+                lever.transform.localPosition = new Vector3(2 * bit - 3, 0, 2);
+            }
+        }
+
+        // The levers' E, on the live isle (the scene file's listeners): lever n submits bit n.
+        public static void ShrineLevers(CellData isle)
+        {
+            var shrine = isle.GetComponentInChildren<WeatherController>(true);
+            for (int bit = 0; bit < 4; bit++)
+            {
+                int b = bit;
+                var lever = shrine.transform.Find("Lever" + bit).GetComponent<Activatable>();
+                ((UnityEngine.Events.UnityEvent<playercontrol>)FieldOf(typeof(Activatable), "onActivation").GetValue(lever)).AddListener(pc => shrine.SubmitBit(b));
+            }
         }
     }
 }

@@ -41,8 +41,7 @@ public class DuelmasterInTheWorld : TestWorld
     public void ShipHoldingTheCapturePointAloneScoresForItsTeamWhichWinsWhenTheBattleTimeRunsOut()
     {
         var red = RemotePlayer(5, true, "red");
-        var skiff = AirshipGenerator.TextToSave(CellManager.cellManager.airshipSpawnsByDifficulty[0].shipSpawns[0].airship.bytes);
-        var redShip = AirshipGenerator.AsyncFileToShip(skiff, new Vector3(600, 150, 0), Quaternion.identity, commands.cmds, 7, red.team).GetComponent<shipManager>();
+        var redShip = OtherShip(new Vector3(600, 150, 0), red.team);
         Do("frames 120", "click HUD/Hud/Duelmaster");
         Choose("Join Team 1");
         red.pc.cmds.CmdRequestDeathmatchTeam(1);

@@ -16,8 +16,7 @@ public abstract class EngineTest : IDisposable
     {
         Environment.SetEnvironmentVariable("AIRMEN_DATA", dataFolder);
         EngineHost.Reset();
-        NotificationCenter.createNotification = null; // a new process: no notification center of an earlier test listens
-        SettingsMenu.SettingsUpdateEvent = null; // nor an earlier test's hangar (a reset runs no OnDestroy, so its focus never unsubscribed)
+        SettingsMenu.SettingsUpdateEvent = null; // a player's own listener outlives him when the network stopped first (playercontrol.OnDestroy unsubscribes only while isLocalPlayer)
         CatchErrors();
     }
 
@@ -30,9 +29,7 @@ public abstract class EngineTest : IDisposable
     // The start as a player runs it: scene 0 (the hangar) from the start's scene builders, then its commands, one a line (README).
     protected static void StartGame()
     {
-        SettingsMenu.SettingsUpdateEvent = null; // a new process: no builder of an earlier run listens to the settings
         typeof(SteamManager).GetField("s_EverInialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false); // a new process's Steam session
-        SettingsMenu.SettingsUpdateEvent = null; // and no listeners left from the old world's objects
         Scenes.Register();
         UnityEngine.SceneManagement.SceneManager.LoadScene(0);
         EngineHost.RunFrames(2);
@@ -60,6 +57,22 @@ public abstract class EngineTest : IDisposable
            "click " + lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click " + lobby + "Captain/UseExampleShip", "frames 60",
            "click " + lobby + "HostOptions/Launch", "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5",
            "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 300");
+    }
+
+    // The ship last saved in the hangar (autosave.ship, which the lobby's "Use Hangar Ship" takes): the lobby example ship's deck with a cargo pad
+    // where its cannon was (175 wood, within the free 200), or with a cannon as well (205 wood).
+    protected void HangarShipWithCargoPad(bool cannon)
+    {
+        var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 24, 0, 24), (Parts.Hull, 23, 0, 24), (Parts.Hull, 22, 0, 24), (Parts.Hull, 22, 1, 24),
+            (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 22, 2, 24), (Parts.Engine, 24, 0, 25), (Parts.Propeller, 24, 0, 23), (Parts.Pad, 24, 1, 23),
+            (Parts.Balloon, 24, 2, 24), (Parts.Balloon, 24, 2, 25), (Parts.Cannon, 23, 1, 24) }.Take(cannon ? 12 : 11).ToArray();
+        var save = new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(),
+            posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(), savedWeaponGroups = parts.Select(p => (sbyte)-1).ToArray() };
+        Directory.CreateDirectory(dataFolder);
+        using var f = File.Create(Path.Combine(dataFolder, "autosave.ship"));
+#pragma warning disable SYSLIB0011
+        new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(f, save);
+#pragma warning restore SYSLIB0011
     }
 
     // Sets a serialized field, public or private, the way a scene or prefab file does.

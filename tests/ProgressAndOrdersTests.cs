@@ -58,89 +58,64 @@ public class ResearchTests : EngineTest
     }
 }
 
-// Challenges completed in play and the targeting order keep their own wiring for now (QuestManager and the world's HUD and ships as
-// TestWorld builds them): the challenge's part (a Magnet Cannon) is not in the start's palette.
-public class ProgressAndOrdersTests : TestWorld
+// A challenge completed in play (the Heavy Cannon's research challenge, in the start's world): it stands still in the sandbox,
+// counts in an expedition, unlocks its part in the hangar's palette and is saved at quit.
+public class ChallengeInPlayTests : EngineTest
 {
-    const Challenge gate = Challenge.rsMagneticWp;
-
-    // A run of the game: the hangar's part list, palette and stockpile readout, and QuestManager (which loads the saved progress).
-    (QuestManager qm, cubeDepot depot, Text stockpile) Start()
-    {
-        new GameObject("EventSystem", typeof(EventSystem));
-        InputRelay().FindAction("leftClick").Bind(KeyCode.Mouse0); // research is a held click
-        var g = Garage(Part(0, "Plank"), Part(1, "Magnet Cannon", cp => cp.unlocksWithChallenge = gate));
-        var stockpile = Label("Stockpile", g.transform);
-        Set(g, "playerStockpileText", stockpile);
-        g.gameObject.SetActive(true);
-        var qm = Quests();
-        qm.challengeDatum[(int)gate].name = "Magnetic Weapons";
-        EngineHost.RunFrame();
-        return (qm, g.cd, stockpile);
-    }
-
-    // A new run on the same data folder.
-    static void Restart() => EngineHost.Reset();
+    const Challenge gate = Challenge.rsHeavyWp;
 
     [Fact]
     public void ChallengeCompletedInPlayUnlocksItsPartsAndIsSavedAtQuit()
     {
-        var (qm, depot, _) = Start();
-        qm.challengeDatum[(int)gate].notifyOfProgress = true;
-        var popups = new List<string>();
-        NotificationCenter.createNotification = (n, _) => popups.Add(n.text);
-        var gm = new GameObject("GMData").AddComponent<GMData>(); // sandbox: challenges stand still
-        qm.AdvanceChallenge(gate);
-        Assert.False(qm.IsChallengeComplete(gate));
-        gm.GameMode = GameModesData.GameModes.expedition;
-        qm.AdvanceChallenge(gate);
-        Assert.True(qm.IsChallengeComplete(gate));
-        Assert.Equal(new[] { "Completed: Magnetic Weapons" }, popups);
-        NotificationCenter.createNotification = null;
+        StartGame();
+        Do("type ChatCanvas/Chat/Input /sandbox", "frames 120");
+        QuestManager.qm.AdvanceChallenge(gate); // the sandbox: challenges stand still
+        Assert.False(QuestManager.qm.IsChallengeComplete(gate));
 
-        Application.Quit();
-        Restart();
-        (qm, depot, _) = Start(); // back in the hangar: the palette offers the part
-        Assert.True(qm.IsChallengeComplete(gate));
-        Assert.Equal(new[] { "Plank", "Magnet Cannon" }, Palette(depot));
-    }
+        EngineHost.Reset();
+        StartGame();
+        DeployExampleShip();
+        QuestManager.qm.AdvanceChallenge(gate); // in an expedition it counts
+        Assert.True(QuestManager.qm.IsChallengeComplete(gate));
+        Assert.Contains("Completed: RsHeavyWp", UnityEngine.Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text));
 
-    // ---- the targeting order: the HUD's orders menu → playerHP → the ship the player last piloted (a crew order to the AI gunner is CrewOrdersAndMonsterTests') ----
-
-    // A host with the local player who last piloted an airship spawned by the server.
-    static shipManager CaptainsShip()
-    {
-        var pc = HostWorld(-1); // on no team yet
-        var ship = Ship(Vector3.zero, team: 1);
-        pc.hpModule.lastPilotedShip = ship;
-        return ship;
-    }
-
-    [Fact]
-    public void TargetingChosenInTheOrdersMenuDecidesWhichShipsTheGunnersMayEngage()
-    {
-        var hm = Hud(); var chat = Chat(1).chatMessages[0];
-        var ship = CaptainsShip();
-        var enemy = Ship(Vector3.zero, team: 2);
-        var teams = GMData.GMDataScript.teamData;
-        teams[1].pvp = teams[2].pvp = true;
-        EngineHost.RunFrame();
-        Assert.False(ship.VerifyTarget(enemy)); // defensive (the default): only ships that attacked this crew
-        teams[1].attackedByTeams[2] = true;
-        Assert.True(ship.VerifyTarget(enemy));
-        teams[1].attackedByTeams[2] = false;
-
-        hm.ShowOrdersMenu(ship);
-        hm.SetTargettingAggression((int)shipManager.TargetingAggression.aggressive);
-        Assert.Equal("Only target unallied ships", hm.transform.Find("Menu2/CrewOrders/Tooltip").GetComponent<Text>().text);
-        hm.IssueOrders();
-        Assert.True(ship.VerifyTarget(enemy));
-        hm.ShowOrdersMenu(ship);
-        hm.SetTargettingAggression((int)shipManager.TargetingAggression.aggressive);
-        hm.IssueOrders();
-        Assert.Equal("Order already set.", chat.text);
-        GMData.GMDataScript.teamData[1].AddAlly(2); // allies are never targets
-        Assert.False(ship.VerifyTarget(enemy));
+        Do("quit");
+        EngineHost.Reset();
+        StartGame(); // back in the hangar: the palette offers the part
+        Do("click Canvas/Splash/Build", "key Tab");
+        Assert.NotNull(GameObject.Find("Canvas/PartMenus/PartsMenu/Depot/Parts/Heavy Cannon"));
+        NoErrors();
     }
 }
 
+// The targeting order from the start: the HUD's crew orders menu at the helm (H held) -> playerHP -> the ship the player pilots
+// (a crew order to the AI gunner is CrewOrdersAndMonsterTests').
+public class TargetingOrderTests : TestWorld
+{
+    [Fact]
+    public void TargetingChosenInTheOrdersMenuDecidesWhichShipsTheGunnersMayEngage()
+    {
+        StartGame();
+        Deploy();
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key E", "frames 5");
+        var ship = playercontrol.localPC.homeShip;
+        var enemy = OtherShip(new Vector3(0, 120, 300), 2);
+        Do("frames 60");
+        enemy.team = 2; // its captain at the helm
+        var teams = GMData.GMDataScript.teamData;
+        Assert.False(ship.VerifyTarget(enemy)); // defensive (the default): only ships that attacked this crew
+        teams[0].attackedByTeams[2] = true;
+        Assert.True(ship.VerifyTarget(enemy));
+        teams[0].attackedByTeams[2] = false;
+
+        Do("key H down", "frames 2", "click HUD/Hud/CrewOrders/aggressive");
+        Assert.Equal("Only target unallied ships", GameObject.Find("HUD/Hud/CrewOrders/Tooltip").GetComponent<Text>().text);
+        Do("key H up", "frames 5");
+        Assert.True(ship.VerifyTarget(enemy));
+        Do("frames 400", "key H down", "frames 2", "click HUD/Hud/CrewOrders/aggressive", "key H up", "frames 5");
+        Assert.Contains("Order already set.", ChatLines());
+        GMData.GMDataScript.teamData[0].AddAlly(2); // allies are never targets
+        Assert.False(ship.VerifyTarget(enemy));
+        NoErrors();
+    }
+}

@@ -1,6 +1,4 @@
-using System.IO;
 using System.Linq;
-using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -10,22 +8,6 @@ using Xunit;
 // extraction, redeploy), driven with the start's own commands.
 public class WorldEconomyTests : EngineTest
 {
-    // The ship last saved in the hangar (autosave.ship, which the lobby's "Use Hangar Ship" takes): the lobby example ship's deck with a cargo pad
-    // where its cannon was (175 wood, within the free 200), or with a cannon as well (205 wood).
-    void HangarShipWithCargoPad(bool cannon)
-    {
-        var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 24, 0, 24), (Parts.Hull, 23, 0, 24), (Parts.Hull, 22, 0, 24), (Parts.Hull, 22, 1, 24),
-            (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 22, 2, 24), (Parts.Engine, 24, 0, 25), (Parts.Propeller, 24, 0, 23), (Parts.Pad, 24, 1, 23),
-            (Parts.Balloon, 24, 2, 24), (Parts.Balloon, 24, 2, 25), (Parts.Cannon, 23, 1, 24) }.Take(cannon ? 12 : 11).ToArray();
-        var save = new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(),
-            posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(), savedWeaponGroups = parts.Select(p => (sbyte)-1).ToArray() };
-        Directory.CreateDirectory(dataFolder);
-        using var f = File.Create(Path.Combine(dataFolder, "autosave.ship"));
-#pragma warning disable SYSLIB0011
-        new BinaryFormatter().Serialize(f, save);
-#pragma warning restore SYSLIB0011
-    }
-
     // Host with the hangar's ship, launch, deploy, respawn on the ship over the fort and take its helm.
     playercontrol Deployed(bool cannon = false)
     {

@@ -117,6 +117,7 @@ namespace UnityEngine
         }
         public static void Reset()
         {
+            foreach (var g in SceneObjects().Where(g => g.tr.par == null).OrderBy(g => g.sceneHandle == DdolHandle).ToArray()) DestroyNow(g); // ended as a scene unload ends them (OnDisable, OnDestroy), then the kept ones
             foreach (var g in objects) { g.destroyed = true; foreach (var c in g.comps) c.destroyed = true; }
             objects.Clear(); behaviours.Clear(); coroutines.Clear(); invokes.Clear(); destroys.Clear(); pendingOps.Clear();
             scenes.Clear(); sceneInfo.Clear(); loadedScenes.Clear(); pendingLoads.Clear(); resources.Clear(); placeholders.Clear();
