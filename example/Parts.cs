@@ -19,6 +19,7 @@ public static class Parts
     public const int Gatling = 27, RailGun = 28, HarpoonCannon = 29, Ram = 30, SmokeScreen = 31, DroneSwarm = 32, Gyro = 33, Sail = 34, DockingJoint = 35, JointEjector = 36, Wheel = 37, Capacitor = 38;
     public const int Mechalodon = 39;
     public const int ChargeCabinet = 40;
+    public const int SiegeFort = 41;
 
     static GameObject[] prefabs;
     public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Scenes.LW.CompletePartPrefabs(Build()));
@@ -84,6 +85,7 @@ public static class Parts
         Part(Capacitor, "Capacitor", "Stores the engines' spare pressure, gives it back when they fall short.", 100, 60, new[] { partTypes.pressureWell }, typeof(Capacitor), cost: 20),
         Part(Mechalodon, "Mechalodon", "The sea monster's body: summoned, never built.", 2000, 3000, new[] { partTypes.structure }, typeof(SharkManager), cost: 0, p => p.hideFromSelection = true),
         Part(ChargeCabinet, "Charge Cabinet", "Holds three boarding charges for the crew (E: take or return one): Mouse0 plants one on the part ahead.", 100, 40, new[] { partTypes.structure }, typeof(toolCabinent), cost: 10),
+        Part(SiegeFort, "Siege Starter", "The siege fort's sign: E starts the next wave of the siege. The world's own, not for building.", 500, 100, new[] { partTypes.structure }, typeof(SiegeStarter), cost: 0, p => p.hideFromSelection = true),
     };
 
     // A weapon of a weapon group: its firepower and pressure draw.

@@ -39,6 +39,7 @@ static partial class Scenes
             var bell = Prefab("SummoningBell", island.transform, typeof(BoxCollider), typeof(AudioSource), typeof(SummoningBell)).GetComponent<SummoningBell>();
             bell.tag = "tree";
             bell.transform.localPosition = at;
+            bell.GetComponent<BoxCollider>().size = new Vector3(1, 2, 1);
             bell.audSrc = bell.GetComponent<AudioSource>();
             bell.otherBells = new SummoningBell[0];
             Set(bell, "shipToSummon", ship);
@@ -55,11 +56,12 @@ static partial class Scenes
             cell.hasEscortArtifact = true;
             Set(artifact, "chargedPS", artifact.gameObject.AddComponent<ParticleSystem>());
             Set(artifact, "mapMarker", Make("MapMarker", artifact.transform).transform);
-            Bell(island, new Vector3(0, 102, -60), ShipText(ExampleShip()));
+            Bell(island, new Vector3(1, 120.3f, -4.9f), ShipText(ExampleShip())); // on the spur, a quarter turn left of the tree (punched from where it is mined)
             SharkBell(island);
             var cache = Prefab("ResourceCache", island.transform, typeof(MeshFilter), typeof(BoxCollider), typeof(Activatable), typeof(ResourceCache)).GetComponent<ResourceCache>();
             cache.tag = ActivatableTag;
-            cache.transform.localPosition = new Vector3(10, 101, -60);
+            cache.GetComponent<BoxCollider>().size = new Vector3(1, 2, 1);
+            cache.transform.localPosition = new Vector3(-1.7f, 120.3f, -5.2f); // on the spur, a quarter turn right of the tree
             Set(cache, "hp", 2); // claimable (3: locked until the isle's installation falls), once the cell rolls its resources
             cache.spawnChance = 1;
             Set(cache, "meshFilter", cache.GetComponent<MeshFilter>());

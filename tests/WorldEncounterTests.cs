@@ -71,20 +71,19 @@ public class WorldEncounterTests : EngineTest
     {
         StartGame();
         Deploy();
-        var pc = playercontrol.localPC;
-        Do("type ChatCanvas/Chat/Input /tod 0.1", "frames 5");
-        Object.FindObjectOfType<SummoningBell>().DamageTreeWithTool(pc.inventory); // a blow on the bell, as the player's strike lands
-        Do("frames 60");
-        Assert.Contains(GMData.GMDataScript.allAirships, s => s.isAI && s.bounty == 200 && s.special == 1);
-
+        // from the respawn, south to the spur's tree (README): the cache a quarter turn right, the bell a half turn from it
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key LeftArrow down", "frames 521", "key LeftArrow up", "key W down", "frames 60", "key W up",
+           "key W down", "frames 30", "key W up", "frames 30", "key RightArrow down", "frames 521", "key RightArrow up", "frames 30");
         var cache = Object.FindObjectOfType<ResourceCache>().GetComponent<Activatable>();
-        Assert.Equal("Claim Cache for Allies", cache.GetNote());
-        cache.TryActivate(pc); // E, looking at it
-        Do("frames 30");
+        Assert.Equal("Claim Cache for Allies", CrosshairManager.crosshair.actText.text);
+        Do("key E", "frames 30");
         Assert.Equal(20, QuestManager.qm.resourceStockpile.resources[CargoParcel.CargoItem.wood.CargoToIndex()]);
         Assert.Equal("Cache Empty", cache.GetNote());
-        cache.TryActivate(pc);
+        cache.TryActivate(playercontrol.localPC);
         Assert.Contains("This cache has already been claimed!", ChatManager.chatManager.chatMessages.Select(t => t.text));
+
+        Do("type ChatCanvas/Chat/Input /tod 0.1", "frames 5", "key LeftArrow down", "frames 1042", "key LeftArrow up", "key Mouse0", "frames 60"); // a punch at night
+        Assert.Contains(GMData.GMDataScript.allAirships, s => s.isAI && s.bounty == 200 && s.special == 1);
         NoErrors();
     }
 }
