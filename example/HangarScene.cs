@@ -301,6 +301,11 @@ static class HangarScene
             completionChallenge = i >= 13 ? dailyDone[i - 13] : QuestManager.Challenge.unachievable, // a daily's reward is claimed once a day
             completionReward = new cubeProps.PartCost(),
             menuHeader = MkText("Quest" + i, questPanel.transform, questName(i)).transform,
+        }).Append(new QuestManager.Quest // quest 16, the synthesizer's: control one, then claim its contents
+        {
+            questName = "Synthesizers", questDescription = "", completionChallenge = QuestManager.Challenge.unachievable, completionReward = new cubeProps.PartCost(),
+            questStages = new[] { QuestManager.Challenge.controlSynth, QuestManager.Challenge.captureSynth }.Select(c => new QuestManager.QuestStage { questChallenge = c, requiresChallenges = new QuestManager.Challenge[0] }).ToArray(),
+            menuHeader = MkText("Quest16", questPanel.transform, "Synthesizers").transform,
         }).ToArray();
         var dummy = Child("PlayerDummy", qt, typeof(PlayerDummy)).GetComponent<PlayerDummy>();
         dummy.tools = new[] { Child("Body", dummy.transform) }; dummy.bump = new[] { 0f }; dummy.origin = dummy;

@@ -29,13 +29,18 @@ public class SiegeAndIsleEventsTests : EngineTest
     public void TheIsleSeenAgainFromAfarMaySpotTheArtifactAndSwitchesOnItsSynthesizer()
     {
         StartGame();
-        DeployExampleShip();
-        Do("frames 400", "click HUD/Respawn/QuickSelectChamber", "frames 400", "key E", "type ChatCanvas/Chat/Input /tp 3 0", "frames 200");
+        Deploy("Ballast"); // the README's ship, a ballast in weapon group 1
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key E", "type ChatCanvas/Chat/Input /tp 3 0", "frames 200");
         Random.InitState(3); // the isle's rolls: the artifact is spotted
         Do("type ChatCanvas/Chat/Input /tp -2 0", "frames 200"); // a cell east of the isle
         Assert.True(GMData.GMDataScript.escortArtifact.gameObject.activeSelf);
         Assert.True(Object.FindObjectOfType<CaptureSynthesizer>().active); // rolled for by the cells around, before the ship is counted near the isle
         Assert.Contains("Escort Artifact", Object.FindObjectsOfType<Text>().Select(t => t.text)); // in the objectives list
+
+        // over the isle, the ballast on (1) pulls the ship down from the ceiling to the synthesizer
+        Do("click QuestCanvas/Notifications/Notification(Clone)", "click QuestCanvas/Notifications/Notification(Clone)", // two read and closed
+           "type ChatCanvas/Chat/Input /tp -1 0", "frames 200", "key Alpha1", "key LeftControl down", "frames 1400", "key LeftControl up", "frames 200");
+        Assert.Contains("Your crew controls the synthesizer.", Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text));
         NoErrors();
     }
 }
