@@ -56,12 +56,12 @@ static partial class Scenes
             cell.hasEscortArtifact = true;
             Set(artifact, "chargedPS", artifact.gameObject.AddComponent<ParticleSystem>());
             Set(artifact, "mapMarker", Make("MapMarker", artifact.transform).transform);
-            Bell(island, new Vector3(1, 120.3f, -4.9f), ShipText(ExampleShip())); // on the spur, a quarter turn left of the tree (punched from where it is mined)
+            Bell(island, new Vector3(-6, 120.3f, -4.9f), ShipText(ExampleShip())); // at the spur's west end, behind the cache
             SharkBell(island);
             var cache = Prefab("ResourceCache", island.transform, typeof(MeshFilter), typeof(BoxCollider), typeof(Activatable), typeof(ResourceCache)).GetComponent<ResourceCache>();
             cache.tag = ActivatableTag;
             cache.GetComponent<BoxCollider>().size = new Vector3(1, 2, 1);
-            cache.transform.localPosition = new Vector3(-1.7f, 120.3f, -5.2f); // on the spur, a quarter turn right of the tree
+            cache.transform.localPosition = new Vector3(-5, 120.3f, -4.9f); // on the spur, west of the tree, past the rock
             Set(cache, "hp", 2); // claimable (3: locked until the isle's installation falls), once the cell rolls its resources
             cache.spawnChance = 1;
             Set(cache, "meshFilter", cache.GetComponent<MeshFilter>());

@@ -71,9 +71,9 @@ public class WorldEncounterTests : EngineTest
     {
         StartGame();
         Deploy();
-        // from the respawn, south to the spur's tree (README): the cache a quarter turn right, the bell a half turn from it
+        // from the respawn, south to the spur's tree (README), then west past the rock to the cache; the bell behind it
         Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key LeftArrow down", "frames 521", "key LeftArrow up", "key W down", "frames 60", "key W up",
-           "key W down", "frames 30", "key W up", "frames 30", "key RightArrow down", "frames 521", "key RightArrow up", "frames 30");
+           "key W down", "frames 30", "key W up", "frames 30", "key RightArrow down", "frames 521", "key RightArrow up", "key W down", "frames 49", "key W up", "frames 30");
         var cache = Object.FindObjectOfType<ResourceCache>().GetComponent<Activatable>();
         Assert.Equal("Claim Cache for Allies", CrosshairManager.crosshair.actText.text);
         Do("key E", "frames 30");
@@ -82,7 +82,7 @@ public class WorldEncounterTests : EngineTest
         cache.TryActivate(playercontrol.localPC);
         Assert.Contains("This cache has already been claimed!", ChatManager.chatManager.chatMessages.Select(t => t.text));
 
-        Do("type ChatCanvas/Chat/Input /tod 0.1", "frames 5", "key LeftArrow down", "frames 1042", "key LeftArrow up", "key Mouse0", "frames 60"); // a punch at night
+        Do("type ChatCanvas/Chat/Input /tod 0.1", "frames 5", "key W down", "frames 15", "key W up", "key Mouse0", "frames 60"); // a step on, a punch at night
         Assert.Contains(GMData.GMDataScript.allAirships, s => s.isAI && s.bounty == 200 && s.special == 1);
         NoErrors();
     }
