@@ -13,7 +13,7 @@ public class ShipsUnderFireTests : TestWorld
 {
     static string Pick(string part) => "click Canvas/PartMenus/PartsMenu/Depot/Parts/" + part;
 
-    static List<string> Session(string first) => File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "../../../../README.md"))
+    internal static List<string> Session(string first) => File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "../../../../README.md"))
         .Select(l => l.Trim()).SkipWhile(l => l != first).TakeWhile(l => l != "screen").ToList();
 
     static void PlaceTurned(List<string> s, string part)
