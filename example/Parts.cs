@@ -119,6 +119,7 @@ public static class Parts
         setup?.Invoke(cp);
 
         var pf = EngineHost.NewPrefab(name + " (battle)", typeof(MeshFilter), typeof(MeshRenderer), typeof(BoxCollider), typeof(shipPart));
+        pf.layer = 8; // as the hangar piece: the game's ray masks for parts (projectiles, gaze, blasts) hold it, its terrain probes (layer 0) do not
         pf.GetComponent<shipPart>().hp = hp;
         pf.GetComponent<shipPart>().debris = EngineHost.NewPrefab(name + " (debris)", typeof(MeshFilter), typeof(MeshRenderer), typeof(Rigidbody)); // the wreck a destroyed part drops (2 s)
         if (battle != typeof(shipPart)) pf.AddComponent(battle);

@@ -16,11 +16,24 @@ static partial class Scenes
             nav.nodes = new NavNetNode[0];
             nav.pathQueue = new List<AutoPilot>();
             nav.gameObject.SetActive(true);
-            var spawn = new CellData.ShipSpawn { airship = ShipText(ExampleShip()), spawnOdds = 1, bounty = 100 };
+            var spawn = new CellData.ShipSpawn { airship = ShipText(Raider()), spawnOdds = 1, bounty = 100 };
             CellData.SpawnSet Set() => new CellData.SpawnSet { shipSpawns = new[] { spawn }, spawnPoints = new Transform[0], odds = 1 };
             cm.airshipSpawnsByDifficulty = Enumerable.Range(0, 3).Select(i => Set()).ToArray();
             cm.cargoShipSpawns = Set();
             cm.cargoShipSpawns.shipSpawns = new[] { new CellData.ShipSpawn { airship = spawn.airship, bounty = 100 } }; // odds 0: no cargo ship sails the open sea unbidden
+        }
+
+        // The AI raider: a deck of five hull blocks, a propeller at each end of it (turning the ship on the spot), the engine forward
+        // with a balloon on it, a ballast amidships (for the height of its target) between two balloons and a cannon aft between the
+        // propellers (weapon group 1, firing aft); its AI captain needs no helm.
+        static SaveData3 Raider()
+        {
+            var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 21, 0, 24), (Parts.Hull, 22, 0, 24), (Parts.Ballast, 23, 0, 24), (Parts.Hull, 24, 0, 24),
+                (Parts.Hull, 25, 0, 24), (Parts.Propeller, 21, 0, 23), (Parts.Propeller, 25, 0, 23), (Parts.Engine, 23, 0, 25), (Parts.Balloon, 23, 1, 25),
+                (Parts.Balloon, 22, 1, 24), (Parts.Balloon, 24, 1, 24), (Parts.Cannon, 23, 0, 23), (Parts.Turret, 23, 1, 24) };
+            return new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(),
+                posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(),
+                savedWeaponGroups = parts.Select(p => (sbyte)(p.id == Parts.Cannon ? 0 : -1)).ToArray() };
         }
 
         // switched on by the ship once its parts are in (shipManager.FinalizeBuild); the look a buffed (summoned) ship takes
@@ -28,7 +41,11 @@ static partial class Scenes
         {
             Set(sm, "materialSwapOptions", new[] { new Material(Shader.Find("Standard")) { name = "Spectral" } });
             sm.autoCaptainModule = Prefab("AutoCaptain", null, typeof(AutoPilot));
-            sm.autoCaptainModule.GetComponent<AutoPilot>().enabled = false;
+            var ap = sm.autoCaptainModule.GetComponent<AutoPilot>();
+            ap.enabled = false;
+            // its gains, each divided by the ship's own torque/thrust/lift over its drag when the ship is done (FindGains)
+            ap.turnPGainStart = 500; ap.turnDMult = 20; ap.rTurnPGainStart = 500; ap.rTurnDMult = 20;
+            ap.thrustPGainStart = 2500; ap.thrustDMult = 50; ap.liftPGainStart = 15000; ap.liftDMult = -60;
         }
     
         // The home isle's events: the escort artifact may be spotted over it (CellData.hasEscortArtifact); a summoning bell (rung at
