@@ -80,7 +80,7 @@ static class Program
         {
             var p = PathOf(g.transform);
             if (!p.Contains(text)) continue;
-            var parts = g.GetComponents<MonoBehaviour>().Where(c => c.enabled && c.GetType().Assembly != typeof(Text).Assembly).Select(c => c.GetType().Name);
+            var parts = g.GetComponents<MonoBehaviour>().Where(c => c.enabled && c.GetType().Assembly != typeof(Text).Assembly).Select(c => c is shipPart sp ? $"shipPart(hp {sp.hp})" : c.GetType().Name); // a ship part with its hit points
             Console.WriteLine($"object   {p}: {g.transform.position} {string.Join(" ", parts)}");
         }
     }

@@ -25,12 +25,12 @@ static partial class Scenes
 
         // The AI raider: a deck of five hull blocks, a propeller at each end of it (turning the ship on the spot), the engine forward
         // with a balloon on it, a ballast amidships (for the height of its target) between two balloons and a cannon aft between the
-        // propellers (weapon group 1, firing aft); its AI captain needs no helm.
+        // propellers (weapon group 1, firing aft): its only weapon, so the raider is beaten (disarmed) when it falls; no helm.
         static SaveData3 Raider()
         {
             var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 21, 0, 24), (Parts.Hull, 22, 0, 24), (Parts.Ballast, 23, 0, 24), (Parts.Hull, 24, 0, 24),
                 (Parts.Hull, 25, 0, 24), (Parts.Propeller, 21, 0, 23), (Parts.Propeller, 25, 0, 23), (Parts.Engine, 23, 0, 25), (Parts.Balloon, 23, 1, 25),
-                (Parts.Balloon, 22, 1, 24), (Parts.Balloon, 24, 1, 24), (Parts.Cannon, 23, 0, 23), (Parts.Turret, 23, 1, 24) };
+                (Parts.Balloon, 22, 1, 24), (Parts.Balloon, 24, 1, 24), (Parts.Cannon, 23, 0, 23) };
             return new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(),
                 posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(),
                 savedWeaponGroups = parts.Select(p => (sbyte)(p.id == Parts.Cannon ? 0 : -1)).ToArray() };
