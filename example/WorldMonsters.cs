@@ -42,11 +42,11 @@ static partial class Scenes
             }
         }
 
-        // the bell on the isle's spur, west of the path to the tree (at head height: a blow of the fists rings it), rung at night; the
+        // the bell at the west end of the isle's spur (at head height: a blow of the fists rings it), rung at night; the
         // monster surfaces 150 m off the isle's south shore
         static void SharkBell(GameObject island)
         {
-            var bell = Bell(island, new Vector3(-2.25f, 120.9f, -4.6f), ShipText(new SaveData3 { version = 1, objID = new[] { Parts.Mechalodon }, rot = new byte[1],
+            var bell = Bell(island, new Vector3(-5.5f, 120.9f, -1.7f), ShipText(new SaveData3 { version = 1, objID = new[] { Parts.Mechalodon }, rot = new byte[1],
                 posx = new byte[] { 24 }, posy = new byte[1], posz = new byte[] { 24 }, savedWeaponGroups = new sbyte[] { -1 } }));
             bell.name = "MechalodonBell";
             Set(bell, "effect", 0); // a bounty, no buff
