@@ -42,7 +42,7 @@ static partial class Scenes
             }
         }
 
-        // the bell at the west end of the isle's spur (at head height: a blow of the fists rings it), rung at night; the
+        // the bell at the north-west corner of the isle's spur (at head height: a blow of the fists rings it), rung at night; the
         // monster surfaces 150 m off the isle's south shore
         static void SharkBell(GameObject island)
         {
