@@ -38,7 +38,7 @@ public class ShipsUnderFireTests : TestWorld
         Do("key E", "frames 5", "key E", "frames 5");
         Assert.Equal("Disable Auto Targetting", CrosshairManager.crosshair.actText.text);
 
-        UnityEngine.Random.InitState(1);
+        UnityEngine.Random.InitState(3);
         Do("key T", "type ChatCanvas/Chat/Input /spawn 0 0", "frames 5");
         var ai = Ships.Single(sm => sm.isAI);
         int parts = ai.livingParts, fired = 0;
