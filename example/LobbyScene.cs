@@ -366,10 +366,13 @@ static partial class Scenes
             var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 24, 0, 24), (Parts.Hull, 23, 0, 24), (Parts.Hull, 22, 0, 24),
                 (Parts.Hull, 22, 1, 24), (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 22, 2, 24), (Parts.Engine, 24, 0, 25), (Parts.Propeller, 24, 0, 23),
                 (Parts.Cannon, 24, 1, 23), (Parts.Balloon, 24, 2, 24), (Parts.Balloon, 24, 2, 25) };
-            return new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(),
-                posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(),
-                savedWeaponGroups = parts.Select(p => (sbyte)(p.id == Parts.Cannon ? 0 : -1)).ToArray() };
+            return Save(parts);
         }
+
+        // A ship save of parts at hangar grid positions, unturned; its cannons in weapon group 1.
+        static SaveData3 Save(params (int id, byte x, byte y, byte z)[] parts) => new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(),
+                rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(), posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(),
+                savedWeaponGroups = parts.Select(p => (sbyte)(p.id == Parts.Cannon ? 0 : -1)).ToArray() };
 
         static TextAsset ShipText(SaveData3 save)
         {

@@ -31,9 +31,7 @@ static partial class Scenes
             var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 21, 0, 24), (Parts.Hull, 22, 0, 24), (Parts.Ballast, 23, 0, 24), (Parts.Hull, 24, 0, 24),
                 (Parts.Hull, 25, 0, 24), (Parts.Propeller, 21, 0, 23), (Parts.Propeller, 25, 0, 23), (Parts.Engine, 23, 0, 25), (Parts.Balloon, 23, 1, 25),
                 (Parts.Balloon, 22, 1, 24), (Parts.Balloon, 24, 1, 24), (Parts.Cannon, 23, 0, 23) };
-            return new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(),
-                posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(),
-                savedWeaponGroups = parts.Select(p => (sbyte)(p.id == Parts.Cannon ? 0 : -1)).ToArray() };
+            return Save(parts);
         }
 
         // switched on by the ship once its parts are in (shipManager.FinalizeBuild); the look a buffed (summoned) ship takes

@@ -152,9 +152,7 @@ static partial class Scenes
                 parts.Add((Parts.Balloon, x, 1, 20)); parts.Add((Parts.Balloon, x, 1, 29));
             }
             parts.AddRange(new (int, byte, byte, byte)[] { (Parts.RespawnPod, 26, 1, 24), (Parts.Helm, 22, 1, 24), (Parts.Engine, 24, 1, 25), (Parts.Propeller, 24, 0, 19), (Parts.Cannon, 24, 1, 21) });
-            var save = new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Count], posx = parts.Select(p => p.x).ToArray(),
-                posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(), savedWeaponGroups = parts.Select(p => (sbyte)(p.id == Parts.Cannon ? 0 : -1)).ToArray() };
-            var galleon = new CellData.ShipSpawn { airship = ShipText(save), spawnOdds = 1, bounty = 200 };
+            var galleon = new CellData.ShipSpawn { airship = ShipText(Save(parts.ToArray())), spawnOdds = 1, bounty = 200 };
             cm.airshipSpawnsByDifficulty = cm.airshipSpawnsByDifficulty.Append(new CellData.SpawnSet { shipSpawns = new[] { galleon }, spawnPoints = new Transform[0], odds = 1 }).ToArray();
         }
 
