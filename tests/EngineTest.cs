@@ -31,6 +31,7 @@ public abstract class EngineTest : IDisposable
     {
         typeof(SteamManager).GetField("s_EverInialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false); // a new process's Steam session
         Scenes.Register();
+        UnityEngine.Random.InitState(0); // the same rolls in every run
         UnityEngine.SceneManagement.SceneManager.LoadScene(0);
         EngineHost.RunFrames(2);
     }
