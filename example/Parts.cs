@@ -20,6 +20,7 @@ public static class Parts
     public const int Mechalodon = 39;
     public const int ChargeCabinet = 40;
     public const int SiegeFort = 41;
+    public const int SpiderBay = 42;
 
     static GameObject[] prefabs;
     public static GameObject[] Prefabs => prefabs != null && prefabs.All(p => p) ? prefabs : (prefabs = Scenes.LW.CompletePartPrefabs(Build()));
@@ -86,6 +87,7 @@ public static class Parts
         Part(Mechalodon, "Mechalodon", "The sea monster's body: summoned, never built.", 2000, 3000, new[] { partTypes.structure }, typeof(SharkManager), cost: 0, p => p.hideFromSelection = true),
         Part(ChargeCabinet, "Charge Cabinet", "Holds three boarding charges for the crew (E: take or return one): Mouse0 plants one on the part ahead.", 100, 40, new[] { partTypes.structure }, typeof(toolCabinent), cost: 10),
         Part(SiegeFort, "Siege Starter", "The siege fort's sign: E starts the next wave of the siege. The world's own, not for building.", 500, 100, new[] { partTypes.structure }, typeof(SiegeStarter), cost: 0, p => p.hideFromSelection = true),
+        Part(SpiderBay, "Spider Mech", "A walking spider mech with a cannon, docked in its bay: E mounts it, WASD walks, Space jumps, Mouse0 fires, E dismounts.", 300, 100, new[] { partTypes.structure }, typeof(SubVehicleDock), cost: 40),
     };
 
     // A weapon of a weapon group: its firepower and pressure draw.

@@ -48,7 +48,7 @@ static partial class Scenes
     
         // The home isle's events: the escort artifact may be spotted over it (CellData.hasEscortArtifact); a summoning bell (rung at
         // night by a blow, it summons an AI ship with a skull bounty over the isle) and a resource cache (claimed with E for the crew
-        // and its allies), pseudoTrees of its LayerCake, tagged "tree" and "Activatable" for the blows and the use key.
+        // and its allies), pseudoTrees of its LayerCake, tagged "tree" and "active" for the blows and the use key.
         static SummoningBell Bell(GameObject island, Vector3 at, TextAsset ship)
         {
             var bell = Prefab("SummoningBell", island.transform, typeof(BoxCollider), typeof(AudioSource), typeof(SummoningBell)).GetComponent<SummoningBell>();
