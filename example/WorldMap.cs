@@ -142,7 +142,8 @@ static partial class Scenes
             Button("Bunker", hm.allMenus[2].transform, isle.GetComponentInChildren<FactionBunker>(true).GetComponent<ContractProvider>().OpenContractSelector);
 
         // The hardest of the world's AI ships (airshipSpawnsByDifficulty[3]: a faction attack's quarry; the host's /spawn 3 0): a galleon,
-        // a deck of 10 by 10 hull blocks under twenty balloons, 11.6 t, with the example ship's chamber, helm, engine, propeller and cannon.
+        // a deck of 10 by 10 hull blocks under twenty balloons, 11.6 t, with the example ship's chamber, helm, engine and cannon, a propeller
+        // at each end of the deck and a ballast amidships (as the raider's: its AI climbs off the sea with it).
         public static void GalleonSpawn(CellManager cm)
         {
             var parts = new System.Collections.Generic.List<(int id, byte x, byte y, byte z)>();
@@ -151,7 +152,8 @@ static partial class Scenes
                 for (byte z = 20; z < 30; z++) parts.Add((Parts.Hull, x, 0, z));
                 parts.Add((Parts.Balloon, x, 1, 20)); parts.Add((Parts.Balloon, x, 1, 29));
             }
-            parts.AddRange(new (int, byte, byte, byte)[] { (Parts.RespawnPod, 26, 1, 24), (Parts.Helm, 22, 1, 24), (Parts.Engine, 24, 1, 25), (Parts.Propeller, 24, 0, 19), (Parts.Cannon, 24, 1, 21) });
+            parts.AddRange(new (int, byte, byte, byte)[] { (Parts.RespawnPod, 26, 1, 24), (Parts.Helm, 22, 1, 24), (Parts.Engine, 24, 1, 25), (Parts.Propeller, 20, 0, 19), (Parts.Propeller, 29, 0, 19),
+                (Parts.Ballast, 25, 1, 24), (Parts.Cannon, 24, 1, 21) });
             var galleon = new CellData.ShipSpawn { airship = ShipText(Save(parts.ToArray())), spawnOdds = 1, bounty = 200 };
             cm.airshipSpawnsByDifficulty = cm.airshipSpawnsByDifficulty.Append(new CellData.SpawnSet { shipSpawns = new[] { galleon }, spawnPoints = new Transform[0], odds = 1 }).ToArray();
         }
