@@ -69,7 +69,7 @@ static partial class Scenes
         {
             var cell = island.GetComponent<CellData>();
             cell.hasEscortArtifact = true;
-            Set(artifact, "chargedPS", artifact.gameObject.AddComponent<ParticleSystem>());
+            Set(artifact, "chargedPS", Make("ChargedPS", artifact.transform, typeof(ParticleSystem)).GetComponent<ParticleSystem>()); // its glow, cloned where a ship is transmuted
             Set(artifact, "mapMarker", Make("MapMarker", artifact.transform).transform);
             Bell(island, new Vector3(-6, 120.3f, -4.9f), ShipText(ExampleShip())); // at the spur's west end, behind the cache
             SharkBell(island);

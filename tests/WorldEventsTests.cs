@@ -62,7 +62,7 @@ public class WorldEventsTests : TestWorld
         Assert.True(ship.escorting);
 
         LoseEngine(first);
-        EngineHost.RunFrames(2);
+        EngineHost.RunFrames(302); // 5 s on the first is gone (DestroyShip), the second transmuted before the artifact's next look around
         Assert.Equal(new[] { "Ship transmuted, artifact charged!(60%)" }, notes);
         Assert.True(artifact.gameObject.activeSelf);
 

@@ -141,6 +141,7 @@ public class EscortTheArtifact : MonoBehaviour
 			this.TryFinishingEscort();
 			commands.cmds.RpcUpdateEscortProgress(this.massTransmuted / this.maxTransmutedMass);
 		}
+		this.nearbyAirships.Remove(sm);
 	}
 
 	public void NotifyOfProgress(float progress)
