@@ -142,7 +142,7 @@ static partial class Scenes
             Button("Bunker", hm.allMenus[2].transform, isle.GetComponentInChildren<FactionBunker>(true).GetComponent<ContractProvider>().OpenContractSelector);
 
         // The hardest of the world's AI ships (airshipSpawnsByDifficulty[3]: a faction attack's quarry; the host's /spawn 3 0): a galleon,
-        // a deck of 10 by 10 hull blocks under twenty balloons, 11.6 t, with the example ship's chamber, helm, engine and cannon, a propeller
+        // a deck of 10 by 10 hull blocks under twenty balloons, 11.7 t, with the example ship's chamber, helm, engine and cannon, a propeller
         // at each end of the deck and a ballast amidships (as the raider's: its AI climbs off the sea with it).
         public static void GalleonSpawn(CellManager cm)
         {

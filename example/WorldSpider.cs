@@ -78,14 +78,21 @@ static partial class Scenes
         {
             foreach (var (field, name) in new[] { ("hpBarPrefab", "VehicleHP"), ("scrapBarPrefab", "VehicleBar") })
             {
-                var bar = Make(name, hm.allMenus[2].transform, typeof(RectTransform), typeof(UI_playerHP)).GetComponent<UI_playerHP>();
-                bar.hpBar = Panel("Bar", bar.transform);
-                bar.hpCounter = Text("Counter", bar.transform, "").gameObject;
+                var bar = HpBar(name, hm);
                 Set(bar, "label", Make("Label", bar.transform, typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>());
-                bar.damageOverlays = new GameObject[0]; bar.overlayThresholds = new int[0];
                 bar.gameObject.SetActive(false);
                 Set(hm, field, bar.gameObject);
             }
+        }
+
+        // A bar on the HUD (UI_playerHP): the player's hit points, and the templates of a vehicle's bars.
+        public static UI_playerHP HpBar(string name, UI_HUDManager hm)
+        {
+            var bar = Make(name, hm.allMenus[2].transform, typeof(RectTransform), typeof(UI_playerHP)).GetComponent<UI_playerHP>();
+            bar.hpBar = Panel("Bar", bar.transform);
+            bar.hpCounter = Text("Counter", bar.transform, "").gameObject;
+            bar.damageOverlays = new GameObject[0]; bar.overlayThresholds = new int[0];
+            return bar;
         }
     }
 }
