@@ -112,6 +112,22 @@ public class WorldEconomyTests : EngineTest
     }
 
     [Fact]
+    public void ARedeployFromAnotherCellBuildsTheShipAtTheRegionsSpot()
+    {
+        var pc = Deployed();
+        EngineHost.frameTime = 0.25f;
+        EngineHost.RunFrames(1200); // five minutes on
+        EngineHost.frameTime = 1 / 60f;
+        Do("type ChatCanvas/Chat/Input /tp 1 1", "frames 120", "click HUD/Hud/Fort/Resupply", "frames 5",
+            "click HUD/Contracts/Deployment/abandonShipButton", "frames 120", "click HUD/Contracts/Deployment/Close", "click HUD/Hud/Fort/Redeploy", "frames 5");
+        UIHost.Click(Region("Home Isles")); // the ship far from the fort, abandoned: redeployed from cell (1,1)
+        EngineHost.RunFrames(900);
+        var isle = GameObject.Find("Home Isle(Clone)").transform.position;
+        Assert.InRange(Vector3.Distance(pc.homeShip.transform.position, isle + new Vector3(0, 120, 0)), 0, 20); // at the isle's spawn spot, not a cell away
+        NoErrors();
+    }
+
+    [Fact]
     public void APunchedTreeDropsAWoodParcelTheRefineryTurnsIntoPetrifiedWoodThatIsStoredOnTheShipsPad()
     {
         var pc = Deployed();

@@ -1020,7 +1020,8 @@ public class GMData : NetworkBehaviour
 		availableSpawnMask = mask ?? new bool[0];
 	}
 
-	// A free spawn spot for the ship's kind: in the requested region if any, else in an available, safe region.
+	// A free spawn spot for the ship's kind: in the requested region if any, else in an available, safe region. Its position
+	// is the world's (from cell 0,0): commands.SpawnCaptainsShip moves it into the current cell's frame itself.
 	public Vector3 GetSafeSpawnCell(commands user, out ExpeditionMapData.ShipSpawnLocation ssl, int team, out Vector2Int cell, bool airship, bool watercraft, bool landship)
 	{
 		List<ExpeditionMapData.ShipSpawnLocation> free = new List<ExpeditionMapData.ShipSpawnLocation>();
@@ -1049,8 +1050,7 @@ public class GMData : NetworkBehaviour
 			ssl = new ExpeditionMapData.ShipSpawnLocation { cell = Vector2Int.zero, subLocation = new Vector3(0f, ceilingStart, 0f) };
 		ssl.user = user;
 		cell = ssl.cell;
-		Vector2Int shift = ssl.cell - CellManager.cellManager.currentCell;
-		return new Vector3(shift.x * 1024f, 0f, shift.y * 1024f) + ssl.subLocation;
+		return new Vector3(ssl.cell.x * 1024f, 0f, ssl.cell.y * 1024f) + ssl.subLocation;
 	}
 
 	bool FreeSpawnLocation(ExpeditionMapData.ShipSpawnLocation l)
