@@ -459,20 +459,9 @@ static class HangarScene
     // on first start and saved as "Ex Skiff". Hull, respawn chamber, helm, balloon on a column; engine, cannon, propeller beside.
     static TextAsset ExampleShip()
     {
-        var parts = new (int id, int x, int y, int z)[] { (Parts.Hull, 24, 0, 24), (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 24, 2, 24),
-            (Parts.Balloon, 24, 3, 24), (Parts.Engine, 24, 0, 25), (Parts.Cannon, 24, 1, 25), (Parts.Propeller, 24, 0, 23) };
-        var save = new SaveData3
-        {
-            version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length],
-            posx = parts.Select(p => (byte)p.x).ToArray(), posy = parts.Select(p => (byte)p.y).ToArray(), posz = parts.Select(p => (byte)p.z).ToArray(),
-            savedWeaponGroups = parts.Select(p => (sbyte)(p.id == Parts.Cannon ? 0 : -1)).ToArray(),
-        };
-        var ms = new System.IO.MemoryStream();
-#pragma warning disable SYSLIB0011
-        new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(ms, save);
-#pragma warning restore SYSLIB0011
-        var asset = new TextAsset { name = "Skiff" };
-        Parts.Set(asset, "data", ms.ToArray());
+        var asset = Scenes.LW.ShipText(Scenes.LW.Save((Parts.Hull, 24, 0, 24), (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 24, 2, 24), (Parts.Balloon, 24, 3, 24),
+            (Parts.Engine, 24, 0, 25), (Parts.Cannon, 24, 1, 25), (Parts.Propeller, 24, 0, 23)));
+        asset.name = "Skiff";
         return asset;
     }
 

@@ -370,11 +370,11 @@ static partial class Scenes
         }
 
         // A ship save of parts at hangar grid positions, unturned; its cannons in weapon group 1.
-        static SaveData3 Save(params (int id, byte x, byte y, byte z)[] parts) => new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(),
+        internal static SaveData3 Save(params (int id, byte x, byte y, byte z)[] parts) => new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(),
                 rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(), posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(),
                 savedWeaponGroups = parts.Select(p => (sbyte)(p.id == Parts.Cannon ? 0 : -1)).ToArray() };
 
-        static TextAsset ShipText(SaveData3 save)
+        internal static TextAsset ShipText(SaveData3 save)
         {
             var ms = new MemoryStream();
 #pragma warning disable SYSLIB0011
