@@ -56,7 +56,7 @@ public class WorldEncounterTests : EngineTest
         Do("type ChatCanvas/Chat/Input /spawn 0 0", "type ChatCanvas/Chat/Input /spawncargo 0", "frames 120");
         var ai = GMData.GMDataScript.allAirships.Where(s => s.isAI).ToArray();
         Assert.Equal(before + 2, ai.Length);
-        Assert.All(ai, s => Assert.True(s.bounty == 100 && s.aiBrain.enabled));
+        Assert.All(ai, s => Assert.True(s.bounty == 100 && s.aiBrain.enabled && s.sProps.parts.Count(p => p) == 12)); // the raider, whole
 
         var spawned = ai.Last();
         spawned.DamageByPlayer(playercontrol.localPC.hpModule); // the player's shots break it apart
