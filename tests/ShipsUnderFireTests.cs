@@ -42,7 +42,7 @@ public class ShipsUnderFireTests : TestWorld
         Do("key T", "type ChatCanvas/Chat/Input /spawn 0 0", "frames 5");
         var ai = Ships.Single(sm => sm.isAI);
         int parts = ai.livingParts, fired = 0;
-        for (int i = 0; i < 9000 && ai.livingParts == parts; i++) { Do("frames 2"); if (t.GetAmmo(0) < 4) fired++; }
+        for (int i = 0; i < 3000 && ai.livingParts == parts; i++) { Do("frames 2"); if (t.GetAmmo(0) < 4) fired++; }
         Assert.True(fired > 0 && ai.livingParts < parts, "parts " + ai.livingParts);
         Assert.Contains(EngineHost.AllGameObjects, g => g.name.EndsWith("(debris)(Clone)") && g.activeInHierarchy); // the part shot off falls
         NoErrors();
