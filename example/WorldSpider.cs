@@ -60,7 +60,7 @@ static partial class Scenes
         {
             var leg = Prefab("Leg" + i, body, typeof(SpiderLeg)).GetComponent<SpiderLeg>();
             leg.transform.localPosition = new Vector3(x, 0, z);
-            Fill(leg, "shoulder", "up", "otherUp", "target", "stepStartPosition", "retractPosition", "raycastOrigin", "stepSound");
+            Fill(leg, "shoulder", "up", "otherUp", "target", "stepStartPosition", "retractPosition", "raycastOrigin"); // no step sound: one reads its ship's quality (SpiderLeg.cs:495), and a mech's legs are no ship part
             var elbow = Prefab("elbow", leg.transform.Find("shoulder")).transform; elbow.localPosition = new Vector3(0, 0, 0.35f);
             var hand = Prefab("hand", elbow).transform; hand.localPosition = new Vector3(0, 0, 0.35f);
             var tip = Prefab("tip", hand).transform; tip.localPosition = new Vector3(0, 0, 0.1f);

@@ -150,9 +150,6 @@ namespace UnityEngine
         public void SendMessage(string methodName) => EngineHost.Message(new[] { this }, methodName, null, SendMessageOptions.RequireReceiver);
         public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver) => EngineHost.Message(new[] { this }, methodName, value, options);
         public void SendMessage(string methodName, SendMessageOptions options) => EngineHost.Message(new[] { this }, methodName, null, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
-            EngineHost.Message(tr.Subtree().Select(t => t.go).Where(g => g.activeInHierarchy), methodName, parameter, options);
-        public void BroadcastMessage(string methodName, SendMessageOptions options) => BroadcastMessage(methodName, null, options);
 
         public static GameObject Find(string name)
         {
@@ -204,7 +201,6 @@ namespace UnityEngine
         public void SendMessage(string methodName) => go.SendMessage(methodName);
         public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver) => go.SendMessage(methodName, value, options);
         public void SendMessage(string methodName, SendMessageOptions options) => go.SendMessage(methodName, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => go.BroadcastMessage(methodName, parameter, options);
     }
 
     public class Transform : Component, IEnumerable

@@ -418,11 +418,6 @@ namespace UnityEngine
 
         // ---- resources ----
         internal static void Pend(AsyncOperation op) => pendingOps.Add(op);
-        internal static IEnumerable<Object> LoadAllResources(string path, Type type)
-        {
-            var pre = path.TrimEnd('/');
-            return resources.Where(kv => (pre.Length == 0 || kv.Key == pre || kv.Key.StartsWith(pre + "/")) && type.IsInstanceOfType(kv.Value)).Select(kv => kv.Value).ToList();
-        }
         internal static Object LoadResource(string path, Type type)
         {
             type ??= typeof(Object);

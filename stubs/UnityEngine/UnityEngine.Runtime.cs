@@ -218,8 +218,6 @@ namespace UnityEngine
         public static Object Load(string path) => EngineHost.LoadResource(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance) => EngineHost.LoadResource(path, systemTypeInstance);
         public static T Load<T>(string path) where T : Object => EngineHost.LoadResource(path, typeof(T)) as T;
-        public static Object[] LoadAll(string path) => EngineHost.LoadAllResources(path, typeof(Object)).ToArray();
-        public static T[] LoadAll<T>(string path) where T : Object => EngineHost.LoadAllResources(path, typeof(T)).Cast<T>().ToArray();
         public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
         public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
         public static ResourceRequest LoadAsync(string path, Type type)

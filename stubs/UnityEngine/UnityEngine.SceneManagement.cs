@@ -17,8 +17,6 @@ namespace UnityEngine.SceneManagement
         public string path => name == null ? null : "Assets/Scenes/" + name + ".unity";
         public bool isLoaded => EngineHost.loadedScenes.Contains(h) || h == EngineHost.DdolHandle;
         public bool IsValid() => h != 0 && EngineHost.SceneInfo(h).name != null;
-        public GameObject[] GetRootGameObjects() { int me = h; return EngineHost.SceneObjects().Where(g => g.tr.par == null && g.sceneHandle == me).ToArray(); }
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
         public bool Equals(Scene other) => h == other.h;
         public override bool Equals(object o) => o is Scene s && s.h == h;
         public override int GetHashCode() => h;
@@ -41,13 +39,5 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneAt(int index) => new Scene(EngineHost.loadedScenes[index]);
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => EngineHost.LoadScene(EngineHost.SceneIndexOf(sceneName, true), mode, null);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => EngineHost.LoadScene(sceneBuildIndex, mode, null);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => LoadSceneAsync(EngineHost.SceneIndexOf(sceneName, true), mode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            if (sceneBuildIndex < 0 || sceneBuildIndex >= EngineHost.SceneCount) { EngineHost.LoadScene(sceneBuildIndex, mode, null); return null; }
-            var op = new AsyncOperation();
-            EngineHost.LoadScene(sceneBuildIndex, mode, op);
-            return op;
-        }
     }
 }

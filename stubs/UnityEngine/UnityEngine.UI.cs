@@ -100,15 +100,13 @@ namespace UnityEngine.UI
         public bool interactable = true;
         public Graphic targetGraphic;
 
-        public bool IsInteractable() => interactable;
-
         public virtual void Select()
         {
             if (!EventSystem.current || EventSystem.current.alreadySelecting) return;
             EventSystem.current.SetSelectedGameObject(gameObject);
         }
 
-        internal bool Clickable(PointerEventData e) => e.button == PointerEventData.InputButton.Left && isActiveAndEnabled && IsInteractable();
+        internal bool Clickable(PointerEventData e) => e.button == PointerEventData.InputButton.Left && isActiveAndEnabled && interactable;
     }
 
     public class Button : Selectable, IPointerClickHandler

@@ -1503,7 +1503,7 @@ public class ChatManager : MonoBehaviour
 				GMData.GMDataScript.SpawnLocalShipByName(args[1]);
 				return true;
 			case "shipshader":
-				GMData.GMDataScript.airshipMaterial.shader.maximumLOD = int.Parse(args[1]);
+				GMData.GMDataScript.airshipMaterial.maximumLOD = int.Parse(args[1]);
 				return true;
 			case "benchmark":
 				GMData.GMDataScript.Benchmark();

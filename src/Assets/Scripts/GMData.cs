@@ -385,7 +385,7 @@ public class GMData : NetworkBehaviour
 	public UnityStandardAssets.Water.WaterBase waterBase;
 	public Material waterMaterial;
 	public Material CloudMaterial;
-	public Material airshipMaterial;
+	public Shader airshipMaterial;
 	[SerializeField] float seaLevel;
 	[SerializeField] float waveStrength;
 	[SerializeField] Vector3 wind;

@@ -492,7 +492,7 @@ public class SpiderLeg: MonoBehaviour {
                         }else if ( ridingBody ) {
 							localPlantLocation = ridingBody.transform.InverseTransformPoint(target.position);
 						}
-						if (stepSound && !stepSound.isPlaying & (!sm || sm.qualityLevel < 2)) {
+						if (stepSound && !stepSound.isPlaying & sm.qualityLevel < 2) {
 							stepSound.Play();
 						}
 						stepComplete = false;
@@ -509,7 +509,7 @@ public class SpiderLeg: MonoBehaviour {
                 }else if ( ridingBody ) {
                     localPlantLocation = ridingBody.transform.InverseTransformPoint(target.position);
                 }
-                if (stepSound && !stepSound.isPlaying & (!sm || sm.qualityLevel < 2)) {
+                if (stepSound && !stepSound.isPlaying & sm.qualityLevel < 2) {
 					stepSound.Play();
 				}
 				stepComplete = false;
