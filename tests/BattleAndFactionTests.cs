@@ -89,6 +89,10 @@ public class DuelmasterInTheWorld : TestWorld
         Choose("Leave Team");
         Assert.Equal(new[] { "Team 1 captain has left. Awaiting additional captains." }, notes); // told to those still enlisted (red)
         Assert.StartsWith("Awaiting additional captains...\n\nTeam 1:<size=12>\nNo Captains", Shown("deployPointText"));
+        Choose("Join Team 1"); // back, not ready until he readies again
+        Assert.EndsWith("Ready Captains: 0/2</size=12>", Shown("deployPointText"));
+        Choose("Ready Up");
+        Assert.EndsWith("Ready Captains: 1/2</size=12>", Shown("deployPointText"));
         NoErrors();
     }
 

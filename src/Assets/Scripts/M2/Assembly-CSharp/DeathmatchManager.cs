@@ -450,6 +450,7 @@ public class DeathmatchManager : MonoBehaviour
                     {
                         break;
                     }
+                    SetTeamReady(t2, false);
                     team.OnTeamReset -= UnenlistTeam;
                     team.OnPlayerAddition -= OnPlayerJoinedTeam;
                     if (notify && !(activeBattle || matchLoading))
