@@ -214,7 +214,8 @@ static partial class Scenes
             return go;
         }
 
-        // A map prefab: its rules (MapData; ExpeditionMapData for the expedition: spawn regions of the world).
+        // A map prefab: its rules (MapData; ExpeditionMapData for the expedition: spawn regions of the world, and a fort's
+        // spawn in the home isle's cell, 50 m east of the ship spawn: the captain's ship comes 50 m west of the fort and 25 m up).
         public static GameObject Map(string name, int teams, int ships, bool expedition)
         {
             var go = Prefab(name, null, expedition ? typeof(ExpeditionMapData) : typeof(MapData));
@@ -223,6 +224,7 @@ static partial class Scenes
             md.captainInProgress = expedition; md.allowWaterCraft = true; md.allowLandships = true;
             md.allowSiege = expedition; md.allowForts = expedition; md.allowEdgeExtraction = expedition;
             md.maxGlobalMass = 400000; md.metersAcross = 4096;
+            if (expedition) ((ExpeditionMapData)md).fortSpawnLocations.Add(new ExpeditionMapData.ShipSpawnLocation { subLocation = new Vector3(50, 120, 0), safeForAir = true });
             return go;
         }
 

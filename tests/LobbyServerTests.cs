@@ -89,6 +89,10 @@ public class LobbyServerTests : EngineTest, System.IDisposable
         Do("click " + Lobby + "SelectShip/SavedShips/Select", "frames 120");
         Assert.Contains("Fort selection success.", ChatLines());
         Assert.Equal(((SaveData3)AirshipGenerator.GetSaveFromFile("Keep")).objID, lobbyPlayerManager.localLobbyPM.fortSave.objID);
+
+        Do("click " + Lobby + "HostOptions/Launch", "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5", "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 300");
+        Assert.Equal(2, GameObject.FindObjectsOfType<shipManager>().Count(s => s.IsDone() && s.playerFortress == s.sProps.parts.Length > 2)); // the fort and the raft
+        Assert.Equal(60, QuestManager.qm.resourceStockpile.resources[CargoParcel.CargoItem.wood.CargoToIndex()]); // the fort's 80 three times; the raft within the free 200
         NoErrors();
     }
 
