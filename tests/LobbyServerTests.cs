@@ -107,6 +107,10 @@ public class LobbyServerTests : EngineTest, System.IDisposable
         var ai = captain.GetComponent<AILobbyPlayer>();
         Assert.Equal("AI: Angler", ai.pb.nameTag.text);
         Assert.Equal(ai.GetShipSave().objID, DMTeamManager.DMTM.teamData.GetShip(0, 0).objID);
+
+        Do("click " + Lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click " + Lobby + "Captain/UseExampleShip", "frames 60", "click " + Lobby + "HostOptions/Launch",
+           "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5", "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 700");
+        Assert.Single(GameObject.FindObjectsOfType<shipManager>(), s => s.isAI && s.team == 0 && s.IsDone() && s.partCount == 11); // its ship, on its team
         NoErrors();
     }
 }

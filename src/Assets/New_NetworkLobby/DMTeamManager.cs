@@ -2419,7 +2419,7 @@ public class DMTeamManager : NetworkBehaviour
             GMData.GMDataScript.AlterTeam(winner);
         }
     }
-    private bool SpawnAIShips()
+    public bool SpawnAIShips()
     {
         GameObject[] ais = GameObject.FindGameObjectsWithTag("ai");
         int i = 0;

@@ -89,6 +89,8 @@ public class AILobbyPlayer : NetworkBehaviour
 
     public void SpawnInShip()
     {
+        AirshipGenerator.AsyncFileToShip(GetShipSave(), new Vector3(0, 100f, 0), Quaternion.identity, commands.cmds, 7, teamNum, ai: true);
+        Destroy(gameObject);
     }
 
     public SaveData3 GetShipSave()

@@ -277,6 +277,8 @@ public partial class commands : NetworkBehaviour
 
                             completelyLoadedIn = true;
                             pc.cmds.completelyLoadedIn = true;
+
+                            yield return new WaitUntil(DMTeamManager.DMTM.SpawnAIShips);
                         } else {
                             RpcSetSyncProgress("Joining Crew", 0, 1f);
                             yield return LookForCaptainsShip(lpm.playerTeamNum, lpm.playerCaptainNum);
