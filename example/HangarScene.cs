@@ -291,21 +291,22 @@ static class HangarScene
             medium = { QuestManager.Challenge.dailyMediumHuntContract, QuestManager.Challenge.dailyMediumDeliveryContract, QuestManager.Challenge.dailyMediumHarvestContract },
             hard = { QuestManager.Challenge.dailyHardHuntContract, QuestManager.Challenge.dailyHardDeliveryContract, QuestManager.Challenge.dailyHardHarvestContract };
         QuestManager.Challenge[] dailyDone = { QuestManager.Challenge.dailyQuestIComplete, QuestManager.Challenge.dailyQuestIIComplete, QuestManager.Challenge.dailyQuestIIIComplete };
-        string questName(int i) => i == 1 ? "First Expedition" : i >= 13 ? "Daily Quest " + (i - 12) : "Quest " + i;
-        var quests = Enumerable.Range(0, 16).Select(i => new QuestManager.Quest
+        string questName(int i) => i == 1 ? "First Expedition" : i == 16 ? "Synthesizers" : i >= 13 ? "Daily Quest " + (i - 12) : "Quest " + i;
+        // the stages the game advances by their index (playerInventory's mining, the contracts' accept and complete, the artifact's sighting,
+        // control and delivery, the smugglers' den, the synthesizer's control and claim); the others have one
+        string[] stages = { "introMineWood introMineAetherium introMineNitranite introMineCyprium introMineMagnesite introMineOil introMineFloatStone", null,
+            "acceptDelivery completeDelivery", "acceptHarvest completeHarvest", "acceptHunt completeHunt", null, null, null,
+            "artifactEscortFound artifactEscortControlled artifactEscortDelivered", "smugglersDenKnown smugglersDenAttemptedSmuggler smugglersDenSmuggler",
+            "acceptRescue completeRescue", "acceptCapture completeCapture", null, null, null, null, "controlSynth captureSynth" };
+        var quests = Enumerable.Range(0, 17).Select(i => new QuestManager.Quest
         {
             questName = questName(i),
             questDescription = "",
-            questStages = new[] { new QuestManager.QuestStage { questChallenge = (QuestManager.Challenge)(i + 1), requiresChallenges = new QuestManager.Challenge[0] } } // later stages the game advances
-                .Concat(Enumerable.Repeat(new QuestManager.QuestStage { questChallenge = QuestManager.Challenge.none, requiresChallenges = new QuestManager.Challenge[0] }, 6)).ToArray(), // (mining, contracts): untracked here
-            completionChallenge = i >= 13 ? dailyDone[i - 13] : QuestManager.Challenge.unachievable, // a daily's reward is claimed once a day
+            questStages = (stages[i]?.Split(' ').Select(Enum.Parse<QuestManager.Challenge>) ?? new[] { (QuestManager.Challenge)(i + 1) })
+                .Select(c => new QuestManager.QuestStage { questChallenge = c, requiresChallenges = new QuestManager.Challenge[0] }).ToArray(),
+            completionChallenge = i is >= 13 and < 16 ? dailyDone[i - 13] : QuestManager.Challenge.unachievable, // a daily's reward is claimed once a day
             completionReward = new cubeProps.PartCost(),
             menuHeader = MkText("Quest" + i, questPanel.transform, questName(i)).transform,
-        }).Append(new QuestManager.Quest // quest 16, the synthesizer's: control one, then claim its contents
-        {
-            questName = "Synthesizers", questDescription = "", completionChallenge = QuestManager.Challenge.unachievable, completionReward = new cubeProps.PartCost(),
-            questStages = new[] { QuestManager.Challenge.controlSynth, QuestManager.Challenge.captureSynth }.Select(c => new QuestManager.QuestStage { questChallenge = c, requiresChallenges = new QuestManager.Challenge[0] }).ToArray(),
-            menuHeader = MkText("Quest16", questPanel.transform, "Synthesizers").transform,
         }).ToArray();
         var dummy = Child("PlayerDummy", qt, typeof(PlayerDummy)).GetComponent<PlayerDummy>();
         dummy.tools = new[] { Child("Body", dummy.transform) }; dummy.bump = new[] { 0f }; dummy.origin = dummy;
@@ -494,6 +495,7 @@ static class HangarScene
         for (int i = 0; i < qm.allQuests.Length; i++) { int q = i; qm.allQuests[i].menuHeader.gameObject.AddComponent<Button>().onClick.AddListener(() => qlist.InspectQuest(q)); }
         qlist.transform.Find("ClaimReward").gameObject.AddComponent<Button>().onClick.AddListener(qlist.ClaimQuestReward);
         qlist.transform.Find("Track").gameObject.AddComponent<Button>().onClick.AddListener(qlist.PinVisibleQuest);
+        foreach (var b in new[] { "ClaimReward", "Track" }) qlist.transform.Find(b).gameObject.SetActive(false); // until a quest is inspected
 
         MkText("Resources", stock, string.Join("\n", Enumerable.Range(0, CargoParcel.allCargoDatas.acquireableCargoCount).Select(i => CargoParcel.GetCargoName((int)i.TransformIndexToCargo()))));
         foreach (var n in new[] { "StockpileLabel", "Stockpile" }) buildHud.Find(n).SetParent(stock.transform, false);

@@ -8,7 +8,7 @@ using UnityEngine.UI;
 using Xunit;
 using Challenge = QuestManager.Challenge;
 
-// The hangar's challenges, cosmetics, stockpile, guides and co-op building, from the start: its scenes and its commands.
+// The hangar's challenges, quests, cosmetics, stockpile, guides and co-op building, from the start: its scenes and its commands.
 public class HangarProgressMenusTests : EngineTest
 {
     public HangarProgressMenusTests() { StartGame(); }
@@ -39,6 +39,20 @@ public class HangarProgressMenusTests : EngineTest
         Assert.Equal("Open a guide.", Texts("QuestCanvas/Challenges/Description").Single());
         Do("click QuestCanvas/Challenges/Group3");
         Assert.Equal("AchDeliveryFirst", Texts("QuestCanvas/Challenges/ChallengeEntry(Clone)/Name")[0]);
+        NoErrors();
+    }
+
+    [Fact]
+    public void AQuestShowsItsObjectivesAndPaysItsRewardOnlyOnceMet()
+    {
+        Do("click Canvas/Splash/Quests", "click QuestCanvas/Quests/Open/Quest0");
+        Assert.Equal(Enumerable.Repeat("0/1", 7), Texts("QuestCanvas/Quests/Objective(Clone)/Progress")); // a stage per resource mined
+        Do("click QuestCanvas/Quests/Open/Quest13");
+        Assert.Throws<System.ArgumentException>(() => Do("click QuestCanvas/Quests/ClaimReward")); // its daily objective unmet: no claim
+        var daily = QuestManager.qm.allQuests[13];
+        QuestManager.qm.ForceAdvanceChallenge(daily.questStages[0].questChallenge);
+        Do("click QuestCanvas/Quests/Open/Quest13", "click QuestCanvas/Quests/ClaimReward");
+        Assert.Equal(daily.completionReward.GetResource().Sum(r => r.cost), QuestManager.qm.resourceStockpile.resources.Sum());
         NoErrors();
     }
 
