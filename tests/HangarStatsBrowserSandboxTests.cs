@@ -5,7 +5,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 18, from the start: the hangar's ship stats and firepower incentives, the save browser, the Workshop upload, the sandbox.
+// Issue 18, from the start: the hangar's ship stats and firepower incentives, the save browser, the Workshop upload and install, the sandbox.
 public class HangarStatsBrowserSandboxTests : EngineTest
 {
     public HangarStatsBrowserSandboxTests() { StartGame(); }
@@ -63,6 +63,14 @@ public class HangarStatsBrowserSandboxTests : EngineTest
         Assert.Equal("Ex Skiff", Shown("Canvas/SaveBrowser/Details").Split('\n')[0]);
         Assert.Contains(ChatManager.chatManager.chatMessages, m => m.text == "Cannot upload example ship");
         Assert.Single(Directory.GetDirectories(Path.Combine(dataFolder, "steam", "workshop")));
+        Do("quit");
+        EngineHost.Reset();
+        CatchErrors();
+        StartGame(); // the next run installs the Workshop item beside the saves
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Load", "click Canvas/SaveBrowser/TabWorkshop/Button", "frames 5");
+        Assert.Equal(new[] { "Alpha" }, Tiles());
+        Do("click Canvas/SaveBrowser/Tiles/Layout/ShipTile(Clone)", "click Canvas/SaveBrowser/Tiles/Layout/ShipTile(Clone)", "frames 5");
+        Assert.Equal("Alpha", garage.garageObj.saveName);
         NoErrors();
     }
 

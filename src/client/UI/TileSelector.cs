@@ -983,7 +983,7 @@ public class TileSelector : MonoBehaviour
 					fileName = path.Substring(path.LastIndexOf("\\")+1);
 				}
 				fileName = fileName.Remove(fileName.LastIndexOf("."));
-				string newPath = (Application.persistentDataPath+"\\WS "+fileName+".ship");
+				string newPath = (Application.persistentDataPath+"/WS "+fileName+".ship");
 				if (File.Exists(newPath))
 				{
 					DateTime writeTime = File.GetLastWriteTime(newPath);
