@@ -727,7 +727,8 @@ static class HangarScene
     }
 
     // The sandbox: the garage's migrateToBattle takes the built ship (in the bottle it makes) to scene "battle",
-    // from the splash menu's Sandbox button (after the garage's checks; no part-by-part verification: RequireVerification off) or /sandbox.
+    // from the splash menu's Sandbox button (after the garage's checks; no part-by-part verification: RequireVerification off) or /sandbox;
+    // and to the lobby when ChatManager joins a friend's match.
     static void Sandbox(GameObject splash, garage g)
     {
         var mtb = Child("Sandbox", g.transform).AddComponent<migrateToBattle>();
@@ -735,7 +736,7 @@ static class HangarScene
         failed.SetActive(false);
         Set(mtb, ("bottle", EngineHost.NewPrefab("bottle", typeof(localPlayer))), ("vFailedWarning", failed));
         MkButton("Sandbox", splash, "Sandbox", () => mtb.migrate("battle"));
-        g.sandboxMTB = mtb;
+        g.sandboxMTB = g.battleMTB = mtb;
     }
 
     // The save browser's own controls: its lists (sort tabs), load/delete, the selected ship's archive/favourite/clear-tag

@@ -190,8 +190,6 @@ public class CoopBuildTests : EngineTest
     [Fact]
     public void JoiningAFriendInBattleTakesThisShipToTheLobby()
     {
-        g.battleMTB = new GameObject("ToBattle").AddComponent<migrateToBattle>(); // the hangar's way to the lobby: not in the start's hangar yet
-        Set(g.battleMTB, "bottle", EngineHost.NewPrefab("Bottle", typeof(localPlayer)));
         fc.PlacePart(Hull, new Vector3(24, 0, 24), Quaternion.identity, true);
         fc.PlacePart(Balloon, new Vector3(24, 1, 24), Quaternion.identity, true);
 
@@ -205,6 +203,8 @@ public class CoopBuildTests : EngineTest
         Assert.Equal("multiplayerLobby", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         Assert.Equal(2, localPlayer.localBottle.shipFile.objID.Length);
         Assert.Equal(2, ((SaveData3)AirshipGenerator.GetSaveFromFile("autosave")).objID.Length);
+        EngineHost.RunFrames(5);
+        Assert.Contains("Joining game...", ChatLines()); // the friend's match, from the lobby
         NoErrors();
     }
 }
