@@ -199,6 +199,15 @@ static class HangarScene
         var freeLook = MkToggle("PilotingFreeLook", options.transform);
         Set(sm, ("controllerSensitivitySlider", padSens), ("pilotingFreeLookToggle", freeLook));
         padSens.onValueChanged.AddListener(sm.AdjustControllerSensitvity); freeLook.onValueChanged.AddListener(sm.SetPilotingFreeLook);
+        var terrain = Scenes.LW.Dropdown("TerrainQuality", options.transform, "Low", "Medium", "High");
+        var water = Scenes.LW.Dropdown("WaterQuality", options.transform, "Low", "Medium", "High", "Ultra");
+        var quality = Scenes.LW.Dropdown("GameQuality", options.transform, "Very Low", "Low", "Medium", "High", "Very High", "Ultra"); // the quality levels
+        var difficulty = Scenes.LW.Dropdown("Difficulty", options.transform, "Easy", "Normal", "Hard"); // ship costs 0, 1 and 2 times
+        Set(sm, ("terrainQualityDropdown", terrain), ("waterQualityDropdown", water), ("gameQualityDropdown", quality), ("gameDifficultyDropdown", difficulty),
+            ("terrainShader", Shader.Find("Terrain")), ("rockShader", Shader.Find("Rock")), ("cloudMaterial", new Material(Shader.Find("Clouds"))));
+        terrain.onValueChanged.AddListener(sm.SetTerrainQuality); water.onValueChanged.AddListener(sm.SetWaterQuality);
+        quality.onValueChanged.AddListener(sm.SetQualityLevel); difficulty.onValueChanged.AddListener(sm.SetDifficulty);
+        ConfirmationPopup();
         options.SetActive(false); // hidden in the scene: menu.Start opens it once, so its Awake loads the settings
         MkButton("Apply", options.transform, "Apply", sm.ApplySettings);
         MkButton("Back", options.transform, "Back", () => m.SetMenuMode((int)menu.MenuMode.splashMenu));
@@ -686,6 +695,17 @@ static class HangarScene
         var w = UI(name, parent);
         MkText("Text", w.transform, text);
         return w;
+    }
+
+    // The confirmation popup prefab (Resources "AreYouSurePopup"): its text, and two buttons that close it before their effect.
+    static void ConfirmationPopup()
+    {
+        var popup = EngineHost.NewPrefab("AreYouSurePopup", typeof(RectTransform), typeof(Image), typeof(AreYouSurePopup));
+        Button button(string name) { var b = UI(name, popup, typeof(Image), typeof(Button)).GetComponent<Button>(); UnityEditor.Events.UnityEventTools.AddBoolPersistentListener(b.onClick, popup.SetActive, false); return b; }
+        var (yes, no) = (button("Yes"), button("No"));
+        Set(popup.GetComponent<AreYouSurePopup>(), ("generalText", MkTMP("Text", popup, "")), ("titleText", MkTMP("Title", popup, "")),
+            ("yesButton", yes), ("yesText", MkTMP("Text", yes.transform, "")), ("noButton", no), ("noText", MkTMP("Text", no.transform, "")));
+        EngineHost.RegisterResource("AreYouSurePopup", popup);
     }
 
     static Slider MkSlider(string name, object parent, float min, float max)

@@ -25,36 +25,17 @@ public class HangarAndLobbyTests : EngineTest
     {
         Do("click Canvas/Splash/Settings");
         Assert.False(At<Toggle>("Canvas/Settings/InvertLook").isOn);
-        Do("click Canvas/Settings/InvertLook");
+        Do("click Canvas/Settings/InvertLook", "type Canvas/Settings/WaterQuality Low", "type Canvas/Settings/Difficulty Hard", "click Canvas/AreYouSurePopup(Clone)/Yes");
         At<Slider>("Canvas/Settings/Sensitivity").value = 15f;
         Restart();
 
         Do("click Canvas/Splash/Settings");
         Assert.True(At<Toggle>("Canvas/Settings/InvertLook").isOn);
         Assert.Equal(15f, At<Slider>("Canvas/Settings/Sensitivity").value);
-        NoErrors();
-    }
-
-    // The hangar has no water quality dropdown: the menu's own dropdown, wired as its scene would be.
-    [Fact]
-    public void LowestWaterQualityIsNotTakenForUnset()
-    {
-        static Dropdown OpenWaterQuality()
-        {
-            var panel = new GameObject("WaterSettings", typeof(RectTransform));
-            panel.SetActive(false);
-            var sm = panel.AddComponent<SettingsMenu>();
-            sm.waterQualityDropdown = new GameObject("WaterQuality", typeof(RectTransform), typeof(Dropdown)).GetComponent<Dropdown>();
-            sm.waterQualityDropdown.AddOptions(new System.Collections.Generic.List<string> { "Low", "Medium", "High", "Ultra" });
-            sm.waterQualityDropdown.onValueChanged.AddListener(sm.SetWaterQuality);
-            Set(sm, "applyDefaultsOnStartUp", true);
-            panel.SetActive(true);
-            EngineHost.RunFrame();
-            return sm.waterQualityDropdown;
-        }
-        OpenWaterQuality().value = 0;
-        Restart();
-        Assert.Equal(0, OpenWaterQuality().value);
+        Assert.Equal(0, At<Dropdown>("Canvas/Settings/WaterQuality").value); // the lowest, not taken for unset
+        Do("click Canvas/Settings/Back", "click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key UpArrow down", "frames 600", "key UpArrow up",
+            "key Tab", "click " + Palette + "/Teleporter", "key Tab", "key Mouse0", "frames 1"); // looking down (inverted)
+        Assert.Equal("240", At<Text>("Canvas/BuildHUD/Cost0/Value").text); // a lone teleporter's 120 wood, doubled on Hard
         NoErrors();
     }
 

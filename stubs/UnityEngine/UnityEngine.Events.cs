@@ -15,11 +15,13 @@ namespace UnityEngine.Events
     {
         [NonSerialized] List<Delegate> calls;
         List<Delegate> persistentCalls;
+        List<object> persistentArguments; // a call's argument set in the inspector (a bool), else null
         List<Delegate> List => calls ??= new List<Delegate>();
 
         protected void Add(Delegate d) { if (d != null) List.Add(d); }
-        internal void AddPersistent(Delegate d) => (persistentCalls ??= new List<Delegate>()).Add(d);
-        protected Delegate[] Calls() => (persistentCalls ?? new List<Delegate>()).Concat(List).ToArray();
+        internal void AddPersistent(Delegate d, object argument = null) { (persistentCalls ??= new List<Delegate>()).Add(d); (persistentArguments ??= new List<object>()).Add(argument); }
+        protected Delegate[] Calls() => (persistentCalls ?? new List<Delegate>())
+            .Select((d, i) => persistentArguments[i] is bool b ? (UnityAction)(() => ((UnityAction<bool>)d)(b)) : d).Concat(List).ToArray();
         public void RemoveAllListeners() => List.Clear();
     }
 
@@ -46,5 +48,6 @@ namespace UnityEditor.Events
         public static void AddPersistentListener(UnityEngine.Events.UnityEvent unityEvent, UnityEngine.Events.UnityAction call) => unityEvent.AddPersistent(call);
         public static void AddPersistentListener<T0>(UnityEngine.Events.UnityEvent<T0> unityEvent, UnityEngine.Events.UnityAction<T0> call) => unityEvent.AddPersistent(call);
         public static void AddVoidPersistentListener(UnityEngine.Events.UnityEventBase unityEvent, UnityEngine.Events.UnityAction call) => unityEvent.AddPersistent(call);
+        public static void AddBoolPersistentListener(UnityEngine.Events.UnityEventBase unityEvent, UnityEngine.Events.UnityAction<bool> call, bool argument) => unityEvent.AddPersistent(call, argument);
     }
 }

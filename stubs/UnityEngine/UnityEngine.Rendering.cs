@@ -216,13 +216,13 @@ namespace UnityEngine
         public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
     }
 
+    // The level set at run time is kept for the next run, as the standalone player keeps it (its preference UnityGraphicsQuality).
     public static class QualitySettings
     {
-        static int level = 5;
         public static float lodBias = 1f;
         public static int vSyncCount = 1;
-        public static int GetQualityLevel() => level;
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) => level = Mathf.Clamp(index, 0, 5);
+        public static int GetQualityLevel() => PlayerPrefs.GetInt("UnityGraphicsQuality", 5);
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) => PlayerPrefs.SetInt("UnityGraphicsQuality", Mathf.Clamp(index, 0, 5));
     }
 
     public static class Cursor

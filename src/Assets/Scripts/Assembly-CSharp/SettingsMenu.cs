@@ -504,8 +504,8 @@ public class SettingsMenu : MonoBehaviour
             }
             else
             {
-                gameDifficultyDropdown.SetValueWithoutNotify(0);
-                SetDifficultyInitial(0);
+                gameDifficultyDropdown.SetValueWithoutNotify(1);
+                SetDifficultyInitial(1);
             }
         }
 
