@@ -199,6 +199,15 @@ static class HangarScene
         var freeLook = MkToggle("PilotingFreeLook", options.transform);
         Set(sm, ("controllerSensitivitySlider", padSens), ("pilotingFreeLookToggle", freeLook));
         padSens.onValueChanged.AddListener(sm.AdjustControllerSensitvity); freeLook.onValueChanged.AddListener(sm.SetPilotingFreeLook);
+        var terrain = Scenes.LW.Dropdown("TerrainQuality", options.transform, "Low", "Medium", "High");
+        var water = Scenes.LW.Dropdown("WaterQuality", options.transform, "Low", "Medium", "High", "Ultra");
+        var quality = Scenes.LW.Dropdown("GameQuality", options.transform, "Very Low", "Low", "Medium", "High", "Very High", "Ultra"); // the quality levels
+        var difficulty = Scenes.LW.Dropdown("Difficulty", options.transform, "Easy", "Normal", "Hard"); // ship costs 0, 1 and 2 times
+        Set(sm, ("terrainQualityDropdown", terrain), ("waterQualityDropdown", water), ("gameQualityDropdown", quality), ("gameDifficultyDropdown", difficulty),
+            ("terrainShader", Shader.Find("Terrain")), ("rockShader", Shader.Find("Rock")), ("cloudMaterial", new Material(Shader.Find("Clouds"))));
+        terrain.onValueChanged.AddListener(sm.SetTerrainQuality); water.onValueChanged.AddListener(sm.SetWaterQuality);
+        quality.onValueChanged.AddListener(sm.SetQualityLevel); difficulty.onValueChanged.AddListener(sm.SetDifficulty);
+        ConfirmationPopup();
         options.SetActive(false); // hidden in the scene: menu.Start opens it once, so its Awake loads the settings
         MkButton("Apply", options.transform, "Apply", sm.ApplySettings);
         MkButton("Back", options.transform, "Back", () => m.SetMenuMode((int)menu.MenuMode.splashMenu));
@@ -291,21 +300,22 @@ static class HangarScene
             medium = { QuestManager.Challenge.dailyMediumHuntContract, QuestManager.Challenge.dailyMediumDeliveryContract, QuestManager.Challenge.dailyMediumHarvestContract },
             hard = { QuestManager.Challenge.dailyHardHuntContract, QuestManager.Challenge.dailyHardDeliveryContract, QuestManager.Challenge.dailyHardHarvestContract };
         QuestManager.Challenge[] dailyDone = { QuestManager.Challenge.dailyQuestIComplete, QuestManager.Challenge.dailyQuestIIComplete, QuestManager.Challenge.dailyQuestIIIComplete };
-        string questName(int i) => i == 1 ? "First Expedition" : i >= 13 ? "Daily Quest " + (i - 12) : "Quest " + i;
-        var quests = Enumerable.Range(0, 16).Select(i => new QuestManager.Quest
+        string questName(int i) => i == 1 ? "First Expedition" : i == 16 ? "Synthesizers" : i >= 13 ? "Daily Quest " + (i - 12) : "Quest " + i;
+        // the stages the game advances by their index (playerInventory's mining, the contracts' accept and complete, the artifact's sighting,
+        // control and delivery, the smugglers' den, the synthesizer's control and claim); the others have one
+        string[] stages = { "introMineWood introMineAetherium introMineNitranite introMineCyprium introMineMagnesite introMineOil introMineFloatStone", null,
+            "acceptDelivery completeDelivery", "acceptHarvest completeHarvest", "acceptHunt completeHunt", null, null, null,
+            "artifactEscortFound artifactEscortControlled artifactEscortDelivered", "smugglersDenKnown smugglersDenAttemptedSmuggler smugglersDenSmuggler",
+            "acceptRescue completeRescue", "acceptCapture completeCapture", null, null, null, null, "controlSynth captureSynth" };
+        var quests = Enumerable.Range(0, 17).Select(i => new QuestManager.Quest
         {
             questName = questName(i),
             questDescription = "",
-            questStages = new[] { new QuestManager.QuestStage { questChallenge = (QuestManager.Challenge)(i + 1), requiresChallenges = new QuestManager.Challenge[0] } } // later stages the game advances
-                .Concat(Enumerable.Repeat(new QuestManager.QuestStage { questChallenge = QuestManager.Challenge.none, requiresChallenges = new QuestManager.Challenge[0] }, 6)).ToArray(), // (mining, contracts): untracked here
-            completionChallenge = i >= 13 ? dailyDone[i - 13] : QuestManager.Challenge.unachievable, // a daily's reward is claimed once a day
+            questStages = (stages[i]?.Split(' ').Select(Enum.Parse<QuestManager.Challenge>) ?? new[] { (QuestManager.Challenge)(i + 1) })
+                .Select(c => new QuestManager.QuestStage { questChallenge = c, requiresChallenges = new QuestManager.Challenge[0] }).ToArray(),
+            completionChallenge = i is >= 13 and < 16 ? dailyDone[i - 13] : QuestManager.Challenge.unachievable, // a daily's reward is claimed once a day
             completionReward = new cubeProps.PartCost(),
             menuHeader = MkText("Quest" + i, questPanel.transform, questName(i)).transform,
-        }).Append(new QuestManager.Quest // quest 16, the synthesizer's: control one, then claim its contents
-        {
-            questName = "Synthesizers", questDescription = "", completionChallenge = QuestManager.Challenge.unachievable, completionReward = new cubeProps.PartCost(),
-            questStages = new[] { QuestManager.Challenge.controlSynth, QuestManager.Challenge.captureSynth }.Select(c => new QuestManager.QuestStage { questChallenge = c, requiresChallenges = new QuestManager.Challenge[0] }).ToArray(),
-            menuHeader = MkText("Quest16", questPanel.transform, "Synthesizers").transform,
         }).ToArray();
         var dummy = Child("PlayerDummy", qt, typeof(PlayerDummy)).GetComponent<PlayerDummy>();
         dummy.tools = new[] { Child("Body", dummy.transform) }; dummy.bump = new[] { 0f }; dummy.origin = dummy;
@@ -494,6 +504,7 @@ static class HangarScene
         for (int i = 0; i < qm.allQuests.Length; i++) { int q = i; qm.allQuests[i].menuHeader.gameObject.AddComponent<Button>().onClick.AddListener(() => qlist.InspectQuest(q)); }
         qlist.transform.Find("ClaimReward").gameObject.AddComponent<Button>().onClick.AddListener(qlist.ClaimQuestReward);
         qlist.transform.Find("Track").gameObject.AddComponent<Button>().onClick.AddListener(qlist.PinVisibleQuest);
+        foreach (var b in new[] { "ClaimReward", "Track" }) qlist.transform.Find(b).gameObject.SetActive(false); // until a quest is inspected
 
         MkText("Resources", stock, string.Join("\n", Enumerable.Range(0, CargoParcel.allCargoDatas.acquireableCargoCount).Select(i => CargoParcel.GetCargoName((int)i.TransformIndexToCargo()))));
         foreach (var n in new[] { "StockpileLabel", "Stockpile" }) buildHud.Find(n).SetParent(stock.transform, false);
@@ -686,6 +697,17 @@ static class HangarScene
         return w;
     }
 
+    // The confirmation popup prefab (Resources "AreYouSurePopup"): its text, and two buttons that close it before their effect.
+    static void ConfirmationPopup()
+    {
+        var popup = EngineHost.NewPrefab("AreYouSurePopup", typeof(RectTransform), typeof(Image), typeof(AreYouSurePopup));
+        Button button(string name) { var b = UI(name, popup, typeof(Image), typeof(Button)).GetComponent<Button>(); UnityEditor.Events.UnityEventTools.AddBoolPersistentListener(b.onClick, popup.SetActive, false); return b; }
+        var (yes, no) = (button("Yes"), button("No"));
+        Set(popup.GetComponent<AreYouSurePopup>(), ("generalText", MkTMP("Text", popup, "")), ("titleText", MkTMP("Title", popup, "")),
+            ("yesButton", yes), ("yesText", MkTMP("Text", yes.transform, "")), ("noButton", no), ("noText", MkTMP("Text", no.transform, "")));
+        EngineHost.RegisterResource("AreYouSurePopup", popup);
+    }
+
     static Slider MkSlider(string name, object parent, float min, float max)
     {
         var s = UI(name, parent, typeof(Slider)).GetComponent<Slider>();
@@ -725,7 +747,8 @@ static class HangarScene
     }
 
     // The sandbox: the garage's migrateToBattle takes the built ship (in the bottle it makes) to scene "battle",
-    // from the splash menu's Sandbox button (after the garage's checks; no part-by-part verification: RequireVerification off) or /sandbox.
+    // from the splash menu's Sandbox button (after the garage's checks; no part-by-part verification: RequireVerification off) or /sandbox;
+    // and to the lobby when ChatManager joins a friend's match.
     static void Sandbox(GameObject splash, garage g)
     {
         var mtb = Child("Sandbox", g.transform).AddComponent<migrateToBattle>();
@@ -733,7 +756,7 @@ static class HangarScene
         failed.SetActive(false);
         Set(mtb, ("bottle", EngineHost.NewPrefab("bottle", typeof(localPlayer))), ("vFailedWarning", failed));
         MkButton("Sandbox", splash, "Sandbox", () => mtb.migrate("battle"));
-        g.sandboxMTB = mtb;
+        g.sandboxMTB = g.battleMTB = mtb;
     }
 
     // The save browser's own controls: its lists (sort tabs), load/delete, the selected ship's archive/favourite/clear-tag
