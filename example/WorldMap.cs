@@ -176,9 +176,7 @@ static partial class Scenes
         // The tornado as the world spawns it: an AI ship of a tornado and a balloon (odds 0: none rises unbidden; the host's /spawn d 1 brings one).
         public static void TornadoSpawn(CellManager cm)
         {
-            var save = new SaveData3 { version = 1, objID = new[] { Parts.Tornado, Parts.Balloon }, rot = new byte[2], posx = new byte[] { 24, 24 }, posy = new byte[] { 0, 1 },
-                posz = new byte[] { 24, 24 }, savedWeaponGroups = new sbyte[] { -1, -1 } };
-            var tornado = new CellData.ShipSpawn { airship = ShipText(save) };
+            var tornado = new CellData.ShipSpawn { airship = ShipText(Save((Parts.Tornado, 24, 0, 24), (Parts.Balloon, 24, 1, 24))) };
             foreach (var set in cm.airshipSpawnsByDifficulty) set.shipSpawns = set.shipSpawns.Append(tornado).ToArray();
         }
     }

@@ -46,8 +46,7 @@ static partial class Scenes
         // monster surfaces 150 m off the isle's south shore
         static void SharkBell(GameObject island)
         {
-            var bell = Bell(island, new Vector3(-5.5f, 120.9f, -1.7f), ShipText(new SaveData3 { version = 1, objID = new[] { Parts.Mechalodon }, rot = new byte[1],
-                posx = new byte[] { 24 }, posy = new byte[1], posz = new byte[] { 24 }, savedWeaponGroups = new sbyte[] { -1 } }));
+            var bell = Bell(island, new Vector3(-5.5f, 120.9f, -1.7f), ShipText(Save((Parts.Mechalodon, 24, 0, 24))));
             bell.name = "MechalodonBell";
             Set(bell, "effect", 0); // a bounty, no buff
             Set(bell, "spawnLocation", new Vector3(0, -5, -330));

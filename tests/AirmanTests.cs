@@ -10,14 +10,12 @@ public class AirmanTests : EngineTest
 {
     static void Respawned()
     {
-        var readme = File.ReadAllLines(Path.Combine(System.AppContext.BaseDirectory, "../../../../README.md")).ToList();
-        int from = readme.IndexOf("    click Canvas/Splash/Research"), to = readme.IndexOf("    click HUD/Respawn/QuickSelectChamber");
-        var s = readme.GetRange(from, to + 2 - from);
-        int i = s.IndexOf("    click Canvas/PartMenus/PartsMenu/Depot/Parts/Propeller") - 1;
+        var s = Session();
+        int i = s.IndexOf("click Canvas/PartMenus/PartsMenu/Depot/Parts/Propeller") - 1;
         s.RemoveRange(i, 9);
-        s.InsertRange(i, readme.Skip(readme.FindIndex(l => l.EndsWith("(the pilot steps off there):")) + 2).TakeWhile(l => l.StartsWith("    ")));
+        s.InsertRange(i, Session("key A down", "(the pilot steps off there):"));
         StartGame();
-        Do(s.ToArray());
+        Do(s.Concat(new[] { "click HUD/Respawn/QuickSelectChamber", "frames 400" }).ToArray());
     }
 
     static playercontrol PC => playercontrol.localPC;

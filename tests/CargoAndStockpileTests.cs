@@ -37,7 +37,7 @@ public class CargoAndStockpileTests : EngineTest
         StartGame();
         QuestManager.qm.AddToStockpile(new[] { 0, 30 }, QuestManager.StockpileTypes.itemsGained); // a wood parcel banked on an earlier trip
         // The README's ship (225 wood) with capacitors for three hull blocks and a charge cabinet where the helm stands, facing the captain.
-        var s = ShipsUnderFireTests.Session("click Canvas/Splash/Research").Select(l => l.Replace("Parts/Helm", "Parts/Charge Cabinet")).ToList();
+        var s = Session().Select(l => l.Replace("Parts/Helm", "Parts/Charge Cabinet")).ToList();
         s.InsertRange(s.IndexOf("key Mouse0", s.IndexOf("key Mouse0") + 1), new[] { "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Capacitor", "key Tab" });
         Do(s.Concat(new[] { "click HUD/Respawn/QuickSelectChamber", "frames 400" }).ToArray());
         var cabinet = Object.FindObjectOfType<toolCabinent>().GetComponent<shipPart>();

@@ -40,14 +40,15 @@ public abstract class EngineTest : IDisposable
 
     protected static string[] ChatLines() => ChatManager.chatManager.chatMessages.Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
 
+    // A session of the README: its indented lines from the one that is `first` (after the README's line that ends with `after`) up to
+    // a `screen` or the block's end, one command a line.
+    protected static List<string> Session(string first = "click Canvas/Splash/Research", string after = "") =>
+        File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "../../../../README.md")).SkipWhile(l => !l.EndsWith(after)).SkipWhile(l => l.Trim() != first)
+            .TakeWhile(l => l.StartsWith("    ") && l.Trim() != "screen").Select(l => l.Trim()).ToList();
+
     // The README's example session up to the deployment: a ship built and saved in the hangar, hosted, launched, deployed
     // (with another part in the Heavy Cannon's place if given).
-    protected static void Deploy(string weapon = "Heavy Cannon")
-    {
-        var readme = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "../../../../README.md"));
-        int first = Array.IndexOf(readme, "    click Canvas/Splash/Research");
-        Do(readme.Skip(first).TakeWhile(l => l != "    screen").Select(l => l.Replace("Parts/Heavy Cannon", "Parts/" + weapon)).ToArray());
-    }
+    protected static void Deploy(string weapon = "Heavy Cannon") => Do(Session().Select(l => l.Replace("Parts/Heavy Cannon", "Parts/" + weapon)).ToArray());
 
     // The start's lobby up to the deployment, with the lobby's example ship (LobbyScene): hosted, a captain's slot taken with
     // that ship, launched, deployed into the world's spawn region.
@@ -64,16 +65,11 @@ public abstract class EngineTest : IDisposable
     // where its cannon was (175 wood, within the free 200), or with a cannon as well (205 wood).
     protected void HangarShipWithCargoPad(bool cannon)
     {
-        var parts = new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 24, 0, 24), (Parts.Hull, 23, 0, 24), (Parts.Hull, 22, 0, 24), (Parts.Hull, 22, 1, 24),
+        var save = Scenes.LW.Save(new (int id, byte x, byte y, byte z)[] { (Parts.Hull, 24, 0, 24), (Parts.Hull, 23, 0, 24), (Parts.Hull, 22, 0, 24), (Parts.Hull, 22, 1, 24),
             (Parts.RespawnPod, 24, 1, 24), (Parts.Helm, 22, 2, 24), (Parts.Engine, 24, 0, 25), (Parts.Propeller, 24, 0, 23), (Parts.Pad, 24, 1, 23),
-            (Parts.Balloon, 24, 2, 24), (Parts.Balloon, 24, 2, 25), (Parts.Cannon, 23, 1, 24) }.Take(cannon ? 12 : 11).ToArray();
-        var save = new SaveData3 { version = 1, objID = parts.Select(p => p.id).ToArray(), rot = new byte[parts.Length], posx = parts.Select(p => p.x).ToArray(),
-            posy = parts.Select(p => p.y).ToArray(), posz = parts.Select(p => p.z).ToArray(), savedWeaponGroups = parts.Select(p => (sbyte)-1).ToArray() };
+            (Parts.Balloon, 24, 2, 24), (Parts.Balloon, 24, 2, 25), (Parts.Cannon, 23, 1, 24) }.Take(cannon ? 12 : 11).ToArray());
         Directory.CreateDirectory(dataFolder);
-        using var f = File.Create(Path.Combine(dataFolder, "autosave.ship"));
-#pragma warning disable SYSLIB0011
-        new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(f, save);
-#pragma warning restore SYSLIB0011
+        File.WriteAllBytes(Path.Combine(dataFolder, "autosave.ship"), Scenes.LW.ShipText(save).bytes);
     }
 
     // Sets a serialized field, public or private, the way a scene or prefab file does.

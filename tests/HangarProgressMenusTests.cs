@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Steamworks;
 using TMPro;
@@ -74,8 +73,7 @@ public class HangarProgressMenusTests : EngineTest
         Do("click Canvas/Splash/Build", "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Cannon", "click Canvas/PartMenus/PartsMenu/PartInfo/GuideLink(Clone)#3");
         Assert.StartsWith("<b>Pressure</b>", Texts("QuestCanvas/Tutorials/Scroll/Page/Text(Clone)").Single());
         Assert.True(QuestManager.qm.IsChallengeComplete(Challenge.openedGuides));
-        var stats = Directory.GetFiles(Path.Combine(dataFolder, "steam"), "stats-*.txt").Single();
-        Assert.Contains(File.ReadAllLines(stats), l => l.StartsWith("ach\tGUIDE_OPENED\t"));
+        Assert.True(SteamUserStats.GetAchievement("GUIDE_OPENED", out bool achieved) && achieved);
         Do("click QuestCanvas/Tutorials/Back");
         Assert.Equal("Cannon", Texts("Canvas/PartMenus/PartsMenu/PartInfo/Name").Single()); // back in the parts menu
         NoErrors();

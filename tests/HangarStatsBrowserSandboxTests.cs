@@ -67,16 +67,18 @@ public class HangarStatsBrowserSandboxTests : EngineTest
     }
 
     [Fact]
-    public void SandboxTakesTheBuiltShipIntoBattle()
+    public void SandboxTakesTheBuiltShipIntoBattleWhereCargoFillsItsPad()
     {
-        Do("type ChatCanvas/Chat/Input /sandboxmap 1", "type ChatCanvas/Chat/Input /sandbox", "frames 120");
+        Do("click Canvas/Splash/Build", "key DownArrow down", "frames 600", "key DownArrow up");
+        Pick("Cargo Pad");
+        Do("key Mouse0", "type ChatCanvas/Chat/Input /sandboxmap 1", "type ChatCanvas/Chat/Input /sandbox", "frames 120");
         Assert.Equal("battle", SceneManager.GetActiveScene().name);
         Assert.Equal(3, SceneManager.GetActiveScene().buildIndex);
         Assert.Equal(GameModesData.GameModes.sand, GMData.GMDataScript.GameMode);
         var ship = playercontrol.localPC.originalHomeShip.GetComponent<shipManager>();
-        Assert.Equal(7, ship.GetComponentsInChildren<shipPart>().Length); // the hangar's Ex Skiff
-        Do("type ChatCanvas/Chat/Input /cargo", "frames 30");
-        Assert.Equal(1, PlayerPrefs.GetInt("sandboxMap"));
+        Assert.Equal(8, ship.GetComponentsInChildren<shipPart>().Length); // the hangar's Ex Skiff with a cargo pad
+        Do("type ChatCanvas/Chat/Input /cargo", "frames 60");
+        Assert.Equal(32, ship.sProps.cargoPads.Single().GetCargoCount()); // its hold full
         NoErrors();
     }
 }

@@ -20,5 +20,13 @@ public class HostChatCommandTests : EngineTest
         NoErrors();
     }
 
+    [Fact]
+    public void TheSwapKeyMovesTheOpenChatToTheNextChannel()
+    {
+        StartGame();
+        Do("click Canvas/Splash/Multiplayer", "frames 60", "click LobbyCanvas/DMManager/Lobby/Main/Multiplayer/Host", "frames 120", "key T", "key U");
+        Assert.Equal("[Global]:", GameObject.Find("Channel").GetComponent<TMPro.TMP_Text>().text);
+    }
+
     static string[] Chat() => ChatManager.chatManager.chatMessages.Select(t => t.text).ToArray();
 }

@@ -11,10 +11,9 @@ public class ReturnToHangarTests : TestWorld
     [Fact]
     public void ExtractingShowsTheHaulsBackInTheHangarAndNothingThrows()
     {
-        SettingsMenu.SettingsUpdateEvent = null; // statics: the listeners of an earlier test's world, never destroyed, and its Steam session
-        NewSteamSession();
         StartGame();
-        Do(StartControlsTests.deployed);
+        DeployExampleShip();
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400");
         Do("key T", "type ChatCanvas/Chat/Input /extractall", "frames 300");
         Assert.True(QuestManager.qm.cargoHaulMenu.activeInHierarchy);
         Assert.Equal(new[] { "Ship Cost\n", "Ship Refund\n", "Cargo Haul\n" },
@@ -25,10 +24,9 @@ public class ReturnToHangarTests : TestWorld
     [Fact]
     public void BackInTheHangarTheStockpileMenuShowsWhatTheTripBanked()
     {
-        SettingsMenu.SettingsUpdateEvent = null;
-        NewSteamSession();
         StartGame();
-        Do(StartControlsTests.deployed);
+        DeployExampleShip();
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400");
         var pc = playercontrol.localPC;
         CargoParcel.GetParcel(CargoParcel.SpawnParcel(CargoParcel.CargoItem.wood, pc.transform.position)).Activate(pc); // a wood parcel taken (E)
         Do("frames 5");

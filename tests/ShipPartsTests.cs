@@ -13,8 +13,7 @@ public class ShipPartsTests : TestWorld
     internal static void Launch(string part)
     {
         StartGame();
-        var readme = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "../../../../README.md"));
-        var session = readme.SkipWhile(l => l != "    click Canvas/Splash/Build").TakeWhile(l => l != "    screen").Select(l => l.Trim().Replace("Parts/Helm", "Parts/" + part)).ToList();
+        var session = Session("click Canvas/Splash/Build").Select(l => l.Replace("Parts/Helm", "Parts/" + part)).ToList();
         session.RemoveRange(session.IndexOf("click Canvas/PartMenus/PartsMenu/Depot/Parts/Heavy Cannon") - 1, 5); // no Heavy Cannon: the wood goes to the part
         Do(session.Concat(new[] { "click HUD/Respawn/QuickSelectChamber", "frames 400" }).ToArray());
     }

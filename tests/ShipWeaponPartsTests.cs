@@ -10,22 +10,8 @@ public class ShipWeaponPartsTests : TestWorld
     static void Launch(string weapon)
     {
         StartGame();
-        Do(File.ReadAllLines(Path.Combine(System.AppContext.BaseDirectory, "../../../../README.md")).SkipWhile(l => l != "    click Canvas/Splash/Build").TakeWhile(l => l != "    screen").Select(l => l.Trim().Replace("Parts/Heavy Cannon", "Parts/" + weapon)).ToArray());
+        Do(Session("click Canvas/Splash/Build").Select(l => l.Replace("Parts/Heavy Cannon", "Parts/" + weapon)).ToArray());
         Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key E");
-    }
-
-    [Fact]
-    public void TheReadmeShipsHeavyCannonInItsWeaponGroupFiresAgainAfterItReloads()
-    {
-        StartGame();
-        Deploy();
-        Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key E");
-        Do("key Alpha1");
-        int Flying() => UnityEngine.Object.FindObjectsOfType<projectile>().Length;
-        int shots = 0, last = Flying();
-        for (int i = 0; i < 1500; i++) { Do("frames 1"); if (Flying() > last) shots++; last = Flying(); }
-        Assert.True(shots >= 2, "shots " + shots);
-        NoErrors();
     }
 
     [Fact]

@@ -13,9 +13,6 @@ public class ShipsUnderFireTests : TestWorld
 {
     static string Pick(string part) => "click Canvas/PartMenus/PartsMenu/Depot/Parts/" + part;
 
-    internal static List<string> Session(string first) => File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "../../../../README.md"))
-        .Select(l => l.Trim()).SkipWhile(l => l != first).TakeWhile(l => l != "screen").ToList();
-
     static void PlaceTurned(List<string> s, string part)
     {
         int i = s.IndexOf(Pick(part)) + 2;

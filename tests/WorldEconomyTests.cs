@@ -126,48 +126,4 @@ public class WorldEconomyTests : EngineTest
         Assert.InRange(Vector3.Distance(pc.homeShip.transform.position, isle + new Vector3(0, 120, 0)), 0, 20); // at the isle's spawn spot, not a cell away
         NoErrors();
     }
-
-    [Fact]
-    public void APunchedTreeDropsAWoodParcelTheRefineryTurnsIntoPetrifiedWoodThatIsStoredOnTheShipsPad()
-    {
-        var pc = Deployed();
-        Do("key E", "frames 30"); // off the helm
-        var tree = GameObject.Find("Home Isle(Clone)/Tree").GetComponent<pseudoTree>();
-        for (int i = 0; i < 3; i++) tree.DamageTreeWithTool(pc.inventory); // three punches (a blow's hit on a "tree"-tagged object)
-        EngineHost.RunFrames(5);
-        var wood = Object.FindObjectsOfType<CargoParcel>().Single();
-        Assert.Equal("E: Take Wood parcel", wood.GetNote());
-        wood.Activate(pc);
-        Do("frames 5", "key Alpha1", "frames 60");
-        Assert.IsType<InventoryCargo>(pc.activeTool);
-
-        var refinery = GameObject.Find("Home Isle(Clone)/Refinery");
-        var add = refinery.transform.Find("AddParcel").GetComponent<Activatable>();
-        Assert.StartsWith("Hold E: Add to refinery", add.GetNote());
-        add.Activate(pc); // the hold done
-        Do("frames 700"); // 10 s of smelting
-        var take = refinery.transform.Find("TakeParcel").GetComponent<Activatable>();
-        Assert.True(take.gameObject.activeSelf);
-        Assert.StartsWith("E: Take Parcel", take.GetNote());
-        take.Activate(pc);
-        Do("frames 5", "key Alpha1", "frames 60");
-        Assert.Equal(CargoParcel.CargoItem.hdWood, ((InventoryCargo)pc.activeTool).cargoParcel.cargoType);
-
-        var pad = pc.homeShip.sProps.cargoPads[0];
-        Assert.StartsWith("Cargo Pad Capacity: 0/32\nE: Store Cargo Parcel", pad.GetNote());
-        pad.ActivateAbortion(pc); // E let go before the hold
-        EngineHost.RunFrames(5);
-        Assert.Equal(CargoParcel.CargoItem.hdWood, pad.GetCargoInSlot(0).cargoType);
-        NoErrors();
-    }
-
-    [Fact]
-    public void InTheSandboxCargoFillsTheBuiltShipsPad()
-    {
-        StartGame();
-        Do("click Canvas/Splash/Build", "key DownArrow down", "frames 600", "key DownArrow up", "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Cargo Pad", "key Tab",
-            "key Mouse0", "type ChatCanvas/Chat/Input /sandbox", "frames 120", "type ChatCanvas/Chat/Input /cargo", "frames 60");
-        Assert.Equal(32, playercontrol.localPC.originalHomeShip.sProps.cargoPads.Single().GetCargoCount()); // the Ex Skiff with a cargo pad, its hold full
-        NoErrors();
-    }
 }

@@ -11,15 +11,6 @@ public class WorldEncounterTests : EngineTest
     static int Stockpiled => QuestManager.qm.resourceStockpile.resources.Sum();
 
     [Fact]
-    public void ACompletedChallengeShowsItsPopup()
-    {
-        StartGame();
-        Do("click Canvas/Splash/Build", "key Tab", "click Canvas/PartMenus/PartsMenu/Depot/Parts/Cannon", "click Canvas/PartMenus/PartsMenu/PartInfo/GuideLink(Clone)#3", "frames 5");
-        Assert.Contains("Completed: OpenedGuides", Notifications());
-        NoErrors();
-    }
-
-    [Fact]
     public void AShipFlownThroughTheRingsPassesThemAndIsRewardedForTheCircuit()
     {
         StartGame();

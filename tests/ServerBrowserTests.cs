@@ -3,15 +3,13 @@ using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
 
-public static class ServerBrowserAndCellTests
-{
 // The lobby's server browser (its launch and list are LobbyServerTests'): a row of another build's server refuses the join,
 // and a join to an address with no host ends the way the game reports it. From the start.
-public class Browser : EngineTest, System.IDisposable
+public class ServerBrowserTests : EngineTest, System.IDisposable
 {
     const string Lobby = "LobbyCanvas/DMManager/Lobby/";
 
-    public Browser()
+    public ServerBrowserTests()
     {
         StartGame();
         Do("click Canvas/Splash/Multiplayer", "frames 60");
@@ -45,5 +43,4 @@ public class Browser : EngineTest, System.IDisposable
         Assert.Equal("127.0.0.2", PlayerPrefs.GetString("lastIP"));
         NoErrors();
     }
-}
 }
