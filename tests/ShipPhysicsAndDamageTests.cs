@@ -1,6 +1,5 @@
 using System.Linq;
 using UnityEngine;
-using UnityEngine.Networking;
 using Xunit;
 
 // Ships fly through the physics stand-in and take damage through damageManager: the lobby's example ship deployed into the
@@ -62,42 +61,6 @@ public class ShipPhysicsAndDamageTests : TestWorld
         Assert.Equal(new[] { 1, 2, 3, 5 }, parts.Where(p => !p.alive).Select(p => (int)p.partNum));
         Assert.False(parts[5].gameObject.activeSelf);
         Assert.Equal(200, parts[0].hp);
-        NoErrors();
-    }
-
-    [Fact]
-    public void KamikazeDroneDamagesTheTargetShipsPartsWithinItsBlast()
-    {
-        Ship.rb.isKinematic = true;
-        var attacker = Object.Instantiate(NetworkManager.singleton.spawnPrefabs[0], Ship.transform.position + new Vector3(0, 0, 40), Quaternion.Euler(0, 180, 0)).GetComponent<shipManager>(); // from the north: the isle's spur is south
-        NetworkServer.Spawn(attacker.gameObject);
-        attacker.sProps.parts = new shipPart[2];
-        attacker.team = attacker.spawnedOnTeam = 1;
-        attacker.rb.isKinematic = true; // holding still: only the drone moves
-        var swarmPrefab = PartPrefab<DroneSwarm>("{\"droneCount\":1,\"deployWithoutTarget\":true,\"targetType\":2}");
-        var swarm = swarmPrefab.GetComponent<DroneSwarm>();
-        swarm.deployPoint = Child(swarmPrefab, "deployPoint").transform;
-        swarm.deployPoint.localPosition = new Vector3(0, 0, 3);
-        Set(swarm, "deployPS", Child(swarmPrefab, "deployPS", typeof(ParticleSystem)).GetComponent<ParticleSystem>());
-        var dronePrefab = Child(swarmPrefab, "drone", typeof(shipPart), typeof(Drone));
-        var drone = dronePrefab.GetComponent<Drone>();
-        JsonUtility.FromJsonOverwrite("{\"droneMovementStyle\":4,\"explodeOnDeath\":true,\"laserBeam\":false,\"translationSpeed\":50,\"detonationBounds\":{\"x\":1,\"y\":1,\"z\":1}}", drone);
-        drone.ds = swarm;
-        drone.sp = dronePrefab.GetComponent<shipPart>();
-        drone.sp.standalone = true;
-        drone.sp.props = new partProps { maxHp = 10, neighbors = new int[0] };
-        Set(drone, "detonationPS", EngineHost.NewPrefab("detonation"));
-        swarm.drones = new[] { drone };
-        var swarmPart = AddPart(attacker, swarmPrefab, 0, Vector3.zero);
-        var droneSp = swarmPart.GetComponent<DroneSwarm>().drones[0].sp;
-        droneSp.partNum = 1; droneSp.sm = attacker; attacker.sProps.parts[1] = droneSp; droneSp.initialize.Invoke(); // AddSlavePartToNode
-        attacker.MarkDone();
-        attacker.pressureMax = 1000;
-        var before = Hp;
-        Do("frames 180");
-        Assert.False(droneSp.alive);
-        Assert.Contains(Hp.Zip(before), h => h.First < h.Second);
-        Assert.Equal(before.Take(4), Hp.Take(4)); // the hull blocks at the far end, out of its reach
         NoErrors();
     }
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -12,6 +11,23 @@ public class ShipWeaponPartsTests : TestWorld
         StartGame();
         Do(Session("click Canvas/Splash/Build").Select(l => l.Replace("Parts/Heavy Cannon", "Parts/" + weapon)).ToArray());
         Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key E");
+    }
+
+    [Fact]
+    public void DroneSwarmInItsWeaponGroupSendsItsDronesToBeamTheEngineOfAnEnemyShipAhead()
+    {
+        Launch("Drone Swarm");
+        var ship = playercontrol.localPC.homeShip.transform;
+        var enemy = OtherShip(ship.position + ship.forward * 60, 1);
+        Do("frames 60");
+        enemy.team = 1; // its captain at the helm
+        enemy.rb.isKinematic = true; // held where it is put
+        var engine = enemy.GetComponentInChildren<engine>().GetComponent<shipPart>();
+        Do("key H down", "frames 2", "click HUD/Hud/CrewOrders/aggressive", "key H up", "key Alpha1"); // any unallied ship a target, the swarm's group on
+        for (int i = 0; i < 2000 && engine.alive; i++) Do("frames 1");
+        Assert.False(engine.alive);
+        Assert.All(UnityEngine.Object.FindObjectOfType<DroneSwarm>().drones, d => Assert.InRange(Vector3.Distance(d.transform.position, enemy.transform.position), 0, 30)); // its three drones out there
+        NoErrors();
     }
 
     [Fact]

@@ -5,47 +5,12 @@ using UnityEngine;
 using UnityEngine.Networking;
 using Object = UnityEngine.Object;
 
-// What the start's scenes do not hold, for the tests that need it: a new Steam session, a part prefab of the tests' own added to a
-// ship as AirshipGenerator does, another player in the world and another crew's ship, a remote player joining the lobby.
+// What the start's scenes do not hold, for the tests that need it: a new Steam session, another player in the world and another
+// crew's ship, a remote player joining the lobby.
 public abstract class TestWorld : EngineTest
 {
     // SteamManager allows one SteamAPI init a process; each test (and each restart) is a session of its own.
     protected static void NewSteamSession() => typeof(SteamManager).GetField("s_EverInialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-
-    // A child of a prefab asset.
-    protected static GameObject Child(GameObject parent, string name, params Type[] types)
-    {
-        var go = EngineHost.NewPrefab(name, types);
-        go.transform.SetParent(parent.transform, false);
-        return go;
-    }
-
-    // A part prefab: collider, shipPart and the part's own class (its serialized fields from json, its shipPart field linked).
-    protected static GameObject PartPrefab<T>(string json = "{}") where T : Component
-    {
-        var prefab = EngineHost.NewPrefab(typeof(T).Name, typeof(BoxCollider), typeof(shipPart), typeof(T));
-        prefab.layer = 11; // in damageManager.defaultDamageMask and the drones' collision mask, not an explosion obstacle
-        var sp = prefab.GetComponent<shipPart>();
-        sp.props = new partProps { maxHp = 100, neighbors = new int[0] };
-        JsonUtility.FromJsonOverwrite(json, prefab.GetComponent<T>());
-        foreach (var f in typeof(T).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
-            if (f.FieldType == typeof(shipPart)) f.SetValue(prefab.GetComponent<T>(), sp);
-        return prefab;
-    }
-
-    // AirshipGenerator.AddPartToNodeDM.
-    protected static shipPart AddPart(shipManager ship, GameObject prefab, ushort partNum, Vector3 localPosition)
-    {
-        var sp = Object.Instantiate(prefab, ship.transform).GetComponent<shipPart>();
-        sp.transform.localPosition = localPosition;
-        sp.partNum = partNum;
-        sp.sm = ship;
-        ship.sProps.parts[partNum] = sp;
-        sp.groupNum = -1;
-        sp.syncProps(ship);
-        sp.initialize.Invoke();
-        return sp;
-    }
 
     // Another player in the start's world: a game player from the start's player prefab, spawned by the server with its own
     // commands for messages to it alone, and put on a team as the team assignment (SetPlayerTeam) does.
