@@ -5,7 +5,7 @@ using UnityEngine.UI;
 using Xunit;
 
 // The hangar's settings, palette and chat mute list and the lobby's server settings, from the start: its scenes and its commands.
-public class HangarAndLobbyTests : EngineTest
+public class HangarAndLobbyTests : TestWorld
 {
     public HangarAndLobbyTests() { StartGame(); }
 
@@ -83,15 +83,11 @@ public class HangarAndLobbyTests : EngineTest
         NoErrors();
     }
 
-    // A line from a player in the lobby (another player's lobbyPlayerManager: alias and Steam id).
+    // A line from a player who joined the host's lobby (his lobbyPlayerManager's chat command).
     static void Say(string alias, ulong steamID, string text)
     {
-        var p = new GameObject(alias);
-        p.SetActive(false);
-        var pm = p.AddComponent<lobbyPlayerManager>();
-        pm.alias = alias;
-        pm.steamID = steamID;
-        ChatManager.chatManager.AddMessage(text, p);
+        var (_, p) = Join(alias, steamID);
+        p.CmdSendChatMessage(text, p.gameObject);
     }
 
     [Fact]
@@ -102,6 +98,7 @@ public class HangarAndLobbyTests : EngineTest
         Restart();
         Do("type ChatCanvas/Chat/Input /unmute bobby");
         Restart();
+        Do("click Canvas/Splash/Multiplayer", "frames 60", "click LobbyCanvas/DMManager/Lobby/Main/Multiplayer/Host", "frames 60");
         Say("Bobby", 43, "back");
         Say("Bob", 42, "spam");
         Assert.Contains("Bobby: back", ChatLines());

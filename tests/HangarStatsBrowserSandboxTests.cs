@@ -19,7 +19,7 @@ public class HangarStatsBrowserSandboxTests : EngineTest
         "type Canvas/PartMenus/Options/ShipName Beta", "click Canvas/PartMenus/Options/Save", "click Canvas/PartMenus/Options/Load", "frames 30");
 
     [Fact]
-    public void ShipStatsCountABalloonAndThePairedBroadsides()
+    public void ShipStatsCountABalloonAndPairOpposedBroadsidesOnce()
     {
         Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key DownArrow down", "frames 600", "key DownArrow up");
         Pick("Balloon");
@@ -29,6 +29,9 @@ public class HangarStatsBrowserSandboxTests : EngineTest
         Do("key D down", "frames 12", "key D up", "key Q", "key Mouse0");
         Assert.Equal("240", Stat("WeaponHP"));
         Assert.Equal("20.00", Stat("WeaponHPperFP")); // 240 HP over 12 firepower: 2 x 10, less the pair's 2 x 4
+        Do("click Canvas/PartMenus/Options/MirrorMode", "key W down", "frames 6", "key W up", "key Mouse0", // a third facing a side: its match is paired already
+            "key W down", "frames 6", "key W up", "key Q", "key Mouse0", "key W down", "frames 6", "key W up", "key Q", "key Q", "key Mouse0"); // two facing fore and aft: not broadsides
+        Assert.Equal("14.29", Stat("WeaponHPperFP")); // 600 HP over 42 firepower: 5 x 10, less the one pair's 2 x 4
         NoErrors();
     }
 

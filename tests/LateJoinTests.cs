@@ -54,10 +54,10 @@ public class LateJoinTests : TestWorld
         ann.CmdSendCaptainRequest(ann.gameObject, 0, 0);
         var (cyClient, cy) = Join("Cy", 9);
         cy.CmdSendCrewRequest(0, 0);
+        lobbyPlayerManager.localLobbyPM.CmdSendCrewRequest(0, 0); // this client's player in her crew too
         EngineHost.RunFrame();
         Assert.Equal(0, cy.playerTeamNum);
-        DMTeamManager.DMTM.SavePlayerPositions(); // what DMManager.launchDM does before loading the world
-        DMTeamManager.DMTM.launched = true;
+        Do("click " + Lobby + "HostOptions/Launch", "frames 30");
 
         cyClient.Disconnect();
         EngineHost.RunFrame();

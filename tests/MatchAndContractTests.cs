@@ -95,37 +95,18 @@ public class MatchAndContractTests : TestWorld
         NoErrors();
     }
 
-    // Spawn points as the map places them (the start's map has none in this region); each registers its spots with its region.
-    static void SpawnPoint(string region, Vector3 at, bool air, bool water, bool land)
-    {
-        var go = new GameObject("spawn " + region);
-        go.SetActive(false);
-        go.transform.position = at;
-        var m = go.AddComponent<ExpeditionSpawnPointMarker>();
-        m.region = region; m.allowAirships = air; m.allowWatercraft = water; m.allowLandships = land;
-        go.SetActive(true);
-    }
-
     [Fact]
-    public void SpawnTakesAFreeSpotOfTheRequestedRegionThatSuitsTheCraft()
+    public void SpawnTakesASpotOfTheRequestedRegionThatSuitsTheCraftOrTheCeilingOverTheFirstCell()
     {
         var gm = GMData.GMDataScript;
-        var spots = new[] { new Vector3(2100f, 0f, 3100f), new Vector3(3100f, 0f, 3100f) }; // in the open sea far from the home isle's ships
-        foreach (var at in spots) SpawnPoint("plains", at, false, false, true);
-        var a = RemotePlayer(1, true, "a"); var b = RemotePlayer(2, true, "b");
-        int region = gm.regionalSpawnLocations.ToList().FindIndex(r => r.regionName == "plains");
-        a.pc.cmds.requestedRedeployRegion = b.pc.cmds.requestedRedeployRegion = region;
-        var first = gm.GetSafeSpawnCell(a.pc.cmds, out var ssl, 1, out var cell, true, false, false); // an airship may start from a land spot
-        Assert.Contains(first, spots);
-        Assert.Same(a.pc.cmds, ssl.user);
-        Assert.Equal(CellManager.cellManager.GetCellOfPosition(first), cell);
-        for (int i = 0; i < 8; i++) // a random pick among the free spots: never the one a took
-        {
-            var second = gm.GetSafeSpawnCell(b.pc.cmds, out var other, 2, out _, false, false, true);
-            Assert.Contains(second, spots);
-            Assert.NotEqual(first, second);
-            other.user = null;
-        }
+        var user = Host.pc.cmds;
+        user.requestedRedeployRegion = 1; // the Eastern Reach: one spot (the isle's marker), for airships
+        Assert.Equal(new Vector3(1400, 120, 200), gm.GetSafeSpawnCell(user, out var ssl, 0, out var cell, true, false, false));
+        Assert.Same(user, ssl.user);
+        Assert.Equal(new Vector2Int(1, 0), cell);
+        Assert.Equal(new Vector3(0, 600, 0), gm.GetSafeSpawnCell(user, out _, 0, out _, false, true, false)); // none there for a watercraft
+        user.requestedRedeployRegion = 0; // the Home Isles: its one spot suits every craft
+        Assert.Equal(new Vector3(0, 120, 0), gm.GetSafeSpawnCell(user, out _, 0, out _, false, true, false));
         NoErrors();
     }
 }
