@@ -19,7 +19,7 @@ public class HangarStatsBrowserSandboxTests : EngineTest
         "type Canvas/PartMenus/Options/ShipName Beta", "click Canvas/PartMenus/Options/Save", "click Canvas/PartMenus/Options/Load", "frames 30");
 
     [Fact]
-    public void ShipStatsCountABalloonAndThePairedBroadsides()
+    public void ShipStatsCountABalloonAndPairOpposedBroadsidesOnce()
     {
         Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key DownArrow down", "frames 600", "key DownArrow up");
         Pick("Balloon");
@@ -29,6 +29,9 @@ public class HangarStatsBrowserSandboxTests : EngineTest
         Do("key D down", "frames 12", "key D up", "key Q", "key Mouse0");
         Assert.Equal("240", Stat("WeaponHP"));
         Assert.Equal("20.00", Stat("WeaponHPperFP")); // 240 HP over 12 firepower: 2 x 10, less the pair's 2 x 4
+        Do("click Canvas/PartMenus/Options/MirrorMode", "key W down", "frames 6", "key W up", "key Mouse0", // a third facing a side: its match is paired already
+            "key W down", "frames 6", "key W up", "key Q", "key Mouse0", "key W down", "frames 6", "key W up", "key Q", "key Q", "key Mouse0"); // two facing fore and aft: not broadsides
+        Assert.Equal("14.29", Stat("WeaponHPperFP")); // 600 HP over 42 firepower: 5 x 10, less the one pair's 2 x 4
         NoErrors();
     }
 
@@ -75,16 +78,18 @@ public class HangarStatsBrowserSandboxTests : EngineTest
     }
 
     [Fact]
-    public void SandboxTakesTheBuiltShipIntoBattle()
+    public void SandboxTakesTheBuiltShipIntoBattleWhereCargoFillsItsPad()
     {
-        Do("type ChatCanvas/Chat/Input /sandboxmap 1", "type ChatCanvas/Chat/Input /sandbox", "frames 120");
+        Do("click Canvas/Splash/Build", "key DownArrow down", "frames 600", "key DownArrow up");
+        Pick("Cargo Pad");
+        Do("key Mouse0", "type ChatCanvas/Chat/Input /sandboxmap 1", "type ChatCanvas/Chat/Input /sandbox", "frames 120");
         Assert.Equal("battle", SceneManager.GetActiveScene().name);
         Assert.Equal(3, SceneManager.GetActiveScene().buildIndex);
         Assert.Equal(GameModesData.GameModes.sand, GMData.GMDataScript.GameMode);
         var ship = playercontrol.localPC.originalHomeShip.GetComponent<shipManager>();
-        Assert.Equal(7, ship.GetComponentsInChildren<shipPart>().Length); // the hangar's Ex Skiff
-        Do("type ChatCanvas/Chat/Input /cargo", "frames 30");
-        Assert.Equal(1, PlayerPrefs.GetInt("sandboxMap"));
+        Assert.Equal(8, ship.GetComponentsInChildren<shipPart>().Length); // the hangar's Ex Skiff with a cargo pad
+        Do("type ChatCanvas/Chat/Input /cargo", "frames 60");
+        Assert.Equal(32, ship.sProps.cargoPads.Single().GetCargoCount()); // its hold full
         NoErrors();
     }
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -10,21 +9,24 @@ public class ShipWeaponPartsTests : TestWorld
     static void Launch(string weapon)
     {
         StartGame();
-        Do(File.ReadAllLines(Path.Combine(System.AppContext.BaseDirectory, "../../../../README.md")).SkipWhile(l => l != "    click Canvas/Splash/Build").TakeWhile(l => l != "    screen").Select(l => l.Trim().Replace("Parts/Heavy Cannon", "Parts/" + weapon)).ToArray());
+        Do(Session("click Canvas/Splash/Build").Select(l => l.Replace("Parts/Heavy Cannon", "Parts/" + weapon)).ToArray());
         Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key E");
     }
 
     [Fact]
-    public void TheReadmeShipsHeavyCannonInItsWeaponGroupFiresAgainAfterItReloads()
+    public void DroneSwarmInItsWeaponGroupSendsItsDronesToBeamTheEngineOfAnEnemyShipAhead()
     {
-        StartGame();
-        Deploy();
-        Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key E");
-        Do("key Alpha1");
-        int Flying() => UnityEngine.Object.FindObjectsOfType<projectile>().Length;
-        int shots = 0, last = Flying();
-        for (int i = 0; i < 1500; i++) { Do("frames 1"); if (Flying() > last) shots++; last = Flying(); }
-        Assert.True(shots >= 2, "shots " + shots);
+        Launch("Drone Swarm");
+        var ship = playercontrol.localPC.homeShip.transform;
+        var enemy = OtherShip(ship.position + ship.forward * 60, 1);
+        Do("frames 60");
+        enemy.team = 1; // its captain at the helm
+        enemy.rb.isKinematic = true; // held where it is put
+        var engine = enemy.GetComponentInChildren<engine>().GetComponent<shipPart>();
+        Do("key H down", "frames 2", "click HUD/Hud/CrewOrders/aggressive", "key H up", "key Alpha1"); // any unallied ship a target, the swarm's group on
+        for (int i = 0; i < 2000 && engine.alive; i++) Do("frames 1");
+        Assert.False(engine.alive);
+        Assert.All(UnityEngine.Object.FindObjectOfType<DroneSwarm>().drones, d => Assert.InRange(Vector3.Distance(d.transform.position, enemy.transform.position), 0, 30)); // its three drones out there
         NoErrors();
     }
 

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -12,9 +10,6 @@ using Object = UnityEngine.Object;
 public class ShipsUnderFireTests : TestWorld
 {
     static string Pick(string part) => "click Canvas/PartMenus/PartsMenu/Depot/Parts/" + part;
-
-    internal static List<string> Session(string first) => File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "../../../../README.md"))
-        .Select(l => l.Trim()).SkipWhile(l => l != first).TakeWhile(l => l != "screen").ToList();
 
     static void PlaceTurned(List<string> s, string part)
     {
