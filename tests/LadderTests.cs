@@ -17,4 +17,16 @@ public class LadderTests : TestWorld
         Assert.True(pc.transform.position.y - foot > 1.5f, "climbed from " + foot + " to " + pc.transform.position.y);
         NoErrors();
     }
+
+    [Fact]
+    public void DeployableLadderLowersAndRaisesItsRungs()
+    {
+        ShipPartsTests.Launch("Deployable Ladder");
+        var rung = Object.FindObjectOfType<deployableLadder>().rungs[0].transform;
+        Do("key E", "frames 120");
+        Assert.Equal(-1.3f, rung.localPosition.y, 2);
+        Do("key E", "frames 120");
+        Assert.Equal(-0.05f, rung.localPosition.y, 2);
+        NoErrors();
+    }
 }
