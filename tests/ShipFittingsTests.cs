@@ -38,4 +38,16 @@ public class ShipFittingsTests : TestWorld
         Assert.Equal(hp.hpMax, hp.hp);
         NoErrors();
     }
+
+    [Fact]
+    public void ScrapBoxGivesScrapOnATapAndTakesItBackOnAHold()
+    {
+        ShipPartsTests.Launch("Scrap Box");
+        var inv = playercontrol.localPC.inventory;
+        Do("key E", "frames 5", "key E", "frames 5");
+        Assert.Equal(inv.maxScrap, inv.scrap); // the second tap takes too (none: the inventory is full)
+        Do("key E down", "frames 70", "key E up");
+        Assert.Equal(0, inv.scrap);
+        NoErrors();
+    }
 }

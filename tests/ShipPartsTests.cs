@@ -32,6 +32,8 @@ public class ShipPartsTests : TestWorld
         Assert.Equal("Hold E: Replace Gunner", Note());
 
         Do("key E");
+        Assert.Null(t.user);
+        Do("key E down", "frames 70", "key E up");
         Assert.Same(pc, t.user);
         Do("key RightArrow down", "frames 60", "key RightArrow up", "frames 30");
         Assert.InRange(t.swivel.transform.localEulerAngles.y, 5, 90);
