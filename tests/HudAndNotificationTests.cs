@@ -13,7 +13,9 @@ public class HudAndNotificationTests : EngineTest
     {
         StartGame();
         Deploy();
-        Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "key Tab", "click HUD/Menu/PrivacyToggle");
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400", "click HUD/HUDContainer/Objectives/Objective(Clone)/Hide");
+        Assert.Equal("Show", Shown("HUD/HUDContainer/Objectives/Objective(Clone)/Hide/HideLabel")); // the extraction's entry
+        Do("key Tab", "click HUD/Menu/PrivacyToggle");
         Assert.True(DMTeamManager.DMTM.GetPrivateCrew());
         Assert.Equal("Set Crew Public", Shown("HUD/Menu/PrivacyToggle/Label"));
 
