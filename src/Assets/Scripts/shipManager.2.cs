@@ -470,7 +470,7 @@ public partial class shipManager : NetworkBehaviour
         {
             RpcRepairShip(amountToRepair);
         }
-        if (isClient && playercontrol.localPC.homeShip == gameObject)
+        if (isClient && playercontrol.localPC.homeShip == this)
         {
             NotificationCenter.Notify("Ship repaired for " + repaired.ToString() + ".");
         }
@@ -523,7 +523,7 @@ public partial class shipManager : NetworkBehaviour
         {
             RpcRefillTools(amountToRestore);
         }
-        if (isClient && playercontrol.localPC.homeShip == gameObject)
+        if (isClient && playercontrol.localPC.homeShip == this)
         {
             NotificationCenter.Notify("Restored " + restored.ToString() + " tools.");
         }
@@ -576,7 +576,7 @@ public partial class shipManager : NetworkBehaviour
         {
             RpcRefillScrap(amountToRestore);
         }
-        if (isClient && playercontrol.localPC.homeShip == gameObject)
+        if (isClient && playercontrol.localPC.homeShip == this)
         {
             NotificationCenter.Notify("Restored " + restored.ToString() + " scrap.");
         }
