@@ -25,10 +25,10 @@ public class OutpostTests : EngineTest
         Assert.Equal(0, Outpost.GetXP());
         Do("click HUD/Contracts/Deployment/Close");
 
-        QuestManager.qm.AddToStockpile(Enumerable.Repeat(2000, CargoParcel.allCargoDatas.acquireableCargoCount).ToArray(), 0);
+        QuestManager.qm.AddToStockpile(Enumerable.Repeat(500, CargoParcel.allCargoDatas.acquireableCargoCount).ToArray(), 0);
         Do("click HUD/Hud/Outpost/Enhancement", "frames 2", "click HUD/Contracts/Deployment/Regions/Tab(Clone)/Accept", "frames 2");
         Assert.Equal(1000, Outpost.GetXP());
-        Assert.Equal(1980, QuestManager.qm.resourceStockpile.resources[0]); // its 20 gold paid
+        Assert.Equal(480, QuestManager.qm.resourceStockpile.resources[0]); // its 20 gold paid
         Assert.Contains(Notes, n => n.EndsWith("Outpost XP (1000/1000)"));
 
         Assert.False(GameObject.Find("Home Isle(Clone)/Outpost/Porter(Clone)"));

@@ -652,7 +652,7 @@ public class DeployPointRandomizer : MonoBehaviour
             return;
         }
 
-        if (!QuestManager.qm.CanAffordParcelCost(upgradeCost.GetResource(), true))
+        if (upgradeCost.GetResource().Any(rc => QuestManager.qm.resourceStockpile.resources[rc.resource.CargoToIndex()] < rc.cost))
         {
             ChatManager.chatManager.AddMessage("Insufficient resources to invest.", null, new Color?(Color.red), FontStyles.Normal, false, false, null);
             return;
