@@ -64,6 +64,7 @@ public class WorldMapAndWeatherTests : TestWorld
         var snow = Object.FindObjectOfType<SnowManager>().ps;
         Do("frames 60");
         Assert.True(snow.isPlaying); // the snow falls around the camera
+        Assert.InRange(Vector3.Distance(snow.transform.position, playercontrol.localPC.transform.position), 0, 10); // the player's (Camera.main)
         Do("type ChatCanvas/Chat/Input /weather 1", "frames 2"); // rain replaces it
         Assert.True(gm.IsWeatherActive(MapData.Weather.rainy));
         Assert.False(gm.IsSnowing());
