@@ -41,11 +41,12 @@ static partial class Scenes
 
         public static void Synthesizer(GameObject island)
         {
-            var s = Prefab("Synthesizer", island.transform, typeof(CaptureSynthesizer)).GetComponent<CaptureSynthesizer>();
+            var s = Prefab("Synthesizer", island.transform, typeof(CaptureSynthesizer), typeof(CellTransform)).GetComponent<CaptureSynthesizer>(); // it and its marker leave the isle (Awake)
             s.transform.localPosition = new Vector3(0, 100, 60); // on the isle's top, north of the spawn
             Fill(s, "fanTransform", "a", "mapMarkerTransform", "sythesizerContentsTransform", "capturePoint");
             var marker = (Transform)FieldOf(typeof(CaptureSynthesizer), "mapMarkerTransform").GetValue(s); // its map marker with the time left, shown while it is active
             Set(s, "mapTimerText", Prefab("Timer", marker, typeof(TMPro.TextMeshPro)).GetComponent<TMPro.TextMeshPro>());
+            marker.gameObject.AddComponent<CellTransform>();
             marker.gameObject.SetActive(false);
             Set(s, "fanSpinSpeed", 90f);
             Set(s, "controlledColor", Color.green); Set(s, "uncontrolledColor", Color.white);

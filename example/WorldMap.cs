@@ -119,7 +119,7 @@ static partial class Scenes
                 var marker = Prefab("MapMarker", f.transform, typeof(SpriteRenderer));
                 MapBlip(marker, kind.Name); // the map's pointer names it
                 Set(f.GetComponent(kind), "mapMarker", marker);
-                if (f.GetComponent<ShipRadar>()) Set(f.GetComponent<ShipRadar>(), "radarCenter", f.transform);
+                if (f.GetComponent<ShipRadar>()) Set(f.GetComponent<ShipRadar>(), "radarCenter", f.AddComponent<CellTransform>().transform); // off the isle (ShipRadar.Awake), it moves with the origin itself
             }
             FactionBoard(island.transform.Find("FactionBunker").gameObject.AddComponent<ContractProvider>());
             var banner = Prefab("Banner", island.transform, typeof(InfluenceDisplay));

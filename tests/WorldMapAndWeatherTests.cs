@@ -37,6 +37,8 @@ public class WorldMapAndWeatherTests : TestWorld
         Do("frames 120");
         Assert.InRange(d, 2200, 2400); // (1,2) to the extraction point (3,3): 2290 m
         Assert.InRange(int.Parse(MarkerDistance()), d - 20, d + 20); // and stays there
+        Do("key M", "pointer -286 -286", "frames 30"); // the isle's bunker, its map marker moved with the world
+        Assert.Equal("FactionBunker", GameObject.Find("HUD/Map/WorldMap/outputText").GetComponent<TMPro.TMP_Text>().text);
         NoErrors();
     }
 
