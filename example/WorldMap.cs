@@ -17,6 +17,20 @@ static partial class Scenes
             island.GetComponent<CellData>().cellName = "Home Isle";
         }
 
+        // A second cell, 3 cells north of the isle: a rock with a delivery point, where faction attacks send their quarry (to a cell 3-4
+        // off with one, Contracts.GetDestinationWithinRange; the host's /checkcells names the cells with none in reach). Its address.
+        public static string NorthRock()
+        {
+            var cell = Prefab("North Rock", null, typeof(CellData), typeof(CellTransform)).GetComponent<CellData>();
+            cell.location = new Vector2Int(0, 3);
+            cell.cellName = "North Rock";
+            cell.discoverable = false;
+            (cell.lc = cell.gameObject.AddComponent<LayerCake>()).GetTrees();
+            Prefab("DeliveryPoint", cell.transform, typeof(CFDeliveryPoint));
+            EngineHost.RegisterResource("Cells/North Rock", cell.gameObject);
+            return "Cells/North Rock";
+        }
+
         // The map (M; the HUD's Map menu): a camera looking down on the world around the player; under the pointer (MapCasting) the
         // cell's name, owner and influencers, and the note of the map blip there (layer 25: a ship's blip, a facility's marker).
         public static void MapMenu(UI_HUDManager hm)

@@ -171,9 +171,10 @@ public class WorldMapAndWeatherTests : TestWorld
         Do("click HUD/Hud/Bunker", "frames 5");
         const string offer = "HUD/Contracts/Deployment/Regions/ContractTemplate(Clone)/";
         Assert.Equal("Faction Attack", GameObject.Find(offer + "contractDifficulty").GetComponent<UnityEngine.UI.Text>().text); // a hunt of difficulty 4
+        Assert.EndsWith("quarry at North Rock.", GameObject.Find(offer + "contractDescription").GetComponent<UnityEngine.UI.Text>().text); // 3 cells north, a delivery point
         Do("click " + offer + "Accept", "frames 5");
         Assert.DoesNotContain(GMData.GMDataScript.allAirships, s => s.isAI);
-        Do("type ChatCanvas/Chat/Input /tp 1 1", "frames 120"); // no cell 3 or 4 away has a delivery point: the quarry waits at (1,1)
+        Do("type ChatCanvas/Chat/Input /tp 0 3", "frames 120");
         var quarry = GMData.GMDataScript.allAirships.Single(s => s.isAI);
         Assert.True(quarry.GetStartMass() >= 10000); // heavy enough for a radar tower
         Assert.Equal(1, GMData.GMDataScript.GetClanData(1).activeAttacks);
