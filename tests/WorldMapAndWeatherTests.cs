@@ -132,7 +132,7 @@ public class WorldMapAndWeatherTests : TestWorld
     {
         InWorld("Azure Knights");
         new Contracts.Contract { contractedTeam = playercontrol.localPC.hpModule.team }.TryApplyingInfluence(0, 0, 600);
-        Do("key M", "pointer -267 -267", "frames 30"); // the whole map (cells 0-3 across 800 units); the pointer on the home isle
+        Do("type ChatCanvas/Chat/Input /tp 0 0", "frames 60", "key M", "pointer -267 -267", "frames 30"); // the ship at the ceiling; the whole map (cells 0-3 across 800 units); the pointer on the home isle
         var map = GameObject.Find("HUD/Map/WorldMap").transform;
         string Text(string name) => map.Find(name).GetComponent<TMPro.TMP_Text>().text;
         Assert.Equal(("Home Isle", "Airship"), (Text("locationName"), Text("outputText"))); // the ship's blip over it
