@@ -37,6 +37,8 @@ public class WorldMapAndWeatherTests : TestWorld
         Do("frames 120");
         Assert.InRange(d, 2200, 2400); // (1,2) to the extraction point (3,3): 2290 m
         Assert.InRange(int.Parse(MarkerDistance()), d - 20, d + 20); // and stays there
+        Do("key M", "pointer -286 -286", "frames 30"); // the isle's bunker, its map marker moved with the world
+        Assert.Equal("FactionBunker", GameObject.Find("HUD/Map/WorldMap/outputText").GetComponent<TMPro.TMP_Text>().text);
         NoErrors();
     }
 
@@ -131,7 +133,7 @@ public class WorldMapAndWeatherTests : TestWorld
     {
         InWorld("Azure Knights");
         new Contracts.Contract { contractedTeam = playercontrol.localPC.hpModule.team }.TryApplyingInfluence(0, 0, 600);
-        Do("key M", "pointer -267 -267", "frames 30"); // the whole map (cells 0-3 across 800 units); the pointer on the home isle
+        Do("type ChatCanvas/Chat/Input /tp 0 0", "frames 60", "key M", "pointer -267 -267", "frames 30"); // the ship at the ceiling; the whole map (cells 0-3 across 800 units); the pointer on the home isle
         var map = GameObject.Find("HUD/Map/WorldMap").transform;
         string Text(string name) => map.Find(name).GetComponent<TMPro.TMP_Text>().text;
         Assert.Equal(("Home Isle", "Airship"), (Text("locationName"), Text("outputText"))); // the ship's blip over it
@@ -170,9 +172,10 @@ public class WorldMapAndWeatherTests : TestWorld
         Do("click HUD/Hud/Bunker", "frames 5");
         const string offer = "HUD/Contracts/Deployment/Regions/ContractTemplate(Clone)/";
         Assert.Equal("Faction Attack", GameObject.Find(offer + "contractDifficulty").GetComponent<UnityEngine.UI.Text>().text); // a hunt of difficulty 4
+        Assert.EndsWith("quarry at North Rock.", GameObject.Find(offer + "contractDescription").GetComponent<UnityEngine.UI.Text>().text); // 3 cells north, a delivery point
         Do("click " + offer + "Accept", "frames 5");
         Assert.DoesNotContain(GMData.GMDataScript.allAirships, s => s.isAI);
-        Do("type ChatCanvas/Chat/Input /tp 1 1", "frames 120"); // no cell 3 or 4 away has a delivery point: the quarry waits at (1,1)
+        Do("type ChatCanvas/Chat/Input /tp 0 3", "frames 120");
         var quarry = GMData.GMDataScript.allAirships.Single(s => s.isAI);
         Assert.True(quarry.GetStartMass() >= 10000); // heavy enough for a radar tower
         Assert.Equal(1, GMData.GMDataScript.GetClanData(1).activeAttacks);
