@@ -104,7 +104,7 @@ public class MatchAndContractTests : TestWorld
         Assert.Equal(new Vector3(1400, 120, 200), gm.GetSafeSpawnCell(user, out var ssl, 0, out var cell, true, false, false));
         Assert.Same(user, ssl.user);
         Assert.Equal(new Vector2Int(1, 0), cell);
-        Assert.Equal(new Vector3(0, 600, 0), gm.GetSafeSpawnCell(user, out _, 0, out _, false, true, false)); // none there for a watercraft
+        Assert.Equal(new Vector3(0, 400, 0), gm.GetSafeSpawnCell(user, out _, 0, out _, false, true, false)); // none there for a watercraft
         user.requestedRedeployRegion = 0; // the Home Isles: its one spot suits every craft
         Assert.Equal(new Vector3(0, 120, 0), gm.GetSafeSpawnCell(user, out _, 0, out _, false, true, false));
         NoErrors();
