@@ -7,16 +7,17 @@ using UnityEngine.UI;
 using Xunit;
 
 // The Duelmaster's two-team battle in the start's world (DeathmatchManager, its DMCapturePoint, the commands that enlist crews):
-// the lobby's example ship deployed, its captain ("Airman") respawned aboard; another captain from the start's player prefab.
+// the lobby's example ship deployed, its captain ("Airman") respawned aboard; another captain ("red", his ship the lobby's) joined his lobby.
 // The factions' facilities are WorldMapAndWeatherTests' (the start's isle).
 public class DuelmasterInTheWorld : TestWorld
 {
     readonly List<string> notes = new List<string>();
+    readonly playerHP red;
 
     public DuelmasterInTheWorld()
     {
         StartGame();
-        DeployExampleShip();
+        red = WithPlayers(ExampleShipDeployment, ("red", 5, true))[0]; // captain of another crew
         Do("click HUD/Respawn/QuickSelectChamber", "frames 400");
         NotificationCenter.createNotification = (n, _) => notes.Add(n.text);
     }
@@ -40,12 +41,11 @@ public class DuelmasterInTheWorld : TestWorld
     [Fact]
     public void ShipHoldingTheCapturePointAloneScoresForItsTeamWhichWinsWhenTheBattleTimeRunsOut()
     {
-        var red = RemotePlayer(5, true, "red");
-        var redShip = OtherShip(new Vector3(600, 150, 0), red.team);
+        var redShip = red.pc.originalHomeShip;
+        redShip.transform.position = new Vector3(600, 150, 0);
         Do("frames 120", "click HUD/Hud/Duelmaster");
         Choose("Join Team 1");
         red.pc.cmds.CmdRequestDeathmatchTeam(1);
-        redShip.team = red.team; // red takes its helm
         redShip.rb.isKinematic = true; // held where it is put
         Assert.Contains("red has joined Team 2. Match starts in 2 minutes.", notes);
         Do("click HUD/Contracts/Deployment/Close");
@@ -74,7 +74,6 @@ public class DuelmasterInTheWorld : TestWorld
     [Fact]
     public void DuelmasterMenuEnlistsReadiesAndWithdrawsTheLocalCaptainsCrew()
     {
-        var red = RemotePlayer(5, true, "red");
         Do("click HUD/Hud/Duelmaster");
         Assert.Equal("Duelmaster", Shown("headerText"));
         Assert.Equal("Awaiting additional captains...\n\nTeam 1:<size=12>\nNo Captains</size=12>\n\nTeam 2:<size=12>\nNo Captains</size=12>", Shown("deployPointText"));

@@ -52,14 +52,12 @@ public abstract class EngineTest : IDisposable
 
     // The start's lobby up to the deployment, with the lobby's example ship (LobbyScene): hosted, a captain's slot taken with
     // that ship, launched, deployed into the world's spawn region.
-    protected static void DeployExampleShip()
-    {
-        const string lobby = "LobbyCanvas/DMManager/Lobby/";
-        Do("click Canvas/Splash/Multiplayer", "frames 60", "click " + lobby + "Main/Multiplayer/Host", "frames 60",
-           "click " + lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click " + lobby + "Captain/UseExampleShip", "frames 60",
-           "click " + lobby + "HostOptions/Launch", "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5",
-           "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 300");
-    }
+    const string Lobby = "LobbyCanvas/DMManager/Lobby/";
+    protected static readonly string[] ExampleShipDeployment = { "click Canvas/Splash/Multiplayer", "frames 60", "click " + Lobby + "Main/Multiplayer/Host", "frames 60",
+        "click " + Lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click " + Lobby + "Captain/UseExampleShip", "frames 60",
+        "click " + Lobby + "HostOptions/Launch", "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5",
+        "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 300" };
+    protected static void DeployExampleShip() => Do(ExampleShipDeployment);
 
     // The ship last saved in the hangar (autosave.ship, which the lobby's "Use Hangar Ship" takes): the lobby example ship's deck with a cargo pad
     // where its cannon was (175 wood, within the free 200), or with a cannon as well (205 wood).

@@ -39,8 +39,8 @@ public class LateJoinTests : TestWorld
         Assert.Same(captain.pc.originalHomeShip, playercontrol.localPC.homeShip);
         Assert.True(playercontrol.localPC.cmds.reconnectCompleted);
         Assert.False(overlay.activeSelf);
-        // Ann's own resync ends with RpcFinishResync(her ship), which on this host also runs on its copy of her player, whose first-person
-        // rig (fpam) only a local player sets up: dropAll throws there. The game's own fault on a listen host, left as it is.
+        // Ann's own resync ends with RpcFinishResync(her ship), meant for her client: without a weaver it runs on this host's copy of her
+        // player, whose first-person rig (fpam) only a local player sets up, and dropAll throws there (TestWorld.WithPlayers).
         Assert.True(errors.All(e => e.Contains("playerInventory.dropAll")), string.Join("\n", errors));
     }
 

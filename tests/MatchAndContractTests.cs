@@ -3,14 +3,10 @@ using UnityEngine;
 using Xunit;
 
 // The match manager (GMData: alliances, PvP, scoreboard), contracts and spawn regions in the start's world: the lobby's
-// example ship deployed, the host's own player ("Airman", captain of team 0) and other players from the start's player prefab.
+// example ship deployed, the host's own player ("Airman", captain of team 0) and other players who joined his lobby.
 public class MatchAndContractTests : TestWorld
 {
-    public MatchAndContractTests()
-    {
-        StartGame();
-        DeployExampleShip();
-    }
+    public MatchAndContractTests() => StartGame();
 
     static playerHP Host => playercontrol.localPC.hpModule;
     static ScoreboardPlayer Row(playerHP p) => p.pc.cmds.scp;
@@ -18,29 +14,29 @@ public class MatchAndContractTests : TestWorld
     [Fact]
     public void DamageIsRefusedUnlessBothTeamsAllowPvPAndAKillOfAnUnalliedPlayerScoresAndMarksTheAttack()
     {
-        var gm = GMData.GMDataScript;
-        var a = RemotePlayer(1, true, "a"); var b = RemotePlayer(2, true, "b"); var c = RemotePlayer(3, true, "c"); var ai = RemotePlayer(gm.teamData.Length - 1, true, "ai");
+        var p = WithPlayers(ExampleShipDeployment, ("a", 1, true), ("b", 2, true), ("c", 3, true));
+        var (a, b, c, ai, gm, full) = (p[0], p[1], p[2], AITeamPlayer(), GMData.GMDataScript, p[1].hp); // full: a respawn's health (its bonus wears off on his client)
         a.pc.cmds.RpcSetTeamPVPState(1, false); // a's crew has PvP off (the world's PvP is on for every crew)
         a.pc.cmds.CmdSendPlayerDamage(30, b.gameObject);
-        Assert.Equal(100, b.hp);
+        Assert.Equal(full, b.hp);
         a.pc.cmds.CmdSendPlayerDamage(-10, b.gameObject); // healing is never refused, but stops at full health
-        Assert.Equal(100, b.hp);
+        Assert.Equal(full, b.hp);
         a.pc.cmds.CmdSendPlayerDamage(30, ai.gameObject);
         Assert.Equal(70, ai.hp);
         a.pc.cmds.RpcSetTeamPVPState(1, true);
         a.pc.cmds.RpcSetTeamPVPState(2, false);
         a.pc.cmds.CmdSendPlayerDamage(30, b.gameObject);
-        Assert.Equal(100, b.hp);
+        Assert.Equal(full, b.hp);
         a.pc.cmds.RpcSetTeamPVPState(2, true);
         a.pc.cmds.CmdSendPlayerDamage(30, b.gameObject);
-        Assert.Equal(70, b.hp);
+        Assert.Equal(full - 30, b.hp);
         Assert.Same(a, b.lastDamagedBy);
 
         a.pc.cmds.CmdAddAlly(c.gameObject, true); c.pc.cmds.CmdAddAlly(a.gameObject, true);
-        a.pc.cmds.CmdSendPlayerDamage(200, b.gameObject);
+        a.pc.cmds.CmdSendPlayerDamage(full, b.gameObject);
         Assert.True(b.dead);
         Assert.True(gm.teamData[2].attackedByTeams[1]);
-        a.pc.cmds.CmdSendPlayerDamage(200, c.gameObject);
+        a.pc.cmds.CmdSendPlayerDamage(full, c.gameObject);
         Assert.False(gm.teamData[3].attackedByTeams[1]);
         Assert.Equal("2", Row(a).kills.text);
         NoErrors();
@@ -49,8 +45,7 @@ public class MatchAndContractTests : TestWorld
     [Fact]
     public void AllianceNeedsBothSidesAndEndsWhenATeamEmpties()
     {
-        var gm = GMData.GMDataScript;
-        var a = RemotePlayer(1, true, "a"); var b = Host;
+        var a = WithPlayers(ExampleShipDeployment, ("a", 1, true))[0]; var b = Host; var gm = GMData.GMDataScript;
         a.pc.cmds.CmdAddAlly(b.gameObject, true);
         Assert.Contains(ChatLines(), l => l.StartsWith("a has added you as an ally."));
         Assert.True(gm.IsTeamAlly(1, 0));
@@ -69,9 +64,8 @@ public class MatchAndContractTests : TestWorld
     [Fact]
     public void ScoreboardSumsDamageRepairAndPutsOwnTeamFirstCaptainsFirstAndMarksAllies()
     {
-        var gm = GMData.GMDataScript;
-        var crew3 = RemotePlayer(3, false, "crew3"); var cap3 = RemotePlayer(3, true, "cap3");
-        var crew1 = RemotePlayer(1, false, "crew1"); var cap1 = RemotePlayer(1, true, "cap1"); var crew0 = RemotePlayer(0, false, "crew0");
+        var p = WithPlayers(ExampleShipDeployment, ("cap3", 3, true), ("crew3", 3, false), ("cap1", 1, true), ("crew1", 1, false), ("crew0", 0, false));
+        var (cap3, crew3, cap1, crew1, crew0, gm) = (p[0], p[1], p[2], p[3], p[4], GMData.GMDataScript);
         Host.pc.cmds.CmdAddAlly(cap3.gameObject, true);
         cap1.pc.cmds.CmdAddAlly(Host.gameObject, true);
         var content = Row(Host).transform.parent;
@@ -98,6 +92,7 @@ public class MatchAndContractTests : TestWorld
     [Fact]
     public void SpawnTakesASpotOfTheRequestedRegionThatSuitsTheCraftOrTheCeilingOverTheFirstCell()
     {
+        DeployExampleShip();
         var gm = GMData.GMDataScript;
         var user = Host.pc.cmds;
         user.requestedRedeployRegion = 1; // the Eastern Reach: one spot (the isle's marker), for airships
@@ -115,10 +110,12 @@ public class MatchAndContractTests : TestWorld
 // the example ship; a capacity refusal and a harvest's completion by unloading at the fort are WorldEconomyTests'.
 public class ContractTests : TestWorld
 {
+    readonly playerHP crew;
+
     public ContractTests()
     {
         StartGame();
-        DeployExampleShip();
+        crew = WithPlayers(ExampleShipDeployment, ("crew", 0, false))[0]; // one of the host's crew
         Do("click HUD/Respawn/QuickSelectChamber", "frames 400");
         Random.InitState(0); // the fort's offers: a harvest and a delivery among them
         Do("click HUD/Hud/Fort/Contracts", "frames 2");
@@ -158,7 +155,6 @@ public class ContractTests : TestWorld
     public void ContractIsTheWholeCrewsAndAbandonedItFailsForAll()
     {
         var cap = playercontrol.localPC;
-        var crew = RemotePlayer(0, false, "crew");
         Accept("Harvest");
         var c = cap.inventory.GetContract(0);
         Assert.Same(c, crew.pc.inventory.GetContract(0));

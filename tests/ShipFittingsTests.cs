@@ -2,15 +2,15 @@ using UnityEngine;
 using Xunit;
 
 // The rules of fittings a crew uses on its ship beyond their use by its own crew (ShipPartsTests): the README's deck ship with
-// the part where the helm stands, launched from the start, and another player from the start's player prefab.
+// the part where the helm stands, launched from the start, and another crew's captain who joined the host's lobby.
 public class ShipFittingsTests : TestWorld
 {
     [Fact]
     public void ShipDoorStaysShutForAnEnemyAndOpensForAnAllyOfBothSides()
     {
-        ShipPartsTests.Launch("Door");
+        StartGame();
+        var stranger = WithPlayers(ShipPartsTests.LaunchSession("Door"), ("stranger", 2, true))[0];
         var door = Object.FindObjectOfType<Door>();
-        var stranger = RemotePlayer(2, true, "stranger");
         door.TryActivate(stranger.pc);
         Do("frames 120");
         Assert.Equal(-1, door.a.GetFloat("active"));

@@ -11,9 +11,14 @@ public class ShipPartsTests : TestWorld
     internal static void Launch(string part)
     {
         StartGame();
+        Do(LaunchSession(part));
+    }
+
+    internal static string[] LaunchSession(string part)
+    {
         var session = Session("click Canvas/Splash/Build").Select(l => l.Replace("Parts/Helm", "Parts/" + part)).ToList();
         session.RemoveRange(session.IndexOf("click Canvas/PartMenus/PartsMenu/Depot/Parts/Heavy Cannon") - 1, 5); // no Heavy Cannon: the wood goes to the part
-        Do(session.Concat(new[] { "click HUD/Respawn/QuickSelectChamber", "frames 400" }).ToArray());
+        return session.Concat(new[] { "click HUD/Respawn/QuickSelectChamber", "frames 400" }).ToArray();
     }
 
     static string Note() => CrosshairManager.crosshair.actText.text;
