@@ -17,8 +17,6 @@ static partial class Scenes
         {
             gmd.regionalSpawnLocations = gmd.regionalSpawnLocations.Append(new ExpeditionMapData.SpawnRegion { regionName = "Eastern Reach", regionDescription = "Open sea east of the home isles." }).ToArray();
 
-            island.GetComponent<CellData>().cellName = "Home Isle";
-            island.AddComponent<CellTransform>(); // the cell moves with the world's origin when the player's cell changes
             island.GetComponent<CellData>().contractDestinations = new[] { Vector2Int.zero }; // deliveries go to the isle's own delivery point
             var ground = Prefab("Ground", island.transform, typeof(BoxCollider)); // the isle's flat top, 100 m up, south of the spawn (open sea below it)
             ground.transform.localPosition = new Vector3(0, 99, -150);

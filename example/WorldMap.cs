@@ -14,18 +14,25 @@ static partial class Scenes
             Weather(gm);
             Hazards(island);
             Facilities(island);
-            island.GetComponent<CellData>().cellName = "Home Isle";
+        }
+
+        // A cell prefab (before CellManager instantiates it): its name and place on the map, brought up (SetActive) with quality by the
+        // player's distance (LayerCake: no trees), and moved with the world's origin when the player's cell changes.
+        public static CellData Cell(string name, Vector2Int location)
+        {
+            var cell = Prefab(name, null, typeof(CellData), typeof(CellTransform)).GetComponent<CellData>();
+            cell.location = location;
+            cell.cellName = name;
+            cell.discoverable = false;
+            (cell.lc = cell.gameObject.AddComponent<LayerCake>()).GetTrees();
+            return cell;
         }
 
         // A second cell, 3 cells north of the isle: a rock with a delivery point, where faction attacks send their quarry (to a cell 3-4
         // off with one, Contracts.GetDestinationWithinRange; the host's /checkcells names the cells with none in reach). Its address.
         public static string NorthRock()
         {
-            var cell = Prefab("North Rock", null, typeof(CellData), typeof(CellTransform)).GetComponent<CellData>();
-            cell.location = new Vector2Int(0, 3);
-            cell.cellName = "North Rock";
-            cell.discoverable = false;
-            (cell.lc = cell.gameObject.AddComponent<LayerCake>()).GetTrees();
+            var cell = Cell("North Rock", new Vector2Int(0, 3));
             Prefab("DeliveryPoint", cell.transform, typeof(CFDeliveryPoint));
             EngineHost.RegisterResource("Cells/North Rock", cell.gameObject);
             return "Cells/North Rock";
