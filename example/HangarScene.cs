@@ -339,8 +339,13 @@ static class HangarScene
         foreach (var p in new[] { research, challenges, cosmetics, stock, tutorials, haul, questPanel }) p.SetActive(false);
 
         // Notifications (NotificationCenter: the game's toasts, e.g. the Duelmaster's, challenge popups), on the quest canvas that
-        // is kept across scenes; a popup shows its text, its button dismisses it (Unpin).
-        var popup = EngineHost.NewPrefab("Notification", typeof(RectTransform), typeof(NotificationPopup), typeof(Button)).GetComponent<NotificationPopup>();
+        // is kept across scenes; a popup shows its text for 5 s, then its clip's event removes it (DoneDisplaying) unless it is pinned;
+        // its button unpins it (Unpin). Stored inactive: the center sets its notification before switching it on (OnEnable reads it).
+        var popup = EngineHost.NewPrefab("Notification", typeof(RectTransform), typeof(NotificationPopup), typeof(Button), typeof(Animator)).GetComponent<NotificationPopup>();
+        var shown = Scenes.LW.State("Show", "", 5, ">Done");
+        shown.transitions[0].parameter = "pinned"; shown.transitions[0].max = 0;
+        popup.GetComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { states = { shown, Scenes.LW.State("Done", "", 1, "", "DoneDisplaying@0.01") } };
+        popup.gameObject.SetActive(false);
         popup.text = MkText("Text", popup.transform, "");
         popup.button = popup.GetComponent<Button>();
         UnityEditor.Events.UnityEventTools.AddPersistentListener(popup.button.onClick, popup.Unpin);

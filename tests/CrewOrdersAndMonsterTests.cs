@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -20,6 +21,21 @@ public class CrewOrdersAndMonsterTests : TestWorld
         Do("key H down", "frames 2", "click HUD/Hud/CrewOrders/targetEngines", "key H up", "frames 5");
         Assert.Equal(shipManager.CrewOrders.targetBalloons, t.sm.crewOrders);
         Assert.Contains(ChatLines(), l => l.StartsWith("You cannot issue another order for 5."));
+        NoErrors();
+    }
+
+    // The ship's other clients see a pilot's order: the host, off the helm, when one of his crew who joined his lobby pilots it.
+    [Fact]
+    public void AnOrderFromTheHelmShowsTheRestOfTheCrewTheOrdersPopup()
+    {
+        StartGame();
+        var crew = WithPlayers(ExampleShipDeployment, ("crew", 0, false))[0];
+        Do("click HUD/Respawn/QuickSelectChamber", "frames 400");
+        var ship = playercontrol.localPC.homeShip;
+        crew.pc.CmdGiveOwnership(ship.gameObject); // his client's helm (controlStation.Mount): the ship is his to steer
+        typeof(shipManager).GetMethod("CmdSetOrders", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ship, new object[] { (int)shipManager.CrewOrders.targetEngines });
+        Do("frames 20");
+        Assert.Equal(new[] { "Crew Orders", "Target Engines" }, new[] { "Name", "Reward" }.Select(t => GameObject.Find("HUD/HUDContainer/QuestPopup/" + t).GetComponent<UnityEngine.UI.Text>().text));
         NoErrors();
     }
 

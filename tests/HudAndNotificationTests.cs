@@ -7,6 +7,7 @@ using Xunit;
 public class HudAndNotificationTests : EngineTest
 {
     static string Shown(string path) => GameObject.Find(path).GetComponent<Text>().text;
+    static string[] Notes() => Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text).ToArray();
 
     [Fact]
     public void DuelmasterJoinIsNotifiedAndThePrivacyToggleRelabels()
@@ -20,11 +21,12 @@ public class HudAndNotificationTests : EngineTest
         Assert.Equal("Set Crew Public", Shown("HUD/Menu/PrivacyToggle/Label"));
 
         Do("key Tab", "click HUD/Hud/Duelmaster", "click HUD/Contracts/Deployment/Regions/Tab(Clone)/Accept");
-        Assert.Contains("Airman has joined Team 1. Awaiting additional captains.",
-            Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text));
-        int shown = Object.FindObjectsOfType<NotificationPopup>().Length; // with the research's progress, from the hangar
-        Do("click QuestCanvas/Notifications/Notification(Clone)", "frames 1"); // dismissed
-        Assert.Equal(shown - 1, Object.FindObjectsOfType<NotificationPopup>().Length);
+        Assert.Contains("Airman has joined Team 1. Awaiting additional captains.", Notes());
+        NotificationCenter.NotifyPinned("Kept");
+        Do("frames 320"); // a toast leaves after 5 s, unless pinned
+        Assert.Equal(new[] { "Kept" }, Notes());
+        Do("click QuestCanvas/Notifications/Notification(Clone)", "frames 320"); // unpinned: it leaves
+        Assert.Empty(Notes());
         NoErrors();
     }
 }

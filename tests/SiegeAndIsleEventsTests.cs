@@ -38,9 +38,10 @@ public class SiegeAndIsleEventsTests : EngineTest
         Assert.Contains("Escort Artifact", Object.FindObjectsOfType<Text>().Select(t => t.text)); // in the objectives list
 
         // over the isle, the ballast on (1) pulls the ship down from the ceiling to the synthesizer
-        Do("click QuestCanvas/Notifications/Notification(Clone)", "click QuestCanvas/Notifications/Notification(Clone)", // two read and closed
-           "type ChatCanvas/Chat/Input /tp -1 0", "frames 200", "key Alpha1", "key LeftControl down", "frames 1400", "key LeftControl up", "frames 200");
-        Assert.Contains("Your crew controls the synthesizer.", Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text));
+        var notes = new System.Collections.Generic.List<string>();
+        NotificationCenter.createNotification += (n, _) => notes.Add(n.text);
+        Do("type ChatCanvas/Chat/Input /tp -1 0", "frames 200", "key Alpha1", "key LeftControl down", "frames 1400", "key LeftControl up", "frames 200");
+        Assert.Contains("Your crew controls the synthesizer.", notes);
         NoErrors();
     }
 }

@@ -438,7 +438,8 @@ public class GMData : NetworkBehaviour
 	}
 
 	// The single-player sandbox: the world hosts itself on its network manager, and the ship built in the hangar (its autosave)
-	// spawns for the local player at the scene's spawn point.
+	// spawns for the local player at the scene's spawn point; he is its captain on its team 0, at full hit points, as the world's launch
+	// and respawn leave a player.
 	IEnumerator StartSandbox()
 	{
 		if (!NetworkServer.active && NetworkManager.singleton)
@@ -446,6 +447,11 @@ public class GMData : NetworkBehaviour
 		yield return new WaitUntil(() => playercontrol.localPC);
 		matchStarted = true;
 		SpawnLocalPlayerShip();
+		playerHP hp = playercontrol.localPC.hpModule;
+		hp.SetTeam(0, 0, true, false);
+		teamData[0].AddPlayerToTeam(hp);
+		hp.dead = false;
+		hp.hp = hp.hpMax;
 	}
 
 	void Update()

@@ -693,7 +693,7 @@ public partial class shipManager : NetworkBehaviour
         if (!hasAuthority)
         {
             crewOrders = (CrewOrders)order;
-            if (isClient && playercontrol.localPC.homeShip == gameObject)
+            if (isClient && playercontrol.localPC.homeShip == this)
                 UI_HUDManager.HUDCanvas.QuestCompletePopup("Crew Orders", orderDescriptions[order], string.Empty);
         }
     }

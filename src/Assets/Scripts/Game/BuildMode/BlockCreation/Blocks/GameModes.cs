@@ -9,6 +9,6 @@ public static class GameModesData {
 		outpost,
 		Survival,
 		Custom = expedition, // playerHP's name for the mode whose dead pick a respawn chamber: the expedition
-		Tournament = 7,
+		Tournament = sand, // playerHP's other mode whose dead pick a respawn chamber: the sandbox (GMData's rules compare the lobby's deathmatch with it)
 	}
 }
