@@ -40,6 +40,9 @@ public abstract class EngineTest : IDisposable
 
     protected static string[] ChatLines() => ChatManager.chatManager.chatMessages.Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
 
+    // The texts of the toasts on screen (NotificationCenter's popups).
+    protected static string[] Notifications() => UnityEngine.Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text).ToArray();
+
     // A session of the README: its indented lines from the one that is `first` (after the README's line that ends with `after`) up to
     // a `screen` or the block's end, one command a line.
     protected static List<string> Session(string first = "click Canvas/Splash/Research", string after = "") =>

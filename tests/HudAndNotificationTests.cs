@@ -7,7 +7,6 @@ using Xunit;
 public class HudAndNotificationTests : EngineTest
 {
     static string Shown(string path) => GameObject.Find(path).GetComponent<Text>().text;
-    static string[] Notes() => Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text).ToArray();
 
     [Fact]
     public void DuelmasterJoinIsNotifiedAndThePrivacyToggleRelabels()
@@ -21,12 +20,12 @@ public class HudAndNotificationTests : EngineTest
         Assert.Equal("Set Crew Public", Shown("HUD/Menu/PrivacyToggle/Label"));
 
         Do("key Tab", "click HUD/Hud/Duelmaster", "click HUD/Contracts/Deployment/Regions/Tab(Clone)/Accept");
-        Assert.Contains("Airman has joined Team 1. Awaiting additional captains.", Notes());
+        Assert.Contains("Airman has joined Team 1. Awaiting additional captains.", Notifications());
         NotificationCenter.NotifyPinned("Kept");
         Do("frames 320"); // a toast leaves after 5 s, unless pinned
-        Assert.Equal(new[] { "Kept" }, Notes());
+        Assert.Equal(new[] { "Kept" }, Notifications());
         Do("click QuestCanvas/Notifications/Notification(Clone)", "frames 320"); // unpinned: it leaves
-        Assert.Empty(Notes());
+        Assert.Empty(Notifications());
         NoErrors();
     }
 }

@@ -7,7 +7,6 @@ using Xunit;
 public class OutpostTests : EngineTest
 {
     static DeployPointRandomizer Outpost => Object.FindObjectOfType<DeployPointRandomizer>();
-    static string[] Notes => Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text).ToArray();
 
     static void Deployed()
     {
@@ -29,7 +28,7 @@ public class OutpostTests : EngineTest
         Do("click HUD/Hud/Outpost/Enhancement", "frames 2", "click HUD/Contracts/Deployment/Regions/Tab(Clone)/Accept", "frames 2");
         Assert.Equal(1000, Outpost.GetXP());
         Assert.Equal(480, QuestManager.qm.resourceStockpile.resources[0]); // its 20 gold paid
-        Assert.Contains(Notes, n => n.EndsWith("Outpost XP (1000/1000)"));
+        Assert.Contains(Notifications(), n => n.EndsWith("Outpost XP (1000/1000)"));
 
         Assert.False(GameObject.Find("Home Isle(Clone)/Outpost/Porter(Clone)"));
         Do("click HUD/Hud/Outpost/Enhancement", "frames 2", "click HUD/Contracts/Deployment/Regions/Tab(Clone)/Accept", "frames 2"); // Recruit Porter
@@ -48,7 +47,7 @@ public class OutpostTests : EngineTest
         GameObject.Find("Home Isle(Clone)/Outpost/CargoDump").GetComponent<Activatable>().ActivateAbortion(pc); // E tapped at the dump
         Assert.Equal(10, Outpost.GetXP()); // a tenth of its 100 gold value
         Assert.Equal(30, QuestManager.qm.resourceStockpile.resources[CargoParcel.CargoItem.wood.CargoToIndex()]);
-        Assert.Contains(Notes, n => n.EndsWith("Outpost XP (10/1000)"));
+        Assert.Contains(Notifications(), n => n.EndsWith("Outpost XP (10/1000)"));
         NoErrors();
     }
 

@@ -77,7 +77,7 @@ public class ChallengeInPlayTests : EngineTest
         DeployExampleShip();
         QuestManager.qm.AdvanceChallenge(gate); // in an expedition it counts
         Assert.True(QuestManager.qm.IsChallengeComplete(gate));
-        Assert.Contains("Completed: RsHeavyWp", UnityEngine.Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text));
+        Assert.Contains("Completed: RsHeavyWp", Notifications());
 
         Do("quit");
         EngineHost.Reset();

@@ -75,7 +75,7 @@ public class WorldEconomyTests : EngineTest
         pc.homeShip.transform.position -= new Vector3(300, 0, 0);
         Do("click HUD/Contracts/Deployment/scrapRefillButton", "frames 5");
         Assert.Equal(8, QuestManager.qm.resourceStockpile.resources[0]);
-        Assert.Contains(Object.FindObjectsOfType<NotificationPopup>(), p => p.text.text.EndsWith(" scrap.")); // "Restored N scrap." on the player's own ship
+        Assert.Contains(Notifications(), t => t.EndsWith(" scrap.")); // "Restored N scrap." on the player's own ship
 
         var pad = pc.homeShip.sProps.cargoPads[0];
         foreach (var c in new[] { CargoParcel.CargoItem.wood, CargoParcel.CargoItem.wood }) // two wood parcels stored on the pad

@@ -6,7 +6,6 @@ using Xunit;
 // The world's events and encounters, from the start: its scenes and its commands.
 public class WorldEncounterTests : EngineTest
 {
-    static string[] Notifications() => Object.FindObjectsOfType<NotificationPopup>().Select(p => p.text.text).ToArray();
     static string Popup => GameObject.Find("HUD/HUDContainer/QuestPopup/Name").GetComponent<Text>().text;
     static int Stockpiled => QuestManager.qm.resourceStockpile.resources.Sum();
 
