@@ -121,9 +121,9 @@ public class WormManager : MonoBehaviour {
             rb.angularDrag = 1;
         }
 
-        sm.GetComponent<syncPos>().kp = 1;
+        if (sm) sm.GetComponent<syncPos>().kp = 1;
         rb.interpolation = RigidbodyInterpolation.Interpolate;
-        if (sm.isServer) {
+        if (sm && sm.isServer) {
             Vector2Int defendedCell = CellManager.cellManager.GetCellOfPosition(transform.position); 
             if (sm.IsDone()) {
                 AutoPilot.AIDefendCell(sm, defendedCell);
@@ -148,7 +148,7 @@ public class WormManager : MonoBehaviour {
 	void Update()
     {
         if ((!sm || (sm.HasAuthority() & sm.IsDone() & sm.isAI))) {
-            Vector2 vect = (sm.aiBrain.cellToDefend - CellManager.cellManager.currentCell) * 1024;
+            Vector2 vect = sm ? (Vector2)((sm.aiBrain.cellToDefend - CellManager.cellManager.currentCell) * 1024) : Vector2.zero;
             homeCellPosition.x = vect.x;
             homeCellPosition.z = vect.y;
             DetermineTarget();
@@ -231,10 +231,10 @@ public class WormManager : MonoBehaviour {
             return;
         }
 
-        Vector2 toCell = (sm.aiBrain.cellToDefend - CellManager.cellManager.currentCell) * 1024;
+        Vector2 toCell = new Vector2(homeCellPosition.x, homeCellPosition.z);
         toCell.x -= transform.position.x;
         toCell.y -= transform.position.z;
-		if (toCell.sqrMagnitude > (tooFarAway ? maxRangeSquared : maxRangeSquared / 2)) {
+		if (toCell.sqrMagnitude > (tooFarAway ? maxRangeSquared / 2 : maxRangeSquared)) {
 			tooFarAway = true;
 			desiredTransform.position = new Vector3(toCell.x, -20, toCell.y);
 			return;
@@ -314,7 +314,7 @@ public class WormManager : MonoBehaviour {
             float firepower = float.NegativeInfinity;
             float targetFirepower;
             foreach (shipManager target in GMData.GMDataScript.allAirships) {
-                if (target == sm || target.team == sm.team) continue;
+                if (target == sm || (sm && target.team == sm.team)) continue;
                 homeCellPosition.y = target.transform.position.y;
                 Vector3 delta = target.transform.position - homeCellPosition;
                 if (delta.sqrMagnitude > maxRangeSquared) continue;
@@ -357,7 +357,7 @@ public class WormManager : MonoBehaviour {
             turnForce.y = turn.y;
             turnForce.z = turn.z;
             turnForce *= turnSpeed * Mathf.Clamp01(angleError / turnSlowBuffer);
-            speed = Mathf.MoveTowards(speed, Mathf.Clamp01(distance / positionSlowBuffer - angleError * angleErrorSpeedSlow) * tailSpeed, Time.deltaTime / 3);
+            speed = Mathf.MoveTowards(speed, Mathf.Clamp01(distance / positionSlowBuffer - angleError / angleErrorSpeedSlow) * tailSpeed, Time.deltaTime / 3);
             swimMovement = (transform.forward * (speed * swimSpeed));
         }
         totalMove = swimMovement;
