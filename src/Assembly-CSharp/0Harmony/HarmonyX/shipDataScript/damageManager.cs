@@ -535,6 +535,7 @@ public class damageManager
 				lightness *= 0.85f;
 			}
 			shipManager ship = target.sm;
+			if (ship)
 			foreach (GroupableRend groupableRend in target.groupableRends)
 			{
 				for (int i = groupableRend.vStart; i < groupableRend.vEnd; i++)
