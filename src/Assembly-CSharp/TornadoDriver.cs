@@ -65,10 +65,6 @@ public class TornadoDriver : CellFeature
 			{
 				this.ApplyForce(ship.rb, ship.sProps.berth);
 			}
-			foreach (shipManager ship in this.cell.GetNearbyShips())
-			{
-				this.ApplyForce(ship.rb, ship.sProps.berth);
-			}
 		}
 	}
 
