@@ -105,7 +105,12 @@ public class UI_HUDManager : MonoBehaviour
             }
             else
             {
-                dir = Vector3.Scale(CellManager.cellManager.WorldPositionOfCell(location) + sublocation - playercontrol.localPC.transform.position, flattener);
+                Vector3 myPos = Vector3.zero;
+                if (playercontrol.localPC)
+                {
+                    myPos = playercontrol.localPC.transform.position;
+                }
+                dir = Vector3.Scale(CellManager.cellManager.WorldPositionOfCell(location) + sublocation - myPos, flattener);
                 mag = dir.magnitude;
                 if (t)
                 {
@@ -1143,7 +1148,10 @@ public class UI_HUDManager : MonoBehaviour
     private void OnDestroy()
     {
         UnhideChat();
-        HUDCanvas = null;
+        if (HUDCanvas == this)
+        {
+            HUDCanvas = null;
+        }
         if (QuestManager.qm)
         {
             QuestManager.qm.questMenu.QuestStageUpdate -= QuestStageComplete;
