@@ -159,6 +159,7 @@ public partial class commands : NetworkBehaviour
 	[Command]
 	public void CmdCleanUpDropable(GameObject dropable)
     {
+		if (!dropable || !dropable.GetComponent<Dropable>()) return;
 		Destroy(dropable);
     }
 	public static shipPart GetPartFromShip(GameObject ship, ushort p)
@@ -180,7 +181,9 @@ public partial class commands : NetworkBehaviour
 	public void CmdSendDropable(int id, GameObject ship, ushort p, Vector3 lPos, Quaternion lRot)
     {
 		shipPart part = GetPartFromShip(ship, p);
-		GameObject dropable = Instantiate(NetworkManager.singleton.spawnPrefabs[id]);
+		List<GameObject> prefabs = NetworkManager.singleton.spawnPrefabs;
+		if (id < 0 || id >= prefabs.Count || !prefabs[id] || !prefabs[id].GetComponent<Dropable>()) return;
+		GameObject dropable = Instantiate(prefabs[id]);
 		NetworkServer.Spawn(dropable);
 		dropable.transform.position = part.transform.TransformPoint(lPos);
 		dropable.transform.rotation = part.transform.rotation * lRot;
