@@ -45,12 +45,13 @@ public class LateJoinTests : TestWorld
     }
 
     // In a battle (no captains joining in progress) a crewman who drops after the launch and reconnects is put back in the crew
-    // he launched with, his role locked (ReassumeRole, from the positions saved at launch); a newcomer gets no role.
+    // he launched with, his role locked (ReassumeRole, from the positions saved at launch), and a captain in his captain's seat;
+    // a newcomer gets no role.
     [Fact]
-    public void CrewmanReconnectingToALaunchedBattleRetakesHisLockedCrewSlot()
+    public void CrewmanAndCaptainReconnectingToALaunchedBattleRetakeTheirLockedSlots()
     {
         DMTeamManager.DMTM.ServerSetGameMode(1);
-        var (_, ann) = Join("Ann", 7);
+        var (annClient, ann) = Join("Ann", 7);
         ann.CmdSendCaptainRequest(ann.gameObject, 0, 0);
         var (cyClient, cy) = Join("Cy", 9);
         cy.CmdSendCrewRequest(0, 0);
@@ -69,6 +70,12 @@ public class LateJoinTests : TestWorld
         Assert.Contains(cy, DMTeamManager.DMTM.teamData.GetCrew(0, 0));
         Assert.Equal(-1, dee.playerTeamNum);
         Assert.False(dee.roleLocked);
+
+        annClient.Disconnect();
+        EngineHost.RunFrame();
+        (_, ann) = Join("Ann", 7);
+        Assert.Equal((0, 0), (ann.playerTeamNum, ann.playerCaptainNum));
+        Assert.True(ann.IsCaptain());
         NoErrors();
     }
 }

@@ -110,7 +110,7 @@ public class LobbyServerTests : EngineTest, System.IDisposable
 
         Do("click " + Lobby + "Roles/Ships/ShipBlock(Clone)/TakeCaptain", "frames 60", "click " + Lobby + "Captain/UseExampleShip", "frames 60", "click " + Lobby + "HostOptions/Launch",
            "frames 300", "click HUD/reconnectOverlay/SelectSpawn", "frames 5", "click HUD/Contracts/Deployment/Regions/Region(Clone)/Deploy", "frames 700");
-        Assert.Single(GameObject.FindObjectsOfType<shipManager>(), s => s.isAI && s.team == 0 && s.IsDone() && s.partCount == 11); // its ship, on its team
+        Assert.DoesNotContain(GameObject.FindObjectsOfType<shipManager>(), s => s.isAI); // the host took the AI's seat: the AI left, its ship with it
         NoErrors();
     }
 }

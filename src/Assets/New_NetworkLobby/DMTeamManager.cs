@@ -961,7 +961,7 @@ public class DMTeamManager : NetworkBehaviour
                         RpcPropogateCaptainPosition(sender.gameObject, team, i, false, ship);
                     return true;
                 case 1:
-                    Destroy(teamData.GetCaptain(team, captainNum));
+                    Destroy(teamData.GetCaptain(team, captainNum).gameObject);
                     configureAICaptainSlot(false, team, captainNum);
                     RpcEmptyByID(team, captainNum);
                     abandonPost(sender.gameObject);
@@ -1535,7 +1535,7 @@ public class DMTeamManager : NetworkBehaviour
             }
             if (teamData.GetCaptain(team, captainNum) && teamData.GetCaptain(team, captainNum).tag == "ai")
             {
-                Destroy(teamData.GetCaptain(team, captainNum));
+                Destroy(teamData.GetCaptain(team, captainNum).gameObject);
                 configureAICaptainSlot(false, team, captainNum);
                 RpcEmptyByID(team, captainNum);
                 abandonPost(sender.gameObject);
@@ -1561,7 +1561,7 @@ public class DMTeamManager : NetworkBehaviour
     public void RpcEmptyByID(int team, int captainNum) {
         if(!isServer) {
             if(teamData.GetCaptain(team,captainNum).tag == "ai") {
-                Destroy(teamData.GetCaptain(team, captainNum));
+                Destroy(teamData.GetCaptain(team, captainNum).gameObject);
             }
             RedrawPlayerList();
         }
@@ -1595,7 +1595,7 @@ public class DMTeamManager : NetworkBehaviour
     public void emptyAISlot(int team, int captainNum){
         if(teamData.GetCaptain(team, captainNum).tag == "ai") {
             unready();
-            Destroy(teamData.GetCaptain(team, captainNum));
+            Destroy(teamData.GetCaptain(team, captainNum).gameObject);
             configureAICaptainSlot(false, team, captainNum);
             RpcEmptyByID(team, captainNum);
         }
@@ -1706,7 +1706,7 @@ public class DMTeamManager : NetworkBehaviour
     public void DemoteCaptain(playerHP c, int team, int captain)
     {
         teamData.RegisterCrew(c.pc.cmds.lpm, team, captain);
-        teamData.UnregisterCaptain(team, captain);
+        teamData.PromoteCaptain(null, team, captain);
         if (isServer)
         {
             c.pc.cmds.lpm.setPosition(captain, team);
@@ -2015,6 +2015,7 @@ public class DMTeamManager : NetworkBehaviour
             LobbyPosition l = default(LobbyPosition);
             l.team = lpm.playerTeamNum;
             l.captain = lpm.playerCaptainNum;
+            l.crew = lpm.IsCaptain() ? -1 : 0;
             lobbyPositionsOnLaunch.Add(lpm.steamID, l);
         }
     }
