@@ -71,7 +71,7 @@ public class DeployableTarget : MonoBehaviour
 		{
 			locationUpdateTimer = 0f;
 			Vector2Int cellOfPosition = CellManager.cellManager.GetCellOfPosition(base.transform.position);
-			if (cellOfPosition != registeredInCell)
+			if (registered && cellOfPosition != registeredInCell)
 			{
 				Unregister();
 				Register(cellOfPosition);
