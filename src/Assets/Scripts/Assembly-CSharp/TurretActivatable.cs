@@ -44,7 +44,7 @@ public class TurretActivatable : Activatable
     }
     public void LocalPlayerDeactivate()
     {
-        if (t.user && t.user.isLocalPlayer) //don't do it
+        if (!(t.user && t.user.isLocalPlayer)) //don't do it
         {
             return;
         }
