@@ -791,7 +791,7 @@ public class turretAI : MonoBehaviour
         {
             if ((sm.VerifyTarget(deployableTarget.sp.sm, true, false) || deployableTarget.noTeam) && deployableTarget.transform.position.y >= 25f)
             {
-                Vector3 vector = localPosition - deployableTarget.transform.position;
+                Vector3 vector = deployableTarget.transform.position - localPosition;
                 if (vector.magnitude <= this.turr.AIRange)
                 {
                     float score = vector.sqrMagnitude + UnityEngine.Random.Range(0f, 400f);
@@ -1027,7 +1027,7 @@ public class turretAI : MonoBehaviour
 
     private static readonly int visibilityLayerMask = 8388609;
 
-    private class TargetProfile : UnityEngine.Object
+    private class TargetProfile
     {
         public override bool Equals(object other)
         {
