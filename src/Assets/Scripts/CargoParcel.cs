@@ -119,6 +119,7 @@ public class CargoParcel : Activatable
         if (GMDataScript.allParcels[parcelId])
         {
             Debug.Log("Spawned parcel in filled spot " + GMDataScript.allParcels[parcelId].hiddenBecausePickedUp);
+            GMDataScript.allParcels[parcelId].id = -1;
             Destroy(GMDataScript.allParcels[parcelId].gameObject);
         }
         CargoParcel newPar = Instantiate(GMDataScript.parcelPrefab).GetComponent<CargoParcel>();
