@@ -287,6 +287,10 @@ public class ChatManager : MonoBehaviour
 	public void JoinFriendsLobby(LobbyDataUpdate_t lobbyData)
 	{
 		GameLobbyJoinRequested_t request = joinRequestData;
+		if ((CSteamID)lobbyData.m_ulSteamIDLobby != request.m_steamIDLobby)
+		{
+			return;
+		}
 		string gameMode = SteamMatchmaking.GetLobbyData((CSteamID)lobbyData.m_ulSteamIDLobby, "gm");
 		if (!(gameMode == "battle"))
 		{
