@@ -474,7 +474,6 @@ public partial class commands : NetworkBehaviour {
 		}
 		else
 		{
-			slot = pc.inventory.AssignContract(contract);
 			RpcAssignContract(baseContract, shipObject, slot);
 		}
 	}
@@ -642,7 +641,7 @@ public partial class commands : NetworkBehaviour {
                         }
                         else
                         {
-							shipsChecked = i - 1;
+							shipsChecked = i;
 							checkId++;
 							syncLastSentShip = false;
 							RpcDoYouHaveThisShip(sm.gameObject, checkId);
@@ -837,15 +836,18 @@ public partial class commands : NetworkBehaviour {
 
 		for (int i = 0; i < sm.partCount; i++)
 		{
-			sp.parts[i].SyncHP(hps[hpCounter]);
-			hpCounter++;
+			if (sp.parts[i] && hpCounter < hps.Length)
+			{
+				sp.parts[i].SyncHP(hps[hpCounter]);
+				hpCounter++;
+			}
 		}
 
-		int partCount = hps.Length;
+		int partCount = sp.parts.Length;
 
 		for (int i = sm.partCount; i < partCount; i++)
 		{
-			if (sp.parts[i])
+			if (sp.parts[i] && hpCounter < hps.Length)
 			{
 				sp.parts[i].SyncHP(hps[hpCounter]);
 				hpCounter++;
