@@ -619,7 +619,7 @@ public class GMData : NetworkBehaviour
 		{
 			if (!s || s.isAI || s.pilot || s.playerFortress || !ValidTeam(s.spawnedOnTeam))
 				continue;
-			if (!teamData[s.spawnedOnTeam].livingPlayers.Any(p => p && p != leaving))
+			if (!allPlayers.Any(p => p && p != leaving && p.team == s.spawnedOnTeam))
 				damageManager.DestroyShip(s, true);
 		}
 	}
