@@ -183,7 +183,7 @@ public class syncPlayerPos : NetworkBehaviour
         {
             transform.position = position;
         }
-        lastState = currentState;
+        lastState = currentState.CloneState();
         transform.position = position;
         timeSinceLastUpdate = 0f;
     }
@@ -194,7 +194,7 @@ public class syncPlayerPos : NetworkBehaviour
         {
             transform.position = currentState.relativePlatform.transform.TransformPoint(currentState.relativePosition);
         }
-        lastState = currentState;
+        lastState = currentState.CloneState();
     }
 
     public void Reposition()
