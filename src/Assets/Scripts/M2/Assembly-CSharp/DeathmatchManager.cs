@@ -130,6 +130,12 @@ public class DeathmatchManager : MonoBehaviour
         int teamNumber = 0;
         // Pick battle cell
         battleCell = battleCellOptions[UnityEngine.Random.Range(0, battleCellOptions.Length)];
+        // Assign floating teams to the smaller side
+        foreach (var ft in floatingTeams)
+        {
+            teams[teams[0].Count <= teams[1].Count ? 0 : 1].Add(ft);
+        }
+        floatingTeams.Clear();
         foreach (var t in teams)
         {
             foreach (var team in t)
@@ -244,7 +250,7 @@ public class DeathmatchManager : MonoBehaviour
             float shipsOnTeam = t.Count;
             int setNumber = 0;
             shipRotation = Quaternion.Euler(0, teamNumber * 180 + 90, 0);
-            foreach (var team in t)
+            foreach (var team in new List<DMTeam>(t))
             {
                 shipManager ship;
                 if (team.leader)
@@ -305,7 +311,9 @@ public class DeathmatchManager : MonoBehaviour
             {
                 foreach (playerHP php in team.team.livingPlayers)
                 {
-                    php.pc.cmds.onlyThisUser.RpcFinishResync(team.ship.gameObject);
+                    if (!php)
+                        continue;
+                    php.pc.cmds.onlyThisUser.RpcFinishResync(team.ship ? team.ship.gameObject : null);
                     php.pc.cmds.positionSync.ignorePositionData = false;
                     php.pc.cmds.onlyThisUser.RpcStartDeathmatch(0, battleCell.x, battleCell.y);
                     php.pc.cmds.onlyThisUser.RpcSetDeathmatchTeam(teamNumber);
@@ -372,6 +380,11 @@ public class DeathmatchManager : MonoBehaviour
     {
         foreach (var team in teams)
         {
+            foreach (var t2 in team)
+            {
+                t2.team.OnTeamReset -= UnenlistTeam;
+                t2.team.OnPlayerAddition -= OnPlayerJoinedTeam;
+            }
             team.Clear();
         }
         enlistedTeamCt = 0;
@@ -483,6 +496,7 @@ public class DeathmatchManager : MonoBehaviour
                 }
                 team.OnTeamReset -= UnenlistTeam;
                 team.OnPlayerAddition -= OnPlayerJoinedTeam;
+                enlistedTeamCt--;
                 break;
             }
         }
