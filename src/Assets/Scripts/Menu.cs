@@ -226,7 +226,7 @@ public class menu : MonoBehaviour
             if(g.activeSelf)
                 g.SendMessage("CheckToApplySavedRebind");
         }
-        optionsMenu.SetActive(false);
+        optionsMenu.SetActive(menuMode == MenuMode.settings);
 
 
         claimableQuestPopup.SetActive(QuestManager.qm.AnyClaimableQuests());
