@@ -402,7 +402,7 @@ public partial class commands : NetworkBehaviour
         pc.hpModule.isCaptain = isCaptain;
         if (isCaptain && DMTeamManager.DMTM) {
             DMTeamManager.DMTM.PromoteCaptain(pc.hpModule, pc.hpModule.team, pc.hpModule.crew);
-        } else {
+        } else if (!isCaptain && DMTeamManager.DMTM) {
             DMTeamManager.DMTM.DemoteCaptain(pc.hpModule, pc.hpModule.team, pc.hpModule.crew);
         }
         GMData.GMDataScript.ResortScoreboard();
@@ -677,6 +677,9 @@ public partial class commands : NetworkBehaviour
                 return;
             }
         }
+        if (us != pc.originalHomeShip) {
+            onlyThisUser.RpcServerRequestFailed(2, 0); return;
+        }
         foreach (shipManager tst in GMData.GMDataScript.allAirships) {
             if (lpm && lpm.steamID == tst.originalCreator && tst.playerFortress) {
                 ExtractWithShip(tst, false, false);
@@ -708,6 +711,9 @@ public partial class commands : NetworkBehaviour
     public void CmdAbandonShip(GameObject ship)
     {
         shipManager us = ship.GetComponent<shipManager>();
+        if (us != pc.originalHomeShip && (!lpm || lpm.steamID != us.originalCreator)) {
+            onlyThisUser.RpcServerRequestFailed(2, 0); return;
+        }
         if (us.IsRecentlyDamaged(false, 30f)) {
             float timeSinceDamage = GMData.GMDataScript.matchTime - us.timeLastDamaged;
             onlyThisUser.RpcRefuseRepairs(30f - timeSinceDamage);
