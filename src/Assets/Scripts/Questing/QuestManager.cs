@@ -1416,7 +1416,7 @@ public class QuestManager : MonoBehaviour
         System.DateTime dateTime = System.DateTime.Now;
         int day = dateTime.Day;
         //check to see if the daily challenges need to be reset
-        if (challengeProgress.progress[(int)Challenge.lastTimeDailyGiven] != day)
+        if (challengeProgress.progress[(int)Challenge.lastTimeDailyGiven] != day || File.GetLastWriteTime(Application.persistentDataPath + "/progress/progress.prog").Date != dateTime.Date)
         {
             challengeProgress.progress[(int)Challenge.lastTimeDailyGiven] = day;
             foreach(Challenge c in dailyQuestsEasy)
