@@ -169,8 +169,10 @@ public partial class commands : NetworkBehaviour
                     if (i != pc.hpModule.team && captain && pc.hpModule.clanId > 0 && pc.hpModule.clanId == team.clanID) {
                         team.AddAlly(pc.hpModule.team);
                         GMData.GMDataScript.teamData[pc.hpModule.team].AddAlly(i);
-                        team.livingPlayers.First().pc.cmds.RpcAddAlly(pc.hpModule.team, true);
-                        pc.cmds.RpcAddAlly(team.livingPlayers.First().team, true);
+                        if (team.livingPlayers.Any()) {
+                            team.livingPlayers.First().pc.cmds.RpcAddAlly(pc.hpModule.team, true);
+                        }
+                        pc.cmds.RpcAddAlly(i, true);
                     }
                     yield return new WaitForSeconds(.1f);
                 }
