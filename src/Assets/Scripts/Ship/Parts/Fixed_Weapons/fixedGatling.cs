@@ -191,6 +191,10 @@ public class fixedGatling : fixedCannon
 
                         FireEffect();
                     }
+                    else if (shouldCheckPuff)
+                    {
+                        Physics.Raycast(new Ray(projSpawnPosition.position, dir), out hitData, 100, 655617);
+                    }
                     if (shouldCheckPuff && hitData.collider != null)
                     {
                         shipPart sp = hitData.collider.GetComponent<shipPart>();
@@ -232,11 +236,11 @@ public class fixedGatling : fixedCannon
                                 hitData.collider.transform.root.gameObject.GetComponent<playerHP>().hp -= odamage;
                                 if (shipMan.isAI)
                                 {
-                                    playercontrol.localPC.cmds.auxiliaryCommands.CmdSendPlayerDamage(damage, hitData.collider.transform.root.gameObject);
+                                    playercontrol.localPC.cmds.auxiliaryCommands.CmdSendPlayerDamage(odamage, hitData.collider.transform.root.gameObject);
                                 }
                                 else
                                 {
-                                    playercontrol.localPC.cmds.CmdSendPlayerDamage(damage, hitData.collider.transform.root.gameObject);
+                                    playercontrol.localPC.cmds.CmdSendPlayerDamage(odamage, hitData.collider.transform.root.gameObject);
                                     CrosshairManager.crosshair.PlayerHitMarker();
                                 }
                             }
