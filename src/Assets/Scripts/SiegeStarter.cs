@@ -388,9 +388,9 @@ public class SiegeStarter : Activatable
             {
                 ship.SubscribeFinalize(() => { AutoPilot.AIDefendCell(ship, siegeCell); });
             }
-            commands.cmds.RpcSyncCellDefense(sm.gameObject, siegeCell.x, siegeCell.y);
+            commands.cmds.RpcSyncCellDefense(ship.gameObject, siegeCell.x, siegeCell.y);
 
-            yield return new WaitUntil(() => sm.IsDone());
+            yield return new WaitUntil(() => ship.IsDone());
             ship.ServerBuffShip(1, 0, 1.5f);
             ship.RpcCallToCell(siegeCell.x, siegeCell.y);
             ship.DesignateSiegeShip();
