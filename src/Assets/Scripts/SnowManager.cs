@@ -183,7 +183,7 @@ public class SnowManager : MonoBehaviour
             job.boxSizeN = offset2 - Vector3.one * (boxSize / 2f);
             job.boxSizeP = offset2 + Vector3.one * (boxSize / 2f);
             job.chunkStart = (chunkStart = (chunkStart + quarter) % size);
-            job.chunkEnd = chunkStart + quarter;
+            job.chunkEnd = Mathf.Min(chunkStart + quarter, size);
             job.Schedule(ps);
         }
     }
