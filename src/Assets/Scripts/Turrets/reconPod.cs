@@ -56,7 +56,7 @@ public class reconPod : Activatable
 
 	public override bool Activate(playercontrol activator)
 	{
-		activator.homeShip = sm;
+		if (GMData.GMDataScript.AreTeamsAllied(activator.hpModule.team, sm.team)) activator.homeShip = sm;
 
 		return activator.hpModule.team == sm.team;
 	}
