@@ -123,6 +123,10 @@ public class Harpoon : AttachingProjectile
 
     void DrawCord()
     {
+        if (!c)
+        {
+            return;
+        }
         cordPos = new Vector3[9];
         Vector3 heading = c.transform.position - anchor.transform.position;
         float mag = heading.magnitude;
