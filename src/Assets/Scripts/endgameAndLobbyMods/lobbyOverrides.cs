@@ -479,7 +479,10 @@ public class lobbyOverrides : NetworkLobbyManager
         {
             foreach (NetworkConnection conn in NetworkServer.connections)
             {
-                NetworkServer.ReplacePlayerForConnection(conn, playercontrol.localPC.gameObject, 0);
+                if (conn != null)
+                {
+                    NetworkServer.ReplacePlayerForConnection(conn, playercontrol.localPC.gameObject, 0);
+                }
             }
 
             NetworkConnection nc = lobbyClient.connection.playerControllers[0].gameObject.GetComponent<NetworkIdentity>().connectionToClient;
