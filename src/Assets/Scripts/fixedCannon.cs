@@ -448,15 +448,21 @@ public class fixedCannon:MonoBehaviour {
 
             if (a != null) { //incase their afk, the pilot variable may contain something that isn't us
                 if (firer) {
+                    ushort firstIndex = 0;
                     for (int i = 0; i < projectilesPerShot; i++) {
-                        GetProjectile().fire();
+                        projectile fired = GetProjectile();
+                        if (i == 0) firstIndex = indexer;
+                        fired.fire();
                     }
-                    playercontrol.localPC.cmds.CmdFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (indexer << MaskPart)));
+                    playercontrol.localPC.cmds.CmdFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (firstIndex << MaskPart)));
                 } else {
+                    ushort firstIndex = 0;
                     for (int i = 0; i < projectilesPerShot; i++) {
-                        GetProjectile().fire();
+                        projectile fired = GetProjectile();
+                        if (i == 0) firstIndex = indexer;
+                        fired.fire();
                     }
-                    commands.cmds.RpcFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (indexer << MaskPart)));
+                    commands.cmds.RpcFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (firstIndex << MaskPart)));
 
                 }
 
@@ -481,10 +487,13 @@ public class fixedCannon:MonoBehaviour {
             if (!(GMData.GMDataScript.GetAboveSeaLevel(projSpawnPosition.position) | fireUnderwater)) {
                 return false;
             }
+            ushort firstIndex = 0;
             for (int i = 0; i < projectilesPerShot; i++) {
-                GetProjectile().fire();
+                projectile fired = GetProjectile();
+                if (i == 0) firstIndex = indexer;
+                fired.fire();
             }
-            pc.cmds.CmdFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (indexer << MaskPart)));
+            pc.cmds.CmdFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (firstIndex << MaskPart)));
             StartRecoil();
             return true;
         }
@@ -626,7 +635,7 @@ public class fixedCannon:MonoBehaviour {
 
                 } else if (waitingForDouble) {
                     EarlyReload(false);
-                    shipMan.pilot.GetComponent<commands>().CmdEarlyReloadOne(shipMan.gameObject, sp.partNum);
+                    (shipMan.pilot ? shipMan.pilot.GetComponent<commands>() : commands.cmds).CmdEarlyReloadOne(shipMan.gameObject, sp.partNum);
                     return;
                 }
 

@@ -194,7 +194,7 @@ public class turretAI : MonoBehaviour
         if (this.reloadQueued && this.turr.EarlyReload(false))
         {
             this.reloadQueued = false;
-            this.turr.sm.pilot.GetComponent<commands>().CmdEarlyReload(this.turr.sm.gameObject, this.turr.sp.partNum);
+            (this.turr.sm.pilot ? this.turr.sm.pilot.GetComponent<commands>() : commands.cmds).CmdEarlyReload(this.turr.sm.gameObject, this.turr.sp.partNum);
         }
         if (this.turr.sm.isServer)
         {
