@@ -823,7 +823,7 @@ public class focus : MonoBehaviour
 
         if (DoMirror())
         {
-            placePos = ghostCubeM.transform.position;
+            placePos = ghostCubeM.transform.position + (placePos - ghostCube.transform.position);
 
             validPositions = new List<Vector3> { placePos };
             foreach (Vector3 broJim in activePropsM.brothers)
