@@ -76,7 +76,6 @@ public partial class shipManager : NetworkBehaviour {
 
         rb.AddRelativeForce((totalRelativeForce + totalRelativeForceHeightUnlimited) * thrustMultiplier);
         rb.AddRelativeTorque(totalRelativeTorques * thrustMultiplier);
-        rb.AddRelativeTorque(totalRelativeTorques);
 
         ResetTotalForces();
     }
@@ -150,6 +149,7 @@ public partial class shipManager : NetworkBehaviour {
                     break;
             }
         }
+        f = new Vector3(sThrustForce * efficiency, efficiency * uThrustForce, efficiency * fThrustForce);
         for (int i = 0; i < 3; i++)
             if (float.IsNaN(f[i])) {
                 f[i] = 0;
@@ -159,7 +159,6 @@ public partial class shipManager : NetworkBehaviour {
         propSpin.volume = absAvgSpd / 1.5f + .1f;
         propSpin.pitch = absAvgSpd;
         // Finally, we apply the forces here.
-        f = new Vector3(sThrustForce * efficiency, efficiency * uThrustForce, efficiency * fThrustForce);
 
         totalRelativeForce += f;
 
@@ -445,7 +444,7 @@ public partial class shipManager : NetworkBehaviour {
     public Vector3 GetLocalPoint(Transform part) {
         Vector3 localPoint = Vector3.zero;
         while (part != gameObject.transform) {
-            localPoint = part.localRotation * (localPoint + part.localPosition);
+            localPoint = part.localRotation * localPoint + part.localPosition;
             part = part.parent;
         }
         return localPoint;
@@ -453,7 +452,7 @@ public partial class shipManager : NetworkBehaviour {
     public Quaternion GetLocalRotation(Transform part) {
         Quaternion localRotation = Quaternion.identity;
         while (part != gameObject.transform) {
-            localRotation *= part.localRotation;
+            localRotation = part.localRotation * localRotation;
             part = part.parent;
         }
         return localRotation;
@@ -754,12 +753,14 @@ public partial class shipManager : NetworkBehaviour {
         }
         foreach (turret t in sProps.turrets) {
             if (t) {
-                GameObject ai = Instantiate(turretAIModule, t.transform);
-                ai.transform.localPosition = Vector3.zero;
-                ai.transform.localRotation = Quaternion.identity;
-                ai.GetComponent<turretAI>().targetRandomness = 0.2f;
-                if (isServer)
-                    commands.cmds.TurretMountRequest(gameObject, t.sp.partNum);
+                if (!t.GetComponentInChildren<turretAI>()) {
+                    GameObject ai = Instantiate(turretAIModule, t.transform);
+                    ai.transform.localPosition = Vector3.zero;
+                    ai.transform.localRotation = Quaternion.identity;
+                    ai.GetComponent<turretAI>().targetRandomness = 0.2f;
+                    if (isServer)
+                        commands.cmds.TurretMountRequest(gameObject, t.sp.partNum);
+                }
 
                 if (t.g1 && t.g1.pArray != null)
                     foreach (projectile p in t.g1.pArray)
