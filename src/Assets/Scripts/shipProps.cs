@@ -244,6 +244,7 @@ public class shipProps : MonoBehaviour
                 this.defeated = false;
                 sm.TryShowBlip();
             }
+            this.disarmed = false;
             weaponsOnShip++;
             weapons.Add(sp);
         }
