@@ -103,7 +103,7 @@ public class AutoPilot : MonoBehaviour
                 //get the 2D distance between the guns and their target
                 float distance = Vector3.Distance(targetPosition, firingPosition);
                 //fun with math
-                float angle = Mathf.Atan((projectileSpeed2 - Mathf.Sqrt(projectileSpeed4 - pDrop * (pDrop * distance * distance + (2 * yDifference * projectileSpeed2)))) / (pDrop * distance));
+                float angle = Mathf.Atan((projectileSpeed2 - Mathf.Sqrt(Mathf.Max(0f, projectileSpeed4 - pDrop * (pDrop * distance * distance + (2 * yDifference * projectileSpeed2))))) / (pDrop * distance));
                 //find how much we need to offset the target
                 float offset = distance * Mathf.Tan(angle);
                 //offset target position so gravity will bring it down to the intended height

@@ -277,7 +277,7 @@ public class turretAI : MonoBehaviour
         this.flatDistance = new Vector2(this.targetPosition.x - position2.x, this.targetPosition.z - position2.z).magnitude;
         if (this.turr.AIDrop > 0f)
         {
-            float theta = Mathf.Atan((this.projectileSpeed2 - Mathf.Sqrt(this.projectileSpeed4 - this.turr.AIDrop * (this.turr.AIDrop * this.flatDistance * this.flatDistance + 2f * this.elevation * this.projectileSpeed2))) / (this.turr.AIDrop * this.flatDistance));
+            float theta = Mathf.Atan((this.projectileSpeed2 - Mathf.Sqrt(Mathf.Max(0f, this.projectileSpeed4 - this.turr.AIDrop * (this.turr.AIDrop * this.flatDistance * this.flatDistance + 2f * this.elevation * this.projectileSpeed2)))) / (this.turr.AIDrop * this.flatDistance));
             this.dropAdjustment = this.flatDistance * Mathf.Tan(theta);
             this.targetPosition.y = position2.y + this.dropAdjustment;
         }

@@ -1059,7 +1059,8 @@ Hold RMB: Aim";
         float y = worldSpaceTargetDirection.y;
         worldSpaceTargetDirection.y = 0;
         float x = worldSpaceTargetDirection.magnitude;
-        float theta = (uSqr - Mathf.Sqrt(uFourth - dropRate * (dropRate * x * x + 2 * y * uSqr))) / (dropRate * x);
+        if (x <= 0f) { return y; }
+        float theta = (uSqr - Mathf.Sqrt(Mathf.Max(0f, uFourth - dropRate * (dropRate * x * x + 2 * y * uSqr)))) / (dropRate * x);
         return x * theta;
     }
 }
