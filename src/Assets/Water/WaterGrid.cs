@@ -82,7 +82,7 @@ public class WaterGrid : MonoBehaviour
                     {
                         if (OnGrid(x + xN, y + yN))
                         {
-                            if (xN == 0 || yN == 0)
+                            if (xN == 0 && yN == 0)
                                 continue;
                             w = Mathf.Max(pillars[x, y].height - pillars[x + xN, y + yN].height,0.0f);
 
@@ -97,7 +97,7 @@ public class WaterGrid : MonoBehaviour
                 {
                     for (int yN = -1; yN <= 1; yN++)
                     {
-                        if (xN == 0 || yN == 0)
+                        if (xN == 0 && yN == 0)
                             continue;
                         normal = new Vector2(xN, yN).normalized;
                         momentumVal = Mathf.Max(Vector2.Dot(pillars[x, y].momentum, normal),0.0f);
@@ -123,9 +123,9 @@ public class WaterGrid : MonoBehaviour
                         {
                             if (OnGrid(x + xN, y + yN))
                             {
-                                if (xN == 0 || yN == 0)
+                                if (xN == 0 && yN == 0)
                                     continue;
-                                w = pillars[x + xN, y + yN].w * (total / Mathf.Min(pillars[x,y].height,total));
+                                w = pillars[x + xN, y + yN].w * (Mathf.Min(pillars[x,y].height,total) / total);
 
                                 pillars[x, y].delta -= w;
                                 pillars[x + xN, y + yN].delta += w;
