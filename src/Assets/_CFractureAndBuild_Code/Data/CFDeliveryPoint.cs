@@ -105,6 +105,7 @@ public class CFDeliveryPoint : CellFeature
                             pc.cmds.CmdIncreaseContractProgress(o.objectiveNumber, 1, c, null);
                             pc.inventory.QuickDropActiveTool(true);
                             pc.cmds.CmdDestroyParcel(i.cargoParcel.id);
+                            return;
                         }
                     }
                 }
