@@ -175,7 +175,7 @@ public class CellManager : MonoBehaviour
         {
             for (int y = 0; y < mapSize; y++)
             {
-                if (cellPropsGrid[x, y].GetNearbyAirships() > 0)
+                if (cellPropsGrid[x, y].GetNearbyAirships() <= 0)
                 {
                     cellsPresent.Add(cellPropsGrid[x, y].location);
                     cells++;
