@@ -31,6 +31,7 @@ namespace UnityEngine
         Color[] Own() { if (pxOwner != GetInstanceID()) { px = (Color[])px.Clone(); pxOwner = GetInstanceID(); } return px; }
         int Wrap(int v, int n) => wrapMode == TextureWrapMode.Clamp ? Math.Clamp(v, 0, n - 1) : ((v % n) + n) % n;
         public Color GetPixel(int x, int y) => px[Wrap(y, h) * w + Wrap(x, w)];
+        public Color[] GetPixels() => (Color[])px.Clone();
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < w && y < h) Own()[y * w + x] = c; }
         public void SetPixels(Color[] colors)
         {

@@ -111,9 +111,12 @@ public class PlayerDummy : MonoBehaviour
     {
         if (generatedMaterial)
         {
-            for (int i = 0; i < generatedMaterials.Length; i++)
+            foreach (Material m in copiedMaterials.Keys)
             {
-                DestroyImmediate(generatedMaterials[i].material);
+                if (m != universalMaterial)
+                {
+                    DestroyImmediate(m);
+                }
             }
 
             DestroyImmediate(universalMaterial);
@@ -240,6 +243,19 @@ public class PlayerDummy : MonoBehaviour
             queuedAccessories.Clear();  
         }
 
+        if (generatedMaterial && QuestManager.qm)
+        {
+            foreach (KeyValuePair<Material, Color> kv in copiedMaterials)
+            {
+                kv.Key.color = kv.Value;
+            }
+
+            colorPallete.SetPixels(QuestManager.qm.shipColorPaletteBase.GetPixels());
+            colorPallete.Apply();
+            specularPallete.SetPixels(QuestManager.qm.shipSpecularPaletteBase.GetPixels());
+            specularPallete.Apply();
+        }
+
         equipedCosmetics.Clear();        
     }
 
@@ -259,6 +275,7 @@ public class PlayerDummy : MonoBehaviour
                         specularPallete = Instantiate(QuestManager.qm.shipSpecularPaletteBase);
 
                         universalMaterial = new Material(universalMaterial);
+                        copiedMaterials.Add(universalMaterial, universalMaterial.color);
 
                         universalMaterial.mainTexture = colorPallete;
 
@@ -271,9 +288,10 @@ public class PlayerDummy : MonoBehaviour
                     {
                         if (cs.palleteLocation.x == generatedMaterials[i].palletteX & cs.palleteLocation.y == generatedMaterials[i].palletteY)
                         {
-                            if (!generatedMaterial)
+                            if (!copiedMaterials.ContainsKey(generatedMaterials[i].material))
                             {
                                 generatedMaterials[i].material = new Material(generatedMaterials[i].material);
+                                copiedMaterials.Add(generatedMaterials[i].material, generatedMaterials[i].material.color);
                             }
 
                             generatedMaterials[i].material.color = cs.newColor;
@@ -349,6 +367,8 @@ public class PlayerDummy : MonoBehaviour
     }
 
     bool generatedMaterial = false;
+
+    Dictionary<Material, Color> copiedMaterials = new Dictionary<Material, Color>();
 
     Texture2D colorPallete = null;
     Texture2D specularPallete = null;
