@@ -271,6 +271,7 @@ public class AttachingProjectile : projectile
                     lastTargetType = 2;
                     if (target.GetComponent<pseudoTree>().treeID < 0)
                     {
+                        lastTargetType = 1;
                         target = null;
                         Affix();
                         PropagoateAttachment(null);
