@@ -42,6 +42,11 @@ public class SiegeAndIsleEventsTests : EngineTest
         NotificationCenter.createNotification += (n, _) => notes.Add(n.text);
         Do("type ChatCanvas/Chat/Input /tp -1 0", "frames 200", "key Alpha1", "key LeftControl down", "frames 1400", "key LeftControl up", "frames 200");
         Assert.Contains("Your crew controls the synthesizer.", notes);
+        var home = playercontrol.localPC.homeShip;
+        damageManager.Explosion(home.sProps.engines.First().transform.position, 0.3f, 500, 0, false); // its only engine gone: the ship is destroyed
+        Do("frames 120");
+        Assert.True(home.sProps.destroyed);
+        Assert.Contains("Your crew lost control of the synthesizer.", notes); // a wreck holds nothing
         NoErrors();
     }
 }

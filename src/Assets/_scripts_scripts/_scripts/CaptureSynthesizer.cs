@@ -100,7 +100,7 @@ public class CaptureSynthesizer : MonoBehaviour
                 best = sm;
             }
         }
-        if (!best && closestShip)
+        if (!best && closestShip && !closestShip.sProps.destroyed)
         {
             if((closestShip.positionSync.netPosition - capturePoint.position).sqrMagnitude < 160000f)
             {
