@@ -436,7 +436,8 @@ public partial class shipManager : NetworkBehaviour
             if (combineUV2[i] != null)
             {
                 // Rain lerping values
-                Vector2[] combineUVs = combineMFs[i].sharedMesh.uv;
+                Mesh combineMesh = combineMFs[i] ? combineMFs[i].sharedMesh : ((SkinnedMeshRenderer)combineRends[i]).sharedMesh;
+                Vector2[] combineUVs = combineMesh.uv;
                 for (int j = 0; j < combineUV2[i].Length; j++)
                 {
                     lerpValue = (shipHalfHeight - combineVerts[i][j].y) / 7f;
@@ -452,7 +453,7 @@ public partial class shipManager : NetworkBehaviour
                     temp = Mathf.Max(temp, combineUVs[j].y);
                     combineUVs[j].y = temp;
                 }
-                combineMFs[i].sharedMesh.uv = combineUVs;
+                combineMesh.uv = combineUVs;
             }
         }
         ReshadeCombines();
@@ -467,7 +468,8 @@ public partial class shipManager : NetworkBehaviour
             if (combineUV2[i] != null)
             {
                 // Snow lerping values
-                Vector2[] combineUVs = combineMFs[i].sharedMesh.uv;
+                Mesh combineMesh = combineMFs[i] ? combineMFs[i].sharedMesh : ((SkinnedMeshRenderer)combineRends[i]).sharedMesh;
+                Vector2[] combineUVs = combineMesh.uv;
                 for (int j = 0; j < combineUV2[i].Length; j++)
                 {
                     lerpValue = (shipHalfHeight - combineVerts[i][j].y) / 3.5f;
@@ -481,7 +483,7 @@ public partial class shipManager : NetworkBehaviour
                     temp = Mathf.Lerp(temp, combineUVs[j].y, lerpValue);
                     combineUVs[j].y = temp;
                 }
-                combineMFs[i].sharedMesh.uv = combineUVs;
+                combineMesh.uv = combineUVs;
             }
         }
         ReshadeCombines();
