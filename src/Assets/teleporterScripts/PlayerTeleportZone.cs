@@ -22,8 +22,9 @@ public class PlayerTeleportZone : EnterableZone
         int nearbyCount = tl.nearbyTeleporters.Count;
         if (nearbyCount > 0 && cooldownTimer < 0)
         {
-            PlayerTeleportZone destination = tl.nearbyTeleporters[Random.Range(0, nearbyCount)].tpZone;
-            if(destination == null || (destination.sp && !destination.sp.alive)) { tl.RemoveNearbyTP(destination ? destination.tl : null); TeleportPlayer(pc); return; }
+            TeleporterLinker picked = tl.nearbyTeleporters[Random.Range(0, nearbyCount)];
+            PlayerTeleportZone destination = picked.tpZone;
+            if(destination == null || (destination.sp && !destination.sp.alive)) { tl.RemoveNearbyTP(picked); TeleportPlayer(pc); return; }
             destination.cooldownTimer = cooldownTime;
             pc.SnapToPosition(destination.dropPoint.position);
             pc.moveForce = destination.dropPoint.forward * ejectionForce;
