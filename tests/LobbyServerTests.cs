@@ -27,6 +27,9 @@ public class LobbyServerTests : EngineTest, System.IDisposable
         Do("click " + Lobby + "ServerBrowser/Servers/ServerRow(Clone)", "frames 120");
         Assert.True(NetworkManager.singleton.IsClientConnected());
         Assert.Equal("127.0.0.1", PlayerPrefs.GetString("lastIP"));
+        Do("frames 400");
+        Steamworks.SteamMatchmaking.GetLobbyGameServer(ChatManager.chatManager.gameLobbyID, out uint ip, out _, out _);
+        Assert.Equal("127.0.0.1", ServerBrowser.ipToString(ip)); // the address a friend joining the host's Steam lobby is sent to
         NoErrors();
     }
 

@@ -82,6 +82,7 @@ public class ServerBrowser : MonoBehaviour
             this.IPs[0] = IP;
             this.names = new string[1];
             this.names[0] = name;
+            this.timers = new float[1];
         }
 
         public AllServers GetSubset(int index, int count)
@@ -372,7 +373,7 @@ public class ServerBrowser : MonoBehaviour
         Debug.Log(Steamworks.SteamGameServer.GetPublicIP());
         SteamIPAddress_t ip = Steamworks.SteamGameServer.GetPublicIP();
 
-        uint ipT = BitConverter.ToUInt32(ip.ToIPAddress().GetAddressBytes(), 0);
+        uint ipT = (uint)System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(ip.ToIPAddress().GetAddressBytes(), 0));
 
         //host normal lobby
         this.mylobbyID = (CSteamID)lob.m_ulSteamIDLobby;
@@ -604,7 +605,7 @@ public class ServerBrowser : MonoBehaviour
     {
         yield return new WaitForSeconds(3);
         SteamIPAddress_t ip = Steamworks.SteamGameServer.GetPublicIP();
-        uint ipT = BitConverter.ToUInt32(ip.ToIPAddress().GetAddressBytes(), 0);
+        uint ipT = (uint)System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(ip.ToIPAddress().GetAddressBytes(), 0));
         SteamMatchmaking.SetLobbyGameServer(ChatManager.chatManager.gameLobbyID, ipT, 7777, mylobbyID);
         SteamMatchmaking.SetLobbyData(ChatManager.chatManager.gameLobbyID, "gm", "battle");
     }
@@ -613,7 +614,7 @@ public class ServerBrowser : MonoBehaviour
         ChatManager.chatManager.AddMessage("Game Lobby Created!", null, Color.gray, FontStyles.Italic);
         SteamMatchmaking.JoinLobby((CSteamID)result.m_ulSteamIDLobby);
         this.subLobbyID = (CSteamID)result.m_ulSteamIDLobby;
-        uint ipT = BitConverter.ToUInt32(this.hoip.ToIPAddress().GetAddressBytes(), 0);
+        uint ipT = (uint)System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(this.hoip.ToIPAddress().GetAddressBytes(), 0));
         SteamMatchmaking.SetLobbyGameServer(this.subLobbyID, ipT, 7777, this.mylobbyID);
     }
     public void UpdateMetadata(string matchLength)
