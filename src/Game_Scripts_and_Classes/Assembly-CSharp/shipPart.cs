@@ -547,7 +547,7 @@ public class shipPart : MonoBehaviour {
 			Destroy (inst, 2);
 		}
 
-		if ((sm.isClient & !standalone) && sm.combinesComplete) {
+		if (sm && (sm.isClient & !standalone) && sm.combinesComplete) {
 			foreach(GroupableRend gpblr in groupableRends) {
 				for (int i = gpblr.vStart; i < gpblr.vEnd; i++) {
 					sm.combineVerts [gpblr.meshGroup] [i] = zero;
@@ -640,7 +640,9 @@ public class shipPart : MonoBehaviour {
 
 		foreach (FPIProvider fpip in cp.firepowerIncentives) {
 			FPIncentive fpi = fpip.GetIncentive (transform.localRotation);
-			sm.firepowerIncentives.Add (fpi);
+			if (sm) {
+				sm.firepowerIncentives.Add (fpi);
+			}
 			fpi.targetProps = props;
 		}
 		props.fp = cp.firepower / 10;
