@@ -265,6 +265,7 @@ public class GrapplingHarness : toolBase
                 hitAudio.Play();
 
                 reloadTimer += timeToReload / 2;
+                pc.gameObject.layer = mask;
                 DeactivateProjectile();
                 return;
             }
