@@ -25,7 +25,7 @@ public class IKSolver : MonoBehaviour
 		float distance = (upperArm.position - target.position).magnitude;
 		if (armB + armA > distance)
 		{
-			float angle = Mathf.Acos((armB * armB - armA * armA - distance * distance) / (-2 * armA * distance));
+			float angle = Mathf.Acos(Mathf.Clamp((armB * armB - armA * armA - distance * distance) / (-2 * armA * distance), -1f, 1f));
 			Vector3 toTargetVector = -upperArm.position + target.position;
 			Vector3 elbowVector = toTargetVector;
 
