@@ -706,7 +706,10 @@ public partial class commands : NetworkBehaviour
 	public void CmdDetonateCannonShot(GameObject ship, ushort pnum, Vector3 p, ushort i, GameObject onTarget)
 	{
 		this.RpcDetonateCannonShot(ship, pnum, p, i, onTarget);
-		p = this.ApplyCellShift(p);
+		if (!onTarget)
+		{
+			p = this.ApplyCellShift(p);
+		}
 		fixedCannon component = commands.GetPartFromShip(ship, pnum).GetComponent<fixedCannon>();
 		if ((int)i < 0 || (int)i >= component.pArray.Length)
 		{
