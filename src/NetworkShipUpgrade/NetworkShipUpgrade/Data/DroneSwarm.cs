@@ -55,7 +55,7 @@ public class DroneSwarm : MonoBehaviour
         {
             deployPoint.position = d.transform.position;
             deployPoint.rotation = d.transform.rotation;
-            d.DeployOnTarget(GetOrbitData());
+            DeployDrone(d, GetOrbitData());
         }
         Random.state = state;
     }
