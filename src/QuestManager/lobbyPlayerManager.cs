@@ -225,6 +225,7 @@ public class lobbyPlayerManager : NetworkBehaviour
                 
                 
                 authTicket = SteamUser.GetAuthSessionTicket(pTicket, cbMaxTicket, out uint pcbTicket);
+                cbMaxTicket = (int)pcbTicket;
             }
             else CmdRequestLobbyState(DMTeamManager.DMTM.version, 0, pTicket, (int)cbMaxTicket);
              DMTeamManager.DMTM.RedrawPlayerList();
@@ -601,7 +602,7 @@ public class lobbyPlayerManager : NetworkBehaviour
     }
     [Command(channel = 1)]
     public void CmdSendChatMessage(string m, GameObject sender) {
-        ChatManager.RecieveMessage(m, sender);
+        ChatManager.RecieveMessage(m, gameObject);
         if (!isClient) {
             Debug.Log(string.Format("{0}: {1}", steamID, m));
         }
@@ -689,7 +690,7 @@ public class lobbyPlayerManager : NetworkBehaviour
     public void CmdSendCaptainRequest(GameObject sender, int team, int captainNum)
     {
         if (!lockedIn && (permissionLevel > 0 | DMTeamManager.DMTM.strictness < 1)&& !roleLocked)
-            DMTeamManager.DMTM.registerCaptain(sender?.GetComponent<lobbyPlayerManager>(), team, captainNum, playerShip);
+            DMTeamManager.DMTM.registerCaptain(this, team, captainNum, playerShip);
     }
     [Command]
     public void CmdSendSmartCaptainRequest(int team)

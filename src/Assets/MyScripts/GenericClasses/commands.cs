@@ -130,7 +130,7 @@ public partial class commands : NetworkBehaviour
 	[Command(channel = 1)]
 	public void CmdSendChatMessage(string m, GameObject sender, int team)
     {
-		ChatManager.RecieveMessage(m, sender, team, this);
+		ChatManager.RecieveMessage(m, lpm ? lpm.gameObject : sender, team, this);
 		if (!isClient)
         {
 			Debug.Log(pc.hpModule.steamId + ": " + m);
