@@ -89,7 +89,11 @@ public class HangarStatsBrowserSandboxTests : EngineTest
         var ship = playercontrol.localPC.originalHomeShip.GetComponent<shipManager>();
         Assert.Equal(8, ship.GetComponentsInChildren<shipPart>().Length); // the hangar's Ex Skiff with a cargo pad
         Do("type ChatCanvas/Chat/Input /cargo", "frames 60");
-        Assert.Equal(32, ship.sProps.cargoPads.Single().GetCargoCount()); // its hold full
+        var pad = ship.sProps.cargoPads.Single();
+        Assert.Equal(32, pad.GetCargoCount()); // its hold full
+        damageManager.Explosion(pad.transform.position, 0.3f, 500, 0, false); // the pad blown off: its parcels fall out
+        Do("frames 5");
+        Assert.Equal(0, pad.GetCargoCount());
         NoErrors();
     }
 }

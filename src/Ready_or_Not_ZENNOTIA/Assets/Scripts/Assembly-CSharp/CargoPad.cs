@@ -111,6 +111,7 @@ public class CargoPad : Activatable, CargoReceiver
                 }
             }
         }
+        cargoCount = 0;
         if (!doNotAutoLoad)
         {
             sm.sProps.cargoCapacity -= cargoCapacity;
