@@ -276,6 +276,7 @@ public class GrapplingGun : toolBase
                 reloadTimer += timeToReload / 2f;
                 DeactivateProjectile();
                 if (pc.isLocalPlayer) pc.fpam.a.SetTrigger("PullGrapple");
+                pc.gameObject.layer = layerStorage;
                 return;
             }
         }
