@@ -306,8 +306,9 @@ public class animationManager : MonoBehaviour
         player.layer = 1;
         toolBase fireArm = pc.activeTool;
         Vector3 endTracerPosition = Vector3.zero;
-        bool hitSomething = Physics.Raycast(new Ray(playerCam.position + playerCam.forward * 0.2f, 
-        playerCam.forward * 30f + playerCam.TransformDirection(fireArm.GetSpread())), out RaycastHit rch, 
+        Ray shotRay = new Ray(playerCam.position + playerCam.forward * 0.2f, 
+        playerCam.forward * 30f + playerCam.TransformDirection(fireArm.GetSpread()));
+        bool hitSomething = Physics.Raycast(shotRay, out RaycastHit rch, 
         fireArm.getReach, targetingMask);
         player.layer = playerLayer;
         if(hitSomething)
@@ -381,7 +382,7 @@ public class animationManager : MonoBehaviour
             }
         }else
         {
-            Destroy(Instantiate(fireArm.a1HitMiss, rch.point, Quaternion.identity), 3.5f);
+            Destroy(Instantiate(fireArm.a1HitMiss, shotRay.GetPoint(fireArm.getReach), Quaternion.identity), 3.5f);
         }
         return rch.point;
     }
