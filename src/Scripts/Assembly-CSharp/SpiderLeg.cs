@@ -402,7 +402,7 @@ public class SpiderLeg: MonoBehaviour {
 		if ( safeFootZone ) {
 			Vector3 vec = safeFootZone.InverseTransformPoint(desiredHandPosition);
 			// make this leg step sooner when it's its turn and it hasn't stepped for a while
-			if ( sm.sProps.stepCount%sm.sProps.legCount == legNumber && stepTimer > stepDuration*1.5f) {
+			if ( sm && sm.sProps.stepCount%sm.sProps.legCount == legNumber && stepTimer > stepDuration*1.5f) {
 				vec.x *= 2;
 				vec.z *= 2;
 			}
@@ -492,7 +492,7 @@ public class SpiderLeg: MonoBehaviour {
                         }else if ( ridingBody ) {
 							localPlantLocation = ridingBody.transform.InverseTransformPoint(target.position);
 						}
-						if (stepSound && !stepSound.isPlaying & sm.qualityLevel < 2) {
+						if (stepSound && !stepSound.isPlaying && sm && sm.qualityLevel < 2) {
 							stepSound.Play();
 						}
 						stepComplete = false;
@@ -509,7 +509,7 @@ public class SpiderLeg: MonoBehaviour {
                 }else if ( ridingBody ) {
                     localPlantLocation = ridingBody.transform.InverseTransformPoint(target.position);
                 }
-                if (stepSound && !stepSound.isPlaying & sm.qualityLevel < 2) {
+                if (stepSound && !stepSound.isPlaying && sm && sm.qualityLevel < 2) {
 					stepSound.Play();
 				}
 				stepComplete = false;
