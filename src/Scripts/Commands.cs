@@ -633,7 +633,7 @@ public partial class commands : NetworkBehaviour {
 	}
 
 	public IEnumerator ScrollRng(uint target, fixedCannon fc) {
-		if (target > 0) {
+		for (uint i = 0; i < target; i++) {
 			fc.RandomInt();
 			yield return new WaitForEndOfFrame();
 		}
