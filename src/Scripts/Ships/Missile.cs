@@ -383,7 +383,7 @@ public class Missile : projectile
 
             Vector3 v = target.TransformPoint(targetError);
             err = (v - transform.position);
-            if (predictTargetDestination)
+            if (predictTargetDestination && targetSM)
             {
                 float spd = newSpeed.magnitude;
                 if (spd > 0)
