@@ -135,7 +135,7 @@ public class QuestList : MonoBehaviour
                     break;
                 }
             }
-            if (makeVisible) break;
+            if (makeVisible) { makeButtonVisible &= qm.IsQuestComplete(visibleQuest); break; }
 
             ChallengeEntry ce = Instantiate(questObjectiveProto.gameObject, questObjectiveProto.transform.parent).GetComponent<ChallengeEntry>();
 
