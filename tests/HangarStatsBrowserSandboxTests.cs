@@ -54,6 +54,21 @@ public class HangarStatsBrowserSandboxTests : EngineTest
         NoErrors();
     }
 
+    // A ship saved with the example ship deleted is still the hangar's ship, and the one remembered, back from the lobby.
+    [Fact]
+    public void TheHangarShipComesBackFromTheLobbyThoughTheExampleShipWasDeleted()
+    {
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key DownArrow down", "frames 600", "key DownArrow up");
+        Pick("Balloon");
+        Do("key Mouse0", "type Canvas/PartMenus/Options/ShipName Mine", "click Canvas/PartMenus/Options/Save", "click Canvas/PartMenus/Options/Load", "frames 30", "click Canvas/SaveBrowser/Tiles/Layout/ShipTile(Clone)#2", "click Canvas/SaveBrowser/DeleteShip");
+        Assert.Equal(new[] { "Mine" }, Tiles());
+        float mass = garage.garageObj.totalMass;
+        Do("click Canvas/PartMenus/Options/Multiplayer", "frames 60", "click LobbyCanvas/DMManager/Lobby/ToHangar", "frames 60");
+        Assert.Equal(mass, garage.garageObj.totalMass);
+        Assert.Equal("Mine", PlayerPrefs.GetString("lastShip"));
+        NoErrors();
+    }
+
     [Fact]
     public void ASavedShipUploadsToTheWorkshopAndTheExampleShipIsRefused()
     {

@@ -471,6 +471,7 @@ public class garage : MonoBehaviour
     private void Start()
     {
         resetWeaponGroups();
+        LoadExampleShips();
         if (firstStart) {
             var savedFav = PlayerPrefs.GetString("favShip");
             if(savedFav != null && savedFav.Length > 0) {
@@ -489,8 +490,6 @@ public class garage : MonoBehaviour
             }
             
         }
-
-        LoadExampleShips();
 
         if (SteamManager.Initialized) {
             saveTileSelector.DownloadAllShipsFromWorkshop();
@@ -529,6 +528,7 @@ public class garage : MonoBehaviour
 
     private void LoadExampleShips() {
         if(PlayerPrefs.GetInt("loadExamples") != -1) {
+            string rememberedShip = PlayerPrefs.GetString("lastShip");
             string[] shipNames = Directory.GetFiles(Application.persistentDataPath, "*.ship");
             for(int i = 0; i < shipNames.Length; i++) {
                 string name;
@@ -550,6 +550,7 @@ public class garage : MonoBehaviour
                     hardSave(false);
                 }
             }
+            PlayerPrefs.SetString("lastShip", rememberedShip);
         }
     }
 
@@ -1153,6 +1154,10 @@ public class garage : MonoBehaviour
         otherWeaponDraw = 0;
         movementDraw = 0;
         totalCapacitance = 0;
+        totalPropulsion = 0;
+        totalRudd = 0;
+        totalBallast = 0;
+        controlStations = 0;
         cargoCapacity = 0;
         cargoMass = 0;
         totalReconPods = 0;
