@@ -94,11 +94,12 @@ public partial class shipManager : NetworkBehaviour
     {
         if (isServer)
             return;
+        int previousBounty = bounty;
         bounty = b;
         if (b > 0)
         {
             everHadABounty = true;
-            GMData.GMDataScript.teamData[spawnedOnTeam].teamBounty += b;
+            GMData.GMDataScript.teamData[spawnedOnTeam].teamBounty += b - previousBounty;
         }
         if (bounty >= 15 && !isAI && b > 0)
         {
