@@ -215,11 +215,29 @@ public class NavNet{//generator
             HashSet<NavNetNode> closedSet = new HashSet<NavNetNode>();
             HashSet<NavNetNode> openSet = new HashSet<NavNetNode>();
             NavNetNode activeNode = findNearestNodeToPoint(startPos,n);
+            if(endNode == null || activeNode == null){
+                path.Add(ap.endPos);
+                path.Add(ap.startPos);
+                if(NavNetManager.navNetManager.pathQueue.Count >0){
+                    NavNetManager.navNetManager.pathQueue.RemoveAt(0);
+                }
+                ap.waitingForPath = false;
+                ap.positionQueue = path.ToArray();
+                ap.desiredPosition = ap.endPos;
+                //pretty jank way to have it go through everything.
+                ap.queuePos = ap.positionQueue.Length;
+                ap.CycleQueue();
+                ap.CycleQueue();
+                ap.subDest = ap.positionQueue[ap.queuePos];
+                NavNetManager.navNetManager.working =false;
+                continue;
+            }
             //f = heuristic
             activeNode.fCost = activeNode.DistanceFromGoal(endNode);
             //g = travelCost
             activeNode.cost = 0;
             int loopCt = 0;
+            bool noPath = false;
             while(loopCt < 1500){
                 //for each neighbor
                 foreach(NavNetNode newNode in NavNet.findNeighbors(activeNode,n)){
@@ -274,10 +292,22 @@ public class NavNet{//generator
                         Debug.Log("did not find a better node "+NavNet.findNeighbors(activeNode,n).Count() + " + " + activeNode.transform.position);
 
                         NavNetManager.navNetManager.working =false;
+                    noPath = true;
                     break;
                 }
                 loopCt ++;
                 yield return new WaitForEndOfFrame();
+            }
+            if(noPath){
+                foreach(NavNetNode c in closedSet){
+                    c.resetNode();
+                }
+                foreach(NavNetNode o in openSet){
+                    o.resetNode();
+                }
+                activeNode.resetNode();
+                endNode.resetNode();
+                continue;
             }
             path.Add(activeNode.transform.position);
             Vector3 direc = activeNode.predecessor.transform.position - activeNode.transform.position;
