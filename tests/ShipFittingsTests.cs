@@ -36,6 +36,9 @@ public class ShipFittingsTests : TestWorld
         hp.hp = 80;
         Do("key E");
         Assert.Equal(hp.hpMax, hp.hp);
+        hp.hp = hp.hpMax + 150; // the bonus a respawn gives
+        Do("key E");
+        Assert.True(hp.hp > hp.hpMax); // kept: a heal takes none of it
         NoErrors();
     }
 

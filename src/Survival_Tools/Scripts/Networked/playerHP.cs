@@ -394,7 +394,7 @@ public class playerHP : NetworkBehaviour
     {
         if (damage < 0)
         {
-            damage = Mathf.Clamp(damage, hp - hpMax, 0);
+            damage = Mathf.Clamp(damage, Mathf.Min(hp - hpMax, 0), 0);
         }
         if (damage == 0) return;
 
@@ -902,6 +902,7 @@ public class playerHP : NetworkBehaviour
 
     [Command] void CmdReportDeath(GameObject deadPlayer)
     {
+        if (deadPlayer != gameObject) return;
         GMData.GMDataScript.listAsDead(deadPlayer.GetComponent<playerHP>());
     }
 
