@@ -212,7 +212,7 @@ public class MagneticDrive : MonoBehaviour
 
     void Align()
     {
-        rb.AddTorque(Vector3.Cross(travelDirection, transform.forward) * (alignmentForce * rb.mass));
+        rb.AddTorque(Vector3.Cross(transform.forward, travelDirection) * (alignmentForce * rb.mass));
     }
 
     float GetBrakeLevel()
@@ -238,8 +238,9 @@ public class MagneticDrive : MonoBehaviour
 
     void DisableSelf()
     {
-        shipWideData.Remove(this);
         if (charging | discharging) shipWideData.DeactivateOne();
+        charging = discharging = false;
+        shipWideData.Remove(this);
     }
 
     class MDShipWidePartData : ShipWidePartData
@@ -278,7 +279,11 @@ public class MagneticDrive : MonoBehaviour
         {
             count--;
 
-            if (count == 0 && ps) GameObject.Destroy(ps.gameObject, 5.0f);
+            if (count == 0 && ps)
+            {
+                GameObject.Destroy(ps.gameObject, 5.0f);
+                ps = null;
+            }
 
             drives.Remove(msr);
         }
