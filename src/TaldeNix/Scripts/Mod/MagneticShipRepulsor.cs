@@ -59,11 +59,12 @@ public class MagneticShipRepulsor : MonoBehaviour
 
     void DisablePart()
     {
-        shipWideData.Remove(this);
         if (active){
             shipWideData.DeactivateOne();
+            active = false;
             pressureDrawTimer = -1f;
         }
+        shipWideData.Remove(this);
     }
 
     void Reinstate()
@@ -149,7 +150,11 @@ public class MagneticShipRepulsor : MonoBehaviour
         {
             count--;
 
-            if (count == 0 && ps) GameObject.Destroy(ps.gameObject, 5.0f);
+            if (count == 0 && ps)
+            {
+                GameObject.Destroy(ps.gameObject, 5.0f);
+                ps = null;
+            }
         }
 
         public void ActivateOne()
