@@ -47,7 +47,7 @@ public class cameraControl : MonoBehaviour
         startSense = sensitivity;
         startControllerSensitivity = controllerSensitivity = PlayerPrefs.GetFloat("controllerSense") * 15f;
 
-        startFOV = PlayerPrefs.GetInt("fov");
+        startFOV = PlayerPrefs.GetInt("fov", (int)cam.fieldOfView);
         cam.fieldOfView = startFOV;
         fpCamFov = fpCam.fieldOfView;
         hudCam.fieldOfView = startFOV;
@@ -177,7 +177,7 @@ public class cameraControl : MonoBehaviour
     public void ReZoom()
     {
         sensitivity = startSense * zoomFov / startFOV;
-        controllerSensitivity = startControllerSensitivity;
+        controllerSensitivity = startControllerSensitivity * zoomFov / startFOV;
         cam.fieldOfView = zoomFov;
         fpCam.fieldOfView = zoomFov;
         hudCam.fieldOfView = zoomFov;
