@@ -85,7 +85,7 @@ public class ResourceExchangeBoard : Activatable
     {
         if (QuestManager.qm)
         {
-            if (r > progressRequired)
+            if (r >= progressRequired)
             {
                 reputationBlocker.SetActive(false);
             }
