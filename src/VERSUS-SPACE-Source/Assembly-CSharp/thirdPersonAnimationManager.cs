@@ -493,7 +493,7 @@ public class thirdPersonAnimationManager : MonoBehaviour
 		tools[id].SetActive(equip);
 		if (base.enabled && skeleton.isInitialized)
 		{
-			skeleton.SetInteger("equipment", id);
+			skeleton.SetInteger("equipment", equipedEquipment);
 		}
 	}
 
