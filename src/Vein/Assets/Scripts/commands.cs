@@ -40,7 +40,7 @@ public partial class commands : NetworkBehaviour
             }
         }
 
-        if (!GMData.GMDataScript.regionalSpawnLocations[region].SafeToSpawn(lpm.airship, lpm.landship, lpm.waterCraft, pc.hpModule.team))
+        if (region > -1 && !GMData.GMDataScript.regionalSpawnLocations[region].SafeToSpawn(lpm.airship, lpm.landship, lpm.waterCraft, pc.hpModule.team))
         {
             
             onlyThisUser.RpcServerRequestFailed(1, elapsedSinceLastRedeploy);
@@ -227,6 +227,11 @@ public partial class commands : NetworkBehaviour
     [Command]
     public void CmdExtractWithShip(GameObject ship)
     {
+        if (!pc.originalHomeShip || ship != pc.originalHomeShip.gameObject)
+        {
+            onlyThisUser.RpcServerRequestFailed(2, 0);
+            return;
+        }
         ExtractWithShip(ship.GetComponent<shipManager>());
     }
 
