@@ -92,7 +92,7 @@ static partial class Scenes
             cell.lc.GetTrees();
         }
 
-        // The weather shrine on the isle's top (WeatherController): four levers, each submitting its bit (0-3); four submissions set the
+        // The weather shrine on the isle's top (WeatherController): two levers, each submitting its bit (0 or 1); four submissions set the
         // world's weather (GMData.newWeather), each change costing the shrine's tree (a pseudoTree of the LayerCake) a hit.
         static void WeatherShrine(GameObject island)
         {
@@ -103,7 +103,7 @@ static partial class Scenes
             Set(shrine, "tree", tree);
             Set(shrine, "ps", shrine.GetComponent<ParticleSystem>());
             Set(shrine, "aud", shrine.GetComponent<AudioSource>());
-            for (int bit = 0; bit < 4; bit++)
+            for (int bit = 0; bit < 2; bit++)
             {
                 var lever = Prefab("Lever" + bit, shrine.transform, typeof(BoxCollider), typeof(Activatable)).GetComponent<Activatable>();
                 lever.tag = ActivatableTag;
@@ -116,7 +116,7 @@ static partial class Scenes
         public static void ShrineLevers(CellData isle)
         {
             var shrine = isle.GetComponentInChildren<WeatherController>(true);
-            for (int bit = 0; bit < 4; bit++)
+            for (int bit = 0; bit < 2; bit++)
             {
                 int b = bit;
                 var lever = shrine.transform.Find("Lever" + bit).GetComponent<Activatable>();

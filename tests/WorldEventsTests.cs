@@ -76,7 +76,7 @@ public class WorldEventsTests : TestWorld
         NoErrors();
     }
 
-    // ---- the weather shrine on the home isle: four levers' bits set the world's weather, each change costs its tree a hit ----
+    // ---- the weather shrine on the home isle: four pulls of its two levers (a bit each) set the world's weather, each change costs its tree a hit ----
 
     [Fact]
     public void WeatherSetAtTheShrineHoldsThroughTheNextNewDay()
@@ -86,11 +86,11 @@ public class WorldEventsTests : TestWorld
         var tree = shrine.GetComponentInChildren<pseudoTree>();
         int hp = tree.treeHP;
         void Pull(params int[] levers) { foreach (int l in levers) shrine.transform.Find("Lever" + l).GetComponent<Activatable>().Activate(playercontrol.localPC); } // E at each
-        Pull(1, 1, 1, 1);
-        Assert.Equal(7, gm.newWeather); // (0b01010101 + 2) % 16
+        Pull(0, 1, 0, 1);
+        Assert.Equal(7, gm.newWeather); // (0b0101 + 2) % 16
         Assert.True(tree.treeHP < hp);
         hp = tree.treeHP;
-        Pull(0, 0, 1, 3);
+        Pull(0, 1, 1, 1);
         Assert.Equal(-1, gm.newWeather); // past the 9 kinds of weather: none
         Assert.True(tree.treeHP < hp);
 

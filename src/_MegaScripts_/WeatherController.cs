@@ -15,7 +15,7 @@ public class WeatherController : MonoBehaviour
     public void SubmitBit(int b)
     {
         submissions++;
-        desiredState = desiredState << 2;
+        desiredState = desiredState << 1;
         desiredState += b;
         if (submissions >= submissionsRequired)
         {
