@@ -20,10 +20,10 @@ public class camera : MonoBehaviour
 
 	void Start()
 	{
-		uiCamera.fieldOfView = mainCamera.fieldOfView = PlayerPrefs.GetInt("fov");
+		uiCamera.fieldOfView = mainCamera.fieldOfView = PlayerPrefs.GetInt("fov", (int)mainCamera.fieldOfView);
 
 		sensitivity = PlayerPrefs.GetFloat("sensitvity");
-		invert = PlayerPrefs.GetInt("invertLook");
+		invert = PlayerPrefs.GetInt("invertLook", invert);
 		if (sensitivity < 2)
 		{
 			sensitivity = 10;
