@@ -31,7 +31,6 @@ static partial class Scenes
             sp.hasSlaves = true; cp.numberOfParts = 3;
             Set(s, "vitals", vitals);
             Set(s, "hp", 2); // both vitals destroyed: the monster is defeated
-            Set(s, "angleErrorSpeedSlow", 1f / 90); // it swims slower the further it must turn: stopped at 90 degrees off
             foreach (var f in new[] { "combatTactics", "combatTacticModifiers" })
             {
                 var t = FieldOf(typeof(SharkManager), f).FieldType.GetElementType();

@@ -182,10 +182,11 @@ public class SharkManager : MonoBehaviour {
             rb.angularDrag = 1;
 
         }
-        sm.GetComponent<syncPos>().kp = 1;
+        if (sm)
+            sm.GetComponent<syncPos>().kp = 1;
         rb.interpolation = RigidbodyInterpolation.Interpolate;
 
-        if (sm.isServer)
+        if (sm && sm.isServer)
         {
             Vector2Int cell = CellManager.cellManager.GetCellOfPosition(transform.position);
             if (sm.IsDone())
@@ -212,7 +213,7 @@ public class SharkManager : MonoBehaviour {
     void Update() {
         if (!sm || (sm.HasAuthority() && sm.IsDone() && sm.isAI))
         {
-            Vector2 difference = (Vector2)((sm.aiBrain.cellToDefend - CellManager.cellManager.currentCell) * 1024);
+            Vector2 difference = sm ? (Vector2)((sm.aiBrain.cellToDefend - CellManager.cellManager.currentCell) * 1024) : Vector2.zero;
             homeCellPosition.x = difference.x;
             homeCellPosition.z = difference.y;
             DetermineTarget();
@@ -286,11 +287,11 @@ public class SharkManager : MonoBehaviour {
         if (targetShip)
         {
 
-            Vector2 difference = (Vector2)((sm.aiBrain.cellToDefend - CellManager.cellManager.currentCell) * 1024);
+            Vector2 difference = new Vector2(homeCellPosition.x, homeCellPosition.z);
             difference.x -= transform.position.x;
             difference.y -= transform.position.z;
 
-            if(difference.sqrMagnitude > (tooFarAway ? maxRangeSquared : maxRangeSquared / 2))
+            if(difference.sqrMagnitude > (tooFarAway ? maxRangeSquared / 2 : maxRangeSquared))
             {
                 tooFarAway = true;
                 desiredTransform.position = new Vector3(difference.x, -20, difference.y);
@@ -392,7 +393,7 @@ public class SharkManager : MonoBehaviour {
             float score;
             foreach(shipManager candidate in GMData.GMDataScript.allAirships)
             {
-                if (candidate == sm || candidate.team == sm.team)
+                if (candidate == sm || (sm && candidate.team == sm.team))
                     continue;
                 homeCellPosition.y = candidate.transform.position.y;
                 if ((candidate.transform.position - homeCellPosition).sqrMagnitude > maxRangeSquared)
@@ -448,7 +449,7 @@ public class SharkManager : MonoBehaviour {
             turnForce.z = targetDirection.z;
             turnForce *= turnSpeed * Mathf.Clamp01(tdAngle / turnSlowBuffer);
 
-            speed = Mathf.MoveTowards(speed, Mathf.Clamp01(distance / positionSlowBuffer - tdAngle * angleErrorSpeedSlow) * tailSpeed, Time.deltaTime / 3);
+            speed = Mathf.MoveTowards(speed, Mathf.Clamp01(distance / positionSlowBuffer - tdAngle / angleErrorSpeedSlow) * tailSpeed, Time.deltaTime / 3);
             swimMovement = transform.forward * (speed * swimSpeed);
 
         }
