@@ -54,6 +54,21 @@ public class HangarStatsBrowserSandboxTests : EngineTest
         NoErrors();
     }
 
+    // A ship saved with the example ship deleted is still the hangar's ship, and the one remembered, back from the lobby.
+    [Fact]
+    public void TheHangarShipComesBackFromTheLobbyThoughTheExampleShipWasDeleted()
+    {
+        Do("click Canvas/Splash/Build", "click Canvas/PartMenus/Options/Dismantle", "key DownArrow down", "frames 600", "key DownArrow up");
+        Pick("Balloon");
+        Do("key Mouse0", "type Canvas/PartMenus/Options/ShipName Mine", "click Canvas/PartMenus/Options/Save", "click Canvas/PartMenus/Options/Load", "frames 30", "click Canvas/SaveBrowser/Tiles/Layout/ShipTile(Clone)#2", "click Canvas/SaveBrowser/DeleteShip");
+        Assert.Equal(new[] { "Mine" }, Tiles());
+        float mass = garage.garageObj.totalMass;
+        Do("click Canvas/PartMenus/Options/Multiplayer", "frames 60", "click LobbyCanvas/DMManager/Lobby/ToHangar", "frames 60");
+        Assert.Equal(mass, garage.garageObj.totalMass);
+        Assert.Equal("Mine", PlayerPrefs.GetString("lastShip"));
+        NoErrors();
+    }
+
     [Fact]
     public void ASavedShipUploadsToTheWorkshopAndTheExampleShipIsRefused()
     {
@@ -89,7 +104,11 @@ public class HangarStatsBrowserSandboxTests : EngineTest
         var ship = playercontrol.localPC.originalHomeShip.GetComponent<shipManager>();
         Assert.Equal(8, ship.GetComponentsInChildren<shipPart>().Length); // the hangar's Ex Skiff with a cargo pad
         Do("type ChatCanvas/Chat/Input /cargo", "frames 60");
-        Assert.Equal(32, ship.sProps.cargoPads.Single().GetCargoCount()); // its hold full
+        var pad = ship.sProps.cargoPads.Single();
+        Assert.Equal(32, pad.GetCargoCount()); // its hold full
+        damageManager.Explosion(pad.transform.position, 0.3f, 500, 0, false); // the pad blown off: its parcels fall out
+        Do("frames 5");
+        Assert.Equal(0, pad.GetCargoCount());
         NoErrors();
     }
 }

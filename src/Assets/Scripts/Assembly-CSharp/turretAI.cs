@@ -194,7 +194,7 @@ public class turretAI : MonoBehaviour
         if (this.reloadQueued && this.turr.EarlyReload(false))
         {
             this.reloadQueued = false;
-            this.turr.sm.pilot.GetComponent<commands>().CmdEarlyReload(this.turr.sm.gameObject, this.turr.sp.partNum);
+            (this.turr.sm.pilot ? this.turr.sm.pilot.GetComponent<commands>() : commands.cmds).CmdEarlyReload(this.turr.sm.gameObject, this.turr.sp.partNum);
         }
         if (this.turr.sm.isServer)
         {
@@ -277,7 +277,7 @@ public class turretAI : MonoBehaviour
         this.flatDistance = new Vector2(this.targetPosition.x - position2.x, this.targetPosition.z - position2.z).magnitude;
         if (this.turr.AIDrop > 0f)
         {
-            float theta = Mathf.Atan((this.projectileSpeed2 - Mathf.Sqrt(this.projectileSpeed4 - this.turr.AIDrop * (this.turr.AIDrop * this.flatDistance * this.flatDistance + 2f * this.elevation * this.projectileSpeed2))) / (this.turr.AIDrop * this.flatDistance));
+            float theta = Mathf.Atan((this.projectileSpeed2 - Mathf.Sqrt(Mathf.Max(0f, this.projectileSpeed4 - this.turr.AIDrop * (this.turr.AIDrop * this.flatDistance * this.flatDistance + 2f * this.elevation * this.projectileSpeed2)))) / (this.turr.AIDrop * this.flatDistance));
             this.dropAdjustment = this.flatDistance * Mathf.Tan(theta);
             this.targetPosition.y = position2.y + this.dropAdjustment;
         }
@@ -791,7 +791,7 @@ public class turretAI : MonoBehaviour
         {
             if ((sm.VerifyTarget(deployableTarget.sp.sm, true, false) || deployableTarget.noTeam) && deployableTarget.transform.position.y >= 25f)
             {
-                Vector3 vector = localPosition - deployableTarget.transform.position;
+                Vector3 vector = deployableTarget.transform.position - localPosition;
                 if (vector.magnitude <= this.turr.AIRange)
                 {
                     float score = vector.sqrMagnitude + UnityEngine.Random.Range(0f, 400f);
@@ -1027,7 +1027,7 @@ public class turretAI : MonoBehaviour
 
     private static readonly int visibilityLayerMask = 8388609;
 
-    private class TargetProfile : UnityEngine.Object
+    private class TargetProfile
     {
         public override bool Equals(object other)
         {
