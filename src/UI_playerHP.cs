@@ -54,7 +54,7 @@ public class UI_playerHP : MonoBehaviour
 		{
 			counterText.text = localPC.hpModule.hp.ToString("0");
 			Vector2 change = barRect.sizeDelta;
-			change.x = startWidth * Mathf.Clamp01((float)localPC.hpModule.hp / (float)localPC.hpModule.hpMax);
+			change.x = startWidth * Mathf.Clamp01((float)localPC.hpModule.hp / localPC.hpModule.hpMax);
 			barRect.sizeDelta = change;
 			setOverlays(localPC.hpModule.hp);
 		}
@@ -66,7 +66,7 @@ public class UI_playerHP : MonoBehaviour
 
 		counterText.text = v.ToString("0");
 		Vector2 change = barRect.sizeDelta;
-		change.x = startWidth * Mathf.Clamp01((float)v / (float)max);
+		change.x = startWidth * Mathf.Clamp01((float)v / max);
 		barRect.sizeDelta = change;
 
 	}

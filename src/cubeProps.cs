@@ -208,7 +208,7 @@ public class cubeProps: MonoBehaviour {
 	private void Start()
 	{
 		gameObject.name = cubeName;
-		if ((bool)connectionFaces && (PlayerPrefs.GetInt("showCFaces") < 0 || !garage.garageObj))
+		if (connectionFaces && (PlayerPrefs.GetInt("showCFaces") < 0 || !garage.garageObj))
 		{
 			connectionFaces.SetActive(false);
 		}

@@ -227,14 +227,14 @@ public class lobbyPlayerManager : NetworkBehaviour
                 authTicket = SteamUser.GetAuthSessionTicket(pTicket, cbMaxTicket, out uint pcbTicket);
                 cbMaxTicket = (int)pcbTicket;
             }
-            else CmdRequestLobbyState(DMTeamManager.DMTM.version, 0, pTicket, (int)cbMaxTicket);
+            else CmdRequestLobbyState(DMTeamManager.DMTM.version, 0, pTicket, cbMaxTicket);
              DMTeamManager.DMTM.RedrawPlayerList();
         }       
     }
     public void OnAuthTicketRequestResponse(GetAuthSessionTicketResponse_t result) {
         if (!this) return;
         if (isLocalPlayer && !requestedSync) {
-            CmdRequestLobbyState(DMTeamManager.DMTM.version, (ulong)SteamUser.GetSteamID(), pTicket, (int)cbMaxTicket);
+            CmdRequestLobbyState(DMTeamManager.DMTM.version, (ulong)SteamUser.GetSteamID(), pTicket, cbMaxTicket);
             requestedSync = true;
         }
     }

@@ -679,8 +679,8 @@ public class garage : MonoBehaviour
         }
         
 
-        fThrustClamp = Mathf.Min((float)fThrust, 0.36f * totalMass) * 1.53f;
-        vThrustClamp = Mathf.Min((float)vThrust, 0.36f * totalMass) * 1.53f;
+        fThrustClamp = Mathf.Min(fThrust, 0.36f * totalMass) * 1.53f;
+        vThrustClamp = Mathf.Min(vThrust, 0.36f * totalMass) * 1.53f;
 
         if (specimen.partType.Contains(BuildPart.partTypes.lift)) {
             totalDrag += (mod * specimen.thrust * specimen.battlePF.GetComponent<balloon>().GetDragCoefficient());
@@ -761,7 +761,7 @@ public class garage : MonoBehaviour
         cubeProps cp;
         foreach (var undoOp in undoOperations) {
             cp = undoOp.GetPart();
-            if ((bool)cp && !cp.connectionFaces.activeSelf) {
+            if (cp && !cp.connectionFaces.activeSelf) {
                 cp.connectionFaces.SetActive(true);
             }
         }
@@ -777,7 +777,7 @@ public class garage : MonoBehaviour
         cubeProps cp;
         foreach (var undoOp in undoOperations) {
             cp = undoOp.GetPart();
-            if ((bool)cp && cp.connectionFaces.activeSelf) {
+            if (cp && cp.connectionFaces.activeSelf) {
                 cp.connectionFaces.SetActive(false);
             }
         }
@@ -926,12 +926,12 @@ public class garage : MonoBehaviour
         }
 
         armorDisp.GetComponent<Text>().text = totalHP.ToString();
-        cpuDisp.GetComponent<Text>().text = ((float)totalDraw / (float)totalPressure*100).ToString("0.#") + "%";
+        cpuDisp.GetComponent<Text>().text = ((float)totalDraw / totalPressure*100).ToString("0.#") + "%";
         massDisp.GetComponent<Text>().text = totalMass.ToString();
         costDisp.GetComponent<Text>().text = (totalLift/10).ToString();
         totalBuoyancyText.text = (totalBuoyancy/10).ToString();
         if (totalDraw > 0) {
-            totalCapTimeText.text = (((float)totalCapacitance / (float)totalDraw) / 50 / 60).ToString("0.##") + " mins";
+            totalCapTimeText.text = (((float)totalCapacitance / totalDraw) / 50 / 60).ToString("0.##") + " mins";
         } else {
             totalCapTimeText.text = "0";
         }
@@ -985,7 +985,7 @@ public class garage : MonoBehaviour
             UpdateNextFPBar(0);
         }
 
-        firepowerText.text = ((float)GetFinalFirepower() / totalMass / 10).ToString("P1");
+        firepowerText.text = (GetFinalFirepower() / totalMass / 10).ToString("P1");
 
         bool isLevel = CoL.y + 1f > yCOM && (new Vector3(xCOM, CoL.y, zCOM) - CoL).magnitude < 6f;
         stabilityText.text = isLevel ? "Stable" : "Unstable";
@@ -1816,7 +1816,7 @@ public class garage : MonoBehaviour
             
 
             if (cp.isBalloon) {
-                CoL += movement * ((float)cp.thrust / (float)totalLift);
+                CoL += movement * ((float)cp.thrust / totalLift);
             }
 
             COM += movement * cp.mass / totalMass;
@@ -1866,7 +1866,7 @@ public class garage : MonoBehaviour
             web.RegisterPartIntoWeb(cp, cp.transform.position, cp.transform.rotation);
 
             if (cp.isBalloon) {
-                CoL += movement * ((float)cp.thrust / (float)totalLift);
+                CoL += movement * ((float)cp.thrust / totalLift);
             }
 
             COM += movement * cp.mass / totalMass;

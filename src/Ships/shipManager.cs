@@ -798,10 +798,10 @@ public partial class shipManager : NetworkBehaviour
         get => _team;
         set
         {
-            if (_team == (int)value)
+            if (_team == value)
                 return;
             int last = team;
-            _team = (int)value;
+            _team = value;
             if (GMData.GMDataScript.matchStarted)
                 ignoreTeamDamage = true;
 

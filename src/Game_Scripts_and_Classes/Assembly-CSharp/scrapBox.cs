@@ -18,7 +18,7 @@ public class scrapBox : Activatable {
 
 	private int scrapHash;
 	public float GetMaxScrap(){
-		return (float)maxScrap;
+		return maxScrap;
 
 	}
 	public float scrapCount{

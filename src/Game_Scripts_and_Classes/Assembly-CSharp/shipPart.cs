@@ -106,7 +106,7 @@ public class shipPart : MonoBehaviour {
 		}
 	}
 
-	public float hpPercent(){return (float)hp / (float)props.maxHp;}
+	public float hpPercent(){return (float)hp / props.maxHp;}
 
 	void Awake(){
 		initialize += InitSelf;
@@ -168,11 +168,11 @@ public class shipPart : MonoBehaviour {
 	}
 
 	public int GetDamageHash(int damage){
-		return damage + ((int)partNum << 16);
+		return damage + (partNum << 16);
 	}
 
 	public int GetHitpointHash(){
-		return hp + ((int)partNum << 16);
+		return hp + (partNum << 16);
 	}
 
 
@@ -237,7 +237,7 @@ public class shipPart : MonoBehaviour {
 		case 2:
 			{
 				var ss = GetComponent<scrapBox> ();
-				ss.scrapCount = (float)value / (float)10;
+				ss.scrapCount = (float)value / 10;
 				break;
 			}
 		case 3:
@@ -274,7 +274,7 @@ public class shipPart : MonoBehaviour {
 				if (go) {
 					tu.user = go ? go.GetComponent<playercontrol>() : null;
 					tu.DetermineIfActive ();
-					if (!(bool) go) {
+					if (!go) {
 						return;
 					}
 					var plcn = go.GetComponent<playercontrol> ();
@@ -541,7 +541,7 @@ public class shipPart : MonoBehaviour {
 
 	void DisableSelf(){
 		if (sm && debris & sm.isClient) {
-			GameObject inst = Instantiate (debris) as GameObject;
+			GameObject inst = Instantiate (debris);
 			inst.transform.position = transform.TransformPoint (props.COMOff);
 			inst.transform.rotation = transform.rotation;
 			Destroy (inst, 2);

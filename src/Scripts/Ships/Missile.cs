@@ -71,9 +71,9 @@ public class Missile : projectile
             ushort partNum = GetComponent<shipPart>().partNum;
             Vector3 pos = transform.position;
 
-            syncMessage.AddEntry(partNum, (byte)13, BitConverter.ToUInt32(BitConverter.GetBytes(pos.x), 0));
-            syncMessage.AddEntry(partNum, (byte)14, BitConverter.ToUInt32(BitConverter.GetBytes(pos.y), 0));
-            syncMessage.AddEntry(partNum, (byte)15, BitConverter.ToUInt32(BitConverter.GetBytes(pos.z), 0));
+            syncMessage.AddEntry(partNum, 13, BitConverter.ToUInt32(BitConverter.GetBytes(pos.x), 0));
+            syncMessage.AddEntry(partNum, 14, BitConverter.ToUInt32(BitConverter.GetBytes(pos.y), 0));
+            syncMessage.AddEntry(partNum, 15, BitConverter.ToUInt32(BitConverter.GetBytes(pos.z), 0));
         }
     }
 

@@ -65,7 +65,7 @@ public class Capacitor : MonoBehaviour
 		sm.getCapacitorPressure -= GivePressure;
 		sm.RemoveCapacitor(this);
 		pressureStored = 0;
-		if ((bool)smokeScreenPrefab && sm.qualityLevel < 3 && sm.isClient)
+		if (smokeScreenPrefab && sm.qualityLevel < 3 && sm.isClient)
 		{
 			Object.Destroy(Object.Instantiate(smokeScreenPrefab, base.transform.TransformPoint(partData.props.COMOff), Quaternion.identity), 35f);
 			if (sm.qualityLevel < 2)
@@ -114,8 +114,8 @@ public class Capacitor : MonoBehaviour
 			lastPressure = pressureStored;
 			for (i = 0; i < pumps.Length; i++)
 			{
-				pumps[i].localPosition = Vector3.Lerp(pumpDown, pumpUp, (float)pressureStored / (float)pressureMax);
-				pumps[i].localScale = Vector3.Lerp(pumpDownScale, pumpUpScale, (float)pressureStored / (float)pressureMax);
+				pumps[i].localPosition = Vector3.Lerp(pumpDown, pumpUp, (float)pressureStored / pressureMax);
+				pumps[i].localScale = Vector3.Lerp(pumpDownScale, pumpUpScale, (float)pressureStored / pressureMax);
 			}
 		}
 	}

@@ -56,7 +56,7 @@ public class CargoBailer : MonoBehaviour
 			for (int i = 0; i < networkEndPoint.GetCapacity(); i++)
 			{
 				CargoParcel cargoInSlot = networkEndPoint.GetCargoInSlot(i);
-				if ((bool)cargoInSlot)
+				if (cargoInSlot)
 				{
 					playercontrol.localPC.cmds.auxiliaryCommands.CmdTakeCargoFromPad(sm.gameObject, networkEndPoint.sp.partNum, cargoInSlot.id);
 					playercontrol.localPC.cmds.CmdMoveParcel(cargoInSlot.id, dumpLocation.position);

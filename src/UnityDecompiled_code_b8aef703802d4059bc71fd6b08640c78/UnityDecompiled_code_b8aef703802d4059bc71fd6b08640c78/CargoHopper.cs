@@ -28,7 +28,7 @@ public class CargoHopper : MonoBehaviour
 		if (sm.HasAuthority())
 		{
 			CargoParcel component = c.GetComponent<CargoParcel>();
-			if ((bool)component)
+			if (component)
 			{
 				AddParcelToPads(component);
 			}

@@ -11,13 +11,13 @@ public class CargoOnPad : Activatable
 
 	public override bool Activate(playercontrol activator)
 	{
-		if (activator.inventory.CanPickUpTool(9) && (bool)pad.GetCargoInSlot(slot))
+		if (activator.inventory.CanPickUpTool(9) && pad.GetCargoInSlot(slot))
 		{
 			activator.cmds.CmdTakeCargoFromPad(pad.sp.sm.gameObject, pad.sp.partNum, pad.GetCargoInSlot(slot).id);
 			UIAudiomanager.UIAM.takeParcel.Play();
 			return true;
 		}
-		if ((bool)activator.activeTool && (bool)activator.activeTool.GetComponent<InventoryCargo>() && pad.Activate(activator))
+		if (activator.activeTool && activator.activeTool.GetComponent<InventoryCargo>() && pad.Activate(activator))
 		{
 			return true;
 		}
@@ -32,7 +32,7 @@ public class CargoOnPad : Activatable
 	public override string GetNote()
 	{
 		playercontrol localPC = playercontrol.localPC;
-		bool flag = (bool)localPC.activeTool && (bool)localPC.activeTool.GetComponent<InventoryCargo>();
+		bool flag = localPC.activeTool && localPC.activeTool.GetComponent<InventoryCargo>();
 		if (!pad.SlotOccupied(slot))
 		{
 			return pad.GetNote();

@@ -72,20 +72,20 @@ public class balloon : MonoBehaviour
 	public void RecalcLift(int damage)
 	{
 		float effectiveness = partData.effectiveness;
-		float num = Mathf.Clamp01(2f * (float)(partData.hp + damage) / (float)partData.props.maxHp);
-		sm.totalLift -= (int)((float)lift * num);
+		float num = Mathf.Clamp01(2f * (partData.hp + damage) / partData.props.maxHp);
+		sm.totalLift -= (int)(lift * num);
 		if (sm.totalLift > 0)
 		{
-			sm.CoL -= (base.transform.localPosition + base.transform.localRotation * centerOfLift - sm.CoL) * (float)lift * num / sm.totalLift;
+			sm.CoL -= (base.transform.localPosition + base.transform.localRotation * centerOfLift - sm.CoL) * lift * num / sm.totalLift;
 		}
 		else
 		{
 			sm.CoL = Vector3.zero;
 		}
-		sm.totalLift += (int)((float)lift * effectiveness);
+		sm.totalLift += (int)(lift * effectiveness);
 		if (sm.totalLift > 0)
 		{
-			sm.CoL += (base.transform.localPosition + base.transform.localRotation * centerOfLift - sm.CoL) * (float)lift * effectiveness / sm.totalLift;
+			sm.CoL += (base.transform.localPosition + base.transform.localRotation * centerOfLift - sm.CoL) * lift * effectiveness / sm.totalLift;
 		}
 		else
 		{
@@ -97,7 +97,7 @@ public class balloon : MonoBehaviour
 	public void RecalcSubmersibleBuoyancy(int damage)
 	{
 		float effectiveness = partData.effectiveness;
-		float num = Mathf.Clamp01(2f * (float)(partData.hp + damage) / (float)partData.props.maxHp);
+		float num = Mathf.Clamp01(2f * (partData.hp + damage) / partData.props.maxHp);
 		sm.submersibleBuoyancy -= buoyancy / 10f * (num - effectiveness);
 	}
 }

@@ -70,7 +70,7 @@ public class BoardingAxe : toolBase
 		{
 			a.SetTrigger(PrimaryAnimHash);
 			am.hitMode = 0;
-			if ((bool)fadeAnim)
+			if (fadeAnim)
 			{
 				fadeAnim.SetTrigger("startFade");
 			}
@@ -102,18 +102,18 @@ public class BoardingAxe : toolBase
 		}
 		if (num == 0)
 		{
-			if ((bool)partHitPs)
+			if (partHitPs)
 			{
 				partHitPs.Play();
 			}
 		}
 		else if (num == 1)
 		{
-			if ((bool)fadeAnim)
+			if (fadeAnim)
 			{
 				fadeAnim.SetTrigger("addSplat");
 			}
-			if ((bool)playerHitPs)
+			if (playerHitPs)
 			{
 				playerHitPs.Play();
 			}
@@ -132,18 +132,18 @@ public class BoardingAxe : toolBase
 		pc.cmds.CmdMeleeHitEffect();
 		if (num == 0)
 		{
-			if ((bool)secondaryPartHitPs)
+			if (secondaryPartHitPs)
 			{
 				secondaryPartHitPs.Play();
 			}
 		}
 		else if (num == 1)
 		{
-			if ((bool)fadeAnim && fadeSecondary)
+			if (fadeAnim && fadeSecondary)
 			{
 				fadeAnim.SetTrigger("addSplat");
 			}
-			if ((bool)secondaryPlayerHitPs)
+			if (secondaryPlayerHitPs)
 			{
 				secondaryPlayerHitPs.Play();
 			}
@@ -162,7 +162,7 @@ public class BoardingAxe : toolBase
 			{
 				pc.GetComponent<commands>().SecondaryAttack();
 			}
-			if ((bool)fadeAnim && fadeSecondary)
+			if (fadeAnim && fadeSecondary)
 			{
 				fadeAnim.SetTrigger("startFade");
 			}
@@ -182,10 +182,10 @@ public class BoardingAxe : toolBase
 			{
 				QuestManager.qm.AdvanceChallenge(duelChallenge, 1);
 			}
-			if (doBoardingChallenge && (bool)pc.activePlatform)
+			if (doBoardingChallenge && pc.activePlatform)
 			{
 				shipManager component = pc.activePlatform.root.GetComponent<shipManager>();
-				if ((bool)component && component.team != pc.hpModule.team)
+				if (component && component.team != pc.hpModule.team)
 				{
 					QuestManager.qm.AdvanceChallenge(boardingChallenge, 1);
 				}
@@ -195,7 +195,7 @@ public class BoardingAxe : toolBase
 				return;
 			}
 			shipManager component2 = pc.activePlatform.root.GetComponent<shipManager>();
-			if ((bool)component2 && component2.team == pc.hpModule.team)
+			if (component2 && component2.team == pc.hpModule.team)
 			{
 				QuestManager.qm.AdvanceChallenge(counterBoardingChallenge, 1);
 			}
@@ -204,7 +204,7 @@ public class BoardingAxe : toolBase
 
 	public override void RegisterPartDamage(shipPart sp, int damage, bool destroyed)
 	{
-		if ((bool)sp.sm && sp.sm.team == pc.hpModule.team)
+		if (sp.sm && sp.sm.team == pc.hpModule.team)
 		{
 			return;
 		}
@@ -217,15 +217,15 @@ public class BoardingAxe : toolBase
 		{
 			return;
 		}
-		if (doEngineChallenge && (bool)sp.GetComponent<engine>())
+		if (doEngineChallenge && sp.GetComponent<engine>())
 		{
 			QuestManager.qm.AdvanceChallenge(engineChallenge, 1);
 		}
-		if (doCabinetChallenge && (bool)sp.GetComponent<toolCabinent>())
+		if (doCabinetChallenge && sp.GetComponent<toolCabinent>())
 		{
 			QuestManager.qm.AdvanceChallenge(cabinetChallenge, 1);
 		}
-		if (doChambersChallenge && (bool)sp.GetComponent<reconPod>())
+		if (doChambersChallenge && sp.GetComponent<reconPod>())
 		{
 			QuestManager.qm.AdvanceChallenge(chambersChallenge, 1);
 		}

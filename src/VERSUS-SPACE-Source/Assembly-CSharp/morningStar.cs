@@ -69,11 +69,11 @@ public class morningStar : toolBase
 	{
 		base.RegisterPartRepair(sp, damage);
 		QuestManager.qm.AdvanceChallenge(partRepairQuest, damage);
-		if ((bool)sp.GetComponent<engine>())
+		if (sp.GetComponent<engine>())
 		{
 			QuestManager.qm.AdvanceChallenge(engineRepairQuest, damage);
 		}
-		else if ((bool)sp.GetComponent<fixedCannon>() || (bool)sp.GetComponent<turret>())
+		else if (sp.GetComponent<fixedCannon>() || sp.GetComponent<turret>())
 		{
 			QuestManager.qm.AdvanceChallenge(weaponRepairQuest, damage);
 		}

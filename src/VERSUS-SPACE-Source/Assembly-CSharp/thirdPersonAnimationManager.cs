@@ -178,7 +178,7 @@ public class thirdPersonAnimationManager : MonoBehaviour
 	{
 		leftFootStartPos = lFootIK.localPosition;
 		rightFootStartPos = rFootIK.localPosition;
-		if ((bool)pc)
+		if (pc)
 		{
 			if (!pc.isClient)
 			{
@@ -232,7 +232,7 @@ public class thirdPersonAnimationManager : MonoBehaviour
 
 	public void OverrideIKTargets(Transform leftFoot, Transform rightFoot, Transform leftHand, Transform rightHand)
 	{
-		if ((bool)leftFoot)
+		if (leftFoot)
 		{
 			leftFootIKSolver.target = leftFoot;
 			leftFootIKSolver.blend = 1f;
@@ -242,7 +242,7 @@ public class thirdPersonAnimationManager : MonoBehaviour
 			leftFootIKSolver.target = null;
 			leftFootIKSolver.blend = 0f;
 		}
-		if ((bool)rightFoot)
+		if (rightFoot)
 		{
 			rightFootIKSolver.target = rightFoot;
 			rightFootIKSolver.blend = 1f;
@@ -252,7 +252,7 @@ public class thirdPersonAnimationManager : MonoBehaviour
 			rightFootIKSolver.target = null;
 			rightFootIKSolver.blend = 0f;
 		}
-		if ((bool)leftHand)
+		if (leftHand)
 		{
 			leftIKSolver.target = leftHand;
 			leftIKSolver.blend = 1f;
@@ -262,7 +262,7 @@ public class thirdPersonAnimationManager : MonoBehaviour
 			leftIKSolver.target = null;
 			leftIKSolver.blend = 0f;
 		}
-		if ((bool)rightHand)
+		if (rightHand)
 		{
 			rightIKSolver.target = rightHand;
 			rightIKSolver.blend = 1f;
@@ -303,7 +303,7 @@ public class thirdPersonAnimationManager : MonoBehaviour
 	public void OverrideAnimation(int t)
 	{
 		animationOverride = t;
-		if ((bool)skeleton)
+		if (skeleton)
 		{
 			skeleton.SetInteger(turretModeHash, t);
 			if (t > 0)
@@ -360,7 +360,7 @@ public class thirdPersonAnimationManager : MonoBehaviour
 
 	private void Update()
 	{
-		if (!pc || ((bool)rFootController && pc.squareDistanceFromPlayer < maxIKDistanceSquared && !OverridingAnimation()))
+		if (!pc || (rFootController && pc.squareDistanceFromPlayer < maxIKDistanceSquared && !OverridingAnimation()))
 		{
 			PlantFeet();
 		}
@@ -530,7 +530,7 @@ public class thirdPersonAnimationManager : MonoBehaviour
 
 	public void setWalkingState(bool isWalking)
 	{
-		if (base.enabled && (bool)skeleton && skeleton.isInitialized)
+		if (base.enabled && skeleton && skeleton.isInitialized)
 		{
 			skeleton.SetBool("isMoving", isWalking);
 		}
@@ -617,7 +617,7 @@ public class thirdPersonAnimationManager : MonoBehaviour
 		if (base.enabled)
 		{
 			skeleton.SetTrigger("Primary Attack");
-			if ((bool)activeTool)
+			if (activeTool)
 			{
 				activeTool.GetComponent<Revolver>().FireEffects(hp);
 			}

@@ -422,7 +422,7 @@ public class TileSelector : MonoBehaviour
 		{
 			favoriteTile.transform.SetAsFirstSibling();
 		}
-		tileContainer.sizeDelta = new Vector2(tileContainer.sizeDelta.x, (float)(activeTileCount / tilesPerRow  + 1)* tileHeight);
+		tileContainer.sizeDelta = new Vector2(tileContainer.sizeDelta.x, (activeTileCount / tilesPerRow  + 1)* tileHeight);
 		LayoutRebuilder.ForceRebuildLayoutImmediate(tileLayout);
 	}
 

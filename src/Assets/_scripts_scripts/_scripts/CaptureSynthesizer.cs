@@ -122,7 +122,7 @@ public class CaptureSynthesizer : MonoBehaviour
         {
             mapMarkerSprite.color = uncontrolledColor;
         }
-        if ((bool)closestShip & playercontrol.localPC && closestShip.team == playercontrol.localPC.hpModule.team)
+        if (closestShip & playercontrol.localPC && closestShip.team == playercontrol.localPC.hpModule.team)
         {
             lostControl = true;
         }
@@ -162,7 +162,7 @@ public class CaptureSynthesizer : MonoBehaviour
         reward[CargoParcel.allCargoDatas.cargoDatas[41].packagingIndex] = 100;
         CargoParcel.CargoItem rewardCargo = (CargoParcel.CargoItem)buildPrefabs.bpf.GetRandomReward();
         reward[rewardCargo.CargoToIndex()] = 100000 / CargoParcel.allCargoDatas.cargoDatas[(int)rewardCargo].goldValue;
-        if ((bool)playercontrol.localPC & !wasActive)
+        if (playercontrol.localPC & !wasActive)
         {
             NotificationCenter.Notify("Synthesizer active. The nearest functioning ship will claim its contents.");
             UI_HUDManager.CompassMarker m = new UI_HUDManager.CompassMarker(capturePoint, 400f, false);
@@ -190,9 +190,9 @@ public class CaptureSynthesizer : MonoBehaviour
     public void UnlockSynthesizer()
     {
         active = false;
-        if ((bool)playercontrol.localPC)
+        if (playercontrol.localPC)
         {
-            if ((bool)closestShip && GMData.GMDataScript.AreTeamsAllied(closestShip.team, playercontrol.localPC.hpModule.team))
+            if (closestShip && GMData.GMDataScript.AreTeamsAllied(closestShip.team, playercontrol.localPC.hpModule.team))
             {
                 NotificationCenter.Notify("Synthesizer unlocked. Your crew claimed the contents.");
                 QuestManager.qm.AdvanceQuestObjective(16, 1, 1);
@@ -207,7 +207,7 @@ public class CaptureSynthesizer : MonoBehaviour
             }
             a.SetFloat("time", 2f);
         }
-        if (commands.cmds.isServer & (bool)closestShip)
+        if (commands.cmds.isServer & closestShip)
         {
             GMData.GMDataScript.GiveResourceRewardToTeam(closestShip.team, reward, 10);
             if (GMData.GMDataScript.CompletePotentialBonusActivity(3))

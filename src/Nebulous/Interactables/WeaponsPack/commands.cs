@@ -75,7 +75,7 @@ public partial class commands : NetworkBehaviour
 					{
 						this.MatchDamageToProjectile(orphan, orphan.hp, false);
 					}
-					totalDamage += (float)orphan.hp;
+					totalDamage += orphan.hp;
 					damageManager.instantKillPart(orphan);
 				}
 			}
@@ -230,12 +230,12 @@ public partial class commands : NetworkBehaviour
 				{
 					if (base.isLocalPlayer)
 					{
-						this.MatchDamageToProjectile(shipPart, (int)shipPart.hp, false);
+						this.MatchDamageToProjectile(shipPart, shipPart.hp, false);
 					}
-					totalDamage += (int)shipPart.hp;
+					totalDamage += shipPart.hp;
 					if (base.isLocalPlayer && playercontrol.localPC.activeTool)
 					{
-						playercontrol.localPC.activeTool.RegisterPartDamage(shipPart, (int)shipPart.hp, true);
+						playercontrol.localPC.activeTool.RegisterPartDamage(shipPart, shipPart.hp, true);
 					}
 					damageManager.instantKillPart(shipPart);
 				}
@@ -326,7 +326,7 @@ public partial class commands : NetworkBehaviour
 	[ClientRpc]
 	private void RpcRefuseRepairs(float t)
 	{
-		ChatManager.chatManager.AddMessage("Ship recently damaged. Available in: " + t.ToString("##.0") + " seconds", null, new Color?(Color.red), FontStyles.Normal, false, false, null);
+		ChatManager.chatManager.AddMessage("Ship recently damaged. Available in: " + t.ToString("##.0") + " seconds", null, Color.red, FontStyles.Normal, false, false, null);
 	}
 
 	private IEnumerator RepairWave(shipManager sm)
@@ -622,7 +622,7 @@ public partial class commands : NetworkBehaviour
 					gameTeamData.captainPingIndex = UI_HUDManager.HUDCanvas.AddCompassMarker(compassIcon, new UI_HUDManager.CompassMarker(Vector2Int.zero, globalLocation), "", true, true, true);
 					if (alert && !this.pc.isLocalPlayer)
 					{
-						ChatManager.chatManager.AddMessage("Captain " + this.pc.hpModule.alias + " has issued a ping!", null, new Color?(Color.grey), FontStyles.Italic, false, false, null);
+						ChatManager.chatManager.AddMessage("Captain " + this.pc.hpModule.alias + " has issued a ping!", null, Color.grey, FontStyles.Italic, false, false, null);
 						return;
 					}
 				}
@@ -643,7 +643,7 @@ public partial class commands : NetworkBehaviour
 					gameTeamData.crewPingIndex = UI_HUDManager.HUDCanvas.AddCompassMarker(compassIcon, new UI_HUDManager.CompassMarker(Vector2Int.zero, globalLocation), "", true, true, true);
 					if (alert && !this.pc.isLocalPlayer)
 					{
-						ChatManager.chatManager.AddMessage(this.pc.hpModule.alias + " has issued a ping!", null, new Color?(Color.grey), FontStyles.Italic, false, false, null);
+						ChatManager.chatManager.AddMessage(this.pc.hpModule.alias + " has issued a ping!", null, Color.grey, FontStyles.Italic, false, false, null);
 						return;
 					}
 				}
@@ -683,14 +683,14 @@ public partial class commands : NetworkBehaviour
 				Debug.LogError("Fired cannon with no ship");
 				return;
 			}
-			fixedCannon component = commands.GetPartFromShip(ship, (ushort)(p << (int)this.ShowPart >> (int)this.ShowPart)).GetComponent<fixedCannon>();
+			fixedCannon component = commands.GetPartFromShip(ship, (ushort)(p << this.ShowPart >> this.ShowPart)).GetComponent<fixedCannon>();
 			if (!component)
 			{
-				Debug.LogError("Fired a non-cannon: " + ((ushort)(p << (int)this.ShowPart >> (int)this.ShowPart)).ToString());
+				Debug.LogError("Fired a non-cannon: " + ((ushort)(p << this.ShowPart >> this.ShowPart)).ToString());
 				this.RpcFireCannon(ship, p);
 				return;
 			}
-			int shotIndex = (int)(p >> (int)this.MaskPart);
+			int shotIndex = (p >> this.MaskPart);
 			component.NetFire((ushort)shotIndex, base.isClient);
 		}
 		this.RpcFireCannon(ship, p);
@@ -711,11 +711,11 @@ public partial class commands : NetworkBehaviour
 			p = this.ApplyCellShift(p);
 		}
 		fixedCannon component = commands.GetPartFromShip(ship, pnum).GetComponent<fixedCannon>();
-		if ((int)i < 0 || (int)i >= component.pArray.Length)
+		if (i < 0 || i >= component.pArray.Length)
 		{
 			return;
 		}
-		projectile projectile = component.pArray[(int)i];
+		projectile projectile = component.pArray[i];
 		if (base.isClient)
 		{
 			projectile.transform.localPosition = (onTarget ? onTarget.transform.TransformPoint(p) : p);
@@ -728,7 +728,7 @@ public partial class commands : NetworkBehaviour
 	{
 		if (!(base.isServer | base.isLocalPlayer) && ship)
 		{
-			projectile projectile = commands.GetPartFromShip(ship, p).GetComponent<fixedCannon>().pArray[(int)i];
+			projectile projectile = commands.GetPartFromShip(ship, p).GetComponent<fixedCannon>().pArray[i];
 			projectile.transform.localPosition = (onTarget ? onTarget.transform.TransformPoint(poi) : this.ApplyCellShift(poi));
 			projectile.Detonate(onTarget);
 		}
@@ -739,8 +739,8 @@ public partial class commands : NetworkBehaviour
 	{
 		if (!(base.isServer | this.ClientHasAuthority()) && ship)
 		{
-			fixedCannon component = commands.GetPartFromShip(ship, (ushort)(p << (int)this.ShowPart >> (int)this.ShowPart)).GetComponent<fixedCannon>();
-			ushort shotIndex = (ushort)(p >> (int)this.MaskPart);
+			fixedCannon component = commands.GetPartFromShip(ship, (ushort)(p << this.ShowPart >> this.ShowPart)).GetComponent<fixedCannon>();
+			ushort shotIndex = (ushort)(p >> this.MaskPart);
 			component.NetFire(shotIndex, !this.ClientHasAuthority());
 		}
 	}

@@ -13,7 +13,7 @@ public class CanvasRescaler : MonoBehaviour
         h = Screen.height;
         w = Screen.width;
 
-        if((float)w / (float)h > (cs.referenceResolution.x / cs.referenceResolution.y))
+        if((float)w / h > (cs.referenceResolution.x / cs.referenceResolution.y))
         {
             cs.matchWidthOrHeight = 1;
         }

@@ -26,7 +26,7 @@ public class ChallengeEntry : MonoBehaviour, IPointerEnterHandler
 
     public void SetProgress(int x, int outOf)
     {
-        progressBar.sizeDelta = new Vector2(width * Mathf.Clamp01((float)x / (float)outOf), progressBar.sizeDelta.y);
+        progressBar.sizeDelta = new Vector2(width * Mathf.Clamp01((float)x / outOf), progressBar.sizeDelta.y);
 
         challengeProgress.text = x.ToString() + "/" + outOf.ToString();
     }

@@ -74,7 +74,7 @@ public class playerHP : NetworkBehaviour
             }
             if (!isLocalPlayer & pc.tpam)
             {
-                pc.tpam.SetGlow(Mathf.Clamp01(((float)hp / (float)hpMax)));
+                pc.tpam.SetGlow(Mathf.Clamp01(((float)hp / hpMax)));
                 if (lastDamagedBy)
                 {
                     pc.tpam.DamagePunch(lastDamagedBy.transform.position);

@@ -233,7 +233,7 @@ public class MagneticShipRepulsor : MonoBehaviour
                 dist = delta.magnitude;
                 if (dist > 300) continue; //Check if in 300 meter range before doing other calculations
 
-                float groupNum = (float)Mathf.Clamp(activeCount, 0, 2);
+                float groupNum = Mathf.Clamp(activeCount, 0, 2);
 
                 dist -= sm.sProps.berth/2 + loopShip.sProps.berth/2 + extraRange;
 

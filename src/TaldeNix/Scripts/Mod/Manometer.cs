@@ -12,7 +12,7 @@ public class manometer : MonoBehaviour
     {
         if (!playercontrol.localPC)
         {
-            Destroy((Object)this);
+            Destroy(this);
             enabled = false;
             Destroy(controller);
             return;
@@ -26,7 +26,7 @@ public class manometer : MonoBehaviour
     {
         if (ship.pressureMax > 0)
         {
-            controller.SetFloat(blendHash, (float)ship.pressureReq / (float)ship.pressureMax * 0.49f, dampTime, Time.deltaTime);
+            controller.SetFloat(blendHash, (float)ship.pressureReq / ship.pressureMax * 0.49f, dampTime, Time.deltaTime);
         }
     }
 }

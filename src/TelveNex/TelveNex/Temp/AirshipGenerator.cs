@@ -283,7 +283,7 @@ public static class AirshipGenerator
                         connection_null[x, y, z] = true;
                         connections[x, y, z] = new List<ConnectionToPart>();
                     }
-                    connections[x, y, z].Add(new ConnectionToPart(rotatedDirection, (int)connection.connectionType, i));
+                    connections[x, y, z].Add(new ConnectionToPart(rotatedDirection, connection.connectionType, i));
                 }
             }
         }
@@ -1653,7 +1653,7 @@ public static class AirshipGenerator
 
         CellData cell = CellManager.cellManager.GetCellData(cellCoord);
 
-        if ((bool)cell)
+        if (cell)
         {
             foreach (playercontrol player in cell.nearbyPlayers)
             {

@@ -132,7 +132,7 @@ public class SubVehicle : Rideable, ICannonAuthoritySource
     void SyncState(shipPart.BuildableSyncMessage syncMessage) {
         ushort partNum = sp.partNum;
         if (lastUser) {
-            syncMessage.AddEntry(sp.partNum, (ushort)37, lastUser.GetComponent<NetworkIdentity>().netId.Value);
+            syncMessage.AddEntry(sp.partNum, 37, lastUser.GetComponent<NetworkIdentity>().netId.Value);
         }
         if (!docked) {
             syncMessage.AddEntry(partNum, 35, System.BitConverter.ToUInt32(System.BitConverter.GetBytes(lastPositionReceived.x), 0));
@@ -141,7 +141,7 @@ public class SubVehicle : Rideable, ICannonAuthoritySource
             syncMessage.AddEntry(partNum, 38, 0);
         }
         else {
-            syncMessage.AddEntry(sp.partNum, (ushort)39, potentialDock.sp.sm.GetComponent<NetworkIdentity>().netId.Value);
+            syncMessage.AddEntry(sp.partNum, 39, potentialDock.sp.sm.GetComponent<NetworkIdentity>().netId.Value);
             syncMessage.AddEntry(sp.partNum, 40, potentialDock.sp.partNum);
         }
     }

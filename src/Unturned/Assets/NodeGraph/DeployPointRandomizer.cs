@@ -642,19 +642,19 @@ public class DeployPointRandomizer : MonoBehaviour
     {
         if (level > 1)
         {
-            ChatManager.chatManager.AddMessage("You can only invest in an outpost at rank 1.", null, new Color?(Color.red), FontStyles.Normal, false, false, null);
+            ChatManager.chatManager.AddMessage("You can only invest in an outpost at rank 1.", null, Color.red, FontStyles.Normal, false, false, null);
             return;
         }
 
         if (xp >= xpPerLevel)
         {
-            ChatManager.chatManager.AddMessage("This outpost is already ready to rank up.", null, new Color?(Color.red), FontStyles.Normal, false, false, null);
+            ChatManager.chatManager.AddMessage("This outpost is already ready to rank up.", null, Color.red, FontStyles.Normal, false, false, null);
             return;
         }
 
         if (upgradeCost.GetResource().Any(rc => QuestManager.qm.resourceStockpile.resources[rc.resource.CargoToIndex()] < rc.cost))
         {
-            ChatManager.chatManager.AddMessage("Insufficient resources to invest.", null, new Color?(Color.red), FontStyles.Normal, false, false, null);
+            ChatManager.chatManager.AddMessage("Insufficient resources to invest.", null, Color.red, FontStyles.Normal, false, false, null);
             return;
         }
 
@@ -680,7 +680,7 @@ public class DeployPointRandomizer : MonoBehaviour
         // Recheck for server
         if (!IsUpgradeAvailable((int)q))
         {
-            ChatManager.chatManager.AddMessage("Upgrade is not available.", null, new Color?(Color.red), FontStyles.Normal, false, false, null);
+            ChatManager.chatManager.AddMessage("Upgrade is not available.", null, Color.red, FontStyles.Normal, false, false, null);
             return;
         }
 

@@ -79,7 +79,7 @@ public class Sail : Turnable
     {
         sm = transform.root.GetComponent<shipManager>();
         sm.applyThrustsCallback += ApplyThrust;
-        forwardDirection = (Vector3)(transform.localRotation * forwardDirection);
+        forwardDirection = (transform.localRotation * forwardDirection);
         sm.SubscribeFinalize(FindConnectedSails);
         if (sm.isAI)
             desiredFolded = 1;
@@ -173,7 +173,7 @@ public class Sail : Turnable
     public void GetThrust()
     {
         f = forwardDirection;
-        Vector3 localF = (Vector3)(sm.transform.localRotation * forwardDirection);
+        Vector3 localF = (sm.transform.localRotation * forwardDirection);
 
         windAlignment = Vector3.Angle(sailDirection.forward, sm.wind);
         alignment = alignmentCurve.Evaluate(windAlignment);

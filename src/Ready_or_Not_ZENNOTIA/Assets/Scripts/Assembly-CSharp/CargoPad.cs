@@ -67,7 +67,7 @@ public class CargoPad : Activatable, CargoReceiver
     {
         foreach (CargoParcel cargoParcel in cargos)
         {
-            if ((bool)cargoParcel)
+            if (cargoParcel)
             {
                 syncMessage.AddEntry(sp.partNum, 8, (uint)cargoParcel.id);
             }
@@ -76,7 +76,7 @@ public class CargoPad : Activatable, CargoReceiver
 
     public bool SlotOccupied(int s)
     {
-        return (bool)cargos[s];
+        return cargos[s];
     }
 
     private void DropContents()
@@ -86,7 +86,7 @@ public class CargoPad : Activatable, CargoReceiver
             commands cmds = playercontrol.localPC.cmds;
             for (int i = 0; i < cargoCapacity; i++)
             {
-                if ((bool)cargos[i])
+                if (cargos[i])
                 {
                     cmds.CmdMoveParcel(cargos[i].id, parcelsOnPad[i].transform.position);
                     sm.cargoWeight -= cargoWeight;
@@ -103,7 +103,7 @@ public class CargoPad : Activatable, CargoReceiver
             }
             for (int j = 0; j < cargoCapacity; j++)
             {
-                if ((bool)cargos[j])
+                if (cargos[j])
                 {
                     sm.cargoWeight -= cargoWeight;
                     sm.sProps.loadedCargoCount--;
@@ -129,11 +129,11 @@ public class CargoPad : Activatable, CargoReceiver
 
     public override bool Activate(playercontrol activator)
     {
-        if ((bool)activator && activator.inventory.CanPickUpTool(9))
+        if (activator && activator.inventory.CanPickUpTool(9))
         {
             return GiveCargoToPlayer(activator);
         }
-        if ((bool)activator && (bool)activator.activeTool && (bool)activator.activeTool.GetComponent<InventoryCargo>())
+        if (activator && activator.activeTool && activator.activeTool.GetComponent<InventoryCargo>())
         {
             return TakeCargoFromPlayer(activator);
         }
@@ -147,7 +147,7 @@ public class CargoPad : Activatable, CargoReceiver
 
     public bool Deposit(playercontrol activator)
     {
-        if (!(bool)activator || !(bool)activator.activeTool || !(bool)activator.activeTool.GetComponent<InventoryCargo>())
+        if (!activator || !activator.activeTool || !activator.activeTool.GetComponent<InventoryCargo>())
         {
             return false;
         }
@@ -164,7 +164,7 @@ public class CargoPad : Activatable, CargoReceiver
         {
             return;
         }
-        if ((bool)cargos[slot])
+        if (cargos[slot])
         {
             cargoCount--;
         }
@@ -184,7 +184,7 @@ public class CargoPad : Activatable, CargoReceiver
     {
         for (int i = 0; i < cargoCapacity; i++)
         {
-            if ((bool)cargos[i])
+            if (cargos[i])
             {
                 parcelsOnPad[i].transform.localScale = cargoVisibleScale;
                 parcelsOnPad[i].SetActive(value: true);
@@ -207,7 +207,7 @@ public class CargoPad : Activatable, CargoReceiver
             }
             for (int j = i + 1; j < cargoCapacity; j++)
             {
-                if ((bool)cargos[j])
+                if (cargos[j])
                 {
                     cargos[i] = cargos[j];
                     cargos[j] = null;
@@ -225,7 +225,7 @@ public class CargoPad : Activatable, CargoReceiver
     {
         for (int i = 0; i < cargoCapacity; i++)
         {
-            if ((bool)cargos[i] && (int)cargos[i].cargoType == cargoType)
+            if (cargos[i] && (int)cargos[i].cargoType == cargoType)
             {
                 return i;
             }
@@ -252,7 +252,7 @@ public class CargoPad : Activatable, CargoReceiver
     {
         foreach (CargoParcel cargoParcel in cargos)
         {
-            if ((bool)cargoParcel && cargoParcel.id == id)
+            if (cargoParcel && cargoParcel.id == id)
             {
                 return true;
             }
@@ -269,7 +269,7 @@ public class CargoPad : Activatable, CargoReceiver
     {
         for (int i = 0; i < cargoCapacity; i++)
         {
-            if ((bool)cargos[i])
+            if (cargos[i])
             {
                 Object.Destroy(cargos[i].gameObject);
                 cargos[i] = null;
@@ -343,7 +343,7 @@ public class CargoPad : Activatable, CargoReceiver
     {
         for (int slot = cargoCapacity - 1; slot > -1; slot--)
         {
-            if ((bool)cargos[slot])
+            if (cargos[slot])
             {
                 UIAudiomanager.UIAM.takeParcel.Play();
                 pc.cmds.CmdTakeCargoFromPad(sp.sm.gameObject, sp.partNum, GetCargoInSlot(slot).id);
@@ -356,7 +356,7 @@ public class CargoPad : Activatable, CargoReceiver
     public override string GetNote()
     {
         playercontrol localPlayer = playercontrol.localPC;
-        bool holdingCargo = (bool)localPlayer.activeTool && (bool)localPlayer.activeTool.GetComponent<InventoryCargo>();
+        bool holdingCargo = localPlayer.activeTool && localPlayer.activeTool.GetComponent<InventoryCargo>();
         string note = "Cargo Pad Capacity: " + cargoCount + "/" + cargoCapacity + "\n";
         if (holdingCargo)
         {

@@ -67,7 +67,7 @@ public class Rideable : MonoBehaviour
 
 	private void PartDisabled()
 	{
-		if ((bool)userPC && userPC.isLocalPlayer)
+		if (userPC && userPC.isLocalPlayer)
 		{
 			DismountUser();
 		}
@@ -75,7 +75,7 @@ public class Rideable : MonoBehaviour
 
 	private void ShipDestroyed(shipManager sm)
 	{
-		if ((bool)userPC && userPC.isLocalPlayer)
+		if (userPC && userPC.isLocalPlayer)
 		{
 			DismountUser();
 		}
@@ -83,9 +83,9 @@ public class Rideable : MonoBehaviour
 
 	private void SyncState(shipPart.BuildableSyncMessage syncMessage)
 	{
-		if ((bool)user)
+		if (user)
 		{
-			syncMessage.AddEntry(sp.partNum, (ushort)36, user.GetComponent<NetworkIdentity>().netId.Value);
+			syncMessage.AddEntry(sp.partNum, 36, user.GetComponent<NetworkIdentity>().netId.Value);
 			if (handsFreeEnabled)
 			{
 				syncMessage.AddEntry(sp.partNum, 41, 0u);
@@ -124,7 +124,7 @@ public class Rideable : MonoBehaviour
 		activationFrame = true;
 		userPC.brain.activePart = activatable.gameObject;
 		playercontrol.activePlatform = null;
-		if ((bool)playercontrol.turretBody)
+		if (playercontrol.turretBody)
 		{
 			playercontrol.turretBody.OverrideIKTargets(leftFootTarget, rightFootTarget, leftHandTarget, rightHandTarget);
 			playercontrol.turretBody.gameObject.SetActive(true);
@@ -162,7 +162,7 @@ public class Rideable : MonoBehaviour
 
 	public virtual void DismountUser()
 	{
-		if ((bool)userPC)
+		if (userPC)
 		{
 			if (userPC.isLocalPlayer)
 			{
@@ -180,13 +180,13 @@ public class Rideable : MonoBehaviour
 					eulerAngles.z = 0f;
 					user.transform.eulerAngles = eulerAngles;
 				}
-				if ((bool)dismountPosition)
+				if (dismountPosition)
 				{
 					userPC.SnapToPosition(dismountPosition.position);
 				}
 				userPC.fpam.a.SetBool("hideArms", value: false);
 				userPC.brain.activePart = null;
-				if ((bool)userPC.turretBody)
+				if (userPC.turretBody)
 				{
 					userPC.turretBody.OverrideIKTargets(null, null, null, null);
 					userPC.turretBody.gameObject.SetActive(false);
@@ -203,7 +203,7 @@ public class Rideable : MonoBehaviour
 				userPC.activePlatform = base.transform;
 				userPC.GetPlatformRelativePosition();
 			}
-			else if ((bool)userPC)
+			else if (userPC)
 			{
 				if (handsFreeEnabled)
 				{
@@ -229,7 +229,7 @@ public class Rideable : MonoBehaviour
 		if (userPC.isLocalPlayer)
 		{
 			userPC.fpam.a.SetBool("hideArms", value: false);
-			if ((bool)userPC.turretBody)
+			if (userPC.turretBody)
 			{
 				userPC.turretBody.gameObject.SetActive(false);
 				userPC.turretBody.transform.parent = null;
@@ -263,7 +263,7 @@ public class Rideable : MonoBehaviour
 		{
 			userPC.fpam.a.SetBool("hideArms", value: true);
 			userPC.camCon.UnZoom();
-			if ((bool)userPC.turretBody)
+			if (userPC.turretBody)
 			{
 				userPC.turretBody.OverrideIKTargets(leftFootTarget, rightFootTarget, leftHandTarget, rightHandTarget);
 				userPC.turretBody.gameObject.SetActive(true);
@@ -303,9 +303,9 @@ public class Rideable : MonoBehaviour
 
 	protected virtual void Update()
 	{
-		if ((bool)userPC && userPC.isLocalPlayer)
+		if (userPC && userPC.isLocalPlayer)
 		{
-			if (!Cursor.visible & ((bool)ChatManager.chatManager && !ChatManager.chatManager.chatting))
+			if (!Cursor.visible & (ChatManager.chatManager && !ChatManager.chatManager.chatting))
 			{
 				if (!activationFrame & UniversalInput.currentInput.GetButtonDown(UniversalControl.activate) & networkManageDismount && userPC.brain.passTarg == null | (userPC.brain.passTarg == base.gameObject) | !handsFreeEnabled)
 				{
@@ -333,7 +333,7 @@ public class Rideable : MonoBehaviour
 			}
 			activationFrame = false;
 		}
-		if ((bool)userPC)
+		if (userPC)
 		{
 			if (userPC.isLocalPlayer)
 			{

@@ -77,7 +77,7 @@ public class UI_HangarManager : MonoBehaviour
             case cubeProps.tooltipType.RoundGun:
                 if (g.totalPressure > 0)
                 {
-                    partStatHolders[1].value.text = ((float)data.pressureDraw / (float)g.totalPressure).ToString("P1");
+                    partStatHolders[1].value.text = ((float)data.pressureDraw / g.totalPressure).ToString("P1");
                 }
                 else
                 {
@@ -88,7 +88,7 @@ public class UI_HangarManager : MonoBehaviour
                 partStatHolders[1].root.SetActive(true);
                 goto case cubeProps.tooltipType.BasicProp;
             case cubeProps.tooltipType.BasicG:
-                partStatHolders[1].value.text = ((float)data.pressure / (float)g.totalPressure).ToString("P1");
+                partStatHolders[1].value.text = ((float)data.pressure / g.totalPressure).ToString("P1");
                 partStatHolders[1].title.text = "% Max Pressure";
 
                 partStatHolders[1].root.SetActive(true);
@@ -107,7 +107,7 @@ public class UI_HangarManager : MonoBehaviour
                     }
                 }
 
-                partStatHolders[3].value.text = ((float)rebate / (float)g.totalPressure).ToString("P1");
+                partStatHolders[3].value.text = ((float)rebate / g.totalPressure).ToString("P1");
                 if (data.groupNum == -1)
                 {
                     partStatHolders[2].value.text = "Ungrouped";

@@ -48,7 +48,7 @@ public class ShipRollCorrector : MonoBehaviour
         sp.sm.SubscribeDraw(GetPressureDraw);
         rb = sp.sm.rb;
 
-        localUp = (Vector3)(transform.localRotation * localAxis);
+        localUp = (transform.localRotation * localAxis);
     }
 
     void GetPressureDraw(ref int draw)
@@ -67,7 +67,7 @@ public class ShipRollCorrector : MonoBehaviour
     {
         if(sp.active || alwaysOn)
         {
-            Vector3 up = (Vector3)(sp.sm.transform.rotation * localUp);
+            Vector3 up = (sp.sm.transform.rotation * localUp);
 
             float inertia = Mathf.Abs(Vector3.Dot(up, sp.sm.rb.inertiaTensor));
             inertia = Mathf.InverseLerp(0, 20000, inertia);
