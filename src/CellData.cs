@@ -582,8 +582,8 @@ public class CellData : MonoBehaviour
         spawnOffset = cardinalDirections[huntSpawnLocation] * 900f;
         spawnPoint = new Vector3((location.x - CellManager.cellManager.currentCell.x) * 1024,
             30, (location.y - CellManager.cellManager.currentCell.y) * 1024) + spawnOffset;
-        Vector2Int checkioli = CellManager.cellManager.GetCellOfPosition(spawnPoint);
-        CellData checkedCell = CellManager.cellManager.GetCellDataSafe(checkioli);
+        Vector2Int spawnPointCell = CellManager.cellManager.GetCellOfPosition(spawnPoint);
+        CellData checkedCell = CellManager.cellManager.GetCellDataSafe(spawnPointCell);
         Vector2 rndOffset = Random.insideUnitCircle * 200f;
         spawnPoint.x += rndOffset.x;
         spawnPoint.z += rndOffset.y;

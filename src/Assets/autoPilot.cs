@@ -305,10 +305,10 @@ public class AutoPilot : MonoBehaviour
                         }
 
                         var a = AirshipGenerator.AsyncFileToShip(ssd, spawnLocation, Quaternion.LookRotation(-direction), commands.cmds, 7, shipToManage.team, true);
-                        shipManager aaa = a.GetComponent<shipManager>();
-                        aaa.GiveBounty(reward);
-                        aaa.RpcCallToCell(shipToManage.currentCell.x, shipToManage.currentCell.y);
-                        aaa.ServerBuffShip(shipToManage.dmgBuff, shipToManage.buffEffect, shipToManage.hpBuff);
+                        shipManager reinforcement = a.GetComponent<shipManager>();
+                        reinforcement.GiveBounty(reward);
+                        reinforcement.RpcCallToCell(shipToManage.currentCell.x, shipToManage.currentCell.y);
+                        reinforcement.ServerBuffShip(shipToManage.dmgBuff, shipToManage.buffEffect, shipToManage.hpBuff);
                     }
                 }
             }

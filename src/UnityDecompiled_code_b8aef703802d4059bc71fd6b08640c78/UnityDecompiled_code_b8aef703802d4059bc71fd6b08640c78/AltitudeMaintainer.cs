@@ -56,8 +56,8 @@ public class AltitudeMaintainer : MonoBehaviour
 
 	private void FixedUpdate()
 	{
-		bool flag = sm.HasAuthority();
-		maintain = sm.GetWeaponGroup(sp.groupNum) && flag;
+		bool hasAuthority = sm.HasAuthority();
+		maintain = sm.GetWeaponGroup(sp.groupNum) && hasAuthority;
 		if ((maintain && !sm.maintainAltitude) || sm.playerInputULift != 0f)
 		{
 			maintainAt = sm.transform.position.y;
@@ -67,14 +67,14 @@ public class AltitudeMaintainer : MonoBehaviour
 			}
 		}
 		sm.maintainAltitude = maintain;
-		if (flag && maintain)
+		if (hasAuthority && maintain)
 		{
 			float y = sm.transform.position.y;
 			e = maintainAt - y;
-			float num = sm.rb.drag / sm.sProps.ballastThrust;
-			eTotal += e * num * iGain;
-			eTotal = Mathf.Clamp(eTotal, -1f / iGain / num, 1f / iGain / num);
-			sm.altitudeMaintainLift = Mathf.Clamp(e * pGain * num + eTotal, -1f, 1f);
+			float dragPerBallastThrust = sm.rb.drag / sm.sProps.ballastThrust;
+			eTotal += e * dragPerBallastThrust * iGain;
+			eTotal = Mathf.Clamp(eTotal, -1f / iGain / dragPerBallastThrust, 1f / iGain / dragPerBallastThrust);
+			sm.altitudeMaintainLift = Mathf.Clamp(e * pGain * dragPerBallastThrust + eTotal, -1f, 1f);
 		}
 	}
 

@@ -61,8 +61,8 @@ public class AutoRepair : MonoBehaviour
 		{
 			pressureCostTimer -= Time.deltaTime;
 		}
-		bool flag = ((!sm.isAI) ? sm.GetWeaponGroup(sp.groupNum) : true);
-		if (flag)
+		bool groupActive = ((!sm.isAI) ? sm.GetWeaponGroup(sp.groupNum) : true);
+		if (groupActive)
 		{
 			activationCostTimer = 1.25f;
 		}
@@ -70,7 +70,7 @@ public class AutoRepair : MonoBehaviour
 		{
 			activationCostTimer -= Time.deltaTime;
 		}
-		if (cooldownTimer <= 0f && sm.HasAuthority() && flag)
+		if (cooldownTimer <= 0f && sm.HasAuthority() && groupActive)
 		{
 			sm.ActivateAutoRepairs(sp.groupNum);
 		}
@@ -120,27 +120,27 @@ public class AutoRepair : MonoBehaviour
 			List<int> neighbors = new List<int>(s.props.neighbors);
 			for (int i = 0; i < neighbors.Count; i++)
 			{
-				int num = neighbors[i];
-				if (num == s.partNum)
+				int neighbor = neighbors[i];
+				if (neighbor == s.partNum)
 				{
 					continue;
 				}
-				shipPart shipPart = sm.sProps.parts[num];
+				shipPart shipPart = sm.sProps.parts[neighbor];
 				if (!shipPart || !shipPart.alive || !shipPart.autoRepairable || !(Mathf.Abs(lastRepairTime - shipPart.lastRepairTime) >= cooldownFraction))
 				{
 					continue;
 				}
 				if (shipPart.hp < shipPart.props.maxHp)
 				{
-					int num2 = Mathf.Clamp(shipPart.props.maxHp - shipPart.hp, 0, maxRepairPerWave);
-					repairsDone += num2;
+					int repairAmount = Mathf.Clamp(shipPart.props.maxHp - shipPart.hp, 0, maxRepairPerWave);
+					repairsDone += repairAmount;
 					pressureCostTimer = pressureCostTime;
 					didRepairs = true;
-					damageManager.DamagePart(shipPart, -num2);
+					damageManager.DamagePart(shipPart, -repairAmount);
 					shipPart.lastRepairTime = lastRepairTime;
 					break;
 				}
-				CheckConnectedParts(sm.sProps.parts[num], depth + shipPart.autohammerSize, lastRepairTime, trueDepth + 1);
+				CheckConnectedParts(sm.sProps.parts[neighbor], depth + shipPart.autohammerSize, lastRepairTime, trueDepth + 1);
 			}
 		}
 	}

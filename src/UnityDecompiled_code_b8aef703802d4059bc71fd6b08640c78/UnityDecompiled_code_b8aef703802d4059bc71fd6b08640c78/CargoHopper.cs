@@ -27,10 +27,10 @@ public class CargoHopper : MonoBehaviour
 	{
 		if (sm.HasAuthority())
 		{
-			CargoParcel component = c.GetComponent<CargoParcel>();
-			if (component)
+			CargoParcel parcel = c.GetComponent<CargoParcel>();
+			if (parcel)
 			{
-				AddParcelToPads(component);
+				AddParcelToPads(parcel);
 			}
 		}
 	}

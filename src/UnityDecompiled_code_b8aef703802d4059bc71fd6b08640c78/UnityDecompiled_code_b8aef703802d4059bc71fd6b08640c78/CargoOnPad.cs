@@ -32,24 +32,24 @@ public class CargoOnPad : Activatable
 	public override string GetNote()
 	{
 		playercontrol localPC = playercontrol.localPC;
-		bool flag = localPC.activeTool && localPC.activeTool.GetComponent<InventoryCargo>();
+		bool holdingCargo = localPC.activeTool && localPC.activeTool.GetComponent<InventoryCargo>();
 		if (!pad.SlotOccupied(slot))
 		{
 			return pad.GetNote();
 		}
-		string text = CargoParcel.GetCargoName((int)pad.GetCargoInSlot(slot).cargoType).ToLower();
-		if (flag)
+		string cargoName = CargoParcel.GetCargoName((int)pad.GetCargoInSlot(slot).cargoType).ToLower();
+		if (holdingCargo)
 		{
 			if (pad.CanAcceptMoreCargo())
 			{
-				return "E: Store Parcel\nHold E: Take " + text + " parcel";
+				return "E: Store Parcel\nHold E: Take " + cargoName + " parcel";
 			}
-			return "Capacity Full\nHold E: Take " + text + " parcel";
+			return "Capacity Full\nHold E: Take " + cargoName + " parcel";
 		}
 		if (pad.CanAcceptMoreCargo())
 		{
-			return "Hold E: Take " + text + " parcel";
+			return "Hold E: Take " + cargoName + " parcel";
 		}
-		return "Capacity Full\nHold E: Take " + text + " parcel";
+		return "Capacity Full\nHold E: Take " + cargoName + " parcel";
 	}
 }

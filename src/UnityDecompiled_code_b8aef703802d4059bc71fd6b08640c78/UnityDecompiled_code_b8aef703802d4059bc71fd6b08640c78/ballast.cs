@@ -61,8 +61,8 @@ public class ballast : MonoBehaviour
 		power = ship.uLift * (ship.GetWeaponGroup(partData.groupNum) ? 1 : 0) * (inv ? (-1f) : 1f);
 		thrust = ship.localUp * (lift * power * partData.effectiveness);
 		ship.totalRelativeRawForce += thrust;
-		Vector3 vector = ship.transform.rotation * ship.GetLocalPointVelocity(localThrustLocation - ship.rb.centerOfMass);
-		thrust *= 20f - vector.y * Mathf.Sign(power);
+		Vector3 pointVelocity = ship.transform.rotation * ship.GetLocalPointVelocity(localThrustLocation - ship.rb.centerOfMass);
+		thrust *= 20f - pointVelocity.y * Mathf.Sign(power);
 	}
 
 	public void DisableSelf()

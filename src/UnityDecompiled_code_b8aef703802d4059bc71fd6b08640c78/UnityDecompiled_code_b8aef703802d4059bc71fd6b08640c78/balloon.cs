@@ -72,11 +72,11 @@ public class balloon : MonoBehaviour
 	public void RecalcLift(int damage)
 	{
 		float effectiveness = partData.effectiveness;
-		float num = Mathf.Clamp01(2f * (partData.hp + damage) / partData.props.maxHp);
-		sm.totalLift -= (int)(lift * num);
+		float previousEffectiveness = Mathf.Clamp01(2f * (partData.hp + damage) / partData.props.maxHp);
+		sm.totalLift -= (int)(lift * previousEffectiveness);
 		if (sm.totalLift > 0)
 		{
-			sm.CoL -= (base.transform.localPosition + base.transform.localRotation * centerOfLift - sm.CoL) * lift * num / sm.totalLift;
+			sm.CoL -= (base.transform.localPosition + base.transform.localRotation * centerOfLift - sm.CoL) * lift * previousEffectiveness / sm.totalLift;
 		}
 		else
 		{
@@ -97,7 +97,7 @@ public class balloon : MonoBehaviour
 	public void RecalcSubmersibleBuoyancy(int damage)
 	{
 		float effectiveness = partData.effectiveness;
-		float num = Mathf.Clamp01(2f * (partData.hp + damage) / partData.props.maxHp);
-		sm.submersibleBuoyancy -= buoyancy / 10f * (num - effectiveness);
+		float previousEffectiveness = Mathf.Clamp01(2f * (partData.hp + damage) / partData.props.maxHp);
+		sm.submersibleBuoyancy -= buoyancy / 10f * (previousEffectiveness - effectiveness);
 	}
 }

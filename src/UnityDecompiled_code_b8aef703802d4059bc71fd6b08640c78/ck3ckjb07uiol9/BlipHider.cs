@@ -4,8 +4,8 @@ public class BlipHider : MonoBehaviour
 {
 	private void Awake()
 	{
-		shipManager componentInParent = base.transform.root.GetComponent<shipManager>();
-		componentInParent.hideBlip = true;
-		componentInParent.TryShowBlip();
+		shipManager sm = base.transform.root.GetComponent<shipManager>();
+		sm.hideBlip = true;
+		sm.TryShowBlip();
 	}
 }

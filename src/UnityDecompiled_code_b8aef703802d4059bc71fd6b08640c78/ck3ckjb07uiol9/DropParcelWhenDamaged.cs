@@ -37,11 +37,11 @@ public class DropParcelWhenDamaged : MonoBehaviour
 		lastDroppedHP = sp.hp;
 		if (sp.sm.isServer)
 		{
-			Vector3 vector = sync.netRotation * sp.sm.transform.InverseTransformPoint(dropPoint.position + Random.insideUnitSphere * randomRange) + sync.netPosition;
-			int num = CargoParcel.SpawnParcel(resource, vector);
-			if (num > -1)
+			Vector3 dropPosition = sync.netRotation * sp.sm.transform.InverseTransformPoint(dropPoint.position + Random.insideUnitSphere * randomRange) + sync.netPosition;
+			int parcelId = CargoParcel.SpawnParcel(resource, dropPosition);
+			if (parcelId > -1)
 			{
-				commands.cmds.RpcRequestParcel(num, vector, (int)resource);
+				commands.cmds.RpcRequestParcel(parcelId, dropPosition, (int)resource);
 			}
 		}
 	}

@@ -89,8 +89,8 @@ public class BoardingAxe : toolBase
 	public override void PrimaryHit()
 	{
 		base.PrimaryHit();
-		int num = am.damageEvent(this, 0);
-		if (num <= -1)
+		int hitType = am.damageEvent(this, 0);
+		if (hitType <= -1)
 		{
 			return;
 		}
@@ -100,14 +100,14 @@ public class BoardingAxe : toolBase
 		{
 			am.MeleeRecoil();
 		}
-		if (num == 0)
+		if (hitType == 0)
 		{
 			if (partHitPs)
 			{
 				partHitPs.Play();
 			}
 		}
-		else if (num == 1)
+		else if (hitType == 1)
 		{
 			if (fadeAnim)
 			{
@@ -123,21 +123,21 @@ public class BoardingAxe : toolBase
 	public override void SecondaryHit()
 	{
 		base.SecondaryHit();
-		int num = am.damageEvent(this, 1);
-		if (num <= -1)
+		int hitType = am.damageEvent(this, 1);
+		if (hitType <= -1)
 		{
 			return;
 		}
 		secondaryHitAudioSource.Play();
 		pc.cmds.CmdMeleeHitEffect();
-		if (num == 0)
+		if (hitType == 0)
 		{
 			if (secondaryPartHitPs)
 			{
 				secondaryPartHitPs.Play();
 			}
 		}
-		else if (num == 1)
+		else if (hitType == 1)
 		{
 			if (fadeAnim && fadeSecondary)
 			{
@@ -184,8 +184,8 @@ public class BoardingAxe : toolBase
 			}
 			if (doBoardingChallenge && pc.activePlatform)
 			{
-				shipManager component = pc.activePlatform.root.GetComponent<shipManager>();
-				if (component && component.team != pc.hpModule.team)
+				shipManager boardedShip = pc.activePlatform.root.GetComponent<shipManager>();
+				if (boardedShip && boardedShip.team != pc.hpModule.team)
 				{
 					QuestManager.qm.AdvanceChallenge(boardingChallenge, 1);
 				}
@@ -194,8 +194,8 @@ public class BoardingAxe : toolBase
 			{
 				return;
 			}
-			shipManager component2 = pc.activePlatform.root.GetComponent<shipManager>();
-			if (component2 && component2.team == pc.hpModule.team)
+			shipManager platformShip = pc.activePlatform.root.GetComponent<shipManager>();
+			if (platformShip && platformShip.team == pc.hpModule.team)
 			{
 				QuestManager.qm.AdvanceChallenge(counterBoardingChallenge, 1);
 			}

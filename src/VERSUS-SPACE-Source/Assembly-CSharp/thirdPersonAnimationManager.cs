@@ -191,9 +191,9 @@ public class thirdPersonAnimationManager : MonoBehaviour
 				leftFootIKSolver.enabled = false;
 			}
 			GameObject[] array = tools;
-			foreach (GameObject obj in array)
+			foreach (GameObject tool in array)
 			{
-				obj.GetComponent<toolBase>().pc = base.transform.root.GetComponent<playercontrol>();
+				tool.GetComponent<toolBase>().pc = base.transform.root.GetComponent<playercontrol>();
 			}
 		}
 	}
@@ -224,9 +224,9 @@ public class thirdPersonAnimationManager : MonoBehaviour
 		}
 		componentsInChildren = head.GetComponentsInChildren<MeshRenderer>();
 		array = componentsInChildren;
-		foreach (MeshRenderer meshRenderer2 in array)
+		foreach (MeshRenderer meshRenderer in array)
 		{
-			meshRenderer2.shadowCastingMode = ShadowCastingMode.On;
+			meshRenderer.shadowCastingMode = ShadowCastingMode.On;
 		}
 	}
 
@@ -324,12 +324,12 @@ public class thirdPersonAnimationManager : MonoBehaviour
 		if (base.enabled)
 		{
 			p = playerT.InverseTransformPoint(p);
-			Vector2 vector = new Vector2(p.x, p.z);
-			vector = vector.normalized;
+			Vector2 direction = new Vector2(p.x, p.z);
+			direction = direction.normalized;
 			if (skeleton.isInitialized)
 			{
 				skeleton.SetTrigger(doPunchHash);
-				skeleton.SetInteger(punchTypeHash, (int)((Vector2.SignedAngle(Vector2.down, vector) + 180f + 22.5f) / 45f) % 8);
+				skeleton.SetInteger(punchTypeHash, (int)((Vector2.SignedAngle(Vector2.down, direction) + 180f + 22.5f) / 45f) % 8);
 			}
 		}
 	}
@@ -378,16 +378,16 @@ public class thirdPersonAnimationManager : MonoBehaviour
 	{
 		if (!skipIK)
 		{
-			bool flag = false;
+			bool anyFootGrounded = false;
 			toggleIK(!skeleton.GetBool("isMoving"));
 			rightFootGrounded = false;
-			bool flag2 = false;
+			bool rightFootHit = false;
 			Vector3 vector;
 			if (Physics.Raycast(new Ray(rightFootIKStart.position, -base.transform.up), out RaycastHit hitInfo, legLength, ikDetectionLayer, QueryTriggerInteraction.Collide))
 			{
 				rightFootGrounded = true;
-				flag = true;
-				flag2 = true;
+				anyFootGrounded = true;
+				rightFootHit = true;
 				vector = hitInfo.point;
 				vector.y += heel + extraRightHeel;
 				if (rFootIK.position.y > vector.y)
@@ -415,7 +415,7 @@ public class thirdPersonAnimationManager : MonoBehaviour
 			if (Physics.Raycast(new Ray(leftFootIKStart.position, -base.transform.up), out RaycastHit hitInfo2, legLength, ikDetectionLayer, QueryTriggerInteraction.Collide))
 			{
 				leftFootGrounded = true;
-				flag = true;
+				anyFootGrounded = true;
 				vector2 = hitInfo2.point;
 				vector2.y += heel + extraLeftHeel;
 				if (lFootIK.position.y > vector2.y)
@@ -438,11 +438,11 @@ public class thirdPersonAnimationManager : MonoBehaviour
 				lFootIK.position = Vector3.MoveTowards(lFootIK.position, vector2, footLerpSpeed * Time.deltaTime);
 				lFootController.footNorm = hitInfo2.normal;
 			}
-			if (!flag)
+			if (!anyFootGrounded)
 			{
 				crouch = Mathf.MoveTowards(crouch, 0.7f, crouchSpeed * Time.deltaTime);
 			}
-			else if (flag2)
+			else if (rightFootHit)
 			{
 				crouch = Mathf.MoveTowards(crouch, crouchCurve.Evaluate(hitInfo.distance), crouchSpeed * Time.deltaTime);
 			}
@@ -581,11 +581,11 @@ public class thirdPersonAnimationManager : MonoBehaviour
 				return;
 			}
 			GameObject[] array = tools;
-			foreach (GameObject obj in array)
+			foreach (GameObject tool in array)
 			{
-				if (obj.GetComponent<toolBase>().equipable)
+				if (tool.GetComponent<toolBase>().equipable)
 				{
-					obj.SetActive(false);
+					tool.SetActive(false);
 				}
 			}
 			activeTool = null;
@@ -595,11 +595,11 @@ public class thirdPersonAnimationManager : MonoBehaviour
 	public void HideTool()
 	{
 		GameObject[] array = tools;
-		foreach (GameObject obj in array)
+		foreach (GameObject tool in array)
 		{
-			if (obj.GetComponent<toolBase>().equipable)
+			if (tool.GetComponent<toolBase>().equipable)
 			{
-				obj.SetActive(false);
+				tool.SetActive(false);
 			}
 		}
 	}
