@@ -679,8 +679,8 @@ public class garage : MonoBehaviour
         }
         
 
-        fThrustClamp = Mathf.Min(fThrust, 0.36f * totalMass) * 1.53f;
-        vThrustClamp = Mathf.Min(vThrust, 0.36f * totalMass) * 1.53f;
+        fThrustClamp = Mathf.Min(fThrust, shipManager.maxThrustPercent * totalMass) * 1.53f;
+        vThrustClamp = Mathf.Min(vThrust, shipManager.maxThrustPercent * totalMass) * 1.53f;
 
         if (specimen.partType.Contains(BuildPart.partTypes.lift)) {
             totalDrag += (mod * specimen.thrust * specimen.battlePF.GetComponent<balloon>().GetDragCoefficient());

@@ -253,7 +253,7 @@ public class shipPart : MonoBehaviour {
 				sa.ForceActivate (null);
 				break;
 			}
-		case 6:
+		case BUILDABLE_SYNC_TYPE.GUNNER:
 			{
 				var tu = GetComponent<turret> ();
 				if (value == 0) {
@@ -300,7 +300,7 @@ public class shipPart : MonoBehaviour {
 				}
 				break;
 			}
-		case 9:
+		case BUILDABLE_SYNC_TYPE.MsgSetPilot:
 			{
 				NetworkIdentity ger;
 
@@ -313,7 +313,7 @@ public class shipPart : MonoBehaviour {
 				}
 				break;
 			}
-		case 10:
+		case BUILDABLE_SYNC_TYPE.MsgLadderDeploySync:
 			var lad = GetComponent<deployableLadder> ();
 			lad.isActive = true;
 			break;
@@ -344,7 +344,7 @@ public class shipPart : MonoBehaviour {
 			transform.position = commands.cmds.ApplyCellShift (posss);
 			break;
 		case 18: break;
-		case 16:
+		case BUILDABLE_SYNC_TYPE.AI_INDEX:
 			sm.AddAIGunnerClient (partNum);
 			break;
 		case 17:
@@ -401,7 +401,7 @@ public class shipPart : MonoBehaviour {
 			dron7.normal.z = BitConverter.ToSingle (BitConverter.GetBytes (value), 0);
 			dron7.SyncDeploy ();
 			break;
-		case 31:
+		case BUILDABLE_SYNC_TYPE.weaponTargeting:
 			NetworkIdentity swg;
 			if (!ClientScene.objects.TryGetValue (new NetworkInstanceId (value), out swg)) {
 				break;
@@ -423,7 +423,7 @@ public class shipPart : MonoBehaviour {
 
 
 			break;
-		case 32:
+		case BUILDABLE_SYNC_TYPE.weaponSubTargeting:
 			var dsww = GetComponent<DroneSwarm> ();
 
 			if (dsww.targetShip) {
@@ -433,11 +433,11 @@ public class shipPart : MonoBehaviour {
 				}
 			}
 			break;
-		case 33:
+		case BUILDABLE_SYNC_TYPE.fabricatorCount:
 			var  resrefin = GetComponent<ResourceRefiner> ();
 			resrefin.SyncParcels ((int)value);
 			break;
-		case 34:
+		case BUILDABLE_SYNC_TYPE.fabricatorNum:
 			var resrefiner = GetComponent<ResourceRefiner> ();
 			resrefiner.SyncReadyParcel ((int)value);
 			break;

@@ -61,7 +61,7 @@ public class Missile : projectile
                 Destroy(tail.gameObject);
             }
         }
-        targettingMask = 1074268417;
+        targettingMask = damageManager.defaultDamageMaskNoPlayer;
     }
 
     void SyncState(shipPart.BuildableSyncMessage syncMessage)

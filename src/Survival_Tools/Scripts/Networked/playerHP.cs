@@ -121,7 +121,7 @@ public class playerHP : NetworkBehaviour
 
     public void SetOrders(int orders)
     {
-        if (orders == 7)//special trigger for reloading
+        if (orders == (int)shipManager.CrewOrders.reload)//special trigger for reloading
         {
             ReloadAITurrets();
             return;

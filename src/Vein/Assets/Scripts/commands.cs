@@ -484,9 +484,9 @@ public partial class commands : NetworkBehaviour
         QuestManager.qm.AddToStockpile(haul, reason);
 
         int[] bounties = new int[] { collectedBounty };
-        QuestManager.qm.AddToStockpile(bounties, 4);
+        QuestManager.qm.AddToStockpile(bounties, QuestManager.StockpileTypes.bountyEarned);
         bounties[0] = acquiredBounty;
-        QuestManager.qm.AddToStockpile(bounties, 5);
+        QuestManager.qm.AddToStockpile(bounties, QuestManager.StockpileTypes.bountyLost);
     }
 
     [Command]

@@ -245,7 +245,7 @@ public class cameraControl : MonoBehaviour
     }
     public Vector3 GetNearestTargetUnderCrosshair(Transform ignoreThis)
     {
-        RaycastHit[] rhArray = Physics.RaycastAll(cam.transform.position, cam.transform.forward, 500f, 1074268417, QueryTriggerInteraction.Ignore);
+        RaycastHit[] rhArray = Physics.RaycastAll(cam.transform.position, cam.transform.forward, 500f, damageManager.defaultDamageMaskNoPlayer, QueryTriggerInteraction.Ignore);
         Vector3 endP = cam.transform.position + cam.transform.forward * 500f;
         float minDist = float.MaxValue;
         foreach (RaycastHit rh in rhArray)

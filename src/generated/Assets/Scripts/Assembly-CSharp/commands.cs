@@ -148,7 +148,7 @@ public partial class commands : NetworkBehaviour {
         }
 
         RpcSyncBuff(sm.gameObject, sm.dmgBuff, sm.buffEffect, sm.hpBuff);
-        if (sm.crewOrders != 0) {
+        if (sm.crewOrders != shipManager.CrewOrders.freeFire) {
             sm.RpcSyncOrders((int)sm.crewOrders);
         }
         if (sm.siegeShip && lpm.GetGameMode() == 1) {
