@@ -164,7 +164,7 @@ public class Fortress : MonoBehaviour
             return;
         if (QuestManager.qm && QuestManager.qm.resourceStockpile.resources[0] < 25)
         {
-            ChatManager.chatManager.AddMessage("Contract Refresh Denied: Insufficient gold to purchase.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Contract Refresh Denied: Insufficient gold to purchase.", null, Color.red);
         }
         else
         {
@@ -410,9 +410,9 @@ public class Fortress : MonoBehaviour
                     QuestManager.qm.AdvanceChallenge(reqChallenge, reputationLevel - QuestManager.qm.GetChallengeProgress(reqChallenge));
             }
         }
-        if ((bool)levelText)
+        if (levelText)
             levelText.text = reputationLevel.ToString();
-        if ((bool)cargoExtractionActivator)
+        if (cargoExtractionActivator)
         {
             if (IsBenefitUnlocked(ReputationBenefits.extractCargo70))
             {
@@ -431,7 +431,7 @@ public class Fortress : MonoBehaviour
                 cargoExtractionActivator.SetActive(false);
         }
         RollContracts();
-        if ((bool)levelUpBenefitsText)
+        if (levelUpBenefitsText)
         {
             levelUpBenefitsText.text = string.Empty;
             for (int index1 = 0; index1 < maxReputationLevel; ++index1)
@@ -481,13 +481,13 @@ public class Fortress : MonoBehaviour
         shipManager homeShip = playercontrol.localPC.homeShip;
         if (!homeShip)
         {
-            ChatManager.chatManager.AddMessage("Failed: No ship to extract cargo from.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Failed: No ship to extract cargo from.", null, Color.red);
         }
         else
         {
             if (!ShipNearby(homeShip.transform))
             {
-                ChatManager.chatManager.AddMessage("Failed: Homeship is not nearby.", null, new Color?(Color.red));
+                ChatManager.chatManager.AddMessage("Failed: Homeship is not nearby.", null, Color.red);
             }
             else
             {
@@ -509,28 +509,28 @@ public class Fortress : MonoBehaviour
             return;
         if (!playercontrol.localPC.hpModule.isCaptain)
         {
-            ChatManager.chatManager.AddMessage("Failed: Only the captain can extract the ship.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Failed: Only the captain can extract the ship.", null, Color.red);
         }
         else if (!GMData.GameModeCanExtract(lobbyPlayerManager.localLobbyPM.GetGameMode()))
         {
-            ChatManager.chatManager.AddMessage("Failed: You cannot extract in this game mode.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Failed: You cannot extract in this game mode.", null, Color.red);
         }
         else
         {
             shipManager homeShip = playercontrol.localPC.homeShip;
             if (!homeShip)
             {
-                ChatManager.chatManager.AddMessage("Failed: No ship to extract.", null, new Color?(Color.red));
+                ChatManager.chatManager.AddMessage("Failed: No ship to extract.", null, Color.red);
             }
             else if (homeShip.GetComponent<shipManager>().sProps.destroyed)
             {
-                ChatManager.chatManager.AddMessage("Failed: A destroyed ship cannot extract.", null, new Color?(Color.red));
+                ChatManager.chatManager.AddMessage("Failed: A destroyed ship cannot extract.", null, Color.red);
             }
             else
             {
                 if (!ShipNearby(homeShip.transform))
                 {
-                    ChatManager.chatManager.AddMessage("Failed: Homeship is not nearby.", null, new Color?(Color.red));
+                    ChatManager.chatManager.AddMessage("Failed: Homeship is not nearby.", null, Color.red);
                     return;
                 }
                 playercontrol.localPC.cmds.ExtractFromFort(homeShip.gameObject);
@@ -544,11 +544,11 @@ public class Fortress : MonoBehaviour
             return;
         shipManager homeShip = playercontrol.localPC.homeShip;
         if (!homeShip)
-            ChatManager.chatManager.AddMessage("Failed: No ship to resupply.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Failed: No ship to resupply.", null, Color.red);
         else if (!ShipNearby(homeShip.transform))
-            ChatManager.chatManager.AddMessage("Failed: Homeship is not nearby.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Failed: Homeship is not nearby.", null, Color.red);
         else if (QuestManager.qm && QuestManager.qm.resourceStockpile.resources[0] < 3)
-            ChatManager.chatManager.AddMessage("Repairs Denied: Insufficient gold to purchase.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Repairs Denied: Insufficient gold to purchase.", null, Color.red);
         else
         {
             playercontrol.localPC.cmds.lastFortress = this;
@@ -562,11 +562,11 @@ public class Fortress : MonoBehaviour
             return;
         shipManager homeShip = playercontrol.localPC.homeShip;
         if (!homeShip)
-            ChatManager.chatManager.AddMessage("Failed: No ship to resupply.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Failed: No ship to resupply.", null, Color.red);
         else if (!ShipNearby(homeShip.transform))
-            ChatManager.chatManager.AddMessage("Failed: Homeship is not nearby.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Failed: Homeship is not nearby.", null, Color.red);
         else if (QuestManager.qm && QuestManager.qm.resourceStockpile.resources[0] < 2)
-            ChatManager.chatManager.AddMessage("Tool Refill Denied: Insufficient gold to purchase.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Tool Refill Denied: Insufficient gold to purchase.", null, Color.red);
         else
         {
             playercontrol.localPC.cmds.lastFortress = this;
@@ -580,11 +580,11 @@ public class Fortress : MonoBehaviour
             return;
         shipManager homeShip = playercontrol.localPC.homeShip;
         if (!homeShip)
-            ChatManager.chatManager.AddMessage("Failed: No ship to resupply.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Failed: No ship to resupply.", null, Color.red);
         else if (!ShipNearby(homeShip.transform))
-            ChatManager.chatManager.AddMessage("Failed: Homeship is not nearby.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Failed: Homeship is not nearby.", null, Color.red);
         else if (QuestManager.qm && QuestManager.qm.resourceStockpile.resources[0] < 2)
-            ChatManager.chatManager.AddMessage("Scrap Refill Denied: Insufficient gold to purchase.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Scrap Refill Denied: Insufficient gold to purchase.", null, Color.red);
         else
         {
             playercontrol.localPC.cmds.lastFortress = this;
@@ -602,7 +602,7 @@ public class Fortress : MonoBehaviour
     {
         if (!playercontrol.localPC.hpModule.isCaptain)
         {
-            ChatManager.chatManager.AddMessage("Contract Denied: Only the captain can accept contracts.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("Contract Denied: Only the captain can accept contracts.", null, Color.red);
         }
         else
         {
@@ -617,10 +617,10 @@ public class Fortress : MonoBehaviour
                 }
             }
             if (!flag)
-                ChatManager.chatManager.AddMessage("Contract Denied: Maximum of 4 active contracts.", null, new Color?(Color.red));
+                ChatManager.chatManager.AddMessage("Contract Denied: Maximum of 4 active contracts.", null, Color.red);
             else if (!playercontrol.localPC.homeShip)
             {
-                ChatManager.chatManager.AddMessage("Contract Denied: No ship to complete contract.", null, new Color?(Color.red));
+                ChatManager.chatManager.AddMessage("Contract Denied: No ship to complete contract.", null, Color.red);
             }
             else
             {
@@ -631,12 +631,12 @@ public class Fortress : MonoBehaviour
                         deliveryContractData.RollContract(cwd.contractData);
                         if (QuestManager.qm && QuestManager.qm.resourceStockpile.resources[0] < deliveryContractData.contractCost)
                         {
-                            ChatManager.chatManager.AddMessage("Contract Denied: Insufficient gold to purchase.", null, new Color?(Color.red));
+                            ChatManager.chatManager.AddMessage("Contract Denied: Insufficient gold to purchase.", null, Color.red);
                             return;
                         }
                         if (!ShipNearby(playercontrol.localPC.homeShip.transform))
                         {
-                            ChatManager.chatManager.AddMessage("Contract Denied: No ship nearby to load cargo.", null, new Color?(Color.red));
+                            ChatManager.chatManager.AddMessage("Contract Denied: No ship nearby to load cargo.", null, Color.red);
                             return;
                         }
                         shipManager component = playercontrol.localPC.homeShip.GetComponent<shipManager>();
@@ -680,7 +680,7 @@ public class Fortress : MonoBehaviour
                         smugglingContractData.RollContract(cwd.contractData);
                         if (QuestManager.qm && QuestManager.qm.resourceStockpile.resources[0] < smugglingContractData.contractCost)
                         {
-                            ChatManager.chatManager.AddMessage("Contract Denied: Insufficient gold to purchase.", null, new Color?(Color.red));
+                            ChatManager.chatManager.AddMessage("Contract Denied: Insufficient gold to purchase.", null, Color.red);
                             return;
                         }
                         shipManager component2 = playercontrol.localPC.homeShip.GetComponent<shipManager>();
@@ -738,14 +738,14 @@ public class Fortress : MonoBehaviour
 
     public void TakeTunnelOut()
     {
-        if ((bool)lastTunnelTaken)
+        if (lastTunnelTaken)
         {
             playercontrol.localPC.transform.position = lastTunnelTaken.position;
             playercontrol.localPC.GetPlatformRelativePosition();
             lastTunnelTaken = null;
         }
         else
-            ChatManager.chatManager.AddMessage("You cannot take the tunnels out if you did not take them in.", null, new Color?(Color.red));
+            ChatManager.chatManager.AddMessage("You cannot take the tunnels out if you did not take them in.", null, Color.red);
     }
 
     public ContractWorldDisplay[] HuntContractDisplays

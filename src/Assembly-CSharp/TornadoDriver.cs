@@ -18,7 +18,7 @@ public class TornadoDriver : CellFeature
 	{
 		if (!this.sp.sm.IsDone())
 		{
-			this.sp.sm.SubscribeFinalize(new shipManager.FinalizeParts(this.ShipComplete));
+			this.sp.sm.SubscribeFinalize(this.ShipComplete);
 			return;
 		}
 		this.ShipComplete();

@@ -172,7 +172,7 @@ public class ChatManager : MonoBehaviour
 		}
 		else
 		{
-			UnityEngine.Object.Destroy((UnityEngine.Object)(object)base.transform.root.gameObject);
+			UnityEngine.Object.Destroy(base.transform.root.gameObject);
 			return;
 		}
 		debug = Application.isEditor;
@@ -180,32 +180,32 @@ public class ChatManager : MonoBehaviour
 		m_LobbyChatRecieved = Callback<LobbyChatMsg_t>.Create(LobbyChatRecieved);
 		if (m_LobbyChatRecieved == null)
 		{
-			Debug.Log((object)"Null Delegate");
+			Debug.Log("Null Delegate");
 		}
 		m_LobbyEntered = Callback<LobbyEnter_t>.Create(LobbyEntered);
 		if (m_LobbyEntered == null)
 		{
-			Debug.Log((object)"Null Delegate");
+			Debug.Log("Null Delegate");
 		}
 		m_LobbyCreated = Callback<LobbyCreated_t>.Create(LobbyCreated);
 		if (m_LobbyCreated == null)
 		{
-			Debug.Log((object)"Null Delegate");
+			Debug.Log("Null Delegate");
 		}
 		m_ExternalJoin = Callback<GameServerChangeRequested_t>.Create(ExternalJoin);
 		if (m_ExternalJoin == null)
 		{
-			Debug.Log((object)"Null Delegate");
+			Debug.Log("Null Delegate");
 		}
 		m_GameLobbyJoinRequested = Callback<GameLobbyJoinRequested_t>.Create(OnFriendsListJoin);
 		if (m_GameLobbyJoinRequested == null)
 		{
-			Debug.Log((object)"Null Delegate");
+			Debug.Log("Null Delegate");
 		}
 		m_LobbyGameCreated = Callback<LobbyGameCreated_t>.Create(OnGameServerLobbyCreated);
 		if (m_LobbyGameCreated == null)
 		{
-			Debug.Log((object)"Null Delegate");
+			Debug.Log("Null Delegate");
 		}
 		chatParent = chatContainer.transform.parent;
 	}
@@ -220,7 +220,7 @@ public class ChatManager : MonoBehaviour
 		chatKidnapContainer = newParent;
 		chatContainer.transform.SetParent(newParent, worldPositionStays: false);
 		chatContainer.transform.localPosition = Vector3.zero;
-		chatContainer.GetComponent<RectTransform>().sizeDelta = ((Component)newParent).GetComponent<RectTransform>().rect.size;
+		chatContainer.GetComponent<RectTransform>().sizeDelta = newParent.GetComponent<RectTransform>().rect.size;
 		kidnapperList.Add(newParent);
 	}
 
@@ -234,19 +234,19 @@ public class ChatManager : MonoBehaviour
 
 	public void ReturnChat(Transform chat)
 	{
-		bool ownedByChat = chatKidnapContainer == chat && (bool)(UnityEngine.Object)(object)chat;
+		bool ownedByChat = chatKidnapContainer == chat && chat;
 		kidnapperList.RemoveAll((Transform t) => t == chat);
 		if (ownedByChat)
 		{
 			if (kidnapperList.Count > 0)
 			{
 				Transform lastKidnapper = kidnapperList[kidnapperList.Count - 1];
-				if ((bool)(UnityEngine.Object)(object)lastKidnapper)
+				if (lastKidnapper)
 				{
 					chatKidnapContainer = lastKidnapper;
 					chatContainer.transform.SetParent(lastKidnapper, worldPositionStays: false);
 					chatContainer.transform.localPosition = Vector3.zero;
-					chatContainer.GetComponent<RectTransform>().sizeDelta = ((Component)lastKidnapper).GetComponent<RectTransform>().rect.size;
+					chatContainer.GetComponent<RectTransform>().sizeDelta = lastKidnapper.GetComponent<RectTransform>().rect.size;
 					return;
 				}
 			}
@@ -262,11 +262,11 @@ public class ChatManager : MonoBehaviour
 
 	public void ReturnChat()
 	{
-		if ((bool)(UnityEngine.Object)(object)chatContainer && (bool)(UnityEngine.Object)(object)chatParent)
+		if (chatContainer && chatParent)
 		{
 			chatContainer.transform.SetParent(chatParent, worldPositionStays: false);
 			chatContainer.transform.localPosition = Vector3.zero;
-			chatContainer.GetComponent<RectTransform>().sizeDelta = ((Component)chatParent).GetComponent<RectTransform>().sizeDelta;
+			chatContainer.GetComponent<RectTransform>().sizeDelta = chatParent.GetComponent<RectTransform>().sizeDelta;
 			chatKidnapContainer = null;
 		}
 	}
@@ -280,7 +280,7 @@ public class ChatManager : MonoBehaviour
 		}
 		else
 		{
-			Debug.Log((object)"No lobby data available");
+			Debug.Log("No lobby data available");
 		}
 	}
 
@@ -294,7 +294,7 @@ public class ChatManager : MonoBehaviour
 		string gameMode = SteamMatchmaking.GetLobbyData((CSteamID)lobbyData.m_ulSteamIDLobby, "gm");
 		if (!(gameMode == "battle"))
 		{
-			if (currentScene == 0 && !((Component)garage.garageObj).GetComponent<garage>().fc.mbm.connected)
+			if (currentScene == 0 && !garage.garageObj.GetComponent<garage>().fc.mbm.connected)
 			{
 				if (gameMode == "build")
 				{
@@ -318,7 +318,7 @@ public class ChatManager : MonoBehaviour
 				string joinIPAddress = ServerBrowser.ipToString(punGameServerIP);
 				if (currentScene == 2)
 				{
-					if ((bool)(UnityEngine.Object)(object)DMManager.mainMenu && ((bool)(UnityEngine.Object)(object)NetworkManager.singleton && !NetworkManager.singleton.isNetworkActive))
+					if (DMManager.mainMenu && (NetworkManager.singleton && !NetworkManager.singleton.isNetworkActive))
 					{
 						AddMessage("Joining game...");
 						DMManager.mainMenu.submitIP(joinIPAddress);
@@ -331,7 +331,7 @@ public class ChatManager : MonoBehaviour
 				}
 				else if (currentScene == 0)
 				{
-					garage hangar = ((Component)garage.garageObj).GetComponent<garage>();
+					garage hangar = garage.garageObj.GetComponent<garage>();
 					hangar.saveName = "autosave";
 					hangar.HardSave(2048);
 					hangar.battleMTB.EnterBattle("multiplayerLobby");
@@ -355,7 +355,7 @@ public class ChatManager : MonoBehaviour
 			{
 				yield return new WaitForEndOfFrame();
 				yield return new WaitForEndOfFrame();
-				if ((bool)(UnityEngine.Object)(object)DMManager.mainMenu && ((bool)(UnityEngine.Object)(object)NetworkManager.singleton && !NetworkManager.singleton.isNetworkActive))
+				if (DMManager.mainMenu && (NetworkManager.singleton && !NetworkManager.singleton.isNetworkActive))
 				{
 					AddMessage("Joining game...");
 					DMManager.mainMenu.submitIP(ip);
@@ -373,7 +373,7 @@ public class ChatManager : MonoBehaviour
 		if (currentScene == 2)
 		{
 			AddMessage("Joining game at: " + address);
-			if ((bool)(UnityEngine.Object)(object)DMManager.mainMenu && ((bool)(UnityEngine.Object)(object)NetworkManager.singleton && !NetworkManager.singleton.isNetworkActive))
+			if (DMManager.mainMenu && (NetworkManager.singleton && !NetworkManager.singleton.isNetworkActive))
 			{
 				DMManager.mainMenu.submitIP(address);
 				DMManager.mainMenu.connect2IP(false);
@@ -382,7 +382,7 @@ public class ChatManager : MonoBehaviour
 		else if (currentScene == 0)
 		{
 			AddMessage("Joining game at: " + address);
-			garage hangar = ((Component)garage.garageObj).GetComponent<garage>();
+			garage hangar = garage.garageObj.GetComponent<garage>();
 			hangar.saveName = "autosave";
 			hangar.HardSave(2048);
 			hangar.battleMTB.EnterBattle("multiplayerLobby");
@@ -400,7 +400,7 @@ public class ChatManager : MonoBehaviour
 		messageDetails = new ChatMessageDetails[chatMessages.Length];
 		for (int i = 0; i < chatMessages.Length; i++)
 		{
-			chatMessages[i] = ((Component)chatRects[i]).GetComponent<TextMeshProUGUI>();
+			chatMessages[i] = chatRects[i].GetComponent<TextMeshProUGUI>();
 			messageDetails[i] = new ChatMessageDetails();
 		}
 		SetMode(mode);
@@ -409,15 +409,15 @@ public class ChatManager : MonoBehaviour
 			SetSide(1);
 		}
 		setLobbyGameServer = true;
-		if ((bool)(UnityEngine.Object)(object)SteamManager.SafeInstance && SteamManager.Initialized)
+		if (SteamManager.SafeInstance && SteamManager.Initialized)
 		{
 			lobbyCreationQuery = SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, 50);
 		}
 		SceneManager.activeSceneChanged += ChatSceneChanged;
 		maxMessages = chatMessages.Length;
 		AddMessage("Chat Initialized", null, Color.gray, FontStyles.Italic);
-		UnityEngine.Object.DontDestroyOnLoad((UnityEngine.Object)(object)((Component)base.transform.root).gameObject);
-		if ((bool)(UnityEngine.Object)(object)SteamManager.SafeInstance && SteamManager.Initialized && Application.isEditor)
+		UnityEngine.Object.DontDestroyOnLoad(base.transform.root.gameObject);
+		if (SteamManager.SafeInstance && SteamManager.Initialized && Application.isEditor)
 		{
 			GetStats();
 		}
@@ -439,7 +439,7 @@ public class ChatManager : MonoBehaviour
 
 	private void OnDestroy()
 	{
-		if (initialized && (bool)(UnityEngine.Object)(object)SteamManager.SafeInstance && SteamManager.Initialized)
+		if (initialized && SteamManager.SafeInstance && SteamManager.Initialized)
 		{
 			LeaveChatLobby();
 			LeaveGameLobby();
@@ -448,14 +448,14 @@ public class ChatManager : MonoBehaviour
 
 	public void SetSide(int s)
 	{
-		RectTransform rectTransform = ((Component)this).GetComponent<RectTransform>();
+		RectTransform rectTransform = this.GetComponent<RectTransform>();
 		if (s == 0)
 		{
 			rectTransform.anchoredPosition = new Vector2(12f, 13f);
 			TextMeshProUGUI[] messages = chatMessages;
 			foreach (TextMeshProUGUI chatMessage in messages)
 			{
-				((TMP_Text)chatMessage).alignment = TextAlignmentOptions.BottomLeft;
+				chatMessage.alignment = TextAlignmentOptions.BottomLeft;
 			}
 			lg.childAlignment = TextAnchor.LowerLeft;
 		}
@@ -465,7 +465,7 @@ public class ChatManager : MonoBehaviour
 			TextMeshProUGUI[] messages = chatMessages;
 			foreach (TextMeshProUGUI chatMessage in messages)
 			{
-				((TMP_Text)chatMessage).alignment = TextAlignmentOptions.BottomRight;
+				chatMessage.alignment = TextAlignmentOptions.BottomRight;
 			}
 			lg.childAlignment = TextAnchor.LowerRight;
 		}
@@ -482,10 +482,10 @@ public class ChatManager : MonoBehaviour
 				SetMode(1);
 				return;
 			}
-			((TMP_Text)chatTypeText).text = "[Match]:";
+			chatTypeText.text = "[Match]:";
 			break;
 		case 1:
-			((TMP_Text)chatTypeText).text = "[Global]:";
+			chatTypeText.text = "[Global]:";
 			break;
 		case 2:
 			if (!allowTeamChat)
@@ -493,7 +493,7 @@ public class ChatManager : MonoBehaviour
 				SetMode(0);
 				return;
 			}
-			((TMP_Text)chatTypeText).text = "[Ally]:";
+			chatTypeText.text = "[Ally]:";
 			break;
 		case 3:
 			if (!allowTeamChat)
@@ -501,7 +501,7 @@ public class ChatManager : MonoBehaviour
 				SetMode(0);
 				return;
 			}
-			((TMP_Text)chatTypeText).text = "[Nearby]:";
+			chatTypeText.text = "[Nearby]:";
 			break;
 		}
 	}
@@ -558,7 +558,7 @@ public class ChatManager : MonoBehaviour
 		stoppedStealers.Reverse();
 		foreach (Transform stoppedStealer in stoppedStealers)
 		{
-			if ((bool)(UnityEngine.Object)(object)stoppedStealer)
+			if (stoppedStealer)
 			{
 				KidnapChat(stoppedStealer);
 				break;
@@ -580,7 +580,7 @@ public class ChatManager : MonoBehaviour
 			chatReturnees.Reverse();
 			foreach (Transform chatReturnee in chatReturnees)
 			{
-				if ((bool)(UnityEngine.Object)(object)chatReturnee)
+				if (chatReturnee)
 				{
 					ReturnChat(chatReturnee);
 				}
@@ -627,7 +627,7 @@ public class ChatManager : MonoBehaviour
 			{
 				chatContainer.SetActive(value: true);
 			}
-			((Selectable)ipf).Select();
+			ipf.Select();
 			chatting = true;
 		}
 		if (justSubmitted)
@@ -641,18 +641,18 @@ public class ChatManager : MonoBehaviour
 		chatting = false;
 		if (!EventSystem.current.alreadySelecting)
 		{
-			EventSystem.current.SetSelectedGameObject((GameObject)null);
+			EventSystem.current.SetSelectedGameObject(null);
 		}
 	}
 
 	public static void RecieveMessage(string m, GameObject sender, int team = -1, commands from = null)
 	{
 		lobbyPlayerManager senderPM = null;
-		if ((UnityEngine.Object)(object)sender != (UnityEngine.Object)null)
+		if (sender != null)
 		{
 			senderPM = sender.GetComponent<lobbyPlayerManager>();
 		}
-		if ((UnityEngine.Object)(object)senderPM == (UnityEngine.Object)null || senderPM.permissionLevel > 0 || senderPM.isLocalPlayer)
+		if (senderPM == null || senderPM.permissionLevel > 0 || senderPM.isLocalPlayer)
 		{
 			if (m.StartsWith("/"))
 			{
@@ -672,7 +672,7 @@ public class ChatManager : MonoBehaviour
 				}
 				if (args.Length >= 2 && args[0] == "cheating")
 				{
-					Debug.Log((object)(senderPM.alias + " " + senderPM.steamID.ToString() + " is cheating " + args[1]));
+					Debug.Log((senderPM.alias + " " + senderPM.steamID.ToString() + " is cheating " + args[1]));
 				}
 				return;
 			}
@@ -683,23 +683,23 @@ public class ChatManager : MonoBehaviour
 			string[] args = m.Split(new char[1] { ' ' }, 3);
 			if (args.Length >= 2 && args[0] == "cheating")
 			{
-				Debug.Log((object)(senderPM.alias + " " + senderPM.steamID.ToString() + " is cheating " + args[1]));
+				Debug.Log((senderPM.alias + " " + senderPM.steamID.ToString() + " is cheating " + args[1]));
 			}
 			return;
 		}
-		if ((bool)(UnityEngine.Object)(object)from && team == -2 && (bool)(UnityEngine.Object)(object)GMData.GMDataScript)
+		if (from && team == -2 && GMData.GMDataScript)
 		{
-			Vector3 origin = ((Component)from.pc).transform.position;
+			Vector3 origin = from.pc.transform.position;
 			foreach (playerHP player in GMData.GMDataScript.allPlayers)
 			{
-				if ((((Component)player).transform.position - origin).magnitude < 1500f)
+				if ((player.transform.position - origin).magnitude < 1500f)
 				{
 					player.pc.cmds.onlyThisUser.RpcSendChatMessage(m, sender, team);
 				}
 			}
 			return;
 		}
-		if ((!chatManager.mute || ((UnityEngine.Object)(object)senderPM != (UnityEngine.Object)null && senderPM.permissionLevel > 0)) && (bool)(UnityEngine.Object)(object)senderPM)
+		if ((!chatManager.mute || (senderPM != null && senderPM.permissionLevel > 0)) && senderPM)
 		{
 			senderPM.RpcSendChatMessage(m, sender, team);
 		}
@@ -712,7 +712,7 @@ public class ChatManager : MonoBehaviour
 		{
 			localTeam = playercontrol.localPC.hpModule.team;
 		}
-		if (team < 0 || ((bool)(UnityEngine.Object)(object)GMData.GMDataScript && GMData.GMDataScript.matchStarted && GMData.GMDataScript.AreTeamsAllied(localTeam, GMData.GMDataScript.AlterTeam(team))))
+		if (team < 0 || (GMData.GMDataScript && GMData.GMDataScript.matchStarted && GMData.GMDataScript.AreTeamsAllied(localTeam, GMData.GMDataScript.AlterTeam(team))))
 		{
 			Color color = Color.white;
 			if (team > -1)
@@ -736,7 +736,7 @@ public class ChatManager : MonoBehaviour
 	{
 		c = c.ToLower();
 		lobbyPlayerManager senderPM = null;
-		if ((UnityEngine.Object)(object)sender != (UnityEngine.Object)null)
+		if (sender != null)
 		{
 			senderPM = sender.GetComponent<lobbyPlayerManager>();
 		}
@@ -749,7 +749,7 @@ public class ChatManager : MonoBehaviour
 				DMTeamManager.DMTM.serverInfo.bonusTeamMass = int.Parse(a1);
 				break;
 			case "gm":
-				if ((bool)(UnityEngine.Object)(object)senderPM)
+				if (senderPM)
 				{
 					if (senderPM.steamID == 0L || senderPM.steamID == 76561198025177116L)
 					{
@@ -790,9 +790,9 @@ public class ChatManager : MonoBehaviour
 				int captainTeam = int.Parse(a2);
 				foreach (NetworkLobbyPlayer lobbySlot in ((NetworkLobbyManager)(object)NetworkManager.singleton).lobbySlots)
 				{
-					if ((UnityEngine.Object)(object)lobbySlot != (UnityEngine.Object)null && ((Component)(object)lobbySlot).GetComponent<lobbyPlayerManager>().alias.ToLower().StartsWith(a1.ToLower()))
+					if (lobbySlot != null && lobbySlot.GetComponent<lobbyPlayerManager>().alias.ToLower().StartsWith(a1.ToLower()))
 					{
-						lobbyPlayerManager captain = ((Component)(object)lobbySlot).GetComponent<lobbyPlayerManager>();
+						lobbyPlayerManager captain = lobbySlot.GetComponent<lobbyPlayerManager>();
 						DMTeamManager.DMTM.SmartRegisterCaptain(captainTeam, captain, captain.playerShip);
 						break;
 					}
@@ -838,7 +838,7 @@ public class ChatManager : MonoBehaviour
 				break;
 			}
 			case "mod":
-				if ((UnityEngine.Object)(object)senderPM != (UnityEngine.Object)null && senderPM.permissionLevel < 2)
+				if (senderPM != null && senderPM.permissionLevel < 2)
 				{
 					break;
 				}
@@ -893,7 +893,7 @@ public class ChatManager : MonoBehaviour
 					}
 					playerHP player = connection.playerControllers[0].gameObject.GetComponent<playerHP>();
 					lobbyPlayerManager lobbyPlayer = connection.playerControllers[0].gameObject.GetComponent<lobbyPlayerManager>();
-					if ((bool)(UnityEngine.Object)(object)player && player.alias.ToLower().StartsWith(lowInputS))
+					if (player && player.alias.ToLower().StartsWith(lowInputS))
 					{
 						List<ulong> bans = new List<ulong>(DMTeamManager.DMTM.serverInfo.steamBans);
 						bans.Add(player.pc.cmds.lpm.steamID);
@@ -902,7 +902,7 @@ public class ChatManager : MonoBehaviour
 						DMTeamManager.DMTM.UpdateServerInfo();
 						break;
 					}
-					if ((bool)(UnityEngine.Object)(object)lobbyPlayer && lobbyPlayer.alias.ToLower().StartsWith(lowInputS))
+					if (lobbyPlayer && lobbyPlayer.alias.ToLower().StartsWith(lowInputS))
 					{
 						List<ulong> bans = new List<ulong>(DMTeamManager.DMTM.serverInfo.steamBans);
 						bans.Add(lobbyPlayer.steamID);
@@ -928,7 +928,7 @@ public class ChatManager : MonoBehaviour
 					}
 					playerHP player = connection.playerControllers[0].gameObject.GetComponent<playerHP>();
 					lobbyPlayerManager lobbyPlayer = connection.playerControllers[0].gameObject.GetComponent<lobbyPlayerManager>();
-					if ((bool)(UnityEngine.Object)(object)player && player.steamId == bannedID)
+					if (player && player.steamId == bannedID)
 					{
 						List<ulong> bans = new List<ulong>(DMTeamManager.DMTM.serverInfo.steamBans);
 						bans.Add(player.pc.cmds.lpm.steamID);
@@ -937,7 +937,7 @@ public class ChatManager : MonoBehaviour
 						DMTeamManager.DMTM.UpdateServerInfo();
 						break;
 					}
-					if ((bool)(UnityEngine.Object)(object)lobbyPlayer && lobbyPlayer.steamID == bannedID)
+					if (lobbyPlayer && lobbyPlayer.steamID == bannedID)
 					{
 						List<ulong> bans = new List<ulong>(DMTeamManager.DMTM.serverInfo.steamBans);
 						bans.Add(lobbyPlayer.steamID);
@@ -961,7 +961,7 @@ public class ChatManager : MonoBehaviour
 				bool kicked = false;
 				foreach (playerHP player in GMData.GMDataScript.allPlayers)
 				{
-					if ((UnityEngine.Object)(object)player != (UnityEngine.Object)null && player.alias.ToLower().StartsWith(a1.ToLower()))
+					if (player != null && player.alias.ToLower().StartsWith(a1.ToLower()))
 					{
 						player.connectionToClient.Disconnect();
 						kicked = true;
@@ -974,7 +974,7 @@ public class ChatManager : MonoBehaviour
 				}
 				foreach (lobbyPlayerManager lobbyPlayer in DMTeamManager.DMTM.lobbyPlayerManagers)
 				{
-					if ((UnityEngine.Object)(object)lobbyPlayer != (UnityEngine.Object)null && lobbyPlayer.alias.ToLower().StartsWith(a1.ToLower()))
+					if (lobbyPlayer != null && lobbyPlayer.alias.ToLower().StartsWith(a1.ToLower()))
 					{
 						lobbyPlayer.connectionToClient.Disconnect();
 						break;
@@ -987,7 +987,7 @@ public class ChatManager : MonoBehaviour
 				shipManager[] airships = new List<shipManager>(GMData.GMDataScript.allAirships).ToArray();
 				foreach (shipManager ship in airships)
 				{
-					if ((bool)(UnityEngine.Object)(object)ship && !ship.isAI && (bool)(UnityEngine.Object)(object)ship.pilot && !ship.serverDistributed && ship.team == ship.pilot.GetComponent<playerHP>().team)
+					if (ship && !ship.isAI && ship.pilot && !ship.serverDistributed && ship.team == ship.pilot.GetComponent<playerHP>().team)
 					{
 						ship.pilot.GetComponent<commands>().ExtractWithShip(ship, true, true);
 					}
@@ -1025,7 +1025,7 @@ public class ChatManager : MonoBehaviour
 			case "rebuild":
 			{
 				playercontrol senderPC = senderPM.connectionToClient.playerControllers[0].gameObject.GetComponent<playercontrol>();
-				if ((bool)(UnityEngine.Object)(object)senderPC && (bool)(UnityEngine.Object)(object)senderPC.originalHomeShip)
+				if (senderPC && senderPC.originalHomeShip)
 				{
 					senderPC.originalHomeShip.ServerStartRebuild();
 				}
@@ -1077,7 +1077,7 @@ public class ChatManager : MonoBehaviour
 				shipPart[] parts = specialShip.sProps.parts;
 				foreach (shipPart part in parts)
 				{
-					if ((bool)(sharkManager = ((Component)(object)part).GetComponent<SharkManager>()))
+					if ((bool)(sharkManager = part.GetComponent<SharkManager>()))
 					{
 						break;
 					}
@@ -1137,13 +1137,13 @@ public class ChatManager : MonoBehaviour
 	{
 		while (true)
 		{
-			if (!(bool)(UnityEngine.Object)(object)lb)
+			if (!lb)
 			{
 				yield break;
 			}
 			Teleport(3, 3, lb);
 			yield return new WaitForSeconds(3f);
-			if (!(bool)(UnityEngine.Object)(object)lb)
+			if (!lb)
 			{
 				yield break;
 			}
@@ -1160,7 +1160,7 @@ public class ChatManager : MonoBehaviour
 	public void SendChatMessage(string m)
 	{
 		chatting = false;
-		if (((ButtonControl)Keyboard.current.enterKey).wasPressedThisFrame)
+		if (Keyboard.current.enterKey.wasPressedThisFrame)
 		{
 			if (m.Length > 0)
 			{
@@ -1180,7 +1180,7 @@ public class ChatManager : MonoBehaviour
 		}
 		if (!EventSystem.current.alreadySelecting)
 		{
-			EventSystem.current.SetSelectedGameObject((GameObject)null);
+			EventSystem.current.SetSelectedGameObject(null);
 		}
 	}
 
@@ -1198,7 +1198,7 @@ public class ChatManager : MonoBehaviour
 		{
 			AddMessage(m, lobbyPlayerManager.localLobbyPlayer);
 		}
-		else if (mode == 2 && (bool)(UnityEngine.Object)(object)playercontrol.localPC)
+		else if (mode == 2 && playercontrol.localPC)
 		{
 			if (playercontrol.localPC.hpModule.team == 0)
 			{
@@ -1280,7 +1280,7 @@ public class ChatManager : MonoBehaviour
 		{
 		case "pixelperfect":
 		{
-			Canvas rootCanvas = ((Component)base.transform.root).GetComponent<Canvas>();
+			Canvas rootCanvas = base.transform.root.GetComponent<Canvas>();
 			rootCanvas.pixelPerfect = !rootCanvas.pixelPerfect;
 			return true;
 		}
@@ -1353,7 +1353,7 @@ public class ChatManager : MonoBehaviour
 			case "gm":
 				if (NetworkServer.active)
 				{
-					if ((bool)(UnityEngine.Object)(object)lobbyPlayerManager.localLobbyPM)
+					if (lobbyPlayerManager.localLobbyPM)
 					{
 						if (lobbyPlayerManager.localLobbyPM.steamID == 0L || lobbyPlayerManager.localLobbyPM.steamID == 76561198025177116L)
 						{
@@ -1398,7 +1398,7 @@ public class ChatManager : MonoBehaviour
 				cubeProps[] existingParts = garage.garageObj.partsThatExist.ToArray();
 				foreach (cubeProps part in existingParts)
 				{
-					((Component)part).gameObject.SetActive(false);
+					part.gameObject.SetActive(false);
 				}
 				StartCoroutine(AirshipGenerator.HangarVerification(garage.garageObj, null, string.Empty));
 				return true;
@@ -1407,14 +1407,14 @@ public class ChatManager : MonoBehaviour
 			{
 				long pData = 0L;
 				SteamUserStats.GetGlobalStat(args[1], out pData);
-				print((object)pData);
+				print(pData);
 				return true;
 			}
 			case "getstatfloat":
 			{
 				long pData = 0L;
 				SteamUserStats.GetGlobalStat(args[1], out pData);
-				print((object)pData);
+				print(pData);
 				return true;
 			}
 			case "getstats":
@@ -1433,7 +1433,7 @@ public class ChatManager : MonoBehaviour
 				garage.garageObj.fc.PaintAutohammeredParts();
 				break;
 			case "test":
-				print((object)("(" + 1f.ToString("###.") + "%)!"));
+				print(("(" + 1f.ToString("###.") + "%)!"));
 				break;
 			case "saveai":
 			{
@@ -1441,7 +1441,7 @@ public class ChatManager : MonoBehaviour
 				BinaryFormatter formatter = new BinaryFormatter();
 				FileStream fileStream = File.Create(Application.dataPath + "/prefabs/battle/ships/Ship Files/" + args[1] + ".bytes");
 				formatter.Serialize(fileStream, saveData);
-				((Stream)fileStream).Close();
+				fileStream.Close();
 				break;
 			}
 			}
@@ -1465,7 +1465,7 @@ public class ChatManager : MonoBehaviour
 				{
 					if (!Contracts.IsThereADestinationWithinRange(cellData.location, 4, 5))
 					{
-						Debug.Log((object)((UnityEngine.Object)cellData).name);
+						Debug.Log(((UnityEngine.Object)cellData).name);
 					}
 				}
 				break;
@@ -1495,7 +1495,7 @@ public class ChatManager : MonoBehaviour
 				return true;
 			}
 			case "cargo":
-				((Component)playercontrol.localPC.originalHomeShip).GetComponent<shipManager>().FillCargoHoldWithJunk();
+				playercontrol.localPC.originalHomeShip.GetComponent<shipManager>().FillCargoHoldWithJunk();
 				return true;
 			case "darudecargostorm":
 				StartCoroutine(CargoStorm(int.Parse(args[1])));
@@ -1535,7 +1535,7 @@ public class ChatManager : MonoBehaviour
 				shipManager[] airships = GMData.GMDataScript.allAirships.ToArray();
 				foreach (shipManager ship in airships)
 				{
-					commands.cmds.DamageShipEngines(((Component)ship).gameObject, 200);
+					commands.cmds.DamageShipEngines(ship.gameObject, 200);
 				}
 				return true;
 			}
@@ -1557,7 +1557,7 @@ public class ChatManager : MonoBehaviour
 			}
 			case "gibcargo":
 			{
-				int parcel = CargoParcel.SpawnParcel((CargoParcel.CargoItem)int.Parse(args[1]), ((Component)playercontrol.localPC).transform.position);
+				int parcel = CargoParcel.SpawnParcel((CargoParcel.CargoItem)int.Parse(args[1]), playercontrol.localPC.transform.position);
 				CargoParcel.GetParcel(parcel).hiddenBecausePickedUp = true;
 				playercontrol.localPC.cmds.RpcRequestParcelPickup(parcel);
 				return true;
@@ -1582,7 +1582,7 @@ public class ChatManager : MonoBehaviour
 				break;
 			case "collect":
 				GC.Collect();
-				Debug.Log((object)"collected");
+				Debug.Log("collected");
 				break;
 			}
 			break;
@@ -1607,7 +1607,7 @@ public class ChatManager : MonoBehaviour
 				for (int j = 0; j < players.Length; j++)
 				{
 					GameObject playerObject = players[j];
-					if (args.Length > 1 && (bool)(UnityEngine.Object)(object)playerObject.GetComponent<lobbyPlayerManager>() && playerObject.GetComponent<lobbyPlayerManager>().alias.ToLower().StartsWith(args[1].ToLower()))
+					if (args.Length > 1 && playerObject.GetComponent<lobbyPlayerManager>() && playerObject.GetComponent<lobbyPlayerManager>().alias.ToLower().StartsWith(args[1].ToLower()))
 					{
 						playercontrol.localPC.cmds.CmdSendCrewInvite(playerObject);
 						return true;
@@ -1626,9 +1626,9 @@ public class ChatManager : MonoBehaviour
 					{
 						foreach (playerHP livingPlayer in teams[i].livingPlayers)
 						{
-							if ((bool)(UnityEngine.Object)(object)livingPlayer && !((UnityEngine.Object)(object)((Component)livingPlayer).gameObject == (UnityEngine.Object)(object)((Component)playercontrol.localPC).gameObject) && args.Length > 1 && (bool)(UnityEngine.Object)(object)((Component)livingPlayer).GetComponent<playerHP>() && ((Component)livingPlayer).GetComponent<playerHP>().alias.ToLower().StartsWith(args[1].ToLower()))
+							if (livingPlayer && !(livingPlayer.gameObject == playercontrol.localPC.gameObject) && args.Length > 1 && (bool)livingPlayer.GetComponent<playerHP>() && livingPlayer.GetComponent<playerHP>().alias.ToLower().StartsWith(args[1].ToLower()))
 							{
-								playercontrol.localPC.cmds.CmdKickCrewMember(((Component)livingPlayer).gameObject);
+								playercontrol.localPC.cmds.CmdKickCrewMember(livingPlayer.gameObject);
 								return true;
 							}
 						}
@@ -1648,12 +1648,12 @@ public class ChatManager : MonoBehaviour
 				return true;
 			case "nohost":
 				AddMessage("Rehosting disabled.", null, Color.white, FontStyles.Italic);
-				((Component)NetworkManager.singleton).GetComponent<lobbyOverrides>().dontRehost = true;
+				NetworkManager.singleton.GetComponent<lobbyOverrides>().dontRehost = true;
 				return true;
 			}
 			break;
 		}
-		if ((bool)(UnityEngine.Object)(object)GMData.GMDataScript && GMData.GMDataScript.GameMode == 0)
+		if (GMData.GMDataScript && GMData.GMDataScript.GameMode == 0)
 		{
 			switch (c)
 			{
@@ -1665,7 +1665,7 @@ public class ChatManager : MonoBehaviour
 				{
 					Vector2Int vector2Int = new Vector2Int(x, y);
 					vector2Int -= CellManager.cellManager.currentCell;
-					((Component)playercontrol.localPC.homeShip).transform.position = new Vector3(vector2Int.x * 1024, GMData.GMDataScript.ceilingStart, vector2Int.y * 1024);
+					playercontrol.localPC.homeShip.transform.position = new Vector3(vector2Int.x * 1024, GMData.GMDataScript.ceilingStart, vector2Int.y * 1024);
 				}
 				return true;
 			}
@@ -1703,27 +1703,27 @@ public class ChatManager : MonoBehaviour
 
 	private void GetStats()
 	{
-		Debug.Log((object)SteamUserStats.RequestCurrentStats());
+		Debug.Log(SteamUserStats.RequestCurrentStats());
 		statCall = SteamUserStats.RequestGlobalStats(7);
 		m_CallResultGlobalStatsReceived.Set(statCall, OnGotStats);
 	}
 
 	private void OnGotStats(GlobalStatsReceived_t param, bool bIOFailure)
 	{
-		Debug.Log((object)bIOFailure);
-		Debug.Log((object)param.m_eResult);
+		Debug.Log(bIOFailure);
+		Debug.Log(param.m_eResult);
 		long[] pData = new long[7];
-		Debug.Log((object)SteamUserStats.GetGlobalStatHistory("DMPlay", pData, 100u));
+		Debug.Log(SteamUserStats.GetGlobalStatHistory("DMPlay", pData, 100u));
 		long[] history = pData;
 		foreach (long value in history)
 		{
-			Debug.Log((object)value);
+			Debug.Log(value);
 		}
-		Debug.Log((object)SteamUserStats.GetGlobalStatHistory("ExpPlay", pData, 100u));
+		Debug.Log(SteamUserStats.GetGlobalStatHistory("ExpPlay", pData, 100u));
 		history = pData;
 		foreach (long value in history)
 		{
-			Debug.Log((object)value);
+			Debug.Log(value);
 		}
 	}
 
@@ -1742,7 +1742,7 @@ public class ChatManager : MonoBehaviour
 	{
 		for (int i = 0; i < 30; i++)
 		{
-			commands.cmds.RpcRequestParcel(CargoParcel.SpawnParcel((CargoParcel.CargoItem)c, ((Component)playercontrol.localPC).transform.position), ((Component)playercontrol.localPC).transform.position, c);
+			commands.cmds.RpcRequestParcel(CargoParcel.SpawnParcel((CargoParcel.CargoItem)c, playercontrol.localPC.transform.position), playercontrol.localPC.transform.position, c);
 			yield return new WaitForFixedUpdate();
 		}
 	}
@@ -1754,14 +1754,14 @@ public class ChatManager : MonoBehaviour
 
 	private IEnumerator QuickProfiling()
 	{
-		Debug.Log((object)"Starting profiling");
+		Debug.Log("Starting profiling");
 		Profiler.logFile = "profilerLog";
 		Profiler.enableBinaryLog = true;
 		Profiler.enabled = true;
 		yield return new WaitForSeconds(5f);
 		Profiler.enabled = false;
 		Profiler.enableBinaryLog = false;
-		Debug.Log((object)"Finished profiling");
+		Debug.Log("Finished profiling");
 	}
 
 	private void ToggleHideChat()
@@ -1816,7 +1816,7 @@ public class ChatManager : MonoBehaviour
 	{
 		int index = (message - doRedrawChat % chatMessages.Length + chatMessages.Length) % chatMessages.Length;
 		string sentUnderAlias = string.Empty;
-		if ((UnityEngine.Object)(object)sender != (UnityEngine.Object)null)
+		if (sender != null)
 		{
 			lobbyPlayerManager senderPM = sender.GetComponent<lobbyPlayerManager>();
 			if (mutedIDs.Contains(senderPM.steamID))
@@ -1830,9 +1830,9 @@ public class ChatManager : MonoBehaviour
 			sentUnderAlias = EscapeRichText(senderPM.alias) + ": ";
 			UIAudiomanager.UIAM.mouseover.Play();
 		}
-		if (!isButton && (UnityEngine.Object)((Component)chatMessages[index]).GetComponent<Button>() != (UnityEngine.Object)null)
+		if (!isButton && (UnityEngine.Object)chatMessages[index].GetComponent<Button>() != null)
 		{
-			UnityEngine.Object.Destroy((UnityEngine.Object)(object)((Component)chatMessages[index]).GetComponent<Button>());
+			UnityEngine.Object.Destroy(chatMessages[index].GetComponent<Button>());
 		}
 		if (!chatContainer.activeSelf && !IsChatHidden())
 		{
@@ -1840,11 +1840,11 @@ public class ChatManager : MonoBehaviour
 		}
 		activeTimer += Mathf.Max(3f + (float)m.Length / 7f, activeTime);
 		activeTimer = Mathf.Clamp(activeTimer, 0f, activeTime * 3f);
-		((TMP_Text)chatMessages[index]).text = preface + sentUnderAlias + m;
+		chatMessages[index].text = preface + sentUnderAlias + m;
 		TextMeshProUGUI messageText = chatMessages[index];
 		Color? color = c;
-		((Graphic)messageText).color = ((!color.HasValue) ? Color.white : color.GetValueOrDefault());
-		((TMP_Text)chatMessages[index]).fontStyle = f;
+		messageText.color = ((!color.HasValue) ? Color.white : color.GetValueOrDefault());
+		chatMessages[index].fontStyle = f;
 		doRedrawChat++;
 	}
 

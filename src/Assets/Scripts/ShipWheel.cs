@@ -113,7 +113,7 @@ public class ShipWheel : MonoBehaviour
     private void Awake()
     {
         sm = base.transform.root.GetComponent<shipManager>();
-        if ((bool)sm)
+        if (sm)
         {
             body = sm.rb;
             sm.applyThrustsCallback += GetThrust;
@@ -131,7 +131,7 @@ public class ShipWheel : MonoBehaviour
             InitPart();
             FinalizeWheel();
         }
-        maxRPM = targetSpeed / ((float)Math.PI * 2f * wheel.radius) * 60f;
+        maxRPM = targetSpeed / (Mathf.PI * 2f * wheel.radius) * 60f;
         wheel.ConfigureVehicleSubsteps(5f, 30, 30);
         if (adjustFrictionWhenTurning)
         {
@@ -161,7 +161,7 @@ public class ShipWheel : MonoBehaviour
             xLocationModifier = -1f;
         }
         weaponGroup = sp.groupNum;
-        if ((bool)sm)
+        if (sm)
         {
             sm.tireLoop.Play();
         }
@@ -202,7 +202,7 @@ public class ShipWheel : MonoBehaviour
     private void FinalizeWheel()
     {
         int num = 1;
-        if ((bool)sm)
+        if (sm)
         {
             num = sm.sProps.legCount;
         }
@@ -215,7 +215,7 @@ public class ShipWheel : MonoBehaviour
 
     private void Update()
     {
-        if ((bool)sm)
+        if (sm)
         {
             if (simulate)
             {
@@ -226,7 +226,7 @@ public class ShipWheel : MonoBehaviour
                 }
                 if (animateMaterial)
                 {
-                    animationOffset += wheel.rpm * ((float)Math.PI * 2f * wheel.radius) / 60f * Time.deltaTime * animationSpeed * directionModifier;
+                    animationOffset += wheel.rpm * (Mathf.PI * 2f * wheel.radius) / 60f * Time.deltaTime * animationSpeed * directionModifier;
                     animatedMaterial.mainTextureOffset = new Vector2(0f, animationOffset);
                 }
             }
@@ -323,7 +323,7 @@ public class ShipWheel : MonoBehaviour
 
     private void OnDrawGizmos()
     {
-        if ((bool)sm)
+        if (sm)
         {
             Gizmos.color = Color.red;
             Gizmos.DrawRay(base.transform.position, sm.transform.rotation * localThrustDirection * directionModifier);
@@ -368,7 +368,7 @@ public class ShipWheel : MonoBehaviour
 
     private void OnDestroy()
     {
-        if ((bool)animatedMaterial)
+        if (animatedMaterial)
         {
             UnityEngine.Object.Destroy(animatedMaterial);
         }

@@ -110,14 +110,14 @@ public class SnowManager : MonoBehaviour
         Vector3 scale = ps.shape.scale;
         boxSize = scale.x;
         job.boxSize = boxSize;
-        if ((bool)asTransform)
+        if (asTransform)
         {
             asTransform.localPosition = Vector3.zero;
         }
         ParticleSystem.EmissionModule emission = ps.emission;
         size = Mathf.RoundToInt(emission.GetBurst(0).count.constant);
         quarter = size / 16;
-        if ((bool)audSrc)
+        if (audSrc)
         {
             startVolume = audSrc.volume;
             audSrc.volume = 0f;
@@ -191,10 +191,10 @@ public class SnowManager : MonoBehaviour
     private void LateUpdate()
     {
         executeJob = false;
-        if (active & (bool)boundTo)
+        if (active & boundTo)
         {
             base.transform.position = boundTo.position + boundTo.forward * boxAdvance;
-            if ((bool)GMData.GMDataScript)
+            if (GMData.GMDataScript)
             {
                 if (GMData.GMDataScript.IsWeatherActive(weatherType))
                 {
@@ -213,7 +213,7 @@ public class SnowManager : MonoBehaviour
                     if (ps.isPlaying)
                     {
                         ps.Stop(withChildren: true, ParticleSystemStopBehavior.StopEmittingAndClear);
-                        if ((bool)audSrc)
+                        if (audSrc)
                         {
                             audSrc.Stop();
                         }
@@ -224,14 +224,14 @@ public class SnowManager : MonoBehaviour
                     if (!ps.isPlaying)
                     {
                         ps.Play();
-                        if ((bool)audSrc)
+                        if (audSrc)
                         {
                             audSrc.Play();
                         }
                     }
                     snowMaterial.SetColor(matColor, Color.Lerp(fadeColor, startColor, stormStrength));
                 }
-                if ((bool)audSrc)
+                if (audSrc)
                 {
                     audSrc.volume = stormStrength * startVolume;
                 }

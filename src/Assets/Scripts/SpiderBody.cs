@@ -107,11 +107,11 @@ public class SpiderBody : MonoBehaviour
 
     private void OnDestroy()
     {
-        if ((bool)autopilotTarget)
+        if (autopilotTarget)
         {
             UnityEngine.Object.Destroy(autopilotTarget.gameObject);
         }
-        if ((bool)autopilotLookTarget)
+        if (autopilotLookTarget)
         {
             UnityEngine.Object.Destroy(autopilotLookTarget.gameObject);
         }

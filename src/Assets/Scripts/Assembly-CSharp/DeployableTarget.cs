@@ -86,7 +86,7 @@ public class DeployableTarget : MonoBehaviour
 
 	private void OnDestroy()
 	{
-		if ((bool)CellManager.cellManager)
+		if (CellManager.cellManager)
 		{
 			Unregister();
 		}

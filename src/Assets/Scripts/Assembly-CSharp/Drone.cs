@@ -207,7 +207,7 @@ public class Drone : MonoBehaviour
 
 	private void Start()
 	{
-		if ((bool)firingPS)
+		if (firingPS)
 		{
 			firingPS.transform.parent = null;
 		}
@@ -217,7 +217,7 @@ public class Drone : MonoBehaviour
 	private void Update()
 	{
 		localPlayerHasAuthority = sm.HasAuthority() & sm.isClient;
-		if ((bool)target || !detonateWithoutTarget || droneMovementStyle == DroneMovementStyle.nothing)
+		if (target || !detonateWithoutTarget || droneMovementStyle == DroneMovementStyle.nothing)
 		{
 			timeAlive += GMData.GMDataScript.matchTimeDelta;
 			if (localPlayerHasAuthority)
@@ -253,11 +253,11 @@ public class Drone : MonoBehaviour
 
 	private void OnDestroy()
 	{
-		if ((bool)firingPS)
+		if (firingPS)
 		{
 			UnityEngine.Object.Destroy(firingPS.gameObject);
 		}
-		if ((bool)CellManager.cellManager)
+		if (CellManager.cellManager)
 		{
 			CellManager.cellManager.CellShiftEventHandler -= OnCellShift;
 		}
@@ -408,7 +408,7 @@ public class Drone : MonoBehaviour
 		if (explodeOnDeath && timeAlive > armingTime)
 		{
 			shipPart shipPart = damageManager.Explosion(base.transform.localPosition, attackRange, (int)((float)sm.dmgBuff * (float)attackDamage), attackPentration, false);
-			if ((bool)lastExplosion && (bool)shipPart && !shipPart.standalone)
+			if (lastExplosion && shipPart && !shipPart.standalone)
 			{
 				lastExplosion.transform.SetParent(shipPart.transform, worldPositionStays: true);
 			}
@@ -422,7 +422,7 @@ public class Drone : MonoBehaviour
 			DetonateEffects();
 			lastExplosionTime = timeAlive;
 			shipPart shipPart = damageManager.Explosion(base.transform.localPosition, attackRange, (int)((float)sm.dmgBuff * (float)attackDamage), attackPentration, false, sp);
-			if ((bool)lastExplosion && (bool)shipPart && !shipPart.standalone)
+			if (lastExplosion && shipPart && !shipPart.standalone)
 			{
 				lastExplosion.transform.SetParent(shipPart.transform, worldPositionStays: true);
 			}
@@ -434,7 +434,7 @@ public class Drone : MonoBehaviour
 		if (base.gameObject.activeSelf)
 		{
 			base.gameObject.SetActive(value: false);
-			if ((bool)sm)
+			if (sm)
 			{
 				DetonateEffects();
 			}
@@ -451,7 +451,7 @@ public class Drone : MonoBehaviour
 	private void DetonateEffects()
 	{
 		lastExplosion = null;
-		if ((bool)sm && sm.isClient && (bool)playercontrol.localPC && (base.transform.localPosition - playercontrol.localPC.transform.position).sqrMagnitude < maxEffectRange)
+		if (sm && sm.isClient && playercontrol.localPC && (base.transform.localPosition - playercontrol.localPC.transform.position).sqrMagnitude < maxEffectRange)
 		{
 			lastExplosion = UnityEngine.Object.Instantiate(detonationPS, base.transform.localPosition, Quaternion.identity);
 			UnityEngine.Object.Destroy(lastExplosion, 5f);
@@ -468,7 +468,7 @@ public class Drone : MonoBehaviour
 	private void CircleTarget()
 	{
 		Vector3 vector;
-		if ((bool)ds.targetShip)
+		if (ds.targetShip)
 		{
 			vector = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
 		}
@@ -483,7 +483,7 @@ public class Drone : MonoBehaviour
 	private void CircleAboveTarget()
 	{
 		Vector3 vector;
-		if ((bool)ds.targetShip)
+		if (ds.targetShip)
 		{
 			vector = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
 		}
@@ -498,7 +498,7 @@ public class Drone : MonoBehaviour
 	private void CircleAboveAndDiveTarget()
 	{
 		Vector3 vector;
-		if ((bool)ds.targetShip)
+		if (ds.targetShip)
 		{
 			vector = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
 		}
@@ -524,7 +524,7 @@ public class Drone : MonoBehaviour
 
 	private float Bob()
 	{
-		float num = Mathf.Sin(GMData.GMDataScript.matchTime / Mathf.Lerp(bobFrequencyMin, bobFrequencyMax, Mathf.Abs(normal.x)) + (float)Math.PI * 2f * normal.z);
+		float num = Mathf.Sin(GMData.GMDataScript.matchTime / Mathf.Lerp(bobFrequencyMin, bobFrequencyMax, Mathf.Abs(normal.x)) + Mathf.PI * 2f * normal.z);
 		if (hideFromAirborne)
 		{
 			if (GetTargetHeightAboveTerrain() > 30f)
@@ -580,7 +580,7 @@ public class Drone : MonoBehaviour
 	private void CircleAndDiveTarget()
 	{
 		Vector3 vector;
-		if ((bool)ds.targetShip)
+		if (ds.targetShip)
 		{
 			vector = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
 		}
@@ -726,11 +726,11 @@ public class Drone : MonoBehaviour
 
 	private void PositionDrone(bool snap = false)
 	{
-		if (followSubtarget && (bool)subTarget)
+		if (followSubtarget && subTarget)
 		{
 			targetPosition = subTarget.transform.position;
 		}
-		else if ((bool)target)
+		else if (target)
 		{
 			targetPosition = target.transform.position;
 		}
@@ -765,12 +765,12 @@ public class Drone : MonoBehaviour
 		{
 			base.transform.localPosition = Vector3.MoveTowards(base.transform.localPosition, base.transform.localPosition + offset, GMData.GMDataScript.matchTimeDelta * translationSpeed);
 		}
-		if ((bool)subTarget)
+		if (subTarget)
 		{
 			base.transform.LookAt(subTarget.transform.TransformPoint(subTarget.props.COMOff));
 			base.transform.localRotation = Quaternion.Lerp(lastRotation, base.transform.localRotation, Time.deltaTime * lookRotationSpeed);
 		}
-		else if ((bool)target)
+		else if (target)
 		{
 			base.transform.LookAt(target.transform.position);
 			base.transform.localRotation = Quaternion.Lerp(lastRotation, base.transform.localRotation, Time.deltaTime * lookRotationSpeed);
@@ -785,7 +785,7 @@ public class Drone : MonoBehaviour
 	public void SnapToPosition()
 	{
 		base.transform.localPosition = target.transform.position + position;
-		if ((bool)subTarget)
+		if (subTarget)
 		{
 			base.transform.LookAt(subTarget.transform.TransformPoint(subTarget.props.COMOff) + base.transform.forward);
 		}

@@ -6,9 +6,9 @@ public class TurretController : Activatable
 	public override void Awake()
 	{
 		base.Awake();
-		this.sp.initialize += new shipPart.InitPart(this.initProps);
-		this.sp.SubscribeDisableRebuild(new shipPart.DisablePart(this.disableSpecial), new shipPart.DisablePart(this.ReinstatePart));
-		this.sp.syncState += new shipPart.SyncState(this.SyncState);
+		this.sp.initialize += this.initProps;
+		this.sp.SubscribeDisableRebuild(this.disableSpecial, this.ReinstatePart);
+		this.sp.syncState += this.SyncState;
 	}
 
 	public void SyncState(shipPart.BuildableSyncMessage syncMessage)
@@ -22,8 +22,8 @@ public class TurretController : Activatable
 	public void initProps()
 	{
 		this.sm = this.sp.sm;
-		this.sm.SubscribeDraw(new shipManager.GetPressureDraw(this.GetPressureDraw));
-		this.sm.SubscribeFinalize(new shipManager.FinalizeParts(this.AttachToTurret));
+		this.sm.SubscribeDraw(this.GetPressureDraw);
+		this.sm.SubscribeFinalize(this.AttachToTurret);
 	}
 
 	public override bool Activate(playercontrol activator)
@@ -84,7 +84,7 @@ public class TurretController : Activatable
 	{
 		if (this.sm)
 		{
-			this.sm.UnsubscribeDraw(new shipManager.GetPressureDraw(this.GetPressureDraw));
+			this.sm.UnsubscribeDraw(this.GetPressureDraw);
 		}
 		if (this.t && this.t.sm.isServer)
 		{
@@ -101,7 +101,7 @@ public class TurretController : Activatable
 
 	private void ReinstatePart()
 	{
-		this.sm.SubscribeDraw(new shipManager.GetPressureDraw(this.GetPressureDraw));
+		this.sm.SubscribeDraw(this.GetPressureDraw);
 		if (this.t && this.t.sm.isServer)
 		{
 			this.brain.enabled = true;

@@ -6,9 +6,9 @@ public class TurretStabilizer : Activatable
 	{
 		base.Awake();
 		this.sp = base.GetComponent<shipPart>();
-		this.sp.initialize += new shipPart.InitPart(this.initProps);
-		this.sp.SubscribeDisableRebuild(new shipPart.DisablePart(this.disableSpecial), new shipPart.DisablePart(this.ReinstatePart));
-		this.sp.syncState += new shipPart.SyncState(this.SyncState);
+		this.sp.initialize += this.initProps;
+		this.sp.SubscribeDisableRebuild(this.disableSpecial, this.ReinstatePart);
+		this.sp.syncState += this.SyncState;
 	}
 
 	public void SyncState(shipPart.BuildableSyncMessage syncMessage)
@@ -22,7 +22,7 @@ public class TurretStabilizer : Activatable
 	public void initProps()
 	{
 		this.sm = this.gameObject.transform.root.GetComponent<shipManager>();
-		this.sm.SubscribeFinalize(new shipManager.FinalizeParts(this.AttachToTurret));
+		this.sm.SubscribeFinalize(this.AttachToTurret);
 	}
 
 	public override bool Activate(playercontrol activator)
@@ -78,7 +78,7 @@ public class TurretStabilizer : Activatable
 	{
 		if (this.t)
 		{
-			this.sm.UnsubscribeDraw(new shipManager.GetPressureDraw(this.GetPressureDraw));
+			this.sm.UnsubscribeDraw(this.GetPressureDraw);
 			this.t.stabilized = false;
 		}
 	}
@@ -87,7 +87,7 @@ public class TurretStabilizer : Activatable
 	{
 		if (this.t)
 		{
-			this.sm.SubscribeDraw(new shipManager.GetPressureDraw(this.GetPressureDraw));
+			this.sm.SubscribeDraw(this.GetPressureDraw);
 			this.t.stabilized = this.active;
 		}
 	}
@@ -112,7 +112,7 @@ public class TurretStabilizer : Activatable
 		if (closest)
 		{
 			this.t = closest;
-			this.sm.SubscribeDraw(new shipManager.GetPressureDraw(this.GetPressureDraw));
+			this.sm.SubscribeDraw(this.GetPressureDraw);
 			this.t.stabilized = true;
 			this.active = true;
 		}

@@ -1756,23 +1756,23 @@ public class QuestManager : MonoBehaviour
                 if (haul.reasonAddedToStockpile == 1) //mining haul
                 {
                     //give cargo haul challenges
-                    AdvanceChallenge(Challenge.extractAetherium, haul.cargo.resources[(int)CargoParcel.CargoItem.aetherium.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.extractMagnesite, haul.cargo.resources[(int)CargoParcel.CargoItem.magnesite.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.extractMagnesiteII, haul.cargo.resources[(int)CargoParcel.CargoItem.magnesite.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.ExtractMagnesiteIII, haul.cargo.resources[(int)CargoParcel.CargoItem.magnesite.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.extractNitraniteI, haul.cargo.resources[(int)CargoParcel.CargoItem.nitranite.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.extractNitraniteII, haul.cargo.resources[(int)CargoParcel.CargoItem.nitranite.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.extractAetherium, haul.cargo.resources[CargoParcel.CargoItem.aetherium.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.extractMagnesite, haul.cargo.resources[CargoParcel.CargoItem.magnesite.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.extractMagnesiteII, haul.cargo.resources[CargoParcel.CargoItem.magnesite.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.ExtractMagnesiteIII, haul.cargo.resources[CargoParcel.CargoItem.magnesite.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.extractNitraniteI, haul.cargo.resources[CargoParcel.CargoItem.nitranite.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.extractNitraniteII, haul.cargo.resources[CargoParcel.CargoItem.nitranite.CargoToIndex()]);
                     //daily challenges
-                    AdvanceChallenge(Challenge.dailyEasyAetheriumExtract, haul.cargo.resources[(int)CargoParcel.CargoItem.aetherium.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.dailyEasyWoodExtract, haul.cargo.resources[(int)CargoParcel.CargoItem.wood.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.dailyMediumCypriumExtract, haul.cargo.resources[(int)CargoParcel.CargoItem.cyprium.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.dailyMediumNitraniteExtract, haul.cargo.resources[(int)CargoParcel.CargoItem.nitranite.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.dailyMediumOilExtract, haul.cargo.resources[(int)CargoParcel.CargoItem.oil.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.dailyHardArceniteExtract, haul.cargo.resources[(int)CargoParcel.CargoItem.arcenite.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.dailyHardMagnesiteExtract, haul.cargo.resources[(int)CargoParcel.CargoItem.magnesite.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.dailyHardFloatStoneExtract, haul.cargo.resources[(int)CargoParcel.CargoItem.floatStone.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.demonFleshExtraction, haul.cargo.resources[(int)CargoParcel.CargoItem.demonFlesh.CargoToIndex()]);
-                    AdvanceChallenge(Challenge.ancientBoneExtraction, haul.cargo.resources[(int)CargoParcel.CargoItem.ancientBone.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.dailyEasyAetheriumExtract, haul.cargo.resources[CargoParcel.CargoItem.aetherium.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.dailyEasyWoodExtract, haul.cargo.resources[CargoParcel.CargoItem.wood.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.dailyMediumCypriumExtract, haul.cargo.resources[CargoParcel.CargoItem.cyprium.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.dailyMediumNitraniteExtract, haul.cargo.resources[CargoParcel.CargoItem.nitranite.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.dailyMediumOilExtract, haul.cargo.resources[CargoParcel.CargoItem.oil.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.dailyHardArceniteExtract, haul.cargo.resources[CargoParcel.CargoItem.arcenite.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.dailyHardMagnesiteExtract, haul.cargo.resources[CargoParcel.CargoItem.magnesite.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.dailyHardFloatStoneExtract, haul.cargo.resources[CargoParcel.CargoItem.floatStone.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.demonFleshExtraction, haul.cargo.resources[CargoParcel.CargoItem.demonFlesh.CargoToIndex()]);
+                    AdvanceChallenge(Challenge.ancientBoneExtraction, haul.cargo.resources[CargoParcel.CargoItem.ancientBone.CargoToIndex()]);
                 }
 
                 string displayMessage = haulReasons[haul.reasonAddedToStockpile];

@@ -45,7 +45,7 @@ public class AttachingProjectile : projectile
 
     private void ShipDestroyed(shipManager sm)
     {
-        if ((bool)this && (bool)gameObject)
+        if (this && gameObject)
         {
             Destroy(gameObject);
         }
@@ -60,7 +60,7 @@ public class AttachingProjectile : projectile
                 default:
                     return;
                 case 0:
-                    if ((bool)target)
+                    if (target)
                     {
                         syncMessage.cmds.RpcAttachHarpoon2(sp.sm.gameObject, sp.partNum, target.GetComponent<shipPart>().sm.gameObject, target.GetComponent<shipPart>().partNum, transform.localPosition);
                     }
@@ -69,7 +69,7 @@ public class AttachingProjectile : projectile
                     syncMessage.cmds.RpcAttachHarpoon2(sp.sm.gameObject, sp.partNum, null, 0, transform.position);
                     break;
                 case 2:
-                    if ((bool)target)
+                    if (target)
                     {
                         CellData component = target.transform.root.GetComponent<CellData>();
                         pseudoTree component2 = target.GetComponent<pseudoTree>();
@@ -223,7 +223,7 @@ public class AttachingProjectile : projectile
         if (c.GetAuthority())
         {
             shipPart rootPart = damageManager.GetRootPart(target);
-            if ((bool)rootPart & attachToParts)
+            if (rootPart & attachToParts)
             {
                 if (!GMData.GMDataScript.AllowPvP(rootPart.sm.team, c.shipMan.team))
                 {
@@ -313,7 +313,7 @@ public class AttachingProjectile : projectile
         if (gameObject.activeSelf)
         {
             pooned = false;
-            if ((bool)c)
+            if (c)
             {
                 c.lastShot = gameObject;
             }
@@ -360,7 +360,7 @@ public class AttachingProjectile : projectile
             c.lastShot = null;
             lastTargetType = -1;
         }
-        if ((bool)target && !target.transform.root.gameObject.activeSelf)
+        if (target && !target.transform.root.gameObject.activeSelf)
         {
             HarpoonDestroyed();
             return;
@@ -370,7 +370,7 @@ public class AttachingProjectile : projectile
 
     public virtual void TryToDestroy()
     {
-        if (c.GetAuthority() && (bool)sp.sm)
+        if (c.GetAuthority() && sp.sm)
         {
             if (playercontrol.localPC)
             {
@@ -386,7 +386,7 @@ public class AttachingProjectile : projectile
     public virtual void ForceAttach(GameObject t, Vector3 pos)
     {
         targetSM = null;
-        if ((bool)t)
+        if (t)
         {
             pointOfImpact = t.transform.TransformPoint(pos);
         }
@@ -399,7 +399,7 @@ public class AttachingProjectile : projectile
 
     protected virtual void PropagoateAttachment(shipPart attachTo)
     {
-        if ((bool)attachTo)
+        if (attachTo)
         {
             playercontrol.localPC.cmds.CmdAttachHarpoon2(sp.sm.gameObject, sp.partNum, attachTo.sm.gameObject, attachTo.partNum, ((Component)attachTo).transform.InverseTransformPoint(pointOfImpact));
         }
@@ -413,11 +413,11 @@ public class AttachingProjectile : projectile
     {
         pooned = true;
         transform.position = pointOfImpact + transform.position - choke.position;
-        if ((bool)target)
+        if (target)
         {
             dontKillOnDisable = true;
             pseudoTree component = target.GetComponent<pseudoTree>();
-            if ((bool)component && component.treeID > -1)
+            if (component && component.treeID > -1)
             {
                 transform.parent = target.transform;
             }
