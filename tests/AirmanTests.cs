@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// The world's player (issue 21), driven from the start: the README's example session up to the respawn on the ship, whose
+// The world's player, driven from the start: the README's example session up to the respawn on the ship, whose
 // propeller and Heavy Cannon give way to the README's cabinets (a tool cabinet beside the chamber, a spyglass cabinet on the engine's
 // balloon) and two deck blocks behind the helm.
 public class AirmanTests : EngineTest

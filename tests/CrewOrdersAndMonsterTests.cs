@@ -3,7 +3,7 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-// Issue 25's rest, from the start: the captain's crew orders reach the AI gunner's ship, within the orders' cooldown; the sea
+// From the start: the captain's crew orders reach the AI gunner's ship, within the orders' cooldown; the sea
 // monster summoned by the bell on the home isle's coast.
 public class CrewOrdersAndMonsterTests : TestWorld
 {

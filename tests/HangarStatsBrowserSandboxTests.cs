@@ -5,7 +5,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 18, from the start: the hangar's ship stats and firepower incentives, the save browser, the Workshop upload and install, the sandbox.
+// From the start: the hangar's ship stats and firepower incentives, the save browser, the Workshop upload and install, the sandbox.
 public class HangarStatsBrowserSandboxTests : EngineTest
 {
     public HangarStatsBrowserSandboxTests() { StartGame(); }

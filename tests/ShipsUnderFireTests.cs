@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// Issue 22's fights seen from the start: the README's ship with a gun given two more quarter turns (Q twice before it is placed,
+// Fights seen from the start: the README's ship with a gun given two more quarter turns (Q twice before it is placed,
 // twice after) so it fires forward, at the AI ship the host brings or at the ship's own far end; a destroyed part drops its wreck;
 // a gun turned at the helm hurts its pilot, whom the healing station heals; a boarding charge planted on a part blows it off.
 public class ShipsUnderFireTests : TestWorld
