@@ -14,7 +14,7 @@ public class ShipPhysicsAndDamageTests : TestWorld
     }
 
     static shipManager Ship => playercontrol.localPC.homeShip;
-    static int[] Hp => Ship.sProps.parts.Select(p => (int)p.hp).ToArray();
+    static int[] Hp => Ship.sProps.parts.Select(p => p.hp).ToArray();
 
     static void Blast(Vector3 at, float radius, int damage, int penetration) { damageManager.Explosion(at, radius, damage, penetration, false); Do("frames 2"); }
 

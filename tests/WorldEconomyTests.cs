@@ -45,7 +45,7 @@ public class WorldEconomyTests : EngineTest
         var resource = (CargoParcel.CargoItem)c.objectives[0].objectiveData.resource;
         var pad = ship.sProps.cargoPads[0];
         for (int i = 0; i < c.objectives[0].objectiveData.goal; i++) // the harvested parcels stored on the pad (E at the pad with a parcel)
-            pc.cmds.CmdAddCargoToPad(ship.gameObject, (ushort)pad.sp.partNum, CargoParcel.SpawnParcel(resource, ship.transform.position));
+            pc.cmds.CmdAddCargoToPad(ship.gameObject, pad.sp.partNum, CargoParcel.SpawnParcel(resource, ship.transform.position));
         UIHost.Click(Offer("Delivery"));
         Assert.True(Said("Contract Denied: Insufficient cargo capacity. Requires 8 additional capacity."));
         Assert.Null(pc.inventory.GetContract(1));
@@ -79,7 +79,7 @@ public class WorldEconomyTests : EngineTest
 
         var pad = pc.homeShip.sProps.cargoPads[0];
         foreach (var c in new[] { CargoParcel.CargoItem.wood, CargoParcel.CargoItem.wood }) // two wood parcels stored on the pad
-            pc.cmds.CmdAddCargoToPad(pc.homeShip.gameObject, (ushort)pad.sp.partNum, CargoParcel.SpawnParcel(c, pc.homeShip.transform.position));
+            pc.cmds.CmdAddCargoToPad(pc.homeShip.gameObject, pad.sp.partNum, CargoParcel.SpawnParcel(c, pc.homeShip.transform.position));
         Do("click HUD/Contracts/Deployment/extractionButton", "frames 600"); // extracted at the fort: back in the hangar
         Assert.Equal("build", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         Assert.Equal(60, Wood); // the cargo banked (a starter ship's parts refund nothing)
