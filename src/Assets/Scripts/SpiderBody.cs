@@ -156,7 +156,7 @@ public class SpiderBody : MonoBehaviour
     {
         float fixedDeltaTime = Time.fixedDeltaTime;
         newUp = Vector3.zero;
-        int num = 0;
+        int steppingLegs = 0;
         groundedLegs = 0;
         SpiderLeg[] array = legs;
         foreach (SpiderLeg spiderLeg in array)
@@ -165,98 +165,98 @@ public class SpiderBody : MonoBehaviour
             if (spiderLeg.grounded)
             {
                 rb.AddForce(-Physics.gravity / legs.Length, ForceMode.Acceleration);
-                Vector3 vector = spiderLeg.footingNormal;
-                vector *= spiderLeg.ApplyGains(targetHeight + inputJump, heightAdjustmentSpeed, heightAdjustmentDamping) / (float)legs.Length;
+                Vector3 legForce = spiderLeg.footingNormal;
+                legForce *= spiderLeg.ApplyGains(targetHeight + inputJump, heightAdjustmentSpeed, heightAdjustmentDamping) / (float)legs.Length;
                 if (!tiltToMatchLook & (jumpCooldownTimer > 0.4f))
                 {
-                    rb.AddTorque(Vector3.Cross(spiderLeg.transform.position - base.transform.position, vector), ForceMode.VelocityChange);
+                    rb.AddTorque(Vector3.Cross(spiderLeg.transform.position - base.transform.position, legForce), ForceMode.VelocityChange);
                 }
-                rb.AddForce(vector, ForceMode.VelocityChange);
+                rb.AddForce(legForce, ForceMode.VelocityChange);
                 groundedLegs++;
             }
             if (spiderLeg.IsStepping())
             {
-                num++;
+                steppingLegs++;
             }
         }
         newUp /= legs.Length;
-        Vector3 vector2 = Vector3.zero;
+        Vector3 ridingDelta = Vector3.zero;
         SpiderLeg[] array2 = legs;
-        foreach (SpiderLeg spiderLeg2 in array2)
+        foreach (SpiderLeg spiderLeg in array2)
         {
-            if (spiderLeg2.grounded)
+            if (spiderLeg.grounded)
             {
-                vector2 += spiderLeg2.bodyDelta / ((float)groundedLegs);
+                ridingDelta += spiderLeg.bodyDelta / ((float)groundedLegs);
             }
         }
-        rb.AddForce(vector2 / Time.fixedDeltaTime * ridingCoefficient, ForceMode.Acceleration);
-        float num2 = (float)(legs.Length - num) / ((float)legs.Length);
-        num2 *= ((float)groundedLegs / ((float)legs.Length) * 0.9f + 0.1f);
-        Vector3 vector3 = Vector3.zero;
-        Vector3 vector4 = Vector3.zero;
+        rb.AddForce(ridingDelta / Time.fixedDeltaTime * ridingCoefficient, ForceMode.Acceleration);
+        float tractionFactor = (float)(legs.Length - steppingLegs) / ((float)legs.Length);
+        tractionFactor *= ((float)groundedLegs / ((float)legs.Length) * 0.9f + 0.1f);
+        Vector3 force = Vector3.zero;
+        Vector3 localMovement = Vector3.zero;
         if (!autopilot)
         {
-            vector4.z = inputForward;
+            localMovement.z = inputForward;
             if (tiltToMatchLook)
             {
-                vector4.x = inputHorizontal;
+                localMovement.x = inputHorizontal;
             }
             else
             {
                 rb.AddTorque(base.transform.up * (inputHorizontal * spinSpeed), ForceMode.Acceleration);
             }
-            vector4.Normalize();
-            vector4 *= movementSpeed * fixedDeltaTime;
+            localMovement.Normalize();
+            localMovement *= movementSpeed * fixedDeltaTime;
         }
         else
         {
-            Vector3 vector5 = autopilotTarget.position - base.transform.position;
-            positionErrorDelta = vector5 - positionError;
-            positionError = vector5;
-            vector5 = Vector3.ProjectOnPlane(vector5, base.transform.up);
-            vector5 = Vector3.ClampMagnitude(vector5 * positionGainP + positionErrorDelta * positionGainD, movementSpeed);
-            vector4 = base.transform.InverseTransformDirection(vector5) * fixedDeltaTime;
+            Vector3 targetOffset = autopilotTarget.position - base.transform.position;
+            positionErrorDelta = targetOffset - positionError;
+            positionError = targetOffset;
+            targetOffset = Vector3.ProjectOnPlane(targetOffset, base.transform.up);
+            targetOffset = Vector3.ClampMagnitude(targetOffset * positionGainP + positionErrorDelta * positionGainD, movementSpeed);
+            localMovement = base.transform.InverseTransformDirection(targetOffset) * fixedDeltaTime;
         }
-        ManageJump(vector4);
+        ManageJump(localMovement);
         if (autoAim)
         {
-            float num3 = num2;
+            float torqueFactor = tractionFactor;
             if (tiltToMatchLook)
             {
-                num3 = Mathf.Max(num2, 0.1f);
+                torqueFactor = Mathf.Max(tractionFactor, 0.1f);
             }
-            Vector3 vector6 = autopilotLookTarget.position - base.transform.position;
-            vector6 = Vector3.ProjectOnPlane(vector6, base.transform.up).normalized;
-            float num4 = Vector3.SignedAngle(base.transform.forward, vector6, base.transform.up);
-            num4 = Mathf.Clamp(num4, -30f, 30f);
-            angleErrorDelta = angleError - num4;
-            angleError = num4;
+            Vector3 aimDirection = autopilotLookTarget.position - base.transform.position;
+            aimDirection = Vector3.ProjectOnPlane(aimDirection, base.transform.up).normalized;
+            float angle = Vector3.SignedAngle(base.transform.forward, aimDirection, base.transform.up);
+            angle = Mathf.Clamp(angle, -30f, 30f);
+            angleErrorDelta = angleError - angle;
+            angleError = angle;
             if (tiltToMatchLook)
             {
-                rb.AddRelativeTorque(0f, (num4 * rotationGainP + angleErrorDelta * rotationGainD) * num3, 0f, ForceMode.Acceleration);
+                rb.AddRelativeTorque(0f, (angle * rotationGainP + angleErrorDelta * rotationGainD) * torqueFactor, 0f, ForceMode.Acceleration);
             }
-            vector6 = autopilotLookTarget.position - base.transform.position;
-            num4 = 0f - AngleAbovePlane(vector6.normalized, base.transform.up);
-            angleVErrorDelta = angleVError - num4;
-            angleVError = num4;
-            num4 = Mathf.Clamp(num4, -30f, 30f);
+            aimDirection = autopilotLookTarget.position - base.transform.position;
+            angle = 0f - AngleAbovePlane(aimDirection.normalized, base.transform.up);
+            angleVErrorDelta = angleVError - angle;
+            angleVError = angle;
+            angle = Mathf.Clamp(angle, -30f, 30f);
             if (tiltToMatchLook)
             {
-                rb.AddRelativeTorque((num4 * rotationGainP + angleVErrorDelta * rotationGainD) * num3, 0f, 0f, ForceMode.Acceleration);
+                rb.AddRelativeTorque((angle * rotationGainP + angleVErrorDelta * rotationGainD) * torqueFactor, 0f, 0f, ForceMode.Acceleration);
             }
-            vector6 = Vector3.ProjectOnPlane(base.transform.up, Vector3.Cross(base.transform.right, rollVector)).normalized;
-            num4 = Vector3.SignedAngle(vector6, rollVector, base.transform.forward);
-            angleRErrorDelta = angleRError - num4;
-            angleRError = num4;
-            num4 = Mathf.Clamp(num4, -30f, 30f);
+            aimDirection = Vector3.ProjectOnPlane(base.transform.up, Vector3.Cross(base.transform.right, rollVector)).normalized;
+            angle = Vector3.SignedAngle(aimDirection, rollVector, base.transform.forward);
+            angleRErrorDelta = angleRError - angle;
+            angleRError = angle;
+            angle = Mathf.Clamp(angle, -30f, 30f);
             if (tiltToMatchLook)
             {
-                rb.AddRelativeTorque(0f, 0f, (num4 * rotationGainP + angleRErrorDelta * rotationGainD) * num3, ForceMode.Acceleration);
+                rb.AddRelativeTorque(0f, 0f, (angle * rotationGainP + angleRErrorDelta * rotationGainD) * torqueFactor, ForceMode.Acceleration);
             }
         }
-        vector4 *= num2;
-        vector3 += base.transform.TransformDirection(vector4);
-        rb.AddForce(vector3, ForceMode.Acceleration);
+        localMovement *= tractionFactor;
+        force += base.transform.TransformDirection(localMovement);
+        rb.AddForce(force, ForceMode.Acceleration);
     }
 
     private void ManageJump(Vector3 localMovement)
@@ -273,10 +273,10 @@ public class SpiderBody : MonoBehaviour
         {
             jumpQueued = false;
             jumpCooldownTimer = 0f;
-            Vector3 vector = base.transform.up * jumpForce;
-            vector += base.transform.TransformDirection(localMovement * jumpMovementMultiplier);
-            vector *= (float)groundedLegs / (float)legs.Length;
-            rb.AddForce(vector, ForceMode.Impulse);
+            Vector3 jumpImpulse = base.transform.up * jumpForce;
+            jumpImpulse += base.transform.TransformDirection(localMovement * jumpMovementMultiplier);
+            jumpImpulse *= (float)groundedLegs / (float)legs.Length;
+            rb.AddForce(jumpImpulse, ForceMode.Impulse);
             SpiderLeg[] array = legs;
             foreach (SpiderLeg spiderLeg in array)
             {
