@@ -147,16 +147,16 @@ public class ShipWheel : MonoBehaviour
 
     private void InitPart()
     {
-        Transform transform = sp.transform;
-        if (Vector3.Dot(transform.forward, body.transform.forward) < 0f)
+        Transform partTransform = sp.transform;
+        if (Vector3.Dot(partTransform.forward, body.transform.forward) < 0f)
         {
             directionModifier = -1f;
         }
-        if (transform.localPosition.z < 0f)
+        if (partTransform.localPosition.z < 0f)
         {
             locationModifier = -1f;
         }
-        if (transform.localPosition.x < 0f)
+        if (partTransform.localPosition.x < 0f)
         {
             xLocationModifier = -1f;
         }
@@ -201,13 +201,13 @@ public class ShipWheel : MonoBehaviour
 
     private void FinalizeWheel()
     {
-        int num = 1;
+        int legCount = 1;
         if (sm)
         {
-            num = sm.sProps.legCount;
+            legCount = sm.sProps.legCount;
         }
         JointSpring suspensionSpring = default(JointSpring);
-        suspensionSpring.spring = body.mass / 30000f * 35000f * 20f / (float)num * suspensionStiffness;
+        suspensionSpring.spring = body.mass / 30000f * 35000f * 20f / (float)legCount * suspensionStiffness;
         suspensionSpring.targetPosition = 0.3f;
         suspensionSpring.damper = suspensionSpring.spring * suspensionDamperRatio;
         wheel.suspensionSpring = suspensionSpring;
@@ -269,9 +269,9 @@ public class ShipWheel : MonoBehaviour
         }
         if (!simulate)
         {
-            float num = sm.unliftedWeight;
-            num /= (float)sm.sProps.legCount;
-            body.AddForce(Vector3.up * num);
+            float weightPerLeg = sm.unliftedWeight;
+            weightPerLeg /= (float)sm.sProps.legCount;
+            body.AddForce(Vector3.up * weightPerLeg);
             return;
         }
         if (adjustFrictionWhenTurning)
@@ -291,34 +291,34 @@ public class ShipWheel : MonoBehaviour
         wheelGroupMultiplier = 1f;
         if (tankControls & grounded)
         {
-            int num2 = 1;
+            int groundedWheels = 1;
             WheelCollider[] array = wheelGroup;
             foreach (WheelCollider wheelCollider in array)
             {
                 if (wheelCollider.isGrounded)
                 {
-                    num2++;
+                    groundedWheels++;
                 }
             }
-            wheelGroupMultiplier += (float)(3 - num2) / (float)num2;
+            wheelGroupMultiplier += (float)(3 - groundedWheels) / (float)groundedWheels;
         }
         if (!tankControls | grounded)
         {
             sm.totalRelativeRawForce += moveThrust * accelerationMagnitude / wheel.radius * localThrustDirection * thrustBudgetEfficiency * wheelGroupMultiplier;
         }
-        float num3 = sm.fThrust;
+        float targetAcceleration = sm.fThrust;
         if (tankControls)
         {
-            if (num3 == 0f)
+            if (targetAcceleration == 0f)
             {
-                num3 = (0f - sm.vTurn) * xLocationModifier;
+                targetAcceleration = (0f - sm.vTurn) * xLocationModifier;
             }
             else
             {
-                num3 = Mathf.Clamp(num3 - sm.vTurn * xLocationModifier / 2f, -1f, 1f);
+                targetAcceleration = Mathf.Clamp(targetAcceleration - sm.vTurn * xLocationModifier / 2f, -1f, 1f);
             }
         }
-        accelerationMagnitude = Mathf.MoveTowards(accelerationMagnitude, num3, Time.fixedDeltaTime * accelerationSpeed);
+        accelerationMagnitude = Mathf.MoveTowards(accelerationMagnitude, targetAcceleration, Time.fixedDeltaTime * accelerationSpeed);
     }
 
     private void OnDrawGizmos()
