@@ -407,10 +407,10 @@ public class Drone : MonoBehaviour
 		damageManager.ClientDamage(base.transform, sp.hp + 10, 100, sm.isAI);
 		if (explodeOnDeath && timeAlive > armingTime)
 		{
-			shipPart shipPart = damageManager.Explosion(base.transform.localPosition, attackRange, (int)((float)sm.dmgBuff * (float)attackDamage), attackPentration, false);
-			if (lastExplosion && shipPart && !shipPart.standalone)
+			shipPart hitPart = damageManager.Explosion(base.transform.localPosition, attackRange, (int)((float)sm.dmgBuff * (float)attackDamage), attackPentration, false);
+			if (lastExplosion && hitPart && !hitPart.standalone)
 			{
-				lastExplosion.transform.SetParent(shipPart.transform, worldPositionStays: true);
+				lastExplosion.transform.SetParent(hitPart.transform, worldPositionStays: true);
 			}
 		}
 	}
@@ -421,10 +421,10 @@ public class Drone : MonoBehaviour
 		{
 			DetonateEffects();
 			lastExplosionTime = timeAlive;
-			shipPart shipPart = damageManager.Explosion(base.transform.localPosition, attackRange, (int)((float)sm.dmgBuff * (float)attackDamage), attackPentration, false, sp);
-			if (lastExplosion && shipPart && !shipPart.standalone)
+			shipPart hitPart = damageManager.Explosion(base.transform.localPosition, attackRange, (int)((float)sm.dmgBuff * (float)attackDamage), attackPentration, false, sp);
+			if (lastExplosion && hitPart && !hitPart.standalone)
 			{
-				lastExplosion.transform.SetParent(shipPart.transform, worldPositionStays: true);
+				lastExplosion.transform.SetParent(hitPart.transform, worldPositionStays: true);
 			}
 		}
 	}
@@ -467,47 +467,47 @@ public class Drone : MonoBehaviour
 
 	private void CircleTarget()
 	{
-		Vector3 vector;
+		Vector3 orbitOffset;
 		if (ds.targetShip)
 		{
-			vector = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
+			orbitOffset = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
 		}
 		else
 		{
-			vector = startPosition * (sm.sProps.berth * 0.7f + extraOrbitRadius);
+			orbitOffset = startPosition * (sm.sProps.berth * 0.7f + extraOrbitRadius);
 		}
-		desiredPosition = Quaternion.AngleAxis(GMData.GMDataScript.matchTime * rotationSpeed, normal) * vector;
+		desiredPosition = Quaternion.AngleAxis(GMData.GMDataScript.matchTime * rotationSpeed, normal) * orbitOffset;
 		movementDirection = desiredPosition - position;
 	}
 
 	private void CircleAboveTarget()
 	{
-		Vector3 vector;
+		Vector3 orbitOffset;
 		if (ds.targetShip)
 		{
-			vector = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
+			orbitOffset = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
 		}
 		else
 		{
-			vector = startPosition * (sm.sProps.berth * 0.7f + extraOrbitRadius);
+			orbitOffset = startPosition * (sm.sProps.berth * 0.7f + extraOrbitRadius);
 		}
-		desiredPosition = Quaternion.AngleAxis(GMData.GMDataScript.matchTime * rotationSpeed, Vector3.up * Mathf.Sign(normal.x)) * vector;
+		desiredPosition = Quaternion.AngleAxis(GMData.GMDataScript.matchTime * rotationSpeed, Vector3.up * Mathf.Sign(normal.x)) * orbitOffset;
 		movementDirection = desiredPosition - position;
 	}
 
 	private void CircleAboveAndDiveTarget()
 	{
-		Vector3 vector;
+		Vector3 orbitOffset;
 		if (ds.targetShip)
 		{
-			vector = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
+			orbitOffset = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
 		}
 		else
 		{
-			vector = startPosition * (sm.sProps.berth * 0.7f + extraOrbitRadius);
+			orbitOffset = startPosition * (sm.sProps.berth * 0.7f + extraOrbitRadius);
 		}
 		float dive = GetDive();
-		desiredPosition = Quaternion.AngleAxis(GMData.GMDataScript.matchTime * rotationSpeed, Vector3.up * Mathf.Sign(normal.x)) * vector * dive;
+		desiredPosition = Quaternion.AngleAxis(GMData.GMDataScript.matchTime * rotationSpeed, Vector3.up * Mathf.Sign(normal.x)) * orbitOffset * dive;
 		movementDirection = desiredPosition - position;
 	}
 
@@ -524,7 +524,7 @@ public class Drone : MonoBehaviour
 
 	private float Bob()
 	{
-		float num = Mathf.Sin(GMData.GMDataScript.matchTime / Mathf.Lerp(bobFrequencyMin, bobFrequencyMax, Mathf.Abs(normal.x)) + Mathf.PI * 2f * normal.z);
+		float bobOffset = Mathf.Sin(GMData.GMDataScript.matchTime / Mathf.Lerp(bobFrequencyMin, bobFrequencyMax, Mathf.Abs(normal.x)) + Mathf.PI * 2f * normal.z);
 		if (hideFromAirborne)
 		{
 			if (GetTargetHeightAboveTerrain() > 30f)
@@ -536,20 +536,20 @@ public class Drone : MonoBehaviour
 				hiddenness -= Time.deltaTime;
 			}
 			hiddenness = Mathf.Clamp01(hiddenness);
-			num = Mathf.Lerp(num, -1f, hiddenness);
+			bobOffset = Mathf.Lerp(bobOffset, -1f, hiddenness);
 		}
-		num *= Mathf.Lerp(bobAmplitudeMin, bobAmplitudeMax, Mathf.Abs(normal.y));
+		bobOffset *= Mathf.Lerp(bobAmplitudeMin, bobAmplitudeMax, Mathf.Abs(normal.y));
 		switch (droneMovementStyle)
 		{
 		case DroneMovementStyle.circleAndDive:
-			num *= Mathf.Abs(GetDive());
+			bobOffset *= Mathf.Abs(GetDive());
 			break;
 		case DroneMovementStyle.circleAboveAndDive:
-			num *= Mathf.Abs(GetDive());
+			bobOffset *= Mathf.Abs(GetDive());
 			break;
 		}
-		num *= Mathf.Clamp01(timeAlive - 0.5f);
-		return num;
+		bobOffset *= Mathf.Clamp01(timeAlive - 0.5f);
+		return bobOffset;
 	}
 
 	private void StickToGround()
@@ -579,16 +579,16 @@ public class Drone : MonoBehaviour
 
 	private void CircleAndDiveTarget()
 	{
-		Vector3 vector;
+		Vector3 orbitOffset;
 		if (ds.targetShip)
 		{
-			vector = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
+			orbitOffset = startPosition * (ds.targetShip.sProps.berth * 0.7f + extraOrbitRadius);
 		}
 		else
 		{
-			vector = startPosition * (sm.sProps.berth * 0.7f + extraOrbitRadius);
+			orbitOffset = startPosition * (sm.sProps.berth * 0.7f + extraOrbitRadius);
 		}
-		desiredPosition = Quaternion.AngleAxis(GMData.GMDataScript.matchTime * rotationSpeed, normal) * vector * GetDive();
+		desiredPosition = Quaternion.AngleAxis(GMData.GMDataScript.matchTime * rotationSpeed, normal) * orbitOffset * GetDive();
 		movementDirection = desiredPosition - position;
 	}
 
