@@ -4,25 +4,25 @@ public class ExpeditionSpawnPointMarker : MonoBehaviour
 {
 	private void OnDrawGizmos()
 	{
-		Color red = Color.red;
+		Color color = Color.red;
 		if (this.allowAirships)
 		{
-			red.a = 0.5f;
-			Gizmos.color = red;
+			color.a = 0.5f;
+			Gizmos.color = color;
 			Gizmos.DrawSphere(base.transform.position + base.transform.rotation * this.airSpawnPoint, 25f);
 		}
 		if (this.allowWatercraft)
 		{
-			red = Color.blue;
-			red.a = 0.5f;
-			Gizmos.color = red;
+			color = Color.blue;
+			color.a = 0.5f;
+			Gizmos.color = color;
 			Gizmos.DrawSphere(base.transform.position + base.transform.rotation * this.waterSpawnPoint, 25f);
 		}
 		if (this.allowLandships)
 		{
-			red = Color.green;
-			red.a = 0.5f;
-			Gizmos.color = red;
+			color = Color.green;
+			color.a = 0.5f;
+			Gizmos.color = color;
 			Gizmos.DrawSphere(base.transform.position + base.transform.rotation * this.landSpawnPoint, 25f);
 		}
 	}
