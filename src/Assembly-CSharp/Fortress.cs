@@ -367,16 +367,16 @@ public class Fortress : MonoBehaviour
 
     private void SortActionPage()
     {
-        int num = 0;
+        int activeActions = 0;
         for (int index = 0; index < specialActions.Length; ++index)
         {
             if (specialActions[index].gameObject.activeSelf)
             {
-                if (num / actionsPerPage == currentPage)
+                if (activeActions / actionsPerPage == currentPage)
                     specialActions[index].SetParent(activeActionsContainer);
                 else
                     specialActions[index].SetParent(hiddenActionsContainer);
-                ++num;
+                ++activeActions;
             }
         }
     }
@@ -434,23 +434,23 @@ public class Fortress : MonoBehaviour
         if (levelUpBenefitsText)
         {
             levelUpBenefitsText.text = string.Empty;
-            for (int index1 = 0; index1 < maxReputationLevel; ++index1)
+            for (int level = 0; level < maxReputationLevel; ++level)
             {
-                int index2 = -1;
-                foreach (int num in benefitUnlocksAtLevel)
+                int benefitIndex = -1;
+                foreach (int unlockLevel in benefitUnlocksAtLevel)
                 {
-                    ++index2;
-                    if (num == index1)
+                    ++benefitIndex;
+                    if (unlockLevel == level)
                     {
-                        if (reputationLevel >= num)
+                        if (reputationLevel >= unlockLevel)
                         {
                             Text text = levelUpBenefitsText;
-                            text.text = text.text + benefitDescriptions[index2] + "\n";
+                            text.text = text.text + benefitDescriptions[benefitIndex] + "\n";
                         }
                         else
                         {
                             Text text = levelUpBenefitsText;
-                            text.text = text.text + "LEVEL " + index1.ToString() + ": " + startGrey + benefitDescriptions[index2] + endGrey + "\n";
+                            text.text = text.text + "LEVEL " + level.ToString() + ": " + startGrey + benefitDescriptions[benefitIndex] + endGrey + "\n";
                             return;
                         }
                     }
@@ -461,17 +461,17 @@ public class Fortress : MonoBehaviour
 
     private bool ShipNearby(Transform t)
     {
-        bool flag = false;
+        bool nearby = false;
         Vector3 position = t.position;
         foreach (CFDeliveryPoint deliveryPoint in deliveryPoints)
         {
             if ((deliveryPoint.transform.position - position).magnitude < 100.0)
             {
-                flag = true;
+                nearby = true;
                 break;
             }
         }
-        return flag;
+        return nearby;
     }
 
     public void TryExtractingCargo()
@@ -606,17 +606,17 @@ public class Fortress : MonoBehaviour
         }
         else
         {
-            bool flag = false;
+            bool freeSlot = false;
             int index;
             for (index = 0; index < 4; ++index)
             {
                 if (playercontrol.localPC.inventory.GetContract(index) == null)
                 {
-                    flag = true;
+                    freeSlot = true;
                     break;
                 }
             }
-            if (!flag)
+            if (!freeSlot)
                 ChatManager.chatManager.AddMessage("Contract Denied: Maximum of 4 active contracts.", null, Color.red);
             else if (!playercontrol.localPC.homeShip)
             {
@@ -639,13 +639,13 @@ public class Fortress : MonoBehaviour
                             ChatManager.chatManager.AddMessage("Contract Denied: No ship nearby to load cargo.", null, Color.red);
                             return;
                         }
-                        shipManager component = playercontrol.localPC.homeShip.GetComponent<shipManager>();
-                        if (component.sProps.cargoCapacity - component.sProps.loadedCargoCount < deliveryContractData.requiredCargoPads)
+                        shipManager ship = playercontrol.localPC.homeShip.GetComponent<shipManager>();
+                        if (ship.sProps.cargoCapacity - ship.sProps.loadedCargoCount < deliveryContractData.requiredCargoPads)
                         {
                             ChatManager chatManager = ChatManager.chatManager;
                             string str = "Contract Denied: Insufficient cargo capacity. Requires ";
-                            int num = deliveryContractData.requiredCargoPads - (component.sProps.cargoCapacity - component.sProps.loadedCargoCount);
-                            string message = str + num.ToString() + " additional capacity.";
+                            int missingCapacity = deliveryContractData.requiredCargoPads - (ship.sProps.cargoCapacity - ship.sProps.loadedCargoCount);
+                            string message = str + missingCapacity.ToString() + " additional capacity.";
                             chatManager.AddMessage(message, null, Color.red);
                             return;
                         }
@@ -683,13 +683,13 @@ public class Fortress : MonoBehaviour
                             ChatManager.chatManager.AddMessage("Contract Denied: Insufficient gold to purchase.", null, Color.red);
                             return;
                         }
-                        shipManager component2 = playercontrol.localPC.homeShip.GetComponent<shipManager>();
-                        if (component2.sProps.cargoCapacity - component2.sProps.loadedCargoCount < smugglingContractData.requiredCargoPads)
+                        shipManager smugglingShip = playercontrol.localPC.homeShip.GetComponent<shipManager>();
+                        if (smugglingShip.sProps.cargoCapacity - smugglingShip.sProps.loadedCargoCount < smugglingContractData.requiredCargoPads)
                         {
                             ChatManager chatManager = ChatManager.chatManager;
                             string str = "Contract Denied: Insufficient cargo capacity. Requires ";
-                            int num = smugglingContractData.requiredCargoPads - (component2.sProps.cargoCapacity - component2.sProps.loadedCargoCount);
-                            string message = str + num.ToString() + " additional capacity.";
+                            int missingCapacity = smugglingContractData.requiredCargoPads - (smugglingShip.sProps.cargoCapacity - smugglingShip.sProps.loadedCargoCount);
+                            string message = str + missingCapacity.ToString() + " additional capacity.";
                             chatManager.AddMessage(message, null, Color.red);
                             return;
                         }
