@@ -1663,9 +1663,9 @@ public class ChatManager : MonoBehaviour
 				int y = 0;
 				if (int.TryParse(args[1], out x) && int.TryParse(args[2], out y))
 				{
-					Vector2Int vector2Int = new Vector2Int(x, y);
-					vector2Int -= CellManager.cellManager.currentCell;
-					playercontrol.localPC.homeShip.transform.position = new Vector3(vector2Int.x * 1024, GMData.GMDataScript.ceilingStart, vector2Int.y * 1024);
+					Vector2Int cellOffset = new Vector2Int(x, y);
+					cellOffset -= CellManager.cellManager.currentCell;
+					playercontrol.localPC.homeShip.transform.position = new Vector3(cellOffset.x * 1024, GMData.GMDataScript.ceilingStart, cellOffset.y * 1024);
 				}
 				return true;
 			}
