@@ -4,14 +4,14 @@ public class ShipAssetSwap : MonoBehaviour
 {
 	private void Start()
 	{
-		shipManager component = base.transform.root.GetComponent<shipManager>();
+		shipManager ship = base.transform.root.GetComponent<shipManager>();
 		if (this.engineAudio != null)
 		{
-			component.engineHuff.clip = this.engineAudio;
+			ship.engineHuff.clip = this.engineAudio;
 		}
 		if (this.engineDestroyedAudio != null)
 		{
-			component.engineDestroyedSound.clip = this.engineDestroyedAudio;
+			ship.engineDestroyedSound.clip = this.engineDestroyedAudio;
 		}
 	}
 

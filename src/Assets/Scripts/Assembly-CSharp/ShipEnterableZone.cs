@@ -7,10 +7,10 @@ public class ShipEnterableZone : MonoBehaviour
 {
 	private void OnTriggerEnter(Collider other)
 	{
-		shipManager component = other.transform.root.GetComponent<shipManager>();
-		if (component)
+		shipManager ship = other.transform.root.GetComponent<shipManager>();
+		if (ship)
 		{
-			this.action.Invoke(component);
+			this.action.Invoke(ship);
 		}
 	}
 
