@@ -117,20 +117,20 @@ public class TurretController : Activatable
 	{
 		this.t = base.GetComponent<turret>();
 		this.active = true;
-		GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.sm.turretAIModule, this.t.transform);
-		this.brain = gameObject.GetComponent<turretAI>();
-		gameObject.transform.localPosition = Vector3.zero;
-		gameObject.transform.localRotation = Quaternion.identity;
-		turretAI component = gameObject.GetComponent<turretAI>();
-		component.timeForNewTarget = 2.5f;
-		component.onlyTargetCrew = this.onlyTargetCrew;
-		component.loyal = this.loyal;
+		GameObject brainObject = UnityEngine.Object.Instantiate<GameObject>(this.sm.turretAIModule, this.t.transform);
+		this.brain = brainObject.GetComponent<turretAI>();
+		brainObject.transform.localPosition = Vector3.zero;
+		brainObject.transform.localRotation = Quaternion.identity;
+		turretAI ai = brainObject.GetComponent<turretAI>();
+		ai.timeForNewTarget = 2.5f;
+		ai.onlyTargetCrew = this.onlyTargetCrew;
+		ai.loyal = this.loyal;
 		if (this.onlyTargetCrew)
 		{
-			component.timeBetweenSubtargetUpdates = 1f;
+			ai.timeBetweenSubtargetUpdates = 1f;
 		}
-		component.minimumAllowedMisalign = this.minimumAllowedMisalign;
-		component.rangeScalingAllowedMisalign = this.rangeScalingAllowedMisalign;
+		ai.minimumAllowedMisalign = this.minimumAllowedMisalign;
+		ai.rangeScalingAllowedMisalign = this.rangeScalingAllowedMisalign;
 		this.t.isAI = true;
 		this.t.DetermineIfActive();
 		if (this.t.sm.isServer)
