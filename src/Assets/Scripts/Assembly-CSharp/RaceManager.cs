@@ -88,11 +88,11 @@ public class RaceManager : MonoBehaviour
 			RaceCheckpoint checkpoint = checkpoints[i];
 			if (checkpoint.indexInRace == -1)
 			{
-				UI_HUDManager.CompassMarker compassMarker2 = new UI_HUDManager.CompassMarker(checkpoint.transform, 300f, false);
-				int markerIndex = UI_HUDManager.HUDCanvas.AddCompassMarker(23, compassMarker2, "", true, false, true);
+				UI_HUDManager.CompassMarker checkpointMarker = new UI_HUDManager.CompassMarker(checkpoint.transform, 300f, false);
+				int markerIndex = UI_HUDManager.HUDCanvas.AddCompassMarker(23, checkpointMarker, "", true, false, true);
 				if (button)
 				{
-					button.onClick.AddListener(new UnityAction(compassMarker2.ToggleHidden));
+					button.onClick.AddListener(new UnityAction(checkpointMarker.ToggleHidden));
 				}
 				this.startingPositionsMarkerIndices.Add(markerIndex);
 			}
@@ -159,18 +159,18 @@ public class RaceManager : MonoBehaviour
 		if (commands.cmds.isServer)
 		{
 			commands.cmds.RpcEndRace(winner);
-			int[] array = new int[CargoParcel.allCargoDatas.acquireableCargoCount];
+			int[] payout = new int[CargoParcel.allCargoDatas.acquireableCargoCount];
 			foreach (KeyValuePair<shipManager, RaceManager.RaceProgress> keyValuePair in this.progressByRacers)
 			{
-				shipManager key = keyValuePair.Key;
-				if (key)
+				shipManager racer = keyValuePair.Key;
+				if (racer)
 				{
 					float checkpointsComplete = keyValuePair.Value.checkpointsComplete;
 					for (int i = 0; i < this.reward.Length; i++)
 					{
-						array[i] = (int)(checkpointsComplete / (float)this.progressToWin * (float)this.reward[i]);
+						payout[i] = (int)(checkpointsComplete / (float)this.progressToWin * (float)this.reward[i]);
 					}
-					GMData.GMDataScript.GiveResourceRewardToTeam(key.spawnedOnTeam, array, 12);
+					GMData.GMDataScript.GiveResourceRewardToTeam(racer.spawnedOnTeam, payout, 12);
 				}
 			}
 			if (GMData.GMDataScript.CompletePotentialBonusActivity(2))
