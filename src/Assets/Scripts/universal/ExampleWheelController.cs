@@ -29,10 +29,10 @@ public class ExampleWheelController : MonoBehaviour
 		{
 			m_Rigidbody.AddRelativeTorque(new Vector3(1f * acceleration, 0f, 0f), ForceMode.Acceleration);
 		}
-		float num = (0f - m_Rigidbody.angularVelocity.x) / 100f;
+		float motionAmount = (0f - m_Rigidbody.angularVelocity.x) / 100f;
 		if (motionVectorRenderer)
 		{
-			motionVectorRenderer.material.SetFloat(Uniforms._MotionAmount, Mathf.Clamp(num, -0.25f, 0.25f));
+			motionVectorRenderer.material.SetFloat(Uniforms._MotionAmount, Mathf.Clamp(motionAmount, -0.25f, 0.25f));
 		}
 	}
 }
