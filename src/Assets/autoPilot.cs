@@ -304,8 +304,7 @@ public class AutoPilot : MonoBehaviour
                             }
                         }
 
-                        var a = AirshipGenerator.AsyncFileToShip(ssd, spawnLocation, Quaternion.LookRotation(-direction), commands.cmds, 7, shipToManage.team, true);
-                        shipManager reinforcement = a.GetComponent<shipManager>();
+                        shipManager reinforcement = AirshipGenerator.AsyncFileToShip(ssd, spawnLocation, Quaternion.LookRotation(-direction), commands.cmds, 7, shipToManage.team, true).GetComponent<shipManager>();
                         reinforcement.GiveBounty(reward);
                         reinforcement.RpcCallToCell(shipToManage.currentCell.x, shipToManage.currentCell.y);
                         reinforcement.ServerBuffShip(shipToManage.dmgBuff, shipToManage.buffEffect, shipToManage.hpBuff);
