@@ -191,7 +191,7 @@ public class Fortress : MonoBehaviour
             {
                 seed = UnityEngine.Random.Range(int.MinValue, int.MaxValue),
                 difficulty = deliveryContractDifficulties[index],
-                contractType = 0,
+                contractType = (int)Contract.ContractType.delivery,
                 givenByX = (ushort)homeCell.location.x,
                 givenByY = (ushort)homeCell.location.y,
                 providerIndex = provider.GetIndex()
@@ -231,7 +231,7 @@ public class Fortress : MonoBehaviour
             {
                 seed = UnityEngine.Random.Range(int.MinValue, int.MaxValue),
                 difficulty = harvestContractDifficulties[index],
-                contractType = 2,
+                contractType = (int)Contract.ContractType.harvest,
                 givenByX = (ushort)homeCell.location.x,
                 givenByY = (ushort)homeCell.location.y,
                 providerIndex = provider.GetIndex()
@@ -271,7 +271,7 @@ public class Fortress : MonoBehaviour
             {
                 seed = UnityEngine.Random.Range(int.MinValue, int.MaxValue),
                 difficulty = huntContractDifficulties[index],
-                contractType = 1,
+                contractType = (int)Contract.ContractType.hunt,
                 givenByX = (ushort)homeCell.location.x,
                 givenByY = (ushort)homeCell.location.y,
                 providerIndex = provider.GetIndex()
@@ -313,7 +313,7 @@ public class Fortress : MonoBehaviour
             {
                 seed = UnityEngine.Random.Range(int.MinValue, int.MaxValue),
                 difficulty = smugglingContractDifficulties[index],
-                contractType = 4,
+                contractType = (int)Contract.ContractType.smuggling,
                 givenByX = (ushort)homeCell.location.x,
                 givenByY = (ushort)homeCell.location.y,
                 providerIndex = provider.GetIndex()

@@ -450,7 +450,7 @@ public partial class commands : NetworkBehaviour {
 
 		int slot = pc.inventory.AssignContract(contract);
 
-		if ((lpm && lpm.playerSelectedDifficulty > 1) || baseContract.contractType == 7 || baseContract.contractType == 4)
+		if ((lpm && lpm.playerSelectedDifficulty > 1) || baseContract.contractType == (int)Contracts.Contract.ContractType.refining || baseContract.contractType == (int)Contracts.Contract.ContractType.smuggling)
 		{
 			RpcSendContractReward(1, 0, -contract.contractCost);
 		}
@@ -487,7 +487,7 @@ public partial class commands : NetworkBehaviour {
 	[Command]
 	public void CmdRequestContract(Contracts.QuickContract baseContract, GameObject ship)
     {
-		if (baseContract.contractType == 1 && baseContract.difficulty == 4)
+		if (baseContract.contractType == (int)Contracts.Contract.ContractType.hunt && baseContract.difficulty == 4)
         {
 			if (pc.hpModule.clanId > 0 && GMData.GMDataScript.GetClanData(pc.hpModule.clanId).activeAttacks > 0)
             {
