@@ -1424,7 +1424,7 @@ public class ChatManager : MonoBehaviour
 				SteamUserStats.RequestGlobalStats(int.Parse(args[1]));
 				return true;
 			case "hideui":
-				garage.garageObj.menus.SetMenuMode(12);
+				garage.garageObj.menus.SetMenuMode((int)menu.MenuMode.none);
 				break;
 			case "updatechallenges":
 				QuestManager.qm.OutputChallengeData();
@@ -1653,7 +1653,7 @@ public class ChatManager : MonoBehaviour
 			}
 			break;
 		}
-		if (GMData.GMDataScript && GMData.GMDataScript.GameMode == 0)
+		if (GMData.GMDataScript && GMData.GMDataScript.GameMode == GameModesData.GameModes.sand)
 		{
 			switch (c)
 			{
