@@ -635,9 +635,9 @@ public class UI_HUDManager : MonoBehaviour
             {
                 if (lastIssuedOrder > -1)
                 {
-                    if (lastIssuedOrder != lastOrderApplied || lastIssuedOrder == 7) //standown bypass
+                    if (lastIssuedOrder != lastOrderApplied || lastIssuedOrder == (int)shipManager.CrewOrders.reload) //standown bypass
                     {
-                        if (ordersTimer < ordersCooldown && lastIssuedOrder != 7)
+                        if (ordersTimer < ordersCooldown && lastIssuedOrder != (int)shipManager.CrewOrders.reload)
                         {
                             ChatManager.chatManager.AddMessage("You cannot issue another order for " + (ordersCooldown - ordersTimer).ToString("0.0") + " seconds.", null, Color.red);
                             return;
