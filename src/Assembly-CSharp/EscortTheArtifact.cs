@@ -181,7 +181,7 @@ public class EscortTheArtifact : MonoBehaviour
 		base.transform.localPosition = (this.targetPosition = (this.movingFromPosition = (base.transform.localPosition = p)));
 		bool activeSelf = base.gameObject.activeSelf;
 		base.gameObject.SetActive(true);
-		this.reward[CargoParcel.allCargoDatas.cargoDatas[16].packagingIndex] = 20;
+		this.reward[CargoParcel.allCargoDatas.cargoDatas[(int)CargoParcel.CargoItem.arcenite].packagingIndex] = 20;
 		if (playercontrol.localPC & !activeSelf)
 		{
 			UI_HUDManager.HUDCanvas.QuestCompletePopup("Artifact Spotted", "Charge the artifact by destroying nearby ships.", string.Empty);

@@ -1456,9 +1456,9 @@ public class QuestManager : MonoBehaviour
         allQuests[13].questStages[0].questChallenge = tempC;
         //and reward currencies
         CargoParcel.CargoItem ci = (CargoParcel.CargoItem)buildPrefabs.bpf.GetRandomReward(randGen);
-        int qty1 = 50 * CargoParcel.allCargoDatas.cargoDatas[1].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci].goldValue;
+        int qty1 = 50 * CargoParcel.allCargoDatas.cargoDatas[(int)CargoParcel.CargoItem.gold].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci].goldValue;
         CargoParcel.CargoItem ci2 = (CargoParcel.CargoItem)buildPrefabs.bpf.GetRandomReward(randGen, (int)ci);
-        int qty2 = 25 * CargoParcel.allCargoDatas.cargoDatas[1].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci2].goldValue;
+        int qty2 = 25 * CargoParcel.allCargoDatas.cargoDatas[(int)CargoParcel.CargoItem.gold].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci2].goldValue;
         allQuests[13].completionReward = new cubeProps.PartCost(
             new cubeProps.ResourceCost[]{
                     new cubeProps.ResourceCost(ci, qty1),
@@ -1477,9 +1477,9 @@ public class QuestManager : MonoBehaviour
         allQuests[14].questStages[0].questChallenge = tempC;
         //and reward currencies
         ci = (CargoParcel.CargoItem)buildPrefabs.bpf.GetRandomReward(randGen);
-        qty1 = 100 * CargoParcel.allCargoDatas.cargoDatas[1].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci].goldValue;
+        qty1 = 100 * CargoParcel.allCargoDatas.cargoDatas[(int)CargoParcel.CargoItem.gold].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci].goldValue;
         ci2 = (CargoParcel.CargoItem)buildPrefabs.bpf.GetRandomReward(randGen, (int)ci);
-        qty2 = 50 * CargoParcel.allCargoDatas.cargoDatas[1].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci2].goldValue;
+        qty2 = 50 * CargoParcel.allCargoDatas.cargoDatas[(int)CargoParcel.CargoItem.gold].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci2].goldValue;
         allQuests[14].completionReward = new cubeProps.PartCost(
             new cubeProps.ResourceCost[]{
                     new cubeProps.ResourceCost(ci, qty1),
@@ -1496,9 +1496,9 @@ public class QuestManager : MonoBehaviour
         allQuests[15].questStages[0].questChallenge = tempC;
         //and reward currencies
         ci = (CargoParcel.CargoItem)buildPrefabs.bpf.GetRandomReward(randGen);
-        qty1 = 150 * CargoParcel.allCargoDatas.cargoDatas[1].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci].goldValue;
+        qty1 = 150 * CargoParcel.allCargoDatas.cargoDatas[(int)CargoParcel.CargoItem.gold].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci].goldValue;
         ci2 = (CargoParcel.CargoItem)buildPrefabs.bpf.GetRandomReward(randGen, (int)ci);
-        qty2 = 75 * CargoParcel.allCargoDatas.cargoDatas[1].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci2].goldValue;
+        qty2 = 75 * CargoParcel.allCargoDatas.cargoDatas[(int)CargoParcel.CargoItem.gold].goldValue / CargoParcel.allCargoDatas.cargoDatas[(int)ci2].goldValue;
         allQuests[15].completionReward = new cubeProps.PartCost(
             new cubeProps.ResourceCost[]{
                     new cubeProps.ResourceCost(ci, qty1),
