@@ -755,7 +755,7 @@ public class turret : MonoBehaviour
     }
     void ToggleDummy(bool newState)
     {
-        if (sm.buffEffect == 1 && newState && playerDummy)
+        if (sm.buffEffect == shipManager.BuffEffecs.ghost && newState && playerDummy)
         {
             HideDummyForever();
             return;
