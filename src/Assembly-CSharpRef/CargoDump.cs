@@ -252,7 +252,7 @@ public class CargoDump : MonoBehaviour
         {
             UIAudiomanager.UIAM.stowParcel.Play();
             if (GMData.GMDataScript.GameMode == GameModesData.GameModes.expedition)
-                QuestManager.qm.AddToStockpile(cargo, 1);
+                QuestManager.qm.AddToStockpile(cargo, QuestManager.StockpileTypes.itemsGained);
         }
     }
     public void ActivationAbort(playercontrol pc)
