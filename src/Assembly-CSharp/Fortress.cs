@@ -608,7 +608,7 @@ public class Fortress : MonoBehaviour
         {
             bool freeSlot = false;
             int index;
-            for (index = 0; index < 4; ++index)
+            for (index = 0; index < playerInventory.maximumActiveContracts; ++index)
             {
                 if (playercontrol.localPC.inventory.GetContract(index) == null)
                 {

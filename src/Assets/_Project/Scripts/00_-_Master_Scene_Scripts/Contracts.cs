@@ -235,7 +235,7 @@ public static class Contracts
         }
 
         bool freeSlot = false;
-        for (int slot = 0; slot < 4; slot++)
+        for (int slot = 0; slot < playerInventory.maximumActiveContracts; slot++)
         {
             if (pc.inventory.GetContract(slot) == null)
             {
