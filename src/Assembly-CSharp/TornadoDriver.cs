@@ -43,7 +43,7 @@ public class TornadoDriver : CellFeature
 		{
 			this.t = GMData.GMDataScript.matchTime;
 		}
-		this.localPosition.Set(Mathf.Sin(3.1415927f * this.t * this.speedMultiplier), 0f, Mathf.Cos(3.1415927f * this.t * this.speedMultiplier * this.speedRatio));
+		this.localPosition.Set(Mathf.Sin(Mathf.PI * this.t * this.speedMultiplier), 0f, Mathf.Cos(Mathf.PI * this.t * this.speedMultiplier * this.speedRatio));
 		this.localPosition *= this.maxDisplacement;
 		this.position = this.anchor.TransformPoint(this.localPosition);
 		if (!this.autodriven)
