@@ -776,9 +776,9 @@ public class fixedCannon:MonoBehaviour {
             //1. rotation
 
             if ((sp != null && !shipMan.isServer) || (slaveMode && !master.sm.isServer)) {
-                shellsM.startRotationX = 0.017453292f * ls.x;
-                shellsM.startRotationY = 0.017453292f * ls.y;
-                shellsM.startRotationZ = 0.017453292f * ls.z;
+                shellsM.startRotationX = Mathf.Deg2Rad * ls.x;
+                shellsM.startRotationY = Mathf.Deg2Rad * ls.y;
+                shellsM.startRotationZ = Mathf.Deg2Rad * ls.z;
                 shells.Play();
             }
         }

@@ -159,9 +159,9 @@ public class fixedGatling : fixedCannon
                         Vector3 spawnDir = -transform.rotation.eulerAngles;
                         if (doShells)
                         {
-                            shellsM.startRotationX = 0.0174532924f * spawnDir.x;
-                            shellsM.startRotationY = 0.0174532924f * spawnDir.y;
-                            shellsM.startRotationZ = 0.0174532924f * spawnDir.z;
+                            shellsM.startRotationX = Mathf.Deg2Rad * spawnDir.x;
+                            shellsM.startRotationY = Mathf.Deg2Rad * spawnDir.y;
+                            shellsM.startRotationZ = Mathf.Deg2Rad * spawnDir.z;
                             shells.Play();
                         }
                         Vector3 startPoint = projSpawnPosition.position;
@@ -176,9 +176,9 @@ public class fixedGatling : fixedCannon
                                 hitPs.transform.localPosition = Vector3.forward * hitData.distance;
                                 hitPs.transform.right = hitData.normal;
                                 spawnDir = hitPs.transform.rotation.eulerAngles;
-                                puffM.startRotationX = 0.0174532924f * spawnDir.x;
-                                puffM.startRotationY = 0.0174532924f * spawnDir.y;
-                                puffM.startRotationZ = 0.0174532924f * spawnDir.z;
+                                puffM.startRotationX = Mathf.Deg2Rad * spawnDir.x;
+                                puffM.startRotationY = Mathf.Deg2Rad * spawnDir.y;
+                                puffM.startRotationZ = Mathf.Deg2Rad * spawnDir.z;
                                 hitPs.Play();
                             }
                         }
