@@ -448,20 +448,10 @@ public class fixedCannon:MonoBehaviour {
 
             if (a != null) { //incase their afk, the pilot variable may contain something that isn't us
                 if (firer) {
-                    ushort firstIndex = 0;
-                    for (int i = 0; i < projectilesPerShot; i++) {
-                        projectile fired = GetProjectile();
-                        if (i == 0) firstIndex = indexer;
-                        fired.fire();
-                    }
+                    ushort firstIndex = FireShot();
                     playercontrol.localPC.cmds.CmdFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (firstIndex << MaskPart)));
                 } else {
-                    ushort firstIndex = 0;
-                    for (int i = 0; i < projectilesPerShot; i++) {
-                        projectile fired = GetProjectile();
-                        if (i == 0) firstIndex = indexer;
-                        fired.fire();
-                    }
+                    ushort firstIndex = FireShot();
                     commands.cmds.RpcFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (firstIndex << MaskPart)));
 
                 }
@@ -487,12 +477,7 @@ public class fixedCannon:MonoBehaviour {
             if (!(GMData.GMDataScript.GetAboveSeaLevel(projSpawnPosition.position) | fireUnderwater)) {
                 return false;
             }
-            ushort firstIndex = 0;
-            for (int i = 0; i < projectilesPerShot; i++) {
-                projectile fired = GetProjectile();
-                if (i == 0) firstIndex = indexer;
-                fired.fire();
-            }
+            ushort firstIndex = FireShot();
             pc.cmds.CmdFireCannon(shipMan.gameObject, (ushort)(sp.partNum + (firstIndex << MaskPart)));
             StartRecoil();
             return true;
@@ -526,6 +511,17 @@ public class fixedCannon:MonoBehaviour {
         RaycastHit rch;
         return !(Physics.Raycast(ray, out rch, 10f, 655617)) ? true : rch.transform.root != transform.root;
 
+    }
+
+    //fires a shot's projectiles; returns the first one's index, which NetFire fires from on the other peers
+    ushort FireShot() {
+        ushort firstIndex = 0;
+        for (int i = 0; i < projectilesPerShot; i++) {
+            projectile fired = GetProjectile();
+            if (i == 0) firstIndex = indexer;
+            fired.fire();
+        }
+        return firstIndex;
     }
 
     projectile GetProjectile() {
