@@ -246,7 +246,7 @@ public partial class commands : NetworkBehaviour
 	[Command]
 	public void CmdRequestCargoExtraction(GameObject ship, float efficiency)
 	{
-		ExtractShipCargo(ship, efficiency);
+		ExtractShipCargo(ship, Mathf.Clamp01(efficiency));
 	}
 
 	[Command]
@@ -265,6 +265,10 @@ public partial class commands : NetworkBehaviour
 	private int ExtractShipCargo(GameObject ship, float efficiency)
 	{
 		shipManager extractedShip = ship.GetComponent<shipManager>();
+		if (extractedShip.team != pc.hpModule.team)
+		{
+			return 0;
+		}
 		int[] haul = new int[CargoParcel.allCargoDatas.acquireableCargoCount];
 
 		playercontrol captain = null;
