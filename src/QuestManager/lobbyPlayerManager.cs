@@ -246,13 +246,13 @@ public class lobbyPlayerManager : NetworkBehaviour
             this.connectionToClient.Disconnect();
             return;
         }
-        this.steamID = id;
-        DMTeamManager.DMTM.CheckMod(this);
-        if (DMTeamManager.DMTM.serverInfo.steamBans.Contains(id)) {
+        if (DMTeamManager.DMTM.serverInfo.requireSteam && DMManager.mainMenu.startedSteamServer && SteamGameServer.BeginAuthSession(ticket, ticketSize, new CSteamID(id)) != EBeginAuthSessionResult.k_EBeginAuthSessionResultOK) {
             connectionToClient.Disconnect();
             return;
         }
-        if (DMTeamManager.DMTM.serverInfo.requireSteam && DMManager.mainMenu.startedSteamServer && SteamGameServer.BeginAuthSession(ticket, ticketSize, new CSteamID(steamID)) != EBeginAuthSessionResult.k_EBeginAuthSessionResultOK) {
+        this.steamID = id;
+        DMTeamManager.DMTM.CheckMod(this);
+        if (DMTeamManager.DMTM.serverInfo.steamBans.Contains(id)) {
             connectionToClient.Disconnect();
             return;
         }
