@@ -84,7 +84,7 @@ public class ChatManager : MonoBehaviour
 
 	private Callback<LobbyDataUpdate_t> m_LobbyDataUpdate;
 
-	private GameLobbyJoinRequested_t joinRequestData;
+	public GameLobbyJoinRequested_t joinRequestData;
 
 	private Callback<GameLobbyJoinRequested_t> m_GameLobbyJoinRequested;
 

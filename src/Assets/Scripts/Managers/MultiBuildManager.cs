@@ -155,7 +155,8 @@ public class MultiBuildManager : MonoBehaviour
 						ReceiveConnectionRequest(incomingPacketSender);
 					break;
 				case NetworkMessageType.connectionAccept:
-					ReceiveAcceptConnection();
+					if (incomingPacketSender == ChatManager.chatManager.joinRequestData.m_steamIDFriend)
+						ReceiveAcceptConnection();
 					break;
 				case NetworkMessageType.forcedConnectionRequest:
 					ReceiveForcedConnectionRequest(incomingPacketSender);
