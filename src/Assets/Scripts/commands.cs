@@ -421,6 +421,8 @@ public partial class commands : NetworkBehaviour {
     /// </summary>
     [Command]
     private void CmdDamageManyParts(GameObject ship, int[] targets, int damage, int pen) {
+        if (ship && System.Array.Exists(targets, t => t < 0 || t >= ship.GetComponent<shipManager>().sProps.parts.Length))
+            return;
         DamageManyParts(ship, targets, damage, pen, pc ? pc.hpModule.team : 0);
     }
 
@@ -440,6 +442,8 @@ public partial class commands : NetworkBehaviour {
         if (!proj.SafeToDealDamage()) {
             return;
         }
+        if (ship && System.Array.Exists(targets, t => t < 0 || t >= ship.GetComponent<shipManager>().sProps.parts.Length))
+            return;
         proj.damageDealt ++;
         DamageManyParts(ship, targets, proj, c.shipMan.team);
     }
