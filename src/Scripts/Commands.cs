@@ -686,10 +686,10 @@ public partial class commands : NetworkBehaviour {
 	}
 
 	[ClientRpc]
-	public void RpcStartSiege(int x, int y, int startedByTeam, int wave, GameObject fort, ushort p) {
+	public void RpcStartSiege(int x, int y, int startedByTeam, int wave, int waves, GameObject fort, ushort p) {
 		if (GMData.GMDataScript.GetOriginalTeam() == startedByTeam) {
 			UI_HUDManager.HUDCanvas.QuestCompletePopup("Siege Wave " + (wave+1) + " Started", "Defeat enemy airships and defend the fort!", string.Empty);
 		}
-		GetPartFromShip(fort, p).GetComponent<SiegeStarter>().StartWaveClient(wave, startedByTeam);
+		GetPartFromShip(fort, p).GetComponent<SiegeStarter>().StartWaveClient(wave, startedByTeam, waves);
 	}
 }

@@ -306,7 +306,7 @@ public class SiegeStarter : Activatable
 
             siegeWave++;
             activatedByTeam = t;
-            commands.cmds.RpcStartSiege(siegeCell.x, siegeCell.y,activatedByTeam, siegeWave, sp.sm.gameObject, sp.partNum);
+            commands.cmds.RpcStartSiege(siegeCell.x, siegeCell.y,activatedByTeam, siegeWave, maxWaves, sp.sm.gameObject, sp.partNum);
             betweenWaves = true;
             shipsInWaveDefeated = 0;
             waveReward = 0;
@@ -580,11 +580,12 @@ public class SiegeStarter : Activatable
         }
     }
 
-    public void StartWaveClient(int wave, int team)
+    public void StartWaveClient(int wave, int team, int waves)
     {
         betweenWaves = true;
         siegeWave = wave;
         activatedByTeam = team;
+        maxWaves = waves;
     }
 
     void SiegeFailed()
