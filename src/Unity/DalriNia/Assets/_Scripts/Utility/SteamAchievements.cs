@@ -15,7 +15,7 @@ public class SteamAchievements
         new Achievement_t { achievementID = 7, achievementAPIName = "INSTALLATION_CLEAR"}, //kill all installation defenders
         new Achievement_t { achievementID = 8, achievementAPIName = "HUNT_A_RANK_FIRST"}, //high hunter contract
         new Achievement_t { achievementID = 9, achievementAPIName = "GHOST_SHIP_DESTROYED"}, //destroy first ghost ship
-        new Achievement_t { achievementID = 10, achievementAPIName = "GHOST_SHIP_DESTROYED"}, //full clear ghost ship
+        new Achievement_t { achievementID = 10, achievementAPIName = "GHOST_SHIP_CLEAR"}, //full clear ghost ship
         new Achievement_t { achievementID = 11, achievementAPIName = "SMUGGLING_FIRST"}, //reach 10000 gold while smuggling    
         new Achievement_t { achievementID = 12, achievementAPIName = "FRANCIS_DRAKE"},
         new Achievement_t { achievementID = 13, achievementAPIName = "PIRATE_HUNTER"}, //kill first pirate
