@@ -343,8 +343,8 @@ public static class AirshipGenerator
             if (cp.isBalloon)
             {
                 thrust += cp.thrust;
-                buoyancy += cp.buoyancy;
             }
+            buoyancy += cp.buoyancy;
             mass += cp.mass;
             isLandShip |= cp.partType.Contains(BuildPart.partTypes.landpropulsion);
         }
